@@ -1,0 +1,25 @@
+namespace PdfAnnotator.Annotations;
+
+/// <summary>テキストボックス注釈の書式。</summary>
+public sealed class TextBoxStyle {
+    /// <summary>
+    /// Clone is a shallow copy; this is enough only because every member is a value or an immutable
+    /// string.
+    /// </summary>
+    public bool Bold { get; set; }
+    public bool Italic { get; set; }
+    /// <summary>0: 左揃え、1: 中央揃え、2: 右揃え。</summary>
+    public int Align { get; set; }
+    public bool Fill { get; set; }
+    public bool Border { get; set; }
+
+    public TextBoxStyle Clone() => (TextBoxStyle)MemberwiseClone();
+
+    /// <summary>
+    /// Color is a string parsed by ParseColor, which falls back to black when it is empty or
+    /// invalid.
+    /// </summary>
+    public string FontFamily { get; set; } = "Microsoft YaHei";
+    public double FontSize { get; set; } = 12;
+    public string Color { get; set; } = "#D32F2F";
+}

@@ -1,0 +1,1012 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using ShapePath = System.Windows.Shapes.Path;
+
+namespace PdfAnnotator
+{
+    public partial class MainWindow : Window
+    {
+        // ================= ウィンドウ枠・タイトルバー =================
+        internal Grid WindowContentGrid;
+        internal Grid TitleBar;
+        internal Button TitleBarSidebarButton;
+        internal TextBlock TitleBarText;
+        internal Border TitleBarTopEdge;
+        internal StackPanel TitleBarActions;
+        internal Button TitleBarAskButton;
+        internal Button TitleBarThemeButton;
+        internal StackPanel CaptionButtons;
+        internal Button CaptionMaxButton;
+        internal TextBlock CaptionMaxGlyph;
+
+        // ================= メイン領域・サイドバー =================
+        internal Grid MainContentGrid;
+        internal Grid PdfReaderView;
+        internal ColumnDefinition FileBrowserColumn;
+        internal ColumnDefinition LearningColumn;
+        internal Grid SidebarContainer;
+        internal Button UserMenuButton;
+        internal Border UserAvatarCircle;
+        internal TextBlock UserAvatarText;
+        internal ShapePath UserAvatarIcon;
+        internal TextBlock UserNameText;
+        internal TextBlock UserPlanText;
+        internal ContextMenu UserMenu;
+        internal MenuItem UserMenuHeaderItem;
+        internal TextBlock UserMenuEmailText;
+        internal TextBlock UserMenuPlanText;
+        internal MenuItem UserMenuLanguageItem;
+        internal MenuItem UserMenuUpgradeItem;
+        internal MenuItem UserMenuManageItem;
+        internal Separator UserMenuAccountSeparator;
+        internal MenuItem UserMenuAccountItem;
+        internal ShapePath UserMenuAccountIcon;
+        internal Grid SidebarTabsHost;
+        internal StackPanel SidebarTabsPanel;
+        internal RadioButton SidebarFilesTab;
+        internal RadioButton SidebarOutlineTab;
+        internal ShapePath OutlineEditedMark;
+        internal RadioButton SidebarSearchTab;
+        internal FileBrowserPanel FileBrowserPanel;
+        internal OutlinePanel DocumentOutlinePanel;
+        internal SearchResultsPanel SearchResultsPanel;
+        internal GridSplitter FileBrowserSplitter;
+        internal Border TitleBarDivider;
+
+        // ================= ツールオプション ポップアップ =================
+        internal Popup PenOptionsPanel;
+        internal RadioButton PenFountainStyle;
+        internal RadioButton PenGelStyle;
+        internal StackPanel PenRecentColorsPanel;
+        internal StackPanel PenSizePanel;
+        internal RadioButton PenFreehandMode;
+        internal RadioButton PenStraightMode;
+        internal Popup HighlighterOptionsPanel;
+        internal StackPanel HighlighterRecentColorsPanel;
+        internal StackPanel HighlighterSizePanel;
+        internal RadioButton HighlighterFreehandMode;
+        internal RadioButton HighlighterStraightMode;
+        internal Popup RectOptionsPanel;
+        internal StackPanel ShapeKindPanel;
+        internal RadioButton ShapeRectOption;
+        internal RadioButton ShapeEllipseOption;
+        internal RadioButton ShapeArrowOption;
+        internal RadioButton ShapeCheckOption;
+        internal RadioButton ShapeCrossOption;
+        internal StackPanel RectRecentColorsPanel;
+        internal StackPanel RectSizePanel;
+
+        // ================= ページ表示・ホーム =================
+        internal ItemsControl PagesContainer;
+        internal Canvas SelectionToolbarLayer;
+        internal Border HomeView;
+        internal TextBlock HomeWeekText;
+        internal Button HomeBackButton;
+        internal ItemsControl HomeBooks;
+        internal Grid HomeEmpty;
+        internal TextBlock HomeDropHint;
+
+        // ================= ツールバー =================
+        internal Canvas ToolbarCanvas;
+        internal ShadowBorder DraggableToolbar;
+        internal StackPanel ToolbarStackPanel;
+        internal Border GripIcon;
+        internal Viewbox GripDots;
+        internal Grid GripTool;
+        internal ShapePath GripToolPath;
+        internal Border GripToolColorBar;
+        internal StackPanel ToolbarItemsPanel;
+        internal Button ToggleFileBrowserButton;
+        internal RadioButton TextSelectMode;
+        internal RadioButton RegionAskMode;
+        internal RadioButton MoveMode;
+        internal ToggleButton TranslateToggleButton;
+        internal MenuItem RetranslatePageMenuItem;
+        internal MenuItem RetranslateDocumentMenuItem;
+        internal ToggleButton LearningToggleButton;
+        internal RadioButton PenMode;
+        internal RadioButton HighlighterMode;
+        internal RadioButton RectMode;
+        internal RadioButton TextBoxMode;
+        internal RadioButton EraserMode;
+        internal Button UndoButton;
+        internal Button RedoButton;
+        internal RadioButton ObjectEditMode;
+        internal Button RotateLeftButton;
+        internal Button RotateRightButton;
+        internal Button MergeSplitButton;
+        internal Button AdCleanButton;
+        internal Button StampButton;
+        internal Button SignButton;
+        internal Button ShareButton;
+        internal MenuItem ExportMarkedTreeMenuItem;
+        internal MenuItem ExportMarkedFolderCopyMenuItem;
+        internal MenuItem ExportWordMenuItem;
+        internal MenuItem ExportMarkdownMenuItem;
+        internal Button PrintButton;
+        internal Button ThemeToggleButton;
+        internal Button ToolbarCustomizeButton;
+
+        // ================= オブジェクト編集バー・署名 =================
+        internal ShadowBorder ObjectEditBar;
+        internal TextBlock ObjectEditStatusText;
+        internal Button ObjectEditAddTextButton;
+        internal Button ObjectEditInsertButton;
+        internal Button ObjectEditSignButton;
+        internal Button ObjectEditDeleteButton;
+        internal Button ObjectEditDeleteSameButton;
+        internal Button ObjectEditUndoButton;
+        internal Button ObjectEditRedoButton;
+        internal Button ObjectEditDiscardButton;
+        internal Button ObjectEditSaveButton;
+        internal Grid SignaturePill;
+        internal Button SignaturePillButton;
+        internal ShapePath SignaturePillIcon;
+        internal Button SignatureCloseButton;
+
+        // ================= ズーム・ページ移動・OCR =================
+        internal ShadowBorder ZoomPill;
+        internal Button ZoomOutButton;
+        internal Button ZoomPresetButton;
+        internal TextBlock ZoomText;
+        internal ContextMenu ZoomPresetMenu;
+        internal MenuItem ZoomFitWidthMenuItem;
+        internal MenuItem ZoomFitPageMenuItem;
+        internal MenuItem SpreadSingleMenuItem;
+        internal MenuItem SpreadDoubleMenuItem;
+        internal Slider ZoomSlider;
+        internal Grid PageNavPillHost;
+        internal ContextMenu OcrMenu;
+        internal MenuItem OcrFastStatusItem;
+        internal MenuItem OcrAccurateStatusItem;
+        internal MenuItem OcrFastMenuItem;
+        internal MenuItem OcrAccurateMenuItem;
+        internal MenuItem OcrPauseMenuItem;
+        internal Separator OcrLayoutSeparator;
+        internal MenuItem OcrLayoutMenuItem;
+        internal ShadowBorder PageNavPill;
+        internal TextBox PageInputBox;
+        internal TextBlock PageSlashText;
+        internal TextBlock PageTotalText;
+        internal ShapePath OcrOutlinePath;
+
+        // ================= 翻訳進捗・学習・オーバーレイ =================
+        internal Border TranslationProgressPanel;
+        internal TextBlock TranslationProgressText;
+        internal ProgressBar TranslationProgressBar;
+        internal PdfAnnotator.Learning.AskAiComposer AskComposer;
+        internal PdfAnnotator.Notes.NoteEditor NoteEditorOverlay;
+        internal PdfAnnotator.PageEdit.PageManagerView PageManager;
+        internal GridSplitter LearningSplitter;
+        internal PdfAnnotator.Learning.LearningPanel LearningPanel;
+        internal ToastHost ToastHostPanel;
+
+        /// <summary>
+        /// Builds the whole element tree in code and wires every handler, so all the fields above
+        /// stay null until this has run. Drop, DragEnter and DragOver are bubbling events, so a
+        /// file dropped over any child reaches the window handlers unless a child marks the event
+        /// handled. The window grid has an Auto title row and a star row for the rest.
+        /// ToastHostPanel shares MainContentGrid's single cell with PdfReaderView and is added
+        /// later, so it is drawn above it.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            AllowDrop = true;
+            Drop += MainWindow_Drop;
+            DragEnter += MainWindow_DragEnter;
+            DragOver += MainWindow_DragOver;
+
+            WindowContentGrid = new Grid();
+            WindowContentGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            WindowContentGrid.RowDefinitions.Add(new RowDefinition());
+
+            BuildTitleBar();
+            Grid.SetRow(TitleBar, 0);
+            WindowContentGrid.Children.Add(TitleBar);
+
+            MainContentGrid = new Grid();
+            Grid.SetRow(MainContentGrid, 1);
+            WindowContentGrid.Children.Add(MainContentGrid);
+
+            BuildPdfReaderView();
+            MainContentGrid.Children.Add(PdfReaderView);
+
+            ToastHostPanel = new ToastHost();
+            MainContentGrid.Children.Add(ToastHostPanel);
+
+            Content = WindowContentGrid;
+        }
+
+        /// <summary>
+        /// The title bar is a single-cell grid. Every part is placed by its alignment, and later
+        /// children draw over earlier ones where they overlap.
+        /// </summary>
+        private void BuildTitleBar()
+        {
+            TitleBar = new Grid();
+
+            TitleBarSidebarButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
+            // Same handler as ToggleFileBrowserButton in the toolbar, so both buttons run the same
+            // code.
+            TitleBarSidebarButton.Click += ToggleFileBrowser_Click;
+
+            TitleBarText = new TextBlock
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+
+            // Added after TitleBarText, so the top edge is drawn over the text where they overlap.
+            TitleBarTopEdge = new Border { VerticalAlignment = VerticalAlignment.Top };
+
+            TitleBarAskButton = new Button();
+            TitleBarAskButton.Click += TitleBarAsk_Click;
+            TitleBarThemeButton = new Button();
+            // Shares ThemeToggleButton_Click with the toolbar's theme button.
+            TitleBarThemeButton.Click += ThemeToggleButton_Click;
+            TitleBarActions = new StackPanel { Orientation = Orientation.Horizontal };
+            TitleBarActions.Children.Add(TitleBarAskButton);
+            TitleBarActions.Children.Add(TitleBarThemeButton);
+
+            var minimizeButton = new Button();
+            minimizeButton.Click += CaptionMinimize_Click;
+            CaptionMaxGlyph = new TextBlock();
+            CaptionMaxButton = new Button { Content = CaptionMaxGlyph };
+            var closeButton = new Button();
+            closeButton.Click += CaptionClose_Click;
+            // Left to right: minimize, maximize, close.
+            CaptionButtons = new StackPanel { Orientation = Orientation.Horizontal };
+            CaptionButtons.Children.Add(minimizeButton);
+            CaptionButtons.Children.Add(CaptionMaxButton);
+            CaptionButtons.Children.Add(closeButton);
+
+            // Added last to the title grid, so the right-hand buttons are drawn above the centered
+            // title when the window is narrow.
+            var rightArea = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right
+            };
+            rightArea.Children.Add(TitleBarActions);
+            rightArea.Children.Add(CaptionButtons);
+
+            TitleBar.Children.Add(TitleBarSidebarButton);
+            TitleBar.Children.Add(TitleBarText);
+            TitleBar.Children.Add(TitleBarTopEdge);
+            TitleBar.Children.Add(rightArea);
+        }
+
+        /// <summary>
+        /// Five columns in order: 0 sidebar, 1 splitter, 2 document, 3 splitter, 4 learning panel.
+        /// The SetColumn indexes below depend on this order.
+        /// </summary>
+        private void BuildPdfReaderView()
+        {
+            PdfReaderView = new Grid();
+            FileBrowserColumn = new ColumnDefinition();
+            // A new ColumnDefinition defaults to a width of 1*. Until other code changes them,
+            // both side columns take the same share as the document column.
+            LearningColumn = new ColumnDefinition();
+            PdfReaderView.ColumnDefinitions.Add(FileBrowserColumn);
+            PdfReaderView.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            PdfReaderView.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            PdfReaderView.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            PdfReaderView.ColumnDefinitions.Add(LearningColumn);
+
+            BuildSidebar();
+            Grid.SetColumn(SidebarContainer, 0);
+            PdfReaderView.Children.Add(SidebarContainer);
+
+            // PreviousAndNext makes this splitter resize columns 0 and 2 on either side of it, not
+            // its own Auto column.
+            FileBrowserSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+            Grid.SetColumn(FileBrowserSplitter, 1);
+            PdfReaderView.Children.Add(FileBrowserSplitter);
+
+            var documentArea = new Grid();
+            Grid.SetColumn(documentArea, 2);
+            PdfReaderView.Children.Add(documentArea);
+
+            TitleBarDivider = new Border { VerticalAlignment = VerticalAlignment.Top };
+            // All children of documentArea share one cell. Each later child is drawn above the
+            // earlier ones and is hit-tested before them.
+            documentArea.Children.Add(TitleBarDivider);
+
+            // Popup content renders in its own window, so the option popups' place in this list
+            // does not change what they cover.
+            BuildPenOptionsPanel();
+            documentArea.Children.Add(PenOptionsPanel);
+            BuildHighlighterOptionsPanel();
+            documentArea.Children.Add(HighlighterOptionsPanel);
+            BuildRectOptionsPanel();
+            documentArea.Children.Add(RectOptionsPanel);
+
+            // The pages are the bottom layer, and everything added after this overlays them.
+            PagesContainer = new ItemsControl();
+            documentArea.Children.Add(PagesContainer);
+
+            // Added right after the pages, so selection toolbars float above the pages but below
+            // the home view and the tool bar.
+            SelectionToolbarLayer = new Canvas();
+            documentArea.Children.Add(SelectionToolbarLayer);
+
+            // HomeView lies above the pages and the selection layer, so it covers both while it is
+            // shown.
+            BuildHomeView();
+            documentArea.Children.Add(HomeView);
+
+            BuildToolbar();
+            // While ToolbarCanvas has no background, its empty area is not hit-testable. Clicks
+            // outside the toolbar then fall through to the pages beneath it.
+            documentArea.Children.Add(ToolbarCanvas);
+
+            BuildObjectEditBar();
+            documentArea.Children.Add(ObjectEditBar);
+
+            BuildSignaturePill();
+            documentArea.Children.Add(SignaturePill);
+
+            BuildZoomPill();
+            documentArea.Children.Add(ZoomPill);
+
+            BuildPageNavPill();
+            documentArea.Children.Add(PageNavPillHost);
+
+            TranslationProgressText = new TextBlock();
+            TranslationProgressBar = new ProgressBar();
+            var progressContent = new StackPanel();
+            progressContent.Children.Add(TranslationProgressText);
+            progressContent.Children.Add(TranslationProgressBar);
+            TranslationProgressPanel = new Border { Child = progressContent };
+            documentArea.Children.Add(TranslationProgressPanel);
+
+            AskComposer = new PdfAnnotator.Learning.AskAiComposer();
+            documentArea.Children.Add(AskComposer);
+
+            NoteEditorOverlay = new PdfAnnotator.Notes.NoteEditor();
+            documentArea.Children.Add(NoteEditorOverlay);
+
+            // PageManager is the last child of documentArea, so when shown it covers every other
+            // layer of the document area.
+            PageManager = new PdfAnnotator.PageEdit.PageManagerView();
+            documentArea.Children.Add(PageManager);
+
+            // Resizes columns 2 and 4 on either side of it.
+            LearningSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+            Grid.SetColumn(LearningSplitter, 3);
+            PdfReaderView.Children.Add(LearningSplitter);
+
+            // Column 4 is LearningColumn, the last column added above.
+            LearningPanel = new PdfAnnotator.Learning.LearningPanel();
+            Grid.SetColumn(LearningPanel, 4);
+            PdfReaderView.Children.Add(LearningPanel);
+        }
+
+        /// <summary>
+        /// Three rows: the user button (Auto), the tabs (Auto), and a star row that holds the panel
+        /// area.
+        /// </summary>
+        private void BuildSidebar()
+        {
+            SidebarContainer = new Grid();
+            SidebarContainer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            SidebarContainer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            SidebarContainer.RowDefinitions.Add(new RowDefinition());
+
+            // ユーザー ボタン
+            UserAvatarText = new TextBlock
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            UserAvatarIcon = new ShapePath();
+            var avatarContent = new Grid();
+            avatarContent.Children.Add(UserAvatarText);
+            // UserAvatarIcon shares a cell with UserAvatarText and draws over it, so Visibility
+            // decides which one is seen.
+            avatarContent.Children.Add(UserAvatarIcon);
+            UserAvatarCircle = new Border { Child = avatarContent };
+
+            UserNameText = new TextBlock();
+            UserPlanText = new TextBlock();
+            var userTexts = new StackPanel();
+            userTexts.Children.Add(UserNameText);
+            userTexts.Children.Add(UserPlanText);
+
+            var userButtonContent = new StackPanel { Orientation = Orientation.Horizontal };
+            userButtonContent.Children.Add(UserAvatarCircle);
+            userButtonContent.Children.Add(userTexts);
+
+            UserMenuButton = new Button { Content = userButtonContent };
+            UserMenuButton.Click += UserMenuButton_Click;
+
+            // ユーザー メニュー
+            UserMenu = new ContextMenu();
+            UserMenu.Opened += UserMenu_Opened;
+
+            UserMenuEmailText = new TextBlock();
+            UserMenuPlanText = new TextBlock();
+            var headerContent = new StackPanel();
+            headerContent.Children.Add(UserMenuEmailText);
+            headerContent.Children.Add(UserMenuPlanText);
+            UserMenuHeaderItem = new MenuItem { Header = headerContent };
+            UserMenu.Items.Add(UserMenuHeaderItem);
+
+            // Menu order is: header, settings, language, palette, help, upgrade, manage,
+            // separator, account. Code that reads UserMenu.Items by position depends on it.
+            var settingsItem = new MenuItem();
+            settingsItem.Click += UserMenuSettings_Click;
+            UserMenu.Items.Add(settingsItem);
+
+            UserMenuLanguageItem = new MenuItem();
+            UserMenu.Items.Add(UserMenuLanguageItem);
+
+            var paletteItem = new MenuItem();
+            paletteItem.Click += UserMenuPalette_Click;
+            UserMenu.Items.Add(paletteItem);
+
+            var helpItem = new MenuItem();
+            helpItem.Click += UserMenuHelp_Click;
+            UserMenu.Items.Add(helpItem);
+
+            UserMenuUpgradeItem = new MenuItem();
+            UserMenuUpgradeItem.Click += UserMenuUpgrade_Click;
+            UserMenu.Items.Add(UserMenuUpgradeItem);
+
+            UserMenuManageItem = new MenuItem();
+            UserMenuManageItem.Click += UserMenuManage_Click;
+            UserMenu.Items.Add(UserMenuManageItem);
+
+            UserMenuAccountSeparator = new Separator();
+            UserMenu.Items.Add(UserMenuAccountSeparator);
+
+            UserMenuAccountIcon = new ShapePath();
+            UserMenuAccountItem = new MenuItem { Icon = UserMenuAccountIcon };
+            UserMenuAccountItem.Click += UserMenuAccount_Click;
+            UserMenu.Items.Add(UserMenuAccountItem);
+
+            // As the button's ContextMenu, UserMenu also opens on right click. The left click goes
+            // through UserMenuButton_Click.
+            UserMenuButton.ContextMenu = UserMenu;
+            Grid.SetRow(UserMenuButton, 0);
+            SidebarContainer.Children.Add(UserMenuButton);
+
+            // サイドバー タブ
+            SidebarFilesTab = new RadioButton();
+            // The three tabs share one parent and have no GroupName, so checking one unchecks the
+            // others. All three raise SidebarTab_Checked, which has only the sender to tell them
+            // apart.
+            SidebarFilesTab.Checked += SidebarTab_Checked;
+
+            OutlineEditedMark = new ShapePath();
+            SidebarOutlineTab = new RadioButton { Content = OutlineEditedMark };
+            SidebarOutlineTab.Checked += SidebarTab_Checked;
+
+            SidebarSearchTab = new RadioButton();
+            SidebarSearchTab.Checked += SidebarTab_Checked;
+
+            SidebarTabsPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            SidebarTabsPanel.Children.Add(SidebarFilesTab);
+            SidebarTabsPanel.Children.Add(SidebarOutlineTab);
+            SidebarTabsPanel.Children.Add(SidebarSearchTab);
+
+            SidebarTabsHost = new Grid();
+            SidebarTabsHost.Children.Add(SidebarTabsPanel);
+            Grid.SetRow(SidebarTabsHost, 1);
+            SidebarContainer.Children.Add(SidebarTabsHost);
+
+            // サイドバー パネル
+            FileBrowserPanel = new PdfAnnotator.FileBrowserPanel();
+            DocumentOutlinePanel = new OutlinePanel();
+            SearchResultsPanel = new PdfAnnotator.SearchResultsPanel();
+            // All three panels share row 2 and overlap. Later ones draw above earlier ones, so
+            // their Visibility decides which one is seen.
+            Grid.SetRow(FileBrowserPanel, 2);
+            Grid.SetRow(DocumentOutlinePanel, 2);
+            Grid.SetRow(SearchResultsPanel, 2);
+            SidebarContainer.Children.Add(FileBrowserPanel);
+            SidebarContainer.Children.Add(DocumentOutlinePanel);
+            SidebarContainer.Children.Add(SearchResultsPanel);
+        }
+
+        private void BuildPenOptionsPanel()
+        {
+            PenOptionsPanel = new Popup();
+            PenOptionsPanel.Opened += PenOptionsPanel_Opened;
+
+            PenFountainStyle = new RadioButton();
+            // Click, unlike Checked, also fires when the already selected style is clicked again.
+            PenFountainStyle.Click += PenStyle_Click;
+            PenGelStyle = new RadioButton();
+            PenGelStyle.Click += PenStyle_Click;
+            // The style buttons and the draw-mode buttons sit in different parent panels. They
+            // form two separate radio groups, not one.
+            var stylePanel = new StackPanel { Orientation = Orientation.Horizontal };
+            stylePanel.Children.Add(PenFountainStyle);
+            stylePanel.Children.Add(PenGelStyle);
+
+            PenRecentColorsPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            var customColorButton = new Button();
+            customColorButton.Click += PenCustomColor_Click;
+            var colorRow = new StackPanel { Orientation = Orientation.Horizontal };
+            colorRow.Children.Add(PenRecentColorsPanel);
+            colorRow.Children.Add(customColorButton);
+
+            PenSizePanel = new StackPanel { Orientation = Orientation.Horizontal };
+
+            PenFreehandMode = new RadioButton();
+            PenFreehandMode.Click += PenDrawMode_Click;
+            PenStraightMode = new RadioButton();
+            PenStraightMode.Click += PenDrawMode_Click;
+            var drawModePanel = new StackPanel { Orientation = Orientation.Horizontal };
+            drawModePanel.Children.Add(PenFreehandMode);
+            drawModePanel.Children.Add(PenStraightMode);
+
+            var content = new StackPanel();
+            content.Children.Add(stylePanel);
+            content.Children.Add(colorRow);
+            content.Children.Add(PenSizePanel);
+            content.Children.Add(drawModePanel);
+            PenOptionsPanel.Child = new Border { Child = content };
+        }
+
+        private void BuildHighlighterOptionsPanel()
+        {
+            HighlighterOptionsPanel = new Popup();
+            HighlighterOptionsPanel.Opened += HighlighterOptionsPanel_Opened;
+
+            HighlighterRecentColorsPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            var customColorButton = new Button();
+            customColorButton.Click += HighlighterCustomColor_Click;
+            var colorRow = new StackPanel { Orientation = Orientation.Horizontal };
+            colorRow.Children.Add(HighlighterRecentColorsPanel);
+            colorRow.Children.Add(customColorButton);
+
+            HighlighterSizePanel = new StackPanel { Orientation = Orientation.Horizontal };
+
+            HighlighterFreehandMode = new RadioButton();
+            HighlighterFreehandMode.Click += HighlighterDrawMode_Click;
+            HighlighterStraightMode = new RadioButton();
+            HighlighterStraightMode.Click += HighlighterDrawMode_Click;
+            // A separate parent from the color and size rows, so these two buttons form their own
+            // radio group.
+            var drawModePanel = new StackPanel { Orientation = Orientation.Horizontal };
+            drawModePanel.Children.Add(HighlighterFreehandMode);
+            drawModePanel.Children.Add(HighlighterStraightMode);
+
+            var content = new StackPanel();
+            content.Children.Add(colorRow);
+            content.Children.Add(HighlighterSizePanel);
+            content.Children.Add(drawModePanel);
+            HighlighterOptionsPanel.Child = new Border { Child = content };
+        }
+
+        private void BuildRectOptionsPanel()
+        {
+            RectOptionsPanel = new Popup();
+            RectOptionsPanel.Opened += RectOptionsPanel_Opened;
+
+            ShapeRectOption = new RadioButton();
+            ShapeRectOption.Click += ShapeKind_Click;
+            ShapeEllipseOption = new RadioButton();
+            ShapeEllipseOption.Click += ShapeKind_Click;
+            ShapeArrowOption = new RadioButton();
+            ShapeArrowOption.Click += ShapeKind_Click;
+            ShapeCheckOption = new RadioButton();
+            ShapeCheckOption.Click += ShapeKind_Click;
+            ShapeCrossOption = new RadioButton();
+            ShapeCrossOption.Click += ShapeKind_Click;
+            // The five shape kinds form one radio group through their shared parent.
+            // ShapeKind_Click has only the sender to tell them apart.
+            ShapeKindPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            ShapeKindPanel.Children.Add(ShapeRectOption);
+            ShapeKindPanel.Children.Add(ShapeEllipseOption);
+            ShapeKindPanel.Children.Add(ShapeArrowOption);
+            ShapeKindPanel.Children.Add(ShapeCheckOption);
+            ShapeKindPanel.Children.Add(ShapeCrossOption);
+
+            RectRecentColorsPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            var customColorButton = new Button();
+            customColorButton.Click += RectCustomColor_Click;
+            var colorRow = new StackPanel { Orientation = Orientation.Horizontal };
+            colorRow.Children.Add(RectRecentColorsPanel);
+            colorRow.Children.Add(customColorButton);
+
+            RectSizePanel = new StackPanel { Orientation = Orientation.Horizontal };
+
+            var content = new StackPanel();
+            content.Children.Add(ShapeKindPanel);
+            content.Children.Add(colorRow);
+            content.Children.Add(RectSizePanel);
+            RectOptionsPanel.Child = new Border { Child = content };
+        }
+
+        private void BuildHomeView()
+        {
+            HomeWeekText = new TextBlock();
+
+            var openPdfButton = new Button();
+            openPdfButton.Click += OpenPdf_Click;
+
+            HomeBackButton = new Button();
+            HomeBackButton.Click += HomeBack_Click;
+
+            var header = new StackPanel { Orientation = Orientation.Horizontal };
+            header.Children.Add(HomeWeekText);
+            header.Children.Add(openPdfButton);
+            header.Children.Add(HomeBackButton);
+
+            HomeBooks = new ItemsControl();
+
+            // A Hyperlink is flow content, not a control, so it has to sit inside a TextBlock's
+            // inlines.
+            var guideLink = new Hyperlink();
+            guideLink.Click += HomeGuide_Click;
+            var guideText = new TextBlock();
+            guideText.Inlines.Add(guideLink);
+            // HomeEmpty and HomeBooks are both always in the stack, so their Visibility decides
+            // which one is seen.
+            HomeEmpty = new Grid();
+            HomeEmpty.Children.Add(guideText);
+
+            HomeDropHint = new TextBlock();
+
+            var content = new StackPanel();
+            content.Children.Add(header);
+            content.Children.Add(HomeBooks);
+            content.Children.Add(HomeEmpty);
+            content.Children.Add(HomeDropHint);
+
+            HomeView = new Border { Child = content };
+        }
+
+        private void BuildToolbar()
+        {
+            ToolbarCanvas = new Canvas();
+
+            // グリップ
+            GripDots = new Viewbox();
+            GripToolPath = new ShapePath();
+            GripToolColorBar = new Border();
+            GripTool = new Grid();
+            GripTool.Children.Add(GripToolPath);
+            GripTool.Children.Add(GripToolColorBar);
+            // GripDots and GripTool share one cell and overlap, so Visibility decides which is
+            // seen.
+            var gripContent = new Grid();
+            gripContent.Children.Add(GripDots);
+            gripContent.Children.Add(GripTool);
+            GripIcon = new Border { Child = gripContent };
+
+            // ツール ボタン
+            ToolbarItemsPanel = new StackPanel { Orientation = Orientation.Horizontal };
+
+            ToggleFileBrowserButton = new Button();
+            ToggleFileBrowserButton.Click += ToggleFileBrowser_Click;
+            ToolbarItemsPanel.Children.Add(ToggleFileBrowserButton);
+
+            // Every RadioButton added to ToolbarItemsPanel shares one parent and has no GroupName,
+            // so WPF treats them as a single group. Checking any tool unchecks the previous one,
+            // and that is what raises TextBoxMode_Unchecked and ObjectEditMode_Unchecked.
+            TextSelectMode = new RadioButton();
+            TextSelectMode.Checked += TextSelectMode_Checked;
+            ToolbarItemsPanel.Children.Add(TextSelectMode);
+
+            RegionAskMode = new RadioButton();
+            RegionAskMode.Checked += RegionAskMode_Checked;
+            ToolbarItemsPanel.Children.Add(RegionAskMode);
+
+            MoveMode = new RadioButton();
+            MoveMode.Checked += MoveMode_Checked;
+            ToolbarItemsPanel.Children.Add(MoveMode);
+
+            TranslateToggleButton = new ToggleButton();
+            // A ToggleButton flips IsChecked before its Click handler runs, so the handler sees
+            // the new state.
+            TranslateToggleButton.Click += TranslateToggle_Click;
+            var translationMenu = new ContextMenu();
+            translationMenu.Opened += TranslationMenu_Opened;
+            RetranslatePageMenuItem = new MenuItem();
+            RetranslatePageMenuItem.Click += RetranslatePage_Click;
+            translationMenu.Items.Add(RetranslatePageMenuItem);
+            RetranslateDocumentMenuItem = new MenuItem();
+            RetranslateDocumentMenuItem.Click += RetranslateDocument_Click;
+            translationMenu.Items.Add(RetranslateDocumentMenuItem);
+            // The context menu opens on right click, leaving the left click to
+            // TranslateToggle_Click.
+            TranslateToggleButton.ContextMenu = translationMenu;
+            ToolbarItemsPanel.Children.Add(TranslateToggleButton);
+
+            LearningToggleButton = new ToggleButton();
+            LearningToggleButton.Click += LearningToggle_Click;
+            ToolbarItemsPanel.Children.Add(LearningToggleButton);
+
+            PenMode = new RadioButton();
+            PenMode.Checked += PenMode_Checked;
+            // Checked fires only when the button changes to checked, and it runs before Click.
+            // Click fires on every press, so pressing the pen tool while it is already active
+            // still reaches PenMode_Click.
+            PenMode.Click += PenMode_Click;
+            ToolbarItemsPanel.Children.Add(PenMode);
+
+            HighlighterMode = new RadioButton();
+            HighlighterMode.Checked += HighlighterMode_Checked;
+            HighlighterMode.Click += HighlighterMode_Click;
+            ToolbarItemsPanel.Children.Add(HighlighterMode);
+
+            RectMode = new RadioButton();
+            RectMode.Checked += RectMode_Checked;
+            RectMode.Click += RectMode_Click;
+            ToolbarItemsPanel.Children.Add(RectMode);
+
+            TextBoxMode = new RadioButton();
+            TextBoxMode.Checked += TextBoxMode_Checked;
+            TextBoxMode.Unchecked += TextBoxMode_Unchecked;
+            ToolbarItemsPanel.Children.Add(TextBoxMode);
+
+            EraserMode = new RadioButton();
+            EraserMode.Checked += EraserMode_Checked;
+            ToolbarItemsPanel.Children.Add(EraserMode);
+
+            UndoButton = new Button();
+            UndoButton.Click += Undo_Click;
+            ToolbarItemsPanel.Children.Add(UndoButton);
+
+            RedoButton = new Button();
+            RedoButton.Click += Redo_Click;
+            ToolbarItemsPanel.Children.Add(RedoButton);
+
+            ObjectEditMode = new RadioButton();
+            ObjectEditMode.Checked += ObjectEditMode_Checked;
+            ObjectEditMode.Unchecked += ObjectEditMode_Unchecked;
+            ToolbarItemsPanel.Children.Add(ObjectEditMode);
+
+            RotateLeftButton = new Button();
+            RotateLeftButton.Click += RotateLeft_Click;
+            ToolbarItemsPanel.Children.Add(RotateLeftButton);
+
+            RotateRightButton = new Button();
+            RotateRightButton.Click += Rotate_Click;
+            ToolbarItemsPanel.Children.Add(RotateRightButton);
+
+            MergeSplitButton = new Button();
+            MergeSplitButton.Click += MergeSplit_Click;
+            ToolbarItemsPanel.Children.Add(MergeSplitButton);
+
+            AdCleanButton = new Button();
+            AdCleanButton.Click += AdCleanButton_Click;
+            ToolbarItemsPanel.Children.Add(AdCleanButton);
+
+            StampButton = new Button();
+            StampButton.Click += StampButton_Click;
+            ToolbarItemsPanel.Children.Add(StampButton);
+
+            SignButton = new Button();
+            SignButton.Click += SignButton_Click;
+            ToolbarItemsPanel.Children.Add(SignButton);
+
+            ShareButton = new Button();
+            ShareButton.Click += Share_Click;
+            var shareMenu = new ContextMenu();
+            shareMenu.Opened += ShareMenu_Opened;
+            ExportMarkedTreeMenuItem = new MenuItem();
+            ExportMarkedTreeMenuItem.Click += ExportMarkedTree_Click;
+            shareMenu.Items.Add(ExportMarkedTreeMenuItem);
+            ExportMarkedFolderCopyMenuItem = new MenuItem();
+            ExportMarkedFolderCopyMenuItem.Click += ExportMarkedFolderCopy_Click;
+            shareMenu.Items.Add(ExportMarkedFolderCopyMenuItem);
+            ExportWordMenuItem = new MenuItem();
+            ExportWordMenuItem.Click += ExportWord_Click;
+            shareMenu.Items.Add(ExportWordMenuItem);
+            ExportMarkdownMenuItem = new MenuItem();
+            ExportMarkdownMenuItem.Click += ExportMarkdown_Click;
+            shareMenu.Items.Add(ExportMarkdownMenuItem);
+            // The export items open from the button's context menu, and ShareMenu_Opened runs each
+            // time it opens.
+            ShareButton.ContextMenu = shareMenu;
+            ToolbarItemsPanel.Children.Add(ShareButton);
+
+            PrintButton = new Button();
+            PrintButton.Click += Print_Click;
+            ToolbarItemsPanel.Children.Add(PrintButton);
+
+            ThemeToggleButton = new Button();
+            ThemeToggleButton.Click += ThemeToggleButton_Click;
+            ToolbarItemsPanel.Children.Add(ThemeToggleButton);
+
+            ToolbarCustomizeButton = new Button();
+            ToolbarCustomizeButton.Click += ToolbarCustomize_Click;
+            ToolbarItemsPanel.Children.Add(ToolbarCustomizeButton);
+
+            // The grip comes before the items, so it sits at the left end of the toolbar.
+            ToolbarStackPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            ToolbarStackPanel.Children.Add(GripIcon);
+            ToolbarStackPanel.Children.Add(ToolbarItemsPanel);
+
+            // DraggableToolbar is placed by Canvas coordinates. A Canvas measures its children
+            // with unlimited space, so the toolbar keeps its full width even when the document
+            // area is narrower.
+            DraggableToolbar = new ShadowBorder { Child = ToolbarStackPanel };
+            ToolbarCanvas.Children.Add(DraggableToolbar);
+        }
+
+        private void BuildObjectEditBar()
+        {
+            ObjectEditStatusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+
+            ObjectEditAddTextButton = new Button();
+            ObjectEditAddTextButton.Click += ObjectEditAddText_Click;
+            ObjectEditInsertButton = new Button();
+            ObjectEditInsertButton.Click += ObjectEditInsert_Click;
+            ObjectEditSignButton = new Button();
+            ObjectEditSignButton.Click += ObjectEditSign_Click;
+            ObjectEditDeleteButton = new Button();
+            ObjectEditDeleteButton.Click += ObjectEditDelete_Click;
+            ObjectEditDeleteSameButton = new Button();
+            ObjectEditDeleteSameButton.Click += ObjectEditDeleteSame_Click;
+            ObjectEditUndoButton = new Button();
+            ObjectEditUndoButton.Click += ObjectEditUndo_Click;
+            ObjectEditRedoButton = new Button();
+            ObjectEditRedoButton.Click += ObjectEditRedo_Click;
+            ObjectEditDiscardButton = new Button();
+            ObjectEditDiscardButton.Click += ObjectEditDiscard_Click;
+            ObjectEditSaveButton = new Button();
+            ObjectEditSaveButton.Click += ObjectEditSave_Click;
+
+            // The status text comes first, then the buttons in the order they appear left to
+            // right.
+            var content = new StackPanel { Orientation = Orientation.Horizontal };
+            content.Children.Add(ObjectEditStatusText);
+            content.Children.Add(ObjectEditAddTextButton);
+            content.Children.Add(ObjectEditInsertButton);
+            content.Children.Add(ObjectEditSignButton);
+            content.Children.Add(ObjectEditDeleteButton);
+            content.Children.Add(ObjectEditDeleteSameButton);
+            content.Children.Add(ObjectEditUndoButton);
+            content.Children.Add(ObjectEditRedoButton);
+            content.Children.Add(ObjectEditDiscardButton);
+            content.Children.Add(ObjectEditSaveButton);
+
+            ObjectEditBar = new ShadowBorder { Child = content };
+        }
+
+        private void BuildSignaturePill()
+        {
+            SignaturePill = new Grid();
+            // These fire for the whole pill, including while the pointer is over either button.
+            SignaturePill.MouseEnter += SignaturePill_MouseEnter;
+            SignaturePill.MouseLeave += SignaturePill_MouseLeave;
+
+            SignaturePillIcon = new ShapePath();
+            SignaturePillButton = new Button { Content = SignaturePillIcon };
+            SignaturePillButton.Click += SignaturePill_Click;
+
+            SignatureCloseButton = new Button
+            {
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            SignatureCloseButton.Click += SignatureClose_Click;
+
+            // SignatureCloseButton is added after the main button in the same cell. Where they
+            // overlap at the top right it is drawn above and takes the click.
+            SignaturePill.Children.Add(SignaturePillButton);
+            SignaturePill.Children.Add(SignatureCloseButton);
+        }
+
+        private void BuildZoomPill()
+        {
+            ZoomOutButton = new Button();
+            ZoomOutButton.Click += ZoomOut_Click;
+
+            ZoomText = new TextBlock();
+            ZoomPresetButton = new Button { Content = ZoomText };
+            ZoomPresetButton.Click += ZoomPresetButton_Click;
+
+            // Item order is: 0 fit width, 1 fit page, 2 to 8 the seven presets, 9 single spread,
+            // 10 double spread. Anything that reads Items by position depends on this.
+            ZoomPresetMenu = new ContextMenu();
+            ZoomPresetMenu.Opened += ZoomPresetMenu_Opened;
+            ZoomFitWidthMenuItem = new MenuItem();
+            ZoomFitWidthMenuItem.Click += ZoomFitWidth_Click;
+            ZoomPresetMenu.Items.Add(ZoomFitWidthMenuItem);
+            ZoomFitPageMenuItem = new MenuItem();
+            ZoomFitPageMenuItem.Click += ZoomFitPage_Click;
+            ZoomPresetMenu.Items.Add(ZoomFitPageMenuItem);
+            // The seven preset items have no field and share one handler. ZoomPreset_Click
+            // therefore has only the sender to tell which preset was chosen.
+            for (int i = 0; i < 7; i++)
+            {
+                var presetItem = new MenuItem();
+                presetItem.Click += ZoomPreset_Click;
+                ZoomPresetMenu.Items.Add(presetItem);
+            }
+            SpreadSingleMenuItem = new MenuItem();
+            SpreadSingleMenuItem.Click += SpreadSingle_Click;
+            ZoomPresetMenu.Items.Add(SpreadSingleMenuItem);
+            SpreadDoubleMenuItem = new MenuItem();
+            SpreadDoubleMenuItem.Click += SpreadDouble_Click;
+            ZoomPresetMenu.Items.Add(SpreadDoubleMenuItem);
+            // The context menu opens on right click, leaving the left click to
+            // ZoomPresetButton_Click.
+            ZoomPresetButton.ContextMenu = ZoomPresetMenu;
+
+            var zoomInButton = new Button();
+            zoomInButton.Click += ZoomIn_Click;
+
+            ZoomSlider = new Slider();
+            // ValueChanged also fires when code sets ZoomSlider.Value, not only when the user
+            // drags the thumb.
+            ZoomSlider.ValueChanged += ZoomSlider_ValueChanged;
+
+            var content = new StackPanel { Orientation = Orientation.Horizontal };
+            content.Children.Add(ZoomOutButton);
+            content.Children.Add(ZoomPresetButton);
+            content.Children.Add(zoomInButton);
+            content.Children.Add(ZoomSlider);
+
+            ZoomPill = new ShadowBorder { Child = content };
+        }
+
+        private void BuildPageNavPill()
+        {
+            PageNavPillHost = new Grid();
+            // Preview events tunnel, so the host sees a right button release over PageInputBox
+            // before the box itself does.
+            PageNavPillHost.PreviewMouseRightButtonUp += PageNavPillHost_PreviewMouseRightButtonUp;
+
+            // Item order is: two status items with no click handler, fast, accurate, pause,
+            // separator, layout, settings.
+            OcrMenu = new ContextMenu();
+            OcrMenu.Opened += OcrMenu_Opened;
+            OcrFastStatusItem = new MenuItem();
+            OcrMenu.Items.Add(OcrFastStatusItem);
+            OcrAccurateStatusItem = new MenuItem();
+            OcrMenu.Items.Add(OcrAccurateStatusItem);
+            OcrFastMenuItem = new MenuItem();
+            OcrFastMenuItem.Click += OcrFastMode_Click;
+            OcrMenu.Items.Add(OcrFastMenuItem);
+            OcrAccurateMenuItem = new MenuItem();
+            OcrAccurateMenuItem.Click += OcrAccurateMode_Click;
+            OcrMenu.Items.Add(OcrAccurateMenuItem);
+            OcrPauseMenuItem = new MenuItem();
+            OcrPauseMenuItem.Click += OcrPause_Click;
+            OcrMenu.Items.Add(OcrPauseMenuItem);
+            OcrLayoutSeparator = new Separator();
+            OcrMenu.Items.Add(OcrLayoutSeparator);
+            OcrLayoutMenuItem = new MenuItem();
+            OcrLayoutMenuItem.Click += OcrDownloadLayout_Click;
+            OcrMenu.Items.Add(OcrLayoutMenuItem);
+            var ocrSettingsItem = new MenuItem();
+            ocrSettingsItem.Click += OcrSettings_Click;
+            OcrMenu.Items.Add(ocrSettingsItem);
+            PageNavPillHost.ContextMenu = OcrMenu;
+
+            PageInputBox = new TextBox();
+            PageInputBox.GotKeyboardFocus += PageInputBox_GotKeyboardFocus;
+            PageInputBox.LostKeyboardFocus += PageInputBox_LostKeyboardFocus;
+            // Typed text arrives through PreviewTextInput and pasted text through the pasting
+            // handler. Both paths are hooked so that input by either way passes through a handler.
+            PageInputBox.PreviewTextInput += PageInputBox_PreviewTextInput;
+            PageInputBox.PreviewKeyDown += PageInputBox_PreviewKeyDown;
+            DataObject.AddPastingHandler(PageInputBox, PageInputBox_Pasting);
+
+            PageSlashText = new TextBlock();
+            PageTotalText = new TextBlock();
+
+            var pageContent = new StackPanel { Orientation = Orientation.Horizontal };
+            pageContent.Children.Add(PageInputBox);
+            pageContent.Children.Add(PageSlashText);
+            pageContent.Children.Add(PageTotalText);
+            PageNavPill = new ShadowBorder { Child = pageContent };
+
+            OcrOutlinePath = new ShapePath();
+
+            PageNavPillHost.Children.Add(PageNavPill);
+            // Added after PageNavPill in the same cell, so the outline is drawn over the pill.
+            PageNavPillHost.Children.Add(OcrOutlinePath);
+        }
+    }
+}
