@@ -122,6 +122,8 @@ namespace PdfAnnotator
         /// settings.json holds no LLM configuration.
         /// </summary>
         [System.Text.Json.Serialization.JsonIgnore]
+        public bool TranslationUseLlm { get; set; } = false;
+        [System.Text.Json.Serialization.JsonIgnore]
         public bool LlmEnableVision { get; set; } = false;      // 视觉总开关：关掉只送文字
 
         public double PenThickness { get; set; } = 2.0;   // 画笔默认粗细 2px
@@ -376,6 +378,7 @@ namespace PdfAnnotator
                 var cfg = JsonSerializer.Deserialize<LlmConfigFile>(json);
                 if (cfg == null) return;
 
+                TranslationUseLlm = cfg.TranslationUseLlm;
                 LlmEnableVision = cfg.LlmEnableVision;
                 LlmEmbeddingModel = cfg.LlmEmbeddingModel ?? "";
                 // These scalars are read before the version check, so both file formats keep them.
@@ -451,6 +454,7 @@ namespace PdfAnnotator
                     DefaultProfileName = DefaultProfileName,
                     DefaultModel = DefaultModel,
                     FeatureRoutes = LlmFeatureRoutes,
+                    TranslationUseLlm = TranslationUseLlm,
                     LlmEnableVision = LlmEnableVision,
                     LlmEmbeddingModel = LlmEmbeddingModel,
                     LlmMaxInputChars = LlmMaxInputChars,
@@ -577,6 +581,7 @@ namespace PdfAnnotator
         // llm-api.json 文件结构（Version 2 = 多档案；旧版为单模型字段）
         private class LlmConfigFile
         {
+            public bool TranslationUseLlm { get; set; }
             public bool LlmEnableVision { get; set; }
             public string LlmBaseUrl { get; set; }
             public string LlmModel { get; set; }

@@ -30,6 +30,13 @@ namespace PdfAnnotator.Annotations
         public static List<string> HighlighterColors() =>
             new List<string> { Lemon, Mint, Sakura, Sky };
 
+        /// <summary>
+        /// 换成柠檬荧光之前荧光笔工具的色板（老默认 #FFC2410C 排第一），
+        /// 只用来认出从没改过的旧"最近使用色"。
+        /// </summary>
+        public static List<string> LegacyHighlighterToolColors() =>
+            new List<string> { "#FFC2410C", Mint, Sakura, Sky };
+
         public static List<string> RectColors() =>
             new List<string> { Vermilion, Ink, Indigo, Pine };
 
