@@ -2,6 +2,9 @@ using System.Windows;
 
 namespace PdfAnnotator;
 
+/// <summary>Ready: a finished state that is neither success nor warning (e.g. a cancelled conversion).</summary>
+public enum ToastKind { Info, Success, Warning, Error, Ready }
+
 public static class Toast
 {
     private static ToastHost? _host;
