@@ -83,4 +83,13 @@ public partial class MainWindow
             Math.Max(0, window.Right - area.Right) / dpi.DpiScaleX,
             Math.Max(0, window.Bottom - area.Bottom) / dpi.DpiScaleY);
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
 }
