@@ -2,6 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
+using System.Windows.Data;
+using System.Windows.Media;
+using Rectangle = System.Windows.Shapes.Rectangle;
 using ShapePath = System.Windows.Shapes.Path;
 
 namespace PdfAnnotator
@@ -105,6 +108,8 @@ namespace PdfAnnotator
         internal ToggleButton TranslateToggleButton;
         internal MenuItem RetranslatePageMenuItem;
         internal MenuItem RetranslateDocumentMenuItem;
+        internal MenuItem TranslationEngineLocalMenuItem;
+        internal MenuItem TranslationEngineLlmMenuItem;
         internal ToggleButton LearningToggleButton;
         internal RadioButton PenMode;
         internal RadioButton HighlighterMode;
@@ -128,6 +133,10 @@ namespace PdfAnnotator
         internal Button PrintButton;
         internal Button ThemeToggleButton;
         internal Button ToolbarCustomizeButton;
+        internal Rectangle ToolbarSeparator;
+        internal Button ToolbarSettingsButton;
+        internal Button ToolbarMoreButton;
+        internal ColumnDefinition TitleBarButtonsColumn;
 
         // ================= オブジェクト編集バー・署名 =================
         internal ShadowBorder ObjectEditBar;
@@ -226,6 +235,9 @@ namespace PdfAnnotator
         private void BuildTitleBar()
         {
             TitleBar = new Grid();
+            TitleBarButtonsColumn = new ColumnDefinition { Width = GridLength.Auto };
+            TitleBar.ColumnDefinitions.Add(new ColumnDefinition());
+            TitleBar.ColumnDefinitions.Add(TitleBarButtonsColumn);
 
             TitleBarSidebarButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
             // Same handler as ToggleFileBrowserButton in the toolbar, so both buttons run the same
@@ -270,12 +282,16 @@ namespace PdfAnnotator
                 HorizontalAlignment = HorizontalAlignment.Right
             };
             rightArea.Children.Add(TitleBarActions);
-            rightArea.Children.Add(CaptionButtons);
+            // The caption buttons sit in the reserved right column; title and top edge span both.
+            Grid.SetColumn(CaptionButtons, 1);
+            Grid.SetColumnSpan(TitleBarText, 2);
+            Grid.SetColumnSpan(TitleBarTopEdge, 2);
 
             TitleBar.Children.Add(TitleBarSidebarButton);
             TitleBar.Children.Add(TitleBarText);
             TitleBar.Children.Add(TitleBarTopEdge);
             TitleBar.Children.Add(rightArea);
+            TitleBar.Children.Add(CaptionButtons);
         }
 
         /// <summary>
@@ -324,7 +340,12 @@ namespace PdfAnnotator
             documentArea.Children.Add(RectOptionsPanel);
 
             // The pages are the bottom layer, and everything added after this overlays them.
-            PagesContainer = new ItemsControl();
+            PagesContainer = new ItemsControl
+            {
+                Template = BuildPagesScrollTemplate(),
+                ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(PageStackPanel))),
+                ItemTemplate = BuildPageTemplate(),
+            };
             documentArea.Children.Add(PagesContainer);
 
             // Added right after the pages, so selection toolbars float above the pages but below
@@ -501,6 +522,12 @@ namespace PdfAnnotator
             FileBrowserPanel = new PdfAnnotator.FileBrowserPanel();
             DocumentOutlinePanel = new OutlinePanel();
             SearchResultsPanel = new PdfAnnotator.SearchResultsPanel();
+            FileBrowserPanel.FileOpened += FileBrowserPanel_FileOpened;
+            DocumentOutlinePanel.NavigateRequested += DocumentOutlinePanel_NavigateRequested;
+            SearchResultsPanel.SearchRequested += SearchResultsPanel_SearchRequested;
+            SearchResultsPanel.ResultActivated += SearchResultsPanel_ResultActivated;
+            SearchResultsPanel.SearchCleared += SearchResultsPanel_SearchCleared;
+            SearchResultsPanel.NavigateStepRequested += SearchResultsPanel_NavigateStepRequested;
             // All three panels share row 2 and overlap. Later ones draw above earlier ones, so
             // their Visibility decides which one is seen.
             Grid.SetRow(FileBrowserPanel, 2);
@@ -638,7 +665,7 @@ namespace PdfAnnotator
             header.Children.Add(openPdfButton);
             header.Children.Add(HomeBackButton);
 
-            HomeBooks = new ItemsControl();
+            HomeBooks = new ItemsControl { ItemTemplate = BuildHomeBookTemplate() };
 
             // A Hyperlink is flow content, not a control, so it has to sit inside a TextBlock's
             // inlines.
@@ -714,6 +741,16 @@ namespace PdfAnnotator
             RetranslateDocumentMenuItem = new MenuItem();
             RetranslateDocumentMenuItem.Click += RetranslateDocument_Click;
             translationMenu.Items.Add(RetranslateDocumentMenuItem);
+            TranslationEngineLocalMenuItem = new MenuItem { IsCheckable = true };
+            TranslationEngineLocalMenuItem.Click += TranslationEngineLocal_Click;
+            TranslationEngineLlmMenuItem = new MenuItem { IsCheckable = true };
+            TranslationEngineLlmMenuItem.Click += TranslationEngineLlm_Click;
+            var engineMenu = new MenuItem();
+            // Opening the submenu checks the engine in use.
+            engineMenu.SubmenuOpened += TranslationEngineMenu_Opened;
+            engineMenu.Items.Add(TranslationEngineLocalMenuItem);
+            engineMenu.Items.Add(TranslationEngineLlmMenuItem);
+            translationMenu.Items.Add(engineMenu);
             // The context menu opens on right click, leaving the left click to
             // TranslateToggle_Click.
             TranslateToggleButton.ContextMenu = translationMenu;
@@ -820,6 +857,18 @@ namespace PdfAnnotator
             ToolbarCustomizeButton.Click += ToolbarCustomize_Click;
             ToolbarItemsPanel.Children.Add(ToolbarCustomizeButton);
 
+            ToolbarSettingsButton = new Button();
+            ToolbarSettingsButton.Click += (_, _) => OpenSettings();
+            ToolbarItemsPanel.Children.Add(ToolbarSettingsButton);
+
+            // The one separator ApplyToolbarLayout never hides: it sets the overflow button apart.
+            ToolbarSeparator = new Rectangle();
+            ToolbarItemsPanel.Children.Add(ToolbarSeparator);
+
+            ToolbarMoreButton = new Button();
+            ToolbarMoreButton.Click += ToolbarMore_Click;
+            ToolbarItemsPanel.Children.Add(ToolbarMoreButton);
+
             // The grip comes before the items, so it sits at the left end of the toolbar.
             ToolbarStackPanel = new StackPanel { Orientation = Orientation.Horizontal };
             ToolbarStackPanel.Children.Add(GripIcon);
@@ -829,6 +878,9 @@ namespace PdfAnnotator
             // with unlimited space, so the toolbar keeps its full width even when the document
             // area is narrower.
             DraggableToolbar = new ShadowBorder { Child = ToolbarStackPanel };
+            DraggableToolbar.MouseLeftButtonDown += Toolbar_MouseLeftButtonDown;
+            DraggableToolbar.MouseMove += Toolbar_MouseMove;
+            DraggableToolbar.MouseLeftButtonUp += Toolbar_MouseLeftButtonUp;
             ToolbarCanvas.Children.Add(DraggableToolbar);
         }
 
@@ -1001,12 +1053,107 @@ namespace PdfAnnotator
             pageContent.Children.Add(PageSlashText);
             pageContent.Children.Add(PageTotalText);
             PageNavPill = new ShadowBorder { Child = pageContent };
+            PageNavPill.SizeChanged += PageNavPill_SizeChanged;
 
             OcrOutlinePath = new ShapePath();
 
             PageNavPillHost.Children.Add(PageNavPill);
             // Added after PageNavPill in the same cell, so the outline is drawn over the pill.
             PageNavPillHost.Children.Add(OcrOutlinePath);
+        }
+
+        /// <summary>
+        /// The pages' ItemsControl shows its items inside a ScrollViewer; ScrollViewer_Loaded takes
+        /// it as MainScrollViewer and hooks scrolling, wheel zoom, resize and thumb drags.
+        /// </summary>
+        private ControlTemplate BuildPagesScrollTemplate()
+        {
+            var scroll = new FrameworkElementFactory(typeof(ScrollViewer));
+            scroll.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+            scroll.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+            scroll.SetValue(ScrollViewer.CanContentScrollProperty, false);
+            scroll.SetResourceReference(Control.BackgroundProperty, "ScrollViewerBackground");
+            scroll.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(ScrollViewer_Loaded));
+            scroll.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
+            return new ControlTemplate(typeof(ItemsControl)) { VisualTree = scroll };
+        }
+
+        /// <summary>
+        /// One page (a PdfPageViewModel): the rendered image at the page's display size, and over
+        /// it, at the base logical size scaled by the zoom (the ScaleTransform is the second child
+        /// of each layer's TransformGroup), the ink canvas, the search highlights, the text
+        /// selection layer, the translation layer and the layout debug layer.
+        /// </summary>
+        private DataTemplate BuildPageTemplate()
+        {
+            var page = new FrameworkElementFactory(typeof(Grid));
+            page.SetBinding(FrameworkElement.WidthProperty, new Binding(nameof(PdfPageViewModel.PageWidth)));
+            page.SetBinding(FrameworkElement.HeightProperty, new Binding(nameof(PdfPageViewModel.PageHeight)));
+            page.SetResourceReference(Panel.BackgroundProperty, "PdfBackground");
+
+            var image = new FrameworkElementFactory(typeof(Image));
+            image.SetBinding(Image.SourceProperty, new Binding(nameof(PdfPageViewModel.PageImage)));
+            image.SetValue(Image.StretchProperty, Stretch.Fill);
+            page.AppendChild(image);
+
+            FrameworkElementFactory Layer(Type type, string? name)
+            {
+                var layer = new FrameworkElementFactory(type, name);
+                layer.SetBinding(FrameworkElement.WidthProperty, new Binding(nameof(PdfPageViewModel.BaseLogicalWidth)));
+                layer.SetBinding(FrameworkElement.HeightProperty, new Binding(nameof(PdfPageViewModel.BaseLogicalHeight)));
+                layer.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
+                layer.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
+                // Each layer gets its own transforms (a template would share one frozen instance);
+                // this handler is added first, so it runs before the layer's own Loaded handler.
+                layer.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) =>
+                {
+                    if (sender is FrameworkElement element && element.LayoutTransform is not TransformGroup)
+                        element.LayoutTransform = new TransformGroup { Children = { new RotateTransform(), new ScaleTransform(_currentZoom, _currentZoom) } };
+                }));
+                page.AppendChild(layer);
+                return layer;
+            }
+
+            var ink = Layer(typeof(InkCanvas), null);
+            ink.SetBinding(InkCanvas.StrokesProperty, new Binding(nameof(PdfPageViewModel.Strokes)));
+            ink.SetValue(InkCanvas.BackgroundProperty, Brushes.Transparent);
+            ink.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(InkCanvas_Loaded));
+
+            var search = Layer(typeof(Canvas), "SearchHighlightLayer");
+            search.SetValue(UIElement.IsHitTestVisibleProperty, false);
+            search.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(SearchHighlightLayer_Loaded));
+            search.AddHandler(FrameworkElement.UnloadedEvent, new RoutedEventHandler(SearchHighlightLayer_Unloaded));
+
+            var selection = Layer(typeof(Canvas), "TextSelectionLayer");
+            selection.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
+            selection.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TextSelectionCanvas_Loaded));
+
+            var translation = Layer(typeof(Canvas), "TranslationLayer");
+            translation.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TranslationCanvas_Loaded));
+
+            var debug = Layer(typeof(Canvas), "LayoutDebugLayer");
+            debug.SetValue(UIElement.IsHitTestVisibleProperty, false);
+
+            // The page sits centred in the scroll area with a hairline edge.
+            var frame = new FrameworkElementFactory(typeof(Border));
+            frame.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            frame.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+            frame.SetResourceReference(Border.BorderBrushProperty, "ReaderPageEdgeBrush");
+            frame.AppendChild(page);
+            return new DataTemplate(typeof(PdfPageViewModel)) { VisualTree = frame };
+        }
+
+        /// <summary>A home-view book: a flat button with its title; HomeBook_Click opens it.</summary>
+        private DataTemplate BuildHomeBookTemplate()
+        {
+            var title = new FrameworkElementFactory(typeof(TextBlock));
+            title.SetBinding(TextBlock.TextProperty, new Binding(nameof(HomeBook.Title)));
+            title.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+            var button = new FrameworkElementFactory(typeof(Button));
+            button.SetResourceReference(FrameworkElement.StyleProperty, "SidebarNavRow");
+            button.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(HomeBook_Click));
+            button.AppendChild(title);
+            return new DataTemplate { VisualTree = button };
         }
     }
 }
