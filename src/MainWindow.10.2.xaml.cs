@@ -5,16 +5,9 @@ using System.ComponentModel;
 using PdfAnnotator.Learning;
 using PdfAnnotator.Localization;
 using PdfAnnotator.PageEdit;
-using PdfAnnotator.Paper;
 using PdfAnnotator.Settings;
-using PdfAnnotator.Tables;
 using PdfAnnotator.Updates;
-using PdfAnnotator.WebDav;
 using PdfAnnotator.Licensing;
-using PdfAnnotator.Ocr;
-using PdfAnnotator.Translation;
-using PdfAnnotator.Dictionary;
-using PdfAnnotator.BilingualPdf;
 using PdfAnnotator.Controls;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -52,8 +45,10 @@ public partial class MainWindow : Window
     private object? avo(string key) => TryFindResource(key);
 
     // 顶栏里算进首屏的按钮。
+#if REPEAT // DefaultPinned: built from MainWindow.13.xaml.cs
     private static readonly string[] DefaultPinned =
         { "sidebar", "select", "regionAsk", "translate", "book", "pen", "highlighter", "rect", "textbox", "eraser", "edit" };
+#endif
 
     private static readonly TimeSpan ToolbarFadeDelay = TimeSpan.FromSeconds(2.5);
     /// <summary>
@@ -64,7 +59,9 @@ public partial class MainWindow : Window
 
     internal static bool avp(System.Windows.Controls.Primitives.ToggleButton t) => t.IsChecked == true;
 
+#if REPEAT // _isDarkTheme: built from MainWindow.13.xaml.cs
     private static bool _isDarkTheme;
+#endif
 
     private System.Windows.Media.Color? axk()
     {
@@ -74,10 +71,13 @@ public partial class MainWindow : Window
     private static readonly TimeSpan RestoreHoldMaxDuration = TimeSpan.FromSeconds(5);
 
     // Word / Chrome 那套缩放档位
+#if REPEAT // ZoomLadder: built from MainWindow.13.xaml.cs
     private static readonly double[] ZoomLadder = { 0.25, 0.33, 0.5, 0.67, 0.75, 0.9, 1, 1.1, 1.25, 1.5, 1.75, 2, 2.5, 3 };
+#endif
     // 历史记录的一条:标题取自文件名去掉扩展名(文件名本身就是当时那篇文章的标题),
     // Page 是读到第几页就停在哪儿,PageCount 用来算进度、判断是不是读完了。
 
+#if REPEAT // HomeBook: built from MainWindow.13.xaml.cs
     private sealed class HomeBook : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler? PropertyChanged;
@@ -160,6 +160,7 @@ public partial class MainWindow : Window
                         : time.ToString("yyyy-MM-dd");
         }
     }
+#endif
     // 顶栏上的一个可展示位。Element 是那个按钮本身 —— 收纳/合并只挪进挪出,不碰类型。
     private sealed record ToolbarFeature(string Id, int Group, System.Windows.Controls.Primitives.ButtonBase Element, string Header, string Gesture, System.Func<object> Icon, System.Func<bool> IsActive = null!, System.Func<bool> IsEnabled = null!);
 

@@ -13,6 +13,7 @@ public partial class MainWindow
     /// Recomputes content margin, caption band and title width from the current window state.
     /// Callers may run it before the window has a handle or chrome object; it then does nothing.
     /// </summary>
+#if REPEAT // UpdateTitleBarLayout(): built from MainWindow.WindowFrame.cs
     void UpdateTitleBarLayout()
     {
         if (_chrome == null) return;
@@ -60,6 +61,7 @@ public partial class MainWindow
         TitleBarText.MaxWidth = Math.Max(0,
             ActualWidth - contentBleed.Left - contentBleed.Right - 2 * captionReserveWidth);
     }
+#endif
 
     void ToggleMaximize()
     {

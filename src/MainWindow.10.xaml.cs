@@ -1,18 +1,7 @@
 using PdfAnnotator.Annotations;
-using PdfAnnotator.Converters;
-using PdfAnnotator.DataAccess;
-using PdfAnnotator.Hooks;
-using PdfAnnotator.Input;
-using PdfAnnotator.LayerMenu;
 using PdfAnnotator.Learning;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Native;
 using PdfAnnotator.ObjectEdit;
-using PdfAnnotator.Ocr;
-using PdfAnnotator.Pdf;
-using PdfAnnotator.Services;
-using PdfAnnotator.Text;
-using PdfAnnotator.Translation;
 using PdfAnnotator.Updates;
 using System;
 using System.Collections.Generic;
@@ -30,6 +19,7 @@ namespace PdfAnnotator
     {
         #region 文档页面（保存/自动保存）
 
+#if REPEAT // SaveAnnotationsToLegacyFolder(bool): built from MainWindow.7.2.xaml.cs
         private void SaveAnnotationsToLegacyFolder(bool showMessage)
         {
             string annotationFolder = _currentPdfPath + ".annotations";
@@ -92,6 +82,7 @@ namespace PdfAnnotator
             }
             WriteLog($"SaveAnnotations: 保存完成，共保存 {savedRotations} 个旋转角度，{savedStrokes} 个笔画");
         }
+#endif
 
         private void LoadAnnotations_Click(object sender, RoutedEventArgs e)
         {
@@ -131,6 +122,7 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // LoadAnnotationsAuto(Dictionary<int,(StrokeCollection,int)>): built from MainWindow.7.2.xaml.cs
         private void LoadAnnotationsAuto(Dictionary<int, (StrokeCollection strokes, int rotation)>? prefetchedAnnotations = null)
         {
             if (string.IsNullOrEmpty(_currentPdfPath)) return;
@@ -165,6 +157,7 @@ namespace PdfAnnotator
                 _annotationsDirty = false;
             }
         }
+#endif
 
         private void LoadAnnotationsFromDatabase(Dictionary<int, (StrokeCollection strokes, int rotation)>? prefetchedAnnotations = null)
         {
@@ -601,11 +594,13 @@ namespace PdfAnnotator
             e.Handled = !e.Text.All(char.IsDigit);
         }
 
+#if REPEAT // PageInputBox_Pasting(object,DataObjectPastingEventArgs): built from MainWindow.7.2.xaml.cs
         private void PageInputBox_Pasting(object sender, DataObjectPastingEventArgs e)
         {
             string? text = e.DataObject.GetData(DataFormats.Text) as string;
             if (string.IsNullOrEmpty(text) || !text.All(char.IsDigit)) e.CancelCommand();
         }
+#endif
 
         private void PageInputBox_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
@@ -637,11 +632,13 @@ namespace PdfAnnotator
             RevertPageInput();
         }
 
+#if REPEAT // RevertPageInput(): built from MainWindow.8.2.xaml.cs
         private void RevertPageInput()
         {
             if (PageInputBox == null || _pages.Count == 0) return;
             PageInputBox.Text = (GetCurrentPageIndexByRealPosition() + 1).ToString();
         }
+#endif
 
         private void UpdatePageProgress(int currentPageIndex)
         {
@@ -828,11 +825,13 @@ namespace PdfAnnotator
             SaveSettings();
         }
 
+#if REPEAT // GetCurrentPageIndex(double): built from MainWindow.8.2.xaml.cs
         private int GetCurrentPageIndex(double scrollOffset)
         {
             if (_pages.Count == 0) return -1;
             return CurrentRowLayout().PageAt(scrollOffset);
         }
+#endif
 
         private int GetCurrentPageIndexByRealPosition()
         {
@@ -900,13 +899,16 @@ namespace PdfAnnotator
             return GetCurrentPageIndexMath(MainScrollViewer.VerticalOffset + viewportCenter);
         }
 
+#if REPEAT // GetCurrentPageIndexMath(double): built from MainWindow.8.2.xaml.cs
         private int GetCurrentPageIndexMath(double targetY)
         {
             if (_pages.Count == 0) return -1;
             return CurrentRowLayout().PageAt(targetY);
         }
+#endif
 
         // 计算 pageIndex 的页内偏移比例（由滚动位置反推）
+#if REPEAT // ComputeIntraPageFraction(int): built from MainWindow.8.2.xaml.cs
         private double ComputeIntraPageFraction(int pageIndex)
         {
             if (pageIndex < 0 || pageIndex >= _pages.Count) return 0.0;
@@ -932,7 +934,9 @@ namespace PdfAnnotator
             double overflow2 = Math.Max(0, MainScrollViewer.VerticalOffset - expectedTop);
             return pageHeight > 0 ? Math.Clamp(overflow2 / pageHeight, 0.0, 0.9999) : 0.0;
         }
+#endif
 
+#if REPEAT // OnClosed(EventArgs): built from MainWindow.8.2.xaml.cs
         protected override void OnClosed(EventArgs e)
         {
             // The autosave timer is stopped here, not in the Closing handler.
@@ -950,5 +954,6 @@ namespace PdfAnnotator
             Logger.Flush();
             base.OnClosed(e);
         }
+#endif
     }
 }

@@ -14,10 +14,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Ink;
 using System.Windows.Threading;
 using PdfAnnotator.Annotations;
-using PdfAnnotator.Converters;
-using PdfAnnotator.History;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Rendering;
 using PdfAnnotator.Licensing;
 using PdfSharp.Pdf;
 using Rect = System.Windows.Rect; // 显式声明依赖类型的成员使用从属库中的类型
@@ -65,12 +62,14 @@ namespace PdfAnnotator
             SelectStartupTool();
         }
         /// <summary>启动默认工具。新建窗口要调同一份默认(切换到标注后底色会留上一张已渲染的空白页)</summary>
+#if REPEAT // SelectStartupTool(): built from MainWindow.8.2.xaml.cs
         private void SelectStartupTool()
         {
             // 异步发出：同步写会因 TextSelectMode_Checked 里 DataContext 还在（控件在创建 IVM 之前生成）而空引用；延后执行则 CurrentTool 落在 viewmodel 上
             Dispatcher.InvokeAsync(() => TextSelectMode.IsChecked = true,
                 DispatcherPriority.Loaded);
         }
+#endif
         /// <summary>
         /// 恢复文件浏览器的显示状态
         /// 设置文件浏览器可见性
@@ -459,6 +458,7 @@ namespace PdfAnnotator
         /// </summary>
         /// <param name="outputPath">即将写入的文件路径</param>
         /// <returns>true=可以导出(文件不存在或可写)；false=文件被占用，已提示用户</returns>
+#if REPEAT // EnsureOutputWritable(string): built from MainWindow.8.2.xaml.cs
         private bool EnsureOutputWritable(string outputPath)
         {
             // A missing file counts as writable, and no further check is made.
@@ -479,6 +479,7 @@ namespace PdfAnnotator
                 return false;
             }
         }
+#endif
 
         private void ExportEditablePdf_Click(object sender, RoutedEventArgs e)
         {

@@ -19,15 +19,11 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using WpfPoint = System.Windows.Point;
 using WpfColor = System.Windows.Media.Color;
-using PdfAnnotator.FileBrowser;
 using PdfAnnotator.Models;
 using System.Windows.Media.TextFormatting;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
-using PdfAnnotator.Core.Settings; 
-using PdfAnnotator.Classes;
-using PdfAnnotator.PdfEngine;
 using System.Runtime;
 
 namespace PdfAnnotator

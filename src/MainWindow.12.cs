@@ -26,13 +26,10 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
-using PdfAnnotator.ExcelForm;
 using PdfAnnotator.Localization;
 using PdfAnnotator.Models;
 using PdfAnnotator.ScreenshotLine;
 using PdfAnnotator.Settings;
-using PdfAnnotator.Settings.Pages;
-using PdfAnnotator.SmartFill;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -43,7 +40,7 @@ using PdfSharp.Pdf.IO;
 
 namespace PdfAnnotator;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
 	private void BuildGeneralSettings(SettingsBuilder b)
 	{
@@ -92,6 +89,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		});
 	}
 
+#if REPEAT // BuildAppearanceSettings(SettingsBuilder): built from MainWindow.8.cs
 	private void BuildAppearanceSettings(SettingsBuilder b)
 	{
 		b.Choice("theme", Loc.T("主题"), Loc.T("跟随日出日落按电脑的时区估算，白天用白天模式，日落后换夜间模式"), new List<(string, string)>
@@ -137,7 +135,9 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			Toast.Success(Loc.T("工具栏已恢复默认"));
 		}));
 	}
+#endif
 
+#if REPEAT // BuildReadingSettings(SettingsBuilder): built from MainWindow.8.cs
 	private void BuildReadingSettings(SettingsBuilder b)
 	{
 		b.Choice("zoomMode", Loc.T("页面缩放"), Loc.T("固定比例在右下角缩放胶囊上选，Ctrl + 滚轮也能缩放"), new List<(string, string)>
@@ -177,6 +177,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			(v ? PenGelStyle : PenFountainStyle).IsChecked = true;
 		}, Loc.T("也可以：笔的选项面板"));
 	}
+#endif
 
 	private void BuildTranslateSettings(SettingsBuilder b)
 	{
@@ -205,6 +206,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		}));
 	}
 
+#if REPEAT // BuildOcrSettings(SettingsBuilder): built from MainWindow.8.cs
 	private void BuildOcrSettings(SettingsBuilder b)
 	{
 		b.Choice("ocrMode", Loc.T("扫描页识别"), Loc.T("快速：只用 Windows 自带识别，几乎不占电脑；高精度：后台再用 PaddleOCR 精确识别一遍"), new List<(bool, string)>
@@ -232,7 +234,9 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			}));
 		}
 	}
+#endif
 
+#if REPEAT // BuildAiSettings(SettingsBuilder): built from MainWindow.8.cs
 	private void BuildAiSettings(SettingsBuilder b)
 	{
 		string model = _settings.ResolveLlm("tutor")?.Model;
@@ -263,6 +267,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			ProvideAskPanel().OpenLlmHistory();
 		}));
 	}
+#endif
 
 	private void BuildScreenshotSettings(SettingsBuilder b)
 	{

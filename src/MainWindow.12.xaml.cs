@@ -9,17 +9,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using PdfAnnotator.Core;
-using PdfAnnotator.Core.Interfaces;
-using PdfAnnotator.Dialogs;
-using PdfAnnotator.Export;
 using PdfAnnotator.Learning;
-using PdfAnnotator.OCR;
 using PdfAnnotator.Settings;
 using PdfAnnotator.Reading;
-using PdfAnnotator.UI.Panels;
-using PdfAnnotator.UI.Dialogs;
-using PdfAnnotator.Utils;
 using WpfImage = System.Windows.Controls.Image;
 using Border = System.Windows.Controls.Border;
 namespace PdfAnnotator
@@ -249,6 +241,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 释放文件
         /// </summary>
+#if REPEAT // MainWindow_Drop(object,DragEventArgs): built from MainWindow.9.2.xaml.cs
         private void MainWindow_Drop(object sender, System.Windows.DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -291,6 +284,7 @@ namespace PdfAnnotator
             }
             e.Handled = true;
         }
+#endif
         #endregion
 
         #region 文件浏览器事件处理
@@ -450,10 +444,12 @@ namespace PdfAnnotator
         }
 
         /// <summary>大纲导出用的自定义树：未编辑（仍为 PDF 内嵌大纲）时返回 null</summary>
+#if REPEAT // GetCustomOutlineForExport(): built from MainWindow.9.2.xaml.cs
         private IReadOnlyList<PdfOutlineNode> GetCustomOutlineForExport()
         {
             return (DocumentOutlinePanel?.IsCustom ?? false) ? DocumentOutlinePanel.CurrentTree : null;
         }
+#endif
 
         /// <summary>添加目录的插入坐标上下文（页序 + 页内纵向比例 + 划词片段）</summary>
         private OutlineInsertContext GetOutlineInsertContext()
@@ -513,6 +509,7 @@ namespace PdfAnnotator
         /// 请求生成大纲：弹出生成窗口，成功则把结果树当作编辑内容应用（保存为自定义大纲）；
         /// 取消则原大纲不动。生成条件按文档记住。
         /// </summary>
+#if REPEAT // DocumentOutlinePanel_AutoGenerateRequested(object,EventArgs): built from MainWindow.9.2.xaml.cs
         private void DocumentOutlinePanel_AutoGenerateRequested(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || BlockIfProtected()) return;
@@ -552,6 +549,7 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
         private static int CountOutlineNodes(List<PdfOutlineNode> nodes)
         {

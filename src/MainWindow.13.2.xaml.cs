@@ -14,27 +14,10 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.TextFormatting;
 using Microsoft.Win32;
 
-using PdfAnnotator.BillingAdmin;
-using PdfAnnotator.Captest;
-using PdfAnnotator.DebugConsole;
-using PdfAnnotator.DebugLog;
 using PdfAnnotator.Licensing;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Measurement;
-using PdfAnnotator.Ocr;
 using PdfAnnotator.ObjectEdit;
-using PdfAnnotator.Organize;
-using PdfAnnotator.Outline;
-using PdfAnnotator.RenderLayers;
-using PdfAnnotator.Research;
-using PdfAnnotator.Result;
-using PdfAnnotator.Search;
 using PdfAnnotator.Settings;
-using PdfAnnotator.Translation;
-using PdfAnnotator.Update;
-using PdfnewAnnotation = PdfAnnotator.Annotations.Annotation;
-using PdfnewAnnotationLayer = PdfAnnotator.Annotations.AnnotationLayer;
-using FluentMessageBoxOptions = PdfAnnotator.Controls.MessageBoxOptions;
 
 namespace PdfAnnotator
 {
@@ -43,7 +26,9 @@ namespace PdfAnnotator
         // ==================== 保存页面修改 ====================
         // 把改动写回原 PDF 文件(原地覆盖),保留现有标注数据库。
 
+#if REPEAT // PageSaveResult: built from MainWindow.Marks.cs
         private enum PageSaveResult { Saved, Nothing, Failed }
+#endif
 
         private async Task<PageSaveResult> SaveObjectEditPageChangesAsync(bool restoreTool, bool quiet = false, bool reload = false)
         {
@@ -357,9 +342,12 @@ namespace PdfAnnotator
             public int Bottom;
         }
 
+#if REPEAT // OcrOutlineState: built from MainWindow.Marks.cs
         private enum OcrOutlineState { None, Running, Paused }
+#endif
     }
 
+#if REPEAT // TextLineViewModel: built from TextLineViewModel.cs
     public class TextLineViewModel
     {
         public double X { get; set; }
@@ -369,4 +357,5 @@ namespace PdfAnnotator
         public double FontSize { get; set; }
         public string Text { get; set; } = "";
     }
+#endif
 }

@@ -14,8 +14,12 @@ namespace PdfAnnotator
 {
     public partial class MainWindow : Window
     {
+#if REPEAT // DefaultPdfCheckInterval: built from MainWindow.10.2.xaml.cs
         private static readonly TimeSpan DefaultPdfCheckInterval = TimeSpan.FromDays(30);
+#endif
+#if REPEAT // ReadingIdleLimit: built from MainWindow.10.2.xaml.cs
         private static readonly TimeSpan ReadingIdleLimit = TimeSpan.FromMinutes(5);
+#endif
         private static readonly string[] ShapeKinds = { "rect", "ellipse", "arrow", "check", "cross" };
         /// <summary>
         /// Points are in a unit box centred on the origin.
@@ -42,9 +46,13 @@ namespace PdfAnnotator
             "undo", "redo", "edit", "rotateLeft", "rotateRight", "pages", "export",
         };
 
+#if REPEAT // ToolbarFadeDelay: built from MainWindow.10.2.xaml.cs
         private static readonly TimeSpan ToolbarFadeDelay = TimeSpan.FromSeconds(5);
+#endif
 
+#if REPEAT // ShapeKindProperty: built from MainWindow.10.2.xaml.cs
         private static readonly Guid ShapeKindProperty = new("7C1E3B2A-5D64-4F0B-9A8E-2B6C0D1E4F53");
+#endif
 
         private sealed class HomeBook : INotifyPropertyChanged
         {
@@ -123,6 +131,7 @@ namespace PdfAnnotator
             public nint Handle { get; }
         }
 
+#if REPEAT // ToolbarFeature: built from MainWindow.10.2.xaml.cs
         private sealed record ToolbarFeature(
             string Id,
             int Group,
@@ -132,7 +141,9 @@ namespace PdfAnnotator
             Func<object> Icon,
             Func<bool>? IsActive = null,
             Func<bool>? IsEnabled = null);
+#endif
 
+#if REPEAT // SearchMatch: built from MainWindow.10.2.xaml.cs
         private class SearchMatch
         {
             public int PageIndex;
@@ -142,10 +153,13 @@ namespace PdfAnnotator
             public string Hit = string.Empty;
             public string Suffix = string.Empty;
         }
+#endif
 
         private static bool _isDarkTheme = false;
 
+#if REPEAT // RestoreHoldMaxDuration: built from MainWindow.10.2.xaml.cs
         private static readonly TimeSpan RestoreHoldMaxDuration = TimeSpan.FromSeconds(5);
+#endif
 
         /// <summary>
         /// Steps run in ascending order, and 1.0 is one of them.

@@ -17,6 +17,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 打开 PDF：先收尾当前文档，再建页面模型、加载标注并恢复阅读位置
         /// </summary>
+#if REPEAT // LoadPdf(string): built from MainWindow.12.2.xaml.cs
         private async void LoadPdf(string filePath)
         {
             try
@@ -346,6 +347,7 @@ namespace PdfAnnotator
                     ShowHome();
             }
         }
+#endif
 
         /// <summary>
         /// 侧栏文件操作前放开正在阅读的文件：保存标注、停掉后台服务并关闭文档。

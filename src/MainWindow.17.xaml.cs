@@ -19,28 +19,13 @@ using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using PdfAnnotator.Annotations;
 using PdfAnnotator.Controls;
-using PdfAnnotator.Colors;
 using PdfAnnotator.Forms;
-using PdfAnnotator.Icons;
 using PdfAnnotator.Licensing;
-using PdfAnnotator.Licensing.App;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Ocr;
-using PdfAnnotator.Outline;
-using PdfAnnotator.Pdf;
 using PdfAnnotator.PageEdit;
-using PdfAnnotator.PageLayout;
-using PdfAnnotator.Pdf.Storage;
-using PdfAnnotator.Preview;
-using PdfAnnotator.Services.Update;
-using PdfAnnotator.Translation;
-using PdfAnnotator.Ui;
-using PdfAnnotator.Ui.Chrome;
-using PdfAnnotator.Ui.Edit;
 using MediaBrushes = System.Windows.Media.Brushes;
 using MediaColor = System.Windows.Media.Color;
 using MediaColors = System.Windows.Media.Colors;
-using MediaPoint = System.Windows.Media.Point;
 using MessageBox = System.Windows.MessageBox;
 using PdfAnnotator.ObjectEdit;
 
@@ -48,12 +33,14 @@ namespace PdfAnnotator;
 
 public partial class MainWindow
 {
+#if REPEAT // PageSaveResult: built from MainWindow.Marks.cs
     private enum PageSaveResult
     {
         Failed,
         Nothing,
         Saved
     }
+#endif
 
     /// <summary>
     /// Swaps an already written temp file in for the document, moves its stored records to a new

@@ -60,13 +60,16 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // ObjectEditAddText_Click(object,RoutedEventArgs): built from MainWindow.4.cs
         private void ObjectEditAddText_Click(object sender, RoutedEventArgs e)
         {
             ObjectEditLayer.ArmAddText(true);
             Toast.Show(Loc.T("在页面上点一下放文字（Esc 取消）"));
         }
+#endif
 
         /// <summary>放弃本次对象修改 / 页面操作：回到刚进入页面时的样子。</summary>
+#if REPEAT // ObjectEditDiscard_Click(object,RoutedEventArgs): built from MainWindow.3.xaml.cs
         private void ObjectEditDiscard_Click(object sender, RoutedEventArgs e)
         {
             ObjectEditLayer.CommitAllTextEdits();
@@ -76,13 +79,17 @@ namespace PdfAnnotator
                                       MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             DiscardPageChanges(true, ObjectEditSession.ToolActive);
         }
+#endif
 
         /// <summary>应用当前所有待应用变更。</summary>
+#if REPEAT // ObjectEditSave_Click(object,RoutedEventArgs): built from MainWindow.3.xaml.cs
         private async void ObjectEditSave_Click(object sender, RoutedEventArgs e)
             => await SavePageChangesAsync(true, false, ObjectEditSession.ToolActive);
+#endif
 
         // ---- 插入图片 ----
 
+#if REPEAT // ObjectEditInsert_Click(object,RoutedEventArgs): built from MainWindow.3.xaml.cs
         private void ObjectEditInsert_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new OpenFileDialog
@@ -104,6 +111,7 @@ namespace PdfAnnotator
                 _ = InsertObjectImageAsync(page, data, null, n++);
             }
         }
+#endif
 
         /// <summary>插到哪页：有页被选中就插那页，否则插当前页；都没有就第一页。</summary>
         private int TargetPageForInsert()
@@ -116,6 +124,7 @@ namespace PdfAnnotator
         }
 
         /// <summary>把剪贴板里的图片粘进页面。截图工具、网页右键「复制图片」都走这里。</summary>
+#if REPEAT // PasteObjectImage(): built from MainWindow.3.xaml.cs
         private bool PasteObjectImage()
         {
             try
@@ -146,6 +155,7 @@ namespace PdfAnnotator
                 return true;
             }
         }
+#endif
 
         private async Task InsertObjectImageAsync(int page, byte[] data, Point? center, int stagger = 0)
         {
@@ -179,6 +189,7 @@ namespace PdfAnnotator
 
 
         /// <summary>把页面调整的信号接到学习栏上：未处理条数从数据库取，处理完清掉记录。</summary>
+#if REPEAT // WirePageChangeHandlers(): built from MainWindow.3.xaml.cs
         private void WirePageChangeHandlers()
         {
             LearningPanel.PageChangesProvider = () => _annotationDb == null || string.IsNullOrEmpty(_currentFileHash)
@@ -207,6 +218,7 @@ namespace PdfAnnotator
             // 章节卡里的「更新目录」，在主窗口这边执行（要动大纲面板和文件）
             LearningPanel.ChapterOutlineUpdateRequested += async (_, row) => await UpdateChapterOutlineAsync(row);
         }
+#endif
 
         /// <summary>读这本书记下的页面变动；读不出来就当没有。</summary>
         private IReadOnlyList<PageChange> SafeGetPageChanges(string key)
@@ -328,6 +340,7 @@ namespace PdfAnnotator
         /// 用这本书生成目录时保存的那套条件（字号、包含/排除关键词、粗体、编号、取消勾选的条目）
         /// 把本章的候选标题筛一遍，剔掉本章标题本身，再分级建成子目录。
         /// </summary>
+#if REPEAT // BuildChapterChildren(Analysis,GenSettings,string,int): built from MainWindow.3.xaml.cs
         private static List<PdfOutlineNode> BuildChapterChildren(
             OutlineGenerator.Analysis analysis, OutlineGenerator.GenSettings saved,
             string chapterTitle, int chapterPage)
@@ -371,16 +384,20 @@ namespace PdfAnnotator
             OutlineGenerator.AssignLevels(picked, Math.Max(1, saved.LevelCount));
             return OutlineGenerator.BuildTree(picked);
         }
+#endif
 
 
         /// <summary>接上页面管理器的「应用」「拆出页面」「退出」。</summary>
+#if REPEAT // InitPageManager(): built from MainWindow.3.xaml.cs
         private void InitPageManager()
         {
             PageManager.ApplyRequested += async (_, __) => await ApplyPageEditAsync();
             PageManager.ExtractRequested += async (_, e) => await ExtractPagesAsync(e.Item1, e.Item2);
             PageManager.ExitRequested += async (_, jumpTo) => await ExitPageManagerAsync(jumpTo);
         }
+#endif
 
+#if REPEAT // EnterPageManager(): built from MainWindow.3.xaml.cs
         private void EnterPageManager()
         {
             if (PageManager.IsOpen) return;
@@ -428,9 +445,11 @@ namespace PdfAnnotator
             PageManager.Open(slots, recycle, initialReal, _annotationDb);
             WriteLog($"[页面管理] 进入：{_pages.Count} 页，回收区 {recycle.Count} 条");
         }
+#endif
 
         /// <summary>其他程序把文件拖到本窗口时询问要不要追加到末尾。
         /// 同一时间只问一份：用户没答完时再来就说「忙」，不叠两个对话框。</summary>
+#if REPEAT // HandleExternalMergeAsync(IReadOnlyList<string>): built from MainWindow.6.cs
         private async Task<FileInstanceRegistry.MergeAnswer> HandleExternalMergeAsync(IReadOnlyList<string> sources)
         {
             // Any running edit, save, object edit or missing document answers Busy instead of
@@ -466,8 +485,10 @@ namespace PdfAnnotator
             }
             finally { _externalMergeAsking = false; }
         }
+#endif
 
         /// <summary>关页面管理器，需要时跳到指定页。</summary>
+#if REPEAT // ExitPageManagerAsync(int): built from MainWindow.6.cs
         private async Task ExitPageManagerAsync(int? jumpTo)
         {
             // Exit is ignored while an apply is running, so the manager cannot close mid-write.
@@ -477,9 +498,11 @@ namespace PdfAnnotator
             Focus();
             if (jumpTo is int t && t >= 0 && t < _pages.Count) ScrollToPageWithOffset(t, 0);
         }
+#endif
 
         /// <summary>打开其他文件前调用：管理器里有未应用的改动就问一声，同意后丢掉并关掉管理器。
         /// 返回 false = 用户没同意，让调用方停下。</summary>
+#if REPEAT // LeavePageManagerForNavigationAsync(): built from MainWindow.6.cs
         private async Task<bool> LeavePageManagerForNavigationAsync()
         {
             // While an apply is running, navigation is refused outright rather than asked about.
@@ -491,6 +514,7 @@ namespace PdfAnnotator
             await PageManager.CloseAsync();
             return true;
         }
+#endif
 
         /// <summary>关窗口时确认：页面管理里有未应用的修改就问一声。返回 false = 用户取消关闭。</summary>
         private bool ConfirmClosePageManager()

@@ -50,6 +50,7 @@ public partial class MainWindow : Window
 		}
 	}
 
+#if REPEAT // UserMenu_Opened(object,RoutedEventArgs): built from MainWindow.5.xaml.cs
 	private void UserMenu_Opened(object sender, RoutedEventArgs e)
 	{
 		UpdatePlanItem();
@@ -60,6 +61,7 @@ public partial class MainWindow : Window
 		// Keeps the popup at least as wide as the button it drops from.
 		UserMenu.MinWidth = UserMenuButton.ActualWidth;
 	}
+#endif
 
 	private void UpdateLanguageMenuItems()
 	{
@@ -88,6 +90,7 @@ public partial class MainWindow : Window
 		}
 	}
 
+#if REPEAT // SetLanguage(string): built from MainWindow.5.xaml.cs
 	private void SetLanguage(string setting)
 	{
 		if (_settings.Language == setting)
@@ -128,12 +131,16 @@ public partial class MainWindow : Window
 			}
 		}
 	}
+#endif
 
+#if REPEAT // ChooseThemeMode(string): built from MainWindow.5.xaml.cs
 	private void ChooseThemeMode(string mode)
 	{
 		SetThemeMode(mode);
 	}
+#endif
 
+#if REPEAT // _annotationDb: built from MainWindow.5.xaml.cs
 	private AnnotationDatabase? _annotationDb
 	{
 		get
@@ -173,6 +180,7 @@ public partial class MainWindow : Window
 			_annotationDbInstance = value;
 		}
 	}
+#endif
 
 	private LearningDatabase GetLearningDb()
 	{
@@ -209,9 +217,13 @@ public partial class MainWindow : Window
 
 	private Dictionary<int, List<PdfAnnotator.Learning.ReadingNote>> _notesByPage = new Dictionary<int, List<PdfAnnotator.Learning.ReadingNote>>();
 
+#if REPEAT // _regionNotePage: built from MainWindow.5.xaml.cs
 	private int _regionNotePage = -1;
+#endif
 
+#if REPEAT // _lastUserInput: built from MainWindow.5.xaml.cs
 	private DateTime _lastUserInput = DateTime.MinValue;
+#endif
 
 	private readonly HashSet<string> _pageChangePrompted = new HashSet<string>();
 
@@ -235,74 +247,133 @@ public partial class MainWindow : Window
 
 	private ObservableCollection<PdfPageViewModel> _pages = new ObservableCollection<PdfPageViewModel>();
 
+#if REPEAT // _annotationDbGate: built from MainWindow.5.xaml.cs
 	private readonly object _annotationDbGate = new object();
+#endif
 
+#if REPEAT // _learningDbLock: built from MainWindow.5.xaml.cs
 	private readonly object _learningDbLock = new object();
+#endif
 
+#if REPEAT // _learningPanelWidth: built from MainWindow.5.xaml.cs
 	private double _learningPanelWidth = 380.0 * UiScale.Value;
+#endif
 
+#if REPEAT // _selAnswerLabel: built from MainWindow.5.xaml.cs
 	private string _selAnswerLabel = string.Empty;
+#endif
 
 	private List<SearchMatch> _searchMatches = new List<MainWindow.SearchMatch>();
 
+#if REPEAT // _searchCurrentIndex: built from MainWindow.5.xaml.cs
 	private int _searchCurrentIndex = -1;
+#endif
 
+#if REPEAT // _searchPulsedIndex: built from MainWindow.5.xaml.cs
 	private int _searchPulsedIndex = -1;
+#endif
 
+#if REPEAT // _searchQuery: built from MainWindow.5.xaml.cs
 	private string _searchQuery = string.Empty;
+#endif
 
 	private readonly List<(Canvas pane, Rectangle rect)> _searchHighlightRects = new List<ValueTuple<System.Windows.Controls.Canvas, System.Windows.Shapes.Rectangle>>();
 
+#if REPEAT // _currentColor: built from MainWindow.5.xaml.cs
 	private Color _currentColor = Colors.Black;
+#endif
 
+#if REPEAT // _currentThickness: built from MainWindow.5.xaml.cs
 	private double _currentThickness = 2.0;
+#endif
 
+#if REPEAT // _currentZoom: built from MainWindow.5.xaml.cs
 	private double _currentZoom = 1.0;
+#endif
 
+#if REPEAT // _baseRenderDpi: built from MainWindow.5.xaml.cs
 	private int _baseRenderDpi = 96;
+#endif
 
 	private readonly SemaphoreSlim _renderLock = new SemaphoreSlim(1, 1);
 
+#if REPEAT // _highlighterColor: built from MainWindow.5.xaml.cs
 	private Color _highlighterColor = Colors.Yellow;
+#endif
 
+#if REPEAT // _lastOrientationChange: built from MainWindow.5.xaml.cs
 	private DateTime _lastOrientationChange = DateTime.MinValue;
+#endif
 
+#if REPEAT // _highlighterThickness: built from MainWindow.5.xaml.cs
 	private double _highlighterThickness = 20.0;
+#endif
 
+#if REPEAT // _penColor: built from MainWindow.5.xaml.cs
 	private Color _penColor = Colors.Black;
+#endif
 
+#if REPEAT // _penThickness: built from MainWindow.5.xaml.cs
 	private double _penThickness = 2.0;
+#endif
 
+#if REPEAT // _rectColor: built from MainWindow.5.xaml.cs
 	private Color _rectColor = Colors.Red;
+#endif
 
+#if REPEAT // _rectThickness: built from MainWindow.5.xaml.cs
 	private double _rectThickness = 2.0;
+#endif
 
+#if REPEAT // _settings: built from MainWindow.5.xaml.cs
 	private AppSettings _settings = new AppSettings();
+#endif
 
+#if REPEAT // _autoFitToWidth: built from MainWindow.5.xaml.cs
 	private bool _autoFitToWidth = true;
+#endif
 
+#if REPEAT // _pageStateManager: built from MainWindow.5.xaml.cs
 	private FilePageStateManager _pageStateManager = new FilePageStateManager();
+#endif
 
 	private readonly LinkedList<int> _cacheOrder = new LinkedList<int>();
 
 	private readonly Dictionary<int, LinkedListNode<int>> _cacheNodes = new Dictionary<int, LinkedListNode<int>>();
 
+#if REPEAT // _lastVelocityScrollOffset: built from MainWindow.5.xaml.cs
 	private double _lastVelocityScrollOffset = double.NaN;
+#endif
 
+#if REPEAT // _lastVelocityCheckTime: built from MainWindow.5.xaml.cs
 	private DateTime _lastVelocityCheckTime = DateTime.MinValue;
+#endif
 
+#if REPEAT // _lastSavedPageIndex: built from MainWindow.5.xaml.cs
 	private int _lastSavedPageIndex = -1;
+#endif
 
+#if REPEAT // _lastSavedScrollOffset: built from MainWindow.5.xaml.cs
 	private double _lastSavedScrollOffset = -1.0;
+#endif
 
+#if REPEAT // _lastPageStateSaveTime: built from MainWindow.5.xaml.cs
 	private DateTime _lastPageStateSaveTime = DateTime.MinValue;
+#endif
 
+#if REPEAT // _cachedPageIndex: built from MainWindow.5.xaml.cs
 	private int _cachedPageIndex = -1;
+#endif
 
+#if REPEAT // _restoreTargetPage: built from MainWindow.5.xaml.cs
 	private int _restoreTargetPage = -1;
+#endif
 
+#if REPEAT // _restoreTargetSetAt: built from MainWindow.5.xaml.cs
 	private DateTime _restoreTargetSetAt = DateTime.MinValue;
+#endif
 
+#if REPEAT // .ctor(): built from MainWindow.5.xaml.cs
 	public MainWindow()
 	{
 		InitializeComponent();
@@ -440,7 +511,9 @@ public partial class MainWindow : Window
 		};
 		base.Loaded += MainWindow_StartupLogic;
 	}
+#endif
 
+#if REPEAT // MainWindow_StartupLogic(object,RoutedEventArgs): built from MainWindow.5.xaml.cs
 	private void MainWindow_StartupLogic(object sender, RoutedEventArgs e)
 	{
 		// Runs at ApplicationIdle, after loading and command-line handling have been queued, so
@@ -503,6 +576,7 @@ public partial class MainWindow : Window
 			}
 		}, DispatcherPriority.ApplicationIdle);
 	}
+#endif
 
 	public void ProcessCommandLineFile(string filePath)
 	{
@@ -550,6 +624,7 @@ public partial class MainWindow : Window
 		}
 	}
 
+#if REPEAT // IsSamePath(string,string): built from MainWindow.5.xaml.cs
 	private static bool IsSamePath(string first, string second)
 	{
 		try
@@ -563,6 +638,7 @@ public partial class MainWindow : Window
 			return string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
 		}
 	}
+#endif
 
 	public void ActivateFromExternalRequest()
 	{
@@ -587,6 +663,7 @@ public partial class MainWindow : Window
 		}
 	}
 
+#if REPEAT // ProcessCommandLineArgs(): built from MainWindow.6.xaml.cs
 	private void ProcessCommandLineArgs()
 	{
 		try
@@ -623,11 +700,14 @@ public partial class MainWindow : Window
 			WriteLog("处理命令行参数失败: " + ex2.Message);
 		}
 	}
+#endif
 
+#if REPEAT // CheckAndRegisterFileAssociation(): built from MainWindow.6.xaml.cs
 	private void CheckAndRegisterFileAssociation()
 	{
 		WriteLog("跳过自动文件关联注册");
 	}
+#endif
 
 	private void MainWindow_Loaded(object sender, RoutedEventArgs e)
 	{
@@ -644,6 +724,7 @@ public partial class MainWindow : Window
 		EnterPageManager();
 	}
 
+#if REPEAT // UpdateToolColorIndicators(): built from MainWindow.6.xaml.cs
 	private void UpdateToolColorIndicators()
 	{
 		try
@@ -656,6 +737,7 @@ public partial class MainWindow : Window
 		{
 		}
 	}
+#endif
 
 	private void UpdateToolColorIndicator(System.Windows.Controls.RadioButton toolButton, System.Windows.Media.Color color)
 	{
@@ -812,11 +894,13 @@ public partial class MainWindow : Window
 	/// The timer is stopped first so it fires once per pause, then the same routine as the periodic
 	/// visibility timer runs.
 	/// </summary>
+#if REPEAT // ScrollDebounce_Tick(object,EventArgs): built from MainWindow.6.xaml.cs
 	private void ScrollDebounce_Tick(object sender, EventArgs e)
 	{
 		_scrollDebounceTimer?.Stop();
 		Logger.Verbose("[滚动调试] 防抖定时器触发，执行可见性检测");
 		VisibilityCheck_Tick(null, EventArgs.Empty);
 	}
+#endif
 	
 }

@@ -140,6 +140,7 @@ namespace PdfAnnotator
 
         // 命令面板可直接调用的命令（对标 VS Code 的 Ctrl+Shift+P）
         // Gesture 里 + 表示组合键本身（Ctrl++），直接显示不走 ToFriendlyShortcut
+#if REPEAT // PaletteCommands(): built from MainWindow.Foundation.cs
         private List<PaletteCommand> PaletteCommands()
         {
             string tools = Loc.T("工具"), view = Loc.T("视图"), file = Loc.T("文件"),
@@ -235,7 +236,9 @@ namespace PdfAnnotator
                 .OrderBy(c => Array.IndexOf(order, c.Category))
                 .ToList();
         }
+#endif
 
+#if REPEAT // ShowOutlineTab(): built from MainWindow.Foundation.cs
         private void ShowOutlineTab()
         {
             if (!IsSidebarOpen)
@@ -243,8 +246,10 @@ namespace PdfAnnotator
             // The sidebar is opened first when closed, so the outline tab is visible.
             SidebarOutlineTab.IsChecked = true;
         }
+#endif
 
         // 启动后检查：不是默认 PDF 打开方式就提示一句（提醒被点掉后不再检查）
+#if REPEAT // InitDefaultPdfCheck(): built from MainWindow.Foundation.cs
         private void InitDefaultPdfCheck()
         {
             if (!_settings.DefaultPdfReminder || !DefaultPdfApp.IsRegistered) return;
@@ -271,6 +276,7 @@ namespace PdfAnnotator
             };
             timer.Start();
         }
+#endif
 
         private IEnumerable<(string Id, System.Windows.Controls.RadioButton Button)> ToolButtons()
         {
@@ -408,6 +414,7 @@ namespace PdfAnnotator
         }
 
         // ─── Toolbar dim ─────────────────────────────────────────
+#if REPEAT // InitToolbarDim(): built from MainWindow.Foundation.cs
         private void InitToolbarDim()
         {
             _toolbarIdleTimer = new Timer { Interval = TimeSpan.FromMilliseconds(1500) };
@@ -433,7 +440,9 @@ namespace PdfAnnotator
                 Dispatcher.BeginInvoke(() => { if (!_toolbarCollapsed) ToggleToolbarCollapse(); },
                                        System.Windows.Threading.DispatcherPriority.Loaded);
         }
+#endif
 
+#if REPEAT // OnToolbarCollapsedChanged(): built from MainWindow.Foundation.cs
         private void OnToolbarCollapsedChanged()
         {
             _settings.ToolbarCollapsed = _toolbarCollapsed;
@@ -445,7 +454,9 @@ namespace PdfAnnotator
             SetToolbarFaded(false);
             RestartToolbarFadeTimer();
         }
+#endif
 
+#if REPEAT // RestartToolbarIdle(): built from MainWindow.Foundation.cs
         private void RestartToolbarIdle()
         {
             if (_toolbarIdleTimer == null) return;
@@ -453,13 +464,17 @@ namespace PdfAnnotator
             // The idle timer only runs while collapsed, so an expanded toolbar never dims.
             if (_toolbarCollapsed) _toolbarIdleTimer.Start();
         }
+#endif
 
+#if REPEAT // UpdateChromeOpacity(): built from MainWindow.Foundation.cs
         private void UpdateChromeOpacity()
         {
             FadeTo(DraggableToolbar, _toolbarCollapsed && _toolbarIdle ? ToolbarIdleOpacity : 1);
         }
+#endif
 
         // 每次 FadeTo 都从当前不透明度起步，BeginAnimation 覆盖正在进行的动画
+#if REPEAT // FadeTo(UIElement,double): built from MainWindow.Foundation.cs
         private static void FadeTo(UIElement el, double to)
         {
             // Starting from the current opacity lets a new fade take over mid-animation without a
@@ -469,14 +484,18 @@ namespace PdfAnnotator
                 new DoubleAnimation(from, to, to > from ? DesignTokens.MotionBase : DesignTokens.MotionIdle)
                     { FillBehavior = System.Windows.Media.Animation.FillBehavior.HoldEnd });
         }
+#endif
 
         // ─── Fullscreen ──────────────────────────────────────────
+#if REPEAT // ToggleFullscreen(): built from MainWindow.Foundation.cs
         private void ToggleFullscreen()
         {
             if (_isFullscreen) ExitFullscreen();
             else EnterFullscreen();
         }
+#endif
 
+#if REPEAT // EnterFullscreen(): built from MainWindow.Foundation.cs
         private void EnterFullscreen()
         {
             if (_isFullscreen) return;
@@ -496,7 +515,9 @@ namespace PdfAnnotator
 
             Toast.Once("fullscreen", Loc.T("按 F11 或 Esc 退出全屏"));
         }
+#endif
 
+#if REPEAT // ExitFullscreen(): built from MainWindow.Foundation.cs
         private void ExitFullscreen()
         {
             if (!_isFullscreen) return;
@@ -511,12 +532,14 @@ namespace PdfAnnotator
 
             UpdateTitleBarLayout();
         }
+#endif
 
         // ─── Guide / first run ───────────────────────────────────
 
         /// <summary>
         /// 第一次启动：打开上手指南。
         /// </summary>
+#if REPEAT // MaybeOpenFirstRunGuide(): built from MainWindow.Foundation.cs
         private void MaybeOpenFirstRunGuide()
         {
             if (_settings.FirstRunGuideShown) return;
@@ -532,16 +555,20 @@ namespace PdfAnnotator
                 return;
             OpenGuide();
         }
+#endif
 
         /// <summary>在阅读器里打开上手指南</summary>
+#if REPEAT // OpenGuide(): built from MainWindow.Foundation.cs
         private void OpenGuide()
         {
             var path = PrepareGuide();
             if (path == null) { Toast.Warning(Loc.T("找不到上手指南文件，请重新安装 OrchidNote")); return; }
             LoadPdf(path);
         }
+#endif
 
         /// <summary>按界面语言找程序目录里的指南，复制到数据目录后返回副本路径；复制失败就返回原文件。</summary>
+#if REPEAT // PrepareGuide(): built from MainWindow.Foundation.cs
         private static string? PrepareGuide()
         {
             // 按界面语言取对应的指南，没有就用中文版
@@ -574,11 +601,16 @@ namespace PdfAnnotator
                 return src;
             }
         }
+#endif
 
         // ─── Help ────────────────────────────────────────────────
+#if REPEAT // OpenHelp(string): built from MainWindow.Foundation.cs
         private void OpenHelp(string? topic = null) =>
             PdfAnnotator.Help.HelpWindow.Show(this, topic);
+#endif
 
+#if REPEAT // UserMenuHelp_Click(object,RoutedEventArgs): built from MainWindow.Foundation.cs
         private void UserMenuHelp_Click(object sender, RoutedEventArgs e) => OpenHelp();
+#endif
     }
 }

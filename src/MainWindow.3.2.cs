@@ -92,6 +92,7 @@ public partial class MainWindow
 
     // Settings-backed: absent = code default (DefaultPinned); explicit list wins;
     // empty list supported.
+#if REPEAT // PinnedIds(): built from MainWindow.Toolbar.cs
     HashSet<string> PinnedIds()
     {
         // A null setting means DefaultPinned, but an empty list means nothing is pinned. The copy
@@ -100,6 +101,8 @@ public partial class MainWindow
         if (UseCustomTitleBar) { set.Remove("sidebar"); set.Remove("theme"); } // 侧栏 / 主题 live in the custom title bar
         return set;
     }
+#endif
+#if REPEAT // VisibleIds(): built from MainWindow.Toolbar.cs
     HashSet<string> VisibleIds()
     {
         var set = PinnedIds();
@@ -107,6 +110,8 @@ public partial class MainWindow
         set.ExceptWith(_toolbarOverflow);
         return set;
     }
+#endif
+#if REPEAT // SetToolbarPinned(IEnumerable<string>): built from MainWindow.Toolbar.cs
     void SetToolbarPinned(IEnumerable<string>? ids)
     {
         // Null clears back to defaults. The change is saved at once and the bar refitted.
@@ -114,7 +119,9 @@ public partial class MainWindow
         SettingsManager.Save();
         FitToolbar();
     }
+#endif
 
+#if REPEAT // ResetToolbarLayout(): built from MainWindow.Toolbar.cs
     void ResetToolbarLayout()
     {
         // Reset clears placement, orientation and pins, saving each before the refit.
@@ -124,7 +131,9 @@ public partial class MainWindow
         SaveToolbarPosition();
         SetToolbarPinned(null);
     }
+#endif
 
+#if REPEAT // PinToolbarFeature(string,bool): built from MainWindow.Toolbar.cs
     void PinToolbarFeature(string id, bool pinned)
     {
         var ids = PinnedIds();
@@ -132,9 +141,11 @@ public partial class MainWindow
         // Rebuilt in feature-list order, which also drops ids that are not in the list.
         SetToolbarPinned(_toolbarFeatures.Where(f => ids.Contains(f.Id)).Select(f => f.Id));
     }
+#endif
 
     // Visibility: per-feature pin ∩ not progressively-overflowed; hide separators with
     // nothing visible on either side (no double, doubled-up, or trailing dividers).
+#if REPEAT // ApplyToolbarLayout(): built from MainWindow.Toolbar.cs
     void ApplyToolbarLayout()
     {
         static bool IsSep(System.Windows.FrameworkElement k) => k is System.Windows.Shapes.Rectangle;
@@ -172,6 +183,7 @@ public partial class MainWindow
         HighlighterOptionsPanel.PlacementTarget = visible.Contains("highlighter") ? HighlighterMode : ToolbarCustomizeButton;
         RectOptionsPanel.PlacementTarget = visible.Contains("rect") ? RectMode : ToolbarCustomizeButton;
     }
+#endif
 
     void ToolbarCustomize_Click(object sender, RoutedEventArgs e) => OpenToolbarWindow(null);
 }

@@ -33,6 +33,7 @@ namespace PdfAnnotator
     {
         #region 全屏与导航逻辑
 
+#if REPEAT // ScrollBarThumb_DragStarted(object,DragStartedEventArgs): built from MainWindow.6.xaml.cs
         private void ScrollBarThumb_DragStarted(object sender, DragStartedEventArgs e)
         {
             _isScrollBarDragging = true;
@@ -45,9 +46,13 @@ namespace PdfAnnotator
             _dragThrottleTimer.Start();
             WriteLog("进度条开始拖动，启动预渲染节流");
         }
+#endif
 
+#if REPEAT // ScrollBarThumb_DragDelta(object,DragDeltaEventArgs): built from MainWindow.6.xaml.cs
         private void ScrollBarThumb_DragDelta(object sender, DragDeltaEventArgs e) { }
+#endif
 
+#if REPEAT // ScrollBarThumb_DragCompleted(object,DragCompletedEventArgs): built from MainWindow.6.xaml.cs
         private void ScrollBarThumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
             _isScrollBarDragging = false;
@@ -59,6 +64,7 @@ namespace PdfAnnotator
             VisibilityCheck_Tick(null, EventArgs.Empty); // 触发一次最终渲染
             WriteLog("进度条拖动结束，触发最终渲染");
         }
+#endif
         
         /// <summary>
         /// 侧栏目录已移除，无需同步目录选中项。
@@ -69,6 +75,7 @@ namespace PdfAnnotator
         // 窗口/视图尺寸变化：适应模式下在布局稳定后重新适应缩放
         // =========================================================
 
+#if REPEAT // ReadingArea_SizeChanged(object,SizeChangedEventArgs): built from MainWindow.6.xaml.cs
         private void ReadingArea_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (!IsFitMode
@@ -84,6 +91,7 @@ namespace PdfAnnotator
             // matter in fit-page mode.
             Dispatcher.InvokeAsync(FitToWidthNow, DispatcherPriority.Background);
         }
+#endif
 
         private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
@@ -135,6 +143,7 @@ namespace PdfAnnotator
         /// <summary>
         /// AI 提问快捷键 Alt+Q（全局预览按键）。
         /// </summary>
+#if REPEAT // MainWindow_PreviewAskAiKey(object,KeyEventArgs): built from MainWindow.6.xaml.cs
         private void MainWindow_PreviewAskAiKey(object sender, KeyEventArgs e)
         {
             // While Alt is held, WPF reports the key as Key.System and puts the real key in
@@ -167,12 +176,14 @@ namespace PdfAnnotator
                 AskComposer.ToggleByShortcut();
             }
         }
+#endif
 
         /// <summary>
         /// 调试快捷键是否启用：随详细日志开关。
         /// </summary>
         private static bool DebugShortcutsEnabled => Logger.VerboseEnabled;
 
+#if REPEAT // MainWindow_KeyDown(object,KeyEventArgs): built from MainWindow.6.xaml.cs
         private void MainWindow_KeyDown(object sender, KeyEventArgs e)
         {
             // 1. 在文本框输入时不触发快捷键
@@ -426,12 +437,14 @@ namespace PdfAnnotator
                 return;
             }
         }
+#endif
         
         #endregion
 
         #region 版面分析调试（Ctrl+L）
 
         /// <summary>切换版面分析调试层：开启时分析当前页，关闭时清除所有框线。</summary>
+#if REPEAT // ToggleLayoutDebugAsync(): built from MainWindow.6.xaml.cs
         private async Task ToggleLayoutDebugAsync()
         {
             // The flag is flipped first, and every failure path below resets it to false. A failed
@@ -490,8 +503,10 @@ namespace PdfAnnotator
                 _layoutDebugOn = false;
             }
         }
+#endif
 
         /// <summary>清除所有页面的版面调试框线。</summary>
+#if REPEAT // ClearLayoutDebugCanvases(): built from MainWindow.6.xaml.cs
         private void ClearLayoutDebugCanvases()
         {
             for (int i = 0; i < _pages.Count; i++)
@@ -507,8 +522,10 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
         /// <summary>把版面区域框画在指定页的调试层上。</summary>
+#if REPEAT // DrawLayoutDebug(int,List<LayoutRegion>): built from MainWindow.OCA.cs
         private void DrawLayoutDebug(int pageIndex, List<LayoutRegion> regions)
         {
             // Only realized item containers can be drawn on. If the page is virtualized away,
@@ -567,7 +584,9 @@ namespace PdfAnnotator
                 canvas.Children.Add(label);
             }
         }
+#endif
 
+#if REPEAT // LayoutCategoryColor(LayoutCategory): built from MainWindow.OCA.cs
         private static Color LayoutCategoryColor(LayoutCategory c) => c switch
         {
             LayoutCategory.Title => Color.FromRgb(0xE5, 0x39, 0x35),
@@ -582,7 +601,9 @@ namespace PdfAnnotator
             LayoutCategory.FormulaCaption => Color.FromRgb(0xFF, 0xB3, 0x00),
             _ => Color.FromRgb(0x00, 0x00, 0x00)
         };
+#endif
 
+#if REPEAT // LayoutCategoryName(LayoutCategory): built from MainWindow.OCA.cs
         private static string LayoutCategoryName(LayoutCategory c) => c switch
         {
             LayoutCategory.Title => PdfAnnotator.Localization.Loc.T("标题"),
@@ -597,12 +618,14 @@ namespace PdfAnnotator
             LayoutCategory.FormulaCaption => PdfAnnotator.Localization.Loc.T("公式号"),
             _ => PdfAnnotator.Localization.Loc.T("未知")
         };
+#endif
 
         #endregion
 
         #region 表格结构识别调试（Ctrl+T）
 
         /// <summary>切换表格结构调试层：识别当前页所有表格区域内的单元格，画框 + 行列号。</summary>
+#if REPEAT // ToggleTableDebugAsync(): built from MainWindow.OCA.cs
         private async Task ToggleTableDebugAsync()
         {
             // The table and layout overlays share the LayoutDebugLayer canvas. Turning either one
@@ -677,6 +700,7 @@ namespace PdfAnnotator
                 _tableDebugOn = false;
             }
         }
+#endif
         #endregion
     }
 }

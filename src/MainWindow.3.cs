@@ -4,10 +4,7 @@ using PdfAnnotator.Learning;
 using PdfAnnotator.Localization;
 using PdfAnnotator.Notes;
 using PdfAnnotator.Reading;
-using PdfAnnotator.Themes;
-using PdfAnnotator.Util;
 using System.Text;
-using ThemeManager = PdfAnnotator.Themes.ThemeManager;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 

@@ -12,7 +12,6 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfAnnotator.Learning;
-using PdfAnnotator.Common;
 using PdfAnnotator.Engine;
 using PdfAnnotator.ObjectEdit;
 using PdfAnnotator.PageEdit;
@@ -87,6 +86,7 @@ namespace PdfAnnotator
         }
 
         /// <summary>插入图片的目标页：当前选中的对象所在页，没有才用视口页。</summary>
+#if REPEAT // TargetPageForInsert(): built from MainWindow.18.xaml.cs
         private int TargetPageForInsert()
         {
             var session = ObjectEditSession.Current;
@@ -95,6 +95,7 @@ namespace PdfAnnotator
             // With no pages, both bounds are 0, so this returns 0 instead of throwing.
             return Math.Clamp(_cachedPageIndex, 0, Math.Max(0, _pages.Count - 1));
         }
+#endif
 
         /// <summary>粘贴：有图片就插，没有就放行给文本框处理。</summary>
         private bool PasteObjectImage()
@@ -267,13 +268,16 @@ namespace PdfAnnotator
         }
 
         /// <summary>读页面变动记录。读失败当作没有变动，功能照常可用。</summary>
+#if REPEAT // SafeGetPageChanges(string): built from MainWindow.18.xaml.cs
         private IReadOnlyList<PageChange> SafeGetPageChanges(string key)
         {
             try { return _annotationDb?.GetPageChanges(key) ?? Array.Empty<PageChange>(); }
             catch (Exception ex) { WriteLog("[页面变动] 读取记录失败: " + ex.Message); return Array.Empty<PageChange>(); }
         }
+#endif
 
         /// <summary>文档带着页面变动记录打开时提示处理（本次运行里每份只提示一次）。</summary>
+#if REPEAT // ShowPageChangePromptIfAny(): built from MainWindow.18.xaml.cs
         private void ShowPageChangePromptIfAny()
         {
             var key = _currentFileHash;
@@ -291,17 +295,21 @@ namespace PdfAnnotator
             Toast.Show(Loc.T("页面已调整，大纲可能需要更新"),
                 ToastKind.Info, Loc.T("去处理"), OpenLearningMindmap, 10000);
         }
+#endif
 
         /// <summary>打开词汇本并切到大纲 Tab（提示里的指路入口）。
         /// 词汇本已经开着就激活它。</summary>
+#if REPEAT // OpenLearningMindmap(): built from MainWindow.18.xaml.cs
         private void OpenLearningMindmap()
         {
             if (_learningWindow != null) _learningWindow.Activate();
             else if (!_isLearningPanelOn) LearningToggle_Click(LearningToggleButton, new RoutedEventArgs());
             LearningPanel.ShowMindmapTab();
         }
+#endif
 
         /// <summary>更新整个章节的目录：只动大纲里本章标题下的子树（不碰别的章）。</summary>
+#if REPEAT // UpdateChapterOutlineAsync(ChapterRow): built from MainWindow.18.xaml.cs
         private async Task UpdateChapterOutlineAsync(ChapterRow row)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || _annotationDb == null || string.IsNullOrEmpty(_currentFileHash)) return;
@@ -361,8 +369,10 @@ namespace PdfAnnotator
             target.Children = newChildren;
             DocumentOutlinePanel.ReplaceTree(updatedTree);
         }
+#endif
 
         /// <summary>按章节标题 + 起始页在大纲树中定位章节节点。</summary>
+#if REPEAT // FindChapterNode(IEnumerable<PdfOutlineNode>,string,int): built from MainWindow.18.xaml.cs
         private static PdfOutlineNode? FindChapterNode(IEnumerable<PdfOutlineNode> nodes, string title, int page)
         {
             foreach (var n in nodes)
@@ -374,6 +384,7 @@ namespace PdfAnnotator
             }
             return null;
         }
+#endif
 
         /// <summary>生成整个章节的节点树：按保存的生成条件过滤候选
         /// （大小/粗细/关键词 → 取消勾选排除 → 层级判定 → 建树），

@@ -11,6 +11,7 @@ namespace PdfAnnotator;
 // while; a mouse move near it reveals it again and the countdown restarts.
 public partial class MainWindow
 {
+#if REPEAT // FitToolbar(): built from MainWindow.Toolbar.cs
     void FitToolbar()
     {
         // This skips before layout has given the canvas a width, or when there are no features.
@@ -38,9 +39,13 @@ public partial class MainWindow
         }
         PlaceToolbar();
     }
+#endif
 
+#if REPEAT // MeasureToolbar(): built from MainWindow.Toolbar.cs
     System.Windows.Size MeasureToolbar() => LayoutMeasure.Fresh(DraggableToolbar);
+#endif
 
+#if REPEAT // PlaceToolbar(): built from MainWindow.Features.cs
     void PlaceToolbar()
     {
         var cw = ToolbarCanvas.ActualWidth;
@@ -70,16 +75,20 @@ public partial class MainWindow
         Canvas.SetLeft(DraggableToolbar, left);
         Canvas.SetTop(DraggableToolbar, top);
     }
+#endif
 
     /// <summary>
     /// When the flag was never set, any departure from left 400, the default top or horizontal
     /// orientation counts as user-placed.
     /// </summary>
+#if REPEAT // IsToolbarUserPlaced(): built from MainWindow.Features.cs
     bool IsToolbarUserPlaced() => _settings.ToolbarUserPlaced ?? (
         _settings.ToolbarLeft != 400 ||
         _settings.ToolbarTop != ToolbarDefaultTop ||
         _settings.ToolbarOrientation == "Vertical");
+#endif
 
+#if REPEAT // InvokeFeature(ToolbarFeature): built from MainWindow.Features.cs
     void InvokeFeature(ToolbarFeature f)
     {
         // Unchecked tool: select it; an already active tool or a plain button gets a click
@@ -91,7 +100,9 @@ public partial class MainWindow
         }
         f.Element.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, f.Element));
     }
+#endif
 
+#if REPEAT // InitToolbarAutoFade(): built from MainWindow.Features.cs
     void InitToolbarAutoFade()
     {
         // Handlers are added below, so a second run would subscribe them twice.
@@ -119,6 +130,7 @@ public partial class MainWindow
 
         RestartToolbarFadeTimer();
     }
+#endif
 
     void UpdateToolbarWake(MouseEventArgs e)
     {
@@ -144,6 +156,7 @@ public partial class MainWindow
 
     FrameworkElement[] FadingPills() => [];
 
+#if REPEAT // RestartToolbarFadeTimer(): built from MainWindow.Features.cs
     void RestartToolbarFadeTimer()
     {
         // With auto-fade off, the timer never starts.
@@ -152,4 +165,5 @@ public partial class MainWindow
         // Stop followed by Start restarts the full interval.
         _toolbarFadeTimer.Start(); // Interval set ⇒ start() resets the countdown
     }
+#endif
 }

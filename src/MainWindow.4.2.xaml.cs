@@ -24,6 +24,7 @@ namespace PdfAnnotator
         /// 绘制表格调试框 + 格线网格（仅"调试"模式下调用）。
         /// tableRects: 模型框 (x,y,w,h)；cells: 格线网格；scale: 像素/PDF坐标的比。
         /// </summary>
+#if REPEAT // DrawTableDebug(int,List<(double,double,double,double)>,List<TableCell>,double): built from MainWindow.OCA.cs
         private void DrawTableDebug(int pageIndex,
             List<(double x, double y, double w, double h)> tableRects,
             List<TableCell> cells, double scale)
@@ -98,6 +99,7 @@ namespace PdfAnnotator
                 layer.Children.Add(tag);
             }
         }
+#endif
 
         #endregion Tables
         #region Markdown 导出
@@ -185,22 +187,27 @@ namespace PdfAnnotator
 
         #region 关于 / 快捷键 / 无文档提示
 
+#if REPEAT // ShowAboutDialog(): built from MainWindow.OCA.cs
         private void ShowAboutDialog()
         {
             var dialog = new AboutWindow { Owner = this };
             dialog.ShowDialog();
         }
+#endif
 
         /// <summary>Alt+数字快捷工具需要文档；没有时轻提示而不是静默无反应。</summary>
+#if REPEAT // ToastNeedDocument(): built from MainWindow.OCA.cs
         private void ToastNeedDocument()
         {
             Toast.Show(T("请先打开一个 PDF 文件"), ToastKind.Warning,
                 T("打开文件…"), () => OpenPdf_Click(this, new RoutedEventArgs()));
         }
+#endif
 
         #endregion
 
         #region 文件操作
+#if REPEAT // OpenPdf_Click(object,RoutedEventArgs): built from MainWindow.OCA.cs
         private void OpenPdf_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog dialog = new OpenFileDialog
@@ -214,7 +221,9 @@ namespace PdfAnnotator
                 LoadPdf(dialog.FileName);
             }
         }
+#endif
 
+#if REPEAT // LoadPdf(string): built from MainWindow.12.2.xaml.cs
         private async void LoadPdf(string filePath)
         {
             try
@@ -298,10 +307,12 @@ namespace PdfAnnotator
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
+#endif
 
         /// <summary>
         /// 预加载缓存的页面图片（仅解码，不触发 PDF 渲染）
         /// </summary>
+#if REPEAT // PreloadCachedPages(List<int>): built from MainWindow.OCA.cs
         private void PreloadCachedPages(List<int> pageIndices)
         {
             Logger.Log($"[PDF加载] 开始预加载 {pageIndices.Count} 个缓存页面: [{string.Join(", ", pageIndices.Select(p => p + 1))}]");
@@ -322,6 +333,7 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
         #endregion
         #region 页面导航
@@ -329,6 +341,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 【页卡】页面栈面板：容器生成前为空，首次取到面板后缓存。
         /// </summary>
+#if REPEAT // GetPagesPanel(): built from MainWindow.OCA.cs
         private PageStackPanel GetPagesPanel()
         {
             // The panel is cached on the first successful lookup. Until the item containers exist
@@ -338,11 +351,13 @@ namespace PdfAnnotator
             _pagesPanel = FindVisualChild<PageStackPanel>(PagesContainer);
             return _pagesPanel;
         }
+#endif
 
         /// <summary>
         /// 【页卡】返回页面栈面板当且仅当它已有高度。
         /// 面板尚未完成布局时 ExtentHeight 为 0，此时返回 null。
         /// </summary>
+#if REPEAT // ReadyPagesPanel(): built from MainWindow.OCA.cs
         private PageStackPanel ReadyPagesPanel()
         {
             var panel = GetPagesPanel();
@@ -350,11 +365,13 @@ namespace PdfAnnotator
             // offsets would all be wrong.
             return (panel != null && panel.ExtentHeight > 0) ? panel : null;
         }
+#endif
 
         /// <summary>
         /// 【页卡】按布局面板的几何索引把目标页顶滚到视口顶端。面板未就绪
         /// 时返回 false，调用方按所处阶段选择回退路径。
         /// </summary>
+#if REPEAT // TryBringPageIntoView(int): built from MainWindow.OCA.cs
         private bool TryBringPageIntoView(int pageIndex)
         {
             var panel = ReadyPagesPanel();
@@ -362,10 +379,12 @@ namespace PdfAnnotator
             MainScrollViewer.ScrollToVerticalOffset(panel.GetPageOffset(pageIndex));
             return true;
         }
+#endif
 
         /// <summary>
         /// 滚动到指定页面
         /// </summary>
+#if REPEAT // ScrollToPage(int): built from MainWindow.OCA.cs
         private void ScrollToPage(int pageIndex)
         {
             if (MainScrollViewer == null || pageIndex < 0 || pageIndex >= _pages.Count) return;
@@ -393,11 +412,13 @@ namespace PdfAnnotator
             WriteLog($"滚动到页面 {pageIndex + 1}，位置: {targetOffset:F1}");
             MainScrollViewer.ScrollToVerticalOffset(targetOffset);
         }
+#endif
 
         /// <summary>
         /// 滚动到指定页面（带页内偏移）。
         /// 用几何索引瞬时给出目标偏移，随后校核；未到位时转入重试逼近。
         /// </summary>
+#if REPEAT // ScrollToPageWithOffset(int,double): built from MainWindow.OCA.cs
         private void ScrollToPageWithOffset(int pageIndex, double scrollOffset)
         {
             if (MainScrollViewer == null || pageIndex < 0 || pageIndex >= _pages.Count) return;
@@ -459,11 +480,13 @@ namespace PdfAnnotator
                 _ = TryPrecisePositioningAsync(pageIndex, scrollOffset, generation);
             }
         }
+#endif
 
         /// <summary>
         /// 滚动到页内偏移。
         /// 逐次等待目标页容器实例化，再将其页顶移动到视口顶端以下 scrollOffset 处。
         /// </summary>
+#if REPEAT // TryPrecisePositioningAsync(int,double,int): built from MainWindow.OCA.cs
         private async Task TryPrecisePositioningAsync(int pageIndex, double scrollOffset, int generation)
         {
             try
@@ -553,11 +576,13 @@ namespace PdfAnnotator
                 _isRestoringPage = false;
             }
         }
+#endif
 
         /// <summary>
         /// 解除目标页保持。目标页保持只服务程序发起的打开恢复与明确定位类入口，
         /// 用户的滚动、缩放意图一到即放手。
         /// </summary>
+#if REPEAT // ReleaseRestoreTarget(string): built from MainWindow.OCA.cs
         private void ReleaseRestoreTarget(string reason)
         {
             if (_restoreTargetActive)
@@ -567,10 +592,12 @@ namespace PdfAnnotator
                 Logger.Log("[恢复期] 解除目标保持: " + reason);
             }
         }
+#endif
 
         /// <summary>
         /// 滚动到精确的滚动位置值
         /// </summary>
+#if REPEAT // ScrollToExactPosition(double): built from MainWindow.OCA.cs
         private void ScrollToExactPosition(double scrollOffset)
         {
             if (MainScrollViewer == null) return;
@@ -578,6 +605,7 @@ namespace PdfAnnotator
             WriteLog($"恢复到精确滚动位置: {scrollOffset}");
             MainScrollViewer.ScrollToVerticalOffset(scrollOffset);
         }
+#endif
 
         #endregion
         #region 缩放
@@ -585,6 +613,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 按视口宽度计算缩放；适合页面模式下还会同时限制页面高度。
         /// </summary>
+#if REPEAT // FitToWidthNow(): built from MainWindow.FitToWidth.cs
         private void FitToWidthNow()
         {
             if (_pages.Count == 0) return;
@@ -626,7 +655,9 @@ namespace PdfAnnotator
                 ZoomSlider.Value = zoom;  // 触发 OnZoomLevelChanged 更新画布缩放
             }
         }
+#endif
 
+#if REPEAT // MoveMode_Checked(object,RoutedEventArgs): built from MainWindow.FitToWidth.cs
         private void MoveMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = true;
@@ -637,9 +668,13 @@ namespace PdfAnnotator
             _lastClickedTool = "Move";
             UpdateInkMode();
         }
+#endif
 
+#if REPEAT // IsFitMode: built from MainWindow.FitToWidth.cs
         private bool IsFitMode => _autoFitToWidth || _fitPage;
+#endif
 
+#if REPEAT // EnterManualZoom(string): built from MainWindow.FitToWidth.cs
         private void EnterManualZoom(string reason)
         {
             // Manual zoom changes leave fit mode and save that in the settings, so a later resize
@@ -652,11 +687,17 @@ namespace PdfAnnotator
             WriteLog("退出适应模式 → 固定比例（" + reason + "）");
             UpdateZoomText();
         }
+#endif
 
+#if REPEAT // ZoomFitWidth_Click(object,RoutedEventArgs): built from MainWindow.FitToWidth.cs
         private void ZoomFitWidth_Click(object sender, RoutedEventArgs e) => SetFitMode(true, false);
+#endif
 
+#if REPEAT // ZoomFitPage_Click(object,RoutedEventArgs): built from MainWindow.FitToWidth.cs
         private void ZoomFitPage_Click(object sender, RoutedEventArgs e) => SetFitMode(false, true);
+#endif
 
+#if REPEAT // SetFitMode(bool,bool): built from MainWindow.FitToWidth.cs
         private void SetFitMode(bool fitWidth, bool fitPage)
         {
             _autoFitToWidth = fitWidth;
@@ -669,7 +710,9 @@ namespace PdfAnnotator
             UpdateZoomText();
             SaveSettings();
         }
+#endif
 
+#if REPEAT // ZoomPreset_Click(object,RoutedEventArgs): built from MainWindow.FitToWidth.cs
         private void ZoomPreset_Click(object sender, RoutedEventArgs e)
         {
             if (sender is MenuItem mi)
@@ -684,7 +727,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // ZoomPresetButton_Click(object,RoutedEventArgs): built from MainWindow.FitToWidth.cs
         private void ZoomPresetButton_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button btn && btn.ContextMenu != null)
@@ -694,8 +739,10 @@ namespace PdfAnnotator
                 btn.ContextMenu.IsOpen = true;
             }
         }
+#endif
 
         /// <summary>打开菜单时刷新勾选状态。</summary>
+#if REPEAT // ZoomPresetMenu_Opened(object,RoutedEventArgs): built from MainWindow.FitToWidth.cs
         private void ZoomPresetMenu_Opened(object sender, RoutedEventArgs e)
         {
             if (!(sender is ContextMenu menu)) return;
@@ -719,8 +766,10 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
         /// <summary>更新缩放文本显示。</summary>
+#if REPEAT // UpdateZoomText(): built from MainWindow.FitToWidth.cs
         private void UpdateZoomText()
         {
             if (ZoomText == null) return;
@@ -728,16 +777,21 @@ namespace PdfAnnotator
                 : _fitPage ? T("适合页面")
                 : $"{(int)Math.Round(_currentZoom * 100)}%";
         }
+#endif
 
+#if REPEAT // FitToWidth(): built from MainWindow.FitToWidth.cs
         private void FitToWidth()
         {
             FitToWidthNow();
         }
+#endif
 
+#if REPEAT // FitToWidth_Click(object,RoutedEventArgs): built from MainWindow.FitToWidth.cs
         private void FitToWidth_Click(object sender, RoutedEventArgs e)
         {
             FitToWidthNow();
         }
+#endif
 
         #endregion
         #region 工具处理
@@ -754,6 +808,7 @@ namespace PdfAnnotator
             UpdateAllTextSelectionLayersHitTest();
         }
 
+#if REPEAT // PenMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
         private void PenMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -780,6 +835,7 @@ namespace PdfAnnotator
                 _justSwitchedTool = false;
             }
         }
+#endif
 
         private void PenMode_Click(object sender, RoutedEventArgs e)
         {
@@ -805,6 +861,7 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // HighlighterMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
         private void HighlighterMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -828,6 +885,7 @@ namespace PdfAnnotator
                 _justSwitchedTool = false;
             }
         }
+#endif
 
         private void HighlighterMode_Click(object sender, RoutedEventArgs e)
         {
@@ -850,6 +908,7 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // RegionAskMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
         private void RegionAskMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -863,6 +922,7 @@ namespace PdfAnnotator
             // tool's Checked handler.
             EnterRegionSelectMode(inline: true);
         }
+#endif
 
         private void ExitRegionAskTool()
         {
@@ -872,6 +932,7 @@ namespace PdfAnnotator
                 ExitRegionSelectMode();
         }
 
+#if REPEAT // RectMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
         private void RectMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -896,6 +957,7 @@ namespace PdfAnnotator
                 _justSwitchedTool = false;
             }
         }
+#endif
 
         private void RectMode_Click(object sender, RoutedEventArgs e)
         {
@@ -926,11 +988,13 @@ namespace PdfAnnotator
             if (RectOptionsPanel != null) RectOptionsPanel.IsOpen = false;
         }
 
+#if REPEAT // RectOptionsPanel_Opened(object,EventArgs): built from MainWindow.7.xaml.cs
         private void RectOptionsPanel_Opened(object sender, EventArgs e)
         {
             UpdateRecentColorsPanel(RectRecentColorsPanel, _settings.RectRecentColors, "RectColor", RectColor_Changed);
             UpdateSizePanel(RectSizePanel, new[] { 1.0, 2.0, 4.0, 6.0, 8.0 }, _rectThickness, "RectSize");
         }
+#endif
 
         private void PenOptionsPanel_Opened(object sender, EventArgs e)
         {

@@ -4,13 +4,10 @@ using PdfAnnotator.ObjectEdit;
 using PdfAnnotator.Models;
 using PdfAnnotator.Engine;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Themes;
-using PdfAnnotator.Util;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using ThemeManager = PdfAnnotator.Themes.ThemeManager;
 using Color = System.Windows.Media.Color;
 using MessageBox = PdfAnnotator.ThemedMessageBox;
 
@@ -198,6 +195,7 @@ namespace PdfAnnotator
         private void ObjectEditDeleteSame_Click(object sender, RoutedEventArgs e) => _ = DeleteSameOnAllPagesAsync();
 
         /// <summary>删除所有页面上与选中对象相同的内容，作为当前会话的一步，可撤销</summary>
+#if REPEAT // DeleteSameOnAllPagesAsync(): built from MainWindow.18.xaml.cs
         private async Task DeleteSameOnAllPagesAsync()
         {
             var session = ObjectEditSession.Current;
@@ -230,6 +228,7 @@ namespace PdfAnnotator
             }
             finally { _deleteSameRunning = false; UpdateObjectEditBar(); }
         }
+#endif
 
         private void ObjectEditAddText_Click(object sender, RoutedEventArgs e)
         {

@@ -25,6 +25,7 @@ namespace PdfAnnotator;
 
 public partial class MainWindow : Window
 {
+#if REPEAT // BuildAboutSettings(SettingsBuilder): built from MainWindow.xaml.SettingsSheet.cs
     private void BuildAboutSettings(SettingsBuilder b)
     {
         b.Info("version", Loc.T("版本"), UpdateService.CurrentVersion.ToString());
@@ -40,6 +41,7 @@ public partial class MainWindow : Window
         b.Buttons("about", Loc.T("关于 OrchidNote"), null,
             (Loc.T("打开"), ShowAboutDialog));
     }
+#endif
 
     private static string NormalizeShapeKind(string? kind)
         => ShapeKinds.Contains(kind) ? kind! : "rect";
@@ -435,6 +437,7 @@ public partial class MainWindow : Window
 
     // ---------------- 数字签名 ----------------
 
+#if REPEAT // ResetSignatureState(): built from MainWindow.xaml.SignatureStatus.cs
     private void ResetSignatureState()
     {
         _signatureCts?.Cancel();
@@ -443,7 +446,9 @@ public partial class MainWindow : Window
         _signaturesPath = null;
         SignaturePill.Visibility = Visibility.Collapsed;
     }
+#endif
 
+#if REPEAT // OnDocumentLoadedForSignatures(): built from MainWindow.xaml.SignatureStatus.cs
     private void OnDocumentLoadedForSignatures()
     {
         ResetSignatureState();
@@ -458,7 +463,9 @@ public partial class MainWindow : Window
         }
         VerifySignatures();
     }
+#endif
 
+#if REPEAT // VerifySignatures(): built from MainWindow.xaml.SignatureStatus.cs
     private async void VerifySignatures()
     {
         var path = _currentPdfPath;
@@ -491,4 +498,5 @@ public partial class MainWindow : Window
             if (!cts.IsCancellationRequested) SetSignaturePill(SignatureLevel.Unknown, Loc.T("签名无法验证"));
         }
     }
+#endif
 }

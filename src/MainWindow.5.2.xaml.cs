@@ -18,63 +18,116 @@ namespace PdfAnnotator;
 public partial class MainWindow
 {
     // 工具栏默认 Top 距离
+#if REPEAT // ToolbarDefaultTop: built from MainWindow.xaml.cs
     private const double ToolbarDefaultTop = 10;
+#endif
 
+#if REPEAT // _isRegionSelectMode: built from MainWindow.xaml.cs
     private bool _isRegionSelectMode;
+#endif
     
+#if REPEAT // _isHighlighter: built from MainWindow.xaml.cs
     private bool _isHighlighter;
+#endif
+#if REPEAT // _isEraserMode: built from MainWindow.xaml.cs
     private bool _isEraserMode    ;
+#endif
+#if REPEAT // _isMoveMode: built from MainWindow.xaml.cs
     private bool _isMoveMode;
+#endif
+#if REPEAT // _isTextSelectionMode: built from MainWindow.xaml.cs
     private bool _isTextSelectionMode;
+#endif
+#if REPEAT // _tableCopyButton: built from MainWindow.xaml.cs
     private Button? _tableCopyButton;
+#endif
+#if REPEAT // _tableCopyLabel: built from MainWindow.xaml.cs
     private TextBlock? _tableCopyLabel;
+#endif
+#if REPEAT // _penUniform: built from MainWindow.xaml.cs
     private bool _penUniform;
+#endif
+#if REPEAT // _isRectMode: built from MainWindow.xaml.cs
     private bool _isRectMode;
+#endif
 
     // 美工笔绘制模式：true=直线, false=自由绘制
+#if REPEAT // _penStraightLineMode: built from MainWindow.xaml.cs
     private bool _penStraightLineMode;
+#endif
     // 荧光笔绘制模式：true=直线, false=自由绘制
+#if REPEAT // _highlighterStraightLineMode: built from MainWindow.xaml.cs
     private bool _highlighterStraightLineMode;
+#endif
 
+#if REPEAT // _lastClickedTool: built from MainWindow.xaml.cs
     private string _lastClickedTool = "Pen";
+#endif
     /// <summary>
     /// The default is Pen, so a right-click made before any drawing tool is chosen still has a tool
     /// to return to.
     /// </summary>
+#if REPEAT // _toolBeforeEraser: built from MainWindow.xaml.cs
     private string _toolBeforeEraser = "Pen";
+#endif
 
     /// <summary>旋转到长边朝上时，与「横向 A4 纸（相对页逻辑 0°）」一致的长边逻辑 px（297mm @ 96DPI）。</summary>
+#if REPEAT // A4LongEdgeLogical: built from MainWindow.xaml.cs
     private const double A4LongEdgeLogical = 297.0 / 25.4 * 96.0;
+#endif
 
     #region 渲染逻辑暂存
 
+#if REPEAT // _pages: built from MainWindow.2.2.xaml.cs
     private ObservableCollection<PdfPageViewModel> _pages = new();
+#endif
 
     #endregion
 
 
     #region 批注管理
 
+#if REPEAT // _currentColor: built from MainWindow.5.xaml.cs
     private Color _currentColor = Colors.Red;
+#endif
+#if REPEAT // _currentThickness: built from MainWindow.5.xaml.cs
     private double _currentThickness = 3.0;
+#endif
+#if REPEAT // _currentZoom: built from MainWindow.5.xaml.cs
     private double _currentZoom = 1.0;
+#endif
 
 
+#if REPEAT // _highlighterColor: built from MainWindow.5.xaml.cs
     private Color _highlighterColor = Colors.Yellow;
+#endif
+#if REPEAT // _highlighterThickness: built from MainWindow.5.xaml.cs
     private double _highlighterThickness = 12.0;
+#endif
 
     // 保存笔的颜色和粗细，避免与荧光笔冲突
+#if REPEAT // _penColor: built from MainWindow.5.xaml.cs
     private Color _penColor = Colors.Red;
+#endif
+#if REPEAT // _penThickness: built from MainWindow.5.xaml.cs
     private double _penThickness = 3.0;
+#endif
 
     // 保存矩形工具的颜色和粗细
+#if REPEAT // _rectColor: built from MainWindow.5.xaml.cs
     private Color _rectColor = Colors.DeepSkyBlue;
+#endif
+#if REPEAT // _rectThickness: built from MainWindow.5.xaml.cs
     private double _rectThickness = 3.0;
+#endif
 
     /// <summary>最近使用的颜色和粗细（持久化）。</summary>
+#if REPEAT // _settings: built from MainWindow.5.xaml.cs
     private AppSettings _settings = null!;
+#endif
 
     /// <summary>更新颜色选项按钮列表</summary>
+#if REPEAT // UpdateRecentColorsPanel(StackPanel,List<string>,string,RoutedEventHandler): built from MainWindow.7.xaml.cs
     private void UpdateRecentColorsPanel(StackPanel panel, List<string> recentColors, string groupName, RoutedEventHandler handler)
     {
         try
@@ -133,8 +186,10 @@ public partial class MainWindow
             WriteLog($"UpdateRecentColorsPanel 失败: {ex.Message}");
         }
     }
+#endif
 
     /// <summary>更新粗细面板</summary>
+#if REPEAT // UpdateSizePanel(StackPanel,double[],double,string): built from MainWindow.7.xaml.cs
     private void UpdateSizePanel(StackPanel panel, double[] sizes, double currentSize, string groupName)
     {
         try
@@ -183,7 +238,9 @@ public partial class MainWindow
             WriteLog($"UpdateSizePanel 失败: {ex.Message}");
         }
     }
+#endif
 
+#if REPEAT // CreateColorEllipseFactory(Color): built from MainWindow.7.xaml.cs
     private FrameworkElementFactory CreateColorEllipseFactory(Color color)
     {
         var ellipse = new FrameworkElementFactory(typeof(System.Windows.Shapes.Ellipse));
@@ -194,7 +251,9 @@ public partial class MainWindow
         ellipse.SetValue(Shape.StrokeThicknessProperty, 1.0);
         return ellipse;
     }
+#endif
 
+#if REPEAT // PenCustomColor_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void PenCustomColor_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new Forms.ColorDialog();
@@ -215,7 +274,9 @@ public partial class MainWindow
             Dispatcher.InvokeAsync(() => PenOptionsPanel.IsOpen = true, DispatcherPriority.Background);
         }
     }
+#endif
 
+#if REPEAT // HighlighterCustomColor_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void HighlighterCustomColor_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new Forms.ColorDialog();
@@ -237,7 +298,9 @@ public partial class MainWindow
             Dispatcher.InvokeAsync(() => HighlighterOptionsPanel.IsOpen = true, DispatcherPriority.Background);
         }
     }
+#endif
 
+#if REPEAT // RectCustomColor_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void RectCustomColor_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new Forms.ColorDialog();
@@ -259,6 +322,8 @@ public partial class MainWindow
             Dispatcher.InvokeAsync(() => RectOptionsPanel.IsOpen = true, DispatcherPriority.Background);
         }
     }
+#endif
+#if REPEAT // RectColor_Changed(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void RectColor_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string hex)
@@ -273,7 +338,9 @@ public partial class MainWindow
             Dispatcher.InvokeAsync(() => RectOptionsPanel.IsOpen = true, DispatcherPriority.Background);
         }
     }
+#endif
 
+#if REPEAT // PenColor_Changed(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void PenColor_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string hex)
@@ -289,6 +356,7 @@ public partial class MainWindow
             Dispatcher.InvokeAsync(() => PenOptionsPanel.IsOpen = true, DispatcherPriority.Background);
         }
     }
+#endif
 
     private void PenSize_Changed(object sender, RoutedEventArgs e)
     {
@@ -300,6 +368,7 @@ public partial class MainWindow
         }
     }
 
+#if REPEAT // HighlighterColor_Changed(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void HighlighterColor_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string hex)
@@ -315,6 +384,7 @@ public partial class MainWindow
             Dispatcher.InvokeAsync(() => HighlighterOptionsPanel.IsOpen = true, DispatcherPriority.Background);
         }
     }
+#endif
 
     private void HighlighterSize_Changed(object sender, RoutedEventArgs e)
     {
@@ -326,6 +396,7 @@ public partial class MainWindow
     }
 
     /// <summary>橡皮擦模式选中</summary>
+#if REPEAT // EraserMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void EraserMode_Checked(object sender, RoutedEventArgs e)
     {
         _isMoveMode = false;
@@ -336,8 +407,10 @@ public partial class MainWindow
         _lastClickedTool = "Eraser";
         UpdateInkMode();
     }
+#endif
 
     /// <summary>画板右键 → 切换橡皮擦/笔工具</summary>
+#if REPEAT // InkCanvas_PreviewMouseRightButtonDown(object,MouseButtonEventArgs): built from MainWindow.7.xaml.cs
     private void InkCanvas_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
         // Right-click toggles between the eraser and the last drawing tool. A second right-click
@@ -364,8 +437,10 @@ public partial class MainWindow
             e.Handled = true;
         }
     }
+#endif
 
     /// <summary>美工笔绘制模式点击（直线/自由绘制）</summary>
+#if REPEAT // PenDrawMode_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void PenDrawMode_Click(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb)
@@ -376,7 +451,9 @@ public partial class MainWindow
             WriteLog($"笔绘制模式切换: {(_penStraightLineMode ? "直线" : "自由绘制")}");
         }
     }
+#endif
 
+#if REPEAT // PenStyle_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void PenStyle_Click(object sender, RoutedEventArgs e)
     {
         _penUniform = sender == PenGelStyle;
@@ -385,8 +462,10 @@ public partial class MainWindow
         UpdateInkMode();
         WriteLog($"笔触切换: {(_penUniform ? "签字笔" : "钢笔")}");
     }
+#endif
 
     /// <summary>荧光笔绘制模式点击（直线/自由绘制）</summary>
+#if REPEAT // HighlighterDrawMode_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
     private void HighlighterDrawMode_Click(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb)
@@ -397,6 +476,7 @@ public partial class MainWindow
             WriteLog($"荧光笔绘制模式切换: {(_highlighterStraightLineMode ? "直线" : "自由绘制")}");
         }
     }
+#endif
 
     private void ColorButton_Checked(object sender, RoutedEventArgs e)
     {
@@ -418,6 +498,7 @@ public partial class MainWindow
         }
     }
 
+#if REPEAT // UpdateInkMode(): built from MainWindow.InkMode.cs
     private void UpdateInkMode()
     {
         // 模式切换时清除文本选择（切换工具不会触发 DropTextSelection）
@@ -443,7 +524,9 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
+#if REPEAT // UpdateAllTextSelectionLayersHitTest(): built from MainWindow.InkMode.cs
     private void UpdateAllTextSelectionLayersHitTest()
     {
         if (PagesContainer is null) return;
@@ -464,9 +547,11 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
     /// <summary>页面 InkCanvas 上笔刷逻辑宽度的尺度因数：按页面长边相对 A4 长边的大小线性缩放，
     /// 截断于 [0.5, 8]。竖版 A4 与横版 A4 完全等价；对大尺寸图纸会按比例加粗以保证视觉观感一致。</summary>
+#if REPEAT // GetPageInkScale(PdfPageViewModel): built from MainWindow.InkMode.cs
     private static double GetPageInkScale(PdfPageViewModel? vm)
     {
         if (vm is null) return 1.0;
@@ -484,12 +569,16 @@ public partial class MainWindow
         // 0.5.
         return Math.Clamp(longEdge / A4LongEdgeLogical, 0.5, 8.0);
     }
+#endif
 
+#if REPEAT // GetPageInkScale(InkCanvas): built from MainWindow.InkMode.cs
     private static double GetPageInkScale(InkCanvas inkCanvas)
     {
         return GetPageInkScale(inkCanvas?.DataContext as PdfPageViewModel);
     }
+#endif
 
+#if REPEAT // ApplyInkModeToCanvas(InkCanvas): built from MainWindow.InkMode.cs
     private void ApplyInkModeToCanvas(InkCanvas inkCanvas)
     {
         // 文本选择模式：墨迹层完全禁用，文字层接管鼠标
@@ -543,7 +632,9 @@ public partial class MainWindow
             inkCanvas.DefaultDrawingAttributes.IgnorePressure = false;
         }
     }
+#endif
 
+#if REPEAT // InkCanvas_Loaded(object,RoutedEventArgs): built from MainWindow.InkMode.cs
     private void InkCanvas_Loaded(object sender, RoutedEventArgs e)
     {
         if (sender is InkCanvas inkCanvas)
@@ -604,12 +695,16 @@ public partial class MainWindow
             Stylus.SetIsTapFeedbackEnabled(inkCanvas, false);
         }
     }
+#endif
 
     /// <summary>圆角按钮模板</summary>
+#if REPEAT // RoundedButtonTemplate: built from MainWindow.InkMode.cs
     private ControlTemplate RoundedButtonTemplate =>
         (ControlTemplate)FindResource("RoundedButtonTemplate");
+#endif
 
     /// <summary>获取或创建表格复制按钮（单例）</summary>
+#if REPEAT // EnsureTableCopyButton(): built from MainWindow.InkMode.cs
     private Button EnsureTableCopyButton()
     {
         // Only one copy button is ever created. Later calls return the same instance and reuse the
@@ -672,7 +767,9 @@ public partial class MainWindow
         _tableCopyButton = btn;
         return btn;
     }
+#endif
 
+#if REPEAT // TableCopyButton_Click(object,RoutedEventArgs): built from MainWindow.InkMode.cs
     private void TableCopyButton_Click(object sender, RoutedEventArgs e)
     {
         // The button's Tag must hold an OcrTable with at least one row. Otherwise the click is
@@ -701,12 +798,15 @@ public partial class MainWindow
         // The click is always marked handled so it does not bubble to the page underneath.
         e.Handled = true;
     }
+#endif
 
+#if REPEAT // HideTableCopyButton(): built from MainWindow.InkMode.cs
     private void HideTableCopyButton()
     {
         if (_tableCopyButton is not null)
             _tableCopyButton.Visibility = Visibility.Collapsed;
     }
+#endif
 
     #endregion
 }

@@ -1,11 +1,9 @@
 using PdfSharp.Pdf;
 using PdfAnnotator.Annotations;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Util;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using ThemeManager = PdfAnnotator.Themes.ThemeManager;
 using Button = System.Windows.Controls.Button;
 
 namespace PdfAnnotator

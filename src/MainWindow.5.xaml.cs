@@ -17,7 +17,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PdfAnnotator.Engine;
 using PdfAnnotator.Learning;
-using PdfAnnotator.Model;
 using PdfAnnotator.Licensing;
 using PdfAnnotator.Localization;
 
@@ -26,9 +25,13 @@ namespace PdfAnnotator
     public partial class MainWindow : Window
     {
         // 文字选择控制器
+#if REPEAT // _selection: built from MainWindow.2.2.xaml.cs
         private readonly Reading.TextSelectionController _selection = new();
+#endif
         private string _selAnswerLabel = string.Empty;
+#if REPEAT // _selectionTranslatorLock: built from MainWindow.2.2.xaml.cs
         private readonly object _selectionTranslatorLock = new();
+#endif
         // 标注存储
         private AnnotationDatabase? _annotationDb  // 异步初始化：get 侧等初始化完成再取，set 侧清掉挂起的任务
         {
@@ -51,53 +54,83 @@ namespace PdfAnnotator
             }
             set { lock (_annotationDbGate) { _annotationDbInitTask = null; } _annotationDbInstance = value; }
         }
+#if REPEAT // GetLearningDb(): built from MainWindow.2.2.xaml.cs
         private LearningDatabase GetLearningDb()
         {
             // Creates a single LearningDatabase lazily. The lock stops the background warm-up and
             // a UI call from constructing two.
             lock (_learningDbLock) return _learningDb ??= new LearningDatabase();
         }
+#endif
         private string _shapeKind = "rect"; // 当前图形类型 (rect, circle)
 
         // ------------------- 工具栏项 -------------------
+#if REPEAT // _toolbarFeatures: built from MainWindow.2.2.xaml.cs
         private List<ToolbarFeature> _toolbarFeatures = new();
+#endif
 
         // ------------------- 工具栏溢出 -------------------
+#if REPEAT // _toolbarOverflow: built from MainWindow.2.2.xaml.cs
         private readonly HashSet<string> _toolbarOverflow = new();
+#endif
 
         // ------------------- 页面管理 -------------------
+#if REPEAT // _undoOrder: built from MainWindow.2.2.xaml.cs
         private readonly List<PdfPageViewModel> _undoOrder = new();
+#endif
+#if REPEAT // _redoOrder: built from MainWindow.2.2.xaml.cs
         private readonly List<PdfPageViewModel> _redoOrder = new();
+#endif
 
+#if REPEAT // _pages: built from MainWindow.2.2.xaml.cs
         private ObservableCollection<PdfPageViewModel> _pages = new();
+#endif
+#if REPEAT // _notes: built from MainWindow.2.2.xaml.cs
         private List<ReadingNote> _notes = new();
+#endif
+#if REPEAT // _notesByPage: built from MainWindow.2.2.xaml.cs
         private Dictionary<int, List<ReadingNote>> _notesByPage = new();
+#endif
         private int _regionNotePage = -1;
         private DateTime _lastUserInput = DateTime.MinValue;  // 最近一次用户输入（决定是否允许锚到未渲染页）
+#if REPEAT // _pageChangePrompted: built from MainWindow.2.2.xaml.cs
         private readonly HashSet<string> _pageChangePrompted = new();  // 本次会话内已提过的文件
+#endif
         private double _pageKeyTarget = double.NaN;  // 翻页键目标偏移：连按时沿它逐页累加
         /// <summary>
         /// OrdinalIgnoreCase makes "C:\A.pdf" and "c:\a.pdf" share one entry in these per-file
         /// sets.
         /// </summary>
+#if REPEAT // _rotationWriteSkipped: built from MainWindow.2.2.xaml.cs
         private readonly HashSet<string> _rotationWriteSkipped = new(StringComparer.OrdinalIgnoreCase);
+#endif
+#if REPEAT // _rotationNoticeShown: built from MainWindow.2.2.xaml.cs
         private readonly HashSet<string> _rotationNoticeShown = new(StringComparer.OrdinalIgnoreCase);
+#endif
+#if REPEAT // _signedRewriteAllowed: built from MainWindow.2.2.xaml.cs
         private readonly HashSet<string> _signedRewriteAllowed = new(StringComparer.OrdinalIgnoreCase);
+#endif
         private readonly HashSet<string> _marksWriteNoticeShown = new(StringComparer.OrdinalIgnoreCase);
         private readonly object _annotationDbGate = new object();  // 标注数据库的初始化闩锁/消费闩锁
         private readonly object _learningDbLock = new object();
 
         // 链接预览缓存：(doc, page, w, dark, dpi) → BitmapSource
         private readonly List<(AppPdfDocument, int, int, bool, int, BitmapSource)> _linkPreviewCache = new();
+#if REPEAT // _linkCache: built from MainWindow.2.2.xaml.cs
         private readonly Dictionary<int, IReadOnlyList<PdfLink>> _linkCache = new();
+#endif
+#if REPEAT // _linkBackStack: built from MainWindow.2.2.xaml.cs
         private readonly List<(int, double)> _linkBackStack = new();
+#endif
 
         /// <summary>
         /// Scaled once at construction from the UI scale in effect then.
         /// </summary>
         private double _learningPanelWidth = 380d * UiScale.Value;
         private string _searchQuery = string.Empty;
+#if REPEAT // _searchMatches: built from MainWindow.2.2.xaml.cs
         private List<SearchMatch> _searchMatches = new();
+#endif
         private int _searchCurrentIndex = -1;
         private int _searchPulsedIndex = -1;  // 搜索窗口中高亮的条目索引
         private readonly Dictionary<int, List<int>> _searchMatchesByPage = new();
@@ -128,15 +161,21 @@ namespace PdfAnnotator
         /// <summary>
         /// Allows one render at a time.
         /// </summary>
+#if REPEAT // _renderLock: built from MainWindow.2.2.xaml.cs
         private readonly SemaphoreSlim _renderLock = new(1, 1);
+#endif
 
         // ------------------- 页面缓存与位置记录 -------------------
+#if REPEAT // _cacheOrder: built from MainWindow.2.2.xaml.cs
         private readonly LinkedList<int> _cacheOrder = new();
+#endif
         /// <summary>
         /// Maps a page index to its node in _cacheOrder. Add and remove entries in both collections
         /// together.
         /// </summary>
+#if REPEAT // _cacheNodes: built from MainWindow.2.2.xaml.cs
         private readonly Dictionary<int, LinkedListNode<int>> _cacheNodes = new();
+#endif
         private double _lastVelocityScrollOffset = double.NaN;
         private DateTime _lastVelocityCheckTime = DateTime.MinValue;
         private int _lastSavedPageIndex = -1;
@@ -147,7 +186,9 @@ namespace PdfAnnotator
         private DateTime _restoreTargetSetAt = DateTime.MinValue;
         private double _docRefWidthPt = 595.0;
 
+#if REPEAT // IsDarkTheme: built from MainWindow.2.2.xaml.cs
         public static bool IsDarkTheme => ThemeManager.Instance.IsDarkTheme;
+#endif
         public static bool InvertPages => ThemeManager.Instance.InvertPages;
 
         /// <summary>
@@ -443,6 +484,7 @@ namespace PdfAnnotator
         }
 
         // ------------------- 用户菜单 -------------------
+#if REPEAT // UserMenuManage_Click(object,RoutedEventArgs): built from MainWindow.Updates.cs
         private async void UserMenuManage_Click(object sender, RoutedEventArgs e)
         {
             // A store-billed Pro plan without an online subscription is managed through the store,
@@ -461,12 +503,16 @@ namespace PdfAnnotator
                 ThemedMessageBox.Show(this, message, Loc.T("管理订阅"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
+#endif
 
+#if REPEAT // UserMenuPassword_Click(object,RoutedEventArgs): built from MainWindow.Updates.cs
         private async void UserMenuPassword_Click(object sender, RoutedEventArgs e)
         {
             await SetPasswordWindow.ShowAsync(this);
         }
+#endif
 
+#if REPEAT // UserMenuAccount_Click(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private async void UserMenuAccount_Click(object sender, RoutedEventArgs e)
         {
             if (!Account.IsLoggedIn)
@@ -476,6 +522,7 @@ namespace PdfAnnotator
             }
             await SignOutAsync();
         }
+#endif
 
         private async Task<bool> SignOutAsync()
         {
@@ -498,6 +545,7 @@ namespace PdfAnnotator
             UserMenu.MinWidth = UserMenuButton.ActualWidth;
         }
 
+#if REPEAT // UpdateLanguageMenuItems(): built from MainWindow.2.2.xaml.cs
         private void UpdateLanguageMenuItems()
         {
             // The items are rebuilt each time the menu opens, so labels and the check mark follow
@@ -520,6 +568,7 @@ namespace PdfAnnotator
                 UserMenuLanguageItem.Items.Add(item);
             }
         }
+#endif
 
         private void SetLanguage(string setting)
         {
@@ -669,11 +718,13 @@ namespace PdfAnnotator
         /// Alpha is forced to 255, so "#80FFFF00" becomes opaque yellow. A string that cannot be
         /// parsed throws.
         /// </summary>
+#if REPEAT // ParseHighlighterColor(string): built from MainWindow.2.2.xaml.cs
         private static Color ParseHighlighterColor(string colorString)
         {
             var color = (Color)ColorConverter.ConvertFromString(colorString);
             color.A = 255;
             return color;
         }
+#endif
     }
 }

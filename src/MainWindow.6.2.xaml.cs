@@ -19,15 +19,10 @@ using System.Windows.Ink;
 using System.Windows.Data;
 using System.Threading;
 using System.Threading.Tasks;
-using PdfAnnotator.Ocr;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Services;
 using PdfAnnotator.Controls;
 using PdfAnnotator.Reading;
 using PdfAnnotator.Annotations;
-using PdfAnnotator.Documents;
-using PdfAnnotator.Infrastructure;
-using PdfAnnotator.Platform;
 using Application = System.Windows.Application;
 using Path = System.IO.Path;
 using MessageBox = System.Windows.MessageBox;
@@ -63,6 +58,7 @@ namespace PdfAnnotator
         #region 翻译（PDFMathTranslate）
 
         /// <summary>某页翻译完成 → 若该页容器已实例化,立刻刷新其翻译层。</summary>
+#if REPEAT // TranslationManager_PageCompleted(int): built from MainWindow.8.xaml.cs
         private void TranslationManager_PageCompleted(int pageIndex)
         {
             // Page-completed events can arrive off the UI thread, so the work is queued on the
@@ -79,6 +75,7 @@ namespace PdfAnnotator
                     UpdateTranslationCanvas(canvas, _pages[pageIndex]);
             });
         }
+#endif
 
         /// <summary>翻译全部完成 → 收起底部翻译进度条。</summary>
         private void TranslationManager_Completed()
@@ -140,6 +137,7 @@ namespace PdfAnnotator
             PopulateTranslationCanvas(canvas, blocks);
         }
 
+#if REPEAT // PopulateTranslationCanvas(Canvas,List<TranslatedBlock>): built from MainWindow.8.xaml.cs
         private void PopulateTranslationCanvas(Canvas canvas, List<TranslatedBlock> blocks)
         {
             // 用译文列表的引用作为签名：blocks 变化（含原来的有译文 ↔ null）才重绘。不能只判「有无译文」，
@@ -149,10 +147,12 @@ namespace PdfAnnotator
             TranslationOverlay.Populate(canvas, blocks, ThemeManager.Instance.IsDarkTheme,
                 VisualTreeHelper.GetDpi(this).PixelsPerDip);
         }
+#endif
         #endregion
 
         #region #19 全文搜索（打开侧边栏后在右侧显示结果面板，关键词持续高亮）
 
+#if REPEAT // OpenSearchPanel(): built from MainWindow.8.xaml.cs
         private void OpenSearchPanel()
         {
             if (SearchResultsPanel == null) return;
@@ -171,8 +171,10 @@ namespace PdfAnnotator
             SidebarSearchTab.IsChecked = true;
             SearchResultsPanel.FocusInput();
         }
+#endif
 
         /// <summary>关闭搜索面板、取消进行中的搜索、清除高亮与结果。</summary>
+#if REPEAT // CloseSearchPanel(): built from MainWindow.8.xaml.cs
         private void CloseSearchPanel()
         {
             // Cancelling first makes any queued append or finish callbacks fail their token check
@@ -205,6 +207,7 @@ namespace PdfAnnotator
 
             _sidebarHiddenBeforeSearch = false;
         }
+#endif
 
         /// <summary>启动/取消一次全文搜索。从第一页起逐页扫描,每扫完一页立刻异步显示"已找到 N 个"+进度;
         /// 优先跳转到当前查看页及其之后的第一个匹配。</summary>
@@ -334,6 +337,7 @@ namespace PdfAnnotator
 
         /// <summary>增量追加一页的匹配结果并异步刷新面板(在 UI 线程执行)。
         /// 当前查看页及其之后出现的第一条匹配自动跳转(只跳一次)。</summary>
+#if REPEAT // AppendSearchResults(CancellationTokenSource,List<SearchMatch>,int,int,int): built from MainWindow.8.xaml.cs
         private void AppendSearchResults(CancellationTokenSource cts, List<SearchMatch> pageMatches, int scannedPages, int pageCount, int startPage)
         {
             // Callbacks from a superseded or cancelled run are dropped by comparing against the
@@ -370,9 +374,11 @@ namespace PdfAnnotator
 
             SearchResultsPanel.SetProgress(scannedPages, pageCount, _searchMatches.Count);
         }
+#endif
 
         /// <summary>一轮搜索扫完(含截断):收尾计数 + 高亮 + 向面板传 status/截断横幅。
         /// OCR 补全重跑时沿用同一关键词且按页号+字符位偏移恢复当前选中项的位置,避免迎头撞新匹配。</summary>
+#if REPEAT // FinishSearchRun(CancellationTokenSource,bool,int,bool,(int,int),int): built from MainWindow_Search.cs
         private void FinishSearchRun(CancellationTokenSource cts, bool capped, int scannedPages, bool isOcrRerun,
             (int pageIndex, int matchStart)? keepPosition, int previousCount)
         {
@@ -427,11 +433,13 @@ namespace PdfAnnotator
             Logger.Log($"[搜索] 完成: 关键词 {_searchQuery.Length} 字, {_searchMatches.Count} 处, " +
                        $"扫描 {scannedPages} 页, 截断={capped}, OCR重搜={isOcrRerun}");
         }
+#endif
 
         /// <summary>
         /// 在页面一块已装配好的字符序列里查找 query,把命中(按行合并后的 PDF 区域)追加到 matches(受 maxToAdd 限制)。
         /// 返回 true 表示该页已扫完(剩余字符数少于关键词长度就无解,算扫完);返回 false 表示触达上限、调用方应截断整轮扫描。
         /// </summary>
+#if REPEAT // FindMatchesInPage(int,List<TextCharacter>,string,List<SearchMatch>,int): built from MainWindow_Search.cs
         private static bool FindMatchesInPage(int pageIndex, List<TextCharacter> chars, string query,
             List<SearchMatch> matches, int maxToAdd)
         {
@@ -496,11 +504,13 @@ namespace PdfAnnotator
             }
             return true;
         }
+#endif
         /// <summary>
         /// 字符索引 i 处(表示字符 i-1 和字符 i 之间这个位置)是否本就有一个硬换行:
         /// 原始字符流里相邻两字符垂直错位一个行高以上、或者水平往回退明显(一次典型的换行回车)就算有。
         /// 返回 " " 表示需要补一个空格,Hit 里的索引仍按原始字符流定位,不受影响。
         /// </summary>
+#if REPEAT // LineJoint(List<TextCharacter>,int): built from MainWindow_Search.cs
         private static string LineJoint(List<TextCharacter> chars, int i)
         {
             // Position 0 and the end have no neighbour pair, so no joint space is possible there.
@@ -526,8 +536,10 @@ namespace PdfAnnotator
 
             return " ";
         }
+#endif
 
         /// <summary>判断一个字符是否 CJK 文字(中/日/韩/全角标点)。</summary>
+#if REPEAT // IsCjkChar(char): built from MainWindow_Search.cs
         private static bool IsCjkChar(char c)
         {
             // These ranges test single UTF-16 chars, so CJK characters outside the basic plane are
@@ -536,7 +548,9 @@ namespace PdfAnnotator
                 || (c >= 0xF900 && c <= 0xFAFF)      // CJK 兼容表意文字
                 || (c >= 0xFF00 && c <= 0xFFEF);     // 全角 ASCII / 全角标点
         }
+#endif
 
+#if REPEAT // CleanSnippet(string,List<TextCharacter>,int,int): built from MainWindow_Search.cs
         private static string CleanSnippet(string text, List<TextCharacter> chars, int start, int end)
         {
             if (end <= start) return string.Empty;
@@ -568,8 +582,10 @@ namespace PdfAnnotator
             }
             return sb.ToString();
         }
+#endif
 
         /// <summary>上一个/下一个搜索结果（右侧面板导航复用）。</summary>
+#if REPEAT // NavigateSearch(int): built from MainWindow_Search.cs
         private void NavigateSearch(int direction)
         {
             if (_searchMatches.Count == 0) return;
@@ -578,8 +594,10 @@ namespace PdfAnnotator
             int next = ((_searchCurrentIndex + direction) % _searchMatches.Count + _searchMatches.Count) % _searchMatches.Count;
             GoToSearchMatch(next);
         }
+#endif
 
         /// <summary>跳转到指定搜索结果。</summary>
+#if REPEAT // GoToSearchMatch(int): built from MainWindow_Search.cs
         private void GoToSearchMatch(int index)
         {
             if (index < 0 || index >= _searchMatches.Count) return;
@@ -592,8 +610,10 @@ namespace PdfAnnotator
 
             SearchResultsPanel?.SyncCurrent(index);
         }
+#endif
 
         /// <summary>滚动到目标搜索结果所在页和偏移位置，文字显示在视口中上部 1/3 处（而非贴边或半被遮挡）</summary>
+#if REPEAT // ScrollToSearchMatch(SearchMatch): built from MainWindow_Search.cs
         private void ScrollToSearchMatch(SearchMatch match)
         {
             // MainScrollViewer 为空或页码越界时直接返回
@@ -618,6 +638,7 @@ namespace PdfAnnotator
 
             ScrollToPageWithOffset(match.PageIndex, subOffset);
         }
+#endif
 
         /// <summary>等待目标页的 SearchHighlightLayer 出现，再绘制高亮。用 50ms 轮询最多 ~1s（虚拟化容器实例化稍有延迟）。</summary>
         private async Task DrawSearchHighlightsWhenReadyAsync(int pageIndex)
@@ -640,22 +661,29 @@ namespace PdfAnnotator
         }
 
         /// <summary>定位任意页的 TextSelectionLayer canvas（不依赖鼠标当前所在页）。</summary>
+#if REPEAT // FindTextSelectionCanvasForPage(int): built from MainWindow_Search.cs
         private Canvas FindTextSelectionCanvasForPage(int pageIndex) => FindPageCanvas(pageIndex, "TextSelectionLayer");
+#endif
 
+#if REPEAT // FindPageCanvas(int,string): built from MainWindow_Search.cs
         private Canvas FindPageCanvas(int pageIndex, string name)
         {
             if (pageIndex < 0 || pageIndex >= _pages.Count) return null;
             if (PagesContainer.ItemContainerGenerator.ContainerFromIndex(pageIndex) is not FrameworkElement container) return null;
             return FindVisualChild<Canvas>(container, name);
         }
+#endif
 
+#if REPEAT // ClearTextSelectionStateForRotation(PdfPageViewModel): built from MainWindow_Search.cs
         private void ClearTextSelectionStateForRotation(PdfPageViewModel vm)
         {
             ClearTextSelection();
             HideTableCopyButton();
             HideAiExplainButton(false);
         }
+#endif
         /// <summary>在指定页的高亮 canvas 上绘制该页全部搜索匹配，当前匹配置于最顶层并淡入。</summary>
+#if REPEAT // DrawSearchHighlights(Canvas,int): built from MainWindow_Search.cs
         private void DrawSearchHighlights(Canvas canvas, int pageIndex)
         {
             // Clears highlights on every page, so only the page passed in shows highlights after
@@ -733,22 +761,28 @@ namespace PdfAnnotator
                 if (isCurrent) _searchPulsedIndex = i;
             }
         }
+#endif
 
+#if REPEAT // ClearSearchHighlights(): built from MainWindow_Search.cs
         private void ClearSearchHighlights()
         {
             foreach (var (canvas, rect) in _searchHighlightRects)
                 canvas.Children.Remove(rect);
             _searchHighlightRects.Clear();
         }
+#endif
         #endregion
 
+#if REPEAT // InkCanvas_RequestBringIntoView(object,RequestBringIntoViewEventArgs): built from MainWindow_Search.cs
         private void InkCanvas_RequestBringIntoView(object sender, RequestBringIntoViewEventArgs e)
         {
             // 【修复】防止 InkCanvas 自动滚动导致页面跳转
             // 当 InkCanvas 是透明背景时，WPF 会尝试让它获得焦点，从而触发滚动
             e.Handled = true;
         }
+#endif
 
+#if REPEAT // InkCanvas_PreviewStylusDown(object,StylusDownEventArgs): built from MainWindow_Search.cs
         private void InkCanvas_PreviewStylusDown(object sender, StylusDownEventArgs e)
         {
             // 【关键调试】保存手写笔按下前的鼠标位置作为快照（在隐藏之前保存！）
@@ -842,5 +876,6 @@ namespace PdfAnnotator
 
             Logger.Verbose("[手写笔按下] 处理完成");
         }
+#endif
     }
 }

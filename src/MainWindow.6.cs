@@ -117,6 +117,7 @@ namespace PdfAnnotator
             return true;
         }
 
+#if REPEAT // ConfirmClosePageManager(): built from MainWindow.18.xaml.cs
         private bool ConfirmClosePageManager()
         {
             if (_pageEditRunning)
@@ -129,8 +130,10 @@ namespace PdfAnnotator
             return ThemedMessageBox.Show(this, Loc.T("页面管理中有未应用的修改，关闭窗口将丢弃这些修改。\n\n是否关闭？"),
                 Loc.T("页面管理"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
         }
+#endif
 
         /// <summary>用临时文件替换目标文件，原文件留作同目录备份；File.Replace 多次失败后退回两步移动。</summary>
+#if REPEAT // ReplaceFileKeepingBackup(string,string,string): built from MainWindow.18.xaml.cs
         private static (bool Ok, string Error, string BackupPath) ReplaceFileKeepingBackup(string temp, string target, string label = null)
         {
             label ??= Loc.T("页面管理前");
@@ -179,6 +182,7 @@ namespace PdfAnnotator
                 return (false, ex.Message, null);
             }
         }
+#endif
 
         /// <summary>把备份送进回收站，返回给用户看的说明。</summary>
         private string RecycleBackup(string backupPath)

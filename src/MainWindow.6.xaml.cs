@@ -21,6 +21,7 @@ namespace PdfAnnotator
 {
     public partial class MainWindow : Window
     {
+#if REPEAT // ActivateFromExternalRequest(): built from MainWindow.2.2.xaml.cs
         public void ActivateFromExternalRequest()
         {
             try
@@ -46,6 +47,7 @@ namespace PdfAnnotator
                 WriteLog($"[文件去重] 处理激活请求失败: {ex.Message}");
             }
         }
+#endif
         /// <summary>
         /// 处理命令行参数（支持文件关联）
         /// </summary>
@@ -105,6 +107,7 @@ namespace PdfAnnotator
             WriteLog($"跳过自动文件关联注册");
         }
 
+#if REPEAT // MainWindow_Loaded(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // 加载拖拽工具栏位置
@@ -120,13 +123,16 @@ namespace PdfAnnotator
             // 编辑对象
             InitObjectEdit();
         }
+#endif
 
 
+#if REPEAT // MergeSplit_Click(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private void MergeSplit_Click(object sender, RoutedEventArgs e)
         {
             // 合并拆分：打开独立的页面管理器（全连续页面预览+真实整理操作）
             EnterPageManager();
         }
+#endif
 
         private void UpdateToolColorIndicators()
         {
@@ -168,6 +174,7 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // UpdateToolColorIndicator(RadioButton,Color): built from MainWindow.2.2.xaml.cs
         private void UpdateToolColorIndicator(RadioButton toolButton, Color color)
         {
             try
@@ -211,7 +218,9 @@ namespace PdfAnnotator
                 // 静默处理异常，不弹出错误对话框
             }
         }
+#endif
 
+#if REPEAT // ToggleFileBrowser_Click(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ToggleFileBrowser_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -249,8 +258,10 @@ namespace PdfAnnotator
                 WriteLog($"切换文件浏览器失败: {ex.Message}");
             }
         }
+#endif
 
 
+#if REPEAT // ScrollViewer_Loaded(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ScrollViewer_Loaded(object sender, RoutedEventArgs e)
         {
             MainScrollViewer = sender as ScrollViewer;
@@ -285,7 +296,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // ScrollViewer_ScrollChanged(object,ScrollChangedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             SyncTocSelection();
@@ -310,8 +323,10 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
         
         // 只更新可见性状态，不触发图片重新加载
+#if REPEAT // UpdateVisibilityStateOnly(): built from MainWindow.2.2.xaml.cs
         private void UpdateVisibilityStateOnly()
         {
             // With no scroll viewer or no pages there is nothing to measure.
@@ -348,6 +363,7 @@ namespace PdfAnnotator
             // Page numbers in the log are 1-based.
             Logger.Log($"[可见性优化] 立即更新可见页面列表: [{string.Join(", ", nearPages.Select(p => p + 1))}]");
         }
+#endif
         
         private void ScrollDebounce_Tick(object? sender, EventArgs e)
         {
@@ -386,7 +402,9 @@ namespace PdfAnnotator
         }
 
 
+#if REPEAT // SyncTocSelection(): built from MainWindow.3.2.xaml.cs
         private void SyncTocSelection() { }
+#endif
 
 
         // 当真实阅读区大小变化时，根据当前模式重新计算缩放。
@@ -419,6 +437,7 @@ namespace PdfAnnotator
         }
 
         // 窗口大小变化：仅在自动适应宽度模式下，重新计算缩放比例
+#if REPEAT // MainWindow_SizeChanged(object,SizeChangedEventArgs): built from MainWindow.3.2.xaml.cs
         private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (IsFitMode)
@@ -436,8 +455,10 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
         // 触控缩放（已禁用，鼠标触控板会误触发）
+#if REPEAT // ScrollViewer_ManipulationDelta(object,ManipulationDeltaEventArgs): built from MainWindow.3.2.xaml.cs
         private void ScrollViewer_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
         {
             double scale = e.DeltaManipulation.Scale.X;
@@ -449,8 +470,10 @@ namespace PdfAnnotator
                 e.Handled = true;
             }
         }
+#endif
 
         // 鼠标滚轮缩放
+#if REPEAT // ScrollViewer_PreviewMouseWheel(object,MouseWheelEventArgs): built from MainWindow.3.2.xaml.cs
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
             // 用户自己滚轮：恢复动作失效
@@ -471,6 +494,7 @@ namespace PdfAnnotator
                 e.Handled = true;
             }
         }
+#endif
 
         private void MainWindow_PreviewAskAiKey(object sender, System.Windows.Input.KeyEventArgs e)
         {
@@ -493,7 +517,9 @@ namespace PdfAnnotator
             else AskComposer.ToggleByShortcut();
         }
 
+#if REPEAT // DebugShortcutsEnabled: built from MainWindow.3.2.xaml.cs
         private static bool DebugShortcutsEnabled => Logger.VerboseEnabled;
+#endif
 
         private void MainWindow_KeyDown(object sender, KeyEventArgs e)
         {

@@ -148,7 +148,9 @@ namespace PdfAnnotator
             SaveAnnotations(showMessage: true, inBackground: false); // 同步保存：等待完成，避免丢失
         }
 
+#if REPEAT // MarkAnnotationsDirty(): built from MainWindow.9.xaml.cs
         private void MarkAnnotationsDirty() { if (!_suppressAnnotationDirty) _annotationsDirty = true; }
+#endif
 
         /// <summary>异常兜底用：把未落盘的标注刷一次。同步且吞异常，不动脏标记。</summary>
         internal bool SaveAnnotationsForProblem()
@@ -353,14 +355,17 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // LoadAnnotations_Click(object,RoutedEventArgs): built from MainWindow.10.xaml.cs
         private void LoadAnnotations_Click(object sender, RoutedEventArgs e)
         {
             LoadAnnotationsAuto();   // 走共享方法，避免与自动加载逻辑重复
         }
+#endif
 
         /// <summary>
         /// 把 PDF 里嵌入的笔画导入结果写进标注数据库（同步）。
         /// </summary>
+#if REPEAT // ImportEmbeddedStrokes(AnnotationDatabase,string,string,int): built from MainWindow.10.xaml.cs
         private static void ImportEmbeddedStrokes(AnnotationDatabase db, string key,
                                                   string filePath, int pageCount)
         {
@@ -389,6 +394,7 @@ namespace PdfAnnotator
                 Logger.Log("[导入标注] 写入标注库失败: " + ex.Message);
             }
         }
+#endif
 
         private void LoadAnnotationsAuto(Dictionary<int, (StrokeCollection strokes, int rotation)>? prefetchedAnnotations = null)
         {
@@ -422,6 +428,7 @@ namespace PdfAnnotator
             finally { _suppressAnnotationDirty = false; _annotationsDirty = false; }
         }
 
+#if REPEAT // LoadAnnotationsFromDatabase(Dictionary<int,(StrokeCollection,int)>): built from MainWindow.10.xaml.cs
         private void LoadAnnotationsFromDatabase(Dictionary<int, (StrokeCollection strokes, int rotation)>? prefetchedAnnotations = null)
         {
             if (_annotationDb == null || string.IsNullOrEmpty(_currentFileHash))
@@ -472,7 +479,9 @@ namespace PdfAnnotator
             }
             WriteLog($"LoadAnnotations: 从数据库加载完成，共加载 {loadedCount} 个页面");
         }
+#endif
 
+#if REPEAT // LoadAnnotationsFromLegacyFolder(): built from MainWindow.10.xaml.cs
         private void LoadAnnotationsFromLegacyFolder()
         {
             string annotationsFolder = _currentPdfPath + ".annotations";
@@ -508,7 +517,9 @@ namespace PdfAnnotator
                 page.OriginalRotation = page.Rotation;
             }
         }
+#endif
 
+#if REPEAT // AutoSave_Tick(object,EventArgs): built from MainWindow.10.xaml.cs
         private void AutoSave_Tick(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath)) return;
@@ -517,10 +528,12 @@ namespace PdfAnnotator
             if (!_annotationsDirty || _autoSaveInFlight) return;
             SaveAnnotations(showMessage: false, inBackground: true);
         }
+#endif
 
         /// <summary>
         /// 粗算某页位图的字节估算：页宽 × 页高 × 4（RGBA32），作为缓存上限的保守估计。
         /// </summary>
+#if REPEAT // EstimatePageImageBytes(PdfPageViewModel): built from MainWindow.10.xaml.cs
         private static long EstimatePageImageBytes(PdfPageViewModel vm)
         {
             double w = Math.Max(1, vm.PageWidth);
@@ -529,7 +542,9 @@ namespace PdfAnnotator
             // are clamped to 1 so that no page ever costs zero.
             return (long)(w * h * 4);
         }
+#endif
 
+#if REPEAT // VisibilityCheck_Tick(object,EventArgs): built from MainWindow.10.xaml.cs
         private void VisibilityCheck_Tick(object sender, EventArgs e)
         {
             if (MainScrollViewer == null || _pages.Count == 0 || _isDrawing) return;
@@ -822,24 +837,31 @@ namespace PdfAnnotator
                 _pageStateManager.UpdateCachedPages(_currentPdfPath, cachedPages);
             }
         }
+#endif
 
+#if REPEAT // PageInputBox_GotKeyboardFocus(object,KeyboardFocusChangedEventArgs): built from MainWindow.10.xaml.cs
         private void PageInputBox_GotKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
         {
             // 获得焦点时选中所有文本
             Dispatcher.BeginInvoke(new Action(() => PageInputBox.SelectAll()),
                 System.Windows.Threading.DispatcherPriority.Input);
         }
+#endif
 
+#if REPEAT // PageInputBox_LostKeyboardFocus(object,KeyboardFocusChangedEventArgs): built from MainWindow.10.xaml.cs
         private void PageInputBox_LostKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
         {
             RevertPageInput();
         }
+#endif
 
+#if REPEAT // PageInputBox_PreviewTextInput(object,TextCompositionEventArgs): built from MainWindow.10.xaml.cs
         private void PageInputBox_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
             // 只允许输入数字
             e.Handled = !e.Text.All(char.IsDigit);
         }
+#endif
 
         private void PageInputBox_Pasting(object sender, System.Windows.DataObjectPastingEventArgs e)
         {

@@ -488,6 +488,7 @@ namespace PdfAnnotator
             Closed += (_, _) => UiScale.Changed -= OnUiScaleChanged;
         }
 
+#if REPEAT // OnUiScaleChanged(double): built from MainWindow.Selection.cs
         private void OnUiScaleChanged(double old)
         {
             // Example: a scale change from 1.0 to 1.25 turns a 280-wide file column into 350.
@@ -515,10 +516,14 @@ namespace PdfAnnotator
             // 栏宽变了，Fit 模式下重新适配
             FitAfterPanels();
         }
+#endif
 
         /// <summary>侧栏当前是否可见。</summary>
+#if REPEAT // IsSidebarOpen: built from MainWindow.Selection.cs
         private bool IsSidebarOpen => SidebarContainer.Visibility == Visibility.Visible;
+#endif
 
+#if REPEAT // UpdateSidebarButtons(bool): built from MainWindow.Selection.cs
         private void UpdateSidebarButtons(bool open)
         {
             var icon = TryFindResource(open ? "PanelLeftCloseIcon" : "PanelLeftIcon") as Geometry;
@@ -534,8 +539,10 @@ namespace PdfAnnotator
                 ScreenTip.SetTitle(button, tip);
             }
         }
+#endif
 
         /// <summary>栏宽变了，Fit 模式下重新适配宽度。</summary>
+#if REPEAT // FitAfterPanels(): built from MainWindow.Selection.cs
         private void FitAfterPanels()
         {
             if (IsFitMode && _pdfDocument != null && _pages.Count > 0)
@@ -544,6 +551,7 @@ namespace PdfAnnotator
                 Dispatcher.InvokeAsync(FitToWidthNow, DispatcherPriority.Background);
             }
         }
+#endif
 
         /// <summary>算 Fit 模式下的缩放比例；算不出返回 0。</summary>
         private double FitWidthScale()
@@ -801,6 +809,7 @@ namespace PdfAnnotator
 
         #region 打印
 
+#if REPEAT // Print_Click(object,RoutedEventArgs): built from MainWindow.Printing.2.cs
         private void Print_Click(object sender, RoutedEventArgs e)
         {
             // Pending text boxes and form fields are committed first, so the snapshot includes
@@ -856,6 +865,7 @@ namespace PdfAnnotator
             // failures.
             _ = RunPrintJobAsync(window.Printer, window.Options, src, rotations, Path.GetFileName(path));
         }
+#endif
 
         /// <summary>在后台线程打印，显示进度；结束后释放打印源。</summary>
         private async Task RunPrintJobAsync(PrinterSetup printer, PrintOptions options, PrintSources sources,

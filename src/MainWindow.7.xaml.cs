@@ -15,6 +15,7 @@ public partial class MainWindow
     /// <summary>
     /// 文本选择模式激活
     /// </summary>
+#if REPEAT // TextSelectMode_Checked(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
     private void TextSelectMode_Checked(object sender, RoutedEventArgs e)
     {
         _isTextSelectionMode = true;
@@ -30,6 +31,7 @@ public partial class MainWindow
         // 更新所有文字选择层的命中测试状态
         UpdateAllTextSelectionLayersHitTest();
     }
+#endif
 
     /// <summary>
     /// 画笔模式激活
@@ -74,6 +76,7 @@ public partial class MainWindow
     /// <summary>
     /// 画笔工具点击时触发（用于打开/关闭浮层面板）
     /// </summary>
+#if REPEAT // PenMode_Click(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
     private void PenMode_Click(object sender, RoutedEventArgs e)
     {
         // Consumes the flag set in PenMode_Checked, so the click that first selects the pen only
@@ -100,6 +103,7 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
 
     /// <summary>
@@ -138,6 +142,7 @@ public partial class MainWindow
     /// <summary>
     /// 荧光笔工具点击时触发（用于打开/关闭浮层面板）
     /// </summary>
+#if REPEAT // HighlighterMode_Click(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
     private void HighlighterMode_Click(object sender, RoutedEventArgs e)
     {
         // Same one-shot flag as the pen: the click that selects the tool is swallowed, and later
@@ -161,6 +166,7 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
     /// <summary>
     /// 不认识区域工具激活（复用现成的区域选择模式；非标注工具，不进工具初始化的“切走收起”）
@@ -181,11 +187,13 @@ public partial class MainWindow
     }
 
     /// <summary>切走标注工具时退出内嵌区域选择</summary>
+#if REPEAT // ExitRegionAskTool(): built from MainWindow.4.2.xaml.cs
     private void ExitRegionAskTool()
     {
         // Only an inline region selection is ended; one started any other way stays active.
         if (_isRegionSelectMode && _regionInline) ExitRegionSelectMode();
     }
+#endif
 
     /// <summary>
     /// 矩形工具激活
@@ -220,6 +228,7 @@ public partial class MainWindow
     /// <summary>
     /// 矩形工具点击时触发（用于打开/关闭浮层面板）
     /// </summary>
+#if REPEAT // RectMode_Click(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
     private void RectMode_Click(object sender, RoutedEventArgs e)
     {
         // Same one-shot flag as the pen and highlighter.
@@ -242,11 +251,13 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
 
     /// <summary>
     /// 隐藏所有选项面板
     /// </summary>
+#if REPEAT // HideAllOptionPanels(): built from MainWindow.4.2.xaml.cs
     private void HideAllOptionPanels()
     {
         // Null checks let this run before the named panels are assigned.
@@ -254,6 +265,7 @@ public partial class MainWindow
         if (HighlighterOptionsPanel != null) HighlighterOptionsPanel.IsOpen = false;
         if (RectOptionsPanel != null) RectOptionsPanel.IsOpen = false;
     }
+#endif
 
     /// <summary>
     /// 面板打开事件：同步状态
@@ -267,6 +279,7 @@ public partial class MainWindow
         UpdateSizePanel(RectSizePanel, new[] { 1.0, 2.0, 4.0, 6.0, 8.0 }, _rectThickness, "RectSize");
     }
 
+#if REPEAT // PenOptionsPanel_Opened(object,EventArgs): built from MainWindow.4.2.xaml.cs
     private void PenOptionsPanel_Opened(object sender, EventArgs e)
     {
         UpdateRecentColorsPanel(PenRecentColorsPanel, _settings.PenRecentColors, "PenColor", PenColor_Changed);
@@ -275,6 +288,8 @@ public partial class MainWindow
         if (_penUniform) PenGelStyle.IsChecked = true; else PenFountainStyle.IsChecked = true;
         if (_penStraightLineMode) PenStraightMode.IsChecked = true; else PenFreehandMode.IsChecked = true;
     }
+#endif
+#if REPEAT // HighlighterOptionsPanel_Opened(object,EventArgs): built from MainWindow.4.2.xaml.cs
     private void HighlighterOptionsPanel_Opened(object sender, EventArgs e)
     {
         UpdateRecentColorsPanel(HighlighterRecentColorsPanel, _settings.HighlighterRecentColors, "HighlighterColor", HighlighterColor_Changed);
@@ -283,6 +298,7 @@ public partial class MainWindow
         if (_highlighterStraightLineMode) HighlighterStraightMode.IsChecked = true; 
         else HighlighterFreehandMode.IsChecked = true;
     }
+#endif
 
     /// <summary>
     /// 动态生成颜色选项
@@ -545,6 +561,7 @@ public partial class MainWindow
     /// <summary>
     /// 粗细选择事件 - 画笔
     /// </summary>
+#if REPEAT // PenSize_Changed(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
     private void PenSize_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string sizeStr)
@@ -557,6 +574,7 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
     /// <summary>
     /// 颜色选择事件 - 荧光笔
@@ -584,6 +602,7 @@ public partial class MainWindow
     /// <summary>
     /// 粗细选择事件 - 荧光笔
     /// </summary>
+#if REPEAT // HighlighterSize_Changed(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
     private void HighlighterSize_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string sizeStr)
@@ -596,6 +615,7 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
     /// <summary>
     /// 橡皮模式激活
@@ -685,6 +705,7 @@ public partial class MainWindow
     /// <summary>
     /// 颜色选择事件（Tag 存 Hex）
     /// </summary>
+#if REPEAT // ColorButton_Checked(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
     private void ColorButton_Checked(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string colorStr)
@@ -693,10 +714,12 @@ public partial class MainWindow
             UpdateInkMode();
         }
     }
+#endif
 
     /// <summary>
     /// 粗细选择事件（Tag 存数值字符串）
     /// </summary>
+#if REPEAT // ThicknessButton_Checked(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
     private void ThicknessButton_Checked(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string thicknessStr)
@@ -707,6 +730,7 @@ public partial class MainWindow
             if (!_isHighlighter) UpdateInkMode();
         }
     }
+#endif
 
     #endregion
 }

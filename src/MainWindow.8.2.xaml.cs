@@ -23,10 +23,8 @@ using System.Windows.Ink;
 using System.Runtime.Versioning;
 using System.Xml.Linq;
 using PdfAnnotator.Annotations;
-using PdfAnnotator.Services;
 using PdfAnnotator.Localization;
 using PdfAnnotator.ObjectEdit;
-using PdfAnnotator.Tools;
 using PdfAnnotator.UI;
 
 namespace PdfAnnotator
@@ -39,6 +37,7 @@ namespace PdfAnnotator
         /// Enter jumps to the typed page and Escape abandons the edit. Both mark the key handled so
         /// the box does not also process it.
         /// </summary>
+#if REPEAT // PageInputBox_PreviewKeyDown(object,KeyEventArgs): built from MainWindow.10.xaml.cs
         private void PageInputBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
@@ -66,16 +65,19 @@ namespace PdfAnnotator
                 e.Handled = true;
             }
         }
+#endif
         /// <summary>
         /// Focus moves back to the scroll viewer so arrow keys and wheel scroll the document again.
         /// The text is then reset to the page actually shown.
         /// </summary>
+#if REPEAT // LeavePageInput(): built from MainWindow.10.xaml.cs
         private void LeavePageInput()
         {
             Keyboard.ClearFocus();
             MainScrollViewer?.Focus();
             RevertPageInput();
         }
+#endif
         private void RevertPageInput()
         {
             if (PageInputBox == null || _pages.Count == 0)
@@ -90,6 +92,7 @@ namespace PdfAnnotator
 
         #endregion
 
+#if REPEAT // UpdatePageProgress(int): built from MainWindow.10.xaml.cs
         private void UpdatePageProgress(int currentPageIndex)
         {
             if (PageInputBox != null && _pages.Count > 0)
@@ -125,12 +128,14 @@ namespace PdfAnnotator
                 DocumentOutlinePanel.SyncCurrentPage(currentPageIndex);
             }
         }
+#endif
 
         /// <summary>
         /// This keeps an LRU order: the most recently used page index sits at the head of
         /// _cacheOrder. _cacheNodes maps each index to its node, so moving a page to the front
         /// costs O(1) and no index is listed twice.
         /// </summary>
+#if REPEAT // UpdateCache(int): built from MainWindow.10.xaml.cs
         private void UpdateCache(int pageIndex)
         {
             if (_cacheNodes.TryGetValue(pageIndex, out var existingNode))
@@ -144,7 +149,9 @@ namespace PdfAnnotator
                 _cacheNodes[pageIndex] = newNode;
             }
         }
+#endif
 
+#if REPEAT // RemoveFromCache(int): built from MainWindow.10.xaml.cs
         private void RemoveFromCache(int pageIndex)
         {
             if (_cacheNodes.TryGetValue(pageIndex, out var node))
@@ -153,7 +160,9 @@ namespace PdfAnnotator
                 _cacheNodes.Remove(pageIndex);
             }
         }
+#endif
 
+#if REPEAT // MainWindow_Closing(object,CancelEventArgs): built from MainWindow.10.xaml.cs
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
             // Closing is refused while the page manager declines to close or a page save is still
@@ -278,6 +287,7 @@ namespace PdfAnnotator
             // stand at close.
             SaveSettings();
         }
+#endif
 
         private int GetCurrentPageIndex(double scrollOffset)
         {
@@ -303,6 +313,7 @@ namespace PdfAnnotator
             return _pages.Count - 1;
         }
 
+#if REPEAT // GetCurrentPageIndexByRealPosition(): built from MainWindow.10.xaml.cs
         private int GetCurrentPageIndexByRealPosition()
         {
             if (MainScrollViewer == null || PagesContainer == null || _pages.Count == 0)
@@ -365,6 +376,7 @@ namespace PdfAnnotator
             // When no container is realized, the position is computed from the page heights.
             return GetCurrentPageIndexMath(MainScrollViewer.VerticalOffset + viewportCenter);
         }
+#endif
 
         private int GetCurrentPageIndexMath(double targetY)
         {
@@ -452,6 +464,7 @@ namespace PdfAnnotator
             base.OnClosed(e);
         }
 
+#if REPEAT // LoadSettings(): built from MainWindow.11.xaml.cs
         private void LoadSettings()
         {
             _settings = SettingsManager.Instance;
@@ -489,6 +502,7 @@ namespace PdfAnnotator
             // 启动时默认使用「选择」工具，便于直接点选图片等对象。
             SelectStartupTool();
         }
+#endif
 
         /// <summary>默认选中「选择」工具</summary>
         private void SelectStartupTool()
@@ -501,6 +515,7 @@ namespace PdfAnnotator
             }, DispatcherPriority.Loaded);
         }
 
+#if REPEAT // RestoreFileBrowserState(): built from MainWindow.11.xaml.cs
         private void RestoreFileBrowserState()
         {
             // This is deferred to Loaded priority so the sidebar elements are built. On failure
@@ -538,7 +553,9 @@ namespace PdfAnnotator
                 }
             }, DispatcherPriority.Loaded);
         }
+#endif
 
+#if REPEAT // SaveSettings(): built from MainWindow.11.xaml.cs
         private void SaveSettings()
         {
             _settings.PenColor = _penColor.ToString();
@@ -563,7 +580,9 @@ namespace PdfAnnotator
             SaveToolbarPosition();
             SettingsManager.Save();
         }
+#endif
 
+#if REPEAT // SaveSettingsDelayed(): built from MainWindow.11.xaml.cs
         private void SaveSettingsDelayed()
         {
             // Stop then Start restarts the interval, so bursts of changes produce a single save
@@ -574,13 +593,17 @@ namespace PdfAnnotator
                 _settingsSaveTimer.Start();
             }
         }
+#endif
 
+#if REPEAT // SettingsSaveTimer_Tick(object,EventArgs): built from MainWindow.11.xaml.cs
         private void SettingsSaveTimer_Tick(object sender, EventArgs e)
         {
             _settingsSaveTimer?.Stop();
             SaveSettings();
         }
+#endif
 
+#if REPEAT // SaveToolbarPosition(): built from MainWindow.11.xaml.cs
         private void SaveToolbarPosition()
         {
             if (DraggableToolbar != null && ToolbarStackPanel != null)
@@ -590,7 +613,9 @@ namespace PdfAnnotator
                 _settings.ToolbarOrientation = ToolbarStackPanel.Orientation == Orientation.Horizontal ? "Horizontal" : "Vertical";
             }
         }
+#endif
 
+#if REPEAT // LoadToolbarPosition(): built from MainWindow.11.xaml.cs
         private void LoadToolbarPosition()
         {
             if (DraggableToolbar != null && ToolbarStackPanel != null)
@@ -605,7 +630,9 @@ namespace PdfAnnotator
             ToolbarCanvas.SizeChanged += (_, _) => FitToolbar();
             FitToolbar();
         }
+#endif
 
+#if REPEAT // ZoomIn_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void ZoomIn_Click(object sender, RoutedEventArgs e)
         {
             // The 0.005 tolerance skips a step equal to the current zoom despite rounding. With no
@@ -614,7 +641,9 @@ namespace PdfAnnotator
             EnterManualZoom(Loc.T("放大"));
             ZoomSlider.Value = Math.Min(target, ZoomSlider.Maximum);
         }
+#endif
 
+#if REPEAT // ZoomOut_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void ZoomOut_Click(object sender, RoutedEventArgs e)
         {
             // Mirrors zoom-in: the nearest step clearly below the current zoom, or the slider
@@ -623,13 +652,17 @@ namespace PdfAnnotator
             EnterManualZoom(Loc.T("缩小"));
             ZoomSlider.Value = Math.Max(target, ZoomSlider.Minimum);
         }
+#endif
 
+#if REPEAT // ZoomReset_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void ZoomReset_Click(object sender, RoutedEventArgs e)
         {
             EnterManualZoom(Loc.T("重置 100%"));
             ZoomSlider.Value = 1.0;
         }
+#endif
 
+#if REPEAT // ZoomSlider_ValueChanged(object,RoutedPropertyChangedEventArgs<double>): built from MainWindow.11.xaml.cs
         private void ZoomSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // Setting ZoomSlider.Value lands here, so every zoom path goes through this handler.
@@ -669,7 +702,9 @@ namespace PdfAnnotator
                 DrawSearchHighlightsWhenReadyAsync(_searchMatches[_searchCurrentIndex].PageIndex);
             }
         }
+#endif
 
+#if REPEAT // WriteLog(string): built from MainWindow.11.xaml.cs
         private void WriteLog(string message)
         {
             // Logging must never throw into UI handlers, so every failure is swallowed.
@@ -679,7 +714,9 @@ namespace PdfAnnotator
             }
             catch { }
         }
+#endif
 
+#if REPEAT // UpdateInkCanvasScale(): built from MainWindow.11.xaml.cs
         private void UpdateInkCanvasScale()
         {
             foreach (var page in _pages)
@@ -694,7 +731,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // UpdateInkCanvasTransform(): built from MainWindow.11.xaml.cs
         private void UpdateInkCanvasTransform()
         {
             for (int i = 0; i < _pages.Count; i++)
@@ -743,7 +782,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // SaveRecentFile(string): built from MainWindow.11.xaml.cs
         private void SaveRecentFile(string filePath)
         {
             if (_settings.RecentFiles == null)
@@ -759,7 +800,9 @@ namespace PdfAnnotator
 
             _settings.Save();
         }
+#endif
 
+#if REPEAT // Rotate_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void Rotate_Click(object sender, RoutedEventArgs e)
         {
             var currentViewModel = GetCurrentPageViewModel();
@@ -795,6 +838,8 @@ namespace PdfAnnotator
                 Toast.Show(Loc.T("这一页没转过来，请再试一次"), ToastKind.Warning);
             }
         }
+#endif
+#if REPEAT // RotateLeft_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void RotateLeft_Click(object sender, RoutedEventArgs e)
         {
             var currentViewModel = GetCurrentPageViewModel();
@@ -829,6 +874,7 @@ namespace PdfAnnotator
                 Toast.Show(Loc.T("这一页没转过来，请再试一次"), ToastKind.Warning);
             }
         }
+#endif
 
         private bool EnsureOutputWritable(string outputPath)
         {
@@ -855,6 +901,7 @@ namespace PdfAnnotator
                 return false;
             }
         }
+#if REPEAT // ExportEditablePdf_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void ExportEditablePdf_Click(object sender, RoutedEventArgs e)
         {
             // Text boxes are committed first so their current text is included in the export.
@@ -902,7 +949,9 @@ namespace PdfAnnotator
                     MessageBoxImage.Error);
             }
         }
+#endif
 
+#if REPEAT // ExportVectorFlattenedPdf_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void ExportVectorFlattenedPdf_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || _pdfDocument == null)
@@ -948,7 +997,9 @@ namespace PdfAnnotator
                     MessageBoxImage.Error);
             }
         }
+#endif
 
+#if REPEAT // Share_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void Share_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || _pdfDocument == null)
@@ -960,7 +1011,9 @@ namespace PdfAnnotator
             // Share performs the editable export.
             ExportEditablePdf_Click(sender, e);
         }
+#endif
 
+#if REPEAT // ShareMenu_Opened(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
         private void ShareMenu_Opened(object sender, RoutedEventArgs e)
         {
             // This is re-evaluated every time the menu opens. Tree export needs an open document
@@ -971,5 +1024,6 @@ namespace PdfAnnotator
                 _pdfDocument != null &&
                 _annotationDb != null;
         }
+#endif
     }
 }

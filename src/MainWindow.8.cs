@@ -22,6 +22,7 @@ namespace PdfAnnotator
     public partial class MainWindow : Window
     {
         // ── 头部分组：设置里每一项各占一块 ────────────────────────
+#if REPEAT // BuildGeneralSettings(SettingsBuilder): built from MainWindow.12.cs
         void BuildGeneralSettings(SettingsBuilder b)
         {
             // The empty value means "follow the system". The getter maps a null Language to "" so
@@ -64,6 +65,7 @@ namespace PdfAnnotator
                      () => _settings.VerboseLog,
                      v => { _settings.VerboseLog = v; SettingsManager.Save(); });
         }
+#endif
 
         void BuildAppearanceSettings(SettingsBuilder b)
         {
@@ -272,6 +274,7 @@ namespace PdfAnnotator
                       (Loc.T("查看"), () => ProvideAskPanel().OpenLlmHistory()));
         }
 
+#if REPEAT // BuildScreenshotSettings(SettingsBuilder): built from MainWindow.12.cs
         void BuildScreenshotSettings(SettingsBuilder b)
         {
             b.Toggle("lineEnabled", Loc.T("启用晾图架"),
@@ -310,7 +313,9 @@ namespace PdfAnnotator
             b.Buttons("lineFolder", Loc.T("截图文件夹"), null,
                       (Loc.T("打开"), ScreenshotLine.ScreenshotLineHost.OpenFolder));
         }
+#endif
 
+#if REPEAT // BuildDataSettings(SettingsBuilder): built from MainWindow.12.cs
         void BuildDataSettings(SettingsBuilder b)
         {
             // On an empty list FirstOrDefault returns the default entry, whose File is null, so
@@ -327,7 +332,9 @@ namespace PdfAnnotator
             b.Buttons("restore", Loc.T("从备份恢复"), null,
                       (Loc.T("恢复"), RestoreFromBackup));
         }
+#endif
 
+#if REPEAT // BuildAccountSettings(SettingsBuilder): built from MainWindow.12.cs
         void BuildAccountSettings(SettingsBuilder b)
         {
             var e = Entitlements.Current;
@@ -408,6 +415,7 @@ namespace PdfAnnotator
                           if (await SignOutAsync()) b.Refresh();
                       }));
         }
+#endif
 
     }
 }

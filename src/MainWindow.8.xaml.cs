@@ -16,8 +16,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using PdfAnnotator.Data;
-using PdfAnnotator.Input;
 using PdfAnnotator.Licensing;
 using PdfAnnotator.Localization;
 using PdfAnnotator.Models;
@@ -38,19 +36,28 @@ namespace PdfAnnotator
         // OCR 状态外框（环绕着居中页码胶囊）：
         //   None    不可见；Running 强调色描边；
         //   Paused  灰色描边（手动暂停 / 快速模式暂缓高精度 / 等待空闲）。
+#if REPEAT // OcrOutlineState: built from MainWindow.Marks.cs
         private enum OcrOutlineState { None, Running, Paused }
+#endif
 
+#if REPEAT // OcrPauseMenuItem: built from MainWindow.Layout.cs
         internal WpfMenuItem OcrPauseMenuItem = null!;            // 「暂停识别 / 继续识别」项
+#endif
 
+#if REPEAT // IsOcrFast: built from MainWindow.RegionAsk.cs
         private bool IsOcrFast => _ocrManager != null && (_ocrManager.FastMode || _ocrManager.IsFastPhase);
+#endif
         /// <summary>
         /// Idle covers manual pause, fast mode after the fast pass has finished (accurate work held
         /// back), and waiting for idle. With no manager, both this and IsOcrFast are false.
         /// </summary>
+#if REPEAT // IsOcrIdle: built from MainWindow.RegionAsk.cs
         private bool IsOcrIdle => _ocrManager != null && (_ocrManager.IsPaused || (_ocrManager.FastMode && !_ocrManager.IsFastPhase) || _ocrManager.IsWaitingForIdle);
+#endif
 
         // ---------------- 页码胶囊外环 ----------------
 
+#if REPEAT // SetOcrOutline(OcrOutlineState,double): built from MainWindow.RegionAsk.cs
         private void SetOcrOutline(OcrOutlineState state, double fraction)
         {
             _ocrOutlineState = state;
@@ -75,15 +82,19 @@ namespace PdfAnnotator
             OcrOutlinePath.Visibility = Visibility.Visible;
             UpdateOcrOutline();
         }
+#endif
 
+#if REPEAT // PageNavPill_SizeChanged(object,SizeChangedEventArgs): built from MainWindow.RegionAsk.cs
         private void PageNavPill_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // A hidden ring is not rebuilt on resize. SetOcrOutline rebuilds it when it becomes
             // visible again.
             if (_ocrOutlineState != OcrOutlineState.None) UpdateOcrOutline();
         }
+#endif
 
         /// <summary>按胶囊尺寸（跟随显示 / 缩放变化）重建外框路径与弧长进度。</summary>
+#if REPEAT // UpdateOcrOutline(): built from MainWindow.RegionAsk.cs
         private void UpdateOcrOutline()
         {
             double w = PageNavPill.ActualWidth, h = PageNavPill.ActualHeight;
@@ -142,8 +153,10 @@ namespace PdfAnnotator
                 OcrOutlinePath.StrokeDashOffset = -0.5;
             }
         }
+#endif
 
         /// <summary>页码胶囊提示：文件路径，识别进行中 / 暂停时另起一行附上 OCR 状态。</summary>
+#if REPEAT // UpdatePageNavToolTip(): built from MainWindow.RegionAsk.cs
         private void UpdatePageNavToolTip()
         {
             string status = _ocrOutlineState switch
@@ -159,8 +172,10 @@ namespace PdfAnnotator
             };
             PageNavPill.ToolTip = string.IsNullOrEmpty(status) ? _currentPdfPath : _currentPdfPath + "\n" + status;
         }
+#endif
 
         /// <summary>页码胶囊右键：OCR 菜单（快速与高精度识别 / 暂停），在 OcrMenu_Opened 同步可选项。</summary>
+#if REPEAT // PageNavPillHost_PreviewMouseRightButtonUp(object,MouseButtonEventArgs): built from MainWindow.RegionAsk.cs
         private void PageNavPillHost_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
             // Marked handled even when no menu opens, so the right-click goes no further than the
@@ -170,7 +185,9 @@ namespace PdfAnnotator
             OcrMenu.PlacementTarget = PageNavPill;
             OcrMenu.IsOpen = true;
         }
+#endif
 
+#if REPEAT // OcrMenu_Opened(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void OcrMenu_Opened(object sender, RoutedEventArgs e)
         {
             var mgr = _ocrManager;
@@ -196,10 +213,16 @@ namespace PdfAnnotator
             OcrLayoutSeparator.Visibility = layoutVisibility;
             OcrLayoutMenuItem.Visibility = layoutVisibility;
         }
+#endif
 
+#if REPEAT // OcrFastMode_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void OcrFastMode_Click(object sender, RoutedEventArgs e) => SetOcrFastMode(true);
+#endif
+#if REPEAT // OcrAccurateMode_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void OcrAccurateMode_Click(object sender, RoutedEventArgs e) => SetOcrFastMode(false);
+#endif
 
+#if REPEAT // SetOcrFastMode(bool): built from MainWindow.RegionAsk.cs
         private void SetOcrFastMode(bool fast)
         {
             if (_ocrManager == null) return;
@@ -210,7 +233,9 @@ namespace PdfAnnotator
                 SetOcrOutline(IsOcrIdle ? OcrOutlineState.Paused : OcrOutlineState.Running, _ocrOutlineFraction);
             UpdatePageNavToolTip();
         }
+#endif
 
+#if REPEAT // OcrPause_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void OcrPause_Click(object sender, RoutedEventArgs e)
         {
             if (_ocrManager == null) return;
@@ -222,7 +247,9 @@ namespace PdfAnnotator
             SetOcrOutline(IsOcrIdle ? OcrOutlineState.Paused : OcrOutlineState.Running, _ocrOutlineFraction);
             UpdatePageNavToolTip();
         }
+#endif
 
+#if REPEAT // OcrManager_Completed(): built from MainWindow.RegionAsk.cs
         private void OcrManager_Completed()
         {
             // All UI work is done through the dispatcher, because this callback is not assumed to
@@ -243,6 +270,7 @@ namespace PdfAnnotator
                 }
             });
         }
+#endif
 
         // ===================================================================
         // ---------------- 按需打开翻译（0.1） ----------------
@@ -252,6 +280,7 @@ namespace PdfAnnotator
         // 无可用 LLM → 开翻前弹设置（ShowLlmSettingsDialog：配置已保存则继续）。
         //
         // RetranslatePage/Document：翻译菜单「重新翻译本页 / 整个文件」
+#if REPEAT // TranslateToggle_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void TranslateToggle_Click(object sender, RoutedEventArgs e)
         {
             // The finally keeps the button's lit state equal to _isTranslationOn on every early
@@ -259,6 +288,7 @@ namespace PdfAnnotator
             try { ToggleTranslation(); }
             finally { SetToolbarToggleLit(TranslateToggleButton, _isTranslationOn); }
         }
+#endif
 
         /// <summary>工具栏「翻译」开关。开：首次开启时启动本文档翻译；关：仅隐藏当前覆盖层。
         /// 未配 LLM 时先弹设置框。</summary>
@@ -291,6 +321,7 @@ namespace PdfAnnotator
         }
 
         /// <summary>启动翻译的唯一入口。</summary>
+#if REPEAT // StartTranslationForCurrentDocument(): built from MainWindow.RegionAsk.cs
         private void StartTranslationForCurrentDocument()
         {
             if (_pdfDocument == null) return;
@@ -336,10 +367,13 @@ namespace PdfAnnotator
             _translationManager.Start(_pdfDocument!, _currentFileHash, () => Math.Max(0, _cachedPageIndex),
                 p => _ocrManager?.GetPage(p));
         }
+#endif
 
         /// <summary>是否已配置了可用于翻译的 LLM（复开翻译时用来判断能否跳过设置框）。</summary>
 
+#if REPEAT // IsLlmConfigured(): built from MainWindow.RegionAsk.cs
         private bool IsLlmConfigured() => _settings.ResolveLlm("translation") != null;
+#endif
 
         /// <summary>弹 LLM API 设置框：开翻译不能静默失败 —— 弹框返回「取消」（没配好）则停在原处不开翻译。
         /// returnToTask：设置页「保存并返回」按钮（翻译入口路径）。
@@ -364,6 +398,7 @@ namespace PdfAnnotator
             RetranslateDocumentMenuItem.IsEnabled = available;
         }
 
+#if REPEAT // RetranslatePage_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void RetranslatePage_Click(object sender, RoutedEventArgs e)
         {
             if (_translationManager == null || _pdfDocument == null) return;
@@ -375,7 +410,9 @@ namespace PdfAnnotator
             _translationManager.ForgetPage(pageIndex);
             UpdateAllTranslationCanvases(); // 仍开则 Worker 重新翻译该页（PageCompleted 回调更新覆盖层），关则只灭
         }
+#endif
 
+#if REPEAT // RetranslateDocument_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void RetranslateDocument_Click(object sender, RoutedEventArgs e)
         {
             if (_translationManager == null || _pdfDocument == null) return;
@@ -385,9 +422,12 @@ namespace PdfAnnotator
             StartTranslationForCurrentDocument();
             UpdateAllTranslationCanvases();
         }
+#endif
 
         /// <summary>主菜单「LLM API 设置」项。</summary>
+#if REPEAT // LlmApiSettings_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void LlmApiSettings_Click(object sender, RoutedEventArgs e) => OpenLlmSettings();
+#endif
 
         /// <summary>保存目标语言；解析后的目标语言变了才重启翻译。</summary>
         private void SetTranslateTo(string setting)
@@ -422,6 +462,7 @@ namespace PdfAnnotator
         }
 
         // === 翻译进度回调（TranslationManager，后台线程） ===
+#if REPEAT // TranslationManager_ProgressChanged(int,int): built from MainWindow.RegionAsk.cs
         private void TranslationManager_ProgressChanged(int done, int total)
         {
             Dispatcher.InvokeAsync(() =>
@@ -439,6 +480,7 @@ namespace PdfAnnotator
                 TranslationProgressBar.Value = done * 100.0 / total;
             });
         }
+#endif
 
         private void TranslationManager_PageCompleted(int pageIndex)
         {
@@ -457,11 +499,14 @@ namespace PdfAnnotator
             });
         }
 
+#if REPEAT // TranslationManager_Completed(): built from MainWindow.6.2.xaml.cs
         private void TranslationManager_Completed()
         {
             Dispatcher.InvokeAsync(() => TranslationProgressPanel.Visibility = Visibility.Collapsed);
         }
+#endif
 
+#if REPEAT // TranslationCanvas_Loaded(object,RoutedEventArgs): built from MainWindow.6.2.xaml.cs
         private void TranslationCanvas_Loaded(object sender, RoutedEventArgs e)
         {
             if (sender is not Canvas canvas) return;
@@ -476,9 +521,11 @@ namespace PdfAnnotator
                 UpdateTranslationCanvas(canvas, vm);
             }
         }
+#endif
 
         /// <summary>刷新所有页的覆盖层可见性（开关时调用）。</summary>
 
+#if REPEAT // UpdateAllTranslationCanvases(): built from MainWindow.6.2.xaml.cs
         private void UpdateAllTranslationCanvases()
         {
             for (int i = 0; i < _pages.Count; i++)
@@ -490,7 +537,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // UpdateTranslationCanvas(Canvas,PdfPageViewModel): built from MainWindow.6.2.xaml.cs
         private void UpdateTranslationCanvas(Canvas canvas, PdfPageViewModel vm)
         {
             // Turning off only collapses the canvas. Tag is kept, so turning on again with the
@@ -508,6 +557,7 @@ namespace PdfAnnotator
                 _translationManager?.RequestPages(new[] { vm.PageNumber });
             PopulateTranslationCanvas(canvas, blocks);
         }
+#endif
 
         private void PopulateTranslationCanvas(Canvas canvas, List<TranslatedBlock>? blocks)
         {

@@ -23,9 +23,12 @@ namespace PdfAnnotator
     {
         // 收缩恒为圆；展开取设计令牌的悬浮胶囊大角（悬浮块>菜单块）；
         // 方向切换与吸附重排都经 ApplyToolbarOrientation 取同一值，不在异处再定义。
+#if REPEAT // ToolbarCornerRadius: built from MainWindow.PdfExport.cs
         private static double ToolbarCornerRadius => DesignTokens.RadiusFloating.TopLeft;
+#endif
 
         /// <summary>指针是否落在 grip（拖拽手柄）上，四周各留 2px 缓冲。</summary>
+#if REPEAT // IsPointOverGrip(MouseButtonEventArgs): built from MainWindow.PdfExport.cs
         private bool IsPointOverGrip(MouseButtonEventArgs e)
         {
             // Returns false before the template parts exist, so an early press is treated as off
@@ -37,7 +40,9 @@ namespace PdfAnnotator
             return p.X >= -2 && p.Y >= -2
                 && p.X <= GripIcon.ActualWidth + 2 && p.Y <= GripIcon.ActualHeight + 2;
         }
+#endif
         
+#if REPEAT // Toolbar_MouseMove(object,MouseEventArgs): built from MainWindow.PdfExport.cs
         private void Toolbar_MouseMove(object sender, MouseEventArgs e)
         {
             if (!_isDraggingToolbar) return;
@@ -73,7 +78,9 @@ namespace PdfAnnotator
             _toolbarDragStartPoint = mousePos;
             e.Handled = true;
         }
+#endif
         
+#if REPEAT // Toolbar_MouseLeftButtonUp(object,MouseButtonEventArgs): built from MainWindow.PdfExport.cs
         private void Toolbar_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (!_isDraggingToolbar) return;
@@ -107,8 +114,10 @@ namespace PdfAnnotator
             
             e.Handled = true;
         }
+#endif
         
         // 实际改变工具栏方向
+#if REPEAT // UpdateToolbarOrientation(double): built from MainWindow.PdfExport.cs
         private void UpdateToolbarOrientation(double toolbarLeft)
         {
             if (ToolbarStackPanel == null || _toolbarCollapsed) return;
@@ -137,8 +146,10 @@ namespace PdfAnnotator
                 _lastOrientationChange = now;
             }
         }
+#endif
         
         // 应用工具栏方向
+#if REPEAT // ApplyToolbarOrientation(bool): built from MainWindow.PdfExport.cs
         private void ApplyToolbarOrientation(bool vertical)
         {
             if (ToolbarStackPanel == null || DraggableToolbar == null) return;
@@ -178,7 +189,9 @@ namespace PdfAnnotator
                     : null;
             }
         }
+#endif
 
+#if REPEAT // ToggleToolbarCollapse(): built from MainWindow.12.xaml.cs
         private void ToggleToolbarCollapse()
         {
             if (DraggableToolbar == null || ToolbarItemsPanel == null) return;
@@ -248,13 +261,17 @@ namespace PdfAnnotator
             // Called on both branches after the flag has changed, so listeners see the new state.
             OnToolbarCollapsedChanged();
         }
+#endif
 
+#if REPEAT // ThemeToggleButton_Click(object,RoutedEventArgs): built from MainWindow.12.xaml.cs
         private void ThemeToggleButton_Click(object sender, RoutedEventArgs e)
         {
             ToggleThemeManually();
         }
+#endif
 
         // 根据当前主题更新工具栏按钮图标，并给按钮挂提示
+#if REPEAT // UpdateToolbarThemeIcon(): built from MainWindow.12.xaml.cs
         public void UpdateToolbarThemeIcon()
         {
             if (ThemeToggleButton == null) return;
@@ -273,8 +290,10 @@ namespace PdfAnnotator
                 _ => null,
             });
         }
+#endif
 
         // 更新所有PDF页面的反色效果
+#if REPEAT // UpdateAllPdfInvertEffects(): built from MainWindow.12.xaml.cs
         public void UpdateAllPdfInvertEffects()
         {
             try
@@ -297,7 +316,9 @@ namespace PdfAnnotator
                 WriteLog($"更新PDF反色效果失败: {ex.Message}");
             }
         }
+#endif
         
+#if REPEAT // MainWindow_DragEnter(object,DragEventArgs): built from MainWindow.12.xaml.cs
         private void MainWindow_DragEnter(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -320,7 +341,9 @@ namespace PdfAnnotator
             }
             e.Handled = true;
         }
+#endif
 
+#if REPEAT // MainWindow_DragOver(object,DragEventArgs): built from MainWindow.12.xaml.cs
         private void MainWindow_DragOver(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -341,6 +364,7 @@ namespace PdfAnnotator
             }
             e.Handled = true;
         }
+#endif
 
         private void MainWindow_Drop(object sender, DragEventArgs e)
         {
@@ -384,6 +408,7 @@ namespace PdfAnnotator
             e.Handled = true;
         }
 
+#if REPEAT // FileBrowserPanel_FileOpened(object,string): built from MainWindow.12.xaml.cs
         private void FileBrowserPanel_FileOpened(object sender, string filePath)
         {
             // The file must exist and end in .pdf, compared case-insensitively. Anything else is
@@ -393,8 +418,10 @@ namespace PdfAnnotator
                 LoadPdf(filePath);
             }
         }
+#endif
 
         // ===== 侧边栏支持 =====
+#if REPEAT // SidebarTab_Checked(object,RoutedEventArgs): built from MainWindow.12.xaml.cs
         private void SidebarTab_Checked(object sender, RoutedEventArgs e)
         {
             // 三个 header tab 收 Checked：文件 / 大纲 / 搜索；同一时刻只有一块内容可见
@@ -417,8 +444,10 @@ namespace PdfAnnotator
                 SearchResultsPanel.FocusInput();
             }
         }
+#endif
 
         // 搜索栏：回车重跑或跳下一条 / 点行跳转 / 翻页 / × 收搜索
+#if REPEAT // SearchResultsPanel_SearchRequested(object,string): built from MainWindow.12.xaml.cs
         private void SearchResultsPanel_SearchRequested(object sender, string query)
         {
             // Ordinal comparison means a change only in letter case starts a new search instead of
@@ -428,14 +457,22 @@ namespace PdfAnnotator
             else
                 NavigateSearch(+1);
         }
+#endif
 
+#if REPEAT // SearchResultsPanel_ResultActivated(object,int): built from MainWindow.12.xaml.cs
         private void SearchResultsPanel_ResultActivated(object sender, int index) => GoToSearchMatch(index);
+#endif
 
+#if REPEAT // SearchResultsPanel_SearchCleared(object,EventArgs): built from MainWindow.12.xaml.cs
         private void SearchResultsPanel_SearchCleared(object sender, EventArgs e) => CloseSearchPanel();
+#endif
 
+#if REPEAT // SearchResultsPanel_NavigateStepRequested(object,int): built from MainWindow.12.xaml.cs
         private void SearchResultsPanel_NavigateStepRequested(object sender, int direction) => NavigateSearch(direction);
+#endif
 
         // ===== 文档大纲 =====
+#if REPEAT // LoadDocumentOutline(): built from MainWindow.12.xaml.cs
         private void LoadDocumentOutline()
         {
             if (DocumentOutlinePanel == null) return;
@@ -493,13 +530,16 @@ namespace PdfAnnotator
                 UpdateOutlineEditedMark();
             }
         }
+#endif
 
         // 大纲 tab 上的「已编辑」标记：只有用户改过的大纲才显示
+#if REPEAT // UpdateOutlineEditedMark(): built from MainWindow.12.xaml.cs
         private void UpdateOutlineEditedMark()
         {
             if (OutlineEditedMark == null) return;
             OutlineEditedMark.Visibility = DocumentOutlinePanel?.IsCustom == true ? Visibility.Visible : Visibility.Collapsed;
         }
+#endif
 
         // 导出时附带的自定义大纲；未编辑过则返回 null
         private IReadOnlyList<PdfOutlineNode> GetCustomOutlineForExport()
@@ -510,6 +550,7 @@ namespace PdfAnnotator
         }
 
         // 新增书签时的插入位置：当前页、页内位置与选中文字
+#if REPEAT // GetOutlineInsertContext(): built from MainWindow.12.xaml.cs
         private OutlineInsertContext GetOutlineInsertContext()
         {
             if (_pages.Count == 0) return null;
@@ -521,7 +562,9 @@ namespace PdfAnnotator
             double fraction = ComputeIntraPageFraction(pageIndex);
             return new OutlineInsertContext(pageIndex, fraction, _selection.Current?.Text);
         }
+#endif
 
+#if REPEAT // DocumentOutlinePanel_OutlineEdited(object,EventArgs): built from MainWindow.12.xaml.cs
         private void DocumentOutlinePanel_OutlineEdited(object sender, EventArgs e)
         {
             UpdateOutlineEditedMark();
@@ -543,7 +586,9 @@ namespace PdfAnnotator
                 Toast.Warning(Localization.Loc.T("大纲保存失败，详见 debug.log"));
             }
         }
+#endif
 
+#if REPEAT // DocumentOutlinePanel_RestoreOriginalRequested(object,EventArgs): built from MainWindow.12.xaml.cs
         private void DocumentOutlinePanel_RestoreOriginalRequested(object sender, EventArgs e)
         {
             if (!string.IsNullOrEmpty(_currentFileHash) && _annotationDb != null)
@@ -564,6 +609,7 @@ namespace PdfAnnotator
             if (_learningPanelInited)
                 LearningPanel.ReloadChapters();
         }
+#endif
 
         private void DocumentOutlinePanel_AutoGenerateRequested(object sender, EventArgs e)
         {
@@ -616,13 +662,16 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // CountOutlineNodes(List<PdfOutlineNode>): built from MainWindow.12.xaml.cs
         private static int CountOutlineNodes(List<PdfOutlineNode> nodes)
         {
             // Counts every node at all depths. For example, two chapters with three sections each
             // give 2 + 6 = 8.
             return nodes.Sum(n => 1 + CountOutlineNodes(n.Children));
         }
+#endif
 
+#if REPEAT // DocumentOutlinePanel_NavigateRequested(object,PdfOutlineNode): built from MainWindow.12.xaml.cs
         private void DocumentOutlinePanel_NavigateRequested(object sender, PdfOutlineNode node)
         {
             // Bookmarks that point outside the loaded pages, such as unresolved or negative
@@ -631,5 +680,6 @@ namespace PdfAnnotator
             WriteLog($"大纲跳转: {node.Title} -> 第 {node.PageIndex + 1} 页 (页内 {node.YFraction:F3})");
             ScrollToPageWithOffset(node.PageIndex, node.YFraction);
         }
+#endif
     }
 }

@@ -23,8 +23,6 @@ using System.Windows.Documents;
 using System.Reflection.Emit;
 using System.Windows.Input.StylusPlugIns;
 using System.Linq;
-using static PdfAnnotator.MainWindow;
-using PdfAnnotator.Rendering;
 using PdfAnnotator.ObjectEdit;
 using PdfAnnotator.Localization;
 
@@ -32,6 +30,7 @@ namespace PdfAnnotator
 {
     public partial class MainWindow : Window
     {
+#if REPEAT // InkCanvas_PreviewMouseLeftButtonDown(object,MouseButtonEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             if (!(sender is InkCanvas inkCanvas))
@@ -106,7 +105,9 @@ namespace PdfAnnotator
             }
             HideAllOptionPanels();
         }
+#endif
 
+#if REPEAT // GlobalInputHook_InputMoved(object,InputEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void GlobalInputHook_InputMoved(object sender, InputEventArgs e)
         {
             // 只记录鼠标移动位置，不干预
@@ -123,7 +124,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // GlobalInputHook_InputDown(object,InputEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void GlobalInputHook_InputDown(object sender, InputEventArgs e)
         {
             string deviceType = e.DeviceType.ToString();
@@ -155,7 +158,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // GlobalInputHook_InputUp(object,InputEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void GlobalInputHook_InputUp(object sender, InputEventArgs e)
         {
             string deviceType = e.DeviceType.ToString();
@@ -205,7 +210,9 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
+#if REPEAT // InkCanvas_PreviewMouseMove(object,MouseEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
             var inkCanvas = sender as InkCanvas;
@@ -232,7 +239,9 @@ namespace PdfAnnotator
                 UpdateShapePreview(inkCanvas, currentPoint);
             }
         }
+#endif
 
+#if REPEAT // InkCanvas_PreviewMouseLeftButtonUp(object,MouseButtonEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewMouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             // 形状拖拽落笔：预览笔画本身就是最终静止形状，直接沿用
@@ -241,10 +250,12 @@ namespace PdfAnnotator
             _isDrawing = false;
             _currentDrawingCanvas = null;
         }
+#endif
 
         /// <summary>
         /// 是否处于形状拖拽模式（矩形 / 钢笔长直线 / 荧光笔长直线）
         /// </summary>
+#if REPEAT // IsShapeDragMode(): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private bool IsShapeDragMode()
         {
             // Rectangle mode wins regardless of tool. Otherwise the straight-line flag of the
@@ -253,10 +264,12 @@ namespace PdfAnnotator
             return (_isHighlighter && _highlighterStraightLineMode)
                 || (!_isHighlighter && _penStraightLineMode);
         }
+#endif
 
         /// <summary>
         /// 拖拽形状预览：矩形纯拖长不吸附，长直线在 15° 阈值内吸附水平/垂直
         /// </summary>
+#if REPEAT // UpdateShapePreview(InkCanvas,Point): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void UpdateShapePreview(InkCanvas inkCanvas, System.Windows.Point currentPoint)
         {
             if (!_shapeStartPoint.HasValue)
@@ -312,11 +325,13 @@ namespace PdfAnnotator
             }
             inkCanvas.Strokes.Add(_currentShapeStroke);
         }
+#endif
 
 
         /// <summary>
         /// 将终点吸附到水平或垂直方向（在15度阈值内）
         /// </summary>
+#if REPEAT // SnapToAngle(Point,Point): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private System.Windows.Point SnapToAngle(System.Windows.Point start, System.Windows.Point end)
         {
             double dx = end.X - start.X;
@@ -346,7 +361,9 @@ namespace PdfAnnotator
             // 不吸附，返回原始坐标（斜线自由）
             return end;
         }
+#endif
 
+#if REPEAT // InkCanvas_PreviewStylusMove(object,StylusEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewStylusMove(object sender, System.Windows.Input.StylusEventArgs e)
         {
             if (!_isDrawing || _currentDrawingCanvas == null)
@@ -383,7 +400,9 @@ namespace PdfAnnotator
                 UpdateShapePreview(inkCanvas, currentPoint);
             }
         }
+#endif
 
+#if REPEAT // InkCanvas_PreviewStylusUp(object,StylusEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewStylusUp(object sender, System.Windows.Input.StylusEventArgs e)
         {
             var inkCanvas = sender as InkCanvas;
@@ -479,7 +498,9 @@ namespace PdfAnnotator
             // This is cleared on every path, so the next pen or touch down takes a new snapshot.
             _isStylusOrTouchActive = false;
         }
+#endif
 
+#if REPEAT // InkCanvas_StrokeErasing(object,InkCanvasStrokeErasingEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_StrokeErasing(object sender, InkCanvasStrokeErasingEventArgs e)
         {
             // 文本高亮不允许被橡皮擦除
@@ -489,7 +510,9 @@ namespace PdfAnnotator
                 e.Cancel = true;
             }
         }
+#endif
 
+#if REPEAT // InkCanvas_StrokeCollected(object,InkCanvasStrokeCollectedEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_StrokeCollected(object sender, InkCanvasStrokeCollectedEventArgs e)
         {
             var inkCanvas = sender as InkCanvas;
@@ -508,7 +531,9 @@ namespace PdfAnnotator
             ClearRedo();
             UpdateUndoRedoButtons();
         }
+#endif
 
+#if REPEAT // InkCanvas_StrokeErased(object,RoutedEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_StrokeErased(object sender, RoutedEventArgs e)
         {
             var inkCanvas = sender as InkCanvas;
@@ -524,10 +549,12 @@ namespace PdfAnnotator
             ClearRedo();
             UpdateUndoRedoButtons();
         }
+#endif
 
         /// <summary>
         /// 比较两组笔画：数量、首尾点、颜色、粗细以及文本框/高亮数据
         /// </summary>
+#if REPEAT // AreStrokesEqual(StrokeCollection,StrokeCollection): built from MainWindow.7.2.xaml.cs
         private bool AreStrokesEqual(StrokeCollection first, StrokeCollection second)
         {
             if (first.Count != second.Count)
@@ -560,7 +587,9 @@ namespace PdfAnnotator
             }
             return true;
         }
+#endif
 
+#if REPEAT // Undo_Click(object,RoutedEventArgs): built from MainWindow.7.2.xaml.cs
         private void Undo_Click(object sender, RoutedEventArgs e)
         {
             // While the object edit tool is active, undo and redo act on its own history instead
@@ -572,7 +601,9 @@ namespace PdfAnnotator
             }
             UndoMarks();
         }
+#endif
 
+#if REPEAT // Redo_Click(object,RoutedEventArgs): built from MainWindow.7.2.xaml.cs
         private void Redo_Click(object sender, RoutedEventArgs e)
         {
             if (ObjectEditSession.ToolActive)
@@ -582,7 +613,9 @@ namespace PdfAnnotator
             }
             RedoMarks();
         }
+#endif
 
+#if REPEAT // GetCurrentPageViewModel(): built from MainWindow.7.2.xaml.cs
         private PdfPageViewModel GetCurrentPageViewModel()
         {
             if (MainScrollViewer == null || _pages.Count == 0)
@@ -594,7 +627,9 @@ namespace PdfAnnotator
             // If the position gives no valid index, the first page is used.
             return _pages[0];
         }
+#endif
 
+#if REPEAT // GetCurrentInkCanvas(): built from MainWindow.7.2.xaml.cs
         private InkCanvas GetCurrentInkCanvas()
         {
             PdfPageViewModel page = GetCurrentPageViewModel();
@@ -611,11 +646,13 @@ namespace PdfAnnotator
             }
             return null;
         }
+#endif
 
         /// <summary>
         /// The search is depth-first and returns the first match. The parent itself is never
         /// tested.
         /// </summary>
+#if REPEAT // FindVisualChild: built from MainWindow.PdfExport.cs
         private T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
         {
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
@@ -630,7 +667,9 @@ namespace PdfAnnotator
             }
             return null;
         }
+#endif
 
+#if REPEAT // FindInkCanvas(PdfPageViewModel): built from MainWindow.7.2.xaml.cs
         private InkCanvas FindInkCanvas(PdfPageViewModel page)
         {
             // Only a ContentPresenter container is accepted. Any other container type returns
@@ -640,11 +679,14 @@ namespace PdfAnnotator
                 return null;
             return FindVisualChild<InkCanvas>(presenter);
         }
+#endif
 
+#if REPEAT // SaveAnnotations_Click(object,RoutedEventArgs): built from MainWindow.7.2.xaml.cs
         private void SaveAnnotations_Click(object sender, RoutedEventArgs e)
         {
             SaveMarksCommand();
         }
+#endif
 
         private void MarkAnnotationsDirty()
         {
@@ -658,6 +700,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 异常兜底时保存标注；返回保存后是否已无未保存的改动
         /// </summary>
+#if REPEAT // SaveAnnotationsForProblem(): built from MainWindow.7.2.xaml.cs
         internal bool SaveAnnotationsForProblem()
         {
             try
@@ -673,7 +716,9 @@ namespace PdfAnnotator
             // empty, leaves the flag set.
             return !_annotationsDirty;
         }
+#endif
 
+#if REPEAT // SaveAnnotations(bool,bool): built from MainWindow.7.2.xaml.cs
         private void SaveAnnotations(bool showMessage = false, bool inBackground = false)
         {
             // 后台自动保存时不提交文本框
@@ -716,8 +761,10 @@ namespace PdfAnnotator
                 }
             }
         }
+#endif
 
         // 将标注保存到统一数据库
+#if REPEAT // SaveAnnotationsToDatabase(bool,bool): built from MainWindow.7.2.xaml.cs
         private void SaveAnnotationsToDatabase(bool showMessage, bool inBackground = false)
         {
             if (_annotationDb == null || string.IsNullOrEmpty(_currentFileHash) || string.IsNullOrEmpty(_currentPdfPath))
@@ -788,5 +835,6 @@ namespace PdfAnnotator
                 WriteLog($"SaveAnnotations: 保存到数据库完成，共保存 {pagesToSave.Count} 个页面");
             }
         }
+#endif
     }
 }

@@ -21,6 +21,7 @@ public partial class MainWindow
     /// 「问 AI」药丸：建一次、复用；换源只改父面板。
     /// 前半段是「写想法」，后半段是「问 AI」。
     /// </summary>
+#if REPEAT // EnsureAiExplainButton(): built from MainWindow.InkMode.cs
     private Button EnsureAiExplainButton()
     {
         if (_aiExplainButton != null)
@@ -73,9 +74,11 @@ public partial class MainWindow
         _aiExplainButton = result;
         return result;
     }
+#endif
 
     /// <summary>重塑药丸外形：圆角矩形并上一只小尾巴，尾巴长在哪个角由
     /// _askPillTailRight / _askPillTailBottom 决定。</summary>
+#if REPEAT // UpdateAskPillShape(): built from MainWindow.InkMode.cs
     private void UpdateAskPillShape()
     {
         var Button = _aiExplainButton;
@@ -117,6 +120,7 @@ public partial class MainWindow
         Outline.Freeze();
         Ring.Data = Outline;
     }
+#endif
 
     /// <summary>气泡里「问 AI」点下：把等在按钮上的内容交给提问框。
     /// 图片 → 连同标签、页码和原地选区一起加进去；文本 → 作为选中文字加进去。</summary>
@@ -201,6 +205,7 @@ public partial class MainWindow
     }
 
     /// <summary>输入框最大化时挪到阅读区铺满，复原时放回原来的面板。</summary>
+#if REPEAT // AskComposer_MaximizedChanged(object,EventArgs): built from MainWindow.InkMode.cs
     private void AskComposer_MaximizedChanged(object? sender, EventArgs e)
     {
         // The first parent seen is remembered as the home panel, so the composer can go back to it
@@ -218,6 +223,7 @@ public partial class MainWindow
         Panel.SetZIndex(AskComposer, AskComposer.IsMaximized ? 100 : 0);
         Target.Children.Add(AskComposer);
     }
+#endif
 
     private void AskComposer_WaitingChanged(bool waiting)
     {
@@ -244,6 +250,7 @@ public partial class MainWindow
     }
 
     /// <summary>在选区旁弹出「问 AI」药丸；放不下时翻到源的左边 / 上边。</summary>
+#if REPEAT // ShowAiExplainButton(Canvas,Point,string): built from MainWindow.InkMode.cs
     private void ShowAiExplainButton(Canvas canvas, Point pos, string text)
     {
         var Pill = EnsureAiExplainButton();
@@ -290,6 +297,7 @@ public partial class MainWindow
         Canvas.SetTop(Pill, Math.Max(0, Math.Min(Y, canvas.ActualHeight - H)));
         UpdateAskPillShape();
     }
+#endif
 
     private void ShowAiExplainButtonForImage(Canvas canvas, Point pos, byte[] png, string label, int pageIndex = -1, Rect? pdfRect = null)
     {

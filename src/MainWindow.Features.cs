@@ -211,12 +211,15 @@ namespace PdfAnnotator
         /// <summary>
         /// Any open menu or options popup, a drag, a collapsed toolbar or hover blocks fading.
         /// </summary>
+#if REPEAT // ToolbarShouldStayAwake(): built from MainWindow.axaml.cs
         private bool ToolbarShouldStayAwake() =>
             _isDraggingToolbar || _toolbarCollapsed || DraggableToolbar.IsMouseOver
             || _toolbarMoreMenu?.IsOpen == true || PenOptionsPanel.IsOpen
             || HighlighterOptionsPanel.IsOpen || RectOptionsPanel.IsOpen
             || _toolbarFeatures.Any(f => f.Element.ContextMenu?.IsOpen == true);
+#endif
 
+#if REPEAT // SetToolbarFaded(bool): built from MainWindow.axaml.cs
         private void SetToolbarFaded(bool faded)
         {
             // No-op when the state is unchanged, which avoids restarting the animations on every
@@ -227,8 +230,10 @@ namespace PdfAnnotator
             FadeToolbarBrush(Border.BorderBrushProperty, "ToolbarBorderBrush");
             foreach (var el in ToolbarFadeTargets()) RefreshToolbarFade(el);
         }
+#endif
 
         /// 工具条内容格（图标含图钉钮）——面板容器本身不淡
+#if REPEAT // ToolbarFadeTargets(): built from MainWindow.axaml.cs
         private IEnumerable<UIElement> ToolbarFadeTargets()
         {
             // Walks nested panels depth-first and yields only leaf elements, so container panels
@@ -240,12 +245,14 @@ namespace PdfAnnotator
                     if (child is Panel p) panels.Push(p);
                     else yield return child;
         }
+#endif
 
         /// 淡出档：非当前工具的图标（单选工具组仅剩当前格不淡——淡出它只会变糊成灰块）
         private bool ShouldFadeToolbarItem(UIElement el) =>
             _toolbarFaded && el is not RadioButton { IsChecked: true };
 
         /// 不透明度动画：淡出或恢复；工具改选时重算（旧选中格淡下、新选中格立即亮起）
+#if REPEAT // RefreshToolbarFade(UIElement): built from MainWindow.axaml.cs
         private void RefreshToolbarFade(UIElement el)
         {
             // Fading uses the slow idle motion and restoring uses the fast motion.
@@ -267,6 +274,7 @@ namespace PdfAnnotator
                 el.BeginAnimation(OpacityProperty, restore);
             }
         }
+#endif
 
         private void FadeToolbarBrush(DependencyProperty property, string resourceKey)
         {

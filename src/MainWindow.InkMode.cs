@@ -408,6 +408,7 @@ namespace PdfAnnotator
             shape.Data = combined;
         }
 
+#if REPEAT // AiExplainButton_Click(object,RoutedEventArgs): built from MainWindow.AiQuestion.cs
         private void AiExplainButton_Click(object sender, RoutedEventArgs e)
         {
             e.Handled = true;
@@ -448,10 +449,12 @@ namespace PdfAnnotator
             else if (!string.IsNullOrWhiteSpace(selText))
                 AskComposer.AddSelectionText(selText, anchorScreen);
         }
+#endif
 
         /// <summary>
         /// 附件卡片 / 想法标签点击：跳到原文档对应的页。
         /// </summary>
+#if REPEAT // JumpToCitedPage(int): built from MainWindow.AiQuestion.cs
         private void JumpToCitedPage(int pageIndex)
         {
             if (_pdfDocument == null || _pages.Count == 0) return;
@@ -466,10 +469,12 @@ namespace PdfAnnotator
             if (AskComposer.IsMaximized) AskComposer.ExitMaximized();
             ScrollToPageWithOffset(pageIndex, 0);
         }
+#endif
 
         /// <summary>
         /// 右侧学习面板供发问卡片停靠——按需首建（见 <see cref="_learningPanelInited"/>）。
         /// </summary>
+#if REPEAT // ProvideAskPanel(): built from MainWindow.AiQuestion.cs
         private PdfAnnotator.Learning.LearningPanel ProvideAskPanel()
         {
             if (!_learningPanelInited)
@@ -479,6 +484,7 @@ namespace PdfAnnotator
             }
             return LearningPanel;
         }
+#endif
 
         private void AskComposer_MaximizedChanged(object? sender, EventArgs e)
         {
@@ -545,6 +551,7 @@ namespace PdfAnnotator
             AskComposer.IsOpen &&
             (!AskComposer.IsDocked || ((_isLearningPanelOn || _learningWindow != null) && LearningPanel.IsAskTabActive));
 
+#if REPEAT // AskComposer_WaitingChanged(bool): built from MainWindow.AiQuestion.cs
         private void AskComposer_WaitingChanged(bool waiting)
         {
             // The previous sweep is stopped before a new one starts, so at most one waiting sweep
@@ -552,7 +559,9 @@ namespace PdfAnnotator
             _waitingSweep?.Stop();
             _waitingSweep = waiting && _askRegionRect != null ? RegionSweep.Start(_askRegionRect, true) : null;
         }
+#endif
 
+#if REPEAT // AskComposer_Closed(object,EventArgs): built from MainWindow.AiQuestion.cs
         private void AskComposer_Closed(object? sender, EventArgs e)
         {
             // The "not Visible" pattern also covers a button that was never created.
@@ -566,6 +575,7 @@ namespace PdfAnnotator
                 _aiExplainButton.ToolTip = Localization.Loc.T("把选中的内容发给 AI 提问（Alt+Q）");
             }
         }
+#endif
 
         /// <summary>
         /// 在选区旁创建并显示按钮；贴边时翻到另一侧。

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using PdfAnnotator.Annotations;
 using PdfAnnotator.Localization;
-using PdfAnnotator.PageEdits;
 
 namespace PdfAnnotator
 {
@@ -13,6 +12,7 @@ namespace PdfAnnotator
     public partial class MainWindow
     {
         /// <summary>文字框图层的默认样式、记住用过的样式，以及改动前的撤销快照。</summary>
+#if REPEAT // InitTextBoxes(): built from MainWindow.xaml.TextBoxes.cs
         private void InitTextBoxes()
         {
             TextBoxLayer.DefaultStyle = () =>
@@ -35,6 +35,7 @@ namespace PdfAnnotator
             // before it.
             TextBoxLayer.BeforeChange = PushUndoSnapshot;
         }
+#endif
 
         /// <summary>切到插入文字工具，其他工具的状态一并清掉。</summary>
         private void TextBoxMode_Checked(object sender, RoutedEventArgs e)
@@ -50,6 +51,8 @@ namespace PdfAnnotator
             TextBoxLayer.SetToolActive(true);
         }
 
+#if REPEAT // TextBoxMode_Unchecked(object,RoutedEventArgs): built from MainWindow.xaml.TextBoxes.cs
         private void TextBoxMode_Unchecked(object sender, RoutedEventArgs e) => TextBoxLayer.SetToolActive(false);
+#endif
     }
 }

@@ -81,6 +81,7 @@ public partial class MainWindow : Window
         if (HomeOpen) HideHome(); else ShowHome();
     }
 
+#if REPEAT // RefreshHome(): built from MainWindow.cs
     private void RefreshHome()
     {
         // Empty and missing paths are dropped, and paths are de-duplicated ignoring case, before
@@ -100,6 +101,7 @@ public partial class MainWindow : Window
         foreach (var book in books) LoadHomeCoverAsync(book);
         RefreshHomeWeek();
     }
+#endif
 
     private HomeBook CreateHomeBook(string path)
     {
@@ -277,7 +279,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// For example, a 100-character url becomes 79 characters plus "…", 80 in all.
     /// </summary>
+#if REPEAT // Shorten(string,int): built from MainWindow.cs
     private static string Shorten(string s, int max) => s.Length <= max ? s : s[..(max - 1)] + "…";
+#endif
 
     // 按住移动超过几个像素就当拖读、不跳转（和工具栏拖动一个思路）；真正跳转放到抬键之后做
     private void PagesContainer_LinkMouseDown(object sender, MouseButtonEventArgs e)
@@ -288,6 +292,7 @@ public partial class MainWindow : Window
         if (link != null) _linkPress = (link, PagesContainer.PointToScreen(e.GetPosition(PagesContainer)));
     }
 
+#if REPEAT // PagesContainer_LinkMouseUp(object,MouseButtonEventArgs): built from MainWindow.cs
     private void PagesContainer_LinkMouseUp(object sender, MouseButtonEventArgs e)
     {
         if (_linkPress is not var (link, start)) return;
@@ -302,6 +307,7 @@ public partial class MainWindow : Window
         // The jump is posted at Input priority, so the rest of mouse-up handling finishes first.
         Dispatcher.BeginInvoke(new Action(() => ActivateLink(captured)), DispatcherPriority.Input);
     }
+#endif
 
     private void ActivateLink(PdfLink link)
     {

@@ -20,6 +20,7 @@ namespace PdfAnnotator;
 // 输出辅助：导出带标注 PDF、批量导出带标记的 PDF、打印
 public partial class MainWindow
 {
+#if REPEAT // ExportMarkedTree_Click(object,RoutedEventArgs): built from MainWindow.PdfExport.cs
     private async void ExportMarkedTree_Click(object sender, RoutedEventArgs e)
     {
         // Guards against a second batch export starting while one is still running. The flag is
@@ -105,7 +106,9 @@ public partial class MainWindow
             _batchExporting = false;
         }
     }
+#endif
 
+#if REPEAT // ExportFlattenedPdf(): built from MainWindow.PdfExport.cs
     private async Task ExportFlattenedPdf()
     {
         string dir = Path.GetDirectoryName(_currentPdfPath) ?? "";
@@ -174,6 +177,7 @@ public partial class MainWindow
             ThemedMessageBox.Show(Loc.F("生成PDF失败：{0}\n\n详细信息已记录到 debug.log 文件中。\n\n可能的原因：\n1. 目标文件被其他程序占用\n2. 磁盘空间不足\n3. 没有写入权限", ex.Message), Loc.T("错误"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
+#endif
 
     private void Print_Click(object sender, RoutedEventArgs e)
     {
@@ -430,6 +434,7 @@ public partial class MainWindow
     /// <summary>
     /// 旋转 BitmapSource
     /// </summary>
+#if REPEAT // RotateBitmap(BitmapSource,int): built from MainWindow.PdfExport.cs
     private static BitmapSource RotateBitmap(BitmapSource source, int rotation)
     {
         // Brings any multiple of 90 into 0..359, negative values included. For example, -90
@@ -445,10 +450,12 @@ public partial class MainWindow
         transformedBitmap.Freeze();
         return transformedBitmap;
     }
+#endif
 
     /// <summary>
     /// 生成带标注的PDF（每页渲染成图片后合成 PDF）
     /// </summary>
+#if REPEAT // GenerateAnnotatedPdfAsync(string,TextBlock): built from MainWindow.PdfExport.cs
     private async Task GenerateAnnotatedPdfAsync(string outputPath, TextBlock? progressText = null)
     {
         if (_pdfDocument == null || string.IsNullOrEmpty(_currentPdfPath))
@@ -546,10 +553,12 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
     /// <summary>
     /// 渲染带标注的PDF页面（异步版本，使用线程安全的渲染）
     /// </summary>
+#if REPEAT // RenderPageWithAnnotationsAsync(PdfPageViewModel,int): built from MainWindow.PdfExport.cs
     private async Task<BitmapSource> RenderPageWithAnnotationsAsync(PdfPageViewModel page, int pageIndex)
     {
         // A fixed 3x scale is used for the shared PDF, whatever the screen zoom.
@@ -624,10 +633,12 @@ public partial class MainWindow
             pixelBitmap.Dispose();
         }
     }
+#endif
 
     /// <summary>
     /// 在 Graphics 上绘制笔画
     /// </summary>
+#if REPEAT // DrawStrokeOnGraphics(Graphics,Stroke,double): built from MainWindow.PdfExport.cs
     private void DrawStrokeOnGraphics(System.Drawing.Graphics graphics, Stroke stroke, double scale)
     {
         // 高亮层由HighlightPainter处理，避免重复
@@ -693,11 +704,13 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
 
     /// <summary>
     /// 保存 BitmapSource 到 PNG 文件
     /// </summary>
+#if REPEAT // SaveBitmapSourceToPng(BitmapSource,string): built from MainWindow.PdfExport.cs
     private void SaveBitmapSourceToPng(BitmapSource bitmapSource, string filePath)
     {
         // FileMode.Create overwrites an existing file of the same name.
@@ -708,7 +721,9 @@ public partial class MainWindow
             encoder.Save(fileStream);
         }
     }
+#endif
 
+#if REPEAT // PdfImage_Loaded(object,RoutedEventArgs): built from MainWindow.PdfExport.cs
     private void PdfImage_Loaded(object sender, RoutedEventArgs e)
     {
         if (sender is Image image)
@@ -721,14 +736,18 @@ public partial class MainWindow
             }
         }
     }
+#endif
 
+#if REPEAT // ApplyInvertEffectToImage(Image): built from MainWindow.PdfExport.cs
     private void ApplyInvertEffectToImage(Image image)
     {
     }
+#endif
 
     /// <summary>
     /// 反转图像颜色（B、G、R 通道，Alpha 不变）
     /// </summary>
+#if REPEAT // InvertBitmapColors(BitmapSource): built from MainWindow.PdfExport.cs
     private BitmapSource InvertBitmapColors(BitmapSource source)
     {
         try
@@ -766,10 +785,12 @@ public partial class MainWindow
             return source;
         }
     }
+#endif
 
     /// <summary>
     /// 反色并按原亮度加上一部分偏移
     /// </summary>
+#if REPEAT // InvertColorWithOffset(byte,int): built from MainWindow.PdfExport.cs
     private byte InvertColorWithOffset(byte originalValue, int baseOffset)
     {
         int inverted = 255 - originalValue;
@@ -781,10 +802,12 @@ public partial class MainWindow
         // The result is clamped to 0..255 before the cast to byte, so it never wraps around.
         return (byte)Math.Min(255, Math.Max(0, result));
     }
+#endif
 
     /// <summary>
     /// 在可视树中查找指定类型（可选指定名称）的子元素
     /// </summary>
+#if REPEAT // FindVisualChild: built from MainWindow.PdfExport.cs
     private T? FindVisualChild<T>(DependencyObject parent, string? name = null) where T : DependencyObject
     {
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
@@ -805,8 +828,10 @@ public partial class MainWindow
         }
         return null;
     }
+#endif
 
     #region Toolbar Dragging
+#if REPEAT // Toolbar_MouseLeftButtonDown(object,MouseButtonEventArgs): built from MainWindow.PdfExport.cs
     private void Toolbar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (sender is Border toolbarBorder)
@@ -823,5 +848,6 @@ public partial class MainWindow
             e.Handled = true;
         }
     }
+#endif
     #endregion Toolbar Dragging
 }

@@ -285,6 +285,7 @@ namespace PdfAnnotator
             return toolbar;
         }
 
+#if REPEAT // ShowSelectionToolbar(): built from PdfAnnotator.Pdf.cs
         private void ShowSelectionToolbar()
         {
             TextSelection selection = _selection.Current;
@@ -310,6 +311,7 @@ namespace PdfAnnotator
                 OneTimeTip.Show("select", bar, Loc.T("选中文字后，直接在这里高亮、写想法或问 AI；单击已有的高亮可以换颜色或取消。"), PlacementMode.Top);
             }), DispatcherPriority.Loaded);
         }
+#endif
 
         private void HideSelectionToolbar()
         {

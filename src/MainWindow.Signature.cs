@@ -22,15 +22,19 @@ namespace PdfAnnotator
             SignaturePill.Visibility = Visibility.Visible;
         }
 
+#if REPEAT // SignaturePill_MouseEnter(object,MouseEventArgs): built from MainWindow.xaml.SignatureStatus.cs
         private void SignaturePill_MouseEnter(object sender, MouseEventArgs e)
             => SignatureCloseButton.Visibility = Visibility.Visible;
+#endif
 
         /// <summary>
         /// Hidden, not Collapsed, so the close button keeps its space and the pill does not change
         /// width on hover.
         /// </summary>
+#if REPEAT // SignaturePill_MouseLeave(object,MouseEventArgs): built from MainWindow.xaml.SignatureStatus.cs
         private void SignaturePill_MouseLeave(object sender, MouseEventArgs e)
             => SignatureCloseButton.Visibility = Visibility.Hidden;
+#endif
 
         private void SignatureClose_Click(object sender, RoutedEventArgs e)
         {
@@ -70,13 +74,16 @@ namespace PdfAnnotator
             && _pdfDocument.SignatureCount > 0
             && !_signedRewriteAllowed.Contains(_currentPdfPath);
 
+#if REPEAT // SignedSaveAsHint(): built from MainWindow.xaml.DocumentSigningProtection.cs
         private string SignedSaveAsHint() => Loc.F("文件带有 {0} 个数字签名，修改原文件将使签名失效，仅可另存为新文件",
             _pdfDocument?.SignatureCount ?? 0);
+#endif
 
         /// <summary>
         /// 带签名文件要改，先问一句。答是就在旁边复制一份、切到副本上，加载后重新进入这次修改。
         /// 返回 true 表示文件没带签名、可以直接改；返回 false 调用方就此打住。
         /// </summary>
+#if REPEAT // GuardSignedRewrite(string,Action): built from MainWindow.xaml.DocumentSigningProtection.cs
         private bool GuardSignedRewrite(string feature, Action reenter)
         {
             if (!IsSignatureProtected) return true;
@@ -117,5 +124,6 @@ namespace PdfAnnotator
             // continues through the re-entry on the copy.
             return false;
         }
+#endif
     }
 }

@@ -73,6 +73,7 @@ namespace PdfAnnotator
         /// page to the title of the last entry starting at or before it. With entries at pages 0
         /// and 5, page 3 gives the first title and page 5 the second.
         /// </summary>
+#if REPEAT // ChapterLookup(): built from MainWindow.xaml.PageStamp.cs
         private Func<int, string?>? ChapterLookup()
         {
             var chapters = (DocumentOutlinePanel?.CurrentTree ?? [])
@@ -94,7 +95,9 @@ namespace PdfAnnotator
                 return title;
             };
         }
+#endif
 
+#if REPEAT // SaveStampedCopy(string,string,string,string): built from MainWindow.xaml.PageStamp.cs
         private void SaveStampedCopy(string path, string temp, string suffix, string summary)
         {
             var directory = Path.GetDirectoryName(path) ?? ".";
@@ -120,5 +123,6 @@ namespace PdfAnnotator
             LoadPdf(copyPath);
             Toast.Success(summary + Loc.T("，已另存为副本"));
         }
+#endif
     }
 }

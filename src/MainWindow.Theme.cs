@@ -12,6 +12,7 @@ namespace PdfAnnotator
         /// <summary>自动模式下每分钟重判一次主题。</summary>
         private DispatcherTimer? _themeTimer;
 
+#if REPEAT // InitThemeAuto(): built from MainWindow.xaml.ThemeAuto.cs
         private void InitThemeAuto()
         {
             // The one-minute tick is what catches a sunrise or sunset passing while nothing else
@@ -33,7 +34,9 @@ namespace PdfAnnotator
                 SystemEvents.PowerModeChanged -= OnPowerModeEvent;
             };
         }
+#endif
 
+#if REPEAT // OnSystemThemeEvent(object,UserPreferenceChangedEventArgs): built from MainWindow.xaml.ThemeAuto.cs
         private void OnSystemThemeEvent(object? sender, UserPreferenceChangedEventArgs e)
         {
             // Only colour and general preference changes can mean a system theme switch.
@@ -42,14 +45,18 @@ namespace PdfAnnotator
                 || e.Category == UserPreferenceCategory.General)
                 Dispatcher.BeginInvoke(EvaluateAutoTheme);
         }
+#endif
 
         private void OnSystemTimeEvent(object? sender, EventArgs e) => Dispatcher.BeginInvoke(EvaluateAutoTheme);
 
+#if REPEAT // OnPowerModeEvent(object,PowerModeChangedEventArgs): built from MainWindow.xaml.ThemeAuto.cs
         private void OnPowerModeEvent(object? sender, PowerModeChangedEventArgs e)
         {
             if (e.Mode == PowerModes.Resume) Dispatcher.BeginInvoke(EvaluateAutoTheme);
         }
+#endif
 
+#if REPEAT // EvaluateAutoTheme(): built from MainWindow.xaml.ThemeAuto.cs
         private void EvaluateAutoTheme()
         {
             var mode = ThemeAuto.ModeOf(SettingsManager.Instance);
@@ -69,6 +76,7 @@ namespace PdfAnnotator
             if (mode is "Sun" or "System")
                 SwitchTheme(ThemeAuto.Resolve(mode, DateTime.Now));
         }
+#endif
 
         /// <summary>手动选某一种模式，临时切换一起作废。</summary>
         private void SetThemeMode(string mode)
@@ -85,6 +93,7 @@ namespace PdfAnnotator
         /// 按钮切换亮 / 暗。自动模式下这是临时的——日出日落模式记到下一个切换点，
         /// 跟随系统模式记下当前系统主题，到点或者系统翻过来就作废。固定模式直接写设置。
         /// </summary>
+#if REPEAT // ToggleThemeManually(): built from MainWindow.xaml.ThemeAuto.cs
         private void ToggleThemeManually()
         {
             Dispatcher.BeginInvoke(() =>
@@ -121,6 +130,7 @@ namespace PdfAnnotator
             }
             SwitchTheme(next);
         }
+#endif
 
         /// <summary>主题真的变了才保存、应用并刷新页面反色；工具栏图标每次都刷新。</summary>
         private void SwitchTheme(string theme)
@@ -172,6 +182,7 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // ChooseSkin(string): built from MainWindow.xaml.ThemeAuto.cs
         private void ChooseSkin(string skin)
         {
             if (_settings.Skin == skin) return;
@@ -182,6 +193,7 @@ namespace PdfAnnotator
             UpdateToolbarThemeIcon();
             WriteLog("主题切换为 " + skin);
         }
+#endif
 
         private void ChooseAccent(string accent)
         {

@@ -15,6 +15,7 @@ namespace PdfAnnotator
         // ===== 自动更新（自托管 manifest）=====
 
         /// 启动满 20 秒后按固定间隔检查（期间顺手 ping 使用统计）；仅限安装版
+#if REPEAT // InitUpdates(): built from MainWindow.axaml.cs
         private void InitUpdates()
         {
             // Runs before the install check, so cleanup happens on every copy.
@@ -37,10 +38,12 @@ namespace PdfAnnotator
             };
             _updateTimer.Start();
         }
+#endif
 
         private async void UserMenuCheckUpdate_Click(object sender, RoutedEventArgs e)
             => await CheckForUpdatesAsync(manual: true);
 
+#if REPEAT // CheckForUpdatesAsync(bool): built from MainWindow.axaml.cs
         private async System.Threading.Tasks.Task CheckForUpdatesAsync(bool manual)
         {
             // Re-entrancy guard. A manual click during an automatic check is silently ignored.
@@ -71,8 +74,10 @@ namespace PdfAnnotator
             }
             finally { _updateChecking = false; }
         }
+#endif
 
         /// 下载完成后关窗，交给 App 拉起安装器
+#if REPEAT // ShowUpdateWindow(UpdateManifest): built from MainWindow.axaml.cs
         private void ShowUpdateWindow(UpdateManifest update)
         {
             var win = new Updates.UpdateWindow(update);
@@ -95,8 +100,10 @@ namespace PdfAnnotator
             }
             Application.Current.Shutdown();
         }
+#endif
 
         /// 登录状态 → 右上角用户区：登录为深色圈首字 + 名字；未登录为灰圈人形
+#if REPEAT // UpdateUserStrip(): built from MainWindow.axaml.cs
         private void UpdateUserStrip()
         {
             bool logged = Account.DisplayName != null;
@@ -112,6 +119,7 @@ namespace PdfAnnotator
             UserAvatarCircle.SetResourceReference(Border.BackgroundProperty,
                 logged ? "TextColor" : "BackgroundColor");
         }
+#endif
 
         /// 名字首字（可能是多个 char 的字形，如 emoji / 组合符）——保证 UTF-16 完整
         private static string FirstTextElement(string s)
@@ -127,6 +135,7 @@ namespace PdfAnnotator
 
         // ===== 订阅状态接入 =====
 
+#if REPEAT // InitEntitlements(): built from MainWindow.axaml.cs
         private void InitEntitlements()
         {
             Account.Initialize();
@@ -143,8 +152,10 @@ namespace PdfAnnotator
             ContentRendered += (_, _) => Dispatcher.BeginInvoke(
                 new Action(MaybeOpenFirstRunGuide), DispatcherPriority.ApplicationIdle);
         }
+#endif
 
         /// Mock 源没有账户概念：隐藏登录项与「升级」
+#if REPEAT // UpdatePlanItem(): built from MainWindow.axaml.cs
         private void UpdatePlanItem()
         {
             string plan = Entitlements.Current.Plan;
@@ -160,6 +171,7 @@ namespace PdfAnnotator
                 ? Visibility.Visible : Visibility.Collapsed;
             UserMenuManageItem.Visibility = logged && hasPro ? Visibility.Visible : Visibility.Collapsed;
         }
+#endif
 
         private void UserMenuUpgrade_Click(object sender, RoutedEventArgs e)
             => UpgradeWindow.ShowUpgrade(this);

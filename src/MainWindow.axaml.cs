@@ -132,6 +132,7 @@ public partial class MainWindow
         }
     }
 
+#if REPEAT // FadeToolbarBrush(DependencyProperty,string): built from MainWindow.Features.cs
     void FadeToolbarBrush(DependencyProperty property, string resourceKey)
     {
         if (DraggableToolbar.GetValue(property) is not Brush current)
@@ -159,6 +160,7 @@ public partial class MainWindow
         }
         brush.BeginAnimation(Brush.OpacityProperty, animation);
     }
+#endif
 
     void OpenToolbarWindow(string? page = null)
     {
@@ -257,6 +259,7 @@ public partial class MainWindow
         b.Note(Loc.T("关闭的功能仍可通过快捷键或 Ctrl+K 使用"));
     }
 
+#if REPEAT // InitUndoHistory(): built from MainWindow.Features.cs
     void InitUndoHistory()
     {
         _pages.CollectionChanged += (_, e) =>
@@ -267,7 +270,9 @@ public partial class MainWindow
                 ClearUndoHistory();
         };
     }
+#endif
 
+#if REPEAT // PushUndoSnapshot(PdfPageViewModel): built from MainWindow.Features.cs
     void PushUndoSnapshot(PdfPageViewModel vm)
     {
         ClearRedo();
@@ -290,7 +295,9 @@ public partial class MainWindow
         }
         UpdateUndoRedoButtons();
     }
+#endif
 
+#if REPEAT // UndoMarks(): built from MainWindow.Features.cs
     void UndoMarks()
     {
         while (_undoOrder.Count > 0)
@@ -316,7 +323,9 @@ public partial class MainWindow
         }
         UpdateUndoRedoButtons();
     }
+#endif
 
+#if REPEAT // RedoMarks(): built from MainWindow.Features.cs
     void RedoMarks()
     {
         while (_redoOrder.Count > 0)
@@ -335,21 +344,27 @@ public partial class MainWindow
         }
         UpdateUndoRedoButtons();
     }
+#endif
 
+#if REPEAT // RestoreStrokes(PdfPageViewModel,StrokeCollection): built from MainWindow.Features.cs
     static void RestoreStrokes(PdfPageViewModel vm, StrokeCollection state)
     {
         vm.Strokes.Clear();
         foreach (var stroke in state)
             vm.Strokes.Add(stroke);
     }
+#endif
 
+#if REPEAT // ClearRedo(): built from MainWindow.Features.cs
     void ClearRedo()
     {
         foreach (var vm in _redoOrder)
             vm.RedoStack.Clear();
         _redoOrder.Clear();
     }
+#endif
 
+#if REPEAT // ClearUndoHistory(): built from MainWindow.Features.cs
     void ClearUndoHistory()
     {
         foreach (var vm in _undoOrder.Concat(_redoOrder))
@@ -361,7 +376,9 @@ public partial class MainWindow
         _redoOrder.Clear();
         UpdateUndoRedoButtons();
     }
+#endif
 
+#if REPEAT // KeepNewest(Stack<StrokeCollection>,int): built from MainWindow.Features.cs
     static void KeepNewest(Stack<StrokeCollection> stack, int count)
     {
         var items = stack.ToArray();
@@ -371,7 +388,9 @@ public partial class MainWindow
         for (int i = count - 1; i >= 0; i--)
             stack.Push(items[i]);
     }
+#endif
 
+#if REPEAT // BringPageIntoView(PdfPageViewModel): built from MainWindow.Features.cs
     void BringPageIntoView(PdfPageViewModel vm)
     {
         int index = _pages.IndexOf(vm);
@@ -395,7 +414,9 @@ public partial class MainWindow
         }
         ScrollToPageWithOffset(index, 0);
     }
+#endif
 
+#if REPEAT // UpdateUndoRedoButtons(): built from MainWindow.Features.cs
     void UpdateUndoRedoButtons()
     {
         if (UndoButton is null || RedoButton is null)
@@ -407,18 +428,23 @@ public partial class MainWindow
         ScreenTip.SetText(UndoButton, canUndo ? Loc.F("可撤销 {0} 步", _undoOrder.Count) : null);
         ScreenTip.SetText(RedoButton, canRedo ? Loc.F("可恢复 {0} 步", _redoOrder.Count) : null);
     }
+#endif
 
+#if REPEAT // InkCanvas_SelectionMoving(object,InkCanvasSelectionEditingEventArgs): built from MainWindow.Features.cs
     void InkCanvas_SelectionMoving(object sender, InkCanvasSelectionEditingEventArgs e)
     {
         if (sender is InkCanvas { DataContext: PdfPageViewModel vm })
             PushUndoSnapshot(vm);
     }
+#endif
 
+#if REPEAT // InkCanvas_SelectionResizing(object,InkCanvasSelectionEditingEventArgs): built from MainWindow.Features.cs
     void InkCanvas_SelectionResizing(object sender, InkCanvasSelectionEditingEventArgs e)
     {
         if (sender is InkCanvas { DataContext: PdfPageViewModel vm })
             PushUndoSnapshot(vm);
     }
+#endif
 
     void InitUpdates()
     {
@@ -444,7 +470,9 @@ public partial class MainWindow
         _updateTimer.Start();
     }
 
+#if REPEAT // UserMenuCheckUpdate_Click(object,RoutedEventArgs): built from MainWindow.Updates.cs
     async void UserMenuCheckUpdate_Click(object sender, RoutedEventArgs e) => await CheckForUpdatesAsync(true);
+#endif
 
     static void OpenStoreUpdates()
     {
@@ -555,9 +583,12 @@ public partial class MainWindow
     /// Takes the first text element, so a surrogate pair or combining sequence stays whole. An
     /// empty name gives "?".
     /// </summary>
+#if REPEAT // FirstTextElement(string): built from MainWindow.Updates.cs
     static string FirstTextElement(string s) =>
         s.Length != 0 ? StringInfo.GetNextTextElement(s, 0) : "?";
+#endif
 
+#if REPEAT // UserMenuButton_Click(object,RoutedEventArgs): built from MainWindow.Updates.cs
     void UserMenuButton_Click(object sender, RoutedEventArgs e)
     {
         UserMenu.PlacementTarget = UserMenuButton;
@@ -565,6 +596,7 @@ public partial class MainWindow
         UserMenu.MinWidth = UserMenuButton.ActualWidth;
         UserMenu.IsOpen = true;
     }
+#endif
 
     void InitEntitlements()
     {
@@ -610,5 +642,7 @@ public partial class MainWindow
                 : Visibility.Collapsed;
     }
 
+#if REPEAT // UserMenuUpgrade_Click(object,RoutedEventArgs): built from MainWindow.Updates.cs
     void UserMenuUpgrade_Click(object sender, RoutedEventArgs e) => UpgradeWindow.ShowUpgrade(this);
+#endif
 }

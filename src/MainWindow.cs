@@ -25,6 +25,7 @@ namespace PdfAnnotator
 
         // ---------------- 在读 ----------------
 
+#if REPEAT // HandleAppLink(string): built from MainWindow.Foundation.cs
         private void HandleAppLink(string url)
         {
             // Only the length of the scheme prefix is skipped, not checked. "help/x" yields page
@@ -64,10 +65,16 @@ namespace PdfAnnotator
                     break;
             }
         }
+#endif
 
+#if REPEAT // HomeOpen: built from MainWindow.PageLayout.cs
         private bool HomeOpen => HomeView.Visibility == Visibility.Visible;
+#endif
+#if REPEAT // HasOpenDocument: built from MainWindow.PageLayout.cs
         private bool HasOpenDocument => !string.IsNullOrEmpty(_currentPdfPath) && _pdfDocument != null;
+#endif
 
+#if REPEAT // ShowHome(): built from MainWindow.PageLayout.cs
         private void ShowHome()
         {
             if (!HasOpenDocument) { MarkFirstPageShown(); Title = "OrchidNote"; ResetSignatureState(); }
@@ -76,6 +83,8 @@ namespace PdfAnnotator
             HomeView.Visibility = Visibility.Visible;
             SetReadingChromeVisible(false);
         }
+#endif
+#if REPEAT // HideHome(): built from MainWindow.PageLayout.cs
         private void HideHome()
         {
             // Without an open document the home screen stays, so the reader is never shown empty.
@@ -84,6 +93,7 @@ namespace PdfAnnotator
             SetReadingChromeVisible(true);
             FocusReadingArea();
         }
+#endif
         private void SetReadingChromeVisible(bool visible)
         {
             PageNavPillHost.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
@@ -93,11 +103,13 @@ namespace PdfAnnotator
             // bar.
             ToolbarCanvas.Visibility = visible || !UseCustomTitleBar ? Visibility.Visible : Visibility.Hidden;
         }
+#if REPEAT // ToggleHome(): built from MainWindow.PageLayout.cs
         private void ToggleHome()
         {
             if (HomeOpen) HideHome();
             else ShowHome();
         }
+#endif
         private void RefreshHome()
         {
             // Blank and missing paths are dropped and duplicates removed ignoring case, keeping
@@ -118,6 +130,7 @@ namespace PdfAnnotator
             foreach (var book in books) _ = LoadHomeCoverAsync(book);
             RefreshHomeWeek();
         }
+#if REPEAT // CreateHomeBook(string): built from MainWindow.PageLayout.cs
         private HomeBook CreateHomeBook(string path)
         {
             // 正在看的这本：标出来，「上次在这一页」就是现在在这一页
@@ -136,6 +149,8 @@ namespace PdfAnnotator
             book.Update();
             return book;
         }
+#endif
+#if REPEAT // LoadHomeCoverAsync(HomeBook): built from MainWindow.PageLayout.cs
         private async Task LoadHomeCoverAsync(HomeBook book)
         {
             BookCovers.Cover cover = await BookCovers.GetAsync(book.FullPath);
@@ -146,6 +161,8 @@ namespace PdfAnnotator
             if (!book.IsCurrent) book.PageCount = cover.PageCount;
             book.Update();
         }
+#endif
+#if REPEAT // RefreshHomeWeek(): built from MainWindow.PageLayout.cs
         private void RefreshHomeWeek()
         {
             DateTime today = DateTime.Today;
@@ -165,20 +182,27 @@ namespace PdfAnnotator
                         : Loc.F("本周阅读 {0} 小时 {1} 分钟", m / 60, m % 60);
                 }, TaskScheduler.FromCurrentSynchronizationContext());
         }
+#endif
+#if REPEAT // HomeBook_Click(object,RoutedEventArgs): built from MainWindow.PageLayout.cs
         private void HomeBook_Click(object sender, RoutedEventArgs e)
         {
             if ((sender as Button)?.DataContext is not HomeBook book) return;
             if (book.IsCurrent) { HideHome(); return; }
             LoadPdf(book.FullPath);
         }
+#endif
+#if REPEAT // HomeBack_Click(object,RoutedEventArgs): built from MainWindow.PageLayout.cs
         private void HomeBack_Click(object sender, RoutedEventArgs e)
         {
             HideHome();
         }
+#endif
+#if REPEAT // HomeGuide_Click(object,RoutedEventArgs): built from MainWindow.PageLayout.cs
         private void HomeGuide_Click(object sender, RoutedEventArgs e)
         {
             OpenGuide();
         }
+#endif
 
         private void ScheduleLinkPreview(PdfLink link)
         {
@@ -359,6 +383,7 @@ namespace PdfAnnotator
                 }
             }
         }
+#if REPEAT // InitLinkNavigation(): built from MainWindow.PageLayout.cs
         private void InitLinkNavigation()
         {
             PagesContainer.PreviewMouseMove += PagesContainer_LinkMouseMove;
@@ -369,11 +394,15 @@ namespace PdfAnnotator
             PagesContainer.PreviewMouseUp += PagesContainer_LinkXButton;
             PreviewKeyDown += MainWindow_LinkBackKey;
         }
+#endif
 
         // 区域选择/对象编辑/页面管理 激活时让出鼠标
+#if REPEAT // LinksActive: built from MainWindow.PageLayout.cs
         private bool LinksActive =>
             (_isTextSelectionMode || _isMoveMode) && !_isRegionSelectMode && !IsObjectEditActive && !PageManager.IsOpen;
+#endif
 
+#if REPEAT // LinksForPage(int): built from MainWindow.PageLayout.cs
         private IReadOnlyList<PdfLink> LinksForPage(int pageIndex)
         {
             AppPdfDocument doc = _pdfDocument;
@@ -393,6 +422,8 @@ namespace PdfAnnotator
             }
             return links;
         }
+#endif
+#if REPEAT // LinkAt(MouseEventArgs): built from MainWindow.PageLayout.cs
         private PdfLink LinkAt(MouseEventArgs e)
         {
             if (_pdfDocument == null) return null;
@@ -419,12 +450,16 @@ namespace PdfAnnotator
                 if (pt.X >= b.X0 - 1f && pt.X <= b.X1 + 1f && pt.Y >= b.Y0 - 1f && pt.Y <= b.Y1 + 1f) return link;
             return null;
         }
+#endif
+#if REPEAT // PagesContainer_LinkMouseMove(object,MouseEventArgs): built from MainWindow.PageLayout.cs
         private void PagesContainer_LinkMouseMove(object sender, MouseEventArgs e)
         {
             // 按着拖别的东西时不认链接；已经按在链接上（_linkPress）就保持手形
             if (!LinksActive || (e.LeftButton == MouseButtonState.Pressed && _linkPress == null)) { SetHoverLink(null); return; }
             SetHoverLink(LinkAt(e));
         }
+#endif
+#if REPEAT // SetHoverLink(PdfLink): built from MainWindow.PageLayout.cs
         private void SetHoverLink(PdfLink link)
         {
             // The same link on every mouse move returns early, so the preview timer is not
@@ -453,6 +488,7 @@ namespace PdfAnnotator
                 _linkCursorSet = false;
             }
         }
+#endif
         private ToolTip EnsureLinkToolTip()
         {
             if (_linkToolTip == null)
@@ -469,6 +505,7 @@ namespace PdfAnnotator
         /// </summary>
         private static string Shorten(string s, int max) => s.Length > max ? s.Substring(0, max - 1) + "…" : s;
 
+#if REPEAT // PagesContainer_LinkMouseDown(object,MouseButtonEventArgs): built from MainWindow.PageLayout.cs
         private void PagesContainer_LinkMouseDown(object sender, MouseButtonEventArgs e)
         {
             _linkPress = null;
@@ -478,6 +515,7 @@ namespace PdfAnnotator
             // with like.
             if (link != null) _linkPress = (link, PagesContainer.PointToScreen(e.GetPosition(PagesContainer)));
         }
+#endif
 
         // 鼠标按键抬起时点在同一链接上 → 跳转 / 打开
         // 内链接：直接跳；跳过去之后浮一条「返回」—— 来时那页连同当时翻到的位置都记着
@@ -498,6 +536,7 @@ namespace PdfAnnotator
         }
 
         // ---- 链接 ① PDF 内跳转：记当前位置（起跳页 + 页内比例），返回键退回去 ----
+#if REPEAT // ActivateLink(PdfLink): built from MainWindow.PageLayout.cs
         private void ActivateLink(PdfLink link)
         {
             SetHoverLink(null);
@@ -519,6 +558,7 @@ namespace PdfAnnotator
             ScrollToPageWithOffset(link.TargetPage, fraction);
             Toast.Show(Loc.F("已跳到第 {0} 页", link.TargetPage + 1), ToastKind.Info, Loc.T("返回"), () => NavigateLinkBack());
         }
+#endif
         private double LinkTargetFraction(PdfLink link)
         {
             if (link.TargetY is not float y || _pdfDocument == null) return 0;

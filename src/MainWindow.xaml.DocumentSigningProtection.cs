@@ -10,10 +10,12 @@ namespace PdfAnnotator
         /// A signed file is protected unless it is a copy this session made through
         /// GuardSignedRewrite.
         /// </summary>
+#if REPEAT // IsSignatureProtected: built from MainWindow.Signature.cs
         private bool IsSignatureProtected => _pdfDocument != null
             && !string.IsNullOrEmpty(_currentPdfPath)
             && _pdfDocument.SignatureCount > 0
             && !_signedRewriteAllowed.Contains(_currentPdfPath);
+#endif
 
         private string SignedSaveAsHint()
         {

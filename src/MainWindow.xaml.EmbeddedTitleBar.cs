@@ -1,6 +1,4 @@
 using PdfAnnotator.Engine;
-using PdfAnnotator.Sidebar;
-using PdfAnnotator.Themes;
 using System;
 using System.Buffers.Binary;
 using System.ComponentModel;

@@ -1,7 +1,5 @@
 using PdfAnnotator.Engine;
 using PdfAnnotator.Localization;
-using PdfAnnotator.Sidebar;
-using PdfAnnotator.Themes;
 using System;
 using System.Buffers.Binary;
 using System.Net.Http;
@@ -12,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ColdColors = PdfAnnotator.Ui.ColdColors;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
 namespace PdfAnnotator

@@ -14,6 +14,7 @@ namespace PdfAnnotator
         /// The flags keep stamping, ad cleaning and page editing from overlapping. Text boxes and
         /// annotations are saved before the dialog reads the file from disk.
         /// </summary>
+#if REPEAT // StampButton_Click(object,RoutedEventArgs): built from MainWindow.Stamp.cs
         private async void StampButton_Click(object sender, RoutedEventArgs e)
         {
             if (_stampRunning || _adCleanRunning || _pageEditRunning)
@@ -75,6 +76,7 @@ namespace PdfAnnotator
                 _stampRunning = false;
             }
         }
+#endif
 
         /// <summary>
         /// Maps a page index to the title of the last outline entry that starts at or before it.

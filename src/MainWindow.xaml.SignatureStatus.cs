@@ -90,6 +90,7 @@ namespace PdfAnnotator
         /// The click-for-details hint is left out while verification has no results, because
         /// clicking does nothing until _signatures is set.
         /// </summary>
+#if REPEAT // SetSignaturePill(SignatureLevel,string): built from MainWindow.Signature.cs
         private void SetSignaturePill(SignatureLevel level, string text)
         {
             SignaturePillIcon.Data = SignatureStatus.Icon(level);
@@ -99,6 +100,7 @@ namespace PdfAnnotator
                 : text + "\n" + Loc.T("点击查看每个签名是谁签的、签名后文档有没有被改过");
             SignaturePill.Visibility = Visibility.Visible;
         }
+#endif
 
         private void SignaturePill_MouseEnter(object sender, MouseEventArgs e)
         {
@@ -110,15 +112,18 @@ namespace PdfAnnotator
             SignatureCloseButton.Visibility = Visibility.Hidden;
         }
 
+#if REPEAT // SignatureClose_Click(object,RoutedEventArgs): built from MainWindow.Signature.cs
         private void SignatureClose_Click(object sender, RoutedEventArgs e)
         {
             SignaturePill.Visibility = Visibility.Collapsed;
             SignatureCloseButton.Visibility = Visibility.Hidden;
         }
+#endif
 
         /// <summary>
         /// Saves the setting, then re-runs from a clean state. Turning it off only hides the pill.
         /// </summary>
+#if REPEAT // SetShowSignatureStatus(bool): built from MainWindow.Signature.cs
         private void SetShowSignatureStatus(bool show)
         {
             _settings.ShowSignatureStatus = show;
@@ -126,7 +131,9 @@ namespace PdfAnnotator
             ResetSignatureState();
             if (show) VerifySignatures();
         }
+#endif
 
+#if REPEAT // SignaturePill_Click(object,RoutedEventArgs): built from MainWindow.Signature.cs
         private void SignaturePill_Click(object sender, RoutedEventArgs e)
         {
             // Nothing to show until a verification for the current path has finished.
@@ -141,6 +148,7 @@ namespace PdfAnnotator
                 Toast.Show(Loc.T("这是签名那一刻的文件（临时副本），可以和原文件对照着看。"), ToastKind.Info);
             }
         }
+#endif
 
     }
 }

@@ -28,6 +28,7 @@ namespace PdfAnnotator
         /// Clears the other tool flags before turning on the text box tool, so only one tool is
         /// active.
         /// </summary>
+#if REPEAT // TextBoxMode_Checked(object,RoutedEventArgs): built from MainWindow.PageEditText.cs
         private void TextBoxMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -41,6 +42,7 @@ namespace PdfAnnotator
             UpdateInkMode();
             TextBoxLayer.SetToolActive(true);
         }
+#endif
 
         private void TextBoxMode_Unchecked(object sender, RoutedEventArgs e)
         {

@@ -37,7 +37,9 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // OnSystemTimeEvent(object,EventArgs): built from MainWindow.Theme.cs
         private void OnSystemTimeEvent(object sender, EventArgs e) => Dispatcher.BeginInvoke(EvaluateAutoTheme);
+#endif
 
         private void OnPowerModeEvent(object sender, Microsoft.Win32.PowerModeChangedEventArgs e)
         {
@@ -76,6 +78,7 @@ namespace PdfAnnotator
             }
         }
 
+#if REPEAT // SetThemeMode(string): built from MainWindow.Theme.cs
         private void SetThemeMode(string mode)
         {
             SettingsManager.Instance.ThemeMode = mode;
@@ -85,6 +88,7 @@ namespace PdfAnnotator
             SwitchTheme(ThemeAuto.Resolve(mode, DateTime.Now));
             UpdateToolbarThemeIcon();
         }
+#endif
 
         /// <summary>
         /// Flips what is shown now. In an automatic mode it sets a temporary override and leaves
@@ -134,6 +138,7 @@ namespace PdfAnnotator
         /// Saves and reapplies only on a real change. The toolbar icon is always refreshed, since
         /// the mode may have changed even when the theme did not.
         /// </summary>
+#if REPEAT // SwitchTheme(string): built from MainWindow.Theme.cs
         private void SwitchTheme(string theme)
         {
             var s = SettingsManager.Instance;
@@ -147,6 +152,7 @@ namespace PdfAnnotator
             }
             UpdateToolbarThemeIcon();
         }
+#endif
 
         /// <summary>
         /// Reapplies the current theme so the new skin takes effect.

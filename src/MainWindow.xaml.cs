@@ -4,12 +4,8 @@ using PdfAnnotator.Engine;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using PdfAnnotator.Learning;
-using PdfAnnotator.Extraction;
-using PdfAnnotator.Hotkeys;
 using PdfAnnotator.Licensing;
 using PdfAnnotator.Localization;
-using PdfAnnotator.PdfTool;
-using PdfAnnotator.Sharing;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -95,7 +91,9 @@ namespace PdfAnnotator
         private bool _anyPageImageShown;
         private bool _windowClosed;
         private DispatcherTimer _firstPageFallback;
+#if REPEAT // _themeTimer: built from MainWindow.Theme.cs
         private DispatcherTimer _themeTimer;
+#endif
         private DateTime? _themeOverrideUntil;
         private bool? _themeOverrideSystemLight;
         private const double TitleBarHeight = 28;

@@ -485,6 +485,7 @@ namespace PdfAnnotator
             Logger.Verbose("[手写笔按下] 处理完成");
         }
 
+#if REPEAT // InkCanvas_PreviewTouchDown(object,TouchEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewTouchDown(object sender, TouchEventArgs e)
         {
             var savedBefore = _lastMouseScreenPosition;
@@ -516,7 +517,9 @@ namespace PdfAnnotator
             ink.EditingMode = InkCanvasEditingMode.None;
             Logger.Verbose("[触摸按下] EditingMode 设置完成");
         }
+#endif
 
+#if REPEAT // InkCanvas_PreviewTouchUp(object,TouchEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewTouchUp(object sender, TouchEventArgs e)
         {
             // 调试日志：显示触摸触碰屏幕时的位置
@@ -607,5 +610,6 @@ namespace PdfAnnotator
             // Touch up always ends the session, whether or not restoring the cursor worked.
             _isStylusOrTouchActive = false;
         }
+#endif
     }
 }

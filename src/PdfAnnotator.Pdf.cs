@@ -71,6 +71,7 @@ public partial class MainWindow
     }
 
     /// <summary>截图由这里接进 Ask AI。</summary>
+#if REPEAT // AskAiAboutImage(string): built from MainWindow.Selection.cs
     public void AskAiAboutImage(string path)
     {
         if (PageManager.IsOpen)
@@ -80,9 +81,11 @@ public partial class MainWindow
         }
         if (!AskComposer.AddImageFile(path)) Toast.Warning(Loc.T("无法读取这张截图"));
     }
+#endif
 
     // ---------- 文本划选 ----------
 
+#if REPEAT // TextSelectionCanvas_Loaded(object,RoutedEventArgs): built from MainWindow.Selection.cs
     void TextSelectionCanvas_Loaded(object sender, RoutedEventArgs e)
     {
         if (sender is not Canvas canvas) return;
@@ -95,7 +98,9 @@ public partial class MainWindow
         canvas.MouseLeftButtonUp += TextSelectionCanvas_MouseLeftButtonUp;
         canvas.MouseLeave += TextSelectionCanvas_MouseLeave;
     }
+#endif
 
+#if REPEAT // TextSelectionCanvas_MouseLeftButtonDown(object,MouseButtonEventArgs): built from MainWindow.Selection.cs
     void TextSelectionCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (_isRegionSelectMode)
@@ -121,7 +126,9 @@ public partial class MainWindow
         _selection.Begin(canvas, vm, e.GetPosition(canvas));
         e.Handled = true;
     }
+#endif
 
+#if REPEAT // TextSelectionCanvas_MouseMove(object,MouseEventArgs): built from MainWindow.Selection.cs
     void TextSelectionCanvas_MouseMove(object sender, MouseEventArgs e)
     {
         if (_isRegionSelectMode)
@@ -139,14 +146,18 @@ public partial class MainWindow
         _selection.Update(point);
         e.Handled = true;
     }
+#endif
 
+#if REPEAT // TextSelectionCanvas_MouseLeave(object,MouseEventArgs): built from MainWindow.Selection.cs
     void TextSelectionCanvas_MouseLeave(object sender, MouseEventArgs e)
     {
         // While dragging with capture, leaving the canvas must not hide the table button.
         if (_selection.IsDragging) return;
         HideTableCopyButton();
     }
+#endif
 
+#if REPEAT // TextSelectionCanvas_MouseLeftButtonUp(object,MouseButtonEventArgs): built from MainWindow.Selection.cs
     void TextSelectionCanvas_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (_isRegionSelectMode)
@@ -171,7 +182,9 @@ public partial class MainWindow
             SelectMarkAt(canvas, vm, point);
         e.Handled = true;
     }
+#endif
 
+#if REPEAT // SelectMarkAt(Canvas,PdfPageViewModel,Point): built from MainWindow.Selection.cs
     void SelectMarkAt(Canvas canvas, PdfPageViewModel vm, Point displayPos)
     {
         var hit = TextMarks.MarkAt(vm.Strokes, PageGeometry.DisplayPointToPdf(vm, displayPos));
@@ -188,10 +201,14 @@ public partial class MainWindow
         _selection.Select(canvas, vm, selection);
         ShowSelectionToolbar();
     }
+#endif
 
+#if REPEAT // ClearTextSelection(): built from MainWindow.Selection.cs
     void ClearTextSelection() { _selection.Clear(); HideSelectionToolbar(); }
+#endif
 
     /// <summary>阅读态点文档外保留选区；在文档里开始新动作时由调用方主动丢弃。</summary>
+#if REPEAT // DropTextSelection(): built from MainWindow.Selection.cs
     void DropTextSelection()
     {
         // 浮条还挂着时即使没有选区也要收起；没选区也没浮条，这一步就什么也不做。
@@ -199,7 +216,9 @@ public partial class MainWindow
         ClearTextSelection();
         HideAiExplainButton();
     }
+#endif
 
+#if REPEAT // EnsureSelectionToolbar(): built from MainWindow.Selection.cs
     SelectionToolbar EnsureSelectionToolbar()
     {
         // Built once. The event subscriptions below would stack if this ran again, so the cached
@@ -238,6 +257,7 @@ public partial class MainWindow
         _selectionToolbar = bar;
         return bar;
     }
+#endif
 
     void ShowSelectionToolbar()
     {
@@ -271,13 +291,16 @@ public partial class MainWindow
                 DispatcherPriority.Loaded);
     }
 
+#if REPEAT // HideSelectionToolbar(): built from MainWindow.Selection.cs
     void HideSelectionToolbar()
     {
         _selectionToolbarWanted = false;
         _selectionTranslateCts?.Cancel();
         if (_selectionToolbar != null) _selectionToolbar.Visibility = Visibility.Collapsed;
     }
+#endif
 
+#if REPEAT // PlaceSelectionToolbar(): built from MainWindow.Selection.cs
     void PlaceSelectionToolbar()
     {
         var bar = _selectionToolbar;
@@ -333,7 +356,9 @@ public partial class MainWindow
         Canvas.SetLeft(bar, left);
         Canvas.SetTop(bar, top);
     }
+#endif
 
+#if REPEAT // ApplyTextMark(TextMarkKind,string): built from MainWindow.Selection.cs
     void ApplyTextMark(TextMarkKind kind, string? color)
     {
         var sel = _selection.Current; var vm = _selection.Page;
@@ -349,7 +374,9 @@ public partial class MainWindow
         Logger.Verbose($"[文字标记] {kind} {(change.Add == null ? "取消" : change.IsNew ? "新加" : "合并")}，删 {change.Remove.Count} 条");
         DropTextSelection();
     }
+#endif
 
+#if REPEAT // ClearTextMarks(): built from MainWindow.Selection.cs
     void ClearTextMarks()
     {
         var sel = _selection.Current; var vm = _selection.Page;
@@ -364,8 +391,10 @@ public partial class MainWindow
         }
         DropTextSelection();
     }
+#endif
 
     /// <summary>有删有加时用一次 Replace 换掉；否则只删或只加。</summary>
+#if REPEAT // ReplaceStrokes(PdfPageViewModel,List<Stroke>,Stroke): built from MainWindow.Selection.cs
     static void ReplaceStrokes(PdfPageViewModel vm, List<Stroke> remove, Stroke? add)
     {
         // Removal and addition go through one Replace, so listeners see a single change instead of
@@ -377,7 +406,9 @@ public partial class MainWindow
         else if (add != null)
             vm.Strokes.Add(add);
     }
+#endif
 
+#if REPEAT // CopySelectionText(): built from MainWindow.Selection.cs
     void CopySelectionText()
     {
         var text = _selection.Current?.Text;
@@ -385,8 +416,10 @@ public partial class MainWindow
         CopyTextToClipboard(text);
         DropTextSelection();
     }
+#endif
 
     /// <summary>复制一段纯文本；失败时提示并给重试。返回是否成功。</summary>
+#if REPEAT // CopyTextToClipboard(string): built from MainWindow.Selection.cs
     bool CopyTextToClipboard(string text)
     {
         if (ClipboardHelper.TrySetText(text))
@@ -406,9 +439,11 @@ public partial class MainWindow
             });
         return false;
     }
+#endif
 
     /// <summary>快捷键：跟"问 AI"按钮同一条路。只在选区浮条正挂着时才接——没有选区或浮条没出来
     /// 就算了，别让快捷键夺走本来会回到 PDF 的按键。</summary>
+#if REPEAT // TryAskAiFromSelectionShortcut(): built from MainWindow.Selection.cs
     bool TryAskAiFromSelectionShortcut()
     {
         // Returning false leaves the key to its normal handling when no toolbar is showing.
@@ -416,8 +451,10 @@ public partial class MainWindow
         AskAiFromSelection(_selectionToolbar);
         return true;
     }
+#endif
 
     /// <param name="from">锚点：选区文字从哪个控件的中心飞进提问框。</param>
+#if REPEAT // AskAiFromSelection(FrameworkElement): built from MainWindow.Selection.cs
     void AskAiFromSelection(FrameworkElement? from)
     {
         // 选区文字连同页码带进提问框。
@@ -441,7 +478,9 @@ public partial class MainWindow
         HideSelectionToolbar();
         AskComposer.AddSelectionText(sel.Text, anchor, sel.PageIndex);
     }
+#endif
 
+#if REPEAT // TranslateSelection(): built from MainWindow.Selection.cs
     async void TranslateSelection()
     {
         var sel = _selection.Current;
@@ -495,7 +534,9 @@ public partial class MainWindow
                 bar.ShowTranslationError(ex.Message, Loc.T("重试"), TranslateSelection);
         }
     }
+#endif
 
+#if REPEAT // GetSelectionTranslator(ResolvedLlm): built from MainWindow.Selection.cs
     ITranslationEngine GetSelectionTranslator(ResolvedLlm llm)
     {
         var target = TranslationLanguages.Resolve(_settings.TranslateTo);
@@ -515,7 +556,9 @@ public partial class MainWindow
             return _selectionTranslator;
         }
     }
+#endif
 
+#if REPEAT // DisposeSelectionTranslator(): built from MainWindow.Selection.cs
     void DisposeSelectionTranslator()
     {
         // The in-flight request is cancelled before its translator is disposed.
@@ -526,10 +569,12 @@ public partial class MainWindow
             _selectionTranslator = null;
         }
     }
+#endif
 
     /// <summary>
     /// 设置窗口：唯一的窗口，已经打开就回到最前、并按需跳转到指定分区/行。
     /// </summary>
+#if REPEAT // OpenSettings(string,string): built from MainWindow.Selection.cs
     void OpenSettings(string? page = null, string? row = null)
     {
         if (_settingsWindow == null)
@@ -547,16 +592,24 @@ public partial class MainWindow
             _settingsWindow.Activate();
         }
     }
+#endif
 
+#if REPEAT // UserMenuSettings_Click(object,RoutedEventArgs): built from MainWindow.Selection.cs
     void UserMenuSettings_Click(object sender, RoutedEventArgs e) => OpenSettings();
+#endif
 
     /// <summary>直接跳到"文字识别"分区。</summary>
+#if REPEAT // OcrSettings_Click(object,RoutedEventArgs): built from MainWindow.Selection.cs
     void OcrSettings_Click(object sender, RoutedEventArgs e) => OpenSettings(page: "ocr");
+#endif
 
     /// <summary>设置搜索条目。</summary>
+#if REPEAT // SettingsIndex(): built from MainWindow.Selection.cs
     List<SettingsEntry> SettingsIndex() => SettingsWindow.Index(SettingsPages());
+#endif
 
     /// <summary>设置侧边栏分区。</summary>
+#if REPEAT // SettingsPages(): built from MainWindow.Selection.cs
     List<SettingsPage> SettingsPages() =>
     [
         new("general", Loc.T("通用"), "SettingsGearIcon", BuildGeneralSettings),
@@ -569,4 +622,5 @@ public partial class MainWindow
         new("account", Loc.T("账号"), "UserRoundIcon", BuildAccountSettings),
         new("about", Loc.T("关于"), "InfoIcon", BuildAboutSettings),
     ];
+#endif
 }
