@@ -7,6 +7,7 @@ using PdfAnnotator.Reading;
 using System.Text;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
+using ControlTemplate = System.Windows.Controls.ControlTemplate;
 
 namespace PdfAnnotator
 {

@@ -1,5 +1,4 @@
 using PdfAnnotator.Localization;
-using PdfOcrX;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows;
