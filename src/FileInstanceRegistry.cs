@@ -18,7 +18,7 @@ public sealed record OpenTarget(string Path, int? Page = null, string? Find = nu
 public static class FileInstanceRegistry
 {
     /// <summary>合并请求的结果。NotOpen：没有窗口打开该文件，调用方自己在磁盘上合并。</summary>
-    public enum MergeAnswer { NotOpen, Busy, Failed, Declined, Accepted, Applied }
+    public enum MergeAnswer { NotOpen, Busy, Failed, Declined, Applied }
 
     private const int ConnectTimeoutMs = 300;
     private static readonly object _gate = new();

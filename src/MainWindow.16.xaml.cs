@@ -17,7 +17,6 @@ namespace PdfAnnotator
         /// <summary>
         /// 打开 PDF：先收尾当前文档，再建页面模型、加载标注并恢复阅读位置
         /// </summary>
-#if REPEAT // LoadPdf(string): built from MainWindow.12.2.xaml.cs
         private async void LoadPdf(string filePath)
         {
             try
@@ -347,7 +346,6 @@ namespace PdfAnnotator
                     ShowHome();
             }
         }
-#endif
 
         /// <summary>
         /// 侧栏文件操作前放开正在阅读的文件：保存标注、停掉后台服务并关闭文档。
@@ -396,5 +394,48 @@ namespace PdfAnnotator
             WriteLog("[侧栏文件操作] 已放开正在阅读的文件 " + Path.GetFileName(releasedPath));
             return true;
         }
+
+        // ==================== LoadPdf 交给登记表和后台线程的几步 ====================
+        // Each runs the matching step of the state classes in MainWindow.14.xaml.cs.
+
+        /// <summary>别的窗口 / 进程要求显示这个文件：排到 UI 线程把窗口唤到前台。</summary>
+        private void ActivateForFile(string filePath) =>
+            new OpenFileState { filePath = filePath, window = this }.ActivateFromExternal();
+
+        /// <summary>别处要把文件接到这个文档末尾：在 UI 线程上问用户，等到答复。</summary>
+        private Task<FileInstanceRegistry.MergeAnswer> HandleMergeRequestAsync(string filePath, IReadOnlyList<string> sources) =>
+            new OpenFileState { filePath = filePath, window = this }.MergeFromExternalAsync(sources);
+
+        /// <summary>别处带着页码 / 查找词打开这个文件：跳过去。</summary>
+        private void NavigateFromOtherInstance(string filePath, int? page, string? find) =>
+            new OpenFileState { filePath = filePath, window = this }.NavigateFromExternal(page, find);
+
+        /// <summary>文档主键（内容指纹，旧文件夹数据按需迁移）；IsMove：库里还没有这个键。</summary>
+        private (string Key, bool IsMove) ComputeDocumentKey(string filePath, AnnotationDatabase? db) =>
+            new DocumentKeyState { dbForKey = db, loaded = new DocumentLoadedState { open = new OpenFileState { filePath = filePath, window = this } } }.ResolveDocumentKey();
+
+        /// <summary>把文档登记进标注库（失败只记日志）。</summary>
+        private void RegisterDocumentInDatabase(AnnotationDatabase db, string key, int pageCount, string filePath) =>
+            new DocumentRegistration { dbForReg = db, keyForReg = key, pageCountForReg = pageCount,
+                loaded = new DocumentLoadedState { open = new OpenFileState { filePath = filePath, window = this } } }.RegisterDocument();
+
+        /// <summary>页面建好后恢复工具、缩放和阅读位置，再预载附近的页。</summary>
+        private void RestoreReadingPositionAfterLoad(string filePath, string documentTool, FilePageState pageState,
+            int lastPageIndex, double lastScrollOffset, string? targetFind, List<int> pagesToCache) =>
+            new DocumentLoadedState
+            {
+                documentTool = documentTool, pageState = pageState, lastPageIndex = lastPageIndex,
+                lastScrollOffset = lastScrollOffset, targetFind = targetFind, pagesToCache = pagesToCache,
+                open = new OpenFileState { filePath = filePath, window = this },
+            }.RestoreView();
+
+        /// <summary>从标注库读出全部页的笔迹（新主键先导入 PDF 里嵌着的笔迹）。</summary>
+        private Dictionary<int, (StrokeCollection Strokes, int DesignWidth)> LoadAnnotationsFromDatabase(
+            AnnotationDatabase db, string key, bool importEmbedded, int pageCount, string filePath) =>
+            new AnnotationLoadState { dbForLoad = db, hashForLoad = key, importEmbedded = importEmbedded, pageCountForLoad = pageCount,
+                loaded = new DocumentLoadedState { open = new OpenFileState { filePath = filePath, window = this } } }.LoadAnnotations();
+
+        /// <summary>某页笔迹变了：标注待保存。</summary>
+        private void OnPageStrokesChanged(string filePath) => MarkAnnotationsDirty();
     }
 }

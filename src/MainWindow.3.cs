@@ -5,9 +5,10 @@ using PdfAnnotator.Localization;
 using PdfAnnotator.Notes;
 using PdfAnnotator.Reading;
 using System.Text;
+using System.Windows;
+using System.Windows.Controls;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
-using ControlTemplate = System.Windows.Controls.ControlTemplate;
 
 namespace PdfAnnotator
 {

@@ -12,6 +12,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using static PdfAnnotator.Localization.Loc;
 using Color = System.Windows.Media.Color;
 
 namespace PdfAnnotator
@@ -223,7 +224,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // LoadPdf(string): built from MainWindow.12.2.xaml.cs
+#if REPEAT // LoadPdf(string): built from MainWindow.16.xaml.cs
         private async void LoadPdf(string filePath)
         {
             try

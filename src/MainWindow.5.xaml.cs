@@ -480,7 +480,7 @@ namespace PdfAnnotator
         private void HighlightOnPage(string find, int pageIndex)
         {
             OpenSearchPanel();
-            StartSearch(find, jumpToFirst: false, onlyPage: pageIndex);
+            StartSearch(find, jumpOnlyPage: pageIndex);
         }
 
         // ------------------- 用户菜单 -------------------

@@ -721,7 +721,7 @@ namespace PdfAnnotator
                 if (_regionInline)
                 {
                     if (_aiExplainButton is { Visibility: Visibility.Visible })
-                        HideAiExplainButton(cancelDaemon: false);
+                        HideAiExplainButton();
                     else if (AskComposer.IsOpen && !AskComposer.IsMinimized && !AskComposer.IsDocked)
                         AskComposer.Close();
                     else

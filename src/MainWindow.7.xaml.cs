@@ -183,7 +183,7 @@ public partial class MainWindow
         UpdateInkMode();
         // ExitRegionAskTool is not called in this handler because the handler itself enters region
         // selection.
-        EnterRegionSelectMode(suppressToolInit: true);
+        EnterRegionSelectMode(inline: true);
     }
 
     /// <summary>切走标注工具时退出内嵌区域选择</summary>

@@ -23,6 +23,7 @@ using System.Windows.Documents;
 using System.Reflection.Emit;
 using System.Windows.Input.StylusPlugIns;
 using System.Linq;
+using static PdfAnnotator.MainWindow;
 using PdfAnnotator.ObjectEdit;
 using PdfAnnotator.Localization;
 

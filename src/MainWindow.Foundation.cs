@@ -44,27 +44,27 @@ public partial class MainWindow : Window
 
         var commands = new List<PaletteCommand>
         {
-            new(Loc.T("打开文件…"), cFileCategory, "Ctrl+O", "open pdf", () => OpenFileButton_Click(this, new RoutedEventArgs())),
+            new(Loc.T("打开文件…"), cFileCategory, "Ctrl+O", "open pdf", () => OpenPdf_Click(this, new RoutedEventArgs())),
             new(Loc.T("在读：最近读的书"), cFileCategory, "Ctrl+Shift+O", "home recent books library 书架 首页 最近", () => ShowHome()),
-            new(Loc.T("保存标记"), cFileCategory, "Ctrl+S", "save", () => SaveNotesButton_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
-            new(Loc.T("导出 Markdown"), cFileCategory, "Ctrl+Shift+E", "export markdown md", () => ExportMarkdownMenuItem_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+            new(Loc.T("保存标记"), cFileCategory, "Ctrl+S", "save", () => SaveMarksCommand(), () => _pdfDocument != null),
+            new(Loc.T("导出 Markdown"), cFileCategory, "Ctrl+Shift+E", "export markdown md", () => ExportMarkdown_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
             new(Loc.T("搜索"), cViewCategory, "Ctrl+F", "search find 查找", OpenSearchPanel, () => _pdfDocument != null),
             new(Loc.T("大纲"), cViewCategory, "", "outline bookmarks 书签 目录", ShowOutlineTab, () => _pdfDocument != null),
             new(Loc.T("全屏"), cViewCategory, "F11", "fullscreen", () => ToggleFullscreen()),
-            new(Loc.T("放大"), cViewCategory, "Ctrl++", "zoom in 缩放", () => ZoomInBtn_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
-            new(Loc.T("缩小"), cViewCategory, "Ctrl+-", "zoom out 缩放", () => ZoomOutBtn_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
-            new(Loc.T("缩放到 100%"), cViewCategory, "Ctrl+0", "zoom reset 缩放", () => ZoomResetBtn_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
-            new(Loc.T("适合宽度"), cViewCategory, "", "fit width 缩放", () => ZoomFitWidthMenuItem_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
-            new(Loc.T("适合页面"), cViewCategory, "", "fit page 缩放", () => ZoomFitPageMenuItem_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
-            new(Loc.T("白天模式"), cViewCategory, "", "light theme 主题", () => ThemeLightMenuItem_Click(this, new RoutedEventArgs())),
-            new(Loc.T("夜间模式"), cViewCategory, "", "dark night theme 主题 黑", () => ThemeNightMenuItem_Click(this, new RoutedEventArgs())),
-            new(Loc.T("问 AI"), cToolCategory, "Alt+Q", "ask ai chat 提问", () => OpenQASidebarButton_Click(this, new RoutedEventArgs())),
+            new(Loc.T("放大"), cViewCategory, "Ctrl++", "zoom in 缩放", () => ZoomIn_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+            new(Loc.T("缩小"), cViewCategory, "Ctrl+-", "zoom out 缩放", () => ZoomOut_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+            new(Loc.T("缩放到 100%"), cViewCategory, "Ctrl+0", "zoom reset 缩放", () => ZoomReset_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+            new(Loc.T("适合宽度"), cViewCategory, "", "fit width 缩放", () => ZoomFitWidth_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+            new(Loc.T("适合页面"), cViewCategory, "", "fit page 缩放", () => ZoomFitPage_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+            new(Loc.T("白天模式"), cViewCategory, "", "light theme 主题", () => SetThemeMode("Light")),
+            new(Loc.T("夜间模式"), cViewCategory, "", "dark night theme 主题 黑", () => SetThemeMode("Dark")),
+            new(Loc.T("问 AI"), cToolCategory, "Alt+Q", "ask ai chat 提问", () => TitleBarAsk_Click(this, new RoutedEventArgs())),
             new(Loc.T("显示 / 收起晾图架"), cToolCategory, "Ctrl+Alt+T", "screenshot 截图", ScreenshotLine.ScreenshotLineHost.Toggle,  () => ScreenshotLine.ScreenshotLineHost.Enabled),
             new(Loc.T("立即备份"), cToolCategory, "", "backup", () => BackupNow()),
-            new(Loc.T("设置"), cAppCategory, "Ctrl+,", "settings preferences options 选项", () => OpenSettingsButton_Click(this, new RoutedEventArgs())),
-            new(Loc.T("快捷键"), cAppCategory, "?", "shortcuts keys 键盘", () => KeyboardShortcutsMenuItem_Click(this, new RoutedEventArgs())),
+            new(Loc.T("设置"), cAppCategory, "Ctrl+,", "settings preferences options 选项", () => OpenSettings()),
+            new(Loc.T("快捷键"), cAppCategory, "?", "shortcuts keys 键盘", () => Shortcuts.ShowSheet(this)),
             new(Loc.T("打开上手指南"), cAppCategory, "", "guide getting started tutorial 教程 新手", () => OpenGuide()),
-            new(Loc.T("检查更新"), cAppCategory, "", "update", () => CheckForUpdatesMenuItem_Click(this, new RoutedEventArgs())),
+            new(Loc.T("检查更新"), cAppCategory, "", "update", () => UserMenuCheckUpdate_Click(this, new RoutedEventArgs())),
             new(Loc.T("帮助手册"), cAppCategory, "F1", "help manual docs 说明 文档", () => OpenHelp()),
             new(Loc.T("关于 OrchidNote"), cAppCategory, "", "about version 版本", () => ShowAboutDialog()),
         };
@@ -79,8 +79,8 @@ public partial class MainWindow : Window
             // the one before it.
             commands.Insert(insertAt++, new PaletteCommand(
                 feature.Header.TrimEnd('…'), cToolCategory, feature.Gesture, feature.Id,
-                () => RunToolbarFeature(feature),
-                () => _pdfDocument != null || !RequiresCurrentDocument(feature.Action)));
+                () => InvokeFeature(feature),
+                () => feature.IsEnabled?.Invoke() ?? true));
         }
         // A settings entry whose title already names a command is skipped, so the palette never
         // lists the same title twice.

@@ -564,6 +564,7 @@ namespace PdfAnnotator
             _settings.ResolveLlm(_settings.TranslationUseLlm ? "translation" : "").HasValue;
 
         /// <summary>打开大模型 API 设置。保存=true。</summary>
+#if REPEAT // ShowLlmSettingsDialog(bool): built from MainWindow.8.xaml.cs (it adds openOnRouting)
         private bool ShowLlmSettingsDialog(bool returnToTask = false)
         {
             var dlg = new LlmSettingsWindow(_settings) { Owner = this, ReturnToTask = returnToTask };
@@ -571,6 +572,7 @@ namespace PdfAnnotator
             AskComposer.RefreshModel();
             return dlg.ConfigSaved;
         }
+#endif
 
         private void TranslationEngineMenu_Opened(object sender, RoutedEventArgs e)
         {

@@ -27,7 +27,7 @@ namespace PdfAnnotator
             // Open text boxes are committed and annotations saved before the dialog builds its
             // temp file, so those edits are already written.
             TextBoxLayer.CommitAll();
-            SaveAnnotations(flushCaches: false, showToast: false);
+            SaveAnnotations();
             var outlineFile = _currentPdfPath;
             // The temp file sits next to the original, e.g. "a.pdf" gives "a.pdf.stamp.tmp".
             var temp = outlineFile + ".stamp.tmp";

@@ -27,18 +27,18 @@ public partial class MainWindow
         _toolbarFeatures = new List<ToolbarFeature>
         {
             new("sidebar", 0, ToggleFileBrowserButton, Localization.Loc.T("侧栏"), "", () => IconLookup("PanelLeftIcon"), () => IsSidebarOpen),
-            new("select", 1, TextSelectMode, Localization.Loc.T("文本选择"), "", () => IconLookup("TextCursorIcon"), () => Is(TextSelectMode)),
-            new("regionAsk", 1, RegionAskMode, Localization.Loc.T("框选问 AI"), "", () => IconLookup("RegionAskIcon"), () => Is(RegionAskMode)),
+            new("select", 1, TextSelectMode, Localization.Loc.T("文本选择"), "", () => IconLookup("TextCursorIcon"), () => IsOn(TextSelectMode)),
+            new("regionAsk", 1, RegionAskMode, Localization.Loc.T("框选问 AI"), "", () => IconLookup("RegionAskIcon"), () => IsOn(RegionAskMode)),
             new("translate", 1, TranslateToggleButton, Localization.Loc.T("翻译"), "", () => IconLookup("LanguagesIcon"), () => _isTranslationOn),
             new("book", 1, LearningToggleButton, Localization.Loc.T("本书"), "", () => IconLookup("BookOpenTextIcon"), () => _isLearningPanelOn),
-            new("pen", 2, PenMode, Localization.Loc.T("笔"), "", () => IconLookup("PenToolIcon"), () => Is(PenMode)),
-            new("highlighter", 2, HighlighterMode, Localization.Loc.T("荧光笔"), "", () => IconLookup("HighlighterIcon"), () => Is(HighlighterMode)),
-            new("rect", 2, RectMode, Localization.Loc.T("矩形"), "", () => IconLookup("SquareIcon"), () => Is(RectMode)),
-            new("textbox", 2, TextBoxMode, Localization.Loc.T("文本框"), "", () => IconLookup("TextBoxToolIcon"), () => Is(TextBoxMode)),
-            new("eraser", 2, EraserMode, Localization.Loc.T("橡皮擦"), "", () => IconLookup("EraserIcon"), () => Is(EraserMode)),
+            new("pen", 2, PenMode, Localization.Loc.T("笔"), "", () => IconLookup("PenToolIcon"), () => IsOn(PenMode)),
+            new("highlighter", 2, HighlighterMode, Localization.Loc.T("荧光笔"), "", () => IconLookup("HighlighterIcon"), () => IsOn(HighlighterMode)),
+            new("rect", 2, RectMode, Localization.Loc.T("矩形"), "", () => IconLookup("SquareIcon"), () => IsOn(RectMode)),
+            new("textbox", 2, TextBoxMode, Localization.Loc.T("文本框"), "", () => IconLookup("TextBoxToolIcon"), () => IsOn(TextBoxMode)),
+            new("eraser", 2, EraserMode, Localization.Loc.T("橡皮擦"), "", () => IconLookup("EraserIcon"), () => IsOn(EraserMode)),
             new("undo", 2, UndoButton, Localization.Loc.T("撤销"), "Ctrl+Z", () => IconLookup("UndoIcon"), null, () => UndoButton.IsEnabled || ObjectEdit.ObjectEditSession.ToolActive),
             new("redo", 2, RedoButton, Localization.Loc.T("恢复"), "Ctrl+Y", () => IconLookup("RedoIcon"), null, () => RedoButton.IsEnabled || ObjectEdit.ObjectEditSession.ToolActive),
-            new("edit", 3, ObjectEditMode, Localization.Loc.T("编辑"), "", () => IconLookup("ObjectEditToolIcon"), () => Is(ObjectEditMode)),
+            new("edit", 3, ObjectEditMode, Localization.Loc.T("编辑"), "", () => IconLookup("ObjectEditToolIcon"), () => IsOn(ObjectEditMode)),
             new("rotateLeft", 3, RotateLeftButton, Localization.Loc.T("逆时针旋转 90°"), "Ctrl+Shift+R", () => IconLookup("RotateCcwIcon")),
             new("rotateRight", 3, RotateRightButton, Localization.Loc.T("顺时针旋转 90°"), "Ctrl+R", () => IconLookup("RotateCwIcon")),
             new("pages", 3, MergeSplitButton, Localization.Loc.T("页面管理…"), "", () => IconLookup("LayoutGridIcon")),
@@ -150,6 +150,9 @@ public partial class MainWindow
         HighlighterOptionsPanel.PlacementTarget = visible.Contains("highlighter") ? HighlighterMode : ToolbarMoreButton;
         RectOptionsPanel.PlacementTarget = visible.Contains("rect") ? RectMode : ToolbarMoreButton;
     }
+
+    /// <summary>主题字典里的图标几何（换主题后重新取，拿到的是当前主题的那份）。</summary>
+    private object IconLookup(string key) => TryFindResource(key);
 
     private ContextMenu? _toolbarMoreMenu;
 

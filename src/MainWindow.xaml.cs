@@ -270,7 +270,7 @@ namespace PdfAnnotator
             // Commit runs before SaveAnnotations so that whatever it commits is part of that save.
             // Both happen before the file on disk is touched.
             PdfAnnotator.Annotations.TextBoxLayer.CommitAll();
-            SaveAnnotations(showNotification: false, createBackup: false);
+            SaveAnnotations();
 
             string originalPath = _currentPdfPath;
             // The temp file sits in the same directory as the original, so the later File.Move

@@ -89,7 +89,7 @@ public class StartTests
 
             FileInstanceRegistry.Register(path,
                 () => Interlocked.Increment(ref activated),
-                files => { merged = files; return Task.FromResult(FileInstanceRegistry.MergeAnswer.Accepted); },
+                files => { merged = files; return Task.FromResult(FileInstanceRegistry.MergeAnswer.Applied); },
                 (p, f) => navigated = (p, f));
             Thread.Sleep(200);
 
@@ -99,7 +99,7 @@ public class StartTests
             Assert.Equal(1, activated);
             Assert.True(FileInstanceRegistry.TryActivateExisting(path, new OpenTarget(path, 7, "needle")));
             Assert.Equal((7, "needle"), navigated);
-            Assert.Equal(FileInstanceRegistry.MergeAnswer.Accepted,
+            Assert.Equal(FileInstanceRegistry.MergeAnswer.Applied,
                 FileInstanceRegistry.RequestMerge(path, new() { "a.pdf", "b.pdf" }));
             Assert.Equal(new[] { "a.pdf", "b.pdf" }, merged);
             // Another file is not this window's.
