@@ -297,8 +297,9 @@ public partial class App : Application
                 skin = "Claude";
             }
 
-            string key = theme + "|" + skin;
-            // Skips reloading when both theme and skin are unchanged; ThemeApplied is then not
+            string accent = ThemeCatalog.AccentOf(skin);
+            string key = theme + "|" + skin + "|" + accent;
+            // Skips reloading when theme, skin and accent are unchanged; ThemeApplied is then not
             // raised.
             if (key == _appliedKey)
             {
@@ -326,8 +327,16 @@ public partial class App : Application
                 dictionaries.Insert(1, new ResourceDictionary { Source = ThemeUri($"Themes/Skins/{skin}.{variant}.xaml") });
             }
 
-            // Updated only after both inserts succeed; if loading throws, the old key stays and
-            // the next call retries.
+            // 强调色：按这套主题的背景调够对比度，放在应用资源顶层，盖过主题和皮肤字典
+            var backgrounds = new[] { "BackgroundColor", "SurfaceColor", "ScrollViewerBackground" }
+                .Select(k => app.TryFindResource(k)).OfType<System.Windows.Media.SolidColorBrush>().Select(b => b.Color).ToList();
+            var (accentColor, onAccent) = ThemeCatalog.Resolve(accent, variant == "Dark", backgrounds);
+            foreach (var accentKey in new[] { "AccentColor", "FocusBorderColor", "PrimaryButtonBackground", "ToolbarSelectedIconBrush", "AvatarColor" })
+                app.Resources[accentKey] = new System.Windows.Media.SolidColorBrush(accentColor);
+            app.Resources["PrimaryButtonForeground"] = new System.Windows.Media.SolidColorBrush(onAccent);
+
+            // Updated only after the dictionaries and the accent are in; if loading throws, the
+            // old key stays and the next call retries.
             _appliedKey = key;
             MarkdownRenderer.RefreshAll();
             ThemeApplied?.Invoke();

@@ -40,7 +40,7 @@ namespace PdfAnnotator
             UpdateAllTextSelectionLayersHitTest();
             // 框选问是一次性模式，做完自动回到文本选择
             if (RegionAskMode.IsChecked == true
-                && _lastClickedTool == nameof(ReadingMode.RegionAsk))
+                && _lastClickedTool == "RegionAsk")
                 TextSelectMode.IsChecked = true;
         }
 
