@@ -350,7 +350,7 @@ namespace PdfAnnotator
             FormFieldLayer.SaveRequested = () =>
             {
                 if (HasPendingPageChanges)
-                    SavePageChangesAsync(remind: true, clearSelection: false, PdfAnnotator.ObjectEdit.ObjectEditSession.ToolActive);
+                    SaveObjectEditPageChangesAsync(reload: true, quiet: false, restoreTool: PdfAnnotator.ObjectEdit.ObjectEditSession.ToolActive);
             };
             PagesContainer.PreviewMouseLeftButtonDown += (_, e) =>
             {

@@ -46,7 +46,7 @@ namespace PdfAnnotator
         /// <summary>保存当前模式：对象编辑保存对象，否则保存页面。</summary>
         private async void ObjectEditSave_Click(object sender, RoutedEventArgs e)
         {
-            await SavePageChangesAsync(exitComposite: true, goReading: false, objectMode: ObjectEditSession.ToolActive);
+            await SaveObjectEditPageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEditSession.ToolActive);
         }
 
         /// <summary>插入图片：弹文件选择框，逐张插入当前页面。</summary>
@@ -182,12 +182,13 @@ namespace PdfAnnotator
         /// <summary>为 FileBrowserPanel 接线"开源/存源"的异步释放与善后回调。</summary>
         private void InitOpenFileOps()
         {
-            FileBrowserPanel.ReleaseOpenFileAsync = ReleaseOpenFileForFileOpAsync;
+            FileBrowserPanel.ReleaseOpenFileAsync = ReleaseCurrentDocumentForFileOperationAsync;
             FileBrowserPanel.OpenFileOperationDone = AfterOpenFileOp;
         }
 
         /// <summary>开源/存源前的释放：没开文档就直接放行；否则先落脏草稿再写库释放锁。
         /// 返回 false = 落库失败，中止操作（绝不用拿锁跳过落库）。</summary>
+#if REPEAT // ReleaseOpenFileForFileOpAsync: the release before a sidebar file operation is MainWindow.16.xaml.cs ReleaseCurrentDocumentForFileOperationAsync
         private async Task<bool> ReleaseOpenFileForFileOpAsync()
         {
             if (HasOpenDocument)
@@ -219,6 +220,7 @@ namespace PdfAnnotator
             ResetReadingView();
             return true;
         }
+#endif
 
         /// <summary>开源/存源之后的善后：给了路径就重开那份，否则回首页。</summary>
         private void AfterOpenFileOp(string? reopenPath)
@@ -389,6 +391,10 @@ namespace PdfAnnotator
         /// <summary>生成整个章节的节点树：按保存的生成条件过滤候选
         /// （大小/粗细/关键词 → 取消勾选排除 → 层级判定 → 建树），
         /// 范围被收窄到本章，所以产物只替换这一章的子树。</summary>
+        /// <summary>比对章节标题用：统一全角 / 半角和大小写，去掉空白。</summary>
+        internal static string NormalizeTitle(string? text) =>
+            new string((text ?? "").Normalize(System.Text.NormalizationForm.FormKC).Where(c => !char.IsWhiteSpace(c)).ToArray()).ToLowerInvariant();
+
         private static List<PdfOutlineNode> BuildChapterChildren(OutlineGenerator.Analysis analysis,
             OutlineGenerator.GenSettings saved, string chapterTitle, int chapterPage)
         {
