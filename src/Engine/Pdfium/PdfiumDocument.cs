@@ -1,0 +1,451 @@
+using System.IO;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
+using PdfAnnotator.Engine.Win32;
+
+namespace PdfAnnotator.Engine.Pdfium;
+
+/// <summary>
+/// PDFium 上的 <see cref="IPdfEngineDocument"/>。文件经自定义读取回调按需读，不整份进内存；
+/// 所有调用都持有所分配那份 DLL 的 Sync。坐标一律换成显示方向（按 /Rotate 转过、原点左上、Y 向下）。
+/// </summary>
+internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
+{
+    private readonly PdfiumLibrary _lib;
+    private readonly SafeFileHandle _file;
+    private GCHandle _fileRef;
+    private nint _access;
+    private nint _doc;
+    /// <summary>已载入的页；ClearCache 时关掉。</summary>
+    private readonly Dictionary<int, nint> _pages = new();
+    private bool _disposed;
+
+    public int PageCount { get; }
+    public bool HasOpenPassword { get; }
+    public int SignatureCount { get; }
+    public string? RewriteBlockReason => null;
+
+    private static readonly FpdfGetBlock ReadBlock = (param, position, buffer, size) =>
+    {
+        var file = (SafeFileHandle)GCHandle.FromIntPtr(param).Target!;
+        // unsigned long 在 Windows 上只有 32 位，高位不可信。
+        int want = (int)(uint)size;
+        var bytes = new byte[want];
+        int done = 0;
+        while (done < want)
+        {
+            int n = RandomAccess.Read(file, bytes.AsSpan(done), (long)(uint)position + done);
+            if (n <= 0) return 0;
+            done += n;
+        }
+        Marshal.Copy(bytes, 0, buffer, want);
+        return 1;
+    };
+
+    private PdfiumDocument(PdfiumLibrary lib, SafeFileHandle file, string path, string? password)
+    {
+        _lib = lib;
+        _file = file;
+        _fileRef = GCHandle.Alloc(file);
+        _access = Marshal.AllocHGlobal(Marshal.SizeOf<FpdfFileAccess>());
+        Marshal.StructureToPtr(new FpdfFileAccess
+        {
+            FileLen = (nuint)RandomAccess.GetLength(file),
+            GetBlock = Marshal.GetFunctionPointerForDelegate(ReadBlock),
+            Param = GCHandle.ToIntPtr(_fileRef),
+        }, _access, false);
+
+        lock (_lib.Sync)
+        {
+            // 先不带密码打开；只有报"要密码"时才用给的密码再试。
+            _doc = _lib.FPDF_LoadCustomDocument(_access, null);
+            uint err = _doc == 0 ? _lib.FPDF_GetLastError() : 0;
+            if (_doc == 0 && err == PdfiumLibrary.FPDF_ERR_PASSWORD && !string.IsNullOrEmpty(password))
+            {
+                _doc = _lib.FPDF_LoadCustomDocument(_access, password);
+                err = _doc == 0 ? _lib.FPDF_GetLastError() : 0;
+                HasOpenPassword = _doc != 0;
+            }
+            if (_doc == 0)
+            {
+                Dispose();
+                if (err == PdfiumLibrary.FPDF_ERR_PASSWORD) throw new PdfPasswordException(path);
+                throw new InvalidDataException(string.Format(Localization.Loc.T("打不开 PDF（错误 {0}）"), err));
+            }
+            PageCount = _lib.FPDF_GetPageCount(_doc);
+            SignatureCount = Math.Max(0, _lib.FPDF_GetSignatureCount(_doc));
+        }
+    }
+
+    public static PdfiumDocument Open(string path, string? password)
+    {
+        var file = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        var lib = PdfiumLibrary.Acquire();
+        try
+        {
+            return new PdfiumDocument(lib, file, path, password);
+        }
+        catch
+        {
+            // 构造失败时 Dispose 已还了库和文件；构造前就失败（如 DLL 找不到）则在这里还。
+            if (!file.IsClosed)
+            {
+                file.Dispose();
+                PdfiumLibrary.Release(lib);
+            }
+            throw;
+        }
+    }
+
+    // ---------------- 页面与坐标 ----------------
+
+    private nint Page(int pageIndex)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (pageIndex < 0 || pageIndex >= PageCount) throw new ArgumentOutOfRangeException(nameof(pageIndex));
+        if (_pages.TryGetValue(pageIndex, out var page)) return page;
+        page = _lib.FPDF_LoadPage(_doc, pageIndex);
+        if (page == 0) throw new InvalidDataException(string.Format(Localization.Loc.T("第 {0} 页读不出来"), pageIndex + 1));
+        _pages[pageIndex] = page;
+        return page;
+    }
+
+    /// <summary>页面坐标（Y 向上）到显示坐标（按 /Rotate 转过，原点左上）。</summary>
+    private readonly struct Frame
+    {
+        private readonly FsRectF _box;
+        private readonly int _rotation;
+        public Frame(PdfiumLibrary lib, nint page)
+        {
+            if (!lib.FPDF_GetPageBoundingBox(page, out _box))
+                _box = new FsRectF { Left = 0, Bottom = 0, Right = lib.FPDF_GetPageWidthF(page), Top = lib.FPDF_GetPageHeightF(page) };
+            _rotation = ((lib.FPDFPage_GetRotation(page) % 4) + 4) % 4;
+        }
+
+        public (float X, float Y) Map(double x, double y) => _rotation switch
+        {
+            1 => ((float)(y - _box.Bottom), (float)(x - _box.Left)),
+            2 => ((float)(_box.Right - x), (float)(y - _box.Bottom)),
+            3 => ((float)(_box.Top - y), (float)(_box.Right - x)),
+            _ => ((float)(x - _box.Left), (float)(_box.Top - y)),
+        };
+
+        public PdfBox Map(double left, double bottom, double right, double top)
+        {
+            var a = Map(left, bottom);
+            var b = Map(right, top);
+            return new PdfBox(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
+        }
+    }
+
+    public PdfBox GetPageBounds(int pageIndex)
+    {
+        lock (_lib.Sync)
+        {
+            var page = Page(pageIndex);
+            return new PdfBox(0, 0, _lib.FPDF_GetPageWidthF(page), _lib.FPDF_GetPageHeightF(page));
+        }
+    }
+
+    // ---------------- 渲染 ----------------
+
+    public PdfRawBitmap RenderPage(int pageIndex, double scale)
+    {
+        var b = GetPageBounds(pageIndex);
+        return RenderPage(pageIndex, Math.Max(1, (int)Math.Round(b.Width * scale)), Math.Max(1, (int)Math.Round(b.Height * scale)));
+    }
+
+    public PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight)
+    {
+        var pixels = new byte[checked(pixelWidth * pixelHeight * 4)];
+        var pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        try
+        {
+            lock (_lib.Sync)
+            {
+                var page = Page(pageIndex);
+                nint bitmap = _lib.FPDFBitmap_CreateEx(pixelWidth, pixelHeight, PdfiumLibrary.FPDFBitmap_BGRA,
+                    pin.AddrOfPinnedObject(), pixelWidth * 4);
+                if (bitmap == 0) throw new OutOfMemoryException();
+                try
+                {
+                    _lib.FPDFBitmap_FillRect(bitmap, 0, 0, pixelWidth, pixelHeight, 0xFFFFFFFF);
+                    _lib.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, 0, PdfiumLibrary.FPDF_ANNOT);
+                }
+                finally { _lib.FPDFBitmap_Destroy(bitmap); }
+            }
+        }
+        finally { pin.Free(); }
+        return new PdfRawBitmap(pixels, pixelWidth, pixelHeight);
+    }
+
+    // ---------------- 文字 ----------------
+
+    public PdfPageText? GetPageText(int pageIndex, bool includeStructuredText, bool includeChars)
+    {
+        lock (_lib.Sync)
+        {
+            var page = Page(pageIndex);
+            var frame = new Frame(_lib, page);
+            nint tp = _lib.FPDFText_LoadPage(page);
+            if (tp == 0) return null;
+            try
+            {
+                int n = _lib.FPDFText_CountChars(tp);
+                var chars = new List<LChar>(Math.Max(0, n));
+                for (int i = 0; i < n; i++)
+                {
+                    uint u = _lib.FPDFText_GetUnicode(tp, i);
+                    string text = u <= 0xFFFF ? ((char)u).ToString() : char.ConvertFromUtf32((int)u);
+                    bool glyph = u != 0 && !char.IsWhiteSpace(text, 0) && !char.IsControl(text, 0)
+                                 && _lib.FPDFText_IsGenerated(tp, i) != 1;
+                    PdfBox box = default;
+                    if (_lib.FPDFText_GetCharBox(tp, i, out double l, out double r, out double bt, out double t))
+                        box = frame.Map(l, bt, r, t);
+                    else if (glyph) continue;
+                    chars.Add(new LChar(text, box.X0, box.Y0, box.X1, box.Y1,
+                        glyph ? LCharKind.Glyph : LCharKind.Space, i, false));
+                }
+
+                var blocks = new List<PdfTextBlock>();
+                foreach (var block in PdfiumLayout.XyCut(PdfiumLayout.BuildLines(chars)))
+                {
+                    var lines = block.Select(l => new PdfTextLine
+                    {
+                        Text = l.Text,
+                        Bounds = new PdfBox(l.X0, l.Y0, l.X1, l.Y1),
+                        Chars = includeChars ? l.Chars.Select(c => ToChar(tp, c)).ToList() : Array.Empty<PdfTextChar>(),
+                    }).ToList();
+                    blocks.Add(new PdfTextBlock
+                    {
+                        Kind = PdfTextBlockKind.Text,
+                        Vertical = block[0].Vertical,
+                        Bounds = new PdfBox(block.Min(l => l.X0), block.Min(l => l.Y0), block.Max(l => l.X1), block.Max(l => l.Y1)),
+                        Lines = lines,
+                    });
+                }
+                if (includeStructuredText)
+                    foreach (var image in ImageBoxes(page, frame))
+                        blocks.Add(new PdfTextBlock { Kind = PdfTextBlockKind.Image, Bounds = image });
+                return new PdfPageText { Blocks = blocks };
+            }
+            finally { _lib.FPDFText_ClosePage(tp); }
+        }
+    }
+
+    private const int FontFlagForceBold = 1 << 18;
+
+    private PdfTextChar ToChar(nint tp, LChar c)
+    {
+        string? font = null;
+        float size = 0;
+        bool bold = false;
+        // 版面补进来的空格（Index = -1）没有字体。
+        if (c.Index >= 0)
+        {
+            font = _lib.FPDFText_GetFontInfo(tp, c.Index, out int flags);
+            size = (float)_lib.FPDFText_GetFontSize(tp, c.Index);
+            bold = _lib.FPDFText_GetFontWeight(tp, c.Index) >= 600 || (flags & FontFlagForceBold) != 0
+                   || (font?.Contains("Bold", StringComparison.OrdinalIgnoreCase) ?? false);
+        }
+        return new PdfTextChar
+        {
+            Text = c.Text, Size = size, HasFont = font != null, IsBold = bold, FontName = font,
+            QuadX0 = c.X0, QuadY0 = c.Y0, QuadX1 = c.X1, QuadY1 = c.Y1,
+        };
+    }
+
+    private List<PdfBox> ImageBoxes(nint page, Frame frame)
+    {
+        var boxes = new List<PdfBox>();
+        int count = _lib.FPDFPage_CountObjects(page);
+        for (int i = 0; i < count; i++)
+        {
+            nint obj = _lib.FPDFPage_GetObject(page, i);
+            if (_lib.FPDFPageObj_GetType(obj) != PdfiumLibrary.FPDF_PAGEOBJ_IMAGE) continue;
+            if (_lib.FPDFPageObj_GetBounds(obj, out float l, out float b, out float r, out float t))
+                boxes.Add(frame.Map(l, b, r, t));
+        }
+        return boxes;
+    }
+
+    public IReadOnlyList<PdfBox> GetImageRegions(int pageIndex)
+    {
+        lock (_lib.Sync)
+        {
+            var page = Page(pageIndex);
+            return ImageBoxes(page, new Frame(_lib, page));
+        }
+    }
+
+    /// <summary>字形里用不可见模式（3）画的所占份额；扫描件上叠的 OCR 文字层就是这样。</summary>
+    public double GetInvisibleTextShare(int pageIndex)
+    {
+        lock (_lib.Sync)
+        {
+            nint tp = _lib.FPDFText_LoadPage(Page(pageIndex));
+            if (tp == 0) return 0;
+            try
+            {
+                int n = _lib.FPDFText_CountChars(tp), glyphs = 0, invisible = 0;
+                for (int i = 0; i < n; i++)
+                {
+                    nint obj = _lib.FPDFText_GetTextObject(tp, i);
+                    if (obj == 0) continue;
+                    glyphs++;
+                    if (_lib.FPDFTextObj_GetTextRenderMode(obj) == PdfiumLibrary.FPDF_TEXTRENDERMODE_INVISIBLE) invisible++;
+                }
+                return glyphs == 0 ? 0 : invisible / (double)glyphs;
+            }
+            finally { _lib.FPDFText_ClosePage(tp); }
+        }
+    }
+
+    // ---------------- 链接与书签 ----------------
+
+    public IReadOnlyList<PdfLink> GetLinks(int pageIndex)
+    {
+        lock (_lib.Sync)
+        {
+            var page = Page(pageIndex);
+            var frame = new Frame(_lib, page);
+            var links = new List<PdfLink>();
+            int pos = 0;
+            while (_lib.FPDFLink_Enumerate(page, ref pos, out nint link))
+            {
+                var bounds = new List<PdfBox>();
+                int quads = _lib.FPDFLink_CountQuadPoints(link);
+                for (int q = 0; q < quads; q++)
+                    if (_lib.FPDFLink_GetQuadPoints(link, q, out var p))
+                        bounds.Add(frame.Map(Math.Min(Math.Min(p.X1, p.X2), Math.Min(p.X3, p.X4)), Math.Min(Math.Min(p.Y1, p.Y2), Math.Min(p.Y3, p.Y4)),
+                                             Math.Max(Math.Max(p.X1, p.X2), Math.Max(p.X3, p.X4)), Math.Max(Math.Max(p.Y1, p.Y2), Math.Max(p.Y3, p.Y4))));
+                if (bounds.Count == 0 && _lib.FPDFLink_GetAnnotRect(link, out var rc))
+                    bounds.Add(frame.Map(rc.Left, rc.Bottom, rc.Right, rc.Top));
+
+                var (target, y, uri) = Target(_lib.FPDFLink_GetDest(_doc, link), _lib.FPDFLink_GetAction(link));
+                if (target < 0 && uri == null) continue;
+                links.Add(new PdfLink { Bounds = bounds, TargetPage = target, TargetY = y, Uri = uri });
+            }
+            return links;
+        }
+    }
+
+    /// <summary>目标（直接给的 dest，或 GoTo / URI 动作）→ (页下标, 页内显示 Y, URI)。</summary>
+    private (int Page, float? Y, string? Uri) Target(nint dest, nint action)
+    {
+        if (dest == 0 && action != 0)
+        {
+            uint type = _lib.FPDFAction_GetType(action);
+            if (type == PdfiumLibrary.PDFACTION_URI) return (-1, null, _lib.FPDFAction_GetURIPath(_doc, action));
+            if (type == PdfiumLibrary.PDFACTION_GOTO) dest = _lib.FPDFAction_GetDest(_doc, action);
+        }
+        if (dest == 0) return (-1, null, null);
+        int page = _lib.FPDFDest_GetDestPageIndex(_doc, dest);
+        if (page < 0 || page >= PageCount) return (-1, null, null);
+        float? y = null;
+        if (_lib.FPDFDest_GetLocationInPage(dest, out var py) && py is float v)
+        {
+            var target = Page(page);
+            var frame = new Frame(_lib, target);
+            _lib.FPDF_GetPageBoundingBox(target, out var box);
+            y = frame.Map(box.Left, v).Y;
+        }
+        return (page, y, null);
+    }
+
+    public IReadOnlyList<PdfOutlineEntry> GetOutline()
+    {
+        lock (_lib.Sync)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            var roots = new List<PdfOutlineEntry>();
+            AddOutline(0, roots, new HashSet<nint>(), 0);
+            return roots;
+        }
+    }
+
+    /// <summary>书签树可能成环；见过的节点不再走，深度也封顶。</summary>
+    private void AddOutline(nint parent, List<PdfOutlineEntry> into, HashSet<nint> seen, int depth)
+    {
+        if (depth > 64) return;
+        for (nint bm = _lib.FPDFBookmark_GetFirstChild(_doc, parent); bm != 0 && seen.Add(bm);
+             bm = _lib.FPDFBookmark_GetNextSibling(_doc, bm))
+        {
+            var (page, y, uri) = Target(_lib.FPDFBookmark_GetDest(_doc, bm), _lib.FPDFBookmark_GetAction(bm));
+            var entry = new PdfOutlineEntry { Title = _lib.FPDFBookmark_GetTitle(bm), PageNumber = page, Y = y ?? 0, Uri = uri };
+            into.Add(entry);
+            AddOutline(bm, entry.Children, seen, depth + 1);
+        }
+    }
+
+    // ---------------- 另存 ----------------
+
+    private static readonly FpdfWriteBlock WriteBlock = (self, data, size) =>
+    {
+        // 写回调拿到的是结构本身的指针；流的句柄紧跟在结构后面。
+        var stream = (Stream)GCHandle.FromIntPtr(Marshal.ReadIntPtr(self, Marshal.SizeOf<FpdfFileWrite>())).Target!;
+        var bytes = new byte[(int)(uint)size];
+        Marshal.Copy(data, bytes, 0, bytes.Length);
+        stream.Write(bytes);
+        return 1;
+    };
+
+    /// <summary>整份另存到 dest（先写临时文件，成功后再换上）。</summary>
+    public void SaveCopy(string dest, uint flags)
+    {
+        string tmp = dest + ".tmp";
+        using (var stream = new FileStream(tmp, FileMode.Create, FileAccess.Write))
+        {
+            var handle = GCHandle.Alloc(stream);
+            int size = Marshal.SizeOf<FpdfFileWrite>();
+            nint writer = Marshal.AllocHGlobal(size + IntPtr.Size);
+            try
+            {
+                Marshal.StructureToPtr(new FpdfFileWrite { Version = 1, WriteBlock = Marshal.GetFunctionPointerForDelegate(WriteBlock) }, writer, false);
+                Marshal.WriteIntPtr(writer, size, GCHandle.ToIntPtr(handle));
+                bool ok;
+                lock (_lib.Sync)
+                {
+                    ObjectDisposedException.ThrowIf(_disposed, this);
+                    ok = _lib.FPDF_SaveAsCopy(_doc, writer, flags);
+                }
+                if (!ok) throw new IOException(Localization.Loc.T("PDF 引擎没能写出文件"));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(writer);
+                handle.Free();
+            }
+        }
+        File.Move(tmp, dest, overwrite: true);
+    }
+
+    // ---------------- 缓存与释放 ----------------
+
+    public void ClearCache()
+    {
+        lock (_lib.Sync)
+        {
+            foreach (var page in _pages.Values) _lib.FPDF_ClosePage(page);
+            _pages.Clear();
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (_lib.Sync)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            foreach (var page in _pages.Values) _lib.FPDF_ClosePage(page);
+            _pages.Clear();
+            if (_doc != 0) _lib.FPDF_CloseDocument(_doc);
+            _doc = 0;
+        }
+        if (_access != 0) Marshal.FreeHGlobal(_access);
+        _access = 0;
+        if (_fileRef.IsAllocated) _fileRef.Free();
+        _file.Dispose();
+        PdfiumLibrary.Release(_lib);
+    }
+}

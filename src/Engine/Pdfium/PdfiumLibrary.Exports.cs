@@ -1,0 +1,217 @@
+using System.Runtime.InteropServices;
+using PdfAnnotator.Engine.Win32;
+
+namespace PdfAnnotator.Engine.Pdfium;
+
+/// <summary>
+/// FPDF_* 导出：首次调用时从本份 DLL 取函数指针。调用方须持有 Sync。
+/// 导出按 FPDF_CALLCONV（x86 上为 stdcall）取，委托不标调用约定即为平台默认。
+/// </summary>
+internal sealed partial class PdfiumLibrary
+{
+    public const uint FPDF_ERR_PASSWORD = 4;
+    public const uint FPDF_REMOVE_SECURITY = 1 << 2;
+    public const int FPDF_TEXTRENDERMODE_INVISIBLE = 3;
+
+    private T Bind<T>(ref T? slot, string name) where T : Delegate =>
+        slot ??= Marshal.GetDelegateForFunctionPointer<T>(Get(name));
+
+    // ---------- 库 ----------
+    private delegate void InitLibraryWithConfigFn(ref FpdfLibraryConfig config);
+    private delegate int SetUnSpObjProcessHandlerFn(nint info);
+
+    private static readonly FsdkUnsupportHandler UnsupportHandler =
+        (_, type) => Logger.Log($"[PDF 引擎] 文档含不支持的内容（类型 {type}）");
+    private nint _unsupportInfo;
+
+    private void InitLibraryWithConfig()
+    {
+        var config = new FpdfLibraryConfig { Version = 2 };
+        Marshal.GetDelegateForFunctionPointer<InitLibraryWithConfigFn>(Get("FPDF_InitLibraryWithConfig"))(ref config);
+    }
+
+    /// <summary>挂上"不支持的对象"回调。pdfium 只存指针，结构放在非托管内存里与本份 DLL 同寿。</summary>
+    private void SetCallbacks()
+    {
+        _unsupportInfo = Marshal.AllocHGlobal(Marshal.SizeOf<UnsupportInfo>());
+        Marshal.StructureToPtr(new UnsupportInfo
+        {
+            Version = 1,
+            Handler = Marshal.GetFunctionPointerForDelegate(UnsupportHandler),
+        }, _unsupportInfo, false);
+        nint p = GetOptional("FSDK_SetUnSpObjProcessHandler");
+        if (p != 0) Marshal.GetDelegateForFunctionPointer<SetUnSpObjProcessHandlerFn>(p)(_unsupportInfo);
+    }
+
+    // ---------- 文档 ----------
+    private delegate nint LoadCustomDocumentFn(nint fileAccess, [MarshalAs(UnmanagedType.LPUTF8Str)] string? password);
+    private delegate uint GetLastErrorFn();
+    private delegate void CloseFn(nint handle);
+    private delegate int IntOfFn(nint handle);
+    private delegate nint LoadPageFn(nint doc, int index);
+    private delegate int SaveAsCopyFn(nint doc, nint fileWrite, uint flags);
+    private LoadCustomDocumentFn? _loadCustomDocument;
+    private GetLastErrorFn? _getLastError;
+    private CloseFn? _closeDocument, _closePage, _textClosePage, _bitmapDestroy;
+    private IntOfFn? _getPageCount, _getSignatureCount, _getSecurityHandlerRevision, _getRotation, _textCountChars, _pageCountObjects, _pageObjGetType, _textObjGetRenderMode;
+    private LoadPageFn? _loadPage;
+    private SaveAsCopyFn? _saveAsCopy;
+
+    public nint FPDF_LoadCustomDocument(nint fileAccess, string? password) =>
+        Bind(ref _loadCustomDocument, "FPDF_LoadCustomDocument")(fileAccess, password);
+    public uint FPDF_GetLastError() => Bind(ref _getLastError, "FPDF_GetLastError")();
+    public void FPDF_CloseDocument(nint doc) => Bind(ref _closeDocument, "FPDF_CloseDocument")(doc);
+    public int FPDF_GetPageCount(nint doc) => Bind(ref _getPageCount, "FPDF_GetPageCount")(doc);
+    public int FPDF_GetSignatureCount(nint doc) => Bind(ref _getSignatureCount, "FPDF_GetSignatureCount")(doc);
+    public int FPDF_GetSecurityHandlerRevision(nint doc) => Bind(ref _getSecurityHandlerRevision, "FPDF_GetSecurityHandlerRevision")(doc);
+    public nint FPDF_LoadPage(nint doc, int index) => Bind(ref _loadPage, "FPDF_LoadPage")(doc, index);
+    public void FPDF_ClosePage(nint page) => Bind(ref _closePage, "FPDF_ClosePage")(page);
+    public bool FPDF_SaveAsCopy(nint doc, nint fileWrite, uint flags) => Bind(ref _saveAsCopy, "FPDF_SaveAsCopy")(doc, fileWrite, flags) != 0;
+
+    // ---------- 页面 ----------
+    private delegate float FloatOfFn(nint handle);
+    private delegate int GetBoxFn(nint page, out FsRectF rect);
+    private FloatOfFn? _getPageWidthF, _getPageHeightF;
+    private GetBoxFn? _getPageBoundingBox;
+
+    public float FPDF_GetPageWidthF(nint page) => Bind(ref _getPageWidthF, "FPDF_GetPageWidthF")(page);
+    public float FPDF_GetPageHeightF(nint page) => Bind(ref _getPageHeightF, "FPDF_GetPageHeightF")(page);
+    public bool FPDF_GetPageBoundingBox(nint page, out FsRectF rect) => Bind(ref _getPageBoundingBox, "FPDF_GetPageBoundingBox")(page, out rect) != 0;
+    public int FPDFPage_GetRotation(nint page) => Bind(ref _getRotation, "FPDFPage_GetRotation")(page);
+
+    // ---------- 渲染 ----------
+    private delegate nint BitmapCreateExFn(int width, int height, int format, nint firstScan, int stride);
+    private delegate int BitmapFillRectFn(nint bitmap, int left, int top, int width, int height, uint color);
+    private delegate void RenderPageBitmapFn(nint bitmap, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+    private BitmapCreateExFn? _bitmapCreateEx;
+    private BitmapFillRectFn? _bitmapFillRect;
+    private RenderPageBitmapFn? _renderPageBitmap;
+
+    public nint FPDFBitmap_CreateEx(int width, int height, int format, nint firstScan, int stride) =>
+        Bind(ref _bitmapCreateEx, "FPDFBitmap_CreateEx")(width, height, format, firstScan, stride);
+    public void FPDFBitmap_FillRect(nint bitmap, int left, int top, int width, int height, uint color) =>
+        Bind(ref _bitmapFillRect, "FPDFBitmap_FillRect")(bitmap, left, top, width, height, color);
+    public void FPDF_RenderPageBitmap(nint bitmap, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags) =>
+        Bind(ref _renderPageBitmap, "FPDF_RenderPageBitmap")(bitmap, page, startX, startY, sizeX, sizeY, rotate, flags);
+    public void FPDFBitmap_Destroy(nint bitmap) => Bind(ref _bitmapDestroy, "FPDFBitmap_Destroy")(bitmap);
+
+    // ---------- 文字 ----------
+    private delegate nint TextLoadPageFn(nint page);
+    private delegate uint TextGetUnicodeFn(nint textPage, int index);
+    private delegate double TextGetFontSizeFn(nint textPage, int index);
+    private delegate int TextGetCharBoxFn(nint textPage, int index, out double left, out double right, out double bottom, out double top);
+    private delegate int TextIntOfCharFn(nint textPage, int index);
+    private delegate uint TextGetFontInfoFn(nint textPage, int index, byte[]? buffer, nuint length, out int flags);
+    private delegate nint TextGetTextObjectFn(nint textPage, int index);
+    private TextLoadPageFn? _textLoadPageFn;
+    private TextGetUnicodeFn? _textGetUnicode;
+    private TextGetFontSizeFn? _textGetFontSize;
+    private TextGetCharBoxFn? _textGetCharBox;
+    private TextIntOfCharFn? _textIsGenerated, _textGetFontWeight;
+    private TextGetFontInfoFn? _textGetFontInfo;
+    private TextGetTextObjectFn? _textGetTextObject;
+
+    public nint FPDFText_LoadPage(nint page) => Bind(ref _textLoadPageFn, "FPDFText_LoadPage")(page);
+    public void FPDFText_ClosePage(nint textPage) => Bind(ref _textClosePage, "FPDFText_ClosePage")(textPage);
+    public int FPDFText_CountChars(nint textPage) => Bind(ref _textCountChars, "FPDFText_CountChars")(textPage);
+    public uint FPDFText_GetUnicode(nint textPage, int index) => Bind(ref _textGetUnicode, "FPDFText_GetUnicode")(textPage, index);
+    public double FPDFText_GetFontSize(nint textPage, int index) => Bind(ref _textGetFontSize, "FPDFText_GetFontSize")(textPage, index);
+    public bool FPDFText_GetCharBox(nint textPage, int index, out double left, out double right, out double bottom, out double top) =>
+        Bind(ref _textGetCharBox, "FPDFText_GetCharBox")(textPage, index, out left, out right, out bottom, out top) != 0;
+    public int FPDFText_IsGenerated(nint textPage, int index) => Bind(ref _textIsGenerated, "FPDFText_IsGenerated")(textPage, index);
+    public int FPDFText_GetFontWeight(nint textPage, int index) => Bind(ref _textGetFontWeight, "FPDFText_GetFontWeight")(textPage, index);
+    public nint FPDFText_GetTextObject(nint textPage, int index) => Bind(ref _textGetTextObject, "FPDFText_GetTextObject")(textPage, index);
+
+    /// <summary>字体名（UTF-8）与字体描述符标志；取不到时返回 null。</summary>
+    public string? FPDFText_GetFontInfo(nint textPage, int index, out int flags)
+    {
+        var fn = Bind(ref _textGetFontInfo, "FPDFText_GetFontInfo");
+        uint n = fn(textPage, index, null, 0, out flags);
+        if (n == 0) return null;
+        var buf = new byte[(int)n];
+        fn(textPage, index, buf, n, out flags);
+        return System.Text.Encoding.UTF8.GetString(buf, 0, Math.Max(0, (int)n - 1));
+    }
+
+    // ---------- 页面对象 ----------
+    private delegate nint PageGetObjectFn(nint page, int index);
+    private delegate int PageObjGetBoundsFn(nint obj, out float left, out float bottom, out float right, out float top);
+    private PageGetObjectFn? _pageGetObject;
+    private PageObjGetBoundsFn? _pageObjGetBounds;
+
+    public int FPDFPage_CountObjects(nint page) => Bind(ref _pageCountObjects, "FPDFPage_CountObjects")(page);
+    public nint FPDFPage_GetObject(nint page, int index) => Bind(ref _pageGetObject, "FPDFPage_GetObject")(page, index);
+    public int FPDFPageObj_GetType(nint obj) => Bind(ref _pageObjGetType, "FPDFPageObj_GetType")(obj);
+    public bool FPDFPageObj_GetBounds(nint obj, out float left, out float bottom, out float right, out float top) =>
+        Bind(ref _pageObjGetBounds, "FPDFPageObj_GetBounds")(obj, out left, out bottom, out right, out top) != 0;
+    public int FPDFTextObj_GetTextRenderMode(nint textObj) => Bind(ref _textObjGetRenderMode, "FPDFTextObj_GetTextRenderMode")(textObj);
+
+    // ---------- 书签、链接、动作 ----------
+    private delegate nint DocChildFn(nint doc, nint item);
+    private delegate nint ItemOfFn(nint item);
+    private delegate uint ActionGetTypeFn(nint action);
+    private delegate uint GetTitleFn(nint bookmark, byte[]? buffer, nuint length);
+    private delegate uint GetUriPathFn(nint doc, nint action, byte[]? buffer, nuint length);
+    private delegate int DestGetLocationFn(nint dest, out int hasX, out int hasY, out int hasZoom, out float x, out float y, out float zoom);
+    private delegate int LinkEnumerateFn(nint page, ref int startPos, out nint link);
+    private delegate int LinkGetAnnotRectFn(nint link, out FsRectF rect);
+    private delegate int LinkGetQuadPointsFn(nint link, int index, out FsQuadPointsF quad);
+    private DocChildFn? _bookmarkFirstChild, _bookmarkNextSibling, _bookmarkGetDest, _actionGetDest, _linkGetDest;
+    private ItemOfFn? _bookmarkGetAction, _linkGetAction;
+    private ActionGetTypeFn? _actionGetType;
+    private GetTitleFn? _bookmarkGetTitle;
+    private GetUriPathFn? _actionGetUriPath;
+    private DestGetLocationFn? _destGetLocation;
+    private LinkEnumerateFn? _linkEnumerate;
+    private LinkGetAnnotRectFn? _linkGetAnnotRect;
+    private IntOfFn? _linkCountQuadPoints;
+    private LinkGetQuadPointsFn? _linkGetQuadPoints;
+    private delegate int DestGetPageIndexFn(nint doc, nint dest);
+    private DestGetPageIndexFn? _destGetPageIndex;
+
+    public nint FPDFBookmark_GetFirstChild(nint doc, nint bookmark) => Bind(ref _bookmarkFirstChild, "FPDFBookmark_GetFirstChild")(doc, bookmark);
+    public nint FPDFBookmark_GetNextSibling(nint doc, nint bookmark) => Bind(ref _bookmarkNextSibling, "FPDFBookmark_GetNextSibling")(doc, bookmark);
+    public nint FPDFBookmark_GetDest(nint doc, nint bookmark) => Bind(ref _bookmarkGetDest, "FPDFBookmark_GetDest")(doc, bookmark);
+    public nint FPDFBookmark_GetAction(nint bookmark) => Bind(ref _bookmarkGetAction, "FPDFBookmark_GetAction")(bookmark);
+    public uint FPDFAction_GetType(nint action) => Bind(ref _actionGetType, "FPDFAction_GetType")(action);
+    public nint FPDFAction_GetDest(nint doc, nint action) => Bind(ref _actionGetDest, "FPDFAction_GetDest")(doc, action);
+    public int FPDFDest_GetDestPageIndex(nint doc, nint dest) => Bind(ref _destGetPageIndex, "FPDFDest_GetDestPageIndex")(doc, dest);
+    public nint FPDFLink_GetDest(nint doc, nint link) => Bind(ref _linkGetDest, "FPDFLink_GetDest")(doc, link);
+    public nint FPDFLink_GetAction(nint link) => Bind(ref _linkGetAction, "FPDFLink_GetAction")(link);
+    public bool FPDFLink_Enumerate(nint page, ref int startPos, out nint link) => Bind(ref _linkEnumerate, "FPDFLink_Enumerate")(page, ref startPos, out link) != 0;
+    public bool FPDFLink_GetAnnotRect(nint link, out FsRectF rect) => Bind(ref _linkGetAnnotRect, "FPDFLink_GetAnnotRect")(link, out rect) != 0;
+    public int FPDFLink_CountQuadPoints(nint link) => Bind(ref _linkCountQuadPoints, "FPDFLink_CountQuadPoints")(link);
+    public bool FPDFLink_GetQuadPoints(nint link, int index, out FsQuadPointsF quad) => Bind(ref _linkGetQuadPoints, "FPDFLink_GetQuadPoints")(link, index, out quad) != 0;
+
+    /// <summary>目标页内位置（页面坐标，Y 向上）；没有 Y 时 y 为 null。</summary>
+    public bool FPDFDest_GetLocationInPage(nint dest, out float? y)
+    {
+        y = null;
+        if (Bind(ref _destGetLocation, "FPDFDest_GetLocationInPage")(dest, out _, out int hasY, out _, out _, out float fy, out _) == 0)
+            return false;
+        if (hasY != 0) y = fy;
+        return true;
+    }
+
+    /// <summary>书签标题（pdfium 给 UTF-16LE，含结尾 NUL）。</summary>
+    public string FPDFBookmark_GetTitle(nint bookmark)
+    {
+        var fn = Bind(ref _bookmarkGetTitle, "FPDFBookmark_GetTitle");
+        uint n = fn(bookmark, null, 0);
+        if (n <= 2) return "";
+        var buf = new byte[(int)n];
+        fn(bookmark, buf, n);
+        return System.Text.Encoding.Unicode.GetString(buf, 0, (int)n - 2);
+    }
+
+    /// <summary>URI 动作的目标（7 位 ASCII，含结尾 NUL）。</summary>
+    public string? FPDFAction_GetURIPath(nint doc, nint action)
+    {
+        var fn = Bind(ref _actionGetUriPath, "FPDFAction_GetURIPath");
+        uint n = fn(doc, action, null, 0);
+        if (n <= 1) return null;
+        var buf = new byte[(int)n];
+        fn(doc, action, buf, n);
+        return System.Text.Encoding.ASCII.GetString(buf, 0, (int)n - 1);
+    }
+}
