@@ -32,6 +32,9 @@ namespace PdfAnnotator
 
         public int SignatureCount => _engine?.SignatureCount ?? 0;
 
+        /// <summary>文档设了打开密码（用 PdfPasswords 里存的密码打开的）。</summary>
+        public bool HasOpenPassword => _engine?.HasOpenPassword ?? false;
+
         public IReadOnlyList<WpfSize> PageSizes => _pageSizes;
 
         public string FilePath => _filePath;
@@ -66,6 +69,9 @@ namespace PdfAnnotator
             }
             return doc;
         }
+
+        /// <summary>用存好的密码打开加密文档，去掉加密另存一份。</summary>
+        public static void SaveDecryptedCopy(string source, string dest) => PdfEngine.SaveDecryptedCopy(source, dest);
 
         /// <summary>
         /// 为后台线程创建独立的 PDF 引擎实例
@@ -808,6 +814,13 @@ namespace PdfAnnotator
             }
 
             public int PageCount => _engine.PageCount;
+
+            /// <summary>页面文字层（块、行；includeChars 时带字符）；没有文字层时为 null。</summary>
+            public PdfPageText GetPageText(int pageIndex, bool includeChars)
+            {
+                if (_disposed) throw new ObjectDisposedException(nameof(ThreadLocalDocument));
+                return _engine.GetPageText(pageIndex, false, includeChars);
+            }
 
             public WpfSize GetPageSize(int pageIndex)
             {

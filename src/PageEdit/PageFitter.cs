@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
-using AppPdfDocument = PdfAnnotator.Pdf.PdfDocument;
+using AppPdfDocument = PdfAnnotator.AppPdfDocument;
 
 namespace PdfAnnotator.PageEdit;
 
