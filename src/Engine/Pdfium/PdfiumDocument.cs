@@ -130,6 +130,9 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             _ => ((float)(x - _box.Left), (float)(_box.Top - y)),
         };
 
+        /// <summary>页面上按 angle（弧度，逆时针）走的字，在显示方向上是否自上而下（竖着）走。</summary>
+        public bool RunsVertically(float angle) => Math.Abs(Math.Sin(angle + _rotation * Math.PI / 2)) > 0.7;
+
         public PdfBox Map(double left, double bottom, double right, double top)
         {
             var a = Map(left, bottom);
@@ -193,6 +196,7 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             {
                 int n = _lib.FPDFText_CountChars(tp);
                 var chars = new List<LChar>(Math.Max(0, n));
+                bool vertical = false;
                 for (int i = 0; i < n; i++)
                 {
                     uint u = _lib.FPDFText_GetUnicode(tp, i);
@@ -203,8 +207,10 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                     if (_lib.FPDFText_GetCharBox(tp, i, out double l, out double r, out double bt, out double t))
                         box = frame.Map(l, bt, r, t);
                     else if (glyph) continue;
+                    // 空白跟着前一个字形的走向，竖排里的空格才会落进同一列。
+                    if (glyph) vertical = frame.RunsVertically(_lib.FPDFText_GetCharAngle(tp, i));
                     chars.Add(new LChar(text, box.X0, box.Y0, box.X1, box.Y1,
-                        glyph ? LCharKind.Glyph : LCharKind.Space, i, false));
+                        glyph ? LCharKind.Glyph : LCharKind.Space, i, vertical));
                 }
 
                 var blocks = new List<PdfTextBlock>();

@@ -103,6 +103,8 @@ internal sealed partial class PdfiumLibrary
     private delegate int TextIntOfCharFn(nint textPage, int index);
     private delegate uint TextGetFontInfoFn(nint textPage, int index, byte[]? buffer, nuint length, out int flags);
     private delegate nint TextGetTextObjectFn(nint textPage, int index);
+    private delegate float TextGetCharAngleFn(nint textPage, int index);
+    private TextGetCharAngleFn? _textGetCharAngle;
     private TextLoadPageFn? _textLoadPageFn;
     private TextGetUnicodeFn? _textGetUnicode;
     private TextGetFontSizeFn? _textGetFontSize;
@@ -120,6 +122,7 @@ internal sealed partial class PdfiumLibrary
         Bind(ref _textGetCharBox, "FPDFText_GetCharBox")(textPage, index, out left, out right, out bottom, out top) != 0;
     public int FPDFText_IsGenerated(nint textPage, int index) => Bind(ref _textIsGenerated, "FPDFText_IsGenerated")(textPage, index);
     public int FPDFText_GetFontWeight(nint textPage, int index) => Bind(ref _textGetFontWeight, "FPDFText_GetFontWeight")(textPage, index);
+    public float FPDFText_GetCharAngle(nint textPage, int index) => Bind(ref _textGetCharAngle, "FPDFText_GetCharAngle")(textPage, index);
     public nint FPDFText_GetTextObject(nint textPage, int index) => Bind(ref _textGetTextObject, "FPDFText_GetTextObject")(textPage, index);
 
     /// <summary>字体名（UTF-8）与字体描述符标志；取不到时返回 null。</summary>

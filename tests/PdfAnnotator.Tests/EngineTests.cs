@@ -1,0 +1,197 @@
+using PdfAnnotator.Engine;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Annotations;
+using PdfSharp.Pdf.IO;
+
+namespace PdfAnnotator.Tests;
+
+/// <summary>The PDFium engine on PDFs the test makes: page sizes, text, rendering, links, outline, passwords.</summary>
+public class EngineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("orchid-engine-").FullName;
+
+    static EngineTests()
+    {
+        // Extra copies of the library live in the local data folder. On Windows their libEGL.dll is found
+        // through the program folder on the DLL search path; dlopen does not search there, so it is put beside them.
+        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
+        Directory.CreateDirectory(copies);
+        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
+        if (File.Exists(egl)) File.Copy(egl, Path.Combine(copies, "libEGL.dll"), true);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>Draws text with the standard Helvetica font (no font files needed), baseline at (x, y) bottom-up.</summary>
+    private static void AddText(PdfDocument doc, PdfPage page, string text, double x, double y)
+    {
+        var font = new PdfDictionary(doc);
+        font.Elements["/Type"] = new PdfName("/Font");
+        font.Elements["/Subtype"] = new PdfName("/Type1");
+        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+        doc.Internals.AddObject(font);
+        var fonts = new PdfDictionary(doc);
+        fonts.Elements["/F1"] = font.Reference;
+        page.Resources.Elements["/Font"] = fonts;
+        PdfSharpUtil.AppendContent(page, $"BT /F1 24 Tf {x} {y} Td ({text}) Tj ET");
+    }
+
+    /// <summary>Page 1: A4 with a text line and a link to page 2; page 2: Letter, turned by /Rotate 90, with text.
+    /// Outline: "Chapter 1" → page 1 with child "Section 1.1" → page 2.</summary>
+    private string MakeDocument(string name, string? userPassword = null)
+    {
+        var path = Path.Combine(_dir, name);
+        using var doc = new PdfDocument();
+        var p1 = doc.AddPage();
+        p1.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
+        p1.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
+        AddText(doc, p1, "Hello engine", 72, 700);
+        var p2 = doc.AddPage();
+        p2.Width = PdfSharp.Drawing.XUnit.FromPoint(612);
+        p2.Height = PdfSharp.Drawing.XUnit.FromPoint(792);
+        p2.Elements["/Rotate"] = new PdfInteger(90);
+        AddText(doc, p2, "Second page", 72, 700);
+        // PdfRectangle takes PDF (bottom-up) coordinates.
+        p1.AddDocumentLink(new PdfRectangle(new PdfSharp.Drawing.XPoint(72, 600), new PdfSharp.Drawing.XPoint(272, 630)), 2);
+        var chapter = doc.Outlines.Add("Chapter 1", p1, true);
+        chapter.Outlines.Add("Section 1.1", p2, true);
+        if (userPassword != null)
+        {
+            doc.SecuritySettings.UserPassword = userPassword;
+            doc.SecuritySettings.OwnerPassword = "owner-" + userPassword;
+        }
+        doc.Save(path);
+        return path;
+    }
+
+    [Fact]
+    public void Open_reads_page_count_and_page_sizes_in_display_orientation()
+    {
+        using var doc = PdfEngine.Open(MakeDocument("sizes.pdf"));
+        Assert.Equal(2, doc.PageCount);
+        Assert.False(doc.HasOpenPassword);
+        var a4 = doc.GetPageBounds(0);
+        Assert.Equal(595f, a4.Width, 0.5f);
+        Assert.Equal(842f, a4.Height, 0.5f);
+        // /Rotate 90 turns the Letter page on its side.
+        var turned = doc.GetPageBounds(1);
+        Assert.Equal(792f, turned.Width, 0.5f);
+        Assert.Equal(612f, turned.Height, 0.5f);
+
+        // A second document open at the same time gets its own copy of the library.
+        using var other = PdfEngine.Open(MakeDocument("other.pdf"));
+        Assert.Equal(2, other.PageCount);
+        Assert.Equal(842f, doc.GetPageBounds(0).Height, 0.5f);
+    }
+
+    [Fact]
+    public void Page_text_comes_back_as_lines_and_chars_with_top_down_boxes()
+    {
+        using var doc = PdfEngine.Open(MakeDocument("text.pdf"));
+        var text = doc.GetPageText(0, includeStructuredText: false, includeChars: true);
+        Assert.NotNull(text);
+        var line = Assert.Single(text!.Blocks.Where(b => b.Kind == PdfTextBlockKind.Text).SelectMany(b => b.Lines));
+        Assert.Equal("Hello engine", line.Text);
+        // The synthesized space between the words is a char too.
+        Assert.Equal("Hello engine", string.Concat(line.Chars.Select(c => c.Text)));
+        var h = line.Chars[0];
+        Assert.Equal(72f, h.QuadX0, 2f);
+        // Baseline 700 up from the bottom of an 842-high page is 142 down from the top; the glyph sits above it.
+        Assert.InRange(h.QuadY1, 138f, 146f);
+        Assert.True(h.QuadY0 < h.QuadY1);
+        Assert.Equal(24f, h.Size, 0.5f);
+        Assert.True(h.HasFont);
+        Assert.Contains("Helvetica", h.FontName);
+
+        // On the page turned by /Rotate 90 the line runs down the display, near its right edge.
+        var turned = doc.GetPageText(1, false, false)!.Blocks.SelectMany(b => b.Lines).Single();
+        Assert.Equal("Second page", turned.Text);
+        Assert.InRange(turned.Bounds.X0, 690f, 710f);
+        Assert.InRange(turned.Bounds.Y0, 70f, 75f);
+    }
+
+    [Fact]
+    public void Render_draws_the_text_where_the_text_layer_says_it_is()
+    {
+        using var doc = PdfEngine.Open(MakeDocument("render.pdf"));
+        var bmp = doc.RenderPage(0, 2.0);
+        Assert.Equal(1190, bmp.Width);
+        Assert.Equal(1684, bmp.Height);
+        Assert.Equal(bmp.Width * bmp.Height * 4, bmp.Bgra.Length);
+
+        var line = doc.GetPageText(0, false, false)!.Blocks.SelectMany(b => b.Lines).Single();
+        int Dark(PdfBox box)
+        {
+            int dark = 0;
+            for (int y = (int)(box.Y0 * 2); y < (int)(box.Y1 * 2); y++)
+                for (int x = (int)(box.X0 * 2); x < (int)(box.X1 * 2); x++)
+                {
+                    int i = (y * bmp.Width + x) * 4;
+                    if (bmp.Bgra[i] < 100 && bmp.Bgra[i + 1] < 100 && bmp.Bgra[i + 2] < 100) dark++;
+                }
+            return dark;
+        }
+        Assert.True(Dark(line.Bounds) > 100);
+        // The same area one line lower is blank paper.
+        Assert.Equal(0, Dark(line.Bounds with { Y0 = line.Bounds.Y0 + 100, Y1 = line.Bounds.Y1 + 100 }));
+
+        var sized = doc.RenderPage(1, 400, 300);
+        Assert.Equal((400, 300), (sized.Width, sized.Height));
+    }
+
+    [Fact]
+    public void Links_and_outline_point_at_their_pages()
+    {
+        using var doc = PdfEngine.Open(MakeDocument("nav.pdf"));
+        var link = Assert.Single(doc.GetLinks(0));
+        Assert.Equal(1, link.TargetPage);
+        Assert.Null(link.Uri);
+        var box = Assert.Single(link.Bounds);
+        Assert.Equal(72f, box.X0, 0.5f);
+        Assert.Equal(842f - 630f, box.Y0, 0.5f);
+        Assert.Equal(842f - 600f, box.Y1, 0.5f);
+        Assert.Empty(doc.GetLinks(1));
+
+        var chapter = Assert.Single(doc.GetOutline());
+        Assert.Equal("Chapter 1", chapter.Title);
+        Assert.Equal(0, chapter.PageNumber);
+        var section = Assert.Single(chapter.Children);
+        Assert.Equal("Section 1.1", section.Title);
+        Assert.Equal(1, section.PageNumber);
+    }
+
+    [Fact]
+    public void Open_password_is_refused_until_the_right_one_is_stored()
+    {
+        var path = MakeDocument("locked.pdf", "secret");
+        Assert.Throws<PdfPasswordException>(() => PdfEngine.Open(path));
+        Assert.False(PdfEngine.CheckPassword(path, null));
+        Assert.False(PdfEngine.CheckPassword(path, "wrong"));
+        Assert.True(PdfEngine.CheckPassword(path, "secret"));
+
+        PdfPasswords.Set(path, "wrong");
+        Assert.Throws<PdfPasswordException>(() => PdfEngine.Open(path));
+        PdfPasswords.Set(path, "secret");
+        using var doc = PdfEngine.Open(path);
+        Assert.True(doc.HasOpenPassword);
+        Assert.Equal("Hello engine", doc.GetPageText(0, false, false)!.Blocks.SelectMany(b => b.Lines).Single().Text);
+    }
+
+    [Fact]
+    public void Decrypted_copy_opens_without_a_password()
+    {
+        var path = MakeDocument("locked-copy.pdf", "secret");
+        var copy = Path.Combine(_dir, "unlocked.pdf");
+        PdfPasswords.Set(path, "secret");
+        PdfEngine.SaveDecryptedCopy(path, copy);
+
+        Assert.True(PdfEngine.CheckPassword(copy, null));
+        using var doc = PdfEngine.Open(copy);
+        Assert.False(doc.HasOpenPassword);
+        Assert.Equal(2, doc.PageCount);
+        Assert.Equal("Hello engine", doc.GetPageText(0, false, false)!.Blocks.SelectMany(b => b.Lines).Single().Text);
+        // PDFsharp reads it without a password too.
+        using var sharp = PdfReader.Open(copy, PdfDocumentOpenMode.Import);
+        Assert.Equal(2, sharp.PageCount);
+    }
+}
