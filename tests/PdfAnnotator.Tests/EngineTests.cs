@@ -23,7 +23,7 @@ public class EngineTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>Draws text with the standard Helvetica font (no font files needed), baseline at (x, y) bottom-up.</summary>
-    private static void AddText(PdfDocument doc, PdfPage page, string text, double x, double y)
+    private static void AddText(PdfDocument doc, PdfPage page, string text, double x, double y, int size = 24)
     {
         var font = new PdfDictionary(doc);
         font.Elements["/Type"] = new PdfName("/Font");
@@ -33,7 +33,7 @@ public class EngineTests : IDisposable
         var fonts = new PdfDictionary(doc);
         fonts.Elements["/F1"] = font.Reference;
         page.Resources.Elements["/Font"] = fonts;
-        PdfSharpUtil.AppendContent(page, $"BT /F1 24 Tf {x} {y} Td ({text}) Tj ET");
+        PdfSharpUtil.AppendContent(page, $"BT /F1 {size} Tf {x} {y} Td ({text}) Tj ET");
     }
 
     /// <summary>Page 1: A4 with a text line and a link to page 2; page 2: Letter, turned by /Rotate 90, with text.
@@ -193,5 +193,37 @@ public class EngineTests : IDisposable
         // PDFsharp reads it without a password too.
         using var sharp = PdfReader.Open(copy, PdfDocumentOpenMode.Import);
         Assert.Equal(2, sharp.PageCount);
+    }
+
+    [Fact]
+    public void Ruled_table_comes_back_with_its_grid_and_cell_text()
+    {
+        var path = Path.Combine(_dir, "table.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            var page = sharp.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
+            // A 2 x 2 grid, 200 x 30 cells, from x 100 to 500 and y 440 to 500 (bottom-up); the outer frame is one rectangle.
+            PdfSharpUtil.AppendContent(page, "0.5 w 100 440 400 60 re S 100 470 m 500 470 l S 300 440 m 300 500 l S");
+            var font = new PdfDictionary(sharp);
+            font.Elements["/Type"] = new PdfName("/Font");
+            font.Elements["/Subtype"] = new PdfName("/Type1");
+            font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+            sharp.Internals.AddObject(font);
+            var fonts = new PdfDictionary(sharp);
+            fonts.Elements["/F1"] = font.Reference;
+            page.Resources.Elements["/Font"] = fonts;
+            PdfSharpUtil.AppendContent(page, "BT /F1 12 Tf 110 480 Td (Name) Tj 200 0 Td (Value) Tj -200 -30 Td (Width) Tj 200 0 Td (42) Tj ET");
+            sharp.Save(path);
+        }
+
+        using var doc = PdfEngine.Open(path);
+        var table = Assert.Single(((IPdfRuledTableSource)doc).GetRuledTables(0));
+        Assert.Equal((2, 2), (table.Rows, table.Cols));
+        Assert.Equal(100f, table.Bounds.X0, 1f);
+        Assert.Equal(842f - 500f, table.Bounds.Y0, 1f);
+        Assert.Equal(new[] { "Name", "Value", "Width", "42" },
+            table.Cells.OrderBy(c => c.Row).ThenBy(c => c.Col).Select(c => c.Text));
     }
 }

@@ -9,7 +9,7 @@ namespace PdfAnnotator.Engine.Pdfium;
 /// PDFium 上的 <see cref="IPdfEngineDocument"/>。文件经自定义读取回调按需读，不整份进内存；
 /// 所有调用都持有所分配那份 DLL 的 Sync。坐标一律换成显示方向（按 /Rotate 转过、原点左上、Y 向下）。
 /// </summary>
-internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
+internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource, IPdfRuledTableSource
 {
     private readonly PdfiumLibrary _lib;
     private readonly SafeFileHandle _file;
@@ -194,25 +194,7 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             if (tp == 0) return null;
             try
             {
-                int n = _lib.FPDFText_CountChars(tp);
-                var chars = new List<LChar>(Math.Max(0, n));
-                bool vertical = false;
-                for (int i = 0; i < n; i++)
-                {
-                    uint u = _lib.FPDFText_GetUnicode(tp, i);
-                    string text = u <= 0xFFFF ? ((char)u).ToString() : char.ConvertFromUtf32((int)u);
-                    bool glyph = u != 0 && !char.IsWhiteSpace(text, 0) && !char.IsControl(text, 0)
-                                 && _lib.FPDFText_IsGenerated(tp, i) != 1;
-                    PdfBox box = default;
-                    if (_lib.FPDFText_GetCharBox(tp, i, out double l, out double r, out double bt, out double t))
-                        box = frame.Map(l, bt, r, t);
-                    else if (glyph) continue;
-                    // 空白跟着前一个字形的走向，竖排里的空格才会落进同一列。
-                    if (glyph) vertical = frame.RunsVertically(_lib.FPDFText_GetCharAngle(tp, i));
-                    chars.Add(new LChar(text, box.X0, box.Y0, box.X1, box.Y1,
-                        glyph ? LCharKind.Glyph : LCharKind.Space, i, vertical));
-                }
-
+                var chars = Chars(tp, frame);
                 var blocks = new List<PdfTextBlock>();
                 foreach (var block in PdfiumLayout.XyCut(PdfiumLayout.BuildLines(chars)))
                 {
@@ -237,6 +219,30 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             }
             finally { _lib.FPDFText_ClosePage(tp); }
         }
+    }
+
+    /// <summary>文字页的字符，显示坐标；取不到框的字形丢掉。</summary>
+    private List<LChar> Chars(nint tp, Frame frame)
+    {
+        int n = _lib.FPDFText_CountChars(tp);
+        var chars = new List<LChar>(Math.Max(0, n));
+        bool vertical = false;
+        for (int i = 0; i < n; i++)
+        {
+            uint u = _lib.FPDFText_GetUnicode(tp, i);
+            string text = u <= 0xFFFF ? ((char)u).ToString() : char.ConvertFromUtf32((int)u);
+            bool glyph = u != 0 && !char.IsWhiteSpace(text, 0) && !char.IsControl(text, 0)
+                         && _lib.FPDFText_IsGenerated(tp, i) != 1;
+            PdfBox box = default;
+            if (_lib.FPDFText_GetCharBox(tp, i, out double l, out double r, out double bt, out double t))
+                box = frame.Map(l, bt, r, t);
+            else if (glyph) continue;
+            // 空白跟着前一个字形的走向，竖排里的空格才会落进同一列。
+            if (glyph) vertical = frame.RunsVertically(_lib.FPDFText_GetCharAngle(tp, i));
+            chars.Add(new LChar(text, box.X0, box.Y0, box.X1, box.Y1,
+                glyph ? LCharKind.Glyph : LCharKind.Space, i, vertical));
+        }
+        return chars;
     }
 
     private const int FontFlagForceBold = 1 << 18;
@@ -304,6 +310,93 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                 return glyphs == 0 ? 0 : invisible / (double)glyphs;
             }
             finally { _lib.FPDFText_ClosePage(tp); }
+        }
+    }
+
+    // ---------------- 线框表格 ----------------
+
+    /// <summary>长度不到这个数（点）的横竖线段不算表格线。</summary>
+    private const float MinRuleLength = 2f;
+    /// <summary>两端坐标差在这个数（点）以内才算横平竖直。</summary>
+    private const float AxisTol = 0.5f;
+
+    /// <summary>
+    /// 顶层路径对象里横平竖直的直线段（含矩形的边）作表格线；没出一条线的路径算作图形。
+    /// 先找画满格线的表，再找只有横线的三线表。
+    /// </summary>
+    public IReadOnlyList<PdfTable> GetRuledTables(int pageIndex)
+    {
+        lock (_lib.Sync)
+        {
+            var page = Page(pageIndex);
+            var frame = new Frame(_lib, page);
+            var h = new List<Seg>();
+            var v = new List<Seg>();
+            var graphics = new List<PdfBox>();
+            int count = _lib.FPDFPage_CountObjects(page);
+            for (int i = 0; i < count; i++)
+            {
+                nint obj = _lib.FPDFPage_GetObject(page, i);
+                if (_lib.FPDFPageObj_GetType(obj) != PdfiumLibrary.FPDF_PAGEOBJ_PATH) continue;
+                int before = h.Count + v.Count;
+                CollectRules(obj, frame, h, v);
+                if (h.Count + v.Count == before && _lib.FPDFPageObj_GetBounds(obj, out float l, out float b, out float r, out float t))
+                    graphics.Add(frame.Map(l, b, r, t));
+            }
+            if (h.Count == 0) return Array.Empty<PdfTable>();
+
+            nint tp = _lib.FPDFText_LoadPage(page);
+            if (tp == 0) return Array.Empty<PdfTable>();
+            List<LChar> chars;
+            try { chars = Chars(tp, frame); }
+            finally { _lib.FPDFText_ClosePage(tp); }
+
+            var (closedH, closedV) = PdfiumTables.CloseEdges(h, v);
+            var (grids, rest) = PdfiumTables.AssignText(PdfiumTables.Detect(closedH, closedV), chars);
+            var (ruleGrids, _) = PdfiumRuleTables.Detect(h, v, rest, grids, ImageBoxes(page, frame), graphics);
+            return grids.Concat(ruleGrids).Select(g => new PdfTable
+            {
+                Bounds = new PdfBox(g.X0, g.Y0, g.X1, g.Y1),
+                Rows = g.Rows,
+                Cols = g.Cols,
+                Cells = g.Cells.Select(c => new PdfTableCell
+                {
+                    Row = c.Row, Col = c.Col, RowSpan = c.RowSpan, ColSpan = c.ColSpan,
+                    Bounds = new PdfBox(c.X0, c.Y0, c.X1, c.Y1),
+                    Text = string.Join("\n", c.Lines.Select(l => l.Text)),
+                }).ToList(),
+            }).ToList();
+        }
+    }
+
+    /// <summary>路径的直线段（按对象矩阵换到页面、再换到显示坐标）分进横线和竖线；曲线段不要。</summary>
+    private void CollectRules(nint path, Frame frame, List<Seg> h, List<Seg> v)
+    {
+        if (!_lib.FPDFPageObj_GetMatrix(path, out var m)) m = new FsMatrix { A = 1, D = 1 };
+        (float X, float Y) At(float x, float y) => frame.Map(m.A * x + m.C * y + m.E, m.B * x + m.D * y + m.F);
+        void Add((float X, float Y) a, (float X, float Y) b)
+        {
+            if (Math.Abs(a.Y - b.Y) <= AxisTol && Math.Abs(a.X - b.X) >= MinRuleLength)
+                h.Add(new Seg((a.Y + b.Y) / 2, Math.Min(a.X, b.X), Math.Max(a.X, b.X)));
+            else if (Math.Abs(a.X - b.X) <= AxisTol && Math.Abs(a.Y - b.Y) >= MinRuleLength)
+                v.Add(new Seg((a.X + b.X) / 2, Math.Min(a.Y, b.Y), Math.Max(a.Y, b.Y)));
+        }
+        (float X, float Y) start = default, prev = default;
+        int n = _lib.FPDFPath_CountSegments(path);
+        for (int i = 0; i < n; i++)
+        {
+            nint seg = _lib.FPDFPath_GetPathSegment(path, i);
+            if (seg == 0 || !_lib.FPDFPathSegment_GetPoint(seg, out float x, out float y)) continue;
+            var p = At(x, y);
+            int type = _lib.FPDFPathSegment_GetType(seg);
+            if (type == PdfiumLibrary.FPDF_SEGMENT_MOVETO) start = p;
+            else if (type == PdfiumLibrary.FPDF_SEGMENT_LINETO) Add(prev, p);
+            prev = p;
+            if (type != PdfiumLibrary.FPDF_SEGMENT_MOVETO && _lib.FPDFPathSegment_GetClose(seg))
+            {
+                Add(prev, start);
+                prev = start;
+            }
         }
     }
 

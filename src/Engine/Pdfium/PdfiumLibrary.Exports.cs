@@ -147,6 +147,19 @@ internal sealed partial class PdfiumLibrary
     public int FPDFPageObj_GetType(nint obj) => Bind(ref _pageObjGetType, "FPDFPageObj_GetType")(obj);
     public bool FPDFPageObj_GetBounds(nint obj, out float left, out float bottom, out float right, out float top) =>
         Bind(ref _pageObjGetBounds, "FPDFPageObj_GetBounds")(obj, out left, out bottom, out right, out top) != 0;
+    private delegate int PageObjGetMatrixFn(nint obj, out FsMatrix matrix);
+    private delegate int PathSegmentGetPointFn(nint segment, out float x, out float y);
+    private PageObjGetMatrixFn? _pageObjGetMatrix;
+    private PageGetObjectFn? _pathGetSegment;
+    private IntOfFn? _pathCountSegments, _pathSegmentGetType, _pathSegmentGetClose;
+    private PathSegmentGetPointFn? _pathSegmentGetPoint;
+
+    public bool FPDFPageObj_GetMatrix(nint obj, out FsMatrix matrix) => Bind(ref _pageObjGetMatrix, "FPDFPageObj_GetMatrix")(obj, out matrix) != 0;
+    public int FPDFPath_CountSegments(nint path) => Bind(ref _pathCountSegments, "FPDFPath_CountSegments")(path);
+    public nint FPDFPath_GetPathSegment(nint path, int index) => Bind(ref _pathGetSegment, "FPDFPath_GetPathSegment")(path, index);
+    public bool FPDFPathSegment_GetPoint(nint segment, out float x, out float y) => Bind(ref _pathSegmentGetPoint, "FPDFPathSegment_GetPoint")(segment, out x, out y) != 0;
+    public int FPDFPathSegment_GetType(nint segment) => Bind(ref _pathSegmentGetType, "FPDFPathSegment_GetType")(segment);
+    public bool FPDFPathSegment_GetClose(nint segment) => Bind(ref _pathSegmentGetClose, "FPDFPathSegment_GetClose")(segment) != 0;
     public int FPDFTextObj_GetTextRenderMode(nint textObj) => Bind(ref _textObjGetRenderMode, "FPDFTextObj_GetTextRenderMode")(textObj);
 
     // ---------- 书签、链接、动作 ----------

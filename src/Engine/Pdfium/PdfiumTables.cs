@@ -1,5 +1,49 @@
 namespace PdfAnnotator.Engine.Pdfium;
 
+/// <summary>
+/// One ruling line. Pos is the fixed coordinate (y for horizontal, x for vertical); Start..End is
+/// its extent along the other axis. Merge snaps Pos and extends End in place, so it is mutable.
+/// </summary>
+internal record struct Seg(float Pos, float Start, float End);
+
+internal sealed class TableGrid
+{
+    public float X0;
+
+    public float Y0;
+
+    public float X1;
+
+    public float Y1;
+
+    public int Rows;
+
+    public int Cols;
+
+    public List<TableCell> Cells = new List<TableCell>();
+}
+
+internal sealed class TableCell
+{
+    public int Row;
+
+    public int Col;
+
+    public int RowSpan = 1;
+
+    public int ColSpan = 1;
+
+    public float X0;
+
+    public float Y0;
+
+    public float X1;
+
+    public float Y1;
+
+    public List<LLine> Lines = new List<LLine>();
+}
+
 /// pdfplumber lines-strict: recover the drawn grid, hand back only what happened
 /// inside it.
 static class PdfiumTables
@@ -305,7 +349,7 @@ static class PdfiumTables
         {
             owner[i] = (-1, -1);
             var ch = chars[i];
-            if (ch.Kind != CharKind.Glyph) continue;
+            if (ch.Kind != LCharKind.Glyph) continue;
             float px = (ch.X0 + ch.X1) / 2f, py = (ch.Y0 + ch.Y1) / 2f;
             // Cell bounds are inclusive, so a centre on a shared ruling goes to the earlier cell
             // in Row, Col order.
@@ -329,7 +373,7 @@ static class PdfiumTables
         var runOwner = (T: -1, C: -1);
         for (int i = 0; i < chars.Count; i++)
         {
-            if (chars[i].Kind == CharKind.Glyph) runOwner = owner[i];
+            if (chars[i].Kind == LCharKind.Glyph) runOwner = owner[i];
             else owner[i] = runOwner;
             if (owner[i].T >= 0) grids[owner[i].T][owner[i].C].Add(chars[i]);   // paint order preserved
         }
@@ -362,7 +406,7 @@ static class PdfiumTables
         for (int i = 0; i < chars.Count; i++)
         {
             var ch = chars[i];
-            if (ch.Kind != CharKind.Glyph) continue;
+            if (ch.Kind != LCharKind.Glyph) continue;
             float px = (ch.X0 + ch.X1) / 2f, py = (ch.Y0 + ch.Y1) / 2f;
             bool band = py > tb.Y0 + 2f && py < tb.Y1 - 2f;
             if (px >= tb.X0 && px <= tb.X1 && py >= tb.Y0 && py <= tb.Y1)

@@ -23,6 +23,13 @@ internal struct FsRectF
     public float Left, Top, Right, Bottom;
 }
 
+/// <summary>FS_MATRIX：a b c d e f。</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct FsMatrix
+{
+    public float A, B, C, D, E, F;
+}
+
 /// <summary>FS_QUADPOINTSF。</summary>
 [StructLayout(LayoutKind.Sequential)]
 internal struct FsQuadPointsF
