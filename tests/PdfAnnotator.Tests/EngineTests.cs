@@ -226,4 +226,49 @@ public class EngineTests : IDisposable
         Assert.Equal(new[] { "Name", "Value", "Width", "42" },
             table.Cells.OrderBy(c => c.Row).ThenBy(c => c.Col).Select(c => c.Text));
     }
+
+    [Fact]
+    public void Ad_cleaner_finds_a_repeated_promo_footer_and_removes_only_it()
+    {
+        string Make(string name, string[] words)
+        {
+            var file = Path.Combine(_dir, name);
+            using var sharp = new PdfDocument();
+            foreach (var word in words)
+            {
+                var page = sharp.AddPage();
+                page.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
+                page.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
+                AddText(sharp, page, word + " chapter", 72, 500);
+                PdfSharpUtil.AppendContent(page, "BT /F1 10 Tf 72 30 Td (Visit www.example.com for more) Tj ET");
+            }
+            sharp.Save(file);
+            return file;
+        }
+        var words = new[] { "Alpha", "Bravo", "Charlie", "Delta" };
+        var path = Make("ads.pdf", words);
+
+        var scan = PdfCleaner.Scan(path, null, CancellationToken.None);
+        Assert.Equal(4, scan.PageCount);
+        var footer = Assert.Single(scan.Candidates, c => c.Title.Contains("www.example.com"));
+        Assert.True(footer.Suggested);
+        Assert.Equal(4, footer.PageCount);
+        Assert.InRange(footer.SampleBox.YMin, 0.9, 1.0);
+        Assert.DoesNotContain(scan.Candidates, c => c.Suggested && c.Title.Contains("chapter"));
+
+        var cleaned = Path.Combine(_dir, "ads-clean.pdf");
+        var (removed, skipped) = PdfCleaner.Apply(path, cleaned, footer.Occurrences, [], null);
+        Assert.Equal(4, removed);
+        Assert.Empty(skipped);
+        Assert.Empty(PdfCleaner.FindDamagedPages(path, cleaned, footer.Occurrences, scan.Rotations, null, CancellationToken.None));
+        // A copy whose body text changed outside the removed footer counts as damaged on every page.
+        var changed = Make("ads-changed.pdf", new[] { "Echo", "Foxtrot", "Golf", "Hotel" });
+        Assert.Equal(new[] { 0, 1, 2, 3 }, PdfCleaner.FindDamagedPages(path, changed, footer.Occurrences, scan.Rotations, null, CancellationToken.None));
+        using var doc = PdfEngine.Open(cleaned);
+        for (int p = 0; p < 4; p++)
+        {
+            var lines = doc.GetPageText(p, false, false)!.Blocks.SelectMany(b => b.Lines).Select(l => l.Text).ToList();
+            Assert.Equal(new[] { words[p] + " chapter" }, lines);
+        }
+    }
 }

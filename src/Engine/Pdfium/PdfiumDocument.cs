@@ -141,6 +141,12 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         }
     }
 
+    /// <summary>持锁对一页做原始 pdfium 调用（库、文档、页句柄）。</summary>
+    internal T WithPage<T>(int pageIndex, Func<PdfiumLibrary, nint, nint, T> body)
+    {
+        lock (_lib.Sync) return body(_lib, _doc, Page(pageIndex));
+    }
+
     public PdfBox GetPageBounds(int pageIndex)
     {
         lock (_lib.Sync)

@@ -230,4 +230,80 @@ internal sealed partial class PdfiumLibrary
         fn(doc, action, buf, n);
         return System.Text.Encoding.ASCII.GetString(buf, 0, (int)n - 1);
     }
+
+    // ---------- 对象细节、标记、注释（清理广告用） ----------
+    private delegate uint TextObjGetTextFn(nint textObj, nint textPage, byte[]? buffer, nuint length);
+    private delegate int TextObjGetFontSizeFn(nint textObj, out float size);
+    private delegate int PageObjGetColorFn(nint obj, out uint r, out uint g, out uint b, out uint a);
+    private delegate uint ImageObjGetDataRawFn(nint image, byte[]? buffer, nuint length);
+    private delegate nint PageObjGetMarkFn(nint obj, nuint index);
+    private delegate int MarkGetNameFn(nint mark, byte[]? buffer, nuint length, ref nuint outLength);
+    private delegate int MarkGetParamStringFn(nint mark, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, byte[]? buffer, nuint length, ref nuint outLength);
+    private delegate int AnnotGetRectFn(nint annot, out FsRectF rect);
+    private TextObjGetTextFn? _textObjGetText;
+    private TextObjGetFontSizeFn? _textObjGetFontSize;
+    private PageObjGetColorFn? _pageObjGetFillColor;
+    private ImageObjGetDataRawFn? _imageObjGetDataRaw;
+    private PageObjGetMarkFn? _pageObjGetMark;
+    private MarkGetNameFn? _markGetName;
+    private MarkGetParamStringFn? _markGetParamString;
+    private IntOfFn? _pageObjCountMarks, _pageGetAnnotCount, _annotGetSubtype, _formObjCountObjects;
+    private LoadPageFn? _pageGetAnnot;
+    private CloseFn? _pageCloseAnnot;
+    private AnnotGetRectFn? _annotGetRect;
+    private ItemOfFn? _annotGetLink;
+
+    /// <summary>文字对象的文字（pdfium 给 UTF-16LE，含结尾 NUL）。</summary>
+    public string FPDFTextObj_GetText(nint textObj, nint textPage)
+    {
+        var fn = Bind(ref _textObjGetText, "FPDFTextObj_GetText");
+        uint n = fn(textObj, textPage, null, 0);
+        if (n <= 2) return "";
+        var buf = new byte[(int)n];
+        fn(textObj, textPage, buf, n);
+        return System.Text.Encoding.Unicode.GetString(buf, 0, (int)n - 2);
+    }
+    public float FPDFTextObj_GetFontSize(nint textObj) =>
+        Bind(ref _textObjGetFontSize, "FPDFTextObj_GetFontSize")(textObj, out float size) != 0 ? size : 0;
+    /// <summary>填充色 0xAARRGGBB；取不到为 0。</summary>
+    public uint FPDFPageObj_GetFillColor(nint obj) =>
+        Bind(ref _pageObjGetFillColor, "FPDFPageObj_GetFillColor")(obj, out uint r, out uint g, out uint b, out uint a) != 0
+            ? (a & 0xFF) << 24 | (r & 0xFF) << 16 | (g & 0xFF) << 8 | (b & 0xFF) : 0;
+    /// <summary>图片的原始（未解码）数据；比 maxBytes 长时只给长度。</summary>
+    public (uint Length, byte[]? Data) FPDFImageObj_GetImageDataRaw(nint image, uint maxBytes)
+    {
+        var fn = Bind(ref _imageObjGetDataRaw, "FPDFImageObj_GetImageDataRaw");
+        uint n = fn(image, null, 0);
+        if (n == 0 || n > maxBytes) return (n, null);
+        var buf = new byte[(int)n];
+        fn(image, buf, n);
+        return (n, buf);
+    }
+    public int FPDFPageObj_CountMarks(nint obj) => Bind(ref _pageObjCountMarks, "FPDFPageObj_CountMarks")(obj);
+    public nint FPDFPageObj_GetMark(nint obj, int index) => Bind(ref _pageObjGetMark, "FPDFPageObj_GetMark")(obj, (nuint)index);
+    public string FPDFPageObjMark_GetName(nint mark)
+    {
+        var fn = Bind(ref _markGetName, "FPDFPageObjMark_GetName");
+        nuint n = 0;
+        if (fn(mark, null, 0, ref n) == 0 || (uint)n <= 2) return "";
+        var buf = new byte[(int)(uint)n];
+        fn(mark, buf, (nuint)buf.Length, ref n);
+        return System.Text.Encoding.Unicode.GetString(buf, 0, buf.Length - 2);
+    }
+    public string? FPDFPageObjMark_GetParamStringValue(nint mark, string key)
+    {
+        var fn = Bind(ref _markGetParamString, "FPDFPageObjMark_GetParamStringValue");
+        nuint n = 0;
+        if (fn(mark, key, null, 0, ref n) == 0 || (uint)n < 2) return null;
+        var buf = new byte[(int)(uint)n];
+        fn(mark, key, buf, (nuint)buf.Length, ref n);
+        return System.Text.Encoding.Unicode.GetString(buf, 0, buf.Length - 2);
+    }
+    public int FPDFFormObj_CountObjects(nint form) => Bind(ref _formObjCountObjects, "FPDFFormObj_CountObjects")(form);
+    public int FPDFPage_GetAnnotCount(nint page) => Bind(ref _pageGetAnnotCount, "FPDFPage_GetAnnotCount")(page);
+    public nint FPDFPage_GetAnnot(nint page, int index) => Bind(ref _pageGetAnnot, "FPDFPage_GetAnnot")(page, index);
+    public void FPDFPage_CloseAnnot(nint annot) => Bind(ref _pageCloseAnnot, "FPDFPage_CloseAnnot")(annot);
+    public int FPDFAnnot_GetSubtype(nint annot) => Bind(ref _annotGetSubtype, "FPDFAnnot_GetSubtype")(annot);
+    public bool FPDFAnnot_GetRect(nint annot, out FsRectF rect) => Bind(ref _annotGetRect, "FPDFAnnot_GetRect")(annot, out rect) != 0;
+    public nint FPDFAnnot_GetLink(nint annot) => Bind(ref _annotGetLink, "FPDFAnnot_GetLink")(annot);
 }
