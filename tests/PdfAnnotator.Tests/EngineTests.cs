@@ -168,6 +168,10 @@ public class EngineTests : IDisposable
         Assert.False(PdfEngine.CheckPassword(path, null));
         Assert.False(PdfEngine.CheckPassword(path, "wrong"));
         Assert.True(PdfEngine.CheckPassword(path, "secret"));
+        // A damaged file is not a password problem: the check throws and the open reports it.
+        var broken = Path.Combine(_dir, "broken.pdf");
+        File.WriteAllText(broken, "not a pdf");
+        Assert.Throws<InvalidDataException>(() => PdfEngine.CheckPassword(broken, null));
 
         PdfPasswords.Set(path, "wrong");
         Assert.Throws<PdfPasswordException>(() => PdfEngine.Open(path));

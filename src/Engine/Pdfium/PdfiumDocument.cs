@@ -80,14 +80,16 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     public static PdfiumDocument Open(string path, string? password)
     {
         var file = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        var lib = PdfiumLibrary.Acquire();
+        PdfiumLibrary lib;
+        try { lib = PdfiumLibrary.Acquire(); }
+        catch { file.Dispose(); throw; }
         try
         {
             return new PdfiumDocument(lib, file, path, password);
         }
         catch
         {
-            // 构造失败时 Dispose 已还了库和文件；构造前就失败（如 DLL 找不到）则在这里还。
+            // 构造里打不开文档时 Dispose 已还了库和文件；其它失败在这里还。
             if (!file.IsClosed)
             {
                 file.Dispose();
