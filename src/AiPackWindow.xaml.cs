@@ -75,7 +75,7 @@ public partial class AiPackWindow : CardWindow
                 Margin = new Thickness(4, 0, 4, 0),
             };
             option.Content = UpgradeWindow.PlanCardContent(name, pack.Label, null,
-                Loc.F("约 {0} 次问答", OfficialAi.QuestionsFor(pack.Tokens)) + "\n" + OfficialAi.TokensText(pack.Tokens));
+                Loc.F("约 {0} 次问答", OfficialAi.QuestionsFor(pack.Tokens)) + "\n" + OfficialAi.TokensText(pack.Tokens), null);
             OptionsPanel.Children.Add(option);
         }
         if (OptionsPanel.Children.Count == 0)

@@ -110,10 +110,10 @@ namespace PdfAnnotator
                     // days shows 7, and anything under half a day still shows 1 rather than 0.
                     int days = Math.Max(1, (int)Math.Round((endsAt - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) / 86400.0));
                     Toast.Show(Loc.F("已开通 {0} 天 Pro 版试用，有效期至 {1:yyyy-MM-dd}", days, DateTimeOffset.FromUnixTimeSeconds(endsAt).LocalDateTime),
-                               ToastKind.Success, duration: 8000);
+                               ToastKind.Success, durationMs: 8000);
                     break;
                 case "machine_used":
-                    Toast.Show(Loc.T("此设备已使用过试用，新账号不再赠送"), ToastKind.Info, duration: 8000);
+                    Toast.Show(Loc.T("此设备已使用过试用，新账号不再赠送"), ToastKind.Info, durationMs: 8000);
                     break;
             }
         }
@@ -415,7 +415,7 @@ namespace PdfAnnotator
             // The password is set only if the name step succeeded or was skipped, so at most one
             // error is shown.
             if (result.Ok && password.Length > 0)
-                result = (await Account.SetPasswordAsync(password)).Item1;
+                result = (await Account.SetPasswordAsync(password, null, null)).Result;
             SetBusy(false);
 
             if (!result.Ok)

@@ -38,6 +38,8 @@ public static class Account
     private static string SessionPath => Path.Combine(AppPaths.DataDir, "account.dat");
 
     public static bool IsLoggedIn => _session != null;
+    /// <summary>当前会话令牌（官方 AI 代理用）；未登录为 null。</summary>
+    public static string? AccessToken => _session?.Token;
     public static string? Email => _session?.Email;
     public static string? DisplayName => _session is null
         ? null
@@ -224,7 +226,7 @@ public static class Account
     // ---------------- HTTP ----------------
 
     internal static async Task<(ApiResult Result, T? Body)> RequestAsync<T>(
-        HttpMethod method, string path, object? body, bool authenticated = false)
+        HttpMethod method, string path, object? body, bool authenticated = false, bool notifyAuthChanged = true)
     {
         if (!LicensingServer.IsConfigured) return (new ApiResult(false, Loc.T("账号服务尚未开通")), default);
         if (authenticated && _session is null) return (new ApiResult(false, Loc.T("请先登录")), default);
@@ -232,9 +234,10 @@ public static class Account
         try
         {
             // The token is read before the send delegate is built, so a concurrent ClearLocal
-            // cannot null the session inside the delegate; the null check above guarantees
-            // _session is set here.
-            string? accessToken = authenticated ? _session!.Token : null;
+            // cannot null the session inside the delegate. A signed-in session goes with every
+            // call (billing and redeem act on the current account); authenticated only makes it
+            // required.
+            string? accessToken = _session?.Token;
             using HttpResponseMessage response = await LicensingServer.SendAsync(url =>
             {
                 var request = new HttpRequestMessage(method, url + path);
@@ -249,12 +252,12 @@ public static class Account
                 return (ApiResult.Success, data);
             }
 
-            if (authenticated && response.StatusCode == HttpStatusCode.Unauthorized)
+            if (accessToken is not null && notifyAuthChanged && response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                // A 401 on an authenticated call drops the local session, resets entitlements and
-                // raises Changed, so callers only ever see a failure result here. Unauthenticated
-                // calls such as a failed login fall through to the server's own error message
-                // instead.
+                // A 401 on a call that carried the session drops the local session, resets
+                // entitlements and raises Changed, so callers only ever see a failure result here.
+                // Calls without a session such as a failed login, and public calls that pass
+                // notifyAuthChanged: false, fall through to the server's own error message instead.
                 ClearLocal();
                 return (new ApiResult(false, Loc.T("登录已失效，请重新登录")), default);
             }

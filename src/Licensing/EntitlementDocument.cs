@@ -26,6 +26,8 @@ public sealed class EntitlementDocument
     public string Region { get; set; } = "";
     /// <summary>当前计费周期的结束时间。</summary>
     public DateTimeOffset? PeriodEnd { get; set; }
+    /// <summary>是否为在线订阅。</summary>
+    public bool OnlineSubscription { get; set; }
     /// <summary>低于此版本应提示更新。</summary>
     public string? MinClientVersion { get; set; }
     /// <summary>签发时间（服务器）。</summary>

@@ -65,6 +65,9 @@ public static class Entitlements
         return true;
     }
 
+    /// <summary>权益来源在外部变化（Store 许可证）时通知界面刷新。</summary>
+    public static void NotifyChanged() => Changed?.Invoke();
+
     /// <summary>功能是否可用。</summary>
     public static bool Has(string feature) =>
         (Current.Features.TryGetValue(feature, out var v) && v) ||
@@ -104,7 +107,7 @@ public static class Entitlements
             return LoginWindow.ShowLogin(owner,
                        Loc.F("登录后使用「{0}」", name),
                        Loc.F("「{0}」免费，登录后就能用。新账号还送 30 天 OrchidNote Pro 免费试用。", name),
-                       Loc.T("以后再说"), false) && Has(feature);
+                       Loc.T("以后再说")) && Has(feature);
 
         if (!Account.IsLoggedIn)
         {

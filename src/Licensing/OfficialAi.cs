@@ -10,7 +10,7 @@ public static class OfficialAi
     public const string BaseUrlMarker = "syrevo://official";
     public const string ProviderId = "syrevo";
     private const string ApiPath = "/v1/ai";
-    public const string ErrorDataKey = "SyreVo.OfficialAi";
+    public const string ErrorDataKey = "OrchidNote.OfficialAi";
     public const long TokensPerQuestion = 5_000;
 
     /// <summary>

@@ -24,7 +24,10 @@ namespace PdfAnnotator.Licensing
             Clean,
             Watermark,
             Cancel,
-            None
+            None,
+            // Saves that skip the gate (rotation only, signatures only) leave the file as written.
+            Proceed = None,
+            Save = None
         }
 
         /// <summary>
