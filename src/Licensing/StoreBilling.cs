@@ -94,6 +94,9 @@ public static class StoreBilling
                 Logger.Log($"[Store] 订阅许可证：{(active ? $"有效，到期 {expires:u}" : "无")}");
                 Entitlements.NotifyChanged();
             }
+            // An active Store subscription is registered with the signed-in account, which is
+            // where the entitlements come from.
+            if (active) await SyncToAccountAsync();
         }
         catch (Exception ex)
         {
