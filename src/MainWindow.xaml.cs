@@ -4,12 +4,8 @@ using PdfAnnotator.Engine;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using PdfAnnotator.Learning;
-using PdfAnnotator.Extraction;
-using PdfAnnotator.Hotkeys;
 using PdfAnnotator.Licensing;
 using PdfAnnotator.Localization;
-using PdfAnnotator.PdfTool;
-using PdfAnnotator.Sharing;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -95,7 +91,9 @@ namespace PdfAnnotator
         private bool _anyPageImageShown;
         private bool _windowClosed;
         private DispatcherTimer _firstPageFallback;
+#if REPEAT // _themeTimer: built from MainWindow.Theme.cs
         private DispatcherTimer _themeTimer;
+#endif
         private DateTime? _themeOverrideUntil;
         private bool? _themeOverrideSystemLight;
         private const double TitleBarHeight = 28;
@@ -272,7 +270,7 @@ namespace PdfAnnotator
             // Commit runs before SaveAnnotations so that whatever it commits is part of that save.
             // Both happen before the file on disk is touched.
             PdfAnnotator.Annotations.TextBoxLayer.CommitAll();
-            SaveAnnotations(showNotification: false, createBackup: false);
+            SaveAnnotations();
 
             string originalPath = _currentPdfPath;
             // The temp file sits in the same directory as the original, so the later File.Move
