@@ -15,11 +15,10 @@ public sealed class AnnotationDatabase : IDisposable
 {
     private readonly string _connectionString;
 
-    public AnnotationDatabase() : this(Path.Combine(AppPaths.DataDir, "annotations.db")) { }
-
-    public AnnotationDatabase(string databasePath)
+    public AnnotationDatabase()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(databasePath)!);
+        string databasePath = Path.Combine(AppPaths.DataDir, "annotations.db");
+        Directory.CreateDirectory(AppPaths.DataDir);
         _connectionString = "Data Source=" + databasePath + ";Version=3;BusyTimeout=5000;";
         using var cn = Open();
         using var cmd = new SQLiteCommand(@"

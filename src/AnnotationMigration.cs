@@ -34,7 +34,7 @@ public static class AnnotationMigration
             logger?.Invoke($"发现旧标注文件夹: {legacyFolder}");
 
             // 获取 PDF 的哈希值
-            string fileHash = AnnotationDatabase.CalculateFileHash(pdfPath);
+            string fileHash = AnnotationDatabase.ComputeFileHash(pdfPath);
             logger?.Invoke($"PDF 文件哈希: {fileHash}");
 
             // 检查数据库中是否已有此 PDF 的记录

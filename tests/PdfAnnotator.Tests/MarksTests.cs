@@ -1,0 +1,145 @@
+using PdfAnnotator;
+using PdfSharp.Pdf;
+
+namespace PdfAnnotator.Tests;
+
+/// <summary>The annotation store (annotations.db) on PDFs the test makes: strokes, page changes, recycle bin.</summary>
+public class MarksTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("orchid-marks-").FullName;
+
+    static MarksTests() => TestData.UseTempDataDir();
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private string MakePdf(int pages, string name = "book.pdf")
+    {
+        var path = Path.Combine(_dir, name);
+        using var doc = new PdfDocument();
+        // A unique title gives every test file its own content hash.
+        doc.Info.Title = Guid.NewGuid().ToString();
+        for (int i = 0; i < pages; i++) doc.AddPage();
+        doc.Save(path);
+        return path;
+    }
+
+    [Fact]
+    public void Strokes_are_found_again_after_a_rename_and_a_save_replaces_the_old_pages()
+    {
+        var db = new AnnotationDatabase();
+        var path = MakePdf(3);
+        string key = AnnotationDatabase.ComputeFileHash(path);
+        byte[] ink0 = { 1, 2, 3 }, ink2 = { 4, 5 };
+        db.SaveDocumentAndAnnotations(key, path, 3, new List<(int, byte[], int)> { (0, ink0, 90), (2, ink2, 0) });
+
+        var renamed = Path.Combine(_dir, "renamed.pdf");
+        File.Move(path, renamed);
+        string key2 = FileKeyMigration.ResolveKey(renamed, db);
+        Assert.Equal(key, key2);
+        Assert.True(db.HasDocument(key2));
+        Assert.True(db.HasAnyStrokes(key2));
+        var pages = db.GetAllPageAnnotationBytes(key2);
+        Assert.Equal(new[] { 0, 2 }, pages.Keys.OrderBy(k => k));
+        Assert.Equal(ink0, pages[0].Item1);
+        Assert.Equal(90, pages[0].Item2);
+
+        // Page 0 erased, page 1 only rotated: the next save is the whole document.
+        db.SaveDocumentAndAnnotations(key2, renamed, 3, new List<(int, byte[], int)> { (1, null!, 180), (2, ink2, 0) });
+        pages = db.GetAllPageAnnotationBytes(key2);
+        Assert.Equal(new[] { 1, 2 }, pages.Keys.OrderBy(k => k));
+        Assert.Null(pages[1].Item1);
+        Assert.Equal(3, db.GetDocumentInfo(key2)!.PageCount);
+    }
+
+    [Fact]
+    public void Rewritten_file_keeps_its_marks_under_the_new_key()
+    {
+        var db = new AnnotationDatabase();
+        var path = MakePdf(2);
+        string oldKey = AnnotationDatabase.ComputeFileHash(path);
+        db.SaveDocumentAndAnnotations(oldKey, path, 2, new List<(int, byte[], int)> { (0, new byte[] { 7 }, 0), (1, new byte[] { 8 }, 0) });
+        db.SaveOutline(oldKey, "[]");
+        db.SaveOutlineGenSettings(oldKey, "{}");
+
+        // A rewrite that keeps page order (e.g. a watermark) copies the rows; the backup keeps its own.
+        string copyKey = Guid.NewGuid().ToString("N");
+        db.CopyDocumentTo(oldKey, copyKey, path, 1);
+        Assert.Equal(new[] { 0 }, db.GetAllPageAnnotationBytes(copyKey).Keys);
+        Assert.Equal("[]", db.LoadOutline(copyKey));
+        Assert.Equal(2, db.GetAllPageAnnotationBytes(oldKey).Count);
+
+        // Marks written into the file: the rows move to the new fingerprint.
+        string movedKey = Guid.NewGuid().ToString("N");
+        db.ReassignFile(oldKey, movedKey);
+        Assert.False(db.HasDocument(oldKey));
+        Assert.Equal(2, db.GetAllPageAnnotationBytes(movedKey).Count);
+
+        // Restoring the original outline keeps the generation settings.
+        db.DeleteOutline(movedKey);
+        Assert.Null(db.LoadOutline(movedKey));
+        Assert.Equal("{}", db.LoadOutlineGenSettings(movedKey));
+    }
+
+    [Fact]
+    public void Page_changes_are_kept_in_order_and_cleared_by_inclusive_range()
+    {
+        var db = new AnnotationDatabase();
+        string key = Guid.NewGuid().ToString("N");
+        db.AppendPageChanges(key, new[]
+        {
+            new PageChange(4, PageChange.Insert), new PageChange(1, PageChange.Rotate), new PageChange(2, PageChange.Move, 0),
+        });
+        Assert.Equal(new[] { 4, 1, 2 }, db.GetPageChanges(key).Select(c => c.PageIndex));
+        Assert.Equal(new[] { 4, 1 }, db.GetPageChanges(key).Where(c => c.NeedsOcr).Select(c => c.PageIndex));
+
+        db.ClearPageChanges(key, 1, 2);
+        Assert.Equal(new[] { 4 }, db.GetPageChanges(key).Select(c => c.PageIndex));
+    }
+
+    [Fact]
+    public void Recycle_bin_keeps_a_deleted_page_follows_the_file_and_gives_it_back()
+    {
+        var db = new AnnotationDatabase();
+        var path = MakePdf(2);
+        var pagePdf = MakePdf(1, "recycled-page.pdf");
+        string key1 = Guid.NewGuid().ToString("N"), key2 = Guid.NewGuid().ToString("N"), key3 = Guid.NewGuid().ToString("N");
+
+        // Page 1 with ink is deleted: the rebuilt file (key2) has one page and the bin holds the old one.
+        db.ApplyPageEdit(key1, key2, path, 1, new List<(int, byte[])> { (0, new byte[] { 9 }) }, null, null,
+            new[] { new PageRecycleItem { PagePdfPath = pagePdf, OriginalPageIndex = 1, StrokeData = new byte[] { 5 }, BaseWidth = 600, BaseHeight = 800 } },
+            Array.Empty<long>(), new[] { new PageChange(1, PageChange.Delete) });
+        var item = Assert.Single(db.GetRecycleItems(key2));
+        Assert.Equal(1, item.OriginalPageIndex);
+        Assert.Equal(new byte[] { 5 }, item.StrokeData);
+        Assert.Equal(800, item.BaseHeight);
+
+        // A later edit that does not touch the bin carries it to the next key.
+        db.CopyDocumentTo(key2, key3, path, 1);
+        Assert.Empty(db.GetRecycleItems(key2));
+        item = Assert.Single(db.GetRecycleItems(key3));
+
+        // The page is put back: its bin entry is consumed.
+        string key4 = Guid.NewGuid().ToString("N");
+        db.ApplyPageEdit(key3, key4, path, 2, new List<(int, byte[])>(), null, null,
+            Array.Empty<PageRecycleItem>(), new[] { item.Id }, Array.Empty<PageChange>());
+        Assert.Empty(db.GetRecycleItems(key4));
+        Assert.Equal(new[] { 0 }, db.GetAllPageAnnotationBytes(key2).Keys);
+
+        // Emptying an entry removes its one-page PDF too.
+        db.ApplyPageEdit(key4, key4, path, 2, new List<(int, byte[])>(), null, null,
+            new[] { new PageRecycleItem { PagePdfPath = pagePdf, OriginalPageIndex = 0 } }, Array.Empty<long>(), Array.Empty<PageChange>());
+        db.DeleteRecycleItem(Assert.Single(db.GetRecycleItems(key4)).Id);
+        Assert.Empty(db.GetRecycleItems(key4));
+        Assert.False(File.Exists(pagePdf));
+    }
+}
+
+/// <summary>The program's data directory for the tests: one temp folder for the whole run.</summary>
+internal static class TestData
+{
+    public static void UseTempDataDir()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ORCHIDNOTE_DATA_DIR")))
+            Environment.SetEnvironmentVariable("ORCHIDNOTE_DATA_DIR", Directory.CreateTempSubdirectory("orchid-data-").FullName);
+    }
+}
