@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using System.IO;
 
 namespace PdfAnnotator
 {
@@ -17,16 +16,9 @@ namespace PdfAnnotator
         public static void Write(string outputPath, IReadOnlyList<PageImage> pages,
             IReadOnlyList<PdfOutlineNode>? outline = null, Action<string>? log = null)
         {
-            using var document = new PdfDocument();
+            using var document = PdfSharpUtil.NewDocument();
             foreach (var p in pages)
-            {
-                var page = document.AddPage();
-                page.Width = XUnit.FromPoint(p.Width);
-                page.Height = XUnit.FromPoint(p.Height);
-                using var image = XImage.FromFile(p.ImagePath);
-                using var gfx = XGraphics.FromPdfPage(page);
-                gfx.DrawImage(image, 0, 0, p.Width, p.Height);
-            }
+                PdfSharpUtil.AddImagePage(document, File.ReadAllBytes(p.ImagePath), p.Width, p.Height);
             if (outline != null && outline.Count > 0)
                 PdfOutlineWriter.Replace(document, outline, log);
             document.Save(outputPath);

@@ -1,4 +1,6 @@
 using PdfAnnotator;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 
 namespace PdfAnnotator.Tests;
 
@@ -76,5 +78,45 @@ public class ReadingTests : IDisposable
 
         // One page never makes a spread.
         Assert.False(PageRowLayout.Build(pages.Take(1).ToList(), PageSpread.Double, 10).TwoColumns);
+    }
+
+    [Fact]
+    public void Edited_outline_is_stored_written_into_the_pdf_and_read_back()
+    {
+        var path = Path.Combine(_dir, "outline.pdf");
+        using (var doc = new PdfDocument())
+        {
+            for (int i = 0; i < 3; i++) doc.AddPage();
+            doc.Save(path);
+        }
+
+        // The panel's edits: a chapter with a child at mid-page, a renamed entry, a web link.
+        var tree = new List<PdfOutlineNode>
+        {
+            new() { Title = "第一章", PageIndex = 0, Children = { new() { Title = "1.1", PageIndex = 1, YFraction = 0.5 } } },
+            new() { Title = "Chapter 2", PageIndex = 2 },
+            new() { Title = "Site", Uri = "https://example.org/" },
+        };
+        var db = new AnnotationDatabase();
+        string key = AnnotationDatabase.ComputeFileHash(path);
+        db.SaveOutline(key, OutlineJson.Serialize(tree));
+        var stored = OutlineJson.Deserialize(db.LoadOutline(key)!);
+        Assert.Equal(1, stored[0].Children[0].Level);
+
+        using (var doc = PdfReader.Open(path, PdfDocumentOpenMode.Modify))
+        {
+            PdfOutlineWriter.Replace(doc, stored);
+            doc.Save(path);
+        }
+
+        using var back = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        var outlines = back.Outlines;
+        Assert.Equal(new[] { "第一章", "Chapter 2", "Site" }, outlines.Select(o => o.Title));
+        var child = Assert.Single(outlines[0].Outlines);
+        Assert.Equal("1.1", child.Title);
+        // Page 2 (index 1) at half its height: PDF y counts up from the bottom.
+        var height = back.Pages[1].Height.Point;
+        Assert.Equal(height / 2, child.Top!.Value, 1);
+        Assert.Equal("/URI", outlines[2].Elements.GetDictionary("/A")!.Elements.GetName("/S"));
     }
 }
