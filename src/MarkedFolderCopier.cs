@@ -322,7 +322,7 @@ public sealed class MarkedPdfBatchExporter
 
     private (IReadOnlyList<IAnnotatedPage>? pages, IReadOnlyList<PdfOutlineNode>? outline) LoadFromDatabase(string pdfPath)
     {
-        string key = FileIdentity.ComputeKey(pdfPath);
+        string key = AnnotationDatabase.ComputeFileHash(pdfPath);
         // Both lookups run before the PDF is opened, so PDFs with no record cost no PDF load.
         bool hasStrokes = _db.HasAnyStrokes(key);
         string? outlineJson = _db.LoadOutline(key);
