@@ -102,6 +102,48 @@ public sealed class PageSlot : INotifyPropertyChanged
         }
     }
 
+    private bool _cutAfter;
+
+    /// <summary>拆分模式下这一页后面切一刀。</summary>
+    public bool CutAfter
+    {
+        get => _cutAfter;
+        set
+        {
+            if (_cutAfter == value) return;
+            _cutAfter = value;
+            OnPropertyChanged(nameof(CutAfter));
+        }
+    }
+
+    private string? _segmentLabel;
+
+    /// <summary>拆分模式下每一份第一页上的标签（「第 n 份 · 页码」），其余为 null。</summary>
+    public string? SegmentLabel
+    {
+        get => _segmentLabel;
+        set
+        {
+            if (_segmentLabel == value) return;
+            _segmentLabel = value;
+            OnPropertyChanged(nameof(SegmentLabel));
+        }
+    }
+
+    private bool _segmentShaded;
+
+    /// <summary>相邻的两份隔一份加底色。</summary>
+    public bool SegmentShaded
+    {
+        get => _segmentShaded;
+        set
+        {
+            if (_segmentShaded == value) return;
+            _segmentShaded = value;
+            OnPropertyChanged(nameof(SegmentShaded));
+        }
+    }
+
     private int _position;
 
     public int Position

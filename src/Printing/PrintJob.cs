@@ -43,7 +43,7 @@ namespace PdfAnnotator.Printing
         [DllImport("gdi32.dll")]
         private static extern int AbortDoc(IntPtr dc);
 
-        public enum Outcome { Printed, Canceled }
+        public enum Outcome { Completed, Canceled }
 
         /// <summary>
         /// 出一份作业。份数策略：
@@ -128,7 +128,7 @@ namespace PdfAnnotator.Printing
                     if (EndDoc(dc) <= 0)
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     committed = true;
-                    return Outcome.Printed;
+                    return Outcome.Completed;
                 }
                 finally
                 {
