@@ -65,3 +65,45 @@ public sealed class PageObjectEdits
         return c;
     }
 }
+
+/// <summary>文字替換的斷行點，Index 為段落內的字元位置。</summary>
+public readonly record struct LineBreak(int Index, bool Hyphen);
+
+/// <summary>頁面物件資訊。</summary>
+public sealed class PageObjectInfo
+{
+    public int Index { get; init; } = -1;
+    public Guid? InsertId { get; init; }
+    public Guid? ReplaceId { get; init; }
+    /// <summary>
+    /// A replacement id wins over an insert id, and an insert id wins over the original object
+    /// index. The prefixes stop a Guid key from ever colliding with an index key.
+    /// </summary>
+    public string Key => ReplaceId is { } r ? "r:" + r.ToString("N") : InsertId is { } i ? "i:" + i.ToString("N") : "o:" + Index;
+    public PageObjectKind Kind { get; init; }
+    public PdfBox Bounds { get; init; }
+    public int Group { get; init; } = -1;    // 物件群組 id
+    public bool Large { get; init; }
+    /// <summary>文字物件的 run 資訊。</summary>
+    public TextRunInfo? Run { get; init; }
+    /// <summary>本程式寫入的段落排版提示（/DeftPara）。</summary>
+    public ParaHint? Hint { get; init; }
+    /// <summary>本程式存過的段落（/DeftText），可再次原樣編輯。</summary>
+    public TextReplacement? SavedText { get; init; }
+}
+
+/// <summary>文字區的外觀資訊。</summary>
+public sealed class TextRunInfo
+{
+    public string Text { get; init; } = "";
+    public string FontName { get; init; } = "";
+    public double FontSize { get; init; }
+    public uint Color { get; init; }
+    public bool Serif { get; init; }
+    public bool Italic { get; init; }
+    public bool Bold { get; init; }
+    public bool Monospace { get; init; }
+    public double OriginX { get; init; }
+    public double OriginY { get; init; }
+    public bool Upright { get; init; }
+}
