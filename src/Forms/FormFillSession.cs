@@ -80,7 +80,7 @@ public sealed class FormFillSession
         // Kicked lazily, on the first page that holds a checkbox or radio button.
         // Task.Run keeps the file parse off the UI thread; the result is handed
         // back on the dispatcher that asked for it.
-        if (!_stylesRequested && fields.Any(f => f.Kind is PdfFormFieldKind.Checkbox or PdfFormFieldKind.Radio))
+        if (!_stylesRequested && fields.Any(f => f.Kind is PdfFormFieldKind.CheckBox or PdfFormFieldKind.RadioButton))
         {
             // Set before the read starts so later pages never start a second one. A failed read
             // runs no continuation, so it is not retried and ButtonStyle keeps returning null.
@@ -110,7 +110,7 @@ public sealed class FormFillSession
     static FormValue FileValue(PdfFormField f) =>
         f.Kind switch
         {
-            PdfFormFieldKind.Checkbox or PdfFormFieldKind.Radio => f.IsChecked
+            PdfFormFieldKind.CheckBox or PdfFormFieldKind.RadioButton => f.IsChecked
                 ? new(f.Kind, f.ExportValue, Checked: true, f.ControlIndex)
                 : new(f.Kind, ""),
             PdfFormFieldKind.ComboBox or PdfFormFieldKind.ListBox =>
@@ -134,7 +134,7 @@ public sealed class FormFillSession
         var o = _original.TryGetValue(f.Name, out var v) ? v : FileValue(f);
         return f.Kind switch
         {
-            PdfFormFieldKind.Checkbox or PdfFormFieldKind.Radio => IsControlChecked(f, o),
+            PdfFormFieldKind.CheckBox or PdfFormFieldKind.RadioButton => IsControlChecked(f, o),
             PdfFormFieldKind.ComboBox or PdfFormFieldKind.ListBox =>
                 o.Selected?.Count > 0 || o.Text.Length > 0,
             _ => o.Text.Length > 0,
@@ -185,7 +185,7 @@ public sealed class FormFillSession
         // in order, and a null selection counts as empty.
         return a.Kind switch
         {
-            PdfFormFieldKind.Checkbox or PdfFormFieldKind.Radio =>
+            PdfFormFieldKind.CheckBox or PdfFormFieldKind.RadioButton =>
                 a.Checked == b.Checked && (!a.Checked || a.ControlIndex == b.ControlIndex ||
                     a.Text.Length > 0 && a.Text == b.Text),
             PdfFormFieldKind.ComboBox or PdfFormFieldKind.ListBox =>
