@@ -27,17 +27,3 @@ public sealed record CharStyle
     public bool Underline { get; init; }
     public bool Strike { get; init; }
 }
-
-/// <summary>页面对象的种类（PDFium 的 FPDF_PAGEOBJ_* 归并）。</summary>
-public enum PageObjectKind { Other, Text, Path, Image, Form }
-
-/// <summary>FPDFPageObj_GetType 的返回值。</summary>
-public enum FpdfPageObjType
-{
-    FPDF_PAGEOBJ_UNKNOWN = 0,
-    FPDF_PAGEOBJ_TEXT = 1,
-    FPDF_PAGEOBJ_PATH = 2,
-    FPDF_PAGEOBJ_IMAGE = 3,
-    FPDF_PAGEOBJ_SHADING = 4,
-    FPDF_PAGEOBJ_FORM = 5,
-}
