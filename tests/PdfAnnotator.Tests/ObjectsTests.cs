@@ -6,11 +6,42 @@ using PdfAnnotator.Signatures;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Signatures;
+using System.Threading;
 
 namespace PdfAnnotator.Tests;
 
-public class ObjectsTests
+public class ObjectsTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("orchid-objects-").FullName;
+
+    static ObjectsTests()
+    {
+        // PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder).
+        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
+        Directory.CreateDirectory(copies);
+        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
+        if (File.Exists(egl)) File.Copy(egl, Path.Combine(copies, "libEGL.dll"), true);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>Helvetica text (no font files needed) at (x, y) bottom-up.</summary>
+    private static void AddText(PdfDocument doc, PdfPage page, string text, double x, double y, int size = 12)
+    {
+        if (page.Resources.Elements.GetDictionary("/Font") is not { } fonts)
+        {
+            var font = new PdfDictionary(doc);
+            font.Elements["/Type"] = new PdfName("/Font");
+            font.Elements["/Subtype"] = new PdfName("/Type1");
+            font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+            doc.Internals.AddObject(font);
+            fonts = new PdfDictionary(doc);
+            fonts.Elements["/F1"] = font.Reference;
+            page.Resources.Elements["/Font"] = fonts;
+        }
+        PdfSharpUtil.AppendContent(page, $"BT /F1 {size} Tf {x} {y} Td ({text}) Tj ET");
+    }
+
     /// <summary>Detached CMS signer over a self-made certificate, for PDFsharp's signature handler.</summary>
     sealed class CmsTestSigner : IDigitalSigner
     {
@@ -77,5 +108,63 @@ public class ObjectsTests
         var ms = new MemoryStream();
         doc.Save(ms);
         Assert.Empty(PdfSignatureVerifier.Verify(ms.ToArray()));
+    }
+
+    [Fact]
+    public void Ad_text_on_every_page_is_found_and_removed_and_the_body_stays()
+    {
+        var path = Path.Combine(_dir, "ads.pdf");
+        using (var doc = new PdfDocument())
+        {
+            for (int i = 0; i < 4; i++)
+            {
+                var page = doc.AddPage();
+                AddText(doc, page, $"Body text of page {i + 1}", 72, 700);
+                AddText(doc, page, "Free books at www.adsite.com", 72, 30, 9);
+            }
+            doc.Save(path);
+        }
+
+        var scan = PdfCleaner.Scan(path, null, CancellationToken.None, Array.Empty<string>());
+        Assert.Equal(4, scan.PageCount);
+        var ad = Assert.Single(scan.Candidates, c => c.Title.Contains("www.adsite.com"));
+        Assert.True(ad.Suggested);
+        Assert.Equal(4, ad.PageCount);
+        Assert.Equal(Localization.Loc.T("页脚"), ad.Position);
+        Assert.DoesNotContain(scan.Candidates, c => c.Title.Contains("Body text"));
+
+        var cleaned = Path.Combine(_dir, "cleaned.pdf");
+        var (removed, skipped) = PdfCleaner.Apply(path, cleaned, ad.Occurrences, Array.Empty<int>(), null);
+        Assert.Equal(4, removed);
+        Assert.Empty(skipped);
+        Assert.Empty(PdfCleaner.FindDamagedPages(path, cleaned, ad.Occurrences, scan.Rotations, null, CancellationToken.None));
+        using var after = PdfEngine.Open(cleaned);
+        for (int i = 0; i < 4; i++)
+        {
+            var text = string.Join("\n", after.GetPageText(i, false, false)!.Blocks.SelectMany(b => b.Lines).Select(l => l.Text));
+            Assert.Contains($"Body text of page {i + 1}", text);
+            Assert.DoesNotContain("adsite", text);
+        }
+    }
+
+    [Fact]
+    public void Delete_same_finds_the_object_at_the_same_place_on_other_pages_only()
+    {
+        var path = Path.Combine(_dir, "same.pdf");
+        using (var doc = new PdfDocument())
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                var page = doc.AddPage();
+                AddText(doc, page, "CONFIDENTIAL", 250, 800);
+                // Same text elsewhere on the last page is not the same object.
+                AddText(doc, page, i == 2 ? "CONFIDENTIAL" : $"Page {i + 1}", 72, 300);
+            }
+            doc.Save(path);
+        }
+        var same = PdfCleaner.FindSame(path, 0, new[] { 0 });
+        Assert.Equal(new[] { 1, 2 }, same.Keys.OrderBy(k => k));
+        Assert.Equal(new[] { 0 }, same[1]);
+        Assert.Equal(new[] { 0 }, same[2]);
     }
 }

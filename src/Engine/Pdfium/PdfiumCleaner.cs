@@ -4,7 +4,7 @@ using PdfAnnotator.Localization;
 namespace PdfAnnotator.Engine.Pdfium;
 
 // 自带广告 / 底栏 / 重复标注清理
-internal static class PdfiumCleaner
+internal static partial class PdfiumCleaner
 {
     static readonly Regex AdPattern = new(
         @"www\.|https?:|\.com|\.cn|\.net|\.org|公众号|微信|vx|v信|QQ|qq群|加群|扫码|关注|资料|下载|淘宝|店铺|网盘|考试网|学习网|课件|更多|免费|咨询|电话|联系",
