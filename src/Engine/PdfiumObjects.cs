@@ -30,6 +30,16 @@ internal sealed partial class PdfiumLibrary
     private AnnotGetRectFn? _annotGetRect;
     private AnnotGetStringFn? _annotGetStringValue;
     private CloseFn? _pageCloseAnnot;
+    private delegate void RenderPageFn(nint dc, nint page, int x, int y, int w, int h, int rotate, int flags);
+    private delegate int SetPrintModeFn(int mode);
+    private RenderPageFn? _renderPage;
+    private SetPrintModeFn? _setPrintMode;
+
+    /// <summary>画到 Windows 设备上下文（只有 Windows 版 PDFium 导出）。</summary>
+    public void FPDF_RenderPage(nint dc, nint page, int x, int y, int w, int h, int rotate, int flags) =>
+        Bind(ref _renderPage, "FPDF_RenderPage")(dc, page, x, y, w, h, rotate, flags);
+
+    public bool FPDF_SetPrintMode(int mode) => Bind(ref _setPrintMode, "FPDF_SetPrintMode")(mode) != 0;
     private ItemOfFn? _annotGetLink;
 
     /// <summary>从内存打开；data 须在文档关闭前一直钉住。</summary>
@@ -110,14 +120,16 @@ internal sealed class PdfiumMemoryDocument : IDisposable
     public nint Handle => _doc;
     public int PageCount { get; }
 
-    public PdfiumMemoryDocument(string path)
+    public PdfiumMemoryDocument(string path) : this(path, PdfPasswords.Get(path)) { }
+
+    public PdfiumMemoryDocument(string path, string? password)
     {
         var bytes = File.ReadAllBytes(path);
         Lib = PdfiumLibrary.Acquire();
         _pin = GCHandle.Alloc(bytes, GCHandleType.Pinned);
         lock (Lib.Sync)
         {
-            _doc = Lib.FPDF_LoadMemDocument(_pin.AddrOfPinnedObject(), bytes.Length, PdfPasswords.Get(path));
+            _doc = Lib.FPDF_LoadMemDocument(_pin.AddrOfPinnedObject(), bytes.Length, password);
             if (_doc == 0)
             {
                 uint err = Lib.FPDF_GetLastError();

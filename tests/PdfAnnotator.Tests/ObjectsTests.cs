@@ -10,18 +10,29 @@ using System.Threading;
 
 namespace PdfAnnotator.Tests;
 
+/// <summary>
+/// PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder).
+/// Put there by rename, so a test class copying the same file at the same time never finds it locked.
+/// </summary>
+static class PdfiumCopies
+{
+    public static void Prepare()
+    {
+        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
+        Directory.CreateDirectory(copies);
+        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
+        if (!File.Exists(egl)) return;
+        var tmp = Path.Combine(copies, $"libEGL.{Guid.NewGuid():N}.tmp");
+        File.Copy(egl, tmp);
+        File.Move(tmp, Path.Combine(copies, "libEGL.dll"), overwrite: true);
+    }
+}
+
 public class ObjectsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-objects-").FullName;
 
-    static ObjectsTests()
-    {
-        // PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder).
-        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
-        Directory.CreateDirectory(copies);
-        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
-        if (File.Exists(egl)) File.Copy(egl, Path.Combine(copies, "libEGL.dll"), true);
-    }
+    static ObjectsTests() => PdfiumCopies.Prepare();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -166,5 +177,48 @@ public class ObjectsTests : IDisposable
         Assert.Equal(new[] { 1, 2 }, same.Keys.OrderBy(k => k));
         Assert.Equal(new[] { 0 }, same[1]);
         Assert.Equal(new[] { 0 }, same[2]);
+    }
+
+    [Fact]
+    public void Print_copy_order_pads_odd_duplex_sets_and_interleaves_uncollated_copies()
+    {
+        Assert.Equal(new[] { 0, 1, 2, -1, 0, 1, 2 }, Printing.PrintJob.BuildSequence(new[] { 0, 1, 2 }, 2, collate: true, duplex: true));
+        Assert.Equal(new[] { 0, 0, 1, 1 }, Printing.PrintJob.BuildSequence(new[] { 0, 1 }, 2, collate: false, duplex: true));
+        Assert.Equal(new[] { 2, 1, 0, 4 }, Printing.PrintLayout.ParsePageRange("3-1，5", 5));
+        Assert.Null(Printing.PrintLayout.ParsePageRange("1-6", 5));
+    }
+
+    [Fact]
+    public void Print_layout_turns_a_landscape_page_on_portrait_paper_and_centres_it()
+    {
+        var paper = Printing.PaperMetrics.A4Fallback;
+        var options = new Printing.PrintOptions { Scale = Printing.PrintScaleMode.Fit, Orientation = Printing.PrintOrientation.Auto };
+        var place = Printing.PrintLayout.Place(842, 595, 0, paper, options);
+        Assert.Equal(3, place.Rotate);
+        Assert.True(place.Height > place.Width);
+        Assert.Equal((paper.PrintableWidth - place.Width) / 2, place.X);
+        // Actual size: 595 pt at 600 dpi is 4958 px, centred on the physical sheet.
+        var actual = Printing.PrintLayout.Place(595, 842, 0, paper, new Printing.PrintOptions { Scale = Printing.PrintScaleMode.Actual });
+        Assert.Equal((0, 4958), (actual.Rotate, actual.Width));
+    }
+
+    [Fact]
+    public void Print_document_gives_page_sizes_and_renders_the_preview()
+    {
+        var path = Path.Combine(_dir, "print.pdf");
+        using (var doc = new PdfDocument())
+        {
+            var page = doc.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(600);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(400);
+            PdfSharpUtil.AppendContent(page, "0 0 0 rg 0 0 300 400 re f");
+            doc.Save(path);
+        }
+        using var print = new PdfPrintDocument(path);
+        Assert.Equal((600d, 400d), print.GetPageSize(0));
+        var px = print.RenderPreview(0, 60, 40, 0, grayscale: true);
+        // Left half black, right half white paper.
+        Assert.True(px[(20 * 60 + 10) * 4] < 50);
+        Assert.True(px[(20 * 60 + 50) * 4] > 200);
     }
 }
