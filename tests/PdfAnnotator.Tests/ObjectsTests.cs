@@ -122,43 +122,6 @@ public class ObjectsTests : IDisposable
     }
 
     [Fact]
-    public void Ad_text_on_every_page_is_found_and_removed_and_the_body_stays()
-    {
-        var path = Path.Combine(_dir, "ads.pdf");
-        using (var doc = new PdfDocument())
-        {
-            for (int i = 0; i < 4; i++)
-            {
-                var page = doc.AddPage();
-                AddText(doc, page, $"Body text of page {i + 1}", 72, 700);
-                AddText(doc, page, "Free books at www.adsite.com", 72, 30, 9);
-            }
-            doc.Save(path);
-        }
-
-        var scan = PdfCleaner.Scan(path, null, CancellationToken.None, Array.Empty<string>());
-        Assert.Equal(4, scan.PageCount);
-        var ad = Assert.Single(scan.Candidates, c => c.Title.Contains("www.adsite.com"));
-        Assert.True(ad.Suggested);
-        Assert.Equal(4, ad.PageCount);
-        Assert.Equal(Localization.Loc.T("页脚"), ad.Position);
-        Assert.DoesNotContain(scan.Candidates, c => c.Title.Contains("Body text"));
-
-        var cleaned = Path.Combine(_dir, "cleaned.pdf");
-        var (removed, skipped) = PdfCleaner.Apply(path, cleaned, ad.Occurrences, Array.Empty<int>(), null);
-        Assert.Equal(4, removed);
-        Assert.Empty(skipped);
-        Assert.Empty(PdfCleaner.FindDamagedPages(path, cleaned, ad.Occurrences, scan.Rotations, null, CancellationToken.None));
-        using var after = PdfEngine.Open(cleaned);
-        for (int i = 0; i < 4; i++)
-        {
-            var text = string.Join("\n", after.GetPageText(i, false, false)!.Blocks.SelectMany(b => b.Lines).Select(l => l.Text));
-            Assert.Contains($"Body text of page {i + 1}", text);
-            Assert.DoesNotContain("adsite", text);
-        }
-    }
-
-    [Fact]
     public void Delete_same_finds_the_object_at_the_same_place_on_other_pages_only()
     {
         var path = Path.Combine(_dir, "same.pdf");

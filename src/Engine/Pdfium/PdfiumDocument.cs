@@ -80,14 +80,16 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     public static PdfiumDocument Open(string path, string? password)
     {
         var file = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        var lib = PdfiumLibrary.Acquire();
+        PdfiumLibrary lib;
+        try { lib = PdfiumLibrary.Acquire(); }
+        catch { file.Dispose(); throw; }
         try
         {
             return new PdfiumDocument(lib, file, path, password);
         }
         catch
         {
-            // 构造失败时 Dispose 已还了库和文件；构造前就失败（如 DLL 找不到）则在这里还。
+            // 构造里打不开文档时 Dispose 已还了库和文件；其它失败在这里还。
             if (!file.IsClosed)
             {
                 file.Dispose();
@@ -139,6 +141,12 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             var b = Map(right, top);
             return new PdfBox(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
         }
+    }
+
+    /// <summary>持锁对一页做原始 pdfium 调用（库、文档、页句柄）。</summary>
+    internal T WithPage<T>(int pageIndex, Func<PdfiumLibrary, nint, nint, T> body)
+    {
+        lock (_lib.Sync) return body(_lib, _doc, Page(pageIndex));
     }
 
     public PdfBox GetPageBounds(int pageIndex)
