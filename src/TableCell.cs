@@ -12,4 +12,7 @@ public class TableCell
     public int Col { get; set; }
     public int RowSpan { get; set; } = 1;
     public int ColSpan { get; set; } = 1;
+    // Width of the ruling around the cell in pixels when the grid came from drawn rules; 0 when
+    // the cell was inferred.
+    public double LineWidth { get; set; }
 }

@@ -1,6 +1,7 @@
 using System.IO;
 
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 
