@@ -1,5 +1,6 @@
 using System.IO;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Runtime.CompilerServices;
 
 namespace PdfAnnotator;
