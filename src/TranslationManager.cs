@@ -25,6 +25,7 @@ namespace PdfAnnotator
         private string _llmApiKey = string.Empty;
         private string _llmModel = string.Empty;
         private bool _llmDisableThinking = true;
+        private string? _llmTarget;
 
         private Func<int> _currentPageProvider = () => 0;
         private Func<int, OcrPageData?> _ocrProvider = _ => null;
@@ -197,6 +198,13 @@ namespace PdfAnnotator
             }
         }
 
+        /// <summary>LLM translation into targetLanguage (the callers that always translate through the LLM).</summary>
+        public void ConfigureLlm(string baseUrl, string apiKey, string model, bool disableThinking, string targetLanguage)
+        {
+            lock (_engineLock) _llmTarget = targetLanguage;
+            ConfigureLlm(true, baseUrl, apiKey, model, disableThinking);
+        }
+
         // 按配置签名复用引擎，配置变化时重建；同一配置加载失败后不再重试。
         private ITranslationEngine? GetEngine()
         {
@@ -205,7 +213,7 @@ namespace PdfAnnotator
                 // The signature includes the API key and every LLM option, so changing any of them
                 // rebuilds the engine. Retrying the local model after a failure needs a different
                 // signature.
-                var sig = _useLlm ? $"llm|{_llmBaseUrl}|{_llmApiKey}|{_llmModel}|{_llmDisableThinking}" : "local";
+                var sig = _useLlm ? $"llm|{_llmBaseUrl}|{_llmApiKey}|{_llmModel}|{_llmDisableThinking}|{_llmTarget}" : "local";
                 if (_engineSig == sig)
                 {
                     if (_engine != null) return _engine;
@@ -221,7 +229,7 @@ namespace PdfAnnotator
 
                 if (_useLlm)
                 {
-                    _engine = new LlmTranslationService(_llmBaseUrl, _llmApiKey, _llmModel, _llmDisableThinking);
+                    _engine = new LlmTranslationService(_llmBaseUrl, _llmApiKey, _llmModel, _llmDisableThinking, _llmTarget);
                 }
                 else
                 {
@@ -450,8 +458,7 @@ namespace PdfAnnotator
                     // The page is rendered once per page and is used for sampling background, free
                     // space and text colour. If the render fails, blocks still get a white
                     // background, zero free space and text colour 0.
-                    var sample = doc.RenderForOcr(pageIndex, 4096, 144.0);
-                    bgra = sample.Bgra; bw = sample.Width; bh = sample.Height; scale = sample.Scale;
+                    (bgra, bw, bh, scale) = doc.RenderForOcr(pageIndex, 4096, 144.0);
                 }
                 catch (Exception ex) { Logger.Log($"[翻译] 背景采样渲染失败(页 {pageIndex + 1}): {ex.Message}"); }
             }

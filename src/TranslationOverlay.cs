@@ -42,7 +42,7 @@ public static partial class TranslationOverlay
     }
 
     public static void Populate(Canvas canvas, IReadOnlyList<TranslatedBlock> blocks, bool darkTheme,
-        double pixelsPerDip)
+        double pixelsPerDip, string? targetLanguage = null)
     {
         canvas.Children.Clear();
         if (blocks == null || blocks.Count == 0) return;
@@ -160,6 +160,9 @@ public static partial class TranslationOverlay
                 VerticalAlignment = coverageOk ? VerticalAlignment.Center : VerticalAlignment.Top,
                 Foreground = new SolidColorBrush(fg)
             };
+            // The translation's language picks the right glyph forms (Japanese vs Chinese, …).
+            if (!string.IsNullOrEmpty(targetLanguage))
+                text.Language = System.Windows.Markup.XmlLanguage.GetLanguage(targetLanguage);
             // The 0.5 px tolerance keeps rounding noise from marking a block as extended.
             bool extended = needH > h + 0.5;
             var cover = new Border
