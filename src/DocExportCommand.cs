@@ -71,7 +71,7 @@ public static class DocExportCommand
         try
         {
             IReadOnlyList<int> unreadable = DocumentExporter.ExportAsync(
-                layout, tableSvc, provide, pdf, chosen, outputs, marks).GetAwaiter().GetResult();
+                layout, tableSvc, provide, pdf, chosen, outputs, marks, null, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
             // Unreadable pages are reported on stderr, but the exit code stays 0.
             if (unreadable.Count > 0)
                 Console.Error.WriteLine("这些页没导出来：" + string.Join(", ", unreadable));
