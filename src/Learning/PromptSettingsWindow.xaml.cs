@@ -104,9 +104,7 @@ public partial class PromptSettingsWindow : Window
         foreach (var def in LearningPrompts.All)
             if (_boxes.TryGetValue(def.Key, out var box))
                 LearningPrompts.Set(def.Key, box.Text);
-        // The returned task is discarded, so the dialog closes without waiting for the write or
-        // seeing its result.
-        _ = LearningPrompts.Save();
+        LearningPrompts.Save();
         DialogResult = true;
         Close();
     }
