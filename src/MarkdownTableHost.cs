@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using MarkdownRenderer;
+using static PdfAnnotator.MarkdownRenderer;
 
 namespace PdfAnnotator;
 
