@@ -263,9 +263,9 @@ namespace PdfAnnotator
             DialogResult = true;
         }
 
-        private AiEmphasisMode CurrentEmphasis() => AiReplyStyle.Resolve(_draft).emphasis;
+        private AiEmphasisMode CurrentEmphasis() => AiReplyStyle.Resolve(_draft, false).Emphasis;
 
-        private AiReplyColors ColorsFor(bool dark) => AiReplyStyle.Resolve(_draft, dark).colors;
+        private AiReplyColors ColorsFor(bool dark) => AiReplyStyle.Resolve(_draft, dark).Colors;
 
         private static string Get(AiReplyColors c, Field f) => f switch
         {

@@ -166,7 +166,7 @@ namespace PdfAnnotator
         /// <summary>把调用异常翻成一句设置页能直接展示的人话。用户该看到「凭证 / 模型 / 网络」
         /// 哪边错了，而不是一串状态码。
         ///
-        /// Data 里带 "OrchidNote.OfficialAi" 标记的异常直接用原消息。</summary>
+        /// Data 里带官方 AI 标记（<see cref="OfficialAi.ErrorDataKey"/>）的异常直接用原消息。</summary>
         public static string Friendly(Exception ex, bool timedOut = false)
         {
             // 超时标志、TaskCanceledException 与 OperationCanceledException 都按超时报。
@@ -175,7 +175,7 @@ namespace PdfAnnotator
 
             // This runs after the timeout check but before any status mapping, so marked messages
             // are shown unchanged unless the call timed out.
-            if (ex.Data.Contains("OrchidNote.OfficialAi")) return ex.Message;
+            if (ex.Data.Contains(OfficialAi.ErrorDataKey)) return ex.Message;
 
             int? status = StatusOf(ex);
             string raw = ex.Message ?? "";

@@ -13,8 +13,8 @@ using Markdig.Syntax.Inlines;
 using MdBlock = Markdig.Syntax.Block;
 using MdTableBlock = Markdig.Extensions.Tables.Table;
 using WpfList = System.Windows.Documents.List;
-using TableRow = Markdig.Extensions.Tables.TableRow;
-using TableCell = Markdig.Extensions.Tables.TableCell;
+using MdRow = Markdig.Extensions.Tables.TableRow;
+using MdCell = Markdig.Extensions.Tables.TableCell;
 
 namespace PdfAnnotator;
 
@@ -63,10 +63,10 @@ public static class MarkdownRenderer
         foreach (var table in Markdown.Parse(markdown, Pipeline).Descendants<MdTableBlock>())
         {
             var t = new MdTable();
-            int columns = table.OfType<TableRow>().Select(r => r.Count).DefaultIfEmpty(0).Max();
-            foreach (var row in table.OfType<TableRow>())
+            int columns = table.OfType<MdRow>().Select(r => r.Count).DefaultIfEmpty(0).Max();
+            foreach (var row in table.OfType<MdRow>())
             {
-                var cells = row.OfType<TableCell>().Select(c => PlainText(c).Trim()).ToList();
+                var cells = row.OfType<MdCell>().Select(c => PlainText(c).Trim()).ToList();
                 while (cells.Count < columns) cells.Add("");
                 t.Rows.Add(cells);
             }
@@ -358,12 +358,12 @@ public static class MarkdownRenderer
     {
         var md = new MdTable();
         var cells = new List<List<TextBlock>>();
-        int columns = table.OfType<TableRow>().Select(r => r.Count).DefaultIfEmpty(0).Max();
-        foreach (var row in table.OfType<TableRow>())
+        int columns = table.OfType<MdRow>().Select(r => r.Count).DefaultIfEmpty(0).Max();
+        foreach (var row in table.OfType<MdRow>())
         {
             var texts = new List<string>();
             var blocks = new List<TextBlock>();
-            foreach (var cell in row.OfType<TableCell>())
+            foreach (var cell in row.OfType<MdCell>())
             {
                 texts.Add(PlainText(cell).Trim());
                 var tb = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = look.FontSize };

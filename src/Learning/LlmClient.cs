@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using PdfAnnotator.Licensing;
 using PdfAnnotator.Localization;
 
 namespace PdfAnnotator.Learning
@@ -400,6 +401,15 @@ namespace PdfAnnotator.Learning
             string body = await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);
             string error = ExtractErrorMessage(body);
             int code = (int)response.StatusCode;
+            // 官方 AI 的错误按它自己的错误码说人话，并打上标记（连接测试等读到标记就原样显示）。
+            if (OfficialAi.IsOfficialEndpoint(_endpoint))
+            {
+                Exception official = code is 401 or 403 or 404
+                    ? new FatalApiException(OfficialAi.ErrorText(code, body), code)
+                    : new HttpRequestException(OfficialAi.ErrorText(code, body), null, response.StatusCode);
+                official.Data[OfficialAi.ErrorDataKey] = true;
+                throw official;
+            }
             // 鉴权 / 端点 / 模型明确不对：中止整批（凭证没换不会自愈，错误只会整批刷屏）。
             // 404 兼顾「路径配错」与「模型已下线」两类。
             if (code is 401 or 403 or 404)

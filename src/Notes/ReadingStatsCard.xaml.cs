@@ -65,7 +65,7 @@ namespace PdfAnnotator.Notes
             // ---------- 停留最久的几页 ----------
             TopPagesPanel.Children.Clear();
             // Pages under one minute are left out; when none remain, the whole section is hidden.
-            var top = stats?.TopPages.Where(p => p.Seconds >= 60).ToList() ?? new();
+            var top = stats?.TopPages.Where(p => p.seconds >= 60).ToList() ?? new();
             TopPagesSection.Visibility = top.Count > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             foreach (var (page, seconds) in top)
             {
