@@ -109,8 +109,8 @@ public sealed class SettingsBuilder
     public void Toggle(string id, string title, string description,
         Func<bool> get, Action<bool> set, object? icon = null)
     {
-        if (!Register(id, title, description)) return;
-        var box = new CheckBox { IsChecked = get() }.Style("ToggleSwitch");
+        if (!Register(id, title, description, () => set(!get()))) return;
+        var box = new CheckBox { IsChecked = get() }.Bind(FrameworkElement.StyleProperty, "ToggleSwitch");
         AutomationProperties.SetName(box, title);
         // Click fires only on user interaction, not when IsChecked is assigned in code, so
         // building the row does not call set.
@@ -158,7 +158,7 @@ public sealed class SettingsBuilder
         }
         else
         {
-            var track = new Border().Style("SegmentedTrack");
+            var track = new Border().Bind(FrameworkElement.StyleProperty, "SegmentedTrack");
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             // Tabs are grouped by row id so that Choice rows on the same page don't uncheck each
             // other's tabs. Two rows with the same id would share one group.
@@ -171,7 +171,7 @@ public sealed class SettingsBuilder
                     GroupName = group,
                     IsChecked = Equals(value, current),
                     Padding = new Thickness(12, 0, 12, 0)
-                }.Style("SegmentedTab");
+                }.Bind(FrameworkElement.StyleProperty, "SegmentedTab");
                 var v = value;
                 // IsChecked is set in the initializer before this handler is attached, so building
                 // the row never calls set. Only a later check does.
@@ -199,7 +199,7 @@ public sealed class SettingsBuilder
     public void Buttons(string id, string title, string description,
         params (string Label, Action Run)[] buttons)
     {
-        if (!Register(id, title, description)) return;
+        if (!Register(id, title, description, buttons.Length == 1 ? buttons[0].Run : null)) return;
         AddRow(id, title, description, ButtonPanel(buttons));
     }
 
@@ -214,7 +214,7 @@ public sealed class SettingsBuilder
                 Content = label,
                 MinHeight = 30,
                 Margin = new Thickness(panel.Children.Count > 0 ? 8 : 0, 0, 0, 0)
-            }.Style("LearnSecondaryButton");
+            }.Bind(FrameworkElement.StyleProperty, "LearnSecondaryButton");
             button.Click += (_, _) => run();
             panel.Children.Add(button);
         }
@@ -260,7 +260,7 @@ public sealed class SettingsBuilder
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
-            }.Style("MenuIcon")
+            }.Bind(FrameworkElement.StyleProperty, "MenuIcon")
              .Bind(Path.DataProperty, "UserRoundIcon")
              .Bind(Shape.StrokeProperty, "SecondaryTextColor");
             monogram.Child = glyph;
@@ -361,9 +361,9 @@ public sealed class SettingsBuilder
         }.Bind(TextBlock.ForegroundProperty, "SecondaryTextColor"));
     }
 
-    private bool Register(string id, string title, string? description)
+    private bool Register(string id, string title, string? description, Action? set = null)
     {
-        _index?.Add(new SettingsEntry(_page.Id, _page.Title, id, title, description));
+        _index?.Add(new SettingsEntry(_page.Id, _page.Title, id, title, description) { Set = set });
         // The index entry is recorded before this test, so search sees every row, including ones
         // that are not built because the host is null or the filter rejects them.
         return _host != null && (_filter == null || _filter(title, description!));
@@ -403,7 +403,7 @@ public sealed class SettingsBuilder
         if (icon is Geometry glyph)
         {
             var mark = new Path { Data = glyph, Margin = new Thickness(0, 1, 12, 0), VerticalAlignment = VerticalAlignment.Top }
-                .Style("MenuIcon");
+                .Bind(FrameworkElement.StyleProperty, "MenuIcon");
             var header = new DockPanel();
             DockPanel.SetDock(mark, Dock.Left);
             header.Children.Add(mark);
@@ -458,4 +458,23 @@ public sealed class SettingsBuilder
         return rowWrap;
     }
 
+}
+
+/// <summary>
+/// The builder's fluent helper: points a property at a theme resource (SetResourceReference, so it
+/// follows theme switches) and hands the element back for the next call.
+/// </summary>
+internal static class SettingsFluent
+{
+    public static T Bind<T>(this T element, DependencyProperty property, string resourceKey) where T : FrameworkElement
+    {
+        element.SetResourceReference(property, resourceKey);
+        return element;
+    }
+
+    public static Run Bind(this Run run, DependencyProperty property, string resourceKey)
+    {
+        run.SetResourceReference(property, resourceKey);
+        return run;
+    }
 }

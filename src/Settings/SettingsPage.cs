@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 namespace PdfAnnotator.Settings
 {
     /// <summary>
@@ -43,5 +44,25 @@ namespace PdfAnnotator.Settings
         string PageTitle,
         string RowId,
         string Title,
-        string Description);
+        string Description)
+    {
+        /// <summary>The page id, under the name the palette passes to OpenSettings.</summary>
+        public string PageKey => PageId;
+
+        /// <summary>The row id, under the name the palette passes to OpenSettings.</summary>
+        public string AreaTitle => RowId;
+
+        /// <summary>What the palette runs for this row: flips a toggle, or presses a row's only button; null for other rows.</summary>
+        public Action? Set { get; init; }
+
+        /// <summary>Every word has to appear somewhere in the page's title, the row's title or its description.</summary>
+        public static bool Matches(string[] words, string pageTitle, string? title, string? description)
+        {
+            // Joining with "\n" stops a word from matching across two fields. Null parts add
+            // nothing. Because the page title is included, a word found there matches every row of
+            // that page.
+            var text = pageTitle + "\n" + title + "\n" + description;
+            return words.All(w => text.Contains(w, StringComparison.OrdinalIgnoreCase));
+        }
+    }
 }

@@ -80,7 +80,7 @@ public partial class SettingsWindow : CardWindow
     {
         var entries = new List<SettingsEntry>();
         // A builder with no host and an entries list only records; nothing is rendered.
-        foreach (var page in pages) page.Build(new SettingsBuilder(page, null, entries));
+        foreach (var page in pages) page.Build(new SettingsBuilder(page, null, entries, null));
         return entries;
     }
 
@@ -234,14 +234,8 @@ public partial class SettingsWindow : CardWindow
         PageScroll.ScrollToTop();
 
         // Every word has to appear somewhere in the page's title, the row's title or its description.
-        bool Matches(SettingsPage page, string? title, string? description)
-        {
-            // Joining with "\n" stops a word from matching across two fields. Null parts add
-            // nothing. Because the page title is included, a word found there matches every row of
-            // that page.
-            var text = page.Title + "\n" + title + "\n" + description;
-            return words.All(w => text.Contains(w, StringComparison.OrdinalIgnoreCase));
-        }
+        bool Matches(SettingsPage page, string? title, string? description) =>
+            SettingsEntry.Matches(words, page.Title, title, description);
     }
 
     private void Spotlight(FrameworkElement row)
