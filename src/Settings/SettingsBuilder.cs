@@ -79,7 +79,7 @@ public sealed class SettingsBuilder
     /// (Appearance, Theme, …); rows after it cluster under it. It wraps so a
     /// long translated heading is not clipped at the window edge.
     /// </summary>
-    internal static TextBlock Heading(string title, bool first) => new()
+    internal static TextBlock Heading(string title, bool first) => new TextBlock()
     {
         Text = title,
         FontWeight = FontWeights.SemiBold,
