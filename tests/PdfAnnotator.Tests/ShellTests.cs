@@ -1,0 +1,115 @@
+using System.Reflection;
+using System.Text.Json;
+using PdfAnnotator;
+using PdfAnnotator.ScreenshotLine;
+using PdfAnnotator.Settings;
+
+namespace PdfAnnotator.Tests;
+
+/// <summary>The shell's plain logic: settings search, palette ranking, the shortcut table, the screenshot line's files.</summary>
+public class ShellTests
+{
+    static ShellTests()
+    {
+        // The screenshot line keeps its files under the local-data folder (LineStore.Root is fixed at
+        // first use); on Linux that folder follows XDG_DATA_HOME, so the tests get a folder of their own.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("orchid-shell-").FullName);
+    }
+
+    [Fact]
+    public void Settings_search_finds_a_row_by_a_word_of_its_label_and_needs_every_word()
+    {
+        var rows = new[]
+        {
+            new SettingsEntry("appearance", "外观", "invert", "夜间模式页面反色", ""),
+            new SettingsEntry("appearance", "外观", "scale", "界面缩放", "不影响页面大小"),
+            new SettingsEntry("data", "数据与备份", "auto", "每天自动备份", ""),
+        };
+        List<string> Find(string query)
+        {
+            var words = query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            return rows.Where(e => SettingsEntry.Matches(words, e.PageTitle, e.Title, e.Description)).Select(e => e.RowId).ToList();
+        }
+
+        Assert.Equal(new[] { "invert" }, Find("反色"));
+        // A word of the page title matches every row of that page; a second word narrows it down.
+        Assert.Equal(new[] { "invert", "scale" }, Find("外观"));
+        Assert.Equal(new[] { "scale" }, Find("外观  页面大小"));
+        Assert.Empty(Find("反色 备份"));
+        // A word may not match across two fields joined together.
+        Assert.Empty(Find("外观夜间"));
+    }
+
+    [Fact]
+    public void Settings_row_runs_its_setter_from_the_palette()
+    {
+        bool on = false;
+        var row = new SettingsEntry("general", "通用", "log", "详细日志", "") { Set = () => on = !on };
+        Assert.True(SettingsSearchPage.InvokeSet(row));
+        Assert.True(on);
+        Assert.False(SettingsSearchPage.InvokeSet(new SettingsEntry("general", "通用", "info", "版本", "")));
+        // The palette hands rows to OpenSettings(page, row) under these names.
+        Assert.Equal(("general", "log"), (row.PageKey, row.AreaTitle));
+    }
+
+    [Fact]
+    public void Palette_ranks_an_exact_title_first_and_keeps_groups_together()
+    {
+        void Nothing() { }
+        var commands = new List<PaletteCommand>
+        {
+            new("自动生成大纲", "工具", "", "outline generate", Nothing),
+            new("导出 Markdown", "文件", "Ctrl+Shift+E", "export md 大纲", Nothing),
+            new("搜索", "视图", "Ctrl+F", "find", Nothing),
+            new("大纲", "视图", "", "outline bookmarks", Nothing),
+        };
+
+        var ranked = PaletteCommand.Rank(commands, new[] { "大纲" }, 80).Select(c => c.Title).ToList();
+        Assert.Equal(new[] { "大纲", "自动生成大纲", "导出 Markdown" }, ranked);
+
+        // Every token has to match somewhere: title, group, keywords or keys.
+        Assert.Equal(new[] { "大纲" }, PaletteCommand.Rank(commands, new[] { "outline", "bookmarks" }, 80).Select(c => c.Title));
+        Assert.Equal(new[] { "搜索" }, PaletteCommand.Rank(commands, new[] { "ctrl+f" }, 80).Select(c => c.Title));
+        Assert.Single(PaletteCommand.Rank(commands, new[] { "大纲" }, 1));
+    }
+
+    private static string Image(string name)
+    {
+        Directory.CreateDirectory(LineStore.Folder);
+        var path = Path.Combine(LineStore.Folder, name);
+        File.WriteAllBytes(path, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+        return path;
+    }
+
+    [Fact]
+    public void Screenshot_line_store_is_saved_and_read_back()
+    {
+        LineStore.Load();
+        var a = Image("a.png");
+        var b = Image("b.png");
+        var gone = Image("gone.png");
+        var hungA = new DateTime(2026, 1, 2, 3, 4, 5);
+        LineStore.Items = new List<string> { a, b, gone };
+        LineStore.HungAt[a] = hungA;
+        LineStore.HungAt[b] = DateTime.Now;
+        LineStore.Pos[b] = 42.5;
+        LineStore.Save();
+        File.Delete(gone);
+
+        LineStore.Load();
+        Assert.Equal(new[] { a, b }, LineStore.Items);
+        Assert.Equal(hungA, LineStore.HungAt[a]);
+        Assert.Equal(42.5, LineStore.Pos[b]);
+        Assert.False(LineStore.Pos.ContainsKey(a));
+        Assert.True(LineStore.IsOurs(a));
+        // "Recent" shows the last 24 hours only.
+        Assert.Equal(new[] { b }, LineStore.Visible(recentOnly: true));
+
+        // The older file shape, a bare list of paths, still loads (a path listed twice counts once).
+        File.WriteAllText(Path.Combine(LineStore.Root, "line.json"), JsonSerializer.Serialize(new[] { b, b.ToUpperInvariant(), a }));
+        LineStore.Load();
+        Assert.Equal(new[] { b, a }, LineStore.Items);
+        Assert.Equal(File.GetLastWriteTime(a), LineStore.HungAt[a]);
+        Assert.Empty(LineStore.Pos);
+    }
+}
