@@ -103,7 +103,7 @@ public partial class WelcomeWindow : Window
         // failed.
         if (nameResult.Ok && setPassword)
         {
-            (nameResult, _) = await Account.SetPasswordAsync(password);
+            (nameResult, _) = await Account.SetPasswordAsync(password, null, null);
         }
         SetBusy(false);
         if (!nameResult.Ok)
