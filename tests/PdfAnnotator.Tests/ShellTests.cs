@@ -73,6 +73,18 @@ public class ShellTests
         Assert.Single(PaletteCommand.Rank(commands, new[] { "大纲" }, 1));
     }
 
+    [Fact]
+    public void Every_help_topic_ships_a_page_with_its_title()
+    {
+        foreach (var topic in PdfAnnotator.Help.HelpTopics.All)
+        {
+            Assert.NotEqual("", PdfAnnotator.Help.HelpTopics.Read(topic.Id));
+            // The title comes from the page's "# " first line; a missing page falls back to the id.
+            Assert.NotEqual(topic.Id, PdfAnnotator.Help.HelpTopics.Title(topic.Id));
+        }
+        Assert.Equal("快捷键", PdfAnnotator.Help.HelpTopics.Title("shortcuts"));
+    }
+
     private static string Image(string name)
     {
         Directory.CreateDirectory(LineStore.Folder);
