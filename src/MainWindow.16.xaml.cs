@@ -58,7 +58,7 @@ namespace PdfAnnotator
                 if (!await ResolvePageChangesBeforeLeaveAsync(false)) return;
 
                 if (MarksPdfWritePending)
-                    await WriteMarksIntoPdfAsync(false, false, false);
+                    await TryWriteMarksToPdfAsync(force: false, quiet: false, reload: false);
 
                 if (!string.IsNullOrEmpty(_currentPdfPath) && _pdfDocument != null)
                     SaveAnnotations(false, false);

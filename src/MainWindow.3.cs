@@ -7,6 +7,7 @@ using PdfAnnotator.Reading;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 

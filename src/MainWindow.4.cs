@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using Color = System.Windows.Media.Color;
+using RadioButton = System.Windows.Controls.RadioButton;
 using MessageBox = PdfAnnotator.ThemedMessageBox;
 
 namespace PdfAnnotator
@@ -79,7 +80,7 @@ namespace PdfAnnotator
                     // Saved at once so the tip appears only once, even if the app exits before the
                     // next save.
                     SettingsManager.Save();
-                    Toast.Show(Loc.T("拖动对象移动，Delete 删除，双击文字修改"), duration: 6000);
+                    Toast.Show(Loc.T("拖动对象移动，Delete 删除，双击文字修改"), durationMs: 6000);
                 }
             }
             ObjectEditSession.SetToolActive(true);

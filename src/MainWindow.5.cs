@@ -23,6 +23,7 @@ namespace PdfAnnotator
         /// </summary>
         private bool MarksPdfWritePending => WriteMarksToPdf && _marksPdfDirty && !_marksWriteRunning && _pdfDocument != null && !string.IsNullOrEmpty(_currentPdfPath);
 
+#if REPEAT // WriteMarksIntoPdfAsync: the marks write is MainWindow.Marks.cs TryWriteMarksToPdfAsync
         private async Task<MarksWriteResult> WriteMarksIntoPdfAsync(bool reload, bool force, bool quiet)
         {
             if (_pdfDocument == null || string.IsNullOrEmpty(_currentPdfPath)) return MarksWriteResult.NotNeeded;
@@ -124,6 +125,7 @@ namespace PdfAnnotator
                 UpdateDocumentChrome();
             }
         }
+#endif
 
         private static bool IsReadOnlyFile(string path)
         {
@@ -151,14 +153,14 @@ namespace PdfAnnotator
         {
             // In pdf mode Ctrl+S always forces a reload write. Protected documents fall back to
             // saving annotations.
-            if (WriteMarksToPdf && !IsProtectedDocument) _ = WriteMarksIntoPdfAsync(reload: true, force: true, quiet: false);
+            if (WriteMarksToPdf && !IsProtectedDocument) _ = TryWriteMarksToPdfAsync(force: true, quiet: false, reload: true);
             else SaveAnnotations(true, false);
         }
 
         private async Task WriteMarksThenCloseAsync()
         {
             // The window closes whatever the quiet write's outcome.
-            try { await WriteMarksIntoPdfAsync(false, false, true); } catch (Exception ex) { WriteLog($"[写入标记] 关窗口前写入失败: {ex}"); }
+            try { await TryWriteMarksToPdfAsync(force: false, quiet: true, reload: false); } catch (Exception ex) { WriteLog($"[写入标记] 关窗口前写入失败: {ex}"); }
             _closeAfterMarksWrite = true;
             Close();
         }

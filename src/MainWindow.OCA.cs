@@ -262,7 +262,7 @@ namespace PdfAnnotator
             // This is set only after the dialog is confirmed. The finally block always resets it.
             _exporting = true;
 
-            var progress = Toast.Progress(word ? Loc.T("正在导出为 Word") : Loc.T("正在导出 Markdown"), allowCancel: true);
+            var progress = Toast.Progress(word ? Loc.T("正在导出为 Word") : Loc.T("正在导出 Markdown"), cancellable: true);
             // This returns null when there is no OCR manager. It shares the progress token, so
             // cancelling also stops OCR fetches.
             Func<int, OcrPageData?> ocrProvider = pi => ocrManager?.GetAccuratePage(pi, progress.Token);

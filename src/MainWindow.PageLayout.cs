@@ -328,6 +328,6 @@ public partial class MainWindow : Window
         WriteLog($"[链接] 跳到第 {link.TargetPage + 1} 页 (页内 {fraction:F3})");
         ScrollToPageWithOffset(link.TargetPage, fraction);
         Toast.Show(Loc.F("已跳到第 {0} 页", link.TargetPage + 1), ToastKind.Info,
-            Loc.T("返回"), NavigateLinkBack, 5000);
+            Loc.T("返回"), () => NavigateLinkBack(), 5000);
     }
 }

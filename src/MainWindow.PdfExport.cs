@@ -52,7 +52,7 @@ namespace PdfAnnotator
             // Set only after the user confirms. Together with the guard at the top, it blocks a
             // second batch while one is running.
             _batchExporting = true;
-            var progress = Toast.Progress(Loc.T("正在批量导出带标记的 PDF"), cancelable: true);
+            var progress = Toast.Progress(Loc.T("正在批量导出带标记的 PDF"), cancellable: true);
             try
             {
                 WriteLog("========== 开始批量导出带标记PDF: " + rootDir + " ==========");
