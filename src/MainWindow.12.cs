@@ -48,11 +48,11 @@ public partial class MainWindow : Window
 		// selects this entry.
 		List<(string, string)> list = new List<(string, string)> { ("", Loc.T("跟随系统")) };
 		list.AddRange(TranslationSource.SupportedLanguages.Select(((string Code, string Name) l) => (l.Code, l.Name)));
-		b.Choice("language", "语言 / Language", Loc.T("切换后部分文字要重启 OrchidNote 才更新"), list, () => _settings.Language ?? "", SetLanguage, null, custom: true);
+		b.Choice("language", "语言 / Language", Loc.T("切换后部分文字要重启 OrchidNote 才更新"), list, () => _settings.Language ?? "", SetLanguage, combo: true);
 		b.Choice("imagePdfSize", Loc.T("图片转 PDF 页面大小"), Loc.T("资源管理器右键「转换为 PDF」、拖图片合并时用"), ImagePdfSize.Modes.Select((string m) => (m, ImagePdfSize.Name(m))).ToList(), () => ImagePdfSize.Mode, delegate(string m)
 		{
 			ImagePdfSize.Mode = m;
-		}, Loc.T("也可以：晾图架右键菜单"), custom: true);
+		}, combo: true);
 		// Default-app status and its reminder are shown only when the app is registered as a PDF
 		// handler. Windows must be asked to make it the default through system settings; it cannot
 		// be set from here.
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
 			// either check fails, or the setup dialog is cancelled, the engine is not changed.
 			// Navigating back to this page re-reads the getter, so the choice control shows the
 			// engine still in use.
-			if (useLlm && (!Licensing.Entitlements.Require("ai_byok", this) || (!IsLlmConfigured() && !ShowLlmSettingsDialog(startFresh: true))))
+			if (useLlm && (!Licensing.Entitlements.Require("ai_byok", this) || (!IsLlmConfigured() && !ShowLlmSettingsDialog(returnToTask: true))))
 			{
 				_settingsWindow?.Navigate("translate");
 			}

@@ -30,12 +30,12 @@ namespace PdfAnnotator
             var langs = new List<(string Val, string Label)> { ("", Loc.T("跟随系统")) };
             langs.AddRange(TranslationSource.SupportedLanguages.Select(l => (l.Code, l.Name)));
             b.Choice("language", "语言 / Language", null, langs,
-                     () => _settings.Language ?? "", SetLanguage, wide: true);
+                     () => _settings.Language ?? "", SetLanguage, combo: true);
 
             b.Choice("imagePdfSize", Loc.T("图片转 PDF 页面大小"),
                      null,
                      ImagePdfSize.Modes.Select(m => (m, ImagePdfSize.Name(m))).ToList(),
-                     () => ImagePdfSize.Mode, m => ImagePdfSize.Mode = m, wide: true);
+                     () => ImagePdfSize.Mode, m => ImagePdfSize.Mode = m, combo: true);
 
             // Both the default-app row and the reminder toggle appear only when the app is
             // registered.
@@ -81,8 +81,7 @@ namespace PdfAnnotator
                     ("System",Loc.T("跟随系统")),
                 },
                 () => ThemeAuto.ModeOf(_settings),
-                v => { ChooseThemeMode(v); b.Refresh(); },
-                scrollable: false);
+                v => { ChooseThemeMode(v); b.Refresh(); });
 
             // The skin cards depend on _isDarkTheme, which is why a theme change above calls
             // Refresh to rebuild this list.
@@ -104,13 +103,13 @@ namespace PdfAnnotator
                     () => { if (PickCustomAccent(b.Owner)) b.Refresh(); });
             });
 
-            b.Toggle("darkInvertPages", Loc.T("夜间模式页面反色"),
+            b.Toggle("darkInvertPages", Loc.T("夜间模式页面反色"), null,
                      get: () => _settings.DarkInvertPages,
                      set: v => { SetDarkInvertPages(v); b.Refresh(); });
 
             // 照片不反色依赖反色本身——没反色就没有照片可保护。
             if (_settings.DarkInvertPages)
-                b.Toggle("darkKeepPhotos", Loc.T("夜间模式照片不反色"),
+                b.Toggle("darkKeepPhotos", Loc.T("夜间模式照片不反色"), null,
                          get: () => _settings.DarkKeepPhotos,
                          set: v =>
                          {
@@ -130,10 +129,10 @@ namespace PdfAnnotator
                          // The scale is saved before it is applied, so the stored value matches
                          // the interface even if applying it fails.
                          UiScale.Apply(s);
-                     }, scrollable: false);
+                     });
 
             b.Section(Loc.T("工具栏"));
-            b.Toggle("toolbarFade", Loc.T("阅读时工具栏自动变淡"),
+            b.Toggle("toolbarFade", Loc.T("阅读时工具栏自动变淡"), null,
                      get: () => _settings.ToolbarAutoFade,
                      set: v =>
                      {
@@ -157,13 +156,12 @@ namespace PdfAnnotator
                      {
                          // Every branch passes both flags, so the three modes stay mutually
                          // exclusive.
-                         if (v == "width") SetFitMode(fitToWidth: true, fitToPage: false);
-                         else if (v == "page") SetFitMode(fitToWidth: false, fitToPage: true);
-                         else SetFitMode(fitToWidth: false, fitToPage: false);
-                     },
-                     scrollable: false);
+                         if (v == "width") SetFitMode(fitWidth: true, fitPage: false);
+                         else if (v == "page") SetFitMode(fitWidth: false, fitPage: true);
+                         else SetFitMode(fitWidth: false, fitPage: false);
+                     });
 
-            b.Toggle("signatureStatus", Loc.T("显示数字签名状态"),
+            b.Toggle("signatureStatus", Loc.T("显示数字签名状态"), null,
                      get: () => _settings.ShowSignatureStatus,
                      set: SetShowSignatureStatus);
 
@@ -178,8 +176,7 @@ namespace PdfAnnotator
                          // Switching to "pdf" marks the marks as dirty, so marks that already
                          // exist are also written into the file at the next write point.
                          if (v == "pdf") _marksPdfDirty = true;
-                     },
-                     scrollable: false);
+                     });
             b.Choice("startupTool", Loc.T("新文档默认工具"),
                      Loc.T("打开过的文档沿用上次的工具"),
                      new() { ("select", Loc.T("选字")), ("highlighter", Loc.T("荧光笔")), ("pen", Loc.T("笔")) },
@@ -188,8 +185,7 @@ namespace PdfAnnotator
                      {
                          _settings.StartupTool = v;
                          SaveSettings();
-                     },
-                     scrollable: false);
+                     });
             b.Choice("penStyle", Loc.T("笔的笔触"), null,
                      new() { (false, Loc.T("钢笔")), (true, Loc.T("签字笔")) },
                      () => _penUniform,
@@ -200,8 +196,7 @@ namespace PdfAnnotator
                          SaveSettings();
                          UpdateInkMode();
                          (v ? (System.Windows.Controls.Primitives.ToggleButton)PenGelStyle : PenFountainStyle).IsChecked = true;
-                     },
-                     scrollable: false);
+                     });
             b.Toggle("penDirectInk", Loc.T("触控笔直接书写"),
                      Loc.T("选择或移动工具下，笔尖落在页面上即可书写"),
                      () => _penDirectInk,
@@ -223,8 +218,7 @@ namespace PdfAnnotator
                          _settings.OcrFastMode = fast;
                          _settings.Save();
                          SetOcrFastMode(fast);
-                     },
-                     scrollable: false);
+                     });
 
             if (ModelCatalog.Layout.IsInstalled)
                 b.Info("ocrLayout", Loc.T("版面识别组件"), Loc.T("已安装"), Loc.T("使识别出的文字按阅读顺序排列"));
@@ -257,7 +251,7 @@ namespace PdfAnnotator
             var langs = new System.Collections.Generic.List<(string Val, string Label)> { ("", Loc.T("跟随界面语言")) };
             langs.AddRange(TranslationLanguages.All.Select(l => (l.Code, l.Name)));
             b.Choice("translateTo", Loc.T("翻译成"), null, langs,
-                     () => _settings.TranslateTo ?? "", SetTranslateTo, wide: true);
+                     () => _settings.TranslateTo ?? "", SetTranslateTo, combo: true);
 
             b.Buttons("aiReplyStyle", Loc.T("AI 回复样式"), null,
                       (Loc.T("设置"), () =>
@@ -267,7 +261,7 @@ namespace PdfAnnotator
 
             b.Buttons("prompts", Loc.T("提示词"), null,
                       (Loc.T("编辑"), () => ProvideAskPanel().OpenPromptSettings()));
-            b.Toggle("askUsage", Loc.T("回答下显示 token 用量"),
+            b.Toggle("askUsage", Loc.T("回答下显示 token 用量"), null,
                      get: () => _settings.AskAiShowUsage,
                      set: v => { _settings.AskAiShowUsage = v; SettingsManager.Save(); });
             b.Buttons("llmLog", Loc.T("AI 收发记录"), null,
@@ -294,7 +288,7 @@ namespace PdfAnnotator
                                                              .Select(k => (k, k)))
                          { ("", Loc.T("不使用快捷键")) },
                      () => ScreenshotLine.ScreenshotLineHost.CaptureHotKey ?? "",
-                     ScreenshotLine.ScreenshotLineHost.SetCaptureHotKey, wide: true);
+                     ScreenshotLine.ScreenshotLineHost.SetCaptureHotKey, combo: true);
 
             foreach (var o in ScreenshotLine.ScreenshotLineHost.Options())
             {
@@ -309,7 +303,7 @@ namespace PdfAnnotator
             b.Choice("lineSize", Loc.T("图片大小"),
                      null, ScreenshotLine.LineWindow.Sizes.Select(s => (s, ScreenshotLine.LineWindow.SizeName(s))).ToList(),
                      () => ScreenshotLine.ScreenshotLineHost.ItemSize,
-                     ScreenshotLine.ScreenshotLineHost.SetItemSize, scrollable: false);
+                     ScreenshotLine.ScreenshotLineHost.SetItemSize);
             b.Buttons("lineFolder", Loc.T("截图文件夹"), null,
                       (Loc.T("打开"), ScreenshotLine.ScreenshotLineHost.OpenFolder));
         }
