@@ -70,6 +70,13 @@ namespace PdfAnnotator
             return doc;
         }
 
+        /// <summary>页面上的表单控件（按 /Annots 顺序）。</summary>
+        public IReadOnlyList<PdfFormField> GetFormFields(int pageIndex)
+        {
+            if (_disposed) throw new ObjectDisposedException(nameof(AppPdfDocument));
+            return _engine.GetFormFields(pageIndex);
+        }
+
         /// <summary>用存好的密码打开加密文档，去掉加密另存一份。</summary>
         public static void SaveDecryptedCopy(string source, string dest) => PdfEngine.SaveDecryptedCopy(source, dest);
 

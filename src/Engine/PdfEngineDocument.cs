@@ -92,6 +92,57 @@ public sealed class PdfTableCell
     public string Text { get; init; } = "";
 }
 
+/// <summary>表单控件的种类。两组名字（CheckBox/Checkbox、RadioButton/Radio）是同一个值。</summary>
+public enum PdfFormFieldKind
+{
+    Unknown,
+    PushButton,
+    CheckBox,
+    Checkbox = CheckBox,
+    RadioButton,
+    Radio = RadioButton,
+    ComboBox,
+    ListBox,
+    Text,
+    Signature,
+}
+
+/// <summary>页面上的一个表单控件（widget）：所属字段的名字、值与样式。</summary>
+public sealed class PdfFormField
+{
+    /// <summary>控件在页面 /Annots 里的下标。</summary>
+    public int AnnotIndex { get; init; }
+    public PdfFormFieldKind Kind { get; init; }
+    /// <summary>字段全名。</summary>
+    public string Name { get; init; } = "";
+    /// <summary>字段的 /TU 说明。</summary>
+    public string? Tooltip { get; init; }
+    public string Value { get; init; } = "";
+    /// <summary>复选框 / 单选钮选中时的导出值。</summary>
+    public string ExportValue { get; init; } = "";
+    /// <summary>控件在同名字段各控件里的序号（单选钮组用）。</summary>
+    public int ControlIndex { get; init; }
+    public bool IsChecked { get; init; }
+    /// <summary>字段标志 /Ff。</summary>
+    public int Flags { get; init; }
+    /// <summary>字号；0 为自动。</summary>
+    public float FontSize { get; init; }
+    /// <summary>/Q：0 左、1 中、2 右。</summary>
+    public int Alignment { get; init; }
+    public int MaxLength { get; init; }
+    public bool IsMultiline => Kind == PdfFormFieldKind.Text && (Flags & (1 << 12)) != 0;
+    /// <summary>定长分格输入（/Ff 第 25 位且有 /MaxLen）。</summary>
+    public bool IsComb => Kind == PdfFormFieldKind.Text && (Flags & (1 << 24)) != 0 && MaxLength > 0;
+    /// <summary>能填的控件：文字、勾选、单选、下拉、列表，且不是只读。</summary>
+    public bool IsFillable => (Kind is PdfFormFieldKind.Text or PdfFormFieldKind.CheckBox or PdfFormFieldKind.RadioButton
+        or PdfFormFieldKind.ComboBox or PdfFormFieldKind.ListBox) && (Flags & 1) == 0;
+    /// <summary>下拉 / 列表的选项（显示文字）。</summary>
+    public IReadOnlyList<string> Options { get; init; } = Array.Empty<string>();
+    /// <summary>选中的选项下标。</summary>
+    public IReadOnlyList<int> Selected { get; init; } = Array.Empty<int>();
+    public PdfBox Bounds { get; init; }
+}
+
 /// <summary>PDF 引擎打开的一份文档。实例不跨线程共用。</summary>
 public interface IPdfEngineDocument : IDisposable
 {
@@ -108,6 +159,8 @@ public interface IPdfEngineDocument : IDisposable
     PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight);
     IReadOnlyList<PdfLink> GetLinks(int pageIndex);
     IReadOnlyList<PdfOutlineEntry> GetOutline();
+    /// <summary>页面上的表单控件，按 /Annots 顺序。</summary>
+    IReadOnlyList<PdfFormField> GetFormFields(int pageIndex);
     void ClearCache();
 }
 

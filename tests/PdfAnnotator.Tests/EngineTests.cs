@@ -275,4 +275,59 @@ public class EngineTests : IDisposable
             Assert.Equal(new[] { words[p] + " chapter" }, lines);
         }
     }
+
+    [Fact]
+    public void Form_fields_come_back_with_names_values_and_boxes()
+    {
+        var path = Path.Combine(_dir, "form.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            var page = sharp.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
+            PdfDictionary Widget(string type, string name, PdfItem value, double x0, double y0, double x1, double y1)
+            {
+                var w = new PdfDictionary(sharp);
+                w.Elements["/Type"] = new PdfName("/Annot");
+                w.Elements["/Subtype"] = new PdfName("/Widget");
+                w.Elements["/FT"] = new PdfName(type);
+                w.Elements["/T"] = new PdfString(name);
+                w.Elements["/V"] = value;
+                w.Elements["/Rect"] = new PdfArray(sharp, new PdfReal(x0), new PdfReal(y0), new PdfReal(x1), new PdfReal(y1));
+                w.Elements["/F"] = new PdfInteger(4);
+                w.Elements["/P"] = page.Reference;
+                sharp.Internals.AddObject(w);
+                return w;
+            }
+            var text = Widget("/Tx", "Name", new PdfString("Hello"), 100, 700, 300, 720);
+            text.Elements["/DA"] = new PdfString("/Helv 12 Tf 0 g");
+            text.Elements["/MaxLen"] = new PdfInteger(20);
+            var box = Widget("/Btn", "Agree", new PdfName("/Yes"), 100, 650, 115, 665);
+            box.Elements["/AS"] = new PdfName("/Yes");
+            var on = new PdfDictionary(sharp); on.CreateStream(Array.Empty<byte>()); sharp.Internals.AddObject(on);
+            var off = new PdfDictionary(sharp); off.CreateStream(Array.Empty<byte>()); sharp.Internals.AddObject(off);
+            var normal = new PdfDictionary(sharp);
+            normal.Elements["/Yes"] = on.Reference;
+            normal.Elements["/Off"] = off.Reference;
+            var ap = new PdfDictionary(sharp);
+            ap.Elements["/N"] = normal;
+            box.Elements["/AP"] = ap;
+            page.Elements["/Annots"] = new PdfArray(sharp, text.Reference, box.Reference);
+            var form = new PdfDictionary(sharp);
+            form.Elements["/Fields"] = new PdfArray(sharp, text.Reference, box.Reference);
+            form.Elements["/DA"] = new PdfString("/Helv 0 Tf 0 g");
+            sharp.Internals.Catalog.Elements["/AcroForm"] = form;
+            sharp.Save(path);
+        }
+
+        using var doc = PdfEngine.Open(path);
+        var fields = doc.GetFormFields(0);
+        Assert.Equal(2, fields.Count);
+        var name = fields[0];
+        Assert.Equal((PdfFormFieldKind.Text, "Name", "Hello", 20), (name.Kind, name.Name, name.Value, name.MaxLength));
+        Assert.Equal(new PdfBox(100, 842 - 720, 300, 842 - 700), name.Bounds);
+        Assert.True(name.IsFillable);
+        var agree = fields[1];
+        Assert.Equal((PdfFormFieldKind.Checkbox, 1, true, "Yes"), (agree.Kind, agree.AnnotIndex, agree.IsChecked, agree.ExportValue));
+    }
 }

@@ -16,6 +16,10 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     private GCHandle _fileRef;
     private nint _access;
     private nint _doc;
+    /// <summary>表单环境，第一次读表单控件时才建。</summary>
+    private nint _form, _formInfo;
+    /// <summary>已挂进表单环境的页（复选框、单选钮的状态要经它读）。</summary>
+    private readonly HashSet<nint> _formPages = new();
     /// <summary>已载入的页；ClearCache 时关掉。</summary>
     private readonly Dictionary<int, nint> _pages = new();
     private bool _disposed;
@@ -485,6 +489,72 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         }
     }
 
+    // ---------------- 表单 ----------------
+
+    public IReadOnlyList<PdfFormField> GetFormFields(int pageIndex)
+    {
+        lock (_lib.Sync)
+        {
+            var page = Page(pageIndex);
+            var frame = new Frame(_lib, page);
+            if (_form == 0) (_form, _formInfo) = _lib.InitFormFillEnvironment(_doc);
+            var fields = new List<PdfFormField>();
+            if (_form == 0) return fields;
+            if (_formPages.Add(page)) _lib.FORM_OnAfterLoadPage(page, _form);
+            int count = _lib.FPDFPage_GetAnnotCount(page);
+            for (int i = 0; i < count; i++)
+            {
+                nint annot = _lib.FPDFPage_GetAnnot(page, i);
+                if (annot == 0) continue;
+                try
+                {
+                    if (_lib.FPDFAnnot_GetSubtype(annot) != PdfiumLibrary.FPDF_ANNOT_WIDGET) continue;
+                    var kind = _lib.FPDFAnnot_GetFormFieldType(_form, annot) switch
+                    {
+                        PdfiumLibrary.FPDF_FORMFIELD_PUSHBUTTON => PdfFormFieldKind.PushButton,
+                        PdfiumLibrary.FPDF_FORMFIELD_CHECKBOX => PdfFormFieldKind.CheckBox,
+                        PdfiumLibrary.FPDF_FORMFIELD_RADIOBUTTON => PdfFormFieldKind.RadioButton,
+                        PdfiumLibrary.FPDF_FORMFIELD_COMBOBOX => PdfFormFieldKind.ComboBox,
+                        PdfiumLibrary.FPDF_FORMFIELD_LISTBOX => PdfFormFieldKind.ListBox,
+                        PdfiumLibrary.FPDF_FORMFIELD_TEXTFIELD => PdfFormFieldKind.Text,
+                        PdfiumLibrary.FPDF_FORMFIELD_SIGNATURE => PdfFormFieldKind.Signature,
+                        _ => PdfFormFieldKind.Unknown,
+                    };
+                    var options = new List<string>();
+                    var selected = new List<int>();
+                    if (kind is PdfFormFieldKind.ComboBox or PdfFormFieldKind.ListBox)
+                        for (int k = 0, n = _lib.FPDFAnnot_GetOptionCount(_form, annot); k < n; k++)
+                        {
+                            options.Add(_lib.FPDFAnnot_GetOptionLabel(_form, annot, k));
+                            if (_lib.FPDFAnnot_IsOptionSelected(_form, annot, k)) selected.Add(k);
+                        }
+                    _lib.FPDFAnnot_GetRect(annot, out var rc);
+                    string tooltip = _lib.FPDFAnnot_GetFormFieldAlternateName(_form, annot);
+                    fields.Add(new PdfFormField
+                    {
+                        AnnotIndex = i,
+                        Kind = kind,
+                        Name = _lib.FPDFAnnot_GetFormFieldName(_form, annot),
+                        Tooltip = tooltip.Length > 0 ? tooltip : null,
+                        Value = _lib.FPDFAnnot_GetFormFieldValue(_form, annot),
+                        ExportValue = _lib.FPDFAnnot_GetFormFieldExportValue(_form, annot),
+                        ControlIndex = Math.Max(0, _lib.FPDFAnnot_GetFormControlIndex(_form, annot)),
+                        IsChecked = _lib.FPDFAnnot_IsChecked(_form, annot),
+                        Flags = _lib.FPDFAnnot_GetFormFieldFlags(_form, annot),
+                        FontSize = _lib.FPDFAnnot_GetFontSize(_form, annot),
+                        Alignment = (int)(_lib.FPDFAnnot_GetNumberValue(annot, "Q") ?? 0),
+                        MaxLength = (int)(_lib.FPDFAnnot_GetNumberValue(annot, "MaxLen") ?? 0),
+                        Options = options,
+                        Selected = selected,
+                        Bounds = frame.Map(rc.Left, rc.Bottom, rc.Right, rc.Top),
+                    });
+                }
+                finally { _lib.FPDFPage_CloseAnnot(annot); }
+            }
+            return fields;
+        }
+    }
+
     // ---------------- 另存 ----------------
 
     private static readonly FpdfWriteBlock WriteBlock = (self, data, size) =>
@@ -531,11 +601,18 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
 
     public void ClearCache()
     {
-        lock (_lib.Sync)
+        lock (_lib.Sync) ClosePages();
+    }
+
+    private void ClosePages()
+    {
+        foreach (var page in _pages.Values)
         {
-            foreach (var page in _pages.Values) _lib.FPDF_ClosePage(page);
-            _pages.Clear();
+            if (_formPages.Contains(page)) _lib.FORM_OnBeforeClosePage(page, _form);
+            _lib.FPDF_ClosePage(page);
         }
+        _pages.Clear();
+        _formPages.Clear();
     }
 
     public void Dispose()
@@ -544,8 +621,9 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         {
             if (_disposed) return;
             _disposed = true;
-            foreach (var page in _pages.Values) _lib.FPDF_ClosePage(page);
-            _pages.Clear();
+            ClosePages();
+            _lib.ExitFormFillEnvironment(_form, _formInfo);
+            _form = _formInfo = 0;
             if (_doc != 0) _lib.FPDF_CloseDocument(_doc);
             _doc = 0;
         }

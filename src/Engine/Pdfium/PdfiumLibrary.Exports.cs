@@ -306,4 +306,71 @@ internal sealed partial class PdfiumLibrary
     public int FPDFAnnot_GetSubtype(nint annot) => Bind(ref _annotGetSubtype, "FPDFAnnot_GetSubtype")(annot);
     public bool FPDFAnnot_GetRect(nint annot, out FsRectF rect) => Bind(ref _annotGetRect, "FPDFAnnot_GetRect")(annot, out rect) != 0;
     public nint FPDFAnnot_GetLink(nint annot) => Bind(ref _annotGetLink, "FPDFAnnot_GetLink")(annot);
+
+    // ---------- 表单 ----------
+    public const int FPDF_FORMFIELD_PUSHBUTTON = 1, FPDF_FORMFIELD_CHECKBOX = 2, FPDF_FORMFIELD_RADIOBUTTON = 3,
+                     FPDF_FORMFIELD_COMBOBOX = 4, FPDF_FORMFIELD_LISTBOX = 5, FPDF_FORMFIELD_TEXTFIELD = 6,
+                     FPDF_FORMFIELD_SIGNATURE = 7;
+
+    private delegate nint InitFormFn(nint doc, nint formInfo);
+    private delegate int FormAnnotIntFn(nint form, nint annot);
+    private delegate uint FormAnnotTextFn(nint form, nint annot, byte[]? buffer, nuint length);
+    private delegate uint FormOptionLabelFn(nint form, nint annot, int index, byte[]? buffer, nuint length);
+    private delegate int FormOptionSelectedFn(nint form, nint annot, int index);
+    private delegate int FormFontSizeFn(nint form, nint annot, out float size);
+    private delegate int AnnotNumberFn(nint annot, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, out float value);
+    private InitFormFn? _initForm;
+    private CloseFn? _exitForm;
+    private FormAnnotIntFn? _formFieldType, _formFieldFlags, _formIsChecked, _formControlIndex, _formOptionCount;
+    private FormAnnotTextFn? _formFieldName, _formFieldAltName, _formFieldValue, _formExportValue;
+    private FormOptionLabelFn? _formOptionLabel;
+    private FormOptionSelectedFn? _formOptionSelected;
+    private FormFontSizeFn? _formFontSize;
+    private AnnotNumberFn? _annotNumber;
+
+    /// <summary>
+    /// 建表单环境：FPDF_FORMFILLINFO 放在 FormFillInfoSize 字节的清零内存里，只填 version 1（回调都不给）。
+    /// 返回 (表单句柄, 结构内存)；两者都要在关文档前用 ExitFormFillEnvironment 还掉。
+    /// </summary>
+    public (nint Form, nint Info) InitFormFillEnvironment(nint doc)
+    {
+        nint info = Marshal.AllocHGlobal(FormFillInfoSize);
+        Marshal.Copy(new byte[FormFillInfoSize], 0, info, FormFillInfoSize);
+        Marshal.WriteInt32(info, 1);
+        return (Bind(ref _initForm, "FPDFDOC_InitFormFillEnvironment")(doc, info), info);
+    }
+
+    public void ExitFormFillEnvironment(nint form, nint info)
+    {
+        if (form != 0) Bind(ref _exitForm, "FPDFDOC_ExitFormFillEnvironment")(form);
+        if (info != 0) Marshal.FreeHGlobal(info);
+    }
+
+    private static string Utf16(Func<byte[]?, nuint, uint> get)
+    {
+        uint n = get(null, 0);
+        if (n <= 2) return "";
+        var buf = new byte[(int)n];
+        get(buf, n);
+        return System.Text.Encoding.Unicode.GetString(buf, 0, (int)n - 2);
+    }
+
+    public int FPDFAnnot_GetFormFieldType(nint form, nint annot) => Bind(ref _formFieldType, "FPDFAnnot_GetFormFieldType")(form, annot);
+    public int FPDFAnnot_GetFormFieldFlags(nint form, nint annot) => Bind(ref _formFieldFlags, "FPDFAnnot_GetFormFieldFlags")(form, annot);
+    public bool FPDFAnnot_IsChecked(nint form, nint annot) => Bind(ref _formIsChecked, "FPDFAnnot_IsChecked")(form, annot) != 0;
+    public int FPDFAnnot_GetFormControlIndex(nint form, nint annot) => Bind(ref _formControlIndex, "FPDFAnnot_GetFormControlIndex")(form, annot);
+    public int FPDFAnnot_GetOptionCount(nint form, nint annot) => Bind(ref _formOptionCount, "FPDFAnnot_GetOptionCount")(form, annot);
+    public bool FPDFAnnot_IsOptionSelected(nint form, nint annot, int index) => Bind(ref _formOptionSelected, "FPDFAnnot_IsOptionSelected")(form, annot, index) != 0;
+    public float FPDFAnnot_GetFontSize(nint form, nint annot) => Bind(ref _formFontSize, "FPDFAnnot_GetFontSize")(form, annot, out float size) != 0 ? size : 0;
+    public float? FPDFAnnot_GetNumberValue(nint annot, string key) => Bind(ref _annotNumber, "FPDFAnnot_GetNumberValue")(annot, key, out float v) != 0 ? v : null;
+    public string FPDFAnnot_GetFormFieldName(nint form, nint annot) { var fn = Bind(ref _formFieldName, "FPDFAnnot_GetFormFieldName"); return Utf16((b, n) => fn(form, annot, b, n)); }
+    public string FPDFAnnot_GetFormFieldAlternateName(nint form, nint annot) { var fn = Bind(ref _formFieldAltName, "FPDFAnnot_GetFormFieldAlternateName"); return Utf16((b, n) => fn(form, annot, b, n)); }
+    public string FPDFAnnot_GetFormFieldValue(nint form, nint annot) { var fn = Bind(ref _formFieldValue, "FPDFAnnot_GetFormFieldValue"); return Utf16((b, n) => fn(form, annot, b, n)); }
+    public string FPDFAnnot_GetFormFieldExportValue(nint form, nint annot) { var fn = Bind(ref _formExportValue, "FPDFAnnot_GetFormFieldExportValue"); return Utf16((b, n) => fn(form, annot, b, n)); }
+    public string FPDFAnnot_GetOptionLabel(nint form, nint annot, int index) { var fn = Bind(ref _formOptionLabel, "FPDFAnnot_GetOptionLabel"); return Utf16((b, n) => fn(form, annot, index, b, n)); }
+
+    private delegate void PageFormFn(nint page, nint form);
+    private PageFormFn? _formAfterLoadPage, _formBeforeClosePage;
+    public void FORM_OnAfterLoadPage(nint page, nint form) => Bind(ref _formAfterLoadPage, "FORM_OnAfterLoadPage")(page, form);
+    public void FORM_OnBeforeClosePage(nint page, nint form) => Bind(ref _formBeforeClosePage, "FORM_OnBeforeClosePage")(page, form);
 }
