@@ -330,4 +330,31 @@ public class EngineTests : IDisposable
         var agree = fields[1];
         Assert.Equal((PdfFormFieldKind.Checkbox, 1, true, "Yes"), (agree.Kind, agree.AnnotIndex, agree.IsChecked, agree.ExportValue));
     }
+
+    [Fact]
+    public void Print_preview_turns_the_page_and_prints_in_grey_on_request()
+    {
+        var path = Path.Combine(_dir, "print.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            var page = sharp.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(200);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(100);
+            // A red square in the top-left corner.
+            PdfSharpUtil.AppendContent(page, "1 0 0 rg 0 50 50 50 re f");
+            sharp.Save(path);
+        }
+        using var doc = new PdfPrintDocument(path, path);
+        Assert.Equal((200d, 100d), doc.GetPageSize(0));
+
+        (byte B, byte G, byte R) Px(byte[] bgra, int w, int x, int y) { int i = (y * w + x) * 4; return (bgra[i], bgra[i + 1], bgra[i + 2]); }
+        var plain = doc.RenderPreview(0, 200, 100, 0, false);
+        Assert.Equal((0, 0, 255), Px(plain, 200, 10, 10));
+        // A quarter turn clockwise puts the top-left corner at the top right.
+        var turned = doc.RenderPreview(0, 100, 200, 1, false);
+        Assert.Equal((0, 0, 255), Px(turned, 100, 90, 10));
+        Assert.Equal((255, 255, 255), Px(turned, 100, 10, 10));
+        var grey = Px(doc.RenderPreview(0, 200, 100, 0, true), 200, 10, 10);
+        Assert.True(grey.B == grey.G && grey.G == grey.R && grey.R < 200);
+    }
 }

@@ -170,7 +170,11 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         return RenderPage(pageIndex, Math.Max(1, (int)Math.Round(b.Width * scale)), Math.Max(1, (int)Math.Round(b.Height * scale)));
     }
 
-    public PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight)
+    public PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight) =>
+        Render(pageIndex, pixelWidth, pixelHeight, 0, PdfiumLibrary.FPDF_ANNOT);
+
+    /// <summary>白底渲染成 BGRA；rotate 为顺时针四分之一圈数，flags 为 FPDF_* 渲染标志。</summary>
+    internal PdfRawBitmap Render(int pageIndex, int pixelWidth, int pixelHeight, int rotate, int flags)
     {
         var pixels = new byte[checked(pixelWidth * pixelHeight * 4)];
         var pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
@@ -185,7 +189,7 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                 try
                 {
                     _lib.FPDFBitmap_FillRect(bitmap, 0, 0, pixelWidth, pixelHeight, 0xFFFFFFFF);
-                    _lib.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, 0, PdfiumLibrary.FPDF_ANNOT);
+                    _lib.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, rotate, flags);
                 }
                 finally { _lib.FPDFBitmap_Destroy(bitmap); }
             }

@@ -373,4 +373,13 @@ internal sealed partial class PdfiumLibrary
     private PageFormFn? _formAfterLoadPage, _formBeforeClosePage;
     public void FORM_OnAfterLoadPage(nint page, nint form) => Bind(ref _formAfterLoadPage, "FORM_OnAfterLoadPage")(page, form);
     public void FORM_OnBeforeClosePage(nint page, nint form) => Bind(ref _formBeforeClosePage, "FORM_OnBeforeClosePage")(page, form);
+
+    // ---------- 打印（GDI，只在 Windows 版里有） ----------
+    private delegate int SetPrintModeFn(int mode);
+    private delegate void RenderPageDcFn(nint dc, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+    private SetPrintModeFn? _setPrintMode;
+    private RenderPageDcFn? _renderPageDc;
+    public void FPDF_SetPrintMode(int mode) => Bind(ref _setPrintMode, "FPDF_SetPrintMode")(mode);
+    public void FPDF_RenderPage(nint dc, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags) =>
+        Bind(ref _renderPageDc, "FPDF_RenderPage")(dc, page, startX, startY, sizeX, sizeY, rotate, flags);
 }
