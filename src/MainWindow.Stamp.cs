@@ -27,7 +27,7 @@ namespace PdfAnnotator
             // Open text boxes are committed and annotations saved before the dialog builds its
             // temp file, so those edits are already written.
             TextBoxLayer.CommitAll();
-            SaveAnnotations(flushCaches: false, showToast: false);
+            SaveAnnotations();
             var outlineFile = _currentPdfPath;
             // The temp file sits next to the original, e.g. "a.pdf" gives "a.pdf.stamp.tmp".
             var temp = outlineFile + ".stamp.tmp";
@@ -73,6 +73,7 @@ namespace PdfAnnotator
         /// page to the title of the last entry starting at or before it. With entries at pages 0
         /// and 5, page 3 gives the first title and page 5 the second.
         /// </summary>
+#if REPEAT // ChapterLookup(): built from MainWindow.xaml.PageStamp.cs
         private Func<int, string?>? ChapterLookup()
         {
             var chapters = (DocumentOutlinePanel?.CurrentTree ?? [])
@@ -94,7 +95,9 @@ namespace PdfAnnotator
                 return title;
             };
         }
+#endif
 
+#if REPEAT // SaveStampedCopy(string,string,string,string): built from MainWindow.xaml.PageStamp.cs
         private void SaveStampedCopy(string path, string temp, string suffix, string summary)
         {
             var directory = Path.GetDirectoryName(path) ?? ".";
@@ -120,5 +123,6 @@ namespace PdfAnnotator
             LoadPdf(copyPath);
             Toast.Success(summary + Loc.T("，已另存为副本"));
         }
+#endif
     }
 }

@@ -16,6 +16,10 @@ public static class PdfCleaner
         Action<int, int>? progress, CancellationToken token) =>
         PdfiumCleaner.FindDamagedPages(src, dst, targets, rotations, progress, token);
 
+    /// <summary>对象编辑里「删除所有页上相同的」：别的页上与 page 页选中对象签名相同、位置相近的对象（页 → 对象下标）。</summary>
+    public static Dictionary<int, List<int>> FindSame(string path, int page, IReadOnlyList<int> objects) =>
+        PdfiumCleaner.FindSame(path, page, objects);
+
     /// <summary>未旋转页面上的比例框换到显示方向（rotation 为顺时针度数）。</summary>
     public static (double L, double T, double R, double B) ToDisplay(double x0, double y0, double x1, double y1, int rotation) =>
         PdfiumCleaner.ToDisplay(x0, y0, x1, y1, rotation);

@@ -534,6 +534,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                         }
                     _lib.FPDFAnnot_GetRect(annot, out var rc);
                     string tooltip = _lib.FPDFAnnot_GetFormFieldAlternateName(_form, annot);
+                    int flags = _lib.FPDFAnnot_GetFormFieldFlags(_form, annot);
+                    int maxLength = (int)(_lib.FPDFAnnot_GetNumberValue(annot, "MaxLen") ?? 0);
                     fields.Add(new PdfFormField
                     {
                         AnnotIndex = i,
@@ -544,10 +546,13 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                         ExportValue = _lib.FPDFAnnot_GetFormFieldExportValue(_form, annot),
                         ControlIndex = Math.Max(0, _lib.FPDFAnnot_GetFormControlIndex(_form, annot)),
                         IsChecked = _lib.FPDFAnnot_IsChecked(_form, annot),
-                        Flags = _lib.FPDFAnnot_GetFormFieldFlags(_form, annot),
+                        Flags = flags,
                         FontSize = _lib.FPDFAnnot_GetFontSize(_form, annot),
                         Alignment = (int)(_lib.FPDFAnnot_GetNumberValue(annot, "Q") ?? 0),
-                        MaxLength = (int)(_lib.FPDFAnnot_GetNumberValue(annot, "MaxLen") ?? 0),
+                        MaxLength = maxLength,
+                        // /Ff 第 13 位多行、第 25 位定长分格（要有 /MaxLen）。
+                        IsMultiline = kind == PdfFormFieldKind.Text && (flags & (1 << 12)) != 0,
+                        IsComb = kind == PdfFormFieldKind.Text && (flags & (1 << 24)) != 0 && maxLength > 0,
                         Options = options,
                         Selected = selected,
                         Bounds = frame.Map(rc.Left, rc.Bottom, rc.Right, rc.Top),
