@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
 using AppPdfDocument = PdfAnnotator.AppPdfDocument;
