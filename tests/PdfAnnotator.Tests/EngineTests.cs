@@ -10,15 +10,7 @@ public class EngineTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-engine-").FullName;
 
-    static EngineTests()
-    {
-        // Extra copies of the library live in the local data folder. On Windows their libEGL.dll is found
-        // through the program folder on the DLL search path; dlopen does not search there, so it is put beside them.
-        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
-        Directory.CreateDirectory(copies);
-        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
-        if (File.Exists(egl)) File.Copy(egl, Path.Combine(copies, "libEGL.dll"), true);
-    }
+    static EngineTests() => PdfiumCopies.Prepare();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
