@@ -1,0 +1,91 @@
+using PdfAnnotator.Annotations;
+using PdfAnnotator.Engine;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+
+namespace PdfAnnotator.Tests;
+
+/// <summary>Page jobs on PDFs the test makes: header/footer and watermark stamping.</summary>
+public class PagesTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("orchid-pages-").FullName;
+
+    static PagesTests()
+    {
+        PdfiumCopies.Prepare();
+        // The stamp and form writers resolve fonts from the Windows fonts folder by file name; on Linux
+        // that folder is ~/.fonts, so "Arial" is given PDFsharp's own Segoe WP face under Arial's file name.
+        Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.Create);
+        var arial = Path.Combine(TextBoxFont.FontsDir, "arial.ttf");
+        if (!File.Exists(arial))
+        {
+            var tmp = arial + $".{Guid.NewGuid():N}.tmp";
+            File.WriteAllBytes(tmp, PdfSharp.WPFonts.FontDataHelper.SegoeWP);
+            File.Move(tmp, arial, overwrite: true);
+        }
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private string MakePdf(string name, int pages)
+    {
+        var path = Path.Combine(_dir, name);
+        using var doc = new PdfDocument();
+        for (int i = 0; i < pages; i++)
+        {
+            var page = doc.AddPage();
+            PdfSharpUtil.AppendContent(page, "0 0 1 rg 100 400 50 50 re f");
+        }
+        doc.Save(path);
+        return path;
+    }
+
+    private static string PageText(string path, int page)
+    {
+        using var doc = PdfEngine.Open(path);
+        return string.Join("\n", doc.GetPageText(page, false, false)!.Blocks.SelectMany(b => b.Lines).Select(l => l.Text));
+    }
+
+    [Fact]
+    public void Header_footer_and_watermark_are_stamped_and_removed_again()
+    {
+        var src = MakePdf("stamp.pdf", 3);
+        var settings = new StampSettings
+        {
+            Font = "Arial", FooterCenter = "Page {page} of {pages}", HeaderLeft = "{file}", PageRange = "2-",
+            WatermarkOn = true, WatermarkText = "DRAFT", WatermarkFont = "Arial",
+        };
+        var ctx = new StampContext("report.pdf", new DateTime(2026, 1, 2), _ => "");
+        var stamped = Path.Combine(_dir, "stamped.pdf");
+
+        Assert.Equal(2, PageStamper.Apply(src, stamped, settings, ctx, null));
+        var second = PageText(stamped, 1);
+        // Numbers count the stamped pages only.
+        Assert.Contains("Page 1 of 2", second);
+        Assert.Contains("report.pdf", second);
+        Assert.Contains("DRAFT", second);
+        // Page 1 is outside the range.
+        Assert.DoesNotContain("Page", PageText(stamped, 0));
+        using (var doc = PdfReader.Open(stamped, PdfDocumentOpenMode.Import))
+        {
+            Assert.True(PageStamper.HasStamps(doc));
+            Assert.Equal("Page {page} of {pages}", PageStamper.ReadSettings(doc).FooterCenter);
+        }
+
+        // Stamping again replaces the blocks instead of stacking them.
+        var restamped = Path.Combine(_dir, "restamped.pdf");
+        PageStamper.Apply(stamped, restamped, settings, ctx, null);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(PageText(restamped, 2), "DRAFT"));
+
+        // Empty settings remove everything that was stamped; the page's own drawing stays.
+        var removed = Path.Combine(_dir, "removed.pdf");
+        Assert.Equal(0, PageStamper.Apply(restamped, removed, new StampSettings(), ctx, null));
+        Assert.Equal("", PageText(removed, 1));
+        using (var doc = PdfReader.Open(removed, PdfDocumentOpenMode.Import))
+        {
+            Assert.False(PageStamper.HasStamps(doc));
+            Assert.Contains("100 400 50 50 re f",
+                System.Text.Encoding.Latin1.GetString(PdfSharpUtil.ReadPageContent(doc.Pages[1])!));
+        }
+    }
+}
