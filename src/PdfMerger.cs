@@ -1,3 +1,4 @@
+using System.IO;
 using static PdfAnnotator.Localization.Loc;
 namespace PdfAnnotator
 {
