@@ -1,3 +1,5 @@
+using PdfAnnotator.Engine;
+
 namespace PdfAnnotator;
 
 public partial class OcrTable

@@ -74,6 +74,8 @@ namespace PdfAnnotator
             double x, double y, double w, double h, byte[]? linePixels = null)
         {
             var cells = new List<TableCell>();
+            if (linePixels != null && TableLineGrid.Detect(linePixels, width, height, x, y, w, h) is { Count: > 0 } ruled)
+                return ruled;
             if (!IsAvailable || width <= 0 || height <= 0) return cells;
             int x0 = Math.Max(0, (int)Math.Floor(x)), y0 = Math.Max(0, (int)Math.Floor(y));
             int x1 = Math.Min(width, (int)Math.Ceiling(x + w)), y1 = Math.Min(height, (int)Math.Ceiling(y + h));
