@@ -5,7 +5,7 @@ using PdfSharp.Pdf.IO;
 
 namespace PdfAnnotator.Tests;
 
-/// <summary>Page jobs on PDFs the test makes: header/footer and watermark stamping.</summary>
+/// <summary>Page jobs on PDFs the test makes: header/footer and watermark stamping, deskew.</summary>
 public class PagesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-pages-").FullName;
@@ -87,5 +87,28 @@ public class PagesTests : IDisposable
             Assert.Contains("100 400 50 50 re f",
                 System.Text.Encoding.Latin1.GetString(PdfSharpUtil.ReadPageContent(doc.Pages[1])!));
         }
+    }
+
+    [Fact]
+    public void Deskew_finds_the_tilt_of_a_crooked_page_and_straightens_it()
+    {
+        const int w = 800, h = 600;
+        var page = new byte[w * h * 4];
+        Array.Fill(page, (byte)0xFF);
+        // Ten lines of "words": dark bars 6 px high with gaps between them.
+        for (int line = 0; line < 10; line++)
+            for (int y = 80 + line * 44; y < 86 + line * 44; y++)
+                for (int x = 100; x < 700; x++)
+                    if (x % 60 < 48)
+                    {
+                        int i = (y * w + x) * 4;
+                        page[i] = page[i + 1] = page[i + 2] = 0;
+                    }
+        Assert.Equal(0, PageDeskew.EstimateSkew(page, w, h));
+
+        var crooked = PageDeskew.Rotate(page, w, h, 0.03);
+        double skew = PageDeskew.EstimateSkew(crooked, w, h);
+        Assert.InRange(Math.Abs(skew), 0.025, 0.035);
+        Assert.Equal(0, PageDeskew.EstimateSkew(PageDeskew.Rotate(crooked, w, h, skew), w, h));
     }
 }
