@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using PdfSharp.Pdf;
 using PdfAnnotator.Annotations;
-using PdfAnnotator.Data;
 using PdfAnnotator.Learning;
 
 namespace PdfAnnotator.PageEdit;
