@@ -64,6 +64,9 @@ namespace PdfAnnotator
         /// </summary>
         public static bool MotionEnabled => SystemParameters.ClientAreaAnimation;
 
+        /// <summary>动效时长：系统关了动画时为 0（动画一步到位）。</summary>
+        public static Duration Anim(Duration duration) => MotionEnabled ? duration : new Duration(TimeSpan.Zero);
+
         /// <summary>
         /// 等渲染回调第 2 次到来后执行 <paramref name="start"/>，
         /// 让控件先在可见状态下完成 Measure/Arrange，再开始动画。

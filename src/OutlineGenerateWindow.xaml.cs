@@ -83,14 +83,14 @@ namespace PdfAnnotator
                 if (_ocr != null)
                 {
                     StatusText.Text = Loc.T("正在等待 OCR 识别完成…");
-                    var ocrProgress = new Progress<(int done, int total)>(p => StatusText.Text = Loc.F("正在等待 OCR{0}识别… 第 {1}/{2} 页", _ocr.IsFastPhase ? Loc.T("快速") : Loc.T("精确"), p.done, p.total));
+                    IProgress<(int done, int total)> ocrProgress = new Progress<(int done, int total)>(p => StatusText.Text = Loc.F("正在等待 OCR{0}识别… 第 {1}/{2} 页", _ocr.IsFastPhase ? Loc.T("快速") : Loc.T("精确"), p.done, p.total));
                     await _ocr.WaitAccurateAsync((d, t) => ocrProgress.Report((d, t)), _cts.Token);
                     ocrPages = _ocr.SnapshotWords();
                     // An empty OCR snapshot becomes null, so Analyze treats the document as having
                     // no OCR pages.
                     if (ocrPages.Count == 0) ocrPages = null;
                 }
-                var progress = new Progress<(int done, int total)>(p => StatusText.Text = Loc.F("正在分析文档文本… 第 {0}/{1} 页", p.done, p.total));
+                IProgress<(int done, int total)> progress = new Progress<(int done, int total)>(p => StatusText.Text = Loc.F("正在分析文档文本… 第 {0}/{1} 页", p.done, p.total));
                 var token = _cts.Token;
                 // The progress callback is built on the UI thread, so reports coming from Task.Run
                 // reach StatusText safely. The token also ends the analysis if the window closes.

@@ -224,7 +224,7 @@ public static class OutlineGenerator
         return new Analysis { Candidates = candidates, BookToc = toc, BodyFontSize = body, OcrPageCount = ocrCount };
     }
 
-    /// <summary>OCR 的字按行首标记拼成行；字号按字高（像素）折算成点，只是估算。</summary>
+    /// <summary>OCR 的字（页面坐标，点）按行首 / 块首标记拼成行；字号取字框高度，只是估算。</summary>
     private static List<TextLineInfo> LinesFromOcr(int page, IReadOnlyList<OcrWord> words, double pageHeightPt)
     {
         var result = new List<TextLineInfo>();
@@ -234,15 +234,11 @@ public static class OutlineGenerator
         {
             if (current.Count == 0) return;
             var text = string.Join(" ", current.Select(w => w.Text)).Trim();
-            double top = current.Min(w => w.Y), bottom = current.Max(w => w.Y + w.H);
-            double left = current.Min(w => w.X), right = current.Max(w => w.X + w.W);
-            // OCR 坐标是页面像素：以页高换算成点。像素页高未知时按最底下的字估。
-            double scale = pageHeightPt > 0 ? pageHeightPt / Math.Max(1, words.Max(w => w.Y + w.H)) : 1;
-            float size = (float)(current.Average(w => w.H) * scale * 0.85);
+            double top = current.Min(w => w.Y);
             if (text.Length > 0)
-                result.Add(new TextLineInfo(page, block, text, size, bold: false,
-                    yFraction: Math.Clamp(top * scale / Math.Max(1, pageHeightPt), 0, 0.9999),
-                    xLeft: left * scale, xRight: right * scale, yTop: top * scale)
+                result.Add(new TextLineInfo(page, Math.Max(0, block), text, (float)current.Average(w => w.H), bold: false,
+                    yFraction: pageHeightPt > 0 ? Math.Clamp(top / pageHeightPt, 0, 0.9999) : 0,
+                    xLeft: current.Min(w => w.X), xRight: current.Max(w => w.X + w.W), yTop: top)
                 { IsTitle = current.Any(w => w.IsTitle) });
             current.Clear();
         }

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using PdfAnnotator.Core;
 using PdfAnnotator.Localization;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -282,7 +281,7 @@ public partial class AskAiComposer : UserControl
         var showingAfter = _loadedConversationId;
         Toast.Show(Loc.T("已删除本轮问答"), ToastKind.Info, Loc.T("撤销"), () =>
         {
-            db.RestoreConversation(backup);
+            db.RestoreSavedCard(backup);
             // Rebind only if the panel still shows the turn that took over as root at delete time.
             // Undo puts the deleted first turn back, so continuing must attach to the old root
             // again.
@@ -293,7 +292,7 @@ public partial class AskAiComposer : UserControl
 
     private readonly HashSet<int> _sentPages = new();
     /// <summary>本次会话发送过的文献 → 发出去时的页数窗口。</summary>
-    private readonly Dictionary<AskFile, (int Start, int End)> _filePages = new();
+    private readonly Dictionary<AskFile, (int From, int To)> _filePages = new();
     private readonly Dictionary<AskTurn, List<int>> _turnPages = new();
     private readonly Dictionary<AskImage, int> _imagePages = new();
     private readonly List<TurnView> _turnViews = new();

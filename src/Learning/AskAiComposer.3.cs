@@ -114,7 +114,7 @@ namespace PdfAnnotator.Learning
             try { if (db != null) replies = db.GetSavedCardReplies(root.Id); } catch (Exception ex) { Logger.Log("[问 AI 面板] 读取追问失败: " + ex.Message); }
             // The running request is cancelled before the turn lists and message views are
             // cleared.
-            CancelCurrent(restoreQuestion: true); _turns.Clear(); MessagesPanel.Children.Clear(); _usageLabels.Clear(); _turnViews.Clear();
+            CancelCurrent(detach: true); _turns.Clear(); MessagesPanel.Children.Clear(); _usageLabels.Clear(); _turnViews.Clear();
             _loadedConversationId = root.Id; _standalone = root.BookHash == null; ResetAutoPage();
             var imageRefsDropped = false;
             // The root comes first, followed by replies in the order the database returns them.
@@ -240,7 +240,7 @@ namespace PdfAnnotator.Learning
                 e.Handled = true;
                 // Esc checks in order: stop generation, then leave maximized mode, then close, but
                 // only when not docked.
-                if (_cts != null) CancelCurrent(restoreQuestion: false); // 正在生成时 Esc 先打断生成
+                if (_cts != null) CancelCurrent(detach: false); // 正在生成时 Esc 先打断生成
                 else if (_maximized) SetMaximized(false);                 // 最大化时 Esc 收回到嵌入式窗口，不关闭
                 else if (!_docked) Close();
             }

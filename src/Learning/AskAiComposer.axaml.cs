@@ -7,13 +7,119 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PdfAnnotator.Services;
 using PdfAnnotator.Localization;
 
 namespace PdfAnnotator.Learning
 {
     public partial class AskAiComposer : System.Windows.Controls.UserControl
     {
+        private void ShowMentionOptions(string query)
+        {
+            var panel = PanelProvider?.Invoke();
+            var pageCount = panel?.CurrentBookProvider?.Invoke()?.PageCount ?? 0;
+            if (panel is null || pageCount <= 0) { CloseMention(); return; }
+
+            // The provider may return a page outside the book, so it is clamped into
+            // 0..pageCount-1 before it is used for "this page" and "this chapter".
+            var current = Math.Clamp(panel.CurrentPageProvider?.Invoke() ?? 0, 0, pageCount - 1);
+            var vision = panel.VisionAvailable && PageImageProvider != null;
+            var items = new List<MentionOption>();
+            var q = query.Trim().ToLowerInvariant();
+            var footer = "指定页：接着输入页码，如 @12 或 @12-15";
+
+            // 直接输入页码：给一个精确的选项；格式不对就销提示写法，只当纯文本
+            if (q.Length > 0 && char.IsDigit(q[0]))
+            {
+                // pageCount is passed in so the parser does not fetch the book again. On failure
+                // pageHint replaces the default footer with the specific error.
+                if (TryParsePages(q, out var f, out var t, out var pageHint, pageCount))
+                    items.Add(new MentionOption
+                    {
+                        Title = f == t ? $"{Loc.F("第 {0} 页", f + 1)}" : $"{Loc.F("第 {0}–{1} 页", f + 1, t + 1)}",
+                        Hint = f == t ? "" : Loc.F("{0} 页", t - f + 1),
+                        Icon = Icon("FileTextIcon"),
+                        From = f, To = t, ImageEnabled = vision,
+                    });
+                else footer = pageHint ?? footer;
+            }
+
+            var chapters = BuildChapterRanges(panel.OutlineProvider?.Invoke(), pageCount);
+            var chapterLevel = ChapterLevel(chapters);
+            var nq = NormalizeQuery(q);
+
+            // 数字：按页码匹配。纯文字：按章节标题匹配，并给本页/本章/全文几个快捷项
+            if (q.Length > 0 && char.IsDigit(q[0]))
+            {
+                // 输入了数字：只保留能对上数字的章节，不再并列显示一长串
+                var matched = chapters.Where(c => c.Title.ToLowerInvariant().Contains(q)).Take(50).ToList();
+                // Indent is measured from the shallowest shown chapter, so a filtered list never
+                // starts indented.
+                var minDepth = matched.Count > 0 ? matched.Min(c => c.Depth) : 0;
+                foreach (var c in matched)
+                    items.Add(ChapterOption(c, null, c.Depth - minDepth));
+                // The footer changes only when every item is a chapter match, which means no exact
+                // page option was added above.
+                if (matched.Count > 0 && items.Count == matched.Count)
+                    footer = Loc.T("选择章节，或输入页码如 @12、@12-15");
+            }
+            else
+            {
+                if (Matches("本页", "本", "当前页", "benye", "by", "page", "this"))
+                    items.Add(new MentionOption
+                    {
+                        Title = Loc.T("本页"), Hint = Loc.F("第 {0} 页", current + 1),
+                        Icon = Icon("FileTextIcon"), From = current, To = current, ImageEnabled = vision,
+                    });
+
+                // LastOrDefault picks the deepest (latest in walk order) chapter that contains the
+                // current page, because nested ranges overlap.
+                var chapter = chapters.LastOrDefault(c => c.From <= current && current <= c.To);
+                if (chapter != null && Matches("本章", "本", "当前章", "章节", "benzhang", "bz", "chapter"))
+                    items.Add(ChapterOption(chapter, Loc.T("本章"), 0));
+
+                if (Matches("全文", "全", "整本", "quanwen", "qw", "all", "doc"))
+                    items.Add(new MentionOption { Title = Loc.T("全文"), Hint = Loc.F("共 {0} 页", pageCount), Icon = Icon("ListTreeIcon"), From = 0, To = pageCount - 1, ImageEnabled = vision });
+
+                var list = (q.Length == 0 ? chapters.Where(c => c.Depth <= chapterLevel)
+                                          : chapters.Where(c => NormalizeQuery(c.Title).Contains(nq))).Take(50).ToList();
+                // Same relative indent as in the digit branch. With an empty query only levels up
+                // to chapterLevel are listed, which keeps a deep outline short.
+                var minDepth = list.Count > 0 ? list.Min(c => c.Depth) : 0;
+                foreach (var c in list)
+                    items.Add(ChapterOption(c, null, c.Depth - minDepth));
+
+                footer = chapters.Count > 0
+                    ? Loc.T("输入章节标题搜索；指定页：@12 或 @12-15")
+                    : "指定页：接着输入页码，如 @12 或 @12-15" + Loc.T("（本文档没有大纲，不能按章节引用）");
+            }
+            // A text query that matches nothing closes the popup, so typing on after "@" reads as
+            // plain text. A digit query keeps the popup open so the footer can show the
+            // page-format hint or error.
+            if (items.Count == 0 && q.Length > 0 && !char.IsDigit(q[0])) { CloseMention(); return; }
+
+            MentionFooter.Text = footer;
+            MentionList.Visibility = items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            MentionList.ItemsSource = items;
+            MentionList.SelectedItem = items.FirstOrDefault(o => o.Selectable);
+            MentionPopup.IsOpen = true;
+
+            Geometry Icon(string key) => (Geometry)FindResource(key);
+
+            // An empty query matches every shortcut. Otherwise the typed text must be an ordinal
+            // prefix of one of the keywords (Chinese or pinyin/English), and q is already
+            // lower-cased.
+            bool Matches(params string[] keys) =>
+                q.Length == 0 || keys.Any(k => k.StartsWith(q, StringComparison.Ordinal));
+
+            MentionOption ChapterOption(ChapterRange c, string header, int indent) => new MentionOption
+            {
+                Title = header ?? new string('　', indent) + c.Title,
+                Hint = header == null ? PagesText(c) : $"{Shorten(c.Title, 20)} · {PagesText(c)}",
+                Icon = Icon("ListTreeIcon"),
+                From = c.From, To = c.To, ImageEnabled = vision,
+            };
+        }
+
         private static string PagesText(int from, int to) =>
             from == to ? Loc.F("第 {0} 页", from + 1) : Loc.F("第 {0}–{1} 页", from + 1, to + 1);
 
@@ -135,7 +241,7 @@ namespace PdfAnnotator.Learning
 
             _standalone = false;
             // 已有同一文件的引用 / 正在读取：文字部分不再重复入账；截图部分仍照常追加。
-            bool sameFilePresent = _pendingFiles.Any(f => f.Label == label);
+            bool sameFilePresent = _pendingFiles.Any(f => f.Name == label);
             // Load labels are built as label + " · " + what (see below), so the prefix test finds
             // a running text load for the same pages. Cancelled loads are ignored, so a reload can
             // start while they wind down.
@@ -306,25 +412,22 @@ namespace PdfAnnotator.Learning
                 // answer arrives. A failed or cancelled turn therefore never becomes context.
                 var all = _turns.Append(turn).ToList();
                 await panel.AskInlineAsync(all,
-                    delta => { waiting = false; body += delta; RenderAnswer(answerBox, body, true); },
-                    (label, done) =>
+                    // The panel hands over the whole answer so far with each delta.
+                    delta => { waiting = false; body = delta; RenderAnswer(answerBox, body, true); },
+                    // Called once when the turn ends: the error text (null on success) and whether
+                    // it is a setup problem.
+                    (error, fatal) =>
                     {
-                        if (!done)
-                        {
-                            // Progress labels replace the placeholder only until the first delta
-                            // arrives. After that, they would overwrite the answer.
-                            if (waiting) RenderAnswer(answerBox, label, false);
-                            return;
-                        }
                         WaitingChanged?.Invoke(false);
                         // Clear busy only if this turn still owns _cts. A detached cancel or a
                         // newer turn may have replaced it.
                         if (_cts == cts) { _cts = null; SetBusy(false); }
-                        // No delta, or only whitespace, counts as no answer.
-                        if (waiting || body.Trim().Length == 0)
+                        // An error, no delta, or only whitespace counts as no answer.
+                        if (error != null || waiting || body.Trim().Length == 0)
                         {
-                            // 本轮没拿到回答（出错 / 被取消）：不当作历史上下文，挂上「重试」。
-                            AddResendButton(answerBox, panel, turn, false);
+                            // 本轮没拿到回答（出错 / 被取消）：说明原因，不当作历史上下文，挂上「重试」。
+                            RenderAnswer(answerBox, error ?? Loc.T("已停止"), false);
+                            AddResendButton(answerBox, panel, turn, fatal);
                             return;
                         }
                         turn.Answer = body;
@@ -333,11 +436,17 @@ namespace PdfAnnotator.Learning
                         copyButton.Tag = body;
                         copyButton.Visibility = Visibility.Visible;
                         if (MarkdownRenderer.ExtractTables(body).Count > 0) copyTableButton.Visibility = Visibility.Visible;
-                        // Capture the index before adding. It is this turn's position in the
-                        // history.
-                        int index = _turns.Count;
+                        if (ShowTokens && UsageOf(turn) is { } u)
+                        {
+                            usageText.Text = UsageText(u);
+                            usageText.Visibility = Visibility.Visible;
+                        }
+                        // The first answered turn starts the saved conversation; follow-ups hang
+                        // under it, and its pages count as sent.
+                        if (_turns.Count == 0) _loadedConversationId = turn.SavedId;
                         _turns.Add(turn);
-                        panel.AppendAskHistory(turn, index);
+                        MarkPagesSent(turn);
+                        if (_maximized) ReloadHistory();
                     },
                     AddNotice, cts.Token);
             }
@@ -361,7 +470,7 @@ namespace PdfAnnotator.Learning
             btn.SetResourceReference(FrameworkElement.StyleProperty, needsSetup ? "LearnPrimaryButton" : "LearnSecondaryButton");
             btn.Click += (_, _) =>
             {
-                if (needsSetup) { panel.OpenSettingsRequested?.Invoke(); return; }
+                if (needsSetup) { panel.OpenLlmSetup(); return; }
                 // 重试 = 同一个问题再问一遍。失败 / 取消没有留下上下文，干净地重发即可。
                 _ = SendTurn(panel, turn);
             };

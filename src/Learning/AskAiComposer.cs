@@ -15,6 +15,16 @@ namespace PdfAnnotator.Learning;
 
 public partial class AskAiComposer
 {
+    private sealed partial record ChapterRange(string Title, int Depth, int From, int To);
+
+    private enum HistoryPlace
+    {
+        Doc,
+        All,
+        Favorites,
+        Group,
+    }
+
     // 空状态下 Continue 卡片的标题可用宽度：跟着底栏的宽度走；Card 的 Width 是实际绑定
     // （可拖拽）或 NaN（自动）
     private void UpdateContinueWidth()
@@ -94,7 +104,7 @@ public partial class AskAiComposer
             latest = LatestConversation();
             if (latest != null)
             {
-                LoadConversation(latest, bringIntoView: false);
+                LoadConversation(latest, focus: false);
                 MessagesScroll.ScrollToEnd();
             }
         }

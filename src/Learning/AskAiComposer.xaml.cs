@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
@@ -554,6 +556,286 @@ namespace PdfAnnotator.Learning
             }
             ContinueButton.Visibility = latest != null ? Visibility.Visible : Visibility.Collapsed;
             UpdateContinueWidth();
+        }
+        // ==================================================================
+        // 附件栏、消息区与历史位置
+        // ==================================================================
+
+        /// <summary>历史面板当前的位置（本文档 / 全部 / 收藏 / 分组）；与 <see cref="_historyGroupId"/> 一样各面板共用。</summary>
+        private static HistoryPlace _historyPlace = HistoryPlace.Doc;
+
+        /// <summary>@ 后面正在输入的词（到光标为止）。</summary>
+        private static readonly Regex MentionTokenRegex = new(@"(?<=^|\s)@([^\s@]*)$", RegexOptions.Compiled);
+        /// <summary>@ 后面已输完并以空格结束的页码（范围），如「@12-15 」。</summary>
+        private static readonly Regex MentionPagesTypedRegex = new(@"(?<=^|\s)@(\d{1,5}(?:\s*[-–~]\s*\d{1,5})?)\s$", RegexOptions.Compiled);
+        /// <summary>页码或页码范围：「12」「12-15」，以及还没写完的「12-」。</summary>
+        private static readonly Regex PageRangeRegex = new(@"^\s*(\d{1,5})\s*(?:[-–~]\s*(\d{0,5}))?\s*$", RegexOptions.Compiled);
+
+        private static string NormalizeQuery(string s) =>
+            new string((s ?? string.Empty).ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+
+        /// <summary>重建附件栏：自动范围 / 页码范围、选中的文字、文件、图片，以及正在读取的页。</summary>
+        private void RefreshAttachments()
+        {
+            if (AttachPanel == null) return;
+            AttachPanel.Children.Clear();
+            AddAutoPageChip();
+            foreach (var text in _pendingTexts.ToList())
+                AttachPanel.Children.Add(BuildTextChip(text, () => { _pendingTexts.Remove(text); RefreshAttachments(); }));
+            foreach (var file in _pendingFiles.ToList())
+                AttachPanel.Children.Add(BuildFileChip(file, () => { _pendingFiles.Remove(file); _filePages.Remove(file); RefreshAttachments(); }));
+            foreach (var image in _pendingImages.ToList())
+                AttachPanel.Children.Add(BuildImageChip(image, () => { _pendingImages.Remove(image); _imagePages.Remove(image); RefreshAttachments(); }, 40));
+            foreach (var load in _loads.ToList())
+                AttachPanel.Children.Add(BuildChip(load.Label + " " + load.Progress, (Geometry)FindResource("FileTextIcon"),
+                    Loc.T("正在读取，点击 ✕ 取消"), () => { load.Cts.Cancel(); _loads.Remove(load); RefreshAttachments(); }));
+            AttachPanel.Visibility = AttachPanel.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>附件栏里的一个芯片：图标 + 文字 + ✕（<paramref name="onRemove"/> 为 null 时不能移除）。</summary>
+        private FrameworkElement BuildChip(string text, Geometry? icon, string? tip, Action? onRemove)
+        {
+            var content = new StackPanel { Orientation = Orientation.Horizontal };
+            if (icon != null)
+            {
+                var path = new Path { Data = icon, Width = 14, Height = 14, Stretch = Stretch.Uniform, StrokeThickness = 1.5, Margin = new Thickness(-1, -1, 4, -1) };
+                path.SetResourceReference(Shape.StrokeProperty, "TextColor");
+                content.Children.Add(path);
+            }
+            var label = new TextBlock
+            {
+                Text = text,
+                FontSize = DesignTokens.FontSizeCaption,
+                MaxWidth = 220,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            label.SetResourceReference(TextBlock.ForegroundProperty, "TextColor");
+            content.Children.Add(label);
+            if (onRemove != null) content.Children.Add(BuildRemoveButton(onRemove));
+            var chip = new Border
+            {
+                Margin = new Thickness(0, 0, 6, 6),
+                Padding = new Thickness(8, 4, onRemove != null ? 2 : 8, 4),
+                CornerRadius = DesignTokens.RadiusSmall,
+                ToolTip = tip,
+                Child = content,
+            };
+            chip.SetResourceReference(Border.BackgroundProperty, "BackgroundColor");
+            return chip;
+        }
+
+        /// <summary>芯片上的 ✕。</summary>
+        private Button BuildRemoveButton(Action onRemove)
+        {
+            var button = new Button
+            {
+                Content = "✕",
+                FontSize = DesignTokens.FontSizeCaption,
+                Padding = new Thickness(4, 0, 4, 0),
+                Margin = new Thickness(4, 0, 0, 0),
+                Background = Brushes.Transparent,
+                BorderThickness = new Thickness(0),
+                VerticalAlignment = VerticalAlignment.Center,
+                ToolTip = Loc.T("移除"),
+            };
+            button.SetResourceReference(Control.ForegroundProperty, "SecondaryTextColor");
+            button.Click += (_, e) => { e.Handled = true; onRemove(); };
+            return button;
+        }
+
+        private FrameworkElement BuildTextChip(string text, Action? onRemove) =>
+            BuildChip("「" + Shorten(text.Replace('\n', ' ').Replace("\r", ""), 30) + "」",
+                (Geometry)FindResource("FileTextIcon"), Shorten(text, 600), onRemove);
+
+        private FrameworkElement BuildFileChip(AskFile file, Action? onRemove) =>
+            BuildChip(file.Name + (file.Truncated ? Loc.T("（节选）") : ""),
+                (Geometry)FindResource("FileTextIcon"), Shorten(file.Content, 600), onRemove);
+
+        /// <summary>图片芯片：缩略图（高 <paramref name="size"/>），可移除时右上角带 ✕。</summary>
+        private FrameworkElement BuildImageChip(AskImage image, Action? onRemove, double size)
+        {
+            var grid = new Grid { Margin = new Thickness(0, 0, 6, 6), ToolTip = image.Label };
+            try
+            {
+                var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+                bitmap.BeginInit();
+                bitmap.StreamSource = new System.IO.MemoryStream(image.Data);
+                bitmap.DecodePixelHeight = (int)Math.Ceiling(size * 2);
+                bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                bitmap.EndInit();
+                bitmap.Freeze();
+                grid.Children.Add(new Border
+                {
+                    CornerRadius = DesignTokens.RadiusSmall,
+                    ClipToBounds = true,
+                    Child = new Image { Source = bitmap, Height = size, Stretch = Stretch.Uniform },
+                });
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("[问 AI 面板] 图片预览失败: " + ex.Message);
+                grid.Children.Add(BuildChip(image.Label, (Geometry)FindResource("ImageIcon"), image.Label, null));
+            }
+            if (onRemove != null)
+            {
+                var remove = BuildRemoveButton(onRemove);
+                remove.HorizontalAlignment = HorizontalAlignment.Right;
+                remove.VerticalAlignment = VerticalAlignment.Top;
+                remove.SetResourceReference(Control.BackgroundProperty, "BackgroundColor");
+                grid.Children.Add(remove);
+            }
+            return grid;
+        }
+
+        /// <summary>把一条消息（气泡 / 提示）加到消息区末尾并滚过去；第一条消息出现时展开消息区。</summary>
+        private void AppendMessage(UIElement element)
+        {
+            MessagesPanel.Children.Add(element);
+            if (MessagesScroll.Visibility != Visibility.Visible)
+            {
+                MessagesScroll.Visibility = Visibility.Visible;
+                RefreshContinue();
+                UpdateCardSize();
+            }
+            NewChatButton.Visibility = _maximized ? Visibility.Collapsed : Visibility.Visible;
+            MessagesScroll.ScrollToEnd();
+        }
+
+        /// <summary>消息区里的一行小字提示（如「当前模型不支持看图，本次仅发送文字」）。</summary>
+        private void AddNotice(string text)
+        {
+            var notice = new TextBlock
+            {
+                Text = text,
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = DesignTokens.FontSizeCaption,
+                Margin = new Thickness(4, 6, 4, 0),
+            };
+            notice.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextColor");
+            AppendMessage(notice);
+        }
+
+        /// <summary>回答框的内容：<paramref name="codeBlocks"/> 为 true 时按 Markdown 渲染回答（代码块、表格、页码引用），
+        /// 否则是一行状态文字（「正在思考」、出错说明）。含表格的回答在最大化时可以伸出正文列。</summary>
+        private void RenderAnswer(RichTextBox box, string text, bool codeBlocks)
+        {
+            bool atEnd = MessagesScroll.VerticalOffset >= MessagesScroll.ScrollableHeight - 4;
+            if (codeBlocks)
+                MarkdownRenderer.Render(box, text, scroll: false);
+            else
+            {
+                var paragraph = new Paragraph(new Run(text));
+                paragraph.SetResourceReference(TextElement.ForegroundProperty, "SecondaryTextColor");
+                box.Document = new FlowDocument(paragraph) { PagePadding = new Thickness(0) };
+            }
+            if (box.Parent is FrameworkElement { Parent: Border bubble })
+            {
+                bool wide = codeBlocks && box.Document.Blocks.OfType<BlockUIContainer>().Any(b => b.Child is MarkdownTableHost);
+                bubble.Tag = wide ? WideReplyTag : null;
+                ApplyReplyWidth(bubble);
+            }
+            if (atEnd) MessagesScroll.ScrollToEnd();
+        }
+
+        /// <summary>事件源是否在回答里的表格中（Shift+滚轮留给表格横向滚动）。</summary>
+        private static bool IsInsideTable(DependencyObject? d)
+        {
+            for (; d != null; d = d is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+                if (d is MarkdownTableHost) return true;
+            return false;
+        }
+
+        /// <summary>一轮的用量文字：精确值，或标「约」的估算值。</summary>
+        private static string UsageText((int tok_in, int tok_out, bool estimated) u) =>
+            (u.estimated ? Loc.T("约 ") : "") + Loc.F("输入 {0} · 输出 {1} token", u.tok_in, u.tok_out);
+
+        /// <summary>回答下显示 token 用量的开关（存进设置），已显示的回答跟着更新。</summary>
+        private void SetShowTokens(bool show)
+        {
+            if (PanelProvider?.Invoke()?.Settings is not { } settings) return;
+            settings.AskAiShowUsage = show;
+            SettingsManager.Save();
+            foreach (var view in _turnViews)
+            {
+                if (show && view.Turn != null && UsageOf(view.Turn) is { } u) view.Usage.Text = UsageText(u);
+                view.Usage.Visibility = show && view.Usage.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>加一张待发送的图片：同样的图只留一张，最多 <see cref="MaxPendingImages"/> 张，
+        /// 边长超过 <see cref="MaxImageSide"/> 的先缩小（存成 JPEG）。</summary>
+        private bool TryAddPendingImage(AskImage image)
+        {
+            if (_pendingImages.Any(x => x.Data.AsSpan().SequenceEqual(image.Data))) return false;
+            if (_pendingImages.Count >= MaxPendingImages)
+            {
+                Toast.Warning(Loc.F("一次最多附 {0} 张图片", MaxPendingImages));
+                return false;
+            }
+            _pendingImages.Add(Downscale(image));
+            return true;
+        }
+
+        private static AskImage Downscale(AskImage image)
+        {
+            try
+            {
+                var frame = System.Windows.Media.Imaging.BitmapFrame.Create(new System.IO.MemoryStream(image.Data),
+                    System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                int side = Math.Max(frame.PixelWidth, frame.PixelHeight);
+                if (side <= MaxImageSide) return image;
+                double scale = (double)MaxImageSide / side;
+                var scaled = new System.Windows.Media.Imaging.TransformedBitmap(frame, new ScaleTransform(scale, scale));
+                var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(scaled));
+                using var ms = new System.IO.MemoryStream();
+                encoder.Save(ms);
+                return new AskImage(ImageCodec.ToJpeg(ms.ToArray(), 90), image.Label);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("[问 AI 面板] 缩小图片失败: " + ex.Message);
+                return image;
+            }
+        }
+
+        /// <summary>读一个图片文件当附件；读不了或不是图片返回 null。</summary>
+        private static AskImage? LoadImageFile(string path)
+        {
+            try
+            {
+                var data = System.IO.File.ReadAllBytes(path);
+                // Decoding once checks that this really is an image.
+                System.Windows.Media.Imaging.BitmapFrame.Create(new System.IO.MemoryStream(data),
+                    System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                return new AskImage(data, System.IO.Path.GetFileName(path));
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("[问 AI 面板] 读取图片失败: " + ex.Message);
+                return null;
+            }
+        }
+
+        /// <summary>输入框里粘贴图片：剪贴板上有图片时当附件加进来，不往输入框贴。</summary>
+        private void QuestionBox_PreviewExecuted(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (e.Command != ApplicationCommands.Paste || !Clipboard.ContainsImage()) return;
+            if (Clipboard.GetImage() is not { } bitmap) return;
+            var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+            using var ms = new System.IO.MemoryStream();
+            encoder.Save(ms);
+            AddImage(ms.ToArray(), Loc.T("粘贴的图片"));
+            e.Handled = true;
+        }
+
+        private void QuestionBox_PreviewCanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            if (e.Command != ApplicationCommands.Paste || !Clipboard.ContainsImage()) return;
+            e.CanExecute = true;
+            e.Handled = true;
         }
     }
 }

@@ -1174,6 +1174,35 @@ namespace PdfAnnotator.Learning
             }
         }
 
+        /// <summary>这本书最近有过往来的一段对话（起点卡）：按对话里最新一张卡排；没有返回 null。</summary>
+        public SavedCard GetLatestConversation(string bookHash)
+        {
+            lock (_lock)
+            {
+                using var cmd = new SQLiteCommand($@"
+                    SELECT {SavedCardColumns} FROM SavedCards s
+                    WHERE BookHash=@h AND ParentId IS NULL
+                    ORDER BY (SELECT MAX(Id) FROM SavedCards r WHERE r.Id = s.Id OR r.ParentId = s.Id) DESC
+                    LIMIT 1", _connection);
+                cmd.Parameters.AddWithValue("@h", bookHash);
+                using var r = cmd.ExecuteReader();
+                return r.Read() ? ReadSavedCard(r) : null;
+            }
+        }
+
+        /// <summary>这一页上问过的对话数（起点卡，页码 0 起）。</summary>
+        public int CountSavedCardsOnPage(string bookHash, int page)
+        {
+            lock (_lock)
+            {
+                using var cmd = new SQLiteCommand(
+                    "SELECT COUNT(*) FROM SavedCards WHERE BookHash=@h AND Page=@p AND ParentId IS NULL", _connection);
+                cmd.Parameters.AddWithValue("@h", bookHash);
+                cmd.Parameters.AddWithValue("@p", page);
+                return Convert.ToInt32(cmd.ExecuteScalar());
+            }
+        }
+
         public SavedCard GetSavedCard(long id)
         {
             lock (_lock)

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using PdfAnnotator.Assets;
 using PdfAnnotator.Localization;
 
 namespace PdfAnnotator.Learning

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using PdfAnnotator.Assets;
 using PdfAnnotator.Localization;
 using PdfAnnotator.Notes;
 

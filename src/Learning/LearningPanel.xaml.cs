@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PdfAnnotator.Assets;
 using PdfAnnotator.Localization;
 
 namespace PdfAnnotator.Learning

@@ -1,5 +1,4 @@
 using System.Windows;
-using PdfAnnotator.Utils;
 
 namespace PdfAnnotator.Learning;
 
@@ -9,7 +8,7 @@ public partial class LearningWindow : Window
     public LearningWindow(LearningPanel panel)
     {
         InitializeComponent();
-        WindowChromeHelper.Attach(this, owner: null);
+        WindowChromeHelper.Attach(this, null);
         _panel = panel;
         Content = panel;
     }
