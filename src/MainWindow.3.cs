@@ -4,10 +4,9 @@ using PdfAnnotator.Learning;
 using PdfAnnotator.Localization;
 using PdfAnnotator.Notes;
 using PdfAnnotator.Reading;
-using PdfAnnotator.Themes;
-using PdfAnnotator.Util;
 using System.Text;
-using ThemeManager = PdfAnnotator.Themes.ThemeManager;
+using System.Windows;
+using System.Windows.Controls;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 

@@ -1,0 +1,187 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using PdfAnnotator.Engine;
+using PdfAnnotator.Signatures;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Signatures;
+using System.Threading;
+
+namespace PdfAnnotator.Tests;
+
+/// <summary>
+/// PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder).
+/// Put there by rename, so a test class copying the same file at the same time never finds it locked.
+/// </summary>
+static class PdfiumCopies
+{
+    public static void Prepare()
+    {
+        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
+        Directory.CreateDirectory(copies);
+        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
+        if (!File.Exists(egl)) return;
+        var tmp = Path.Combine(copies, $"libEGL.{Guid.NewGuid():N}.tmp");
+        File.Copy(egl, tmp);
+        File.Move(tmp, Path.Combine(copies, "libEGL.dll"), overwrite: true);
+    }
+}
+
+public class ObjectsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("orchid-objects-").FullName;
+
+    static ObjectsTests() => PdfiumCopies.Prepare();
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>Helvetica text (no font files needed) at (x, y) bottom-up.</summary>
+    private static void AddText(PdfDocument doc, PdfPage page, string text, double x, double y, int size = 12)
+    {
+        if (page.Resources.Elements.GetDictionary("/Font") is not { } fonts)
+        {
+            var font = new PdfDictionary(doc);
+            font.Elements["/Type"] = new PdfName("/Font");
+            font.Elements["/Subtype"] = new PdfName("/Type1");
+            font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+            doc.Internals.AddObject(font);
+            fonts = new PdfDictionary(doc);
+            fonts.Elements["/F1"] = font.Reference;
+            page.Resources.Elements["/Font"] = fonts;
+        }
+        PdfSharpUtil.AppendContent(page, $"BT /F1 {size} Tf {x} {y} Td ({text}) Tj ET");
+    }
+
+    /// <summary>Detached CMS signer over a self-made certificate, for PDFsharp's signature handler.</summary>
+    sealed class CmsTestSigner : IDigitalSigner
+    {
+        readonly X509Certificate2 _cert;
+        public CmsTestSigner(X509Certificate2 cert) => _cert = cert;
+        public string CertificateName => _cert.GetNameInfo(X509NameType.SimpleName, false);
+        byte[] Sign(byte[] data)
+        {
+            var cms = new SignedCms(new ContentInfo(data), detached: true);
+            cms.ComputeSignature(new CmsSigner(_cert));
+            return cms.Encode();
+        }
+        public Task<int> GetSignatureSizeAsync() => Task.FromResult(Sign(new byte[1]).Length + 64);
+        public Task<byte[]> GetSignatureAsync(Stream stream)
+        {
+            var data = new byte[stream.Length];
+            int got = 0;
+            while (got < data.Length) { int n = stream.Read(data, got, data.Length - got); if (n <= 0) break; got += n; }
+            return Task.FromResult(Sign(data));
+        }
+    }
+
+    static byte[] SignedPdf()
+    {
+        using var rsa = RSA.Create(2048);
+        var req = new CertificateRequest("CN=Test Signer", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        var doc = new PdfDocument();
+        var page = doc.AddPage();
+        using (var g = XGraphics.FromPdfPage(page)) g.DrawRectangle(XBrushes.Black, 50, 50, 100, 100);
+        DigitalSignatureHandler.ForDocument(doc, new CmsTestSigner(cert), new DigitalSignatureOptions { Reason = "approve", PageIndex = 0 });
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void SignedPdf_VerifiesValid_AndAChangedByteFailsIt()
+    {
+        var bytes = SignedPdf();
+        var sigs = PdfSignatureVerifier.Verify(bytes);
+        var s = Assert.Single(sigs);
+        Assert.Equal(SignatureIntegrity.Valid, s.Integrity);
+        Assert.Equal(SignatureTrust.SelfSigned, s.Trust);
+        Assert.Equal("Test Signer", s.SignerName);
+        Assert.Equal("approve", s.Reason);
+        Assert.True(s.CoversWholeFile);
+        Assert.Equal(SignatureLevel.IdentityUnknown, SignatureStatus.Overall(sigs).Level);
+
+        // One byte inside the signed range (the page's drawing) changed: the signature no longer matches.
+        var text = System.Text.Encoding.Latin1.GetString(bytes);
+        int at = text.IndexOf("%PDF-", StringComparison.Ordinal) + 6;
+        bytes[at] ^= 1;
+        var bad = Assert.Single(PdfSignatureVerifier.Verify(bytes));
+        Assert.Equal(SignatureIntegrity.Invalid, bad.Integrity);
+        Assert.Equal(SignatureLevel.Bad, SignatureStatus.Overall(new[] { bad }).Level);
+    }
+
+    [Fact]
+    public void UnsignedPdf_HasNoSignatures()
+    {
+        var doc = new PdfDocument();
+        doc.AddPage();
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        Assert.Empty(PdfSignatureVerifier.Verify(ms.ToArray()));
+    }
+
+    [Fact]
+    public void Delete_same_finds_the_object_at_the_same_place_on_other_pages_only()
+    {
+        var path = Path.Combine(_dir, "same.pdf");
+        using (var doc = new PdfDocument())
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                var page = doc.AddPage();
+                AddText(doc, page, "CONFIDENTIAL", 250, 800);
+                // Same text elsewhere on the last page is not the same object.
+                AddText(doc, page, i == 2 ? "CONFIDENTIAL" : $"Page {i + 1}", 72, 300);
+            }
+            doc.Save(path);
+        }
+        var same = PdfCleaner.FindSame(path, 0, new[] { 0 });
+        Assert.Equal(new[] { 1, 2 }, same.Keys.OrderBy(k => k));
+        Assert.Equal(new[] { 0 }, same[1]);
+        Assert.Equal(new[] { 0 }, same[2]);
+    }
+
+    [Fact]
+    public void Print_copy_order_pads_odd_duplex_sets_and_interleaves_uncollated_copies()
+    {
+        Assert.Equal(new[] { 0, 1, 2, -1, 0, 1, 2 }, Printing.PrintJob.BuildSequence(new[] { 0, 1, 2 }, 2, collate: true, duplex: true));
+        Assert.Equal(new[] { 0, 0, 1, 1 }, Printing.PrintJob.BuildSequence(new[] { 0, 1 }, 2, collate: false, duplex: true));
+        Assert.Equal(new[] { 2, 1, 0, 4 }, Printing.PrintLayout.ParsePageRange("3-1，5", 5));
+        Assert.Null(Printing.PrintLayout.ParsePageRange("1-6", 5));
+    }
+
+    [Fact]
+    public void Print_layout_turns_a_landscape_page_on_portrait_paper_and_centres_it()
+    {
+        var paper = Printing.PaperMetrics.A4Fallback;
+        var options = new Printing.PrintOptions { Scale = Printing.PrintScaleMode.Fit, Orientation = Printing.PrintOrientation.Auto };
+        var place = Printing.PrintLayout.Place(842, 595, 0, paper, options);
+        Assert.Equal(3, place.Rotate);
+        Assert.True(place.Height > place.Width);
+        Assert.Equal((paper.PrintableWidth - place.Width) / 2, place.X);
+        // Actual size: 595 pt at 600 dpi is 4958 px, centred on the physical sheet.
+        var actual = Printing.PrintLayout.Place(595, 842, 0, paper, new Printing.PrintOptions { Scale = Printing.PrintScaleMode.Actual });
+        Assert.Equal((0, 4958), (actual.Rotate, actual.Width));
+    }
+
+    [Fact]
+    public void Print_document_gives_page_sizes_and_renders_the_preview()
+    {
+        var path = Path.Combine(_dir, "print.pdf");
+        using (var doc = new PdfDocument())
+        {
+            var page = doc.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(600);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(400);
+            PdfSharpUtil.AppendContent(page, "0 0 0 rg 0 0 300 400 re f");
+            doc.Save(path);
+        }
+        using var print = new PdfPrintDocument(path);
+        Assert.Equal((600d, 400d), print.GetPageSize(0));
+        var px = print.RenderPreview(0, 60, 40, 0, grayscale: true);
+        // Left half black, right half white paper.
+        Assert.True(px[(20 * 60 + 10) * 4] < 50);
+        Assert.True(px[(20 * 60 + 50) * 4] > 200);
+    }
+}
