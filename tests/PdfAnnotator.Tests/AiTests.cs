@@ -48,4 +48,17 @@ public class AiTests
         Assert.Equal(root, Assert.Single(db.GetSavedCards(book)).Id);
         Assert.Equal(reply, Assert.Single(db.GetSavedCardReplies(root)).Id);
     }
+
+    [Fact]
+    public void Built_in_provider_list_ships_with_the_program_for_the_quick_setup()
+    {
+        // The LLM settings window builds its provider cards from this list when it opens.
+        var catalog = LlmProviderCatalogService.Current;
+        Assert.True(catalog.IsValid);
+        Assert.Contains(catalog.Providers, p => p.Region == "cn");
+        Assert.Contains(catalog.Providers, p => p.Region == "global");
+        var local = Assert.Single(catalog.Providers, p => p.Region == "local");
+        Assert.True(local.NoKey);
+        Assert.All(catalog.Providers, p => Assert.False(string.IsNullOrEmpty(p.ChatModel.Id)));
+    }
 }
