@@ -38,4 +38,8 @@ public sealed class PdfFormField
     public bool IsMultiline { get; init; }
     public bool IsComb { get; init; }
     public string? Tooltip { get; init; }
+
+    /// <summary>能在页面上填的：文字、复选、单选、组合框、列表，且没有只读标志（/Ff 第 1 位）。</summary>
+    public bool IsFillable => (Kind is PdfFormFieldKind.Text or PdfFormFieldKind.CheckBox or PdfFormFieldKind.RadioButton
+        or PdfFormFieldKind.ComboBox or PdfFormFieldKind.ListBox) && (Flags & 1) == 0;
 }

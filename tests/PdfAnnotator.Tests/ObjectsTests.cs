@@ -184,4 +184,67 @@ public class ObjectsTests : IDisposable
         Assert.True(px[(20 * 60 + 10) * 4] < 50);
         Assert.True(px[(20 * 60 + 50) * 4] > 200);
     }
+
+    [Fact]
+    public void Form_fields_are_read_with_kind_value_state_options_and_top_down_bounds()
+    {
+        var path = Path.Combine(_dir, "form.pdf");
+        using (var doc = new PdfDocument())
+        {
+            var page = doc.AddPage();
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(800);
+            var fields = new PdfArray(doc);
+            var annots = new PdfArray(doc);
+            PdfDictionary Widget(string name, string ft, double y, Action<PdfDictionary> fill)
+            {
+                var w = new PdfDictionary(doc);
+                w.Elements["/Type"] = new PdfName("/Annot");
+                w.Elements["/Subtype"] = new PdfName("/Widget");
+                w.Elements["/T"] = new PdfString(name);
+                w.Elements["/FT"] = new PdfName(ft);
+                w.Elements["/Rect"] = new PdfArray(doc, new PdfReal(100), new PdfReal(y), new PdfReal(300), new PdfReal(y + 20));
+                w.Elements["/P"] = page.Reference;
+                fill(w);
+                doc.Internals.AddObject(w);
+                fields.Elements.Add(w.Reference);
+                annots.Elements.Add(w.Reference);
+                return w;
+            }
+            Widget("name", "/Tx", 700, w => { w.Elements["/V"] = new PdfString("Alice"); w.Elements["/DA"] = new PdfString("/Helv 11 Tf 0 g"); w.Elements["/MaxLen"] = new PdfInteger(20); });
+            Widget("agree", "/Btn", 650, w =>
+            {
+                var states = new PdfDictionary(doc);
+                states.Elements["/Yes"] = new PdfDictionary(doc);
+                states.Elements["/Off"] = new PdfDictionary(doc);
+                var ap = new PdfDictionary(doc);
+                ap.Elements["/N"] = states;
+                w.Elements["/AP"] = ap;
+                w.Elements["/AS"] = new PdfName("/Yes");
+                w.Elements["/V"] = new PdfName("/Yes");
+            });
+            Widget("color", "/Ch", 600, w =>
+            {
+                w.Elements["/Ff"] = new PdfInteger(1 << 17);
+                w.Elements["/Opt"] = new PdfArray(doc, new PdfString("Red"), new PdfString("Green"));
+                w.Elements["/V"] = new PdfString("Green");
+            });
+            page.Elements["/Annots"] = annots;
+            var form = new PdfDictionary(doc);
+            form.Elements["/Fields"] = fields;
+            doc.Internals.Catalog.Elements["/AcroForm"] = form;
+            doc.Save(path);
+        }
+
+        var read = Forms.PdfFormReader.Read(path, 0);
+        Assert.Equal(new[] { "name", "agree", "color" }, read.Select(f => f.Name));
+        var name = read[0];
+        Assert.Equal((PdfFormFieldKind.Text, "Alice", 11d, 20), (name.Kind, name.Value, name.FontSize, name.MaxLength));
+        // Rect 100,700–300,720 on an 800 pt page is 80–100 from the top.
+        Assert.Equal(new PdfBox(100, 80, 300, 100), name.Bounds);
+        Assert.True(name.IsFillable);
+        Assert.Equal((PdfFormFieldKind.CheckBox, "Yes", true), (read[1].Kind, read[1].ExportValue, read[1].IsChecked));
+        Assert.Equal(PdfFormFieldKind.ComboBox, read[2].Kind);
+        Assert.Equal(new[] { "Red", "Green" }, read[2].Options);
+        Assert.Equal(new[] { 1 }, read[2].Selected);
+    }
 }
