@@ -158,7 +158,7 @@ public static class MarkdownRenderer
     {
         markdown ??= "";
         box.Document = Build(markdown, box.FontSize > 0 ? box.FontSize : 14);
-        box.Tag = new RenderedMarkdown(markdown);
+        Sources.AddOrUpdate(box, markdown);
         lock (Live)
         {
             Live.RemoveAll(w => w.Target == null || ReferenceEquals(w.Target, box));
@@ -167,8 +167,8 @@ public static class MarkdownRenderer
         if (scroll) box.ScrollToEnd();
     }
 
-    /// <summary>回复框里记着的原文（重渲时用）。</summary>
-    private sealed record RenderedMarkdown(string Markdown);
+    /// <summary>各回复框当前显示的原文（重渲时用）。</summary>
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, string> Sources = new();
 
     /// <summary>按当前主题与回复样式重渲所有还在的回复框。</summary>
     public static void RefreshAll()
@@ -180,8 +180,8 @@ public static class MarkdownRenderer
             boxes = Live.Select(w => w.Target).OfType<RichTextBox>().ToList();
         }
         foreach (var box in boxes)
-            if (box.Tag is RenderedMarkdown r)
-                box.Document = Build(r.Markdown, box.FontSize > 0 ? box.FontSize : 14);
+            if (Sources.TryGetValue(box, out var markdown))
+                box.Document = Build(markdown, box.FontSize > 0 ? box.FontSize : 14);
     }
 
     /// <summary>按程序当前的主题和回复样式建文档。</summary>
