@@ -25,17 +25,23 @@ public static class ThemeCatalog
         new("Supabase", "青绿", "green"),
     };
 
-    public static IReadOnlyList<AccentInfo> Accents { get; } = new AccentInfo[]
+    /// <summary>Built on first use, so reading settings (Normalize) needs no WPF colour types.</summary>
+    public static IReadOnlyList<AccentInfo> Accents => AccentPresets.All;
+
+    private static class AccentPresets
     {
-        new("terracotta", "陶土", Color.FromRgb(0xC9, 0x64, 0x42), Color.FromRgb(0xD9, 0x77, 0x57)),
-        new("indigo", "靛蓝", Color.FromRgb(0x5E, 0x6A, 0xD2), Color.FromRgb(0x7C, 0x86, 0xE8)),
-        new("blue", "湖蓝", Color.FromRgb(0x23, 0x83, 0xE2), Color.FromRgb(0x52, 0x9C, 0xCA)),
-        new("green", "青绿", Color.FromRgb(0x24, 0x93, 0x61), Color.FromRgb(0x3E, 0xCF, 0x8E)),
-        new("violet", "紫罗兰", Color.FromRgb(0x8B, 0x5C, 0xF6), Color.FromRgb(0xA7, 0x8B, 0xFA)),
-        new("rose", "玫红", Color.FromRgb(0xE1, 0x1D, 0x48), Color.FromRgb(0xFB, 0x71, 0x85)),
-        new("amber", "琥珀", Color.FromRgb(0xB4, 0x53, 0x09), Color.FromRgb(0xF5, 0x9E, 0x0B)),
-        new("graphite", "石墨", Color.FromRgb(0x1F, 0x1F, 0x1F), Color.FromRgb(0xED, 0xED, 0xED)),
-    };
+        public static readonly AccentInfo[] All =
+        {
+            new("terracotta", "陶土", Color.FromRgb(0xC9, 0x64, 0x42), Color.FromRgb(0xD9, 0x77, 0x57)),
+            new("indigo", "靛蓝", Color.FromRgb(0x5E, 0x6A, 0xD2), Color.FromRgb(0x7C, 0x86, 0xE8)),
+            new("blue", "湖蓝", Color.FromRgb(0x23, 0x83, 0xE2), Color.FromRgb(0x52, 0x9C, 0xCA)),
+            new("green", "青绿", Color.FromRgb(0x24, 0x93, 0x61), Color.FromRgb(0x3E, 0xCF, 0x8E)),
+            new("violet", "紫罗兰", Color.FromRgb(0x8B, 0x5C, 0xF6), Color.FromRgb(0xA7, 0x8B, 0xFA)),
+            new("rose", "玫红", Color.FromRgb(0xE1, 0x1D, 0x48), Color.FromRgb(0xFB, 0x71, 0x85)),
+            new("amber", "琥珀", Color.FromRgb(0xB4, 0x53, 0x09), Color.FromRgb(0xF5, 0x9E, 0x0B)),
+            new("graphite", "石墨", Color.FromRgb(0x1F, 0x1F, 0x1F), Color.FromRgb(0xED, 0xED, 0xED)),
+        };
+    }
 
     public static ThemeInfo Info(string theme) => Themes.FirstOrDefault(t => t.Id == theme) ?? Themes[0];
 
@@ -108,8 +114,8 @@ public static class ThemeCatalog
         foreach (var file in new[] { $"Themes/Skins/{Normalize(theme)}.{variant}.xaml", $"Themes/{variant}Theme.xaml" })
         {
             if (file.Contains("/Claude.")) continue;
-            var dictionary = Palettes.TryGetValue(file, out var cached) ? cached
-                : Palettes[file] = new ResourceDictionary { Source = new Uri("pack://application:,,,/" + typeof(ThemeCatalog).Assembly.GetName().Name + ";component/" + file, UriKind.Absolute) };
+            var dictionary = PaletteCache.Palettes.TryGetValue(file, out var cached) ? cached
+                : PaletteCache.Palettes[file] = new ResourceDictionary { Source = new Uri("pack://application:,,,/" + typeof(ThemeCatalog).Assembly.GetName().Name + ";component/" + file, UriKind.Absolute) };
             switch (dictionary[key])
             {
                 case SolidColorBrush brush: return brush.Color;
@@ -119,7 +125,10 @@ public static class ThemeCatalog
         return Colors.Transparent;
     }
 
-    private static readonly Dictionary<string, ResourceDictionary> Palettes = new();
+    private static class PaletteCache
+    {
+        public static readonly Dictionary<string, ResourceDictionary> Palettes = new();
+    }
 
     private static double Luminance(Color c)
     {

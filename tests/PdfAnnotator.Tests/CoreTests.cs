@@ -74,3 +74,85 @@ public class CoreTests : IDisposable
         Assert.Contains("(Hello) Tj", moved);
     }
 }
+
+/// <summary>Settings, local backup and the automatic theme, in the data folder the tests point at.</summary>
+public class SettingsTests
+{
+    [Fact]
+    public void Settings_are_saved_and_read_back_with_llm_switches_kept_apart()
+    {
+        var s = SettingsManager.Instance;
+        s.PenThickness = 3.5;
+        s.TranslationUseLlm = true;
+        SettingsManager.Save();
+        SettingsManager.Reload();
+
+        Assert.NotSame(s, SettingsManager.Instance);
+        Assert.Equal(3.5, SettingsManager.Instance.PenThickness);
+        Assert.True(SettingsManager.Instance.TranslationUseLlm);
+        Assert.DoesNotContain("TranslationUseLlm", File.ReadAllText(Path.Combine(AppPaths.DataDir, "settings.json")));
+        Assert.Contains("\"TranslationUseLlm\": true", File.ReadAllText(Path.Combine(AppPaths.DataDir, "llm-api.json")));
+    }
+
+    [Fact]
+    public void Backup_is_listed_with_its_time_and_staged_for_the_next_start()
+    {
+        var settingsFile = Path.Combine(AppPaths.DataDir, "settings.json");
+        SettingsManager.Instance.PenThickness = 4.25;
+        SettingsManager.Save();
+        var db = Path.Combine(AppPaths.DataDir, "learning.db");
+        using (var conn = new System.Data.SQLite.SQLiteConnection($"Data Source={db};Pooling=False;"))
+        {
+            conn.Open();
+            using var cmd = new System.Data.SQLite.SQLiteCommand("CREATE TABLE IF NOT EXISTS t(v TEXT); INSERT INTO t VALUES('kept');", conn);
+            cmd.ExecuteNonQuery();
+        }
+
+        var before = DateTime.Now.AddSeconds(-1);
+        var zip = LocalBackup.Create("test");
+        Assert.NotNull(zip);
+        var (path, at) = Assert.Single(LocalBackup.List(), b => b.Path == zip);
+        Assert.InRange(at, before.AddSeconds(-1), DateTime.Now);
+        Assert.Equal(at, LocalBackup.ReadTime(zip!)!.Value, TimeSpan.FromSeconds(1));
+
+        File.WriteAllText(settingsFile, "{\"PenThickness\": 9}");
+        LocalBackup.StageRestore(zip!);
+        var staged = Path.Combine(AppPaths.DataDir, "restore_pending");
+        Assert.True(File.Exists(Path.Combine(staged, "ready")));
+        Assert.Contains("4.25", File.ReadAllText(Path.Combine(staged, "settings.json")));
+
+        // Under the test runner other processes share this one's name ("dotnet"), which is what
+        // another open window looks like: the restore waits and the live data stays.
+        Assert.True(LocalBackup.OtherInstancesRunning());
+        Assert.NotNull(LocalBackup.ApplyPendingRestore());
+        Assert.Contains("9", File.ReadAllText(settingsFile));
+        Assert.True(File.Exists(Path.Combine(staged, "ready")));
+        Directory.Delete(staged, true);
+    }
+
+    [Fact]
+    public void A_foreign_zip_is_not_staged_for_restore()
+    {
+        var zip = Path.Combine(Path.GetTempPath(), $"foreign-{Guid.NewGuid():N}.zip");
+        using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+            archive.CreateEntry("settings.json");
+        Assert.Throws<InvalidDataException>(() => LocalBackup.StageRestore(zip));
+        Assert.False(Directory.Exists(Path.Combine(AppPaths.DataDir, "restore_pending")));
+    }
+
+    [Fact]
+    public void Automatic_theme_follows_the_sun_and_falls_back_to_the_old_setting()
+    {
+        var summer = new DateTime(2026, 6, 21);
+        var (sunrise, sunset, fixedDay) = ThemeAuto.SunTimes(summer);
+        Assert.Null(fixedDay);
+        var noon = sunrise + (sunset - sunrise) / 2;
+        Assert.Equal(ThemeAuto.Light, ThemeAuto.Resolve(ThemeAuto.Sun, noon));
+        Assert.Equal(ThemeAuto.Dark, ThemeAuto.Resolve(ThemeAuto.Sun, sunset.AddMinutes(30)));
+        Assert.Equal(ThemeAuto.Light, ThemeAuto.Resolve("anything", sunset.AddMinutes(30)));
+        Assert.True(ThemeAuto.NextSunEvent(noon) == sunset);
+
+        Assert.Equal(ThemeAuto.Dark, ThemeAuto.ModeOf(new AppSettings { ThemeMode = "", Theme = "Dark" }));
+        Assert.Equal(ThemeAuto.Sun, ThemeAuto.ModeOf(new AppSettings { ThemeMode = ThemeAuto.Sun, Theme = "Dark" }));
+    }
+}
