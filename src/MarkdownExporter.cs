@@ -44,7 +44,7 @@ public class MarkdownExporter
             double scale;
             // A page that fails to render is logged and skipped, but progress is still reported so
             // the count reaches pageCount.
-            try { (pixels, w, h, scale) = doc.RenderForOcr(page); }
+            try { (pixels, w, h, scale) = doc.RenderForOcr(page, 2048); }
             catch (Exception ex) { Logger.Log($"[导出] 第 {page + 1} 页渲染失败: {ex.Message}"); progress?.Invoke(page + 1, pageCount); continue; }
 
             // Layout regions come back in page units; pixel coordinates are those times scale,
