@@ -111,6 +111,50 @@ public class ObjectsTests : IDisposable
         Assert.Equal(SignatureLevel.Bad, SignatureStatus.Overall(new[] { bad }).Level);
     }
 
+    /// <summary>Appends an incremental update that redefines page 1's content stream.</summary>
+    static byte[] AppendContentRevision(byte[] pdf, string content)
+    {
+        int contentObj, root;
+        using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+        {
+            var item = doc.Pages[0].Elements["/Contents"];
+            var r = item as PdfSharp.Pdf.Advanced.PdfReference
+                    ?? (PdfSharp.Pdf.Advanced.PdfReference)((PdfArray)item!).Elements[0];
+            contentObj = r.ObjectNumber;
+            root = doc.Internals.Catalog.Reference!.ObjectNumber;
+        }
+        var text = System.Text.Encoding.Latin1.GetString(pdf);
+        int size = int.Parse(System.Text.RegularExpressions.Regex.Matches(text, @"/Size\s+(\d+)")[^1].Groups[1].Value);
+        int k = text.LastIndexOf("startxref", StringComparison.Ordinal);
+        long prev = long.Parse(text[(k + 9)..].Trim().Split('\n', '\r')[0]);
+        var ms = new MemoryStream();
+        ms.Write(pdf);
+        void W(string s) => ms.Write(System.Text.Encoding.Latin1.GetBytes(s));
+        W("\n");
+        long at = ms.Length;
+        W($"{contentObj} 0 obj\n<< /Length {content.Length} >>\nstream\n{content}\nendstream\nendobj\n");
+        long xref = ms.Length;
+        W($"xref\n0 1\n0000000000 65535 f \n{contentObj} 1\n{at:D10} 00000 n \n");
+        W($"trailer\n<< /Size {size} /Root {root} 0 R /Prev {prev} >>\nstartxref\n{xref}\n%%EOF\n");
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void Content_changed_after_signing_is_found_by_comparing_the_signed_revision()
+    {
+        var signed = SignedPdf();
+        var changed = AppendContentRevision(signed, "0 0 1 rg 10 10 20 20 re f");
+        var s = Assert.Single(PdfSignatureVerifier.Verify(changed));
+        // The signed bytes are untouched, so the signature itself still holds.
+        Assert.Equal(SignatureIntegrity.Valid, s.Integrity);
+        Assert.False(s.CoversWholeFile);
+        Assert.Equal(signed.Length, PdfSignatureVerifier.SignedRevision(changed, s).Length);
+        Assert.NotNull(s.Changes);
+        Assert.Equal(new[] { 0 }, s.Changes!.ContentPages);
+        Assert.Equal((1, 1), (s.Changes.PagesBefore, s.Changes.PagesAfter));
+        Assert.Equal(SignatureLevel.Bad, SignatureStatus.Integrity(s).Level);
+    }
+
     [Fact]
     public void UnsignedPdf_HasNoSignatures()
     {
