@@ -108,6 +108,8 @@ public interface IPdfEngineDocument : IDisposable
     PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight);
     IReadOnlyList<PdfLink> GetLinks(int pageIndex);
     IReadOnlyList<PdfOutlineEntry> GetOutline();
+    /// <summary>页面上的表单控件，按 /Annots 顺序。</summary>
+    IReadOnlyList<PdfFormField> GetFormFields(int pageIndex);
     void ClearCache();
 }
 
