@@ -12,6 +12,12 @@ public class OcrPageData
     public string Text { get; private set; } = string.Empty;
     public bool Provisional { get; private set; }
 
+    /// <summary>The words as characters with their boxes (text selection and search on scanned
+    /// pages): each character of a word at its CharX/CharY span, or an even share of the word box
+    /// when none is recorded; a space between two Latin words of one line covers the gap.</summary>
+    public List<TextCharacter> Characters => _characters ??= BuildCharacters(Words);
+    private List<TextCharacter>? _characters;
+
     public static OcrPageData FromWords(List<OcrWord> words, bool provisional)
     {
         words ??= new List<OcrWord>();
@@ -29,6 +35,48 @@ public class OcrPageData
             prev = w.Text;
         }
         return new OcrPageData { Words = words, Text = sb.ToString(), Provisional = provisional };
+    }
+
+    private static List<TextCharacter> BuildCharacters(List<OcrWord> words)
+    {
+        var chars = new List<TextCharacter>();
+        OcrWord? prev = null;
+        foreach (var w in words)
+        {
+            if (string.IsNullOrEmpty(w.Text)) continue;
+            if (prev != null && !w.LineStart && !w.BlockStart && !IsWide(prev.Text[^1]) && !IsWide(w.Text[0]))
+            {
+                double gapX = prev.X + prev.W;
+                chars.Add(new TextCharacter
+                {
+                    Character = ' ',
+                    Bounds = new System.Windows.Rect(gapX, w.Y, Math.Max(0, w.X - gapX), w.H),
+                });
+            }
+            int n = w.Text.Length;
+            for (int i = 0; i < n; i++)
+            {
+                double x, cw, y = w.Y, ch = w.H;
+                if (w.CharX != null && w.CharX.Length >= 2 * n)
+                {
+                    x = w.CharX[2 * i];
+                    cw = w.CharX[2 * i + 1];
+                }
+                else
+                {
+                    cw = w.W / n;
+                    x = w.X + i * cw;
+                }
+                if (w.CharY != null && w.CharY.Length >= 2 * n)
+                {
+                    y = w.CharY[2 * i];
+                    ch = w.CharY[2 * i + 1];
+                }
+                chars.Add(new TextCharacter { Character = w.Text[i], Bounds = new System.Windows.Rect(x, y, cw, ch) });
+            }
+            prev = w;
+        }
+        return chars;
     }
 
     /// <summary>The tables of the page: each run of table-cell words is one table (a run starts at a
