@@ -16,6 +16,10 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     private GCHandle _fileRef;
     private nint _access;
     private nint _doc;
+    /// <summary>表单环境，第一次读表单控件时才建。</summary>
+    private nint _form, _formInfo;
+    /// <summary>已挂进表单环境的页（复选框、单选钮的状态要经它读）。</summary>
+    private readonly HashSet<nint> _formPages = new();
     /// <summary>已载入的页；ClearCache 时关掉。</summary>
     private readonly Dictionary<int, nint> _pages = new();
     private bool _disposed;
@@ -166,7 +170,11 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         return RenderPage(pageIndex, Math.Max(1, (int)Math.Round(b.Width * scale)), Math.Max(1, (int)Math.Round(b.Height * scale)));
     }
 
-    public PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight)
+    public PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight) =>
+        Render(pageIndex, pixelWidth, pixelHeight, 0, PdfiumLibrary.FPDF_ANNOT);
+
+    /// <summary>白底渲染成 BGRA；rotate 为顺时针四分之一圈数，flags 为 FPDF_* 渲染标志。</summary>
+    internal PdfRawBitmap Render(int pageIndex, int pixelWidth, int pixelHeight, int rotate, int flags)
     {
         var pixels = new byte[checked(pixelWidth * pixelHeight * 4)];
         var pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
@@ -181,7 +189,7 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                 try
                 {
                     _lib.FPDFBitmap_FillRect(bitmap, 0, 0, pixelWidth, pixelHeight, 0xFFFFFFFF);
-                    _lib.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, 0, PdfiumLibrary.FPDF_ANNOT);
+                    _lib.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, rotate, flags);
                 }
                 finally { _lib.FPDFBitmap_Destroy(bitmap); }
             }
@@ -485,6 +493,77 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         }
     }
 
+    // ---------------- 表单 ----------------
+
+    public IReadOnlyList<PdfFormField> GetFormFields(int pageIndex)
+    {
+        lock (_lib.Sync)
+        {
+            var page = Page(pageIndex);
+            var frame = new Frame(_lib, page);
+            if (_form == 0) (_form, _formInfo) = _lib.InitFormFillEnvironment(_doc);
+            var fields = new List<PdfFormField>();
+            if (_form == 0) return fields;
+            if (_formPages.Add(page)) _lib.FORM_OnAfterLoadPage(page, _form);
+            int count = _lib.FPDFPage_GetAnnotCount(page);
+            for (int i = 0; i < count; i++)
+            {
+                nint annot = _lib.FPDFPage_GetAnnot(page, i);
+                if (annot == 0) continue;
+                try
+                {
+                    if (_lib.FPDFAnnot_GetSubtype(annot) != PdfiumLibrary.FPDF_ANNOT_WIDGET) continue;
+                    var kind = _lib.FPDFAnnot_GetFormFieldType(_form, annot) switch
+                    {
+                        PdfiumLibrary.FPDF_FORMFIELD_PUSHBUTTON => PdfFormFieldKind.PushButton,
+                        PdfiumLibrary.FPDF_FORMFIELD_CHECKBOX => PdfFormFieldKind.CheckBox,
+                        PdfiumLibrary.FPDF_FORMFIELD_RADIOBUTTON => PdfFormFieldKind.RadioButton,
+                        PdfiumLibrary.FPDF_FORMFIELD_COMBOBOX => PdfFormFieldKind.ComboBox,
+                        PdfiumLibrary.FPDF_FORMFIELD_LISTBOX => PdfFormFieldKind.ListBox,
+                        PdfiumLibrary.FPDF_FORMFIELD_TEXTFIELD => PdfFormFieldKind.Text,
+                        PdfiumLibrary.FPDF_FORMFIELD_SIGNATURE => PdfFormFieldKind.Signature,
+                        _ => PdfFormFieldKind.Unknown,
+                    };
+                    var options = new List<string>();
+                    var selected = new List<int>();
+                    if (kind is PdfFormFieldKind.ComboBox or PdfFormFieldKind.ListBox)
+                        for (int k = 0, n = _lib.FPDFAnnot_GetOptionCount(_form, annot); k < n; k++)
+                        {
+                            options.Add(_lib.FPDFAnnot_GetOptionLabel(_form, annot, k));
+                            if (_lib.FPDFAnnot_IsOptionSelected(_form, annot, k)) selected.Add(k);
+                        }
+                    _lib.FPDFAnnot_GetRect(annot, out var rc);
+                    string tooltip = _lib.FPDFAnnot_GetFormFieldAlternateName(_form, annot);
+                    int flags = _lib.FPDFAnnot_GetFormFieldFlags(_form, annot);
+                    int maxLength = (int)(_lib.FPDFAnnot_GetNumberValue(annot, "MaxLen") ?? 0);
+                    fields.Add(new PdfFormField
+                    {
+                        AnnotIndex = i,
+                        Kind = kind,
+                        Name = _lib.FPDFAnnot_GetFormFieldName(_form, annot),
+                        Tooltip = tooltip.Length > 0 ? tooltip : null,
+                        Value = _lib.FPDFAnnot_GetFormFieldValue(_form, annot),
+                        ExportValue = _lib.FPDFAnnot_GetFormFieldExportValue(_form, annot),
+                        ControlIndex = Math.Max(0, _lib.FPDFAnnot_GetFormControlIndex(_form, annot)),
+                        IsChecked = _lib.FPDFAnnot_IsChecked(_form, annot),
+                        Flags = flags,
+                        FontSize = _lib.FPDFAnnot_GetFontSize(_form, annot),
+                        Alignment = (int)(_lib.FPDFAnnot_GetNumberValue(annot, "Q") ?? 0),
+                        MaxLength = maxLength,
+                        // /Ff 第 13 位多行、第 25 位定长分格（要有 /MaxLen）。
+                        IsMultiline = kind == PdfFormFieldKind.Text && (flags & (1 << 12)) != 0,
+                        IsComb = kind == PdfFormFieldKind.Text && (flags & (1 << 24)) != 0 && maxLength > 0,
+                        Options = options,
+                        Selected = selected,
+                        Bounds = frame.Map(rc.Left, rc.Bottom, rc.Right, rc.Top),
+                    });
+                }
+                finally { _lib.FPDFPage_CloseAnnot(annot); }
+            }
+            return fields;
+        }
+    }
+
     // ---------------- 另存 ----------------
 
     private static readonly FpdfWriteBlock WriteBlock = (self, data, size) =>
@@ -531,11 +610,18 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
 
     public void ClearCache()
     {
-        lock (_lib.Sync)
+        lock (_lib.Sync) ClosePages();
+    }
+
+    private void ClosePages()
+    {
+        foreach (var page in _pages.Values)
         {
-            foreach (var page in _pages.Values) _lib.FPDF_ClosePage(page);
-            _pages.Clear();
+            if (_formPages.Contains(page)) _lib.FORM_OnBeforeClosePage(page, _form);
+            _lib.FPDF_ClosePage(page);
         }
+        _pages.Clear();
+        _formPages.Clear();
     }
 
     public void Dispose()
@@ -544,8 +630,9 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         {
             if (_disposed) return;
             _disposed = true;
-            foreach (var page in _pages.Values) _lib.FPDF_ClosePage(page);
-            _pages.Clear();
+            ClosePages();
+            _lib.ExitFormFillEnvironment(_form, _formInfo);
+            _form = _formInfo = 0;
             if (_doc != 0) _lib.FPDF_CloseDocument(_doc);
             _doc = 0;
         }
