@@ -80,9 +80,6 @@ namespace PdfAnnotator
         /// <summary>用存好的密码打开加密文档，去掉加密另存一份。</summary>
         public static void SaveDecryptedCopy(string source, string dest) => PdfEngine.SaveDecryptedCopy(source, dest);
 
-        /// <summary>一页上的表单控件（读文件里的 AcroForm）。</summary>
-        public IReadOnlyList<PdfFormField> GetFormFields(int pageIndex) => Forms.PdfFormReader.Read(_filePath, pageIndex);
-
         /// <summary>
         /// 为后台线程创建独立的 PDF 引擎实例
         /// </summary>
