@@ -38,6 +38,19 @@ namespace PdfAnnotator
             return TrySetData((CF_UNICODETEXT, Utf16Z(text)));
         }
 
+        /// <summary>文件 / 文件夹（CF_HDROP）：可在资源管理器里粘贴。</summary>
+        public static bool TrySetFiles(IReadOnlyList<string> paths)
+        {
+            if (paths.Count == 0) return false;
+            // DROPFILES 头 20 字节：pFiles = 20（路径表紧跟其后）、pt、fNC 为 0、fWide = 1；路径表 UTF-16，双 0 结尾。
+            var list = Encoding.Unicode.GetBytes(string.Join("\0", paths) + "\0\0");
+            var data = new byte[20 + list.Length];
+            BitConverter.GetBytes(20).CopyTo(data, 0);
+            BitConverter.GetBytes(1).CopyTo(data, 16);
+            list.CopyTo(data, 20);
+            return TrySetData((CF_HDROP, data));
+        }
+
         /// <summary>
         /// 表格：Excel / WPS 识别 HTML 表格；键值工具等纯文本场景取 TSV。
         /// 文字类单元格单独带 <c>mso-number-format:'\@'</c>，让 Excel 以文本方式显示。
@@ -247,6 +260,7 @@ namespace PdfAnnotator
         private static extern IntPtr GlobalFree(IntPtr hMem);
 
         private const uint CF_UNICODETEXT = 13;
+        private const uint CF_HDROP = 15;
         private static readonly uint CF_HTML = RegisterClipboardFormat("HTML Format");
         private const uint GMEM_MOVEABLE = 0x0002;
 

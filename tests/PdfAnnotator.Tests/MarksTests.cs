@@ -8,7 +8,6 @@ public class MarksTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-marks-").FullName;
 
-    static MarksTests() => TestData.UseTempDataDir();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -134,12 +133,3 @@ public class MarksTests : IDisposable
     }
 }
 
-/// <summary>The program's data directory for the tests: one temp folder for the whole run.</summary>
-internal static class TestData
-{
-    public static void UseTempDataDir()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ORCHIDNOTE_DATA_DIR")))
-            Environment.SetEnvironmentVariable("ORCHIDNOTE_DATA_DIR", Directory.CreateTempSubdirectory("orchid-data-").FullName);
-    }
-}

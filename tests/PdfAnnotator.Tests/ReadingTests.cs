@@ -9,7 +9,6 @@ public class ReadingTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-reading-").FullName;
 
-    static ReadingTests() => TestData.UseTempDataDir();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
