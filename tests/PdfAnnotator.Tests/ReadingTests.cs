@@ -108,14 +108,17 @@ public class ReadingTests : IDisposable
             doc.Save(path);
         }
 
-        using var back = PdfReader.Open(path, PdfDocumentOpenMode.Import);
-        var outlines = back.Outlines;
-        Assert.Equal(new[] { "第一章", "Chapter 2", "Site" }, outlines.Select(o => o.Title));
-        var child = Assert.Single(outlines[0].Outlines);
-        Assert.Equal("1.1", child.Title);
-        // Page 2 (index 1) at half its height: PDF y counts up from the bottom.
-        var height = back.Pages[1].Height.Point;
-        Assert.Equal(height / 2, child.Top!.Value, 1);
-        Assert.Equal("/URI", outlines[2].Elements.GetDictionary("/A")!.Elements.GetName("/S"));
+        // Read again the way the program reads a PDF's bookmarks (the engine under AppPdfDocument.GetOutline).
+        using (var engine = PdfAnnotator.Engine.PdfEngine.Open(path))
+        {
+            var read = engine.GetOutline();
+            Assert.Equal(new[] { "第一章", "Chapter 2", "Site" }, read.Select(e => e.Title));
+            var child = Assert.Single(read[0].Children);
+            Assert.Equal(("1.1", 1), (child.Title, child.PageNumber));
+            // Half-way down page 2 (top-down points).
+            Assert.Equal(engine.GetPageBounds(1).Height / 2, child.Y, 1);
+            Assert.Equal(2, read[1].PageNumber);
+            Assert.Equal("https://example.org/", read[2].Uri);
+        }
     }
 }
