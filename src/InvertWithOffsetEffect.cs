@@ -66,8 +66,10 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 
         public InvertWithOffsetEffect()
         {
+            // Without a compiled shader the effect stays empty, like MultiplyTintEffect; IsShaderAvailable is false.
+            if (Bytecode.Value == null) return;
             var shader = new PixelShader();
-            if (Bytecode.Value != null) shader.SetStreamSource(new MemoryStream(Bytecode.Value));
+            shader.SetStreamSource(new MemoryStream(Bytecode.Value));
             PixelShader = shader;
             UpdateShaderValue(InputProperty);
             UpdateShaderValue(OffsetRatioProperty);
