@@ -11,20 +11,44 @@ using System.Threading;
 namespace PdfAnnotator.Tests;
 
 /// <summary>
-/// PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder).
-/// Put there by rename, so a test class copying the same file at the same time never finds it locked.
+/// PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder);
+/// it is put there by rename, so a class copying the same file at the same time never finds it locked.
+/// The copies live under the local-data folder, which follows XDG_DATA_HOME, and another test class moves
+/// that: so every copy the pool can hold is loaded here, once, while the folder has libEGL.
 /// </summary>
 static class PdfiumCopies
 {
+    private static readonly object Gate = new();
+    private static bool _loaded;
+
     public static void Prepare()
     {
-        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
-        Directory.CreateDirectory(copies);
-        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
-        if (!File.Exists(egl)) return;
-        var tmp = Path.Combine(copies, $"libEGL.{Guid.NewGuid():N}.tmp");
-        File.Copy(egl, tmp);
-        File.Move(tmp, Path.Combine(copies, "libEGL.dll"), overwrite: true);
+        lock (Gate)
+        {
+            if (_loaded) return;
+            // A second try covers the folder moving between the copy and the loads.
+            for (int attempt = 0; ; attempt++)
+            {
+                var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
+                var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
+                if (File.Exists(egl))
+                {
+                    Directory.CreateDirectory(copies);
+                    var tmp = Path.Combine(copies, $"libEGL.{Guid.NewGuid():N}.tmp");
+                    File.Copy(egl, tmp);
+                    File.Move(tmp, Path.Combine(copies, "libEGL.dll"), overwrite: true);
+                }
+                var held = new List<PdfAnnotator.Engine.Pdfium.PdfiumLibrary>();
+                try
+                {
+                    for (int i = 0; i < 8; i++) held.Add(PdfAnnotator.Engine.Pdfium.PdfiumLibrary.Acquire());
+                    break;
+                }
+                catch (FileNotFoundException) when (attempt < 2) { }
+                finally { foreach (var lib in held) PdfAnnotator.Engine.Pdfium.PdfiumLibrary.Release(lib); }
+            }
+            _loaded = true;
+        }
     }
 }
 
@@ -32,7 +56,7 @@ public class ObjectsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-objects-").FullName;
 
-    static ObjectsTests() => PdfiumCopies.Prepare();
+    public ObjectsTests() => PdfiumCopies.Prepare();
 
     public void Dispose() => Directory.Delete(_dir, true);
 

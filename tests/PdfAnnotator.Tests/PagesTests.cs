@@ -10,9 +10,10 @@ public class PagesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-pages-").FullName;
 
+    public PagesTests() => PdfiumCopies.Prepare();
+
     static PagesTests()
     {
-        PdfiumCopies.Prepare();
         // The stamp and form writers resolve fonts from the Windows fonts folder by file name; on Linux
         // that folder is ~/.fonts, so "Arial" is given PDFsharp's own Segoe WP face under Arial's file name.
         Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.Create);
