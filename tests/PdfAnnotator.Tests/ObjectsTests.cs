@@ -58,6 +58,8 @@ public class ObjectsTests : IDisposable
 
     public ObjectsTests() => PdfiumCopies.Prepare();
 
+    static ObjectsTests() => TestFonts.EnsureArial();
+
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>Helvetica text (no font files needed) at (x, y) bottom-up.</summary>
@@ -251,5 +253,70 @@ public class ObjectsTests : IDisposable
         // Left half black, right half white paper.
         Assert.True(px[(20 * 60 + 10) * 4] < 50);
         Assert.True(px[(20 * 60 + 50) * 4] > 200);
+    }
+
+    [Fact]
+    public void Form_values_are_written_into_the_fields_and_read_back()
+    {
+        var path = Path.Combine(_dir, "form.pdf");
+        using (var doc = new PdfDocument())
+        {
+            var page = doc.AddPage();
+            PdfDictionary Widget(string type, string name, double y)
+            {
+                var w = new PdfDictionary(doc);
+                w.Elements["/Type"] = new PdfName("/Annot");
+                w.Elements["/Subtype"] = new PdfName("/Widget");
+                w.Elements["/FT"] = new PdfName(type);
+                w.Elements["/T"] = new PdfString(name);
+                w.Elements["/Rect"] = new PdfArray(doc, new PdfReal(100), new PdfReal(y), new PdfReal(300), new PdfReal(y + 20));
+                w.Elements["/P"] = page.Reference;
+                doc.Internals.AddObject(w);
+                return w;
+            }
+            var text = Widget("/Tx", "Name", 700);
+            text.Elements["/DA"] = new PdfString("/Helv 12 Tf 0 g");
+            var box = Widget("/Btn", "Agree", 650);
+            box.Elements["/AS"] = new PdfName("/Off");
+            var normal = new PdfDictionary(doc);
+            foreach (var state in new[] { "/Yes", "/Off" })
+            {
+                var stream = new PdfDictionary(doc);
+                stream.CreateStream(Array.Empty<byte>());
+                doc.Internals.AddObject(stream);
+                normal.Elements[state] = stream.Reference;
+            }
+            var ap = new PdfDictionary(doc);
+            ap.Elements["/N"] = normal;
+            box.Elements["/AP"] = ap;
+            page.Elements["/Annots"] = new PdfArray(doc, text.Reference, box.Reference);
+            var form = new PdfDictionary(doc);
+            form.Elements["/Fields"] = new PdfArray(doc, text.Reference, box.Reference);
+            form.Elements["/NeedAppearances"] = new PdfBoolean(true);
+            doc.Internals.Catalog.Elements["/AcroForm"] = form;
+            doc.Save(path);
+        }
+
+        var filled = Path.Combine(_dir, "filled.pdf");
+        var values = new Dictionary<string, Forms.FormValue>
+        {
+            ["Name"] = new(PdfFormFieldKind.Text, "Bob"),
+            ["Agree"] = new(PdfFormFieldKind.CheckBox, "Yes", Checked: true, ControlIndex: 0),
+            ["Missing"] = new(PdfFormFieldKind.Text, "x"),
+        };
+        Assert.Equal(2, Forms.FormFillWriter.Apply(path, filled, values, null));
+
+        using (var engine = PdfEngine.Open(filled))
+        {
+            var fields = engine.GetFormFields(0);
+            Assert.Equal("Bob", fields.Single(f => f.Name == "Name").Value);
+            Assert.True(fields.Single(f => f.Name == "Agree").IsChecked);
+        }
+        using var sharp = PdfSharp.Pdf.IO.PdfReader.Open(filled, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        var acro = sharp.Internals.Catalog.Elements.GetDictionary("/AcroForm")!;
+        // The writer draws every appearance itself, so viewers are not asked to regenerate them.
+        Assert.False(acro.Elements.ContainsKey("/NeedAppearances"));
+        var nameWidget = ((PdfSharp.Pdf.Advanced.PdfReference)sharp.Pages[0].Elements.GetArray("/Annots")!.Elements[0]).Value as PdfDictionary;
+        Assert.NotNull(nameWidget!.Elements.GetDictionary("/AP")?.Elements.GetReference("/N"));
     }
 }

@@ -5,6 +5,23 @@ using PdfSharp.Pdf.IO;
 
 namespace PdfAnnotator.Tests;
 
+/// <summary>
+/// The stamp and form writers resolve fonts from the Windows fonts folder by file name; on Linux that folder
+/// is ~/.fonts, so "Arial" is given PDFsharp's own Segoe WP face under Arial's file name.
+/// </summary>
+static class TestFonts
+{
+    public static void EnsureArial()
+    {
+        Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.Create);
+        var arial = Path.Combine(TextBoxFont.FontsDir, "arial.ttf");
+        if (File.Exists(arial)) return;
+        var tmp = arial + $".{Guid.NewGuid():N}.tmp";
+        File.WriteAllBytes(tmp, PdfSharp.WPFonts.FontDataHelper.SegoeWP);
+        File.Move(tmp, arial, overwrite: true);
+    }
+}
+
 /// <summary>Page jobs on PDFs the test makes: header/footer and watermark stamping, deskew.</summary>
 public class PagesTests : IDisposable
 {
@@ -12,19 +29,7 @@ public class PagesTests : IDisposable
 
     public PagesTests() => PdfiumCopies.Prepare();
 
-    static PagesTests()
-    {
-        // The stamp and form writers resolve fonts from the Windows fonts folder by file name; on Linux
-        // that folder is ~/.fonts, so "Arial" is given PDFsharp's own Segoe WP face under Arial's file name.
-        Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.Create);
-        var arial = Path.Combine(TextBoxFont.FontsDir, "arial.ttf");
-        if (!File.Exists(arial))
-        {
-            var tmp = arial + $".{Guid.NewGuid():N}.tmp";
-            File.WriteAllBytes(tmp, PdfSharp.WPFonts.FontDataHelper.SegoeWP);
-            File.Move(tmp, arial, overwrite: true);
-        }
-    }
+    static PagesTests() => TestFonts.EnsureArial();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
