@@ -3,7 +3,7 @@ using System.Globalization;
 namespace PdfAnnotator.Localization;
 
 /// <summary>代码里取翻译文案的地方；XAML 里用 {loc:Loc Key}，不经过这里</summary>
-public static class Loc
+public static partial class Loc
 {
     public static CultureInfo Culture => CultureInfo.GetCultureInfo(TranslationSource.Instance.CurrentLanguage);
 
