@@ -11,20 +11,44 @@ using System.Threading;
 namespace PdfAnnotator.Tests;
 
 /// <summary>
-/// PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder).
-/// Put there by rename, so a test class copying the same file at the same time never finds it locked.
+/// PDFium's extra library copies need libEGL beside them on Linux (dlopen does not search the program folder);
+/// it is put there by rename, so a class copying the same file at the same time never finds it locked.
+/// The copies live under the local-data folder, which follows XDG_DATA_HOME, and another test class moves
+/// that: so every copy the pool can hold is loaded here, once, while the folder has libEGL.
 /// </summary>
 static class PdfiumCopies
 {
+    private static readonly object Gate = new();
+    private static bool _loaded;
+
     public static void Prepare()
     {
-        var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
-        Directory.CreateDirectory(copies);
-        var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
-        if (!File.Exists(egl)) return;
-        var tmp = Path.Combine(copies, $"libEGL.{Guid.NewGuid():N}.tmp");
-        File.Copy(egl, tmp);
-        File.Move(tmp, Path.Combine(copies, "libEGL.dll"), overwrite: true);
+        lock (Gate)
+        {
+            if (_loaded) return;
+            // A second try covers the folder moving between the copy and the loads.
+            for (int attempt = 0; ; attempt++)
+            {
+                var copies = Path.Combine(AppPaths.LocalDir, "pdfium");
+                var egl = Path.Combine(AppContext.BaseDirectory, "libEGL.dll");
+                if (File.Exists(egl))
+                {
+                    Directory.CreateDirectory(copies);
+                    var tmp = Path.Combine(copies, $"libEGL.{Guid.NewGuid():N}.tmp");
+                    File.Copy(egl, tmp);
+                    File.Move(tmp, Path.Combine(copies, "libEGL.dll"), overwrite: true);
+                }
+                var held = new List<PdfAnnotator.Engine.Pdfium.PdfiumLibrary>();
+                try
+                {
+                    for (int i = 0; i < 8; i++) held.Add(PdfAnnotator.Engine.Pdfium.PdfiumLibrary.Acquire());
+                    break;
+                }
+                catch (FileNotFoundException) when (attempt < 2) { }
+                finally { foreach (var lib in held) PdfAnnotator.Engine.Pdfium.PdfiumLibrary.Release(lib); }
+            }
+            _loaded = true;
+        }
     }
 }
 
@@ -32,7 +56,9 @@ public class ObjectsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-objects-").FullName;
 
-    static ObjectsTests() => PdfiumCopies.Prepare();
+    public ObjectsTests() => PdfiumCopies.Prepare();
+
+    static ObjectsTests() => TestFonts.EnsureArial();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -230,65 +256,67 @@ public class ObjectsTests : IDisposable
     }
 
     [Fact]
-    public void Form_fields_are_read_with_kind_value_state_options_and_top_down_bounds()
+    public void Form_values_are_written_into_the_fields_and_read_back()
     {
         var path = Path.Combine(_dir, "form.pdf");
         using (var doc = new PdfDocument())
         {
             var page = doc.AddPage();
-            page.Height = PdfSharp.Drawing.XUnit.FromPoint(800);
-            var fields = new PdfArray(doc);
-            var annots = new PdfArray(doc);
-            PdfDictionary Widget(string name, string ft, double y, Action<PdfDictionary> fill)
+            PdfDictionary Widget(string type, string name, double y)
             {
                 var w = new PdfDictionary(doc);
                 w.Elements["/Type"] = new PdfName("/Annot");
                 w.Elements["/Subtype"] = new PdfName("/Widget");
+                w.Elements["/FT"] = new PdfName(type);
                 w.Elements["/T"] = new PdfString(name);
-                w.Elements["/FT"] = new PdfName(ft);
                 w.Elements["/Rect"] = new PdfArray(doc, new PdfReal(100), new PdfReal(y), new PdfReal(300), new PdfReal(y + 20));
                 w.Elements["/P"] = page.Reference;
-                fill(w);
                 doc.Internals.AddObject(w);
-                fields.Elements.Add(w.Reference);
-                annots.Elements.Add(w.Reference);
                 return w;
             }
-            Widget("name", "/Tx", 700, w => { w.Elements["/V"] = new PdfString("Alice"); w.Elements["/DA"] = new PdfString("/Helv 11 Tf 0 g"); w.Elements["/MaxLen"] = new PdfInteger(20); });
-            Widget("agree", "/Btn", 650, w =>
+            var text = Widget("/Tx", "Name", 700);
+            text.Elements["/DA"] = new PdfString("/Helv 12 Tf 0 g");
+            var box = Widget("/Btn", "Agree", 650);
+            box.Elements["/AS"] = new PdfName("/Off");
+            var normal = new PdfDictionary(doc);
+            foreach (var state in new[] { "/Yes", "/Off" })
             {
-                var states = new PdfDictionary(doc);
-                states.Elements["/Yes"] = new PdfDictionary(doc);
-                states.Elements["/Off"] = new PdfDictionary(doc);
-                var ap = new PdfDictionary(doc);
-                ap.Elements["/N"] = states;
-                w.Elements["/AP"] = ap;
-                w.Elements["/AS"] = new PdfName("/Yes");
-                w.Elements["/V"] = new PdfName("/Yes");
-            });
-            Widget("color", "/Ch", 600, w =>
-            {
-                w.Elements["/Ff"] = new PdfInteger(1 << 17);
-                w.Elements["/Opt"] = new PdfArray(doc, new PdfString("Red"), new PdfString("Green"));
-                w.Elements["/V"] = new PdfString("Green");
-            });
-            page.Elements["/Annots"] = annots;
+                var stream = new PdfDictionary(doc);
+                stream.CreateStream(Array.Empty<byte>());
+                doc.Internals.AddObject(stream);
+                normal.Elements[state] = stream.Reference;
+            }
+            var ap = new PdfDictionary(doc);
+            ap.Elements["/N"] = normal;
+            box.Elements["/AP"] = ap;
+            page.Elements["/Annots"] = new PdfArray(doc, text.Reference, box.Reference);
             var form = new PdfDictionary(doc);
-            form.Elements["/Fields"] = fields;
+            form.Elements["/Fields"] = new PdfArray(doc, text.Reference, box.Reference);
+            form.Elements["/NeedAppearances"] = new PdfBoolean(true);
             doc.Internals.Catalog.Elements["/AcroForm"] = form;
             doc.Save(path);
         }
 
-        var read = Forms.PdfFormReader.Read(path, 0);
-        Assert.Equal(new[] { "name", "agree", "color" }, read.Select(f => f.Name));
-        var name = read[0];
-        Assert.Equal((PdfFormFieldKind.Text, "Alice", 11d, 20), (name.Kind, name.Value, name.FontSize, name.MaxLength));
-        // Rect 100,700–300,720 on an 800 pt page is 80–100 from the top.
-        Assert.Equal(new PdfBox(100, 80, 300, 100), name.Bounds);
-        Assert.True(name.IsFillable);
-        Assert.Equal((PdfFormFieldKind.CheckBox, "Yes", true), (read[1].Kind, read[1].ExportValue, read[1].IsChecked));
-        Assert.Equal(PdfFormFieldKind.ComboBox, read[2].Kind);
-        Assert.Equal(new[] { "Red", "Green" }, read[2].Options);
-        Assert.Equal(new[] { 1 }, read[2].Selected);
+        var filled = Path.Combine(_dir, "filled.pdf");
+        var values = new Dictionary<string, Forms.FormValue>
+        {
+            ["Name"] = new(PdfFormFieldKind.Text, "Bob"),
+            ["Agree"] = new(PdfFormFieldKind.CheckBox, "Yes", Checked: true, ControlIndex: 0),
+            ["Missing"] = new(PdfFormFieldKind.Text, "x"),
+        };
+        Assert.Equal(2, Forms.FormFillWriter.Apply(path, filled, values, null));
+
+        using (var engine = PdfEngine.Open(filled))
+        {
+            var fields = engine.GetFormFields(0);
+            Assert.Equal("Bob", fields.Single(f => f.Name == "Name").Value);
+            Assert.True(fields.Single(f => f.Name == "Agree").IsChecked);
+        }
+        using var sharp = PdfSharp.Pdf.IO.PdfReader.Open(filled, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        var acro = sharp.Internals.Catalog.Elements.GetDictionary("/AcroForm")!;
+        // The writer draws every appearance itself, so viewers are not asked to regenerate them.
+        Assert.False(acro.Elements.ContainsKey("/NeedAppearances"));
+        var nameWidget = ((PdfSharp.Pdf.Advanced.PdfReference)sharp.Pages[0].Elements.GetArray("/Annots")!.Elements[0]).Value as PdfDictionary;
+        Assert.NotNull(nameWidget!.Elements.GetDictionary("/AP")?.Elements.GetReference("/N"));
     }
 }
