@@ -66,15 +66,17 @@ namespace PdfAnnotator
             => Task.Run(() => RecognizeSync(bgra, width, height, x, y, w, h));
 
         /// <summary>
-        /// Cells of the table in the region (x, y, w, h) of the image, in image pixels. When the
-        /// un-thickened page (linePixels) shows a ruled grid there, its cells are used, with the
-        /// rule width; otherwise the model's cells. Empty when nothing is found.
+        /// Cells of the table in the region (x, y, w, h) of the image, in image pixels. When the page
+        /// shows a ruled grid there (read on linePixels, the page before stroke thickening, when
+        /// given), its cells are used, with the rule width; otherwise the model's cells. Empty when
+        /// nothing is found.
         /// </summary>
         public List<TableCell> RecognizeSync(byte[] bgra, int width, int height,
             double x, double y, double w, double h, byte[]? linePixels = null)
         {
             var cells = new List<TableCell>();
-            if (linePixels != null && TableLineGrid.Detect(linePixels, width, height, x, y, w, h) is { Count: > 0 } ruled)
+            if (width > 0 && height > 0
+                && TableLineGrid.Detect(linePixels ?? bgra, width, height, x, y, w, h) is { Count: > 0 } ruled)
                 return ruled;
             if (!IsAvailable || width <= 0 || height <= 0) return cells;
             int x0 = Math.Max(0, (int)Math.Floor(x)), y0 = Math.Max(0, (int)Math.Floor(y));
