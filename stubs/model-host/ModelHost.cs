@@ -80,6 +80,8 @@ public sealed class ModelHost : IDisposable
             {
                 res.OutputStream.Write(bytes, (int)from, (int)Math.Min(DropAfterBytes, bytes.Length - from));
                 res.OutputStream.Flush();
+                // Let the client take in what was sent before the connection drops.
+                Thread.Sleep(300);
                 res.Abort();
                 return;
             }

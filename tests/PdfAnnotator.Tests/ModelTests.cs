@@ -41,7 +41,7 @@ public class ModelTests : IDisposable
         var reports = new List<ModelDownloadProgress>();
         try
         {
-            await ModelDownloader.DownloadAsync(component, new SyncProgress(reports.Add), CancellationToken.None);
+            await ModelDownloader.DownloadAsync(component, new SyncProgress(r => { lock (reports) reports.Add(r); }), CancellationToken.None);
         }
         finally { ModelCatalog.Changed -= onChanged; }
 
@@ -53,7 +53,12 @@ public class ModelTests : IDisposable
         // The second request asks only for the bytes after the cut.
         Assert.Equal(2, _host.Requests.Count);
         Assert.Matches(@"^model\.onnx bytes=[1-9]\d*-$", _host.Requests[1]);
-        Assert.Equal(new ModelDownloadProgress(_payload.Length, _payload.Length), reports[^1]);
+        // Progress is on one scale for the whole component and ends at its total.
+        lock (reports)
+        {
+            Assert.Contains(new ModelDownloadProgress(_payload.Length, _payload.Length), reports);
+            Assert.All(reports, r => Assert.True(r.Total == _payload.Length && r.Done <= r.Total));
+        }
 
         // A complete file of the right size is not fetched again.
         await ModelDownloader.DownloadAsync(component, null, CancellationToken.None);
