@@ -97,7 +97,7 @@ public partial class OcrTable
     /// <summary>An HTML table with the cells' row and column spans.</summary>
     public string ToHtml()
     {
-        var sb = new StringBuilder("<table>");
+        var sb = new StringBuilder(ClipboardHelper.HtmlTableOpen);
         foreach (var row in Cells.GroupBy(c => c.Row).OrderBy(g => g.Key))
         {
             sb.Append("<tr>");
