@@ -1,19 +1,15 @@
 using PdfAnnotator.Learning;
+using Stubs.Llm;
 
 namespace PdfAnnotator.Tests;
 
-/// <summary>AI and learning: saved conversations in learning.db, and (against the LLM stand-in) the
-/// connection test, streamed answers and mind maps.</summary>
-public class AiTests
+/// <summary>AI and learning: saved conversations in learning.db, the provider list, (against the LLM stand-in) the
+/// connection test, streamed answers and mind maps; answer tables; a printed contents page.</summary>
+public class AiTests : IDisposable
 {
-    static AiTests()
-    {
-        // AppPaths resolves the data folder once per process; a test run keeps its stores in a
-        // temporary folder unless another test already chose one.
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ORCHIDNOTE_DATA_DIR")))
-            Environment.SetEnvironmentVariable("ORCHIDNOTE_DATA_DIR",
-                Directory.CreateTempSubdirectory("orchid-ai-").FullName);
-    }
+    private readonly LlmStandIn _llm = new("sk-good");
+
+    public void Dispose() => _llm.Dispose();
 
     [Fact]
     public void Saved_conversation_with_a_follow_up_is_read_back_and_its_delete_can_be_undone()
@@ -60,5 +56,157 @@ public class AiTests
         var local = Assert.Single(catalog.Providers, p => p.Region == "local");
         Assert.True(local.NoKey);
         Assert.All(catalog.Providers, p => Assert.False(string.IsNullOrEmpty(p.ChatModel.Id)));
+    }
+
+    [Fact]
+    public async Task Connection_test_succeeds_with_the_right_key_and_names_the_key_when_it_is_wrong()
+    {
+        var ok = await LlmConnectionTester.TestTextAsync(_llm.BaseUrl, "sk-good", "stand-in-chat", disableThinking: true);
+        Assert.True(ok.Ok, ok.Message);
+
+        var bad = await LlmConnectionTester.TestTextAsync(_llm.BaseUrl, "sk-wrong", "stand-in-chat", disableThinking: true);
+        Assert.False(bad.Ok);
+        Assert.Equal(LlmConnectionTester.Friendly(new LlmClient.FatalApiException("x", 401)), bad.Message);
+        Assert.Contains("API Key", bad.Message);
+
+        var models = await LlmConnectionTester.ListModelsAsync(_llm.BaseUrl + "/chat/completions", "sk-good");
+        Assert.Equal(new[] { "stand-in-chat", "stand-in-vision" }, models);
+    }
+
+    [Fact]
+    public async Task Streamed_answer_is_assembled_from_its_chunks_with_usage_and_one_logged_exchange()
+    {
+        var logged = new List<LlmExchange>();
+        LlmClient.OnExchange = logged.Add;
+        try
+        {
+            using var client = new LlmClient(_llm.BaseUrl, "sk-good", "stand-in-chat");
+            var turns = new List<LlmClient.ChatTurn>
+            {
+                new("user", "first question"),
+                new("assistant", "first answer"),
+                new("user", "what is entropy exactly"),
+            };
+            var chunks = new List<string>();
+            await foreach (var d in client.StreamConversationAsync("sys", turns, CancellationToken.None))
+                chunks.Add(d);
+
+            Assert.True(chunks.Count > 1);                 // it really came in pieces
+            Assert.Equal("4 words: what is entropy exactly", string.Concat(chunks));
+            Assert.NotNull(client.LastUsage);
+            var ex = Assert.Single(logged);
+            Assert.Equal("ok", ex.Status);
+            Assert.Equal("what is entropy exactly", ex.UserContent);
+            Assert.Equal("4 words: what is entropy exactly", ex.Response);
+        }
+        finally { LlmClient.OnExchange = null; }
+    }
+
+    [Fact]
+    public async Task Wrong_key_is_fatal_for_the_client_and_recorded_as_an_error()
+    {
+        using var client = new LlmClient(_llm.BaseUrl, "sk-wrong", "stand-in-chat");
+        var first = await Assert.ThrowsAsync<LlmClient.FatalApiException>(() => client.ChatAsync("s", "hello", CancellationToken.None));
+        Assert.Equal(401, first.StatusCode);
+        int sent = _llm.Requests.Count;
+        // Later calls on the same client stop before the network.
+        await Assert.ThrowsAsync<LlmClient.FatalApiException>(() => client.ChatAsync("s", "again", CancellationToken.None));
+        Assert.Equal(sent, _llm.Requests.Count);
+    }
+
+    [Fact]
+    public async Task Chapter_mind_map_is_built_from_the_reply()
+    {
+        using var client = new LlmClient(_llm.BaseUrl, "sk-good", "stand-in-chat");
+        string md = await MindmapService.GenerateMarkdownAsync(client, "热力学", "熵 温度 能量", CancellationToken.None);
+
+        var lines = MindmapMarkdown.SplitLines(md);
+        Assert.Equal("# 热力学", lines[0]);                // the chapter title heads the map
+        // The stand-in counted and echoed the words of the prompt that carried the chapter text.
+        Assert.Matches(@"^\d+ words: .*熵 温度 能量", lines.Last(l => l.Length > 0));
+        Assert.Contains("熵 温度 能量", MindmapMarkdown.ToPlainOutline(md));
+    }
+
+    [Fact]
+    public void Answer_tables_are_extracted_for_copying_as_tsv_and_html()
+    {
+        const string answer = "### 对比\n\n| 量 | 单位 |\n|---|---|\n| 熵 | J/K |\n| 温度 | K |\n\n说明【P3】见**上表**。\n\n| a | b | c |\n|---|---|---|\n| 1 | x<y |\n";
+        var tables = MarkdownRenderer.ExtractTables(answer);
+        Assert.Equal(2, tables.Count);
+        Assert.Equal(new[] { "量", "单位" }, tables[0].Rows[0]);
+        Assert.Equal(new[] { "1", "x<y", "" }, tables[1].Rows[1]);     // short rows are padded
+        Assert.Equal("量\t单位\r\n熵\tJ/K\r\n温度\tK\r\n\r\na\tb\tc\r\n1\tx<y\t\r\n",
+            MarkdownRenderer.TablesToTsv(tables));
+        string html = MarkdownRenderer.TablesToHtml(tables);
+        Assert.Contains("<th>量</th>", html);
+        Assert.Contains("<td>x&lt;y</td>", html);
+        Assert.Empty(MarkdownRenderer.ExtractTables("没有表格的回答"));
+    }
+
+    /// <summary>A book: a title page, a printed contents page, then eight numbered body pages (printed page
+    /// n is PDF page n + 1), with chapter headings on printed pages 1, 3, 5 and 7.</summary>
+    private static string MakeBook(string dir)
+    {
+        var path = Path.Combine(dir, "book.pdf");
+        using var doc = new PdfSharp.Pdf.PdfDocument();
+        PdfSharp.Pdf.PdfPage Page(params (string Text, int Size, double X, double Y)[] lines)
+        {
+            var page = doc.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
+            var font = new PdfSharp.Pdf.PdfDictionary(doc);
+            font.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Font");
+            font.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/Type1");
+            font.Elements["/BaseFont"] = new PdfSharp.Pdf.PdfName("/Helvetica");
+            doc.Internals.AddObject(font);
+            var fonts = new PdfSharp.Pdf.PdfDictionary(doc);
+            fonts.Elements["/F1"] = font.Reference;
+            page.Resources.Elements["/Font"] = fonts;
+            PdfSharpUtil.AppendContent(page, string.Concat(lines.Select(l => $"BT /F1 {l.Size} Tf {l.X} {l.Y} Td ({l.Text}) Tj ET ")));
+            return page;
+        }
+        string[] chapters = { "Introduction", "Methods", "Results", "Discussion" };
+        Page(("A Small Book", 28, 150, 600));
+        Page(new[] { ("Contents", 20, 72.0, 760.0) }
+            .Concat(chapters.Select((c, i) => ($"{i + 1} {c} .................................... {2 * i + 1}", 12, 72.0, 700.0 - 24 * i)))
+            .ToArray());
+        for (int printed = 1; printed <= 8; printed++)
+        {
+            var lines = new List<(string, int, double, double)>();
+            if (printed % 2 == 1) lines.Add(($"{printed / 2 + 1} {chapters[printed / 2]}", 18, 72, 760));
+            lines.Add(($"Body text on page {printed} about {chapters[(printed - 1) / 2]} and more words here.", 11, 72, 700));
+            lines.Add(($"Another plain sentence of the body on page {printed}.", 11, 72, 684));
+            lines.Add(($"{printed}", 10, 290, 40));
+            Page(lines.ToArray());
+        }
+        doc.Save(path);
+        return path;
+    }
+
+    [Fact]
+    public void Printed_contents_page_is_found_and_its_entries_land_on_their_pages()
+    {
+        var dir = Directory.CreateTempSubdirectory("orchid-toc-").FullName;
+        try
+        {
+            var analysis = OutlineGenerator.Analyze(MakeBook(dir), null, null, CancellationToken.None);
+            var toc = analysis.BookToc;
+            Assert.NotNull(toc);
+            Assert.Equal(new[] { 1 }, toc!.TocPages);
+            Assert.Equal(4, toc.Entries.Count);
+            Assert.Equal(new int?[] { 1, 3, 5, 7 }, toc.Entries.Select(e => e.Printed));
+            Assert.Equal(1, toc.Offset);                      // printed page 1 is PDF page 2 (index 1 + 1)
+            var placed = BookTocParser.Resolve(toc, toc.Offset, toc.RomanOffset);
+            Assert.Equal(new[] { 2, 4, 6, 8 }, placed.Select(c => c.PageIndex));
+            Assert.Contains("Introduction", placed[0].Text);
+
+            // The font route sees the same chapters as larger-than-body lines, outside the contents page.
+            Assert.Equal(11f, analysis.BodyFontSize);
+            var headings = analysis.Candidates.Where(c => c.FontSize == 18f).ToList();
+            Assert.Equal(new[] { 2, 4, 6, 8 }, headings.Select(c => c.PageIndex));
+            var tree = OutlineGenerator.BuildTree(headings);
+            Assert.Equal(4, tree.Count);
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }
