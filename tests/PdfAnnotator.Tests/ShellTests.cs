@@ -6,15 +6,18 @@ using PdfAnnotator.Settings;
 
 namespace PdfAnnotator.Tests;
 
+internal static class ShellTestLocalDir
+{
+    /// <summary>The screenshot line keeps its files under the local-data folder (LineStore.Root is fixed
+    /// at first use); on Linux that folder follows XDG_DATA_HOME, so the tests get a folder of their own.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("orchid-local-").FullName);
+}
+
 /// <summary>The shell's plain logic: settings search, palette ranking, the shortcut table, the screenshot line's files.</summary>
 public class ShellTests
 {
-    static ShellTests()
-    {
-        // The screenshot line keeps its files under the local-data folder (LineStore.Root is fixed at
-        // first use); on Linux that folder follows XDG_DATA_HOME, so the tests get a folder of their own.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("orchid-shell-").FullName);
-    }
 
     [Fact]
     public void Settings_search_finds_a_row_by_a_word_of_its_label_and_needs_every_word()
@@ -123,5 +126,34 @@ public class ShellTests
         Assert.Equal(new[] { b, a }, LineStore.Items);
         Assert.Equal(File.GetLastWriteTime(a), LineStore.HungAt[a]);
         Assert.Empty(LineStore.Pos);
+    }
+
+    [Fact]
+    public void Screenshot_line_settings_are_saved_and_read_back()
+    {
+        var file = Path.Combine(LineStore.Root, "settings.json");
+        if (File.Exists(file)) File.Delete(file);
+        // With no app settings file yet this is a new install: the line starts off, and that is written.
+        var fresh = LineSettings.Load();
+        Assert.False(fresh.Enabled);
+        Assert.True(File.Exists(file));
+
+        fresh.Enabled = true;
+        fresh.RopeStyle = "Washi";
+        fresh.CaptureHotKey = "Ctrl+Shift+A";
+        fresh.HangCopied = true;
+        fresh.Save();
+        var back = LineSettings.Load();
+        Assert.True(back.Enabled);
+        Assert.Equal(("Washi", "Ctrl+Shift+A", true), (back.RopeStyle, back.CaptureHotKey, back.HangCopied));
+
+        // A file from before the take-over default changed gets HangCopied switched off once, and keeps it.
+        File.WriteAllText(file, "{\"Enabled\":true,\"HangCopied\":true}");
+        Assert.False(LineSettings.Load().HangCopied);
+        Assert.Contains("\"TakeoverOffMigrated\":true", File.ReadAllText(file));
+        var later = LineSettings.Load();
+        later.HangCopied = true;
+        later.Save();
+        Assert.True(LineSettings.Load().HangCopied);
     }
 }
