@@ -99,15 +99,16 @@ namespace PdfAnnotator
             {
                 // 第一步：在线程里生成新 PDF、算好所有要写库的数据
                 manager.SetBusy(Loc.T("正在生成新的 PDF…"));
-                var built = await Task.Run(() =>
+                // The new PDF is written to a temp file beside the original, so the original is
+                // untouched until the replace step.
+                var edit = new PageEditState
                 {
-                    // The new PDF is written to a temp file beside the original, so the original
-                    // is untouched until the replace step.
-                    PageEditService.BuildPdf(path, temp, specs, outlineJson: embeddedOutline);
-                    var locations = PageEditService.ResolveAllLocations(
-                        specs, consumedIds, manager.Slots.Select(s => s.SourcePath), out var recycle);
-                    return (locations, recycle);
-                });
+                    path = path, temp = temp, specs = specs, embeddedOutline = embeddedOutline, oldCount = oldCount,
+                    deletedMarked = deletedMarked, createdRecycleFiles = createdRecycleFiles, db = db, oldKey = oldKey,
+                    customOutlineJson = customOutlineJson, genSettingsJson = genSettingsJson,
+                    consumedIds = consumedIds, changes = changes, map = map,
+                };
+                var built = await Task.Run(edit.BuildEditedDocument);
 
                 manager.SetBusy(Loc.T("正在替换文件…"));
                 // The manager's file handles are released before background services stop and the
@@ -121,8 +122,7 @@ namespace PdfAnnotator
                 _pdfDocument = null;
 
                 // 复制+改名是文件传输，整份 PDF 能出几百 MB，放线程里
-                var (replaceOk, replaceErr, backupTemp) =
-                    await Task.Run(() => ReplaceFileKeepingBackup(temp, path, Loc.T("页面管理应用")));
+                var (replaceOk, replaceErr, backupTemp) = await Task.Run(edit.ReplaceOriginalFile);
                 if (!replaceOk)
                 {
                     // 换名失败（文件被别的程序占着）：原文件没动，文档句柄已经放掉了，
@@ -139,16 +139,10 @@ namespace PdfAnnotator
                 // 第二步：换好文件之后再迁移标记/OCR/学习记录
                 manager.SetBusy(Loc.T("正在整理标记、OCR 与学习记录…"));
                 // 迁移成没成看后台那一步的结果
-                var marksMigrated = false;
-                var warnings = await Task.Run(() =>
-                {
-                    var list = new List<string>();
-                    marksMigrated = PageEditService.MigrateAllSidecarData(
-                        db, path, newPath => PageEditService.BuildOldToNew(oldCount, specs, newPath), list);
-                    return list;
-                });
+                var migration = new PageEditMigration { built = built, edit = edit };
+                var warnings = await Task.Run(migration.MigrateDocumentData);
                 // 回收区页的源文件已经并进新文件，删掉
-                if (marksMigrated)
+                if (migration.marksMigrated)
                     foreach (var src in inFileItemIds)
                         try { if (File.Exists(src)) File.Delete(src); } catch { }
 
@@ -173,7 +167,7 @@ namespace PdfAnnotator
                 var parts = new List<string> { Loc.F("已应用：现在共 {0} 页", specs.Count) };
                 if (deleted > 0) parts.Add(Loc.F("删除 {0} 页", deleted));
                 if (inserted > 0) parts.Add(Loc.F("插入 {0} 页", inserted));
-                if (built.recycle.Count > 0) parts.Add(Loc.F("{0} 页带标记的已进回收区", built.recycle.Count));
+                if (built.Recycled.Count > 0) parts.Add(Loc.F("{0} 页带标记的已进回收区", built.Recycled.Count));
                 var msg = string.Join("，", parts) + "。" + recycleMsg;
                 if (warnings.Count > 0)
                     ThemedMessageBox.Show(this,

@@ -199,7 +199,7 @@ public partial class MainWindow : Window
 			{
 				SetTranslationEngine(useLlm);
 			}
-		}, Loc.T("也可以：右键工具栏上的翻译按钮"));
+		});
 		b.Buttons("localModels", Loc.T("本地模型"), Loc.T("离线翻译、版面识别用的模型：下载、删除、看占用空间"), (Loc.T("管理"), delegate
 		{
 			ModelManagerWindow.Show(this);

@@ -30,7 +30,7 @@ namespace PdfAnnotator
         private enum PageSaveResult { Saved, Nothing, Failed }
 #endif
 
-        private async Task<PageSaveResult> SaveObjectEditPageChangesAsync(bool restoreTool, bool quiet = false, bool reload = false)
+        private async Task<PageSaveResult> SavePageChangesAsync(bool restoreTool, bool quiet = false, bool reload = false)
         {
             // A save already in progress makes a second call fail at once rather than run two
             // writes to the same file.
@@ -39,14 +39,16 @@ namespace PdfAnnotator
             // 先把还开着的文字框落到编辑记录里,再看有没有改动——只改了文字没动对象也能保存
             ObjectEditLayer.CommitAllTextEdits();
             PdfAnnotator.Annotations.TextBoxLayer.CommitAll();
+            PdfAnnotator.Forms.FormFieldLayer.CommitAll();
 
             var session = ObjectEditSession.Current;
             bool objDirty = session?.IsDirty == true;
             int rotatedCount = PendingRotationCount;
+            bool ownedFill = HasPendingFormFills;
 
             // Checked after the commits above, so a change made only in a text box still counts as
             // dirty.
-            if (!objDirty && rotatedCount == 0)
+            if (!objDirty && rotatedCount == 0 && !ownedFill)
             {
                 if (session != null) EndObjectEdit(restoreTool);     // 空转,顺手退出来
                 return PageSaveResult.Nothing;
@@ -61,7 +63,7 @@ namespace PdfAnnotator
             }
 
             // The prompt is only shown for object edits; rotation alone saves without asking.
-            SaveGate.Mode gate = objDirty ? SaveGate.Ask("object_edit", this) : SaveGate.Mode.Save;
+            SaveGate.Mode gate = objDirty && !session!.OnlySignatures ? SaveGate.Ask("object_edit", this) : SaveGate.Mode.Save;
             if (gate == SaveGate.Mode.Cancel) return PageSaveResult.Failed;
 
             // 保存修改是会落到原文件的操作,先把标注存一遍,以数据库为准
@@ -95,7 +97,7 @@ namespace PdfAnnotator
             {
                 outlineJson = db.LoadOutline(oldKey);
                 genSettingsJson = db.LoadOutlineGenSettings(oldKey);
-                changes = db.GetPageChanges(oldKey);
+                changes = db.GetPageChanges(oldKey).ToList();
             }
             catch (Exception ex)
             {
@@ -112,6 +114,17 @@ namespace PdfAnnotator
             // outcome.
             string tempEdit = path + ".objedit.tmp";
             string tempRot = path + ".rotate.tmp";
+            string tempForms = path + ".form.tmp";
+            var state = new SavePagesState
+            {
+                timings = new List<string>(), clock = System.Diagnostics.Stopwatch.StartNew(),
+                path = path, tempEdit = tempEdit, tempRot = tempRot, specs = specs, gate = gate,
+                db = db, oldKey = oldKey, count = count, outlineJson = outlineJson,
+                genSettingsJson = genSettingsJson, changes = changes, applied = new List<int>(),
+            };
+            var result = new SavePagesResult { state = state };
+            bool formsWritten = false;
+            int formCount = 0;
             bool objApplied = false;
             bool rotWritten = false;
             bool backedUp = false;
@@ -123,14 +136,15 @@ namespace PdfAnnotator
                 // 后台:先改页面再旋转。改过的页写进新文件,没动的照搬
                 if (objDirty)
                 {
-                    Dictionary<int, List<ObjectEditEdit>> edits = session!.SnapshotEdits();
-                    List<int> skipped = await Task.Run(() =>
-                        ObjectEditApply.ApplyToCopy(path, tempEdit, pageIndex => edits[pageIndex]));
+                    var objectEdit = new ObjectEditState { edits = session!.SnapshotEdits(), result = result };
+                    List<int> skipped = objectEdit.skipped = await Task.Run(objectEdit.ApplyObjectEdits);
+                    var edits = objectEdit.edits;
 
                     // Only pages the applier accepted count as saved; they are sorted so the
                     // message lists them in page order, e.g. edits on 5 and 2 with 5 skipped gives
                     // [2].
-                    applied = edits.Keys.Where(p => !skipped.Contains(p)).OrderBy(p => p).ToList();
+                    applied = state.applied = edits.Keys.Where(objectEdit.IsNotSkipped).OrderBy(p => p).ToList();
+                    state.RecordTiming("写编辑");
                     // If every edited page was skipped nothing is written and the original stays
                     // untouched.
                     if (applied.Count == 0)
@@ -160,17 +174,18 @@ namespace PdfAnnotator
                     string rotSource = objApplied ? tempEdit : path;
                     try
                     {
-                        await Task.Run(() => PageEdit.WriteRotationsToCopy(rotSource, tempRot));
-                        rotWritten = true;
+                        await Task.Run(new RotationSource { source = rotSource, result = result }.BuildRotatedPdf);
+                        rotWritten = state.rotWritten = true;
+                        state.RecordTiming("写旋转");
                     }
-                    catch (PageEdit.RotationNotWritableException rawEx)
+                    catch (PdfAnnotator.PageEdit.RotationNotWritableException rawEx)
                     {
                         // 换个编辑器保存的这种写法改不了真的角度。跳过文件里的旋转，
                         // 但身份照常：文字框的改动还是要落到新身份下, hash 还会换
                         SkipRotationWrite(path, rawEx.Message, quiet);
                         // With no object edits there is nothing else to write, so a skipped
                         // rotation ends the save with nothing changed on disk.
-                        if (!objApplied)
+                        if (!objApplied && !ownedFill)
                         {
                             return PageSaveResult.Nothing;
                         }
@@ -179,17 +194,26 @@ namespace PdfAnnotator
                 // If rotation was skipped or failed to write, every spec drops its rotation so
                 // stored strokes are not rotated for pages that the file itself never turned.
                 if (!rotWritten)
-                    specs = specs.Select(s => s with { TotalRotation = 0 }).ToList();
+                    specs = state.specs = specs.Select(s => s with { TotalRotation = 0 }).ToList();
 
-                string final = rotWritten ? tempRot : tempEdit;
+                if (ownedFill)
+                {
+                    // Form fills read the latest stage: rotated, else edited, else the original.
+                    string fillSource = rotWritten ? tempRot : objApplied ? tempEdit : path;
+                    formCount = await WriteFormFillsAsync(fillSource, tempForms);
+                    formsWritten = true;
+                    state.RecordTiming("写表单");
+                }
 
-                // Object-edited output is re-tagged before the new hash is taken from the final
-                // file.
-                if (objApplied)
-                    await Task.Run(() => PdfTextReplace.RetagAsNonSource(final));
+                string final = result.final = formsWritten ? tempForms : rotWritten ? tempRot : tempEdit;
 
-                var (rotatedStrokes, newKey) = await Task.Run(() =>
-                    PageEdit.RotateStoredStrokes(specs, final));
+                // The save gate marks the final file before the new hash is taken from it.
+                await Task.Run(result.FinishSaveGate);
+
+                var (rotatedStrokes, newKey) = await Task.Run(result.ComputeNewKey);
+                result.rotatedStrokes = rotatedStrokes;
+                result.newKey = newKey;
+                state.RecordTiming("主键");
 
                 // The flag is dropped around EndObjectEdit and raised again, so ending the session
                 // runs as a normal exit while OCR stays held off for the rest of the save.
@@ -223,9 +247,9 @@ namespace PdfAnnotator
                 // Set before the document is disposed, so any failure from here on reopens the
                 // original file.
                 backedUp = true;
-                string label = objApplied && rotWritten ? Loc.T("修改页面前") : objApplied ? Loc.T("编辑对象前") : Loc.T("旋转前");
-                (bool ok, string err, string bak) = await Task.Run(() =>
-                    PageEdit.ReplaceAndReset(path, final, label));
+                result.label = (objApplied ? 1 : 0) + (rotWritten ? 1 : 0) + (formsWritten ? 1 : 0) > 1
+                    ? Loc.T("修改页面前") : objApplied ? Loc.T("编辑对象前") : rotWritten ? Loc.T("旋转前") : Loc.T("填表前");
+                (bool ok, string err, string bak) = await Task.Run(result.ReplaceOriginalFile);
                 // A failed replace leaves the original in place, so the document is reopened from
                 // the same path.
                 if (!ok)
@@ -239,51 +263,22 @@ namespace PdfAnnotator
                     return PageSaveResult.Failed;
                 }
                 replaced = true;
+                state.RecordTiming("替换");
 
                 string bakMsg = RecycleBackup(bak);
 
                 // 大纲和变动记录挂到新指纹上。
-                int[] identity = Enumerable.Range(0, count).ToArray();
-                List<string> migrateNotes = await Task.Run(() =>
-                {
-                    // Outline and change records are keyed by content hash; if the hash did not
-                    // change they are still attached and need no copy.
-                    if (newKey != oldKey)
-                    {
-                        try
-                        {
-                            if (genSettingsJson != null) db.SaveOutlineGenSettings(newKey, genSettingsJson);
-                            if (outlineJson != null) db.SaveOutline(newKey, outlineJson);
-                            if (changes.Count > 0)
-                            {
-                                db.AppendPageChanges(newKey, changes.Select(c =>
-                                    c with
-                                    {
-                                        PostAction = c.PostAction switch
-                                        {
-                                            PageChange.SrcRemove => PageChange.SrcRemove,
-                                            int p when PageChange.IsSrcIndex(p) => PageChange.Src(identity[PageChange.SrcIndex(p)]),
-                                            var p => p,
-                                        },
-                                    }));
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            WriteLog($"保留大纲 / 变动记录失败: {ex.Message}");
-                        }
-                    }
-                    // Page state is carried to the new key in every case, and its notes report
-                    // anything left behind.
-                    return OutlineService.CarryPageState(db,
-                        new[] { new OutlineService.DocumentMove(path, newKey, identity) });
-                });
+                result.identity = Enumerable.Range(0, count).ToArray();
+                List<string> migrateNotes = await Task.Run(result.MigrateDocumentData);
+                state.RecordTiming("数据换主键");
 
                 var msgParts = new List<string>();
                 if (objApplied)
                     msgParts.Add(Loc.F("已保存第 {0} 页的对象修改。", PageList(applied)));
                 if (rotWritten)
                     msgParts.Add(Loc.F("已把 {0} 页的旋转写入文件。", rotatedCount));
+                if (formsWritten)
+                    msgParts.Add(Loc.F("已将 {0} 项表单内容保存到文件。", formCount));
                 string msg = string.Concat(msgParts) + bakMsg;
                 WriteLog($"[保存页面修改] {Path.GetFileName(path)}: {msg}");
 
@@ -317,12 +312,15 @@ namespace PdfAnnotator
             {
                 TryDeleteFile(tempEdit);
                 TryDeleteFile(tempRot);
+                TryDeleteFile(tempForms);
                 _pageSaveRunning = false;
                 _objectEditSaving = false;
                 Mouse.OverrideCursor = oldCursor;
                 // 换过文件才重装
                 if (replaced) { ForgetDocumentAfterReplace(path); if (reload) LoadPdf(path); }
                 UpdateObjectEditBar();
+                if (state.timings.Count > 0)
+                    WriteLog($"[保存页面修改] 用时：{string.Join("，", state.timings)}（{count} 页）");
             }
         }
 

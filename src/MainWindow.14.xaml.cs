@@ -116,7 +116,7 @@ namespace PdfAnnotator
 
                 // The key is computed from the temp file, so it matches the content that later
                 // replaces the original file.
-                string newKey = FileIdentity.ComputeKey(this.temp);
+                string newKey = AnnotationDatabase.ComputeFileHash(this.temp);
                 List<PageRecycleItem> recycled = new List<PageRecycleItem>();
                 if (this.deletedMarked.Count > 0)
                 {
@@ -157,7 +157,7 @@ namespace PdfAnnotator
                 return (rotated, newKey, recycled);
             }
 
-            internal (bool Ok, string BackupPath, string Error) ReplaceOriginalFile() => MainWindow.ReplaceFileKeepingBackup(this.temp, this.path, null);
+            internal (bool Ok, string Error, string BackupPath) ReplaceOriginalFile() => MainWindow.ReplaceFileKeepingBackup(this.temp, this.path, null);
 
         }
 
@@ -324,10 +324,10 @@ namespace PdfAnnotator
                     }
                 }
 
-                return (rotated, FileIdentity.ComputeKey(this.final));
+                return (rotated, AnnotationDatabase.ComputeFileHash(this.final));
             }
 
-            internal (bool Ok, string BackupPath, string Error) ReplaceOriginalFile() => MainWindow.ReplaceFileKeepingBackup(this.final, this.state.path, this.label);
+            internal (bool Ok, string Error, string BackupPath) ReplaceOriginalFile() => MainWindow.ReplaceFileKeepingBackup(this.final, this.state.path, this.label);
 
             /// <summary>
             /// Same three independent, warning-producing steps as the page-edit migration. Here
@@ -478,7 +478,7 @@ namespace PdfAnnotator
             {
             }
 
-            internal (bool Ok, string BackupPath, string Error) ReplaceOriginalFile() => MainWindow.ReplaceFileKeepingBackup(this.temp, this.path, this.backupLabel);
+            internal (bool Ok, string Error, string BackupPath) ReplaceOriginalFile() => MainWindow.ReplaceFileKeepingBackup(this.temp, this.path, this.backupLabel);
 
             /// <summary>
             /// The new key is computed from the path itself. This must therefore run after
@@ -487,7 +487,7 @@ namespace PdfAnnotator
             internal List<string> MigrateDocumentData()
             {
                 List<string> warnings = new List<string>();
-                string newKey = FileIdentity.ComputeKey(this.path);
+                string newKey = AnnotationDatabase.ComputeFileHash(this.path);
                 try
                 {
                     // With no database, marks are skipped but caches and learning records still
@@ -542,6 +542,58 @@ namespace PdfAnnotator
             /// </summary>
             internal PdfAnnotator.PageEdit.PageSpec CreatePageSpec(int i) => new PdfAnnotator.PageEdit.PageSpec(this.path, this.modified.Contains(i) ? null : this.oldKey, i, i, 0L, 0, 0.0, 0.0, null);
 
+        }
+
+        /// <summary>
+        /// Swaps an already written temp file in for the open document (the original is kept as a
+        /// backup and sent to the recycle bin), moves its stored records to the new file's key, then
+        /// reopens it. On a failed swap the temp is deleted and the original is reopened unchanged.
+        /// </summary>
+        private async Task ReplaceCurrentFileAsync(string path, string temp, IReadOnlyCollection<int> modified,
+            string backupLabel, string title, string summary)
+        {
+            var state = new ReplaceFileState
+            {
+                temp = temp, path = path, backupLabel = backupLabel, db = _annotationDb,
+                oldKey = _currentFileHash, pageCount = _pages.Count, title = title, modified = modified,
+            };
+            state.specForPage = state.CreatePageSpec;
+
+            _searchCts?.Cancel();
+            try { _ocrManager?.Stop(ServiceStopWaitMs); }
+            catch (Exception ex) { WriteLog($"停止 OCR 失败: {ex.Message}"); }
+            try { _translationManager?.Stop(ServiceStopWaitMs); }
+            catch (Exception ex) { WriteLog($"停止翻译失败: {ex.Message}"); }
+
+            // 放开文件，替换原文件。若无法替换，旧文件保持不动。
+            _pdfDocument?.Dispose();
+            _pdfDocument = null;
+
+            (bool replaced, string error, string oldBackup) = await Task.Run(state.ReplaceOriginalFile);
+            if (!replaced)
+            {
+                try { if (File.Exists(temp)) File.Delete(temp); } catch { }
+                ReopenAfterFailedReplace(path);
+                ThemedMessageBox.Show(this, Loc.F("替换原文件失败：{0}\n\n原文件没有改动。", error),
+                    title, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            string recycled = RecycleBackup(oldBackup);
+            // Runs after the swap: the new key is read from the file now at path.
+            List<string> lost = await Task.Run(state.MigrateDocumentData);
+
+            ForgetDocumentAfterReplace(path);
+            LoadPdf(path);
+
+            string message = summary + "。" + recycled;
+            WriteLog($"[{title}] {message}");
+            if (lost.Count > 0)
+                ThemedMessageBox.Show(this,
+                    message + Loc.T("\n\n但有部分记录没能带到新文件：\n") + string.Join("\n", lost) + Loc.T("\n\n详情见 debug.log。"),
+                    title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            else
+                Toast.Success(summary);
         }
 
         private sealed class OpenFileState

@@ -115,7 +115,7 @@ namespace PdfAnnotator
                 _restoreTargetActive = false;
                 MainScrollViewer?.ScrollToVerticalOffset(0);
 
-                _pdfDocument = await Task.Run(() => new AppPdfDocument(filePath));
+                _pdfDocument = await Task.Run(() => AppPdfDocument.Load(filePath));
                 // Registered only after the document has been constructed. Each callback captures
                 // filePath, so requests from other windows are tied to this file.
                 FileInstanceRegistry.Register(filePath,

@@ -84,7 +84,7 @@ namespace PdfAnnotator
         /// <summary>应用当前所有待应用变更。</summary>
 #if REPEAT // ObjectEditSave_Click(object,RoutedEventArgs): built from MainWindow.3.xaml.cs
         private async void ObjectEditSave_Click(object sender, RoutedEventArgs e)
-            => await SaveObjectEditPageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEditSession.ToolActive);
+            => await SavePageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEditSession.ToolActive);
 #endif
 
         // ---- 插入图片 ----

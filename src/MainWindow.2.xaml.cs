@@ -350,7 +350,7 @@ namespace PdfAnnotator
             FormFieldLayer.SaveRequested = () =>
             {
                 if (HasPendingPageChanges)
-                    SaveObjectEditPageChangesAsync(reload: true, quiet: false, restoreTool: PdfAnnotator.ObjectEdit.ObjectEditSession.ToolActive);
+                    SavePageChangesAsync(reload: true, quiet: false, restoreTool: PdfAnnotator.ObjectEdit.ObjectEditSession.ToolActive);
             };
             PagesContainer.PreviewMouseLeftButtonDown += (_, e) =>
             {

@@ -46,7 +46,7 @@ namespace PdfAnnotator
         /// <summary>保存当前模式：对象编辑保存对象，否则保存页面。</summary>
         private async void ObjectEditSave_Click(object sender, RoutedEventArgs e)
         {
-            await SaveObjectEditPageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEditSession.ToolActive);
+            await SavePageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEditSession.ToolActive);
         }
 
         /// <summary>插入图片：弹文件选择框，逐张插入当前页面。</summary>
@@ -617,7 +617,7 @@ namespace PdfAnnotator
 
         private void InitPageManager()
         {
-            PageManager.ApplyRequested += async (_, __) => await ApplyPageEditAsync();
+            PageManager.ApplyRequested += async (_, __) => await RunPageEditApplyAsync();
             PageManager.ExtractRequested += async (_, e) => await ExtractPagesAsync(e.Item1, e.Item2);
             PageManager.SplitRequested += async (_, segments) => await ExportSegmentsAsync(segments);
             PageManager.ExitRequested += async (_, jumpTo) => await ExitPageManagerAsync(jumpTo);

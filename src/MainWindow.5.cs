@@ -40,7 +40,7 @@ namespace PdfAnnotator
             string path = _currentPdfPath!;
             // Compares the identity recorded at open with the file's current identity. Any
             // difference means the file changed on disk since then.
-            bool fileChanged = !string.Equals(_pdfFileKey, FileIdentity.Compute(path), StringComparison.Ordinal);
+            bool fileChanged = !string.Equals(_pdfFileKey, AnnotationDatabase.ComputeFileHash(path), StringComparison.Ordinal);
             // The read-only check applies only to a plain write of an unchanged file.
             if (!reload && !fileChanged && IsReadOnlyFile(path))
             {

@@ -115,7 +115,7 @@ namespace PdfAnnotator
         private readonly object _learningDbLock = new object();
 
         // 链接预览缓存：(doc, page, w, dark, dpi) → BitmapSource
-        private readonly List<(AppPdfDocument, int, int, bool, int, BitmapSource)> _linkPreviewCache = new();
+        private readonly List<(AppPdfDocument Doc, int Page, int Rotation, bool Invert, int Width, BitmapSource Bitmap)> _linkPreviewCache = new();
 #if REPEAT // _linkCache: built from MainWindow.2.2.xaml.cs
         private readonly Dictionary<int, IReadOnlyList<PdfLink>> _linkCache = new();
 #endif

@@ -225,7 +225,7 @@ namespace PdfAnnotator
 
         private async System.Threading.Tasks.Task ExtractPagesAsync(IReadOnlyList<PageEdit.PageSlot> slots, PageEdit.PageExtractMode mode)
         {
-            if (mode == PageEdit.PageExtractMode.Document)
+            if (mode == PageEdit.PageExtractMode.SinglePdf)
                 await ExtractToOnePdfAsync(slots);
             else
                 await ExtractEachPageAsync(slots, mode == PageEdit.PageExtractMode.ImagePerPage);
@@ -322,7 +322,7 @@ namespace PdfAnnotator
 
             // The identity key is computed from the file now at outPath, so it must come after the
             // move. Annotations are stored under the new file's key.
-            string key = FileIdentity.ComputeKey(outPath);
+            string key = AnnotationDatabase.ComputeFileHash(outPath);
             var strokes = new List<(int Page, byte[] Strokes, int End)>();
             for (int i = 0; i < specs.Count; i++)
             {

@@ -666,7 +666,7 @@ namespace PdfAnnotator
                 if (!string.IsNullOrEmpty(_currentPdfPath))
                 {
                     if (HasPendingFormFills)
-                        SaveObjectEditPageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEdit.ObjectEditSession.ToolActive);
+                        SavePageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEdit.ObjectEditSession.ToolActive);
                     else
                         SaveMarksCommand();
                     WriteLog("[快捷键] Ctrl+S 手动保存");

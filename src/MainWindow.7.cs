@@ -342,7 +342,7 @@ namespace PdfAnnotator
 
             // Leaving goes ahead unless saving failed. When closing, quiet suppresses the save
             // notices.
-            return await SaveObjectEditPageChangesAsync(reload: false, quiet: closing, restoreTool: !closing)
+            return await SavePageChangesAsync(reload: false, quiet: closing, restoreTool: !closing)
                    != PageSaveResult.Failed;
         }
 

@@ -73,7 +73,7 @@ namespace PdfAnnotator
             b.Choice(
                 "theme", Loc.T("白天 / 夜间"),
                 null,
-                new()
+                new List<(string, string)>
                 {
                     ("Light", Loc.T("白天")),
                     ("Dark",  Loc.T("夜间")),
@@ -150,7 +150,7 @@ namespace PdfAnnotator
         {
             // 缩放是互斥的三选一。
             b.Choice("zoomMode", Loc.T("页面缩放"), null,
-                     new() { ("width", Loc.T("适合宽度")), ("page", Loc.T("适合页面")), ("manual", Loc.T("固定比例")) },
+                     new List<(string, string)> { ("width", Loc.T("适合宽度")), ("page", Loc.T("适合页面")), ("manual", Loc.T("固定比例")) },
                      () => _autoFitToWidth ? "width" : _fitPage ? "page" : "manual",
                      v =>
                      {
@@ -167,7 +167,7 @@ namespace PdfAnnotator
 
             b.Section(Loc.T("标记工具"));
             b.Choice("marksSaveMode", Loc.T("标记保存方式"), Loc.T("写入时机：切换文档、关闭程序、Ctrl+S"),
-                     new() { ("db", Loc.T("仅保存在 OrchidNote")), ("pdf", Loc.T("同时写入 PDF 文件")) },
+                     new List<(string, string)> { ("db", Loc.T("仅保存在 OrchidNote")), ("pdf", Loc.T("同时写入 PDF 文件")) },
                      () => _settings.MarksSaveMode == "pdf" ? "pdf" : "db",
                      v =>
                      {
@@ -179,7 +179,7 @@ namespace PdfAnnotator
                      });
             b.Choice("startupTool", Loc.T("新文档默认工具"),
                      Loc.T("打开过的文档沿用上次的工具"),
-                     new() { ("select", Loc.T("选字")), ("highlighter", Loc.T("荧光笔")), ("pen", Loc.T("笔")) },
+                     new List<(string, string)> { ("select", Loc.T("选字")), ("highlighter", Loc.T("荧光笔")), ("pen", Loc.T("笔")) },
                      () => _settings.StartupTool is "highlighter" or "pen" ? _settings.StartupTool : "select",
                      v =>
                      {
@@ -187,7 +187,7 @@ namespace PdfAnnotator
                          SaveSettings();
                      });
             b.Choice("penStyle", Loc.T("笔的笔触"), null,
-                     new() { (false, Loc.T("钢笔")), (true, Loc.T("签字笔")) },
+                     new List<(bool, string)> { (false, Loc.T("钢笔")), (true, Loc.T("签字笔")) },
                      () => _penUniform,
                      v =>
                      {
@@ -211,7 +211,7 @@ namespace PdfAnnotator
         void BuildOcrSettings(SettingsBuilder b)
         {
             b.Choice("ocrMode", Loc.T("扫描页识别"), Loc.T("高精度识别更准确，但占用更多 CPU"),
-                     new() { (true, Loc.T("快速")), (false, Loc.T("高精度")) },
+                     new List<(bool, string)> { (true, Loc.T("快速")), (false, Loc.T("高精度")) },
                      () => _ocrManager?.FastMode ?? _settings.OcrFastMode,
                      fast =>
                      {

@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         // Toolbar features are inserted just before the first app-category command, so they sit at
         // the end of the tool group. If no app-category command existed, FindIndex would give -1
         // and Insert would throw.
-        int insertAt = commands.FindIndex(c => c.Category == cAppCategory);
+        int insertAt = commands.FindIndex(c => c.Group == cAppCategory);
         foreach (ToolbarFeature feature in _toolbarFeatures.Where(f => f.Id != "theme" && f.Id != "settings"))
         {
             // The post-increment keeps the features in their original order, each one placed after

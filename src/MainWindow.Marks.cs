@@ -158,8 +158,8 @@ namespace PdfAnnotator
                 {
                     // The hash is taken from the new file's bytes; the database rows move from
                     // oldKey to it so the marks stay linked to the rewritten PDF.
-                    string newKey = PdfAnnotationExporter.ComputeFileHash(path, null);
-                    _annotationDb!.ReplaceDocumentFingerprint(oldKey, newKey);
+                    string newKey = AnnotationDatabase.ComputeFileHash(path);
+                    _annotationDb!.ReassignFile(oldKey, newKey);
                 });
                 WriteLog($"[写入标记] 已写入 {Path.GetFileName(path)}（{pages.Count(p => p.Strokes.Count > 0)} 页带标记）");
                 if (!quiet && reload) Toast.Success(Loc.T("已将标记写入 PDF"));
