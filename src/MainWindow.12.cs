@@ -291,7 +291,7 @@ public partial class MainWindow : Window
 		{
 			("", Loc.T("不用快捷键"))
 		};
-		b.Choice("lineHotKey", Loc.T("截图快捷键"), Loc.T("显示 / 收起晾图架是 Ctrl+Alt+T"), list, () => ScreenshotLineHost.CaptureHotKey ?? "", ScreenshotLineHost.SetCaptureHotKey, null, custom: true);
+		b.Choice("lineHotKey", Loc.T("截图快捷键"), Loc.T("显示 / 收起晾图架是 Ctrl+Alt+T"), list, () => ScreenshotLineHost.CaptureHotKey ?? "", ScreenshotLineHost.SetCaptureHotKey, combo: true);
 		foreach (ScreenshotLineHost.Option option in ScreenshotLineHost.Options())
 		{
 			// This copies the loop variable so each toggle's Get and Set stay bound to their own

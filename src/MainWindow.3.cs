@@ -22,13 +22,13 @@ namespace PdfAnnotator
         {
             // Pages without notes get an empty array, never null.
             NoteMarksLayer.Provider = p => _notesByPage.TryGetValue(p, out var v) ? v : Array.Empty<ReadingNote>();
-            NoteMarksLayer.NoteClicked += (note, _) => NoteEditorOverlay.Open(note);
+            NoteMarksLayer.NoteClicked += (note, _) => NoteEditorOverlay.Open(note, false);
             NoteEditorOverlay.Saved += NoteEditor_Saved;
             NoteEditorOverlay.DeleteRequested += DeleteNoteWithUndo;
             // 浮层全部收起后把焦点还给窗口，否则之前的详情弹层刚关，Esc 还绑在它上面就关不了主窗口
             NoteEditorOverlay.Closed += (_, _) => Keyboard.Focus(this);
             LearningPanel.NoteActivated += ScrollToNote;
-            LearningPanel.NoteEditRequested += note => { ScrollToNote(note); NoteEditorOverlay.Open(note); };
+            LearningPanel.NoteEditRequested += note => { ScrollToNote(note); NoteEditorOverlay.Open(note, false); };
             LearningPanel.NoteDeleteRequested += DeleteNoteWithUndo;
 
             // 记录用户输入时间

@@ -244,7 +244,7 @@ namespace PdfAnnotator
             var translateModel = translateSummary?.Model;
             b.Buttons("translateModel", Loc.T("翻译用的模型"),
                       translateModel == null ? Loc.T("未配置") : Loc.F("当前使用：{0}", translateModel),
-                      (Loc.T("设置"), () => { OpenLlmSettings(translationFocus: true); _settingsWindow?.Navigate("ai"); }));
+                      (Loc.T("设置"), () => { OpenLlmSettings(routing: true); _settingsWindow?.Navigate("ai"); }));
 
             // The empty value means "follow the UI language". A null TranslateTo is shown as this
             // entry.

@@ -113,7 +113,7 @@ namespace PdfAnnotator
                 }
 
                 // 1) 打开原 PDF（只读）→ 合并标记 → 保存到临时文件。
-                await Task.Run(() => new PdfAnnotationExporter(path, pages, Logger.Log).Export(temp, reloadOnSuccess: false));
+                await Task.Run(() => new PdfAnnotationExporter(path, pages, Logger.Log).ExportToEditablePdf(temp));
 
                 // 2) 替换前先停掉占用当前文档的后台服务，再卸载文档，释放文件。
                 _searchCts?.Cancel();

@@ -114,8 +114,8 @@ namespace PdfAnnotator
             // true only when an overlay is attempted.
             _tableDebugOn = !_tableDebugOn;
             if (!_tableDebugOn) { ClearLayoutDebugCanvases(); return; }
-            if (!ModelDownloadWindow.Ensure(this, ModelCatalog.Layout, Loc.T("表格识别需要版面识别组件。"), getProgress: null)) { _tableDebugOn = false; return; }
-            if (!ModelDownloadWindow.Ensure(this, ModelCatalog.Table, Loc.T("表格识别需要表格识别组件。"), getProgress: null)) { _tableDebugOn = false; return; }
+            if (!ModelDownloadWindow.Ensure(this, ModelCatalog.Layout, Loc.T("表格识别需要版面识别组件。"))) { _tableDebugOn = false; return; }
+            if (!ModelDownloadWindow.Ensure(this, ModelCatalog.Table, Loc.T("表格识别需要表格识别组件。"))) { _tableDebugOn = false; return; }
             if (_pdfDocument == null || _pages.Count == 0) { _tableDebugOn = false; return; }
             int pageIndex = GetCurrentPageIndexByRealPosition();
             // An out-of-range current page falls back to the first page.

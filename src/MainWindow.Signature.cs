@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using PdfAnnotator.Localization;
+using PdfAnnotator.Engine;
 using PdfAnnotator.Signatures;
 
 namespace PdfAnnotator
