@@ -1082,7 +1082,8 @@ namespace PdfAnnotator
         /// One page (a PdfPageViewModel): the rendered image at the page's display size, and over
         /// it, at the base logical size scaled by the zoom (the ScaleTransform is the second child
         /// of each layer's TransformGroup), the ink canvas, the search highlights, the text
-        /// selection layer, the translation layer and the layout debug layer.
+        /// selection layer, the translation layer and the layout debug layer; the text highlights
+        /// (under the ink), reading notes, text boxes, form fields and object edits attach themselves.
         /// </summary>
         private DataTemplate BuildPageTemplate()
         {
@@ -1095,6 +1096,9 @@ namespace PdfAnnotator
             image.SetBinding(Image.SourceProperty, new Binding(nameof(PdfPageViewModel.PageImage)));
             image.SetValue(Image.StretchProperty, Stretch.Fill);
             page.AppendChild(image);
+            // Text highlights lie under the ink; like the note, text-box, form and object layers
+            // below, the layer takes its page from the DataContext and fills the page at display size.
+            page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.Annotations.HighlightLayer)));
 
             FrameworkElementFactory Layer(Type type, string? name)
             {
@@ -1133,6 +1137,11 @@ namespace PdfAnnotator
 
             var debug = Layer(typeof(Canvas), "LayoutDebugLayer");
             debug.SetValue(UIElement.IsHitTestVisibleProperty, false);
+
+            page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.Notes.NoteMarksLayer)));
+            page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.Annotations.TextBoxLayer)));
+            page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.Forms.FormFieldLayer)));
+            page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.ObjectEdit.ObjectEditLayer)));
 
             // The page sits centred in the scroll area with a hairline edge.
             var frame = new FrameworkElementFactory(typeof(Border));
