@@ -25,7 +25,6 @@ using System.Xml.Linq;
 using PdfAnnotator.Annotations;
 using PdfAnnotator.Localization;
 using PdfAnnotator.ObjectEdit;
-using PdfAnnotator.UI;
 
 namespace PdfAnnotator
 {
