@@ -199,7 +199,7 @@ public partial class MainWindow : Window
 			{
 				SetTranslationEngine(useLlm);
 			}
-		}, Loc.T("也可以：右键工具栏上的翻译按钮"));
+		});
 		b.Buttons("localModels", Loc.T("本地模型"), Loc.T("离线翻译、版面识别用的模型：下载、删除、看占用空间"), (Loc.T("管理"), delegate
 		{
 			ModelManagerWindow.Show(this);
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
 		{
 			("", Loc.T("不用快捷键"))
 		};
-		b.Choice("lineHotKey", Loc.T("截图快捷键"), Loc.T("显示 / 收起晾图架是 Ctrl+Alt+T"), list, () => ScreenshotLineHost.CaptureHotKey ?? "", ScreenshotLineHost.SetCaptureHotKey, null, custom: true);
+		b.Choice("lineHotKey", Loc.T("截图快捷键"), Loc.T("显示 / 收起晾图架是 Ctrl+Alt+T"), list, () => ScreenshotLineHost.CaptureHotKey ?? "", ScreenshotLineHost.SetCaptureHotKey, combo: true);
 		foreach (ScreenshotLineHost.Option option in ScreenshotLineHost.Options())
 		{
 			// This copies the loop variable so each toggle's Get and Set stay bound to their own

@@ -113,7 +113,7 @@ namespace PdfAnnotator
                 }
 
                 // 1) 打开原 PDF（只读）→ 合并标记 → 保存到临时文件。
-                await Task.Run(() => new PdfAnnotationExporter(path, pages, Logger.Log).Export(temp, reloadOnSuccess: false));
+                await Task.Run(() => new PdfAnnotationExporter(path, pages, Logger.Log).ExportToEditablePdf(temp));
 
                 // 2) 替换前先停掉占用当前文档的后台服务，再卸载文档，释放文件。
                 _searchCts?.Cancel();
@@ -158,8 +158,8 @@ namespace PdfAnnotator
                 {
                     // The hash is taken from the new file's bytes; the database rows move from
                     // oldKey to it so the marks stay linked to the rewritten PDF.
-                    string newKey = PdfAnnotationExporter.ComputeFileHash(path, null);
-                    _annotationDb!.ReplaceDocumentFingerprint(oldKey, newKey);
+                    string newKey = AnnotationDatabase.ComputeFileHash(path);
+                    _annotationDb!.ReassignFile(oldKey, newKey);
                 });
                 WriteLog($"[写入标记] 已写入 {Path.GetFileName(path)}（{pages.Count(p => p.Strokes.Count > 0)} 页带标记）");
                 if (!quiet && reload) Toast.Success(Loc.T("已将标记写入 PDF"));
