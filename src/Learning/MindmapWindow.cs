@@ -109,7 +109,7 @@ public sealed class MindmapWindow : Window
         _canvas.Relayout();
     }
 
-    internal void Activate(MindNode node)
+    internal void OpenNode(MindNode node)
     {
         if (node.Kind == MindNodeKind.Chapter && node.Chapter is { HasMindmap: false } row)
         {
@@ -282,7 +282,7 @@ public sealed class MindmapWindow : Window
             foreach (var n in Root.SelfAndDescendants().Where(Visible))
             {
                 if (!n.FoldRect.IsEmpty && n.FoldRect.Contains(p)) { _owner.Toggle(n); e.Handled = true; return; }
-                if (n.Bounds.Contains(p)) { _owner.Activate(n); e.Handled = true; return; }
+                if (n.Bounds.Contains(p)) { _owner.OpenNode(n); e.Handled = true; return; }
             }
         }
 
