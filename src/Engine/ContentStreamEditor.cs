@@ -84,18 +84,26 @@ public sealed class ContentStreamEditor
     /// show is kept but painted invisibly, so the following text stays where it was.
     /// Returns null when a wrap cannot be applied (other operations, or a path that sets a clip).
     /// </summary>
-    public byte[] Edit(IEnumerable<int> removeOps, IReadOnlyDictionary<int, string> wraps)
+    public byte[] Edit(IEnumerable<int> removeOps, IReadOnlyDictionary<int, string> wraps,
+        IReadOnlyList<(int stream, string ops)>? inserts = null, IEnumerable<(int S, int E)>? blocks = null)
     {
         var remove = new HashSet<int>(removeOps);
         // Edits as (start, endExclusive, replacement); inserts at the same spot are
         // ordered by the secondary key below.
         List<(int S, int E, string With)> edits = new();
+        // 整块删掉的标记内容块：块里的操作不再逐个处理
+        var whole = (blocks ?? Array.Empty<(int S, int E)>()).ToList();
+        bool InBlock(Op o) => whole.Any(b => o.OperandStart >= b.S && o.End <= b.E);
+        foreach (var b in whole) edits.Add((b.S, b.E, ""));
+        foreach (var (at, ops) in inserts ?? Array.Empty<(int, string)>()) edits.Add((at, at, ops));
+        remove.RemoveWhere(i => InBlock(_ops[i]));
 
         foreach (var (i, m) in wraps)
         {
             // The HashSet makes duplicate remove indexes harmless.
             if (remove.Contains(i)) continue;   // same range both ways: remove wins
             var o = _ops[i];
+            if (InBlock(o)) continue;
             int pos;
             if (o.Name is "Do" or "BI")
             {
@@ -345,6 +353,155 @@ public sealed class ContentStreamEditor
             }
         }
         return result;
+    }
+
+    /// <summary>每个操作执行时的状态：CTM、裁剪框（用户空间外接框，null = 不裁剪）、所在 BT 与 /DeftText 块、字号、上升。</summary>
+    public sealed class OpState
+    {
+        public Affine Ctm = Affine.Identity;
+        public PdfBox? Clip;
+        /// <summary>所在 BT 操作的序号；不在文字对象里为 -1。</summary>
+        public int Bt = -1;
+        /// <summary>所在 /DeftText 标记内容（本程序写的段落）开头 BDC 的序号；没有为 -1。</summary>
+        public int DeftBlock = -1;
+        public double TfSize;
+        public double Rise;
+        /// <summary>文字显示操作的外观（同 <see cref="DescribeTextShows"/>）；别的操作为 null。</summary>
+        public TextShow? Show;
+    }
+
+    /// <summary>逐个操作跟踪图形状态（q/Q、cm、裁剪路径、文字状态、标记内容），结果按操作序号排。</summary>
+    public List<OpState> Analyze()
+    {
+        string Raw(Op o) => Encoding.Latin1.GetString(_data, o.OperandStart, o.End - o.OperandStart) + " ";
+        string Arg(Op o, int i) => i < o.Operands.Count ? OperandText(o.Operands[i]) : "0";
+        double Num(Op o, int i) => double.TryParse(Arg(o, i), System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
+
+        var result = new List<OpState>(_ops.Count);
+        var stack = new Stack<(GState G, Affine Ctm, PdfBox? Clip, double Size, double Rise)>();
+        var marks = new Stack<(string Tag, int Index)>();
+        var g = new GState();
+        var ctm = Affine.Identity;
+        PdfBox? clip = null, pendingClip = null;
+        double size = 0, rise = 0;
+        int bt = -1;
+        double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+        void Point(double x, double y)
+        {
+            var (ux, uy) = ctm.Apply(x, y);
+            minX = Math.Min(minX, ux); minY = Math.Min(minY, uy); maxX = Math.Max(maxX, ux); maxY = Math.Max(maxY, uy);
+        }
+        void ResetPath() { minX = minY = double.MaxValue; maxX = maxY = double.MinValue; }
+
+        for (int i = 0; i < _ops.Count; i++)
+        {
+            var o = _ops[i];
+            int deft = -1;
+            foreach (var m in marks) if (m.Tag == "/DeftText") { deft = m.Index; break; }
+            var st = new OpState { Ctm = ctm, Clip = clip, Bt = bt, DeftBlock = deft, TfSize = size, Rise = rise };
+            switch (o.Name)
+            {
+                case "q": stack.Push((g, ctm, clip, size, rise)); break;
+                case "Q":
+                    if (stack.Count > 0) (g, ctm, clip, size, rise) = stack.Pop();
+                    break;
+                case "cm" when o.Operands.Count >= 6:
+                    ctm = new Affine(Num(o, 0), Num(o, 1), Num(o, 2), Num(o, 3), Num(o, 4), Num(o, 5)) * ctm;
+                    break;
+                case "BT": bt = i; st.Bt = i; break;
+                case "ET": bt = -1; break;
+                case "BDC" or "BMC":
+                    marks.Push((o.Operands.Count > 0 ? OperandText(o.Operands[0]) : "", i));
+                    if (deft < 0 && marks.Peek().Tag == "/DeftText") st.DeftBlock = i;
+                    break;
+                case "EMC": if (marks.Count > 0) marks.Pop(); break;
+                case "Tf" when o.Operands.Count >= 2:
+                    g = g with { Font = OperandText(o.Operands[0]), Size = OperandText(o.Operands[1]) };
+                    size = Num(o, 1);
+                    break;
+                case "Ts": rise = Num(o, 0); break;
+                case "Tc": g = g with { Tc = Arg(o, 0) }; break;
+                case "Tw": g = g with { Tw = Arg(o, 0) }; break;
+                case "Tz": g = g with { Tz = Arg(o, 0) }; break;
+                case "Tr": g = g with { Tr = Arg(o, 0) }; break;
+                case "\"": g = g with { Tw = Arg(o, 0), Tc = Arg(o, 1) }; break;
+                case "rg" or "g" or "k": g = g with { FillSpace = "", FillColor = Raw(o) }; break;
+                case "RG" or "G" or "K": g = g with { StrokeSpace = "", StrokeColor = Raw(o) }; break;
+                case "cs": g = g with { FillSpace = Raw(o), FillColor = "" }; break;
+                case "CS": g = g with { StrokeSpace = Raw(o), StrokeColor = "" }; break;
+                case "sc" or "scn": g = g with { FillColor = Raw(o) }; break;
+                case "SC" or "SCN": g = g with { StrokeColor = Raw(o) }; break;
+                case "gs": g = g with { ExtGStates = g.ExtGStates + Raw(o) }; break;
+                case "m" or "l" when o.Operands.Count >= 2: Point(Num(o, 0), Num(o, 1)); break;
+                case "c" when o.Operands.Count >= 6: Point(Num(o, 0), Num(o, 1)); Point(Num(o, 2), Num(o, 3)); Point(Num(o, 4), Num(o, 5)); break;
+                case "v" or "y" when o.Operands.Count >= 4: Point(Num(o, 0), Num(o, 1)); Point(Num(o, 2), Num(o, 3)); break;
+                case "re" when o.Operands.Count >= 4:
+                    Point(Num(o, 0), Num(o, 1));
+                    Point(Num(o, 0) + Num(o, 2), Num(o, 1) + Num(o, 3));
+                    Point(Num(o, 0), Num(o, 1) + Num(o, 3));
+                    Point(Num(o, 0) + Num(o, 2), Num(o, 1));
+                    break;
+                case "W" or "W*":
+                    pendingClip = maxX >= minX ? new PdfBox((float)minX, (float)minY, (float)maxX, (float)maxY) : new PdfBox(1, 1, 0, 0);
+                    break;
+            }
+            // 路径在绘制 / n 时结束；挂着的裁剪这时才生效（与已有裁剪取交集，空交集 X0 > X1）
+            if (o.Type == Path || o.Name == "n")
+            {
+                if (pendingClip is { } pc)
+                    clip = clip is { } c
+                        ? new PdfBox(Math.Max(c.X0, pc.X0), Math.Max(c.Y0, pc.Y0), Math.Min(c.X1, pc.X1), Math.Min(c.Y1, pc.Y1))
+                        : pc;
+                pendingClip = null;
+                ResetPath();
+            }
+            if (o.Type == Text && o.Operands.Count > 0)
+                st.Show = new TextShow
+                {
+                    Font = g.Font, Size = g.Size, Tc = g.Tc, Tw = g.Tw, Tz = g.Tz, Tr = g.Tr,
+                    FillSpace = g.FillSpace, FillColor = g.FillColor, StrokeSpace = g.StrokeSpace, StrokeColor = g.StrokeColor,
+                    ExtGStates = g.ExtGStates, Operand = OperandText(o.Operands[^1]), IsArray = o.Name == "TJ",
+                };
+            result.Add(st);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// 里面的绘制操作全都要删的 /DeftText 块（本程序写的段落，q…Q 自成一体）：可以整块删掉。
+    /// 键是块开头 BDC 的序号，值是整块的字节范围。
+    /// </summary>
+    public Dictionary<int, (int S, int E)> RemovableBlocks(ISet<int> remove)
+    {
+        var result = new Dictionary<int, (int S, int E)>();
+        var open = new Stack<(string Tag, int Index)>();
+        for (int i = 0; i < _ops.Count; i++)
+        {
+            var o = _ops[i];
+            if (o.Name is "BDC" or "BMC") open.Push((o.Operands.Count > 0 ? OperandText(o.Operands[0]) : "", i));
+            else if (o.Name == "EMC" && open.Count > 0)
+            {
+                var (tag, start) = open.Pop();
+                if (tag != "/DeftText") continue;
+                var drawn = Enumerable.Range(start + 1, i - start - 1).Where(k => _ops[k].Type != 0).ToList();
+                if (drawn.Count > 0 && drawn.All(remove.Contains))
+                    result[start] = (_ops[start].OperandStart, o.End);
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// 要在某操作原来的位置重画一段时插在哪里（字节位置），以及那里生效的状态取自哪个操作：
+    /// 整块删掉的 /DeftText 块从块头插；文字对象里的从 BT 前插；其余就在操作前。
+    /// </summary>
+    public (int At, int StateIndex) InsertionPoint(int op, IReadOnlyList<OpState> states, IReadOnlyDictionary<int, (int S, int E)> blocks)
+    {
+        var s = states[op];
+        if (s.DeftBlock >= 0 && blocks.TryGetValue(s.DeftBlock, out var b)) return (b.S, s.DeftBlock);
+        if (s.Bt >= 0) return (_ops[s.Bt].OperandStart, s.Bt);
+        return (_ops[op].OperandStart, op);
     }
 
     /// <summary>True when a later Tj/TJ follows the op at <paramref name="i"/> with no positioning

@@ -319,4 +319,28 @@ public class ObjectsTests : IDisposable
         var nameWidget = ((PdfSharp.Pdf.Advanced.PdfReference)sharp.Pages[0].Elements.GetArray("/Annots")!.Elements[0]).Value as PdfDictionary;
         Assert.NotNull(nameWidget!.Elements.GetDictionary("/AP")?.Elements.GetReference("/N"));
     }
+
+    [Fact]
+    public void Content_analysis_tracks_clip_and_blocks_so_a_paragraph_is_redrawn_in_place()
+    {
+        var content = System.Text.Encoding.ASCII.GetBytes(
+            "q 2 0 0 2 0 0 cm 0 0 100 50 re W n " +
+            "/DeftText <</DeftPara (h)>> BDC q BT /F1 12 Tf 5 Ts 10 10 Td (Old) Tj ET Q EMC " +
+            "5 5 m 20 20 l S Q");
+        var editor = ContentStreamEditor.Parse(content);
+        var map = editor.MapObjects(new[] { ContentStreamEditor.Text, ContentStreamEditor.Path }, _ => 0)!;
+        var states = editor.Analyze();
+        var show = states[map[0]];
+        Assert.Equal(new PdfBox(0, 0, 200, 100), show.Clip);
+        Assert.Equal((12d, 5d, "(Old)"), (show.TfSize, show.Rise, show.Show!.Operand));
+        Assert.True(show.DeftBlock >= 0 && show.Bt > show.DeftBlock);
+        Assert.Equal(2, states[map[1]].Ctm.A);
+
+        var blocks = editor.RemovableBlocks(new HashSet<int> { map[0] });
+        var (at, stateIndex) = editor.InsertionPoint(map[0], states, blocks);
+        Assert.Equal(show.DeftBlock, stateIndex);
+        var edited = System.Text.Encoding.ASCII.GetString(editor.Edit(new[] { map[0] }, new Dictionary<int, string>(),
+            new List<(int, string)> { (at, "NEW ") }, blocks.Values)!);
+        Assert.Equal("q 2 0 0 2 0 0 cm 0 0 100 50 re W n NEW  5 5 m 20 20 l S Q", edited);
+    }
 }
