@@ -26,6 +26,9 @@ public partial class LlmSettingsWindow : Window
     /// </summary>
     public bool ReturnToTask { get; init; }
 
+    /// <summary>打开时直接停在「功能调用路由」页（设置里「翻译用的模型」跳来时）。</summary>
+    public bool OpenOnRouting { init { if (value) MainTabs.SelectedItem = RoutingTab; } }
+
     private const string FollowDefault = "（跟随默认）";
 
     private readonly AppSettings _settings;

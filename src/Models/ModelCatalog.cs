@@ -177,4 +177,17 @@ public static class ModelCatalog
     /// </summary>
     public static IReadOnlyList<ModelComponent> All { get; } =
         [PaddleOcr, Layout, Table, Translation];
+
+    /// <summary>删掉 <c>&lt;数据目录&gt;/models/</c> 下不再属于任何组件的文件夹（旧版本用过、现在已不用的模型）。</summary>
+    public static void DeleteRetiredModels()
+    {
+        var root = Path.Combine(AppPaths.DataDir, "models");
+        if (!System.IO.Directory.Exists(root)) return;
+        var current = All.Select(c => c.SubDirectory).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var dir in System.IO.Directory.GetDirectories(root).Where(d => !current.Contains(Path.GetFileName(d))))
+        {
+            try { System.IO.Directory.Delete(dir, recursive: true); Logger.Log($"[模型] 已删除不再使用的 {dir}"); }
+            catch (Exception ex) { Logger.Log($"[模型] 删除不再使用的 {dir} 失败: {ex.Message}"); }
+        }
+    }
 }
