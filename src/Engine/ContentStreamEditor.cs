@@ -84,7 +84,16 @@ public sealed class ContentStreamEditor
     /// show is kept but painted invisibly, so the following text stays where it was.
     /// Returns null when a wrap cannot be applied (other operations, or a path that sets a clip).
     /// </summary>
-    public byte[] Edit(IEnumerable<int> removeOps, IReadOnlyDictionary<int, string> wraps)
+    public byte[] Edit(IEnumerable<int> removeOps, IReadOnlyDictionary<int, string> wraps) =>
+        Edit(removeOps, wraps, Array.Empty<(int, string)>(), Array.Empty<(int Start, int End)>());
+
+    /// <summary>
+    /// <see cref="Edit(IEnumerable{int}, IReadOnlyDictionary{int, string})"/>, plus operators inserted
+    /// in front of given ops (<paramref name="inserts"/>: op index, text) and whole op ranges cut out
+    /// (<paramref name="blocks"/>, from <see cref="RemovableBlocks"/>).
+    /// </summary>
+    public byte[] Edit(IEnumerable<int> removeOps, IReadOnlyDictionary<int, string> wraps,
+        IEnumerable<(int stream, string ops)> inserts, IEnumerable<(int Start, int End)> blocks)
     {
         var remove = new HashSet<int>(removeOps);
         // Edits as (start, endExclusive, replacement); inserts at the same spot are
@@ -165,6 +174,14 @@ public sealed class ContentStreamEditor
                         edits.Add((o.End - o.Name.Length, o.End, "n"));  // n = end the path without painting
                     break;
             }
+        }
+
+        foreach (var (start, end) in blocks)
+            edits.Add((_ops[start].OperandStart, _ops[end].End, ""));
+        foreach (var (at, text) in inserts)
+        {
+            int pos = at < _ops.Count ? _ops[at].OperandStart : _data.Length;
+            edits.Add((pos, pos, text));
         }
 
         // Sort by start, then end, with a wrap's opening "q" after other inserts at the same spot.
@@ -345,6 +362,123 @@ public sealed class ContentStreamEditor
             }
         }
         return result;
+    }
+
+    /// <summary>The state in effect at one op: CTM, clip box (page space), the enclosing BT and
+    /// /DeftText marked-content block (op indices, -1 for none), and for text shows the show itself,
+    /// its Tf size and rise.</summary>
+    public sealed class OpState
+    {
+        public Affine Ctm = Affine.Identity;
+        public PdfBox? Clip;
+        public int Bt = -1;
+        public int DeftBlock = -1;
+        public TextShow? Show;
+        public double TfSize;
+        public double Rise;
+    }
+
+    /// <summary>Walk the stream once and record the <see cref="OpState"/> at every op.</summary>
+    public List<OpState> Analyze()
+    {
+        static double Num(string t) => double.TryParse(t, System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
+        var textOps = Enumerable.Range(0, _ops.Count).Where(i => _ops[i].Type == Text).ToList();
+        var shows = DescribeTextShows(textOps)
+            ?? textOps.Select(i => (i, s: DescribeTextShows(new[] { i }))).Where(t => t.s != null)
+                      .ToDictionary(t => t.i, t => t.s![t.i]);
+
+        var result = new List<OpState>(_ops.Count);
+        var stack = new Stack<(Affine Ctm, PdfBox? Clip, double Rise)>();
+        var marks = new Stack<int>();
+        Affine ctm = Affine.Identity;
+        PdfBox? clip = null;
+        double rise = 0;
+        int bt = -1;
+        bool clipPending = false;
+        var path = new List<(double X, double Y)>();
+        for (int i = 0; i < _ops.Count; i++)
+        {
+            var o = _ops[i];
+            double A(int k) => k < o.Operands.Count ? Num(OperandText(o.Operands[k])) : 0;
+            switch (o.Name)
+            {
+                case "q": stack.Push((ctm, clip, rise)); break;
+                case "Q": if (stack.Count > 0) (ctm, clip, rise) = stack.Pop(); break;
+                case "cm": ctm = new Affine(A(0), A(1), A(2), A(3), A(4), A(5)) * ctm; break;
+                case "Ts": rise = A(0); break;
+                case "BT": bt = i; break;
+                case "ET": bt = -1; break;
+                case "BDC" or "BMC":
+                    marks.Push(o.Operands.Count > 0 && OperandText(o.Operands[0]) == "/DeftText" ? i : -1);
+                    break;
+                case "EMC": if (marks.Count > 0) marks.Pop(); break;
+                case "m" or "l": path.Add((A(0), A(1))); break;
+                case "c": path.Add((A(0), A(1))); path.Add((A(2), A(3))); path.Add((A(4), A(5))); break;
+                case "v" or "y": path.Add((A(0), A(1))); path.Add((A(2), A(3))); break;
+                case "re":
+                    path.Add((A(0), A(1)));
+                    path.Add((A(0) + A(2), A(1) + A(3)));
+                    break;
+                case "W" or "W*": clipPending = true; break;
+            }
+            int block = marks.FirstOrDefault(m => m >= 0, -1);
+            var st = new OpState { Ctm = ctm, Clip = clip, Bt = bt, DeftBlock = block, Rise = rise };
+            if (o.Type == Text && shows.TryGetValue(i, out var show))
+            {
+                st.Show = show;
+                st.TfSize = Num(show.Size);
+            }
+            result.Add(st);
+            if (o.Type == Path || o.Name == "n")
+            {
+                if (clipPending && path.Count > 0)
+                {
+                    var pts = path.Select(p => ctm.Apply(p.X, p.Y)).ToList();
+                    var box = new PdfBox((float)pts.Min(p => p.x), (float)pts.Min(p => p.y), (float)pts.Max(p => p.x), (float)pts.Max(p => p.y));
+                    // An empty intersection keeps X0 > X1, which nothing fits into.
+                    clip = clip is { } c
+                        ? new PdfBox(Math.Max(c.X0, box.X0), Math.Max(c.Y0, box.Y0), Math.Min(c.X1, box.X1), Math.Min(c.Y1, box.Y1))
+                        : box;
+                }
+                clipPending = false;
+                path.Clear();
+            }
+        }
+        return result;
+    }
+
+    /// <summary>/DeftText blocks (BDC … EMC, as op index ranges keyed by the BDC) whose text shows are all
+    /// being removed: those go out whole, with the state operators and decorations around the text.</summary>
+    public Dictionary<int, (int Start, int End)> RemovableBlocks(ISet<int> removeOps)
+    {
+        var result = new Dictionary<int, (int Start, int End)>();
+        var open = new Stack<int>();
+        for (int i = 0; i < _ops.Count; i++)
+        {
+            var n = _ops[i].Name;
+            if (n is "BDC" or "BMC")
+                open.Push(_ops[i].Operands.Count > 0 && OperandText(_ops[i].Operands[0]) == "/DeftText" ? i : -1);
+            else if (n == "EMC" && open.Count > 0)
+            {
+                int start = open.Pop();
+                if (start < 0) continue;
+                var texts = Enumerable.Range(start, i - start).Where(k => _ops[k].Type == Text).ToList();
+                if (texts.Count > 0 && texts.All(removeOps.Contains)) result[start] = (start, i);
+            }
+        }
+        return result;
+    }
+
+    /// <summary>Where new operators can go in place of the op at <paramref name="op"/>: before the
+    /// removable block holding it, else before its BT. Returns the op index to insert in front of and
+    /// the op whose state applies there.</summary>
+    public (int at, int state) InsertionPoint(int op, List<OpState> states, IReadOnlyDictionary<int, (int Start, int End)> blocks)
+    {
+        var st = states[op];
+        if (st.DeftBlock >= 0 && blocks.ContainsKey(st.DeftBlock)) return (st.DeftBlock, st.DeftBlock);
+        int at = st.Bt >= 0 ? st.Bt : op;
+        return (at, at);
     }
 
     /// <summary>True when a later Tj/TJ follows the op at <paramref name="i"/> with no positioning

@@ -365,3 +365,16 @@ internal static class PdfFontReader
         }
     }
 }
+
+/// <summary>一个文字显示对象在内容流里的文字状态：字体资源名、Tf 字号、Tc/Tw/Tz/Ts、Tr 和填色操作符。</summary>
+public sealed class TextOpInfo
+{
+    public string Font { get; init; } = "";
+    public double TfSize { get; init; }
+    public double Tc { get; init; }
+    public double Tw { get; init; }
+    public double Tz { get; init; } = 100;
+    public double Ts { get; init; }
+    public int Tr { get; init; }
+    public string ColorOp { get; init; } = "";
+}

@@ -61,9 +61,9 @@ public static class ParagraphLayout
 
         return new TextReplacement
         {
-            Text = text, OriginalText = text, Breaks = breaks,
-            Family = font.Family, Bold = main.Bold && font.HasBold, Italic = main.Italic && font.HasItalic,
-            FontSize = size, Color = main.Color,
+            Text = text, OriginalText = text, FixedBreaks = breaks, Drop = runs.Select(o => o.Index).ToList(),
+            Base = new CharStyle { Family = font.Family, Bold = main.Bold && font.HasBold, Italic = main.Italic && font.HasItalic,
+            FontSize = size, Color = main.Color },
             X = x0, Baseline = lines[0].Baseline, Width = Math.Max(size, x1 - x0),
             LineHeight = gaps.Count > 0 ? gaps[gaps.Count / 2] : size * 1.25,
             FirstIndent = firstIndent, Indent = indent, Justify = justify
@@ -88,8 +88,8 @@ public static class ParagraphLayout
         var times = TextBoxFont.Find("SimSun");
         var seed = hit ?? new TextReplacement
         {
-            Family = times != null && TextBoxFont.Available.Contains(times) ? times.Family : TextBoxFont.Default.Family,
-            FontSize = 10.5, Color = 0, LineHeight = 10.5 * 1.5
+            Base = new CharStyle { Family = times != null && TextBoxFont.Available.Contains(times) ? times.Family : TextBoxFont.Default.Family,
+            FontSize = 10.5, Color = 0 }, LineHeight = 10.5 * 1.5
         };
         // 段落右边缘在点击处右侧足够远：用段落的右边缘；否则用页面右边距
         double width = hit is { X: var px } && hit.X + hit.Width > x + 3 * seed.FontSize
@@ -97,9 +97,8 @@ public static class ParagraphLayout
         double top = Metrics(seed).Item1;
         return new TextReplacement
         {
-            Text = "", OriginalText = "", Breaks = [],
-            Family = seed.Family, Bold = seed.Bold, Italic = seed.Italic,
-            FontSize = seed.FontSize, Color = seed.Color,
+            Text = "", OriginalText = "", FixedBreaks = [],
+            Base = seed.MainStyle,
             LineHeight = seed.LineHeight > 0 ? seed.LineHeight : seed.FontSize * 1.4,
             X = x, Baseline = y + top * seed.FontSize,
             Width = Math.Max(4 * seed.FontSize, width - x),
@@ -248,7 +247,7 @@ public static class ParagraphLayout
 
     // ---- 排版 ----
 
-    public static TextBoxFont FontOf(TextReplacement r) => TextBoxFont.Find(r.Family) ?? TextBoxFont.Default;
+    public static TextBoxFont FontOf(TextReplacement r) => TextBoxFont.Find(r.MainStyle.Family) ?? TextBoxFont.Default;
 
     /// <summary>西文主字体缺的字符、中文主字体里的西文字母，改用这个字体排</summary>
     public static TextBoxFont? FallbackOf(TextReplacement r)
@@ -267,15 +266,15 @@ public static class ParagraphLayout
     {
         var f = fallback ? FallbackOf(r) ?? FontOf(r) : FontOf(r);
         // Fallback text is never italic and is bold only when the fallback font has a bold face.
-        return fallback ? f.FileFor(r.Bold && f.HasBold, false) : f.FileFor(r.Bold, r.Italic);
+        return fallback ? f.FileFor(r.MainStyle.Bold && f.HasBold, false) : f.FileFor(r.MainStyle.Bold, r.MainStyle.Italic);
     }
 
     public static Typeface TypefaceOf(TextReplacement r, bool fallback = false)
     {
         var f = fallback ? FallbackOf(r) ?? FontOf(r) : FontOf(r);
         return new Typeface(new FontFamily(f.Family),
-            fallback || !r.Italic ? FontStyles.Normal : FontStyles.Italic,
-            r.Bold && (!fallback || f.HasBold) ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
+            fallback || !r.MainStyle.Italic ? FontStyles.Normal : FontStyles.Italic,
+            r.MainStyle.Bold && (!fallback || f.HasBold) ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
     }
 
     public static (double, double) Metrics(TextReplacement r) => new FontSet(r).Metrics;
@@ -285,10 +284,16 @@ public static class ParagraphLayout
         private readonly GlyphTypeface? _main, _fallback;
         private readonly double _size;
         private readonly bool _latinMain;
+        private readonly CharStyle _style;
+        private readonly RunFace _face, _fallbackFace;
 
         public FontSet(TextReplacement r)
         {
             _size = r.FontSize;
+            _style = r.MainStyle;
+            var other = FallbackOf(r) ?? FontOf(r);
+            _face = new RunFace(null, FontOf(r).Family, FileOf(r), _style.Bold, _style.Italic, false, false);
+            _fallbackFace = new RunFace(null, other.Family, FileOf(r, true), _style.Bold && other.HasBold, false, false, false);
             _latinMain = FontOf(r).Latin;
             _main = TypefaceOf(r).TryGetGlyphTypeface(out var g) ? g : null;
             _fallback = FallbackOf(r) != null && TypefaceOf(r, true).TryGetGlyphTypeface(out var fb) ? fb : null;
@@ -316,6 +321,23 @@ public static class ParagraphLayout
 
         public double Measure(string s) => CodePoints(s).Sum(Advance) * _size;
 
+        /// <summary>一段同字体的字：每个 UTF-16 位置的笔位和字宽（代理对的字宽记在高位上）。</summary>
+        private LayoutRun Run(string text, double x, double baseline, bool fallback)
+        {
+            var xs = new double[text.Length];
+            var adv = new double[text.Length];
+            double cx = x;
+            for (int i = 0; i < text.Length; i++)
+            {
+                bool pair = char.IsHighSurrogate(text[i]) && i + 1 < text.Length;
+                xs[i] = cx;
+                adv[i] = Advance(pair ? char.ConvertToUtf32(text[i], text[i + 1]) : text[i]) * _size;
+                cx += adv[i];
+                if (pair) xs[++i] = cx;
+            }
+            return new LayoutRun(text, xs, adv, baseline, fallback ? _fallbackFace : _face, _style, false);
+        }
+
         public IEnumerable<LayoutRun> Split(string text, double x, double baseline)
         {
             var sb = new StringBuilder();
@@ -327,16 +349,16 @@ public static class ParagraphLayout
                 // visible glyphs of a single font.
                 if (cp < 0x10000 && char.IsWhiteSpace((char)cp))
                 {
-                    if (sb.Length > 0) { yield return new LayoutRun(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
+                    if (sb.Length > 0) { yield return Run(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
                     cx += Advance(cp) * _size;
                     continue;
                 }
                 bool f = UsesFallback(cp);
-                if (sb.Length > 0 && f != fb) { yield return new LayoutRun(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
+                if (sb.Length > 0 && f != fb) { yield return Run(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
                 fb = f;
                 sb.Append(char.ConvertFromUtf32(cp));
             }
-            if (sb.Length > 0) yield return new LayoutRun(sb.ToString(), cx, baseline, fb);
+            if (sb.Length > 0) yield return Run(sb.ToString(), cx, baseline, fb);
         }
 
         private static IEnumerable<int> CodePoints(string s)
@@ -396,9 +418,19 @@ public static class ParagraphLayout
         return new ParagraphLayoutResult
         {
             Runs = runs,
+            Dropped = r.Sources.ToHashSet(),
+            Ascent = ascent * r.FontSize,
+            Descent = descent * r.FontSize,
+            DrawnBounds = new PdfBox((float)r.X, (float)(r.Baseline - ascent * r.FontSize), (float)Math.Max(maxX, r.X + 1), (float)(lastBaseline + descent * r.FontSize)),
             Bounds = new PdfBox((float)r.X, (float)(r.Baseline - ascent * r.FontSize), (float)Math.Max(maxX, r.X + 1), (float)(lastBaseline + descent * r.FontSize))
         };
     }
+
+    /// <summary>假粗体的描边线宽。</summary>
+    public static double FakeBoldWidth(double fontSize) => fontSize / 30;
+
+    /// <summary>编辑框里的文字换成排版用的：换行一律为 \n。</summary>
+    public static string Normalize(string text) => text.Replace("\r\n", "\n").Replace('\r', '\n');
 
     private static List<List<string>> PlanLines(TextReplacement r, Func<string, double> measure)
     {
@@ -418,7 +450,7 @@ public static class ParagraphLayout
             int cur = paraStart;
             while (true)
             {
-                var b = r.Breaks.FirstOrDefault(lb => lb.Index > cur && lb.Index <= paraEnd);
+                var b = (r.FixedBreaks ?? []).FirstOrDefault(lb => lb.Index > cur && lb.Index <= paraEnd);
                 // A break past the first edited character no longer matches the text, so from
                 // there on the paragraph is rewrapped instead of split at the old break positions.
                 if (b.Index <= cur || b.Index > common) break;
@@ -428,7 +460,7 @@ public static class ParagraphLayout
             }
             string rest = text[cur..paraEnd];
             // 没动过的段落：照原样拆行
-            if (untouched || paraEnd <= common && !r.Breaks.Any(lb => lb.Index > cur && lb.Index < paraEnd))
+            if (untouched || paraEnd <= common && !(r.FixedBreaks ?? []).Any(lb => lb.Index > cur && lb.Index < paraEnd))
             {
                 if (rest.Length > 0 || lines.Count == 0) lines.Add(rest.TrimEnd());
             }

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 using PdfAnnotator.Engine.Pdfium;
+using PdfAnnotator.Engine.Win32;
 
 namespace PdfAnnotator.Engine;
 
@@ -28,6 +29,333 @@ public sealed partial class PdfObjectDocument : IDisposable
     private const int ReplacedGroupBase = 1_000_000;
 
     public static PdfObjectDocument Open(string path) => new(path);
+
+    private nint _access;
+    private bool _disposed;
+
+    private static readonly FpdfGetBlock ReadBlock = (param, position, buffer, size) =>
+    {
+        var file = (SafeFileHandle)GCHandle.FromIntPtr(param).Target!;
+        int want = (int)(uint)size;
+        var bytes = new byte[want];
+        int done = 0;
+        while (done < want)
+        {
+            int n = RandomAccess.Read(file, bytes.AsSpan(done), (long)(uint)position + done);
+            if (n <= 0) return 0;
+            done += n;
+        }
+        Marshal.Copy(bytes, 0, buffer, want);
+        return 1;
+    };
+
+    private PdfObjectDocument(string path)
+    {
+        _fonts = new Dictionary<string, IntPtr>();
+        _file = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        try { _lib = PdfiumLibrary.Acquire(); }
+        catch { _file.Dispose(); throw; }
+        _fileRef = GCHandle.Alloc(_file);
+        _access = Marshal.AllocHGlobal(Marshal.SizeOf<FpdfFileAccess>());
+        Marshal.StructureToPtr(new FpdfFileAccess
+        {
+            FileLen = (nuint)RandomAccess.GetLength(_file),
+            GetBlock = Marshal.GetFunctionPointerForDelegate(ReadBlock),
+            Param = GCHandle.ToIntPtr(_fileRef),
+        }, _access, false);
+        lock (_lib.Sync)
+        {
+            _doc = _lib.FPDF_LoadCustomDocument(_access, null);
+            if (_doc == IntPtr.Zero)
+            {
+                uint err = _lib.FPDF_GetLastError();
+                Dispose();
+                if (err == PdfiumLibrary.FPDF_ERR_PASSWORD) throw new PdfPasswordException(path);
+                throw new InvalidDataException(string.Format(Localization.Loc.T("打不开 PDF（错误 {0}）"), err));
+            }
+            PageCount = _lib.FPDF_GetPageCount(_doc);
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (_lib.Sync)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            foreach (var f in _fonts.Values) _lib.FPDFFont_Close(f);
+            _fonts.Clear();
+            _lib.ExitFormFillEnvironment(_form, _formInfo);
+            _form = _formInfo = IntPtr.Zero;
+            if (_doc != IntPtr.Zero) _lib.FPDF_CloseDocument(_doc);
+            _doc = IntPtr.Zero;
+        }
+        if (_access != IntPtr.Zero) Marshal.FreeHGlobal(_access);
+        _access = IntPtr.Zero;
+        if (_fileRef.IsAllocated) _fileRef.Free();
+        _file.Dispose();
+        PdfiumLibrary.Release(_lib);
+    }
+
+    /// <summary>持锁载入一页（每次新载入：对象的增删改只活在这次调用里，不碰文件）。</summary>
+    private T WithPage<T>(int pageIndex, Func<IntPtr, T> body)
+    {
+        lock (_lib.Sync)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (pageIndex < 0 || pageIndex >= PageCount) throw new ArgumentOutOfRangeException(nameof(pageIndex));
+            var page = _lib.FPDF_LoadPage(_doc, pageIndex);
+            if (page == IntPtr.Zero) throw new InvalidDataException(string.Format(Localization.Loc.T("第 {0} 页读不出来"), pageIndex + 1));
+            try { return body(page); }
+            finally { _lib.FPDF_ClosePage(page); }
+        }
+    }
+
+    /// <summary>页面坐标（Y 向上）→ 显示坐标（按 /Rotate 转过、原点左上、Y 向下），和显示尺寸。</summary>
+    private (Affine toDisplay, double width, double height) Display(IntPtr page)
+    {
+        if (!_lib.FPDF_GetPageBoundingBox(page, out var b))
+            b = new FsRectF { Right = _lib.FPDF_GetPageWidthF(page), Top = _lib.FPDF_GetPageHeightF(page) };
+        double w = b.Right - b.Left, h = b.Top - b.Bottom;
+        return (((_lib.FPDFPage_GetRotation(page) % 4) + 4) % 4) switch
+        {
+            1 => (new Affine(0, 1, 1, 0, -b.Bottom, -b.Left), h, w),
+            2 => (new Affine(-1, 0, 0, 1, b.Right, -b.Bottom), w, h),
+            3 => (new Affine(0, -1, -1, 0, b.Top, b.Right), h, w),
+            _ => (new Affine(1, 0, 0, -1, -b.Left, b.Top), w, h),
+        };
+    }
+
+    private IntPtr[] ObjectsOf(IntPtr page)
+    {
+        var objs = new IntPtr[_lib.FPDFPage_CountObjects(page)];
+        for (int i = 0; i < objs.Length; i++) objs[i] = _lib.FPDFPage_GetObject(page, i);
+        return objs;
+    }
+
+    private Affine MatrixOf(IntPtr obj) =>
+        _lib.FPDFPageObj_GetMatrix(obj, out var m) ? new Affine(m.A, m.B, m.C, m.D, m.E, m.F) : Affine.Identity;
+
+    /// <summary>写回用的计划：PDFium 数出的顶层对象类型（和内容流对号用），
+    /// 要移动的对象所在的坐标系（对象空间 → 页面），页面 → 显示的矩阵。</summary>
+    public (List<int> inline, Dictionary<int, Affine> display, Affine toDisplay) PagePlan(int pageIndex, IEnumerable<int>? moved = null) =>
+        WithPage(pageIndex, page =>
+        {
+            var objs = ObjectsOf(page);
+            var kinds = objs.Select(o => _lib.FPDFPageObj_GetType(o)).ToList();
+            var display = new Dictionary<int, Affine>();
+            foreach (int i in moved ?? Enumerable.Empty<int>())
+                if (i >= 0 && i < objs.Length) display[i] = MatrixOf(objs[i]);
+            return (kinds, display, Display(page).toDisplay);
+        });
+
+    /// <summary>这一页各候选字体的字体表：字码映射来自 PDF 字体字典，粗斜体按 PDFium 读出的字体。</summary>
+    public Dictionary<string, PdfFontTable> ReadFonts(int pageIndex, IReadOnlyList<FontCandidates> fonts) =>
+        WithPage(pageIndex, page =>
+        {
+            var result = new Dictionary<string, PdfFontTable>();
+            int n = _lib.FPDFPage_CountObjects(page);
+            foreach (var c in fonts)
+            {
+                if (c.Object < 0 || c.Object >= n) continue;
+                var obj = _lib.FPDFPage_GetObject(page, c.Object);
+                var font = _lib.FPDFTextObj_GetFont(obj);
+                if (font == IntPtr.Zero) continue;
+                int flags = _lib.FPDFFont_GetFlags(font);
+                string name = c.BaseName.ToLowerInvariant();
+                result[c.Res] = new PdfFontTable(c.Map, c.CodeBytes)
+                {
+                    ResName = c.Res,
+                    BaseName = c.BaseName,
+                    // FontDescriptor /Flags: bit 7 Italic, bit 19 ForceBold
+                    Bold = _lib.FPDFFont_GetWeight(font) >= 600 || (flags & 0x40000) != 0 || name.Contains("bold"),
+                    Italic = (flags & 0x40) != 0 || name.Contains("italic") || name.Contains("oblique"),
+                };
+            }
+            return result;
+        });
+
+    /// <summary>
+    /// 这一页按 edits 改过的样子：对象表（显示坐标）和 pixelsPerPoint 下的渲染图（0 = 不渲染）。
+    /// 编辑只施加在这次载入的页上，文件不动。
+    /// </summary>
+    public PageObjectSnapshot Snapshot(int pageIndex, PageObjectEdits? edits, double pixelsPerPoint) =>
+        WithPage(pageIndex, page =>
+        {
+            var (toDisplay, width, height) = Display(page);
+            var objs = ObjectsOf(page);
+            var removed = new HashSet<int>(edits?.Removed ?? Enumerable.Empty<int>());
+            var layouts = (edits?.Replaced ?? new List<TextReplacement>()).Select(rp => (rp, lay: ParagraphLayout.Layout(rp))).ToList();
+            foreach (var (rp, lay) in layouts) { removed.UnionWith(rp.Sources); removed.UnionWith(lay.Dropped); }
+
+            var texts = new List<PageObjectInfo>();
+            var others = new List<PageObjectInfo>();
+            IntPtr tp = _lib.FPDFText_LoadPage(page);
+            try
+            {
+                for (int i = 0; i < objs.Length; i++)
+                {
+                    if (removed.Contains(i)) continue;
+                    if (!_lib.FPDFPageObj_GetBounds(objs[i], out float l, out float b, out float r, out float t)) continue;
+                    var move = edits != null && edits.Transforms.TryGetValue(i, out var m) ? m : Affine.Identity;
+                    var box = (move * toDisplay).MapBox(new PdfBox(l, b, r, t));
+                    var kind = KindOf(_lib.FPDFPageObj_GetType(objs[i]));
+                    TextRunInfo? run = null;
+                    ParaHint? hint = null;
+                    if (kind == PageObjectKind.Text)
+                    {
+                        var font = _lib.FPDFTextObj_GetFont(objs[i]);
+                        int flags = font != IntPtr.Zero ? _lib.FPDFFont_GetFlags(font) : 0;
+                        var tm = MatrixOf(objs[i]) * toDisplay;
+                        double scale = Math.Sqrt(Math.Abs(tm.Determinant));
+                        run = new TextRunInfo
+                        {
+                            Text = tp != IntPtr.Zero ? _lib.FPDFTextObj_GetText(objs[i], tp) : "",
+                            FontSize = _lib.FPDFTextObj_GetFontSize(objs[i]) * scale,
+                            Color = _lib.FPDFPageObj_GetFillColor(objs[i]) & 0xFFFFFF,
+                            Monospace = (flags & 0x1) != 0,
+                            Serif = (flags & 0x2) != 0,
+                            Italic = (flags & 0x40) != 0,
+                            Bold = font != IntPtr.Zero && (_lib.FPDFFont_GetWeight(font) >= 600 || (flags & 0x40000) != 0),
+                            OriginX = tm.E,
+                            OriginY = tm.F,
+                            Upright = Math.Abs(tm.B) < 1e-6 && Math.Abs(tm.C) < 1e-6 && tm.A > 0 && tm.D > 0,
+                        };
+                        hint = HintOf(objs[i], toDisplay);
+                    }
+                    var info = new PageObjectInfo
+                    {
+                        Index = i, Kind = kind, Bounds = box, Run = run, Hint = hint,
+                        Large = (box.X1 - box.X0) * (box.Y1 - box.Y0) >= LargeAreaRatio * width * height,
+                    };
+                    (kind == PageObjectKind.Text ? texts : others).Add(info);
+                }
+            }
+            finally { if (tp != IntPtr.Zero) _lib.FPDFText_ClosePage(tp); }
+
+            var list = MergeHinted(GroupParagraphs(texts).ToList()).Concat(others).OrderBy(o => o.Index).ToList();
+            int g = 0;
+            foreach (var (rp, lay) in layouts)
+                list.Add(new PageObjectInfo { ReplaceId = rp.Id, Kind = PageObjectKind.Text, Bounds = lay.Bounds, Group = ReplacedGroupBase + g++ });
+            foreach (var img in edits?.Inserted ?? new List<InsertedImage>())
+                list.Add(new PageObjectInfo { InsertId = img.Id, Kind = PageObjectKind.Image, Bounds = (img.Matrix * toDisplay).MapBox(new PdfBox(0, 0, 1, 1)) });
+
+            var bitmap = new PdfRawBitmap(Array.Empty<byte>(), 0, 0);
+            if (pixelsPerPoint > 0)
+            {
+                // 删掉的对象移出这一页，移动的对象就地变换，再画替换的段落和插入的图片
+                foreach (int i in removed.Where(i => i >= 0 && i < objs.Length).OrderByDescending(i => i))
+                    if (_lib.FPDFPage_RemoveObject(page, objs[i])) _lib.FPDFPageObj_Destroy(objs[i]);
+                foreach (var (i, m) in edits?.Transforms ?? new Dictionary<int, Affine>())
+                    if (i >= 0 && i < objs.Length && !removed.Contains(i))
+                        _lib.FPDFPageObj_Transform(objs[i], m.A, m.B, m.C, m.D, m.E, m.F);
+                var kept = ObjectsOf(page);
+                foreach (var (rp, lay) in layouts) DrawParagraph(page, kept, rp, lay, toDisplay);
+                foreach (var img in edits?.Inserted ?? new List<InsertedImage>()) DrawImage(page, img);
+                bitmap = Render(page, Math.Max(1, (int)Math.Round(width * pixelsPerPoint)), Math.Max(1, (int)Math.Round(height * pixelsPerPoint)));
+            }
+            return new PageObjectSnapshot
+            {
+                Width = width, Height = height, UserToDisplay = toDisplay, Objects = list, Bitmap = bitmap,
+            };
+        });
+
+    /// <summary>本程序写进去的段落提示（/DeftText 标记的 /DeftPara 参数）。</summary>
+    private ParaHint? HintOf(IntPtr obj, Affine toDisplay)
+    {
+        int marks = _lib.FPDFPageObj_CountMarks(obj);
+        for (int m = 0; m < marks; m++)
+        {
+            var mark = _lib.FPDFPageObj_GetMark(obj, m);
+            if (mark == IntPtr.Zero || _lib.FPDFPageObjMark_GetName(mark) != "DeftText") continue;
+            var data = _lib.FPDFPageObjMark_GetParamStringValue(mark, "DeftPara");
+            if (data != null) return SavedParagraph.DecodeHint(data, toDisplay);
+        }
+        return null;
+    }
+
+    /// <summary>把重排好的段落画成 PDFium 文字对象：有 PDF 字体用原字体的字码，其它按字体文件载入。</summary>
+    private void DrawParagraph(IntPtr page, IntPtr[] objs, TextReplacement rp, ParagraphLayoutResult layout, Affine toDisplay)
+    {
+        var anchor = AnchorOf(objs, rp, layout, toDisplay);
+        int at = anchor == IntPtr.Zero ? -1 : Array.IndexOf(objs, anchor);
+        var toUser = toDisplay.Invert();
+        foreach (var run in layout.Runs.Where(r => !r.Kept))
+        {
+            var font = FontFor(run);
+            if (font == IntPtr.Zero) continue;
+            var st = run.Style;
+            foreach (var (txt, x) in Pieces(run))
+            {
+                var obj = _lib.FPDFPageObj_CreateTextObj(_doc, font, (float)st.FontSize);
+                if (obj == IntPtr.Zero) continue;
+                if (run.Face.Pdf is { } table) _lib.FPDFText_SetCharcodes(obj, CodesOf(table, txt));
+                else _lib.FPDFText_SetText(obj, txt);
+                _lib.FPDFPageObj_SetFillColor(obj, st.Color);
+                var m = new Affine(st.Scale, 0, run.Face.FakeItalic ? 0.2126 : 0, 1, 0, 0)
+                      * new Affine(1, 0, 0, -1, x, run.Baseline) * toUser;
+                _lib.FPDFPageObj_Transform(obj, m.A, m.B, m.C, m.D, m.E, m.F);
+                if (at < 0 || !_lib.FPDFPage_InsertObjectAtIndex(page, obj, at++)) _lib.FPDFPage_InsertObject(page, obj);
+            }
+        }
+    }
+
+    /// <summary>run 的字体：PDF 字体取原文对象上的那个，系统字体按文件载入并缓存。</summary>
+    private IntPtr FontFor(LayoutRun run)
+    {
+        var file = run.Face.Pdf is { } t ? "pdf:" + t.ResName : run.Face.File;
+        if (_fonts.TryGetValue(file, out var f)) return f;
+        f = IntPtr.Zero;
+        if (run.Face.Pdf == null && File.Exists(run.Face.File))
+            f = _lib.FPDFText_LoadFont(_doc, File.ReadAllBytes(run.Face.File), PdfiumLibrary.FPDF_FONT_TRUETYPE, true);
+        if (f != IntPtr.Zero) _fonts[file] = f;
+        return f;
+    }
+
+    /// <summary>插入的图片画成 PDFium 图片对象（单位正方形经 img.Matrix 落到页面上）。</summary>
+    private void DrawImage(IntPtr page, InsertedImage img)
+    {
+        var (bgra, w, h) = PdfObjectWriter.DecodeForPreview(img);
+        var pin = GCHandle.Alloc(bgra, GCHandleType.Pinned);
+        try
+        {
+            var bitmap = _lib.FPDFBitmap_CreateEx(w, h, PdfiumLibrary.FPDFBitmap_BGRA, pin.AddrOfPinnedObject(), w * 4);
+            if (bitmap == IntPtr.Zero) return;
+            try
+            {
+                var obj = _lib.FPDFPageObj_NewImageObj(_doc);
+                if (obj == IntPtr.Zero) return;
+                var m = img.Matrix;
+                if (!_lib.FPDFImageObj_SetBitmap(obj, bitmap) || !_lib.FPDFImageObj_SetMatrix(obj, m.A, m.B, m.C, m.D, m.E, m.F))
+                {
+                    _lib.FPDFPageObj_Destroy(obj);
+                    return;
+                }
+                _lib.FPDFPage_InsertObject(page, obj);
+            }
+            finally { _lib.FPDFBitmap_Destroy(bitmap); }
+        }
+        finally { pin.Free(); }
+    }
+
+    private PdfRawBitmap Render(IntPtr page, int w, int h)
+    {
+        var pixels = new byte[checked(w * h * 4)];
+        var pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        try
+        {
+            var bitmap = _lib.FPDFBitmap_CreateEx(w, h, PdfiumLibrary.FPDFBitmap_BGRA, pin.AddrOfPinnedObject(), w * 4);
+            if (bitmap == IntPtr.Zero) throw new OutOfMemoryException();
+            try
+            {
+                _lib.FPDFBitmap_FillRect(bitmap, 0, 0, w, h, 0xFFFFFFFF);
+                _lib.FPDF_RenderPageBitmap(bitmap, page, 0, 0, w, h, 0, _hideDeftAnnots ? 0 : PdfiumLibrary.FPDF_ANNOT);
+            }
+            finally { _lib.FPDFBitmap_Destroy(bitmap); }
+        }
+        finally { pin.Free(); }
+        return new PdfRawBitmap(pixels, w, h);
+    }
 
     /// <summary>
     /// 描画済み範囲を文字サイズぶん広げた領域の手前に来るオブジェクトを返す。
@@ -222,4 +550,53 @@ public sealed partial class PdfObjectDocument : IDisposable
         (int)FpdfPageObjType.FPDF_PAGEOBJ_FORM => PageObjectKind.Form,
         _ => PageObjectKind.Other
     };
+}
+
+/// <summary>一页上一种 PDF 字体的字表：Unicode → 字码（按 PDF 字体字典读出的映射），用来拿原字体写新文字。</summary>
+public sealed class PdfFontTable
+{
+    public readonly record struct Glyph(uint Code);
+
+    private readonly IReadOnlyDictionary<int, uint> _codes;
+    private readonly int _codeBytes;
+
+    public PdfFontTable(IReadOnlyDictionary<int, uint> codes, int codeBytes)
+    {
+        _codes = codes;
+        _codeBytes = Math.Max(1, codeBytes);
+    }
+
+    /// <summary>页面 /Font 资源里的名字（不带 /）。</summary>
+    public string ResName { get; init; } = "";
+    /// <summary>去掉子集前缀的 BaseFont。</summary>
+    public string BaseName { get; init; } = "";
+    public bool Bold { get; init; }
+    public bool Italic { get; init; }
+    /// <summary>有字码的字数。</summary>
+    public int Count => _codes.Count;
+
+    public bool TryGet(int codePoint, out Glyph glyph)
+    {
+        bool ok = _codes.TryGetValue(codePoint, out var code);
+        glyph = new Glyph(code);
+        return ok;
+    }
+
+    /// <summary>字码串写成 TJ/Tj 用的十六进制串，每个字码按字体的字码字节数。</summary>
+    public string Hex(IEnumerable<uint> codes)
+    {
+        var sb = new StringBuilder("<");
+        foreach (var c in codes) sb.Append(c.ToString(_codeBytes == 1 ? "X2" : "X" + _codeBytes * 2));
+        return sb.Append('>').ToString();
+    }
+}
+
+/// <summary>一页对象编辑视图的快照：显示尺寸（点）、页面 → 显示的矩阵、对象表（显示坐标）和渲染图。</summary>
+public sealed class PageObjectSnapshot
+{
+    public double Width { get; init; }
+    public double Height { get; init; }
+    public Affine UserToDisplay { get; init; }
+    public IReadOnlyList<PageObjectInfo> Objects { get; init; } = Array.Empty<PageObjectInfo>();
+    public PdfRawBitmap Bitmap { get; init; } = new(Array.Empty<byte>(), 0, 0);
 }

@@ -162,6 +162,61 @@ internal sealed partial class PdfiumLibrary
     public bool FPDFPathSegment_GetClose(nint segment) => Bind(ref _pathSegmentGetClose, "FPDFPathSegment_GetClose")(segment) != 0;
     public int FPDFTextObj_GetTextRenderMode(nint textObj) => Bind(ref _textObjGetRenderMode, "FPDFTextObj_GetTextRenderMode")(textObj);
 
+    // ---------- 对象编辑：删、变换、新建文字对象 ----------
+    private delegate int PageRemoveObjectFn(nint page, nint obj);
+    private delegate void PageObjTransformFn(nint obj, double a, double b, double c, double d, double e, double f);
+    private delegate void PageInsertObjectFn(nint page, nint obj);
+    private delegate int PageInsertObjectAtFn(nint page, nint obj, nuint index);
+    private delegate nint FontLoadFn(nint doc, byte[] data, uint size, int fontType, int cid);
+    private delegate nint TextObjCreateFn(nint doc, nint font, float size);
+    private delegate int TextSetCharcodesFn(nint textObj, uint[] codes, nuint count);
+    private delegate int TextSetTextFn(nint textObj, [MarshalAs(UnmanagedType.LPWStr)] string text);
+    private delegate int PageObjSetColorFn(nint obj, uint r, uint g, uint b, uint a);
+    private PageRemoveObjectFn? _pageRemoveObject;
+    private CloseFn? _pageObjDestroy, _fontClose;
+    private PageObjTransformFn? _pageObjTransform;
+    private PageInsertObjectFn? _pageInsertObject;
+    private PageInsertObjectAtFn? _pageInsertObjectAt;
+    private ItemOfFn? _textObjGetFont;
+    private IntOfFn? _fontGetFlags, _fontGetWeight;
+    private FontLoadFn? _fontLoad;
+    private TextObjCreateFn? _textObjCreate;
+    private TextSetCharcodesFn? _textSetCharcodes;
+    private TextSetTextFn? _textSetText;
+    private PageObjSetColorFn? _pageObjSetFillColor;
+
+    public const int FPDF_FONT_TRUETYPE = 2;
+    private delegate int ImageObjSetBitmapFn(nint pages, int count, nint image, nint bitmap);
+    private delegate int ImageObjSetMatrixFn(nint image, double a, double b, double c, double d, double e, double f);
+    private ItemOfFn? _newImageObj;
+    private ImageObjSetBitmapFn? _imageObjSetBitmap;
+    private ImageObjSetMatrixFn? _imageObjSetMatrix;
+    public nint FPDFPageObj_NewImageObj(nint doc) => Bind(ref _newImageObj, "FPDFPageObj_NewImageObj")(doc);
+    public bool FPDFImageObj_SetBitmap(nint image, nint bitmap) => Bind(ref _imageObjSetBitmap, "FPDFImageObj_SetBitmap")(0, 0, image, bitmap) != 0;
+    public bool FPDFImageObj_SetMatrix(nint image, double a, double b, double c, double d, double e, double f) =>
+        Bind(ref _imageObjSetMatrix, "FPDFImageObj_SetMatrix")(image, a, b, c, d, e, f) != 0;
+
+    public bool FPDFPage_RemoveObject(nint page, nint obj) => Bind(ref _pageRemoveObject, "FPDFPage_RemoveObject")(page, obj) != 0;
+    public void FPDFPageObj_Destroy(nint obj) => Bind(ref _pageObjDestroy, "FPDFPageObj_Destroy")(obj);
+    public void FPDFPageObj_Transform(nint obj, double a, double b, double c, double d, double e, double f) =>
+        Bind(ref _pageObjTransform, "FPDFPageObj_Transform")(obj, a, b, c, d, e, f);
+    public void FPDFPage_InsertObject(nint page, nint obj) => Bind(ref _pageInsertObject, "FPDFPage_InsertObject")(page, obj);
+    public bool FPDFPage_InsertObjectAtIndex(nint page, nint obj, int index) =>
+        Bind(ref _pageInsertObjectAt, "FPDFPage_InsertObjectAtIndex")(page, obj, (nuint)index) != 0;
+    public nint FPDFTextObj_GetFont(nint textObj) => Bind(ref _textObjGetFont, "FPDFTextObj_GetFont")(textObj);
+    public int FPDFFont_GetFlags(nint font) => Bind(ref _fontGetFlags, "FPDFFont_GetFlags")(font);
+    public int FPDFFont_GetWeight(nint font) => Bind(ref _fontGetWeight, "FPDFFont_GetWeight")(font);
+    public nint FPDFText_LoadFont(nint doc, byte[] data, int fontType, bool cid) =>
+        Bind(ref _fontLoad, "FPDFText_LoadFont")(doc, data, (uint)data.Length, fontType, cid ? 1 : 0);
+    public void FPDFFont_Close(nint font) => Bind(ref _fontClose, "FPDFFont_Close")(font);
+    public nint FPDFPageObj_CreateTextObj(nint doc, nint font, float size) => Bind(ref _textObjCreate, "FPDFPageObj_CreateTextObj")(doc, font, size);
+    public bool FPDFText_SetCharcodes(nint textObj, uint[] codes) =>
+        Bind(ref _textSetCharcodes, "FPDFText_SetCharcodes")(textObj, codes, (nuint)codes.Length) != 0;
+    public bool FPDFText_SetText(nint textObj, string text) => Bind(ref _textSetText, "FPDFText_SetText")(textObj, text) != 0;
+    /// <summary>填充色 0xRRGGBB，不透明。</summary>
+    public bool FPDFPageObj_SetFillColor(nint obj, uint rgb) =>
+        Bind(ref _pageObjSetFillColor, "FPDFPageObj_SetFillColor")(obj, rgb >> 16 & 0xFF, rgb >> 8 & 0xFF, rgb & 0xFF, 255) != 0;
+
     // ---------- 书签、链接、动作 ----------
     private delegate nint DocChildFn(nint doc, nint item);
     private delegate nint ItemOfFn(nint item);
