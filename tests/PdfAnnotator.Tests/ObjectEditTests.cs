@@ -1,0 +1,123 @@
+using PdfAnnotator.Engine;
+using PdfSharp.Pdf;
+
+namespace PdfAnnotator.Tests;
+
+/// <summary>Editing page objects in place: the object list PDFium gives, and edits written back with
+/// PdfObjectWriter, read back through PdfEngine.</summary>
+public class ObjectEditTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("orchid-objedit-").FullName;
+
+    static ObjectEditTests() => PdfiumCopies.Prepare();
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>A4 pages, each with "Keep me" at (72, 700), "Footer ad" at (72, 40), a grey rectangle
+    /// at (300, 500, 400, 550) and a 2×2 inline image on (100, 300, 150, 350); Helvetica, no font files.</summary>
+    private string MakeDocument(string name, int pages = 1)
+    {
+        var path = Path.Combine(_dir, name);
+        using var doc = new PdfDocument();
+        var font = new PdfDictionary(doc);
+        font.Elements["/Type"] = new PdfName("/Font");
+        font.Elements["/Subtype"] = new PdfName("/Type1");
+        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+        doc.Internals.AddObject(font);
+        for (int i = 0; i < pages; i++)
+        {
+            var page = doc.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
+            var fonts = new PdfDictionary(doc);
+            fonts.Elements["/F1"] = font.Reference;
+            page.Resources.Elements["/Font"] = fonts;
+            PdfSharpUtil.AppendContent(page,
+                "BT /F1 24 Tf 72 700 Td (Keep me) Tj ET\n" +
+                "BT /F1 12 Tf 72 40 Td (Footer ad) Tj ET\n" +
+                "0.5 g 300 500 100 50 re f\n" +
+                "q 50 0 0 50 100 300 cm BI /W 2 /H 2 /CS /G /BPC 8 ID \x00\xff\xff\x00 EI Q");
+        }
+        doc.Save(path);
+        return path;
+    }
+
+    private static List<string> Lines(IPdfEngineDocument doc, int page) =>
+        doc.GetPageText(page, false, false)!.Blocks.SelectMany(b => b.Lines).Select(l => l.Text.Trim()).ToList();
+
+    [Fact]
+    public void Snapshot_lists_text_path_and_image_objects_with_display_boxes()
+    {
+        using var doc = PdfObjectDocument.Open(MakeDocument("list.pdf"));
+        var snap = doc.Snapshot(0, null, 0);
+
+        Assert.Equal((595.0, 842.0), (snap.Width, snap.Height));
+        Assert.Equal(new[] { PageObjectKind.Text, PageObjectKind.Text, PageObjectKind.Path, PageObjectKind.Image },
+            snap.Objects.Select(o => o.Kind));
+        Assert.Equal("Keep me", snap.Objects[0].Run!.Text);
+        Assert.Equal(24, snap.Objects[0].Run!.FontSize, 1);
+        // Display space: origin top left, y down.
+        var rect = snap.Objects[2].Bounds;
+        Assert.Equal((300f, 292f, 400f, 342f), (rect.X0, rect.Y0, rect.X1, rect.Y1));
+        var image = snap.Objects[3].Bounds;
+        Assert.Equal((100f, 492f, 150f, 542f), (image.X0, image.Y0, image.X1, image.Y1));
+        // The heading and the footer are too far apart to be one paragraph.
+        Assert.NotEqual(snap.Objects[0].Group, snap.Objects[1].Group);
+    }
+
+    [Fact]
+    public void Moved_and_deleted_objects_are_saved_and_the_preview_shows_them()
+    {
+        var src = MakeDocument("edit.pdf");
+        var dst = Path.Combine(_dir, "edited.pdf");
+        var edits = new PageObjectEdits();
+        edits.Transforms[0] = new Affine(1, 0, 0, 1, 200, -300);   // "Keep me" 200 right, 300 down (page space)
+        edits.Removed.Add(1);                                     // "Footer ad"
+        edits.Transforms[2] = new Affine(1, 0, 0, 1, 0, 100);     // the rectangle 100 up
+
+        using (var doc = PdfObjectDocument.Open(src))
+        {
+            var snap = doc.Snapshot(0, edits, 1);
+            Assert.DoesNotContain(snap.Objects, o => o.Index == 1);
+            Assert.InRange(snap.Objects.Single(o => o.Index == 0).Bounds.X0, 271, 276);   // was 72
+            Assert.Equal(192, snap.Objects.Single(o => o.Index == 2).Bounds.Y0, 0);
+            // The rectangle is painted at its new place and not at its old one.
+            int Px(int x, int y) => snap.Bitmap.Bgra[(y * snap.Bitmap.Width + x) * 4];
+            Assert.True(Px(350, 217) < 200);
+            Assert.True(Px(350, 317) > 200);
+        }
+
+        var failed = PdfObjectWriter.Apply(src, dst, new Dictionary<int, PageObjectEdits> { [0] = edits }, new HashSet<int>(), null!);
+
+        Assert.Empty(failed);
+        using var back = PdfEngine.Open(dst);
+        var text = back.GetPageText(0, false, false)!.Blocks.SelectMany(b => b.Lines).ToList();
+        var keep = Assert.Single(text);
+        Assert.Equal("Keep me", keep.Text.Trim());
+        Assert.InRange(keep.Bounds.X0, 271, 276);   // was 72
+        Assert.InRange(keep.Bounds.Y1, 440, 450);   // baseline moved from 142 to 442 (display y)
+        using var written = PdfObjectDocument.Open(dst);
+        var rect = written.Snapshot(0, null, 0).Objects.Single(o => o.Kind == PageObjectKind.Path).Bounds;
+        Assert.Equal((300f, 192f), (rect.X0, rect.Y0));
+    }
+
+    [Fact]
+    public void Deleting_the_same_object_on_all_pages_removes_it_everywhere()
+    {
+        var src = MakeDocument("same.pdf", pages: 3);
+        var dst = Path.Combine(_dir, "same-out.pdf");
+
+        // As the object-edit bar does it: the match on the other pages, plus the selection itself.
+        var byPage = PdfCleaner.FindSame(src, 0, new[] { 1 });
+        if (!byPage.TryGetValue(0, out var first)) byPage[0] = first = new();
+        if (!first.Contains(1)) first.Add(1);
+        var edits = byPage.ToDictionary(p => p.Key, p => { var e = new PageObjectEdits(); e.Removed.UnionWith(p.Value); return e; });
+        var failed = PdfObjectWriter.Apply(src, dst, edits, new HashSet<int>(), null!);
+
+        Assert.Empty(failed);
+        Assert.Equal(new[] { 0, 1, 2 }, byPage.Keys.OrderBy(k => k));
+        using var back = PdfEngine.Open(dst);
+        for (int p = 0; p < 3; p++)
+            Assert.Equal(new[] { "Keep me" }, Lines(back, p));
+    }
+}
