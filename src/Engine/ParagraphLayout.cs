@@ -432,6 +432,33 @@ public static class ParagraphLayout
     /// <summary>编辑框里的文字换成排版用的：换行一律为 \n。</summary>
     public static string Normalize(string text) => text.Replace("\r\n", "\n").Replace('\r', '\n');
 
+    /// <summary>编辑框里的位置（\r\n 算两个）换成排版文字里的位置（\r\n 算一个）。</summary>
+    public static int ToLayoutIndex(string raw, int rawIndex) =>
+        Normalize(raw[..Math.Clamp(rawIndex, 0, raw.Length)]).Length;
+
+    /// <summary><see cref="ToLayoutIndex"/> 反过来。</summary>
+    public static int ToRawIndex(string raw, int index)
+    {
+        int i = 0;
+        for (int n = 0; n < index && i < raw.Length; n++)
+            i += raw[i] == '\r' && i + 1 < raw.Length && raw[i + 1] == '\n' ? 2 : 1;
+        return i;
+    }
+
+    private static readonly Dictionary<string, GlyphTypeface?> Glyphs = new();
+
+    /// <summary>run 所用字体文件的字形表；读不出来是 null。</summary>
+    public static GlyphTypeface? GlyphsOf(RunFace face)
+    {
+        lock (Glyphs)
+        {
+            if (Glyphs.TryGetValue(face.File, out var g)) return g;
+            try { g = System.IO.File.Exists(face.File) ? new GlyphTypeface(new Uri(face.File)) : null; }
+            catch (Exception) { g = null; }
+            return Glyphs[face.File] = g;
+        }
+    }
+
     private static List<List<string>> PlanLines(TextReplacement r, Func<string, double> measure)
     {
         string text = r.Text.Replace("\r\n", "\n");

@@ -163,7 +163,10 @@ public sealed partial class PdfObjectDocument : IDisposable
                 if (font == IntPtr.Zero) continue;
                 int flags = _lib.FPDFFont_GetFlags(font);
                 string name = c.BaseName.ToLowerInvariant();
-                result[c.Res] = new PdfFontTable(c.Map, c.CodeBytes)
+                var outlines = new Dictionary<int, System.Windows.Media.Geometry>();
+                foreach (int cp in c.Map.Keys)
+                    if (GlyphOutline(font, cp) is { } g) outlines[cp] = g;
+                result[c.Res] = new PdfFontTable(c.Map, c.CodeBytes, outlines)
                 {
                     ResName = c.Res,
                     BaseName = c.BaseName,
@@ -174,6 +177,37 @@ public sealed partial class PdfObjectDocument : IDisposable
             }
             return result;
         });
+
+    /// <summary>一个字的轮廓，1 个字号单位、y 向上；没有轮廓（空格等）为 null。</summary>
+    private System.Windows.Media.Geometry? GlyphOutline(IntPtr font, int codePoint)
+    {
+        var path = _lib.FPDFFont_GetGlyphPath(font, codePoint, 1);
+        int n = path == IntPtr.Zero ? 0 : _lib.FPDFGlyphPath_CountGlyphSegments(path);
+        if (n <= 0) return null;
+        var geometry = new System.Windows.Media.StreamGeometry();
+        using (var ctx = geometry.Open())
+        {
+            var bezier = new List<System.Windows.Point>(3);
+            for (int i = 0; i < n; i++)
+            {
+                var seg = _lib.FPDFGlyphPath_GetGlyphPathSegment(path, i);
+                if (!_lib.FPDFPathSegment_GetPoint(seg, out float x, out float y)) continue;
+                var pt = new System.Windows.Point(x, y);
+                switch (_lib.FPDFPathSegment_GetType(seg))
+                {
+                    case PdfiumLibrary.FPDF_SEGMENT_MOVETO: ctx.BeginFigure(pt, true, true); break;
+                    case PdfiumLibrary.FPDF_SEGMENT_LINETO: ctx.LineTo(pt, false, false); break;
+                    case PdfiumLibrary.FPDF_SEGMENT_BEZIERTO:
+                        bezier.Add(pt);
+                        if (bezier.Count == 3) { ctx.BezierTo(bezier[0], bezier[1], bezier[2], false, false); bezier.Clear(); }
+                        break;
+                }
+            }
+        }
+        geometry.FillRule = System.Windows.Media.FillRule.Nonzero;
+        geometry.Freeze();
+        return geometry;
+    }
 
     /// <summary>
     /// 这一页按 edits 改过的样子：对象表（显示坐标）和 pixelsPerPoint 下的渲染图（0 = 不渲染）。
@@ -555,14 +589,17 @@ public sealed partial class PdfObjectDocument : IDisposable
 /// <summary>一页上一种 PDF 字体的字表：Unicode → 字码（按 PDF 字体字典读出的映射），用来拿原字体写新文字。</summary>
 public sealed class PdfFontTable
 {
-    public readonly record struct Glyph(uint Code);
+    /// <summary>字码和字的轮廓（1 个字号单位、y 向上，可能为 null）。</summary>
+    public readonly record struct Glyph(uint Code, System.Windows.Media.Geometry? Geometry);
 
     private readonly IReadOnlyDictionary<int, uint> _codes;
+    private readonly IReadOnlyDictionary<int, System.Windows.Media.Geometry> _outlines;
     private readonly int _codeBytes;
 
-    public PdfFontTable(IReadOnlyDictionary<int, uint> codes, int codeBytes)
+    public PdfFontTable(IReadOnlyDictionary<int, uint> codes, int codeBytes, IReadOnlyDictionary<int, System.Windows.Media.Geometry> outlines)
     {
         _codes = codes;
+        _outlines = outlines;
         _codeBytes = Math.Max(1, codeBytes);
     }
 
@@ -578,7 +615,7 @@ public sealed class PdfFontTable
     public bool TryGet(int codePoint, out Glyph glyph)
     {
         bool ok = _codes.TryGetValue(codePoint, out var code);
-        glyph = new Glyph(code);
+        glyph = new Glyph(code, _outlines.GetValueOrDefault(codePoint));
         return ok;
     }
 

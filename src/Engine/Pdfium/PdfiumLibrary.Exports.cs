@@ -186,6 +186,15 @@ internal sealed partial class PdfiumLibrary
     private PageObjSetColorFn? _pageObjSetFillColor;
 
     public const int FPDF_FONT_TRUETYPE = 2;
+    private delegate nint FontGetGlyphPathFn(nint font, uint glyph, float size);
+    private delegate nint GlyphPathGetSegmentFn(nint path, int index);
+    private FontGetGlyphPathFn? _fontGetGlyphPath;
+    private IntOfFn? _glyphPathCount;
+    private GlyphPathGetSegmentFn? _glyphPathGetSegment;
+    /// <summary>字体里某个 Unicode 字符的轮廓（PDFium 按字体的 Unicode → 字码映射取字形）。</summary>
+    public nint FPDFFont_GetGlyphPath(nint font, int codePoint, float size) => Bind(ref _fontGetGlyphPath, "FPDFFont_GetGlyphPath")(font, (uint)codePoint, size);
+    public int FPDFGlyphPath_CountGlyphSegments(nint path) => Bind(ref _glyphPathCount, "FPDFGlyphPath_CountGlyphSegments")(path);
+    public nint FPDFGlyphPath_GetGlyphPathSegment(nint path, int index) => Bind(ref _glyphPathGetSegment, "FPDFGlyphPath_GetGlyphPathSegment")(path, index);
     private delegate int ImageObjSetBitmapFn(nint pages, int count, nint image, nint bitmap);
     private delegate int ImageObjSetMatrixFn(nint image, double a, double b, double c, double d, double e, double f);
     private ItemOfFn? _newImageObj;
