@@ -90,6 +90,9 @@ public class ObjectEditTests : IDisposable
         var failed = PdfObjectWriter.Apply(src, dst, new Dictionary<int, PageObjectEdits> { [0] = edits }, new HashSet<int>(), null!);
 
         Assert.Empty(failed);
+        // The save checks the written page against the preview; they agree, so nothing is rolled back.
+        var all = new Dictionary<int, PageObjectEdits> { [0] = edits };
+        Assert.Empty(PdfObjectWriter.FindMismatchedPages(src, dst, all, new HashSet<int>(), default));
         using var back = PdfEngine.Open(dst);
         var text = back.GetPageText(0, false, false)!.Blocks.SelectMany(b => b.Lines).ToList();
         var keep = Assert.Single(text);
