@@ -10,7 +10,7 @@ public static class ParagraphLayout
 {
     // ---- 从运行重建段落 ----
 
-    public static TextReplacement? FromRuns(IReadOnlyList<PageObjectInfo> objects)
+    public static TextReplacement? FromRuns(IReadOnlyList<PageObjectInfo> objects, PageTextInfo? info = null, IReadOnlyList<PageObjectInfo>? all = null)
     {
         var runs = objects.Where(o => o.Run != null).ToList();
         // Any rotated or non-upright run makes the whole group unrebuildable, since lines are
@@ -66,13 +66,13 @@ public static class ParagraphLayout
             FontSize = size, Color = main.Color },
             X = x0, Baseline = lines[0].Baseline, Width = Math.Max(size, x1 - x0),
             LineHeight = gaps.Count > 0 ? gaps[gaps.Count / 2] : size * 1.25,
-            FirstIndent = firstIndent, Indent = indent, Justify = justify
+            FirstIndent = firstIndent, Indent = indent, Justify = justify, Page = info
         };
     }
 
     // 新文本框：沿用点击处最近段落的字体、字号、行高和右边缘；
     // 没有可用的文字层时用默认字体
-    public static TextReplacement NewAt(double x, double y, double pageWidth, IReadOnlyList<PageObjectInfo> objects)
+    public static TextReplacement NewAt(double x, double y, double pageWidth, IReadOnlyList<PageObjectInfo> objects, PageTextInfo? info = null)
     {
         TextReplacement? hit = null;
         var best = objects
@@ -83,7 +83,7 @@ public static class ParagraphLayout
             .FirstOrDefault();
         // The nearest upright text group is rebuilt so a new box inherits its font, size, line
         // height and right edge.
-        if (best.Objs != null) hit = FromRuns(best.Objs);
+        if (best.Objs != null) hit = FromRuns(best.Objs, info, objects);
 
         var times = TextBoxFont.Find("SimSun");
         var seed = hit ?? new TextReplacement
@@ -102,7 +102,7 @@ public static class ParagraphLayout
             LineHeight = seed.LineHeight > 0 ? seed.LineHeight : seed.FontSize * 1.4,
             X = x, Baseline = y + top * seed.FontSize,
             Width = Math.Max(4 * seed.FontSize, width - x),
-            Align = seed.Justify ? 3 : 0
+            Align = seed.Justify ? 3 : 0, Page = info
         };
     }
 
@@ -247,7 +247,29 @@ public static class ParagraphLayout
 
     // ---- 排版 ----
 
-    public static TextBoxFont FontOf(TextReplacement r) => TextBoxFont.Find(r.MainStyle.Family) ?? TextBoxFont.Default;
+    public static TextBoxFont FontOf(TextReplacement r) => FontOf(r.MainStyle.Family);
+    public static TextBoxFont FontOf(string family) => TextBoxFont.Find(family) ?? TextBoxFont.Default;
+
+    /// <summary>
+    /// 段落所在的一栏（显示坐标的左右边）：在表格单元格里就是这一格（留 1/4 字的边），否则是同高度上
+    /// 左右两边最近的对象之间（隔一个字），没有就到页边。
+    /// </summary>
+    public static (double Left, double Right) ColumnOf(PdfBox box, IReadOnlyList<PageObjectInfo> objects, double pageWidth,
+        IReadOnlyList<PdfBox>? cells, double fontSize)
+    {
+        var cell = cells?.Where(c => c.X0 <= box.X0 + 1 && c.X1 >= box.X1 - 1 && c.Y0 <= box.Y0 + 1 && c.Y1 >= box.Y1 - 1)
+            .OrderBy(c => (c.X1 - c.X0) * (c.Y1 - c.Y0)).Cast<PdfBox?>().FirstOrDefault();
+        if (cell is { } inCell) return (inCell.X0 + fontSize / 4, inCell.X1 - fontSize / 4);
+        double left = 0, right = pageWidth;
+        foreach (var o in objects)
+        {
+            var b = o.Bounds;
+            if (o.Large || b.Y1 <= box.Y0 || b.Y0 >= box.Y1) continue;
+            if (b.X1 <= box.X0) left = Math.Max(left, b.X1 + fontSize);
+            else if (b.X0 >= box.X1) right = Math.Min(right, b.X0 - fontSize);
+        }
+        return (left, right);
+    }
 
     /// <summary>西文主字体缺的字符、中文主字体里的西文字母，改用这个字体排</summary>
     public static TextBoxFont? FallbackOf(TextReplacement r)
@@ -278,6 +300,9 @@ public static class ParagraphLayout
     }
 
     public static (double, double) Metrics(TextReplacement r) => new FontSet(r).Metrics;
+    /// <summary>一种字体样式的上伸、下伸（字号的倍数）。</summary>
+    public static (double Asc, double Desc) Metrics(CharStyle style, PageTextInfo? info) =>
+        new FontSet(new TextReplacement { Base = style, Page = info }).Metrics;
 
     private sealed class FontSet
     {
