@@ -1355,7 +1355,7 @@ public class ObjectEditLayer : Canvas
         var laid = ParagraphLayout.Layout(result);
         // 文字超出原框 0.3 行以上 — 提示可能与下方内容重叠
         if (!isNew && laid.Bounds.Y1 > _editBoxAtCommit.Y1 + 0.3 * result.LineHeight)
-            Toast.Show(Localization.Loc.T("文字过长，与下方内容重叠"), ToastKind.Warning, ms: 6000);
+            Toast.Show(Localization.Loc.T("文字过长，与下方内容重叠"), ToastKind.Warning, durationMs: 6000);
     }
 
     private void CancelTextEdit() => CloseEditor();
