@@ -236,6 +236,7 @@ public sealed partial class PdfObjectDocument : IDisposable
                     var kind = KindOf(_lib.FPDFPageObj_GetType(objs[i]));
                     TextRunInfo? run = null;
                     ParaHint? hint = null;
+                    TextReplacement? saved = null;
                     if (kind == PageObjectKind.Text)
                     {
                         var font = _lib.FPDFTextObj_GetFont(objs[i]);
@@ -255,11 +256,11 @@ public sealed partial class PdfObjectDocument : IDisposable
                             OriginY = tm.F,
                             Upright = Math.Abs(tm.B) < 1e-6 && Math.Abs(tm.C) < 1e-6 && tm.A > 0 && tm.D > 0,
                         };
-                        hint = HintOf(objs[i], toDisplay);
+                        (hint, saved) = HintOf(objs[i], toDisplay);
                     }
                     var info = new PageObjectInfo
                     {
-                        Index = i, Kind = kind, Bounds = box, Run = run, Hint = hint,
+                        Index = i, Kind = kind, Bounds = box, Run = run, Hint = hint, SavedText = saved,
                         Large = (box.X1 - box.X0) * (box.Y1 - box.Y0) >= LargeAreaRatio * width * height,
                     };
                     (kind == PageObjectKind.Text ? texts : others).Add(info);
@@ -294,18 +295,18 @@ public sealed partial class PdfObjectDocument : IDisposable
             };
         });
 
-    /// <summary>本程序写进去的段落提示（/DeftText 标记的 /DeftPara 参数）。</summary>
-    private ParaHint? HintOf(IntPtr obj, Affine toDisplay)
+    /// <summary>本程序写进去的段落提示（/DeftText 标记的 /DeftPara 参数）：v2 是排版提示，旧的 v1 是整段文字。</summary>
+    private (ParaHint?, TextReplacement?) HintOf(IntPtr obj, Affine toDisplay)
     {
         int marks = _lib.FPDFPageObj_CountMarks(obj);
         for (int m = 0; m < marks; m++)
         {
             var mark = _lib.FPDFPageObj_GetMark(obj, m);
-            if (mark == IntPtr.Zero || _lib.FPDFPageObjMark_GetName(mark) != "DeftText") continue;
-            var data = _lib.FPDFPageObjMark_GetParamStringValue(mark, "DeftPara");
-            if (data != null) return SavedParagraph.DecodeHint(data, toDisplay);
+            if (mark == IntPtr.Zero || _lib.FPDFPageObjMark_GetName(mark) != SavedParagraph.Tag) continue;
+            var data = _lib.FPDFPageObjMark_GetParamStringValue(mark, SavedParagraph.Key);
+            if (data != null) return (SavedParagraph.DecodeHint(data, toDisplay), SavedParagraph.Decode(data, toDisplay));
         }
-        return null;
+        return (null, null);
     }
 
     /// <summary>把重排好的段落画成 PDFium 文字对象：有 PDF 字体用原字体的字码，其它按字体文件载入。</summary>
