@@ -311,14 +311,21 @@ public static class ParagraphLayout
         private readonly bool _latinMain;
         private readonly CharStyle _style;
         private readonly RunFace _face, _fallbackFace;
+        /// <summary>样式选了页面里原有的字体时它的字表：有字码的字用它排，其余的字用系统主字体。</summary>
+        private readonly PdfFontTable? _pdf;
 
         public FontSet(TextReplacement r)
         {
             _size = r.FontSize;
             _style = r.MainStyle;
+            _pdf = r.Page?.Font(_style.PdfFont);
             var other = FallbackOf(r) ?? FontOf(r);
-            _face = new RunFace(null, FontOf(r).Family, FileOf(r), _style.Bold, _style.Italic, false, false);
-            _fallbackFace = new RunFace(null, other.Family, FileOf(r, true), _style.Bold && other.HasBold, false, false, false);
+            var system = new RunFace(null, FontOf(r).Family, FileOf(r), _style.Bold, _style.Italic, false, false);
+            _face = _pdf != null
+                ? new RunFace(_pdf, _pdf.BaseName, "", _pdf.Bold, _pdf.Italic, _style.Bold && !_pdf.Bold, _style.Italic && !_pdf.Italic)
+                : system;
+            _fallbackFace = _pdf != null ? system
+                : new RunFace(null, other.Family, FileOf(r, true), _style.Bold && other.HasBold, false, false, false);
             _latinMain = FontOf(r).Latin;
             _main = TypefaceOf(r).TryGetGlyphTypeface(out var g) ? g : null;
             _fallback = FallbackOf(r) != null && TypefaceOf(r, true).TryGetGlyphTypeface(out var fb) ? fb : null;
@@ -333,12 +340,13 @@ public static class ParagraphLayout
         /// font, ASCII 33–126 and U+00C0–U+024F go to the fallback even when the main font has
         /// them, so Western letters use a Western face.
         /// </summary>
-        public bool UsesFallback(int cp) => _fallback != null && _main != null && _fallback.CharacterToGlyphMap.ContainsKey(cp)
+        public bool UsesFallback(int cp) => _pdf != null ? !_pdf.TryGet(cp, out _) : _fallback != null && _main != null && _fallback.CharacterToGlyphMap.ContainsKey(cp)
             && (_latinMain ? !_main.CharacterToGlyphMap.ContainsKey(cp) : cp >= 0xC0 ? cp < 0x250 : cp > 32 && cp < 127);
 
         private double Advance(int cp)
         {
-            var g = UsesFallback(cp) ? _fallback : _main;
+            if (_pdf != null && _pdf.TryGet(cp, out var glyph)) return glyph.Width;
+            var g = _pdf == null && UsesFallback(cp) ? _fallback : _main;
             // A code point neither font maps gets an advance of 0.5 em, so measuring never fails
             // on a missing glyph.
             return g != null && g.CharacterToGlyphMap.TryGetValue(cp, out ushort gi) ? g.AdvanceWidths[gi] : 0.5;

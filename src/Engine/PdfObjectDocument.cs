@@ -164,12 +164,17 @@ public sealed partial class PdfObjectDocument : IDisposable
                 int flags = _lib.FPDFFont_GetFlags(font);
                 string name = c.BaseName.ToLowerInvariant();
                 var outlines = new Dictionary<int, System.Windows.Media.Geometry>();
+                var widths = new Dictionary<int, double>();
                 foreach (int cp in c.Map.Keys)
+                {
                     if (GlyphOutline(font, cp) is { } g) outlines[cp] = g;
-                result[c.Res] = new PdfFontTable(c.Map, c.CodeBytes, outlines)
+                    if (_lib.FPDFFont_GetGlyphWidth(font, cp, 1) is { } w) widths[cp] = w;
+                }
+                result[c.Res] = new PdfFontTable(c.Map, c.CodeBytes, outlines, widths)
                 {
                     ResName = c.Res,
                     BaseName = c.BaseName,
+                    Object = c.Object,
                     // FontDescriptor /Flags: bit 7 Italic, bit 19 ForceBold
                     Bold = _lib.FPDFFont_GetWeight(font) >= 600 || (flags & 0x40000) != 0 || name.Contains("bold"),
                     Italic = (flags & 0x40) != 0 || name.Contains("italic") || name.Contains("oblique"),
@@ -278,16 +283,21 @@ public sealed partial class PdfObjectDocument : IDisposable
             var bitmap = new PdfRawBitmap(Array.Empty<byte>(), 0, 0);
             if (pixelsPerPoint > 0)
             {
-                // 删掉的对象移出这一页，移动的对象就地变换，再画替换的段落和插入的图片
-                foreach (int i in removed.Where(i => i >= 0 && i < objs.Length).OrderByDescending(i => i))
-                    if (_lib.FPDFPage_RemoveObject(page, objs[i])) _lib.FPDFPageObj_Destroy(objs[i]);
+                // 删掉的对象移出这一页，移动的对象就地变换，再画替换的段落和插入的图片。
+                // 移出的对象画完才销毁：重画的段落可能还要用它们的字体。
+                var taken = removed.Where(i => i >= 0 && i < objs.Length)
+                    .Where(i => _lib.FPDFPage_RemoveObject(page, objs[i])).Select(i => objs[i]).ToList();
                 foreach (var (i, m) in edits?.Transforms ?? new Dictionary<int, Affine>())
                     if (i >= 0 && i < objs.Length && !removed.Contains(i))
                         _lib.FPDFPageObj_Transform(objs[i], m.A, m.B, m.C, m.D, m.E, m.F);
                 var kept = ObjectsOf(page);
-                foreach (var (rp, lay) in layouts) DrawParagraph(page, kept, rp, lay, toDisplay);
-                foreach (var img in edits?.Inserted ?? new List<InsertedImage>()) DrawImage(page, img);
-                bitmap = Render(page, Math.Max(1, (int)Math.Round(width * pixelsPerPoint)), Math.Max(1, (int)Math.Round(height * pixelsPerPoint)));
+                try
+                {
+                    foreach (var (rp, lay) in layouts) DrawParagraph(page, kept, objs, rp, lay, toDisplay);
+                    foreach (var img in edits?.Inserted ?? new List<InsertedImage>()) DrawImage(page, img);
+                    bitmap = Render(page, Math.Max(1, (int)Math.Round(width * pixelsPerPoint)), Math.Max(1, (int)Math.Round(height * pixelsPerPoint)));
+                }
+                finally { foreach (var o in taken) _lib.FPDFPageObj_Destroy(o); }
             }
             return new PageObjectSnapshot
             {
@@ -310,14 +320,19 @@ public sealed partial class PdfObjectDocument : IDisposable
     }
 
     /// <summary>把重排好的段落画成 PDFium 文字对象：有 PDF 字体用原字体的字码，其它按字体文件载入。</summary>
-    private void DrawParagraph(IntPtr page, IntPtr[] objs, TextReplacement rp, ParagraphLayoutResult layout, Affine toDisplay)
+    private void DrawParagraph(IntPtr page, IntPtr[] objs, IntPtr[] original, TextReplacement rp, ParagraphLayoutResult layout, Affine toDisplay)
     {
-        var anchor = AnchorOf(objs, rp, layout, toDisplay);
-        int at = anchor == IntPtr.Zero ? -1 : Array.IndexOf(objs, anchor);
+        // The anchor is an original object number; the new text goes where it stood among the
+        // objects still on the page.
+        var anchor = AnchorOf(original, rp, layout, toDisplay);
+        int a = anchor == IntPtr.Zero ? -1 : Array.IndexOf(original, anchor);
+        var onPage = new HashSet<IntPtr>(objs);
+        int at = a < 0 ? -1 : original.Take(a).Count(onPage.Contains);
         var toUser = toDisplay.Invert();
         foreach (var run in layout.Runs.Where(r => !r.Kept))
         {
-            var font = FontFor(run);
+            var font = run.Face.Pdf is { Object: var k } && k >= 0 && k < original.Length
+                ? _lib.FPDFTextObj_GetFont(original[k]) : FontFor(run);
             if (font == IntPtr.Zero) continue;
             var st = run.Style;
             foreach (var (txt, x) in Pieces(run))
@@ -335,14 +350,12 @@ public sealed partial class PdfObjectDocument : IDisposable
         }
     }
 
-    /// <summary>run 的字体：PDF 字体取原文对象上的那个，系统字体按文件载入并缓存。</summary>
+    /// <summary>系统字体的 run 的字体：按文件载入，每个文件载入一次。</summary>
     private IntPtr FontFor(LayoutRun run)
     {
-        var file = run.Face.Pdf is { } t ? "pdf:" + t.ResName : run.Face.File;
+        var file = run.Face.File;
         if (_fonts.TryGetValue(file, out var f)) return f;
-        f = IntPtr.Zero;
-        if (run.Face.Pdf == null && File.Exists(run.Face.File))
-            f = _lib.FPDFText_LoadFont(_doc, File.ReadAllBytes(run.Face.File), PdfiumLibrary.FPDF_FONT_TRUETYPE, true);
+        f = File.Exists(file) ? _lib.FPDFText_LoadFont(_doc, File.ReadAllBytes(file), PdfiumLibrary.FPDF_FONT_TRUETYPE, true) : IntPtr.Zero;
         if (f != IntPtr.Zero) _fonts[file] = f;
         return f;
     }
@@ -590,17 +603,20 @@ public sealed partial class PdfObjectDocument : IDisposable
 /// <summary>一页上一种 PDF 字体的字表：Unicode → 字码（按 PDF 字体字典读出的映射），用来拿原字体写新文字。</summary>
 public sealed class PdfFontTable
 {
-    /// <summary>字码和字的轮廓（1 个字号单位、y 向上，可能为 null）。</summary>
-    public readonly record struct Glyph(uint Code, System.Windows.Media.Geometry? Geometry);
+    /// <summary>字码、字的轮廓（1 个字号单位、y 向上，可能为 null）和字宽（字号的倍数）。</summary>
+    public readonly record struct Glyph(uint Code, System.Windows.Media.Geometry? Geometry, double Width);
 
     private readonly IReadOnlyDictionary<int, uint> _codes;
     private readonly IReadOnlyDictionary<int, System.Windows.Media.Geometry> _outlines;
+    private readonly IReadOnlyDictionary<int, double> _widths;
     private readonly int _codeBytes;
 
-    public PdfFontTable(IReadOnlyDictionary<int, uint> codes, int codeBytes, IReadOnlyDictionary<int, System.Windows.Media.Geometry> outlines)
+    public PdfFontTable(IReadOnlyDictionary<int, uint> codes, int codeBytes,
+        IReadOnlyDictionary<int, System.Windows.Media.Geometry> outlines, IReadOnlyDictionary<int, double> widths)
     {
         _codes = codes;
         _outlines = outlines;
+        _widths = widths;
         _codeBytes = Math.Max(1, codeBytes);
     }
 
@@ -610,13 +626,16 @@ public sealed class PdfFontTable
     public string BaseName { get; init; } = "";
     public bool Bold { get; init; }
     public bool Italic { get; init; }
+    /// <summary>页面上第一个用这个字体的对象（PDFium 对象号）：重画时从它取字体。</summary>
+    internal int Object { get; init; } = -1;
     /// <summary>有字码的字数。</summary>
     public int Count => _codes.Count;
 
     public bool TryGet(int codePoint, out Glyph glyph)
     {
         bool ok = _codes.TryGetValue(codePoint, out var code);
-        glyph = new Glyph(code, _outlines.GetValueOrDefault(codePoint));
+        // A glyph PDFium gives no width for is measured as half an em.
+        glyph = new Glyph(code, _outlines.GetValueOrDefault(codePoint), _widths.TryGetValue(codePoint, out var w) ? w : 0.5);
         return ok;
     }
 

@@ -193,6 +193,11 @@ internal sealed partial class PdfiumLibrary
     private GlyphPathGetSegmentFn? _glyphPathGetSegment;
     /// <summary>字体里某个 Unicode 字符的轮廓（PDFium 按字体的 Unicode → 字码映射取字形）。</summary>
     public nint FPDFFont_GetGlyphPath(nint font, int codePoint, float size) => Bind(ref _fontGetGlyphPath, "FPDFFont_GetGlyphPath")(font, (uint)codePoint, size);
+    private delegate int FontGetGlyphWidthFn(nint font, uint glyph, float size, out float width);
+    private FontGetGlyphWidthFn? _fontGetGlyphWidth;
+    /// <summary>某个 Unicode 字符在这个字体里的字宽；取不到为 null。</summary>
+    public float? FPDFFont_GetGlyphWidth(nint font, int codePoint, float size) =>
+        Bind(ref _fontGetGlyphWidth, "FPDFFont_GetGlyphWidth")(font, (uint)codePoint, size, out float w) != 0 ? w : null;
     public int FPDFGlyphPath_CountGlyphSegments(nint path) => Bind(ref _glyphPathCount, "FPDFGlyphPath_CountGlyphSegments")(path);
     public nint FPDFGlyphPath_GetGlyphPathSegment(nint path, int index) => Bind(ref _glyphPathGetSegment, "FPDFGlyphPath_GetGlyphPathSegment")(path, index);
     private delegate int ImageObjSetBitmapFn(nint pages, int count, nint image, nint bitmap);
