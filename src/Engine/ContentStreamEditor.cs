@@ -84,26 +84,27 @@ public sealed class ContentStreamEditor
     /// show is kept but painted invisibly, so the following text stays where it was.
     /// Returns null when a wrap cannot be applied (other operations, or a path that sets a clip).
     /// </summary>
+    public byte[] Edit(IEnumerable<int> removeOps, IReadOnlyDictionary<int, string> wraps) =>
+        Edit(removeOps, wraps, Array.Empty<(int, string)>(), Array.Empty<(int Start, int End)>());
+
+    /// <summary>
+    /// <see cref="Edit(IEnumerable{int}, IReadOnlyDictionary{int, string})"/>, plus operators inserted
+    /// in front of given ops (<paramref name="inserts"/>: op index, text) and whole op ranges cut out
+    /// (<paramref name="blocks"/>, from <see cref="RemovableBlocks"/>).
+    /// </summary>
     public byte[] Edit(IEnumerable<int> removeOps, IReadOnlyDictionary<int, string> wraps,
-        IReadOnlyList<(int stream, string ops)>? inserts = null, IEnumerable<(int S, int E)>? blocks = null)
+        IEnumerable<(int stream, string ops)> inserts, IEnumerable<(int Start, int End)> blocks)
     {
         var remove = new HashSet<int>(removeOps);
         // Edits as (start, endExclusive, replacement); inserts at the same spot are
         // ordered by the secondary key below.
         List<(int S, int E, string With)> edits = new();
-        // 整块删掉的标记内容块：块里的操作不再逐个处理
-        var whole = (blocks ?? Array.Empty<(int S, int E)>()).ToList();
-        bool InBlock(Op o) => whole.Any(b => o.OperandStart >= b.S && o.End <= b.E);
-        foreach (var b in whole) edits.Add((b.S, b.E, ""));
-        foreach (var (at, ops) in inserts ?? Array.Empty<(int, string)>()) edits.Add((at, at, ops));
-        remove.RemoveWhere(i => InBlock(_ops[i]));
 
         foreach (var (i, m) in wraps)
         {
             // The HashSet makes duplicate remove indexes harmless.
             if (remove.Contains(i)) continue;   // same range both ways: remove wins
             var o = _ops[i];
-            if (InBlock(o)) continue;
             int pos;
             if (o.Name is "Do" or "BI")
             {
@@ -173,6 +174,14 @@ public sealed class ContentStreamEditor
                         edits.Add((o.End - o.Name.Length, o.End, "n"));  // n = end the path without painting
                     break;
             }
+        }
+
+        foreach (var (start, end) in blocks)
+            edits.Add((_ops[start].OperandStart, _ops[end].End, ""));
+        foreach (var (at, text) in inserts)
+        {
+            int pos = at < _ops.Count ? _ops[at].OperandStart : _data.Length;
+            edits.Add((pos, pos, text));
         }
 
         // Sort by start, then end, with a wrap's opening "q" after other inserts at the same spot.
@@ -355,153 +364,121 @@ public sealed class ContentStreamEditor
         return result;
     }
 
-    /// <summary>每个操作执行时的状态：CTM、裁剪框（用户空间外接框，null = 不裁剪）、所在 BT 与 /DeftText 块、字号、上升。</summary>
+    /// <summary>The state in effect at one op: CTM, clip box (page space), the enclosing BT and
+    /// /DeftText marked-content block (op indices, -1 for none), and for text shows the show itself,
+    /// its Tf size and rise.</summary>
     public sealed class OpState
     {
         public Affine Ctm = Affine.Identity;
         public PdfBox? Clip;
-        /// <summary>所在 BT 操作的序号；不在文字对象里为 -1。</summary>
         public int Bt = -1;
-        /// <summary>所在 /DeftText 标记内容（本程序写的段落）开头 BDC 的序号；没有为 -1。</summary>
         public int DeftBlock = -1;
+        public TextShow? Show;
         public double TfSize;
         public double Rise;
-        /// <summary>文字显示操作的外观（同 <see cref="DescribeTextShows"/>）；别的操作为 null。</summary>
-        public TextShow? Show;
     }
 
-    /// <summary>逐个操作跟踪图形状态（q/Q、cm、裁剪路径、文字状态、标记内容），结果按操作序号排。</summary>
+    /// <summary>Walk the stream once and record the <see cref="OpState"/> at every op.</summary>
     public List<OpState> Analyze()
     {
-        string Raw(Op o) => Encoding.Latin1.GetString(_data, o.OperandStart, o.End - o.OperandStart) + " ";
-        string Arg(Op o, int i) => i < o.Operands.Count ? OperandText(o.Operands[i]) : "0";
-        double Num(Op o, int i) => double.TryParse(Arg(o, i), System.Globalization.NumberStyles.Float,
+        static double Num(string t) => double.TryParse(t, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
+        var textOps = Enumerable.Range(0, _ops.Count).Where(i => _ops[i].Type == Text).ToList();
+        var shows = DescribeTextShows(textOps)
+            ?? textOps.Select(i => (i, s: DescribeTextShows(new[] { i }))).Where(t => t.s != null)
+                      .ToDictionary(t => t.i, t => t.s![t.i]);
 
         var result = new List<OpState>(_ops.Count);
-        var stack = new Stack<(GState G, Affine Ctm, PdfBox? Clip, double Size, double Rise)>();
-        var marks = new Stack<(string Tag, int Index)>();
-        var g = new GState();
-        var ctm = Affine.Identity;
-        PdfBox? clip = null, pendingClip = null;
-        double size = 0, rise = 0;
+        var stack = new Stack<(Affine Ctm, PdfBox? Clip, double Rise)>();
+        var marks = new Stack<int>();
+        Affine ctm = Affine.Identity;
+        PdfBox? clip = null;
+        double rise = 0;
         int bt = -1;
-        double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-        void Point(double x, double y)
-        {
-            var (ux, uy) = ctm.Apply(x, y);
-            minX = Math.Min(minX, ux); minY = Math.Min(minY, uy); maxX = Math.Max(maxX, ux); maxY = Math.Max(maxY, uy);
-        }
-        void ResetPath() { minX = minY = double.MaxValue; maxX = maxY = double.MinValue; }
-
+        bool clipPending = false;
+        var path = new List<(double X, double Y)>();
         for (int i = 0; i < _ops.Count; i++)
         {
             var o = _ops[i];
-            int deft = -1;
-            foreach (var m in marks) if (m.Tag == "/DeftText") { deft = m.Index; break; }
-            var st = new OpState { Ctm = ctm, Clip = clip, Bt = bt, DeftBlock = deft, TfSize = size, Rise = rise };
+            double A(int k) => k < o.Operands.Count ? Num(OperandText(o.Operands[k])) : 0;
             switch (o.Name)
             {
-                case "q": stack.Push((g, ctm, clip, size, rise)); break;
-                case "Q":
-                    if (stack.Count > 0) (g, ctm, clip, size, rise) = stack.Pop();
-                    break;
-                case "cm" when o.Operands.Count >= 6:
-                    ctm = new Affine(Num(o, 0), Num(o, 1), Num(o, 2), Num(o, 3), Num(o, 4), Num(o, 5)) * ctm;
-                    break;
-                case "BT": bt = i; st.Bt = i; break;
+                case "q": stack.Push((ctm, clip, rise)); break;
+                case "Q": if (stack.Count > 0) (ctm, clip, rise) = stack.Pop(); break;
+                case "cm": ctm = new Affine(A(0), A(1), A(2), A(3), A(4), A(5)) * ctm; break;
+                case "Ts": rise = A(0); break;
+                case "BT": bt = i; break;
                 case "ET": bt = -1; break;
                 case "BDC" or "BMC":
-                    marks.Push((o.Operands.Count > 0 ? OperandText(o.Operands[0]) : "", i));
-                    if (deft < 0 && marks.Peek().Tag == "/DeftText") st.DeftBlock = i;
+                    marks.Push(o.Operands.Count > 0 && OperandText(o.Operands[0]) == "/DeftText" ? i : -1);
                     break;
                 case "EMC": if (marks.Count > 0) marks.Pop(); break;
-                case "Tf" when o.Operands.Count >= 2:
-                    g = g with { Font = OperandText(o.Operands[0]), Size = OperandText(o.Operands[1]) };
-                    size = Num(o, 1);
+                case "m" or "l": path.Add((A(0), A(1))); break;
+                case "c": path.Add((A(0), A(1))); path.Add((A(2), A(3))); path.Add((A(4), A(5))); break;
+                case "v" or "y": path.Add((A(0), A(1))); path.Add((A(2), A(3))); break;
+                case "re":
+                    path.Add((A(0), A(1)));
+                    path.Add((A(0) + A(2), A(1) + A(3)));
                     break;
-                case "Ts": rise = Num(o, 0); break;
-                case "Tc": g = g with { Tc = Arg(o, 0) }; break;
-                case "Tw": g = g with { Tw = Arg(o, 0) }; break;
-                case "Tz": g = g with { Tz = Arg(o, 0) }; break;
-                case "Tr": g = g with { Tr = Arg(o, 0) }; break;
-                case "\"": g = g with { Tw = Arg(o, 0), Tc = Arg(o, 1) }; break;
-                case "rg" or "g" or "k": g = g with { FillSpace = "", FillColor = Raw(o) }; break;
-                case "RG" or "G" or "K": g = g with { StrokeSpace = "", StrokeColor = Raw(o) }; break;
-                case "cs": g = g with { FillSpace = Raw(o), FillColor = "" }; break;
-                case "CS": g = g with { StrokeSpace = Raw(o), StrokeColor = "" }; break;
-                case "sc" or "scn": g = g with { FillColor = Raw(o) }; break;
-                case "SC" or "SCN": g = g with { StrokeColor = Raw(o) }; break;
-                case "gs": g = g with { ExtGStates = g.ExtGStates + Raw(o) }; break;
-                case "m" or "l" when o.Operands.Count >= 2: Point(Num(o, 0), Num(o, 1)); break;
-                case "c" when o.Operands.Count >= 6: Point(Num(o, 0), Num(o, 1)); Point(Num(o, 2), Num(o, 3)); Point(Num(o, 4), Num(o, 5)); break;
-                case "v" or "y" when o.Operands.Count >= 4: Point(Num(o, 0), Num(o, 1)); Point(Num(o, 2), Num(o, 3)); break;
-                case "re" when o.Operands.Count >= 4:
-                    Point(Num(o, 0), Num(o, 1));
-                    Point(Num(o, 0) + Num(o, 2), Num(o, 1) + Num(o, 3));
-                    Point(Num(o, 0), Num(o, 1) + Num(o, 3));
-                    Point(Num(o, 0) + Num(o, 2), Num(o, 1));
-                    break;
-                case "W" or "W*":
-                    pendingClip = maxX >= minX ? new PdfBox((float)minX, (float)minY, (float)maxX, (float)maxY) : new PdfBox(1, 1, 0, 0);
-                    break;
+                case "W" or "W*": clipPending = true; break;
             }
-            // 路径在绘制 / n 时结束；挂着的裁剪这时才生效（与已有裁剪取交集，空交集 X0 > X1）
+            int block = marks.FirstOrDefault(m => m >= 0, -1);
+            var st = new OpState { Ctm = ctm, Clip = clip, Bt = bt, DeftBlock = block, Rise = rise };
+            if (o.Type == Text && shows.TryGetValue(i, out var show))
+            {
+                st.Show = show;
+                st.TfSize = Num(show.Size);
+            }
+            result.Add(st);
             if (o.Type == Path || o.Name == "n")
             {
-                if (pendingClip is { } pc)
-                    clip = clip is { } c
-                        ? new PdfBox(Math.Max(c.X0, pc.X0), Math.Max(c.Y0, pc.Y0), Math.Min(c.X1, pc.X1), Math.Min(c.Y1, pc.Y1))
-                        : pc;
-                pendingClip = null;
-                ResetPath();
-            }
-            if (o.Type == Text && o.Operands.Count > 0)
-                st.Show = new TextShow
+                if (clipPending && path.Count > 0)
                 {
-                    Font = g.Font, Size = g.Size, Tc = g.Tc, Tw = g.Tw, Tz = g.Tz, Tr = g.Tr,
-                    FillSpace = g.FillSpace, FillColor = g.FillColor, StrokeSpace = g.StrokeSpace, StrokeColor = g.StrokeColor,
-                    ExtGStates = g.ExtGStates, Operand = OperandText(o.Operands[^1]), IsArray = o.Name == "TJ",
-                };
-            result.Add(st);
+                    var pts = path.Select(p => ctm.Apply(p.X, p.Y)).ToList();
+                    var box = new PdfBox((float)pts.Min(p => p.x), (float)pts.Min(p => p.y), (float)pts.Max(p => p.x), (float)pts.Max(p => p.y));
+                    // An empty intersection keeps X0 > X1, which nothing fits into.
+                    clip = clip is { } c
+                        ? new PdfBox(Math.Max(c.X0, box.X0), Math.Max(c.Y0, box.Y0), Math.Min(c.X1, box.X1), Math.Min(c.Y1, box.Y1))
+                        : box;
+                }
+                clipPending = false;
+                path.Clear();
+            }
         }
         return result;
     }
 
-    /// <summary>
-    /// 里面的绘制操作全都要删的 /DeftText 块（本程序写的段落，q…Q 自成一体）：可以整块删掉。
-    /// 键是块开头 BDC 的序号，值是整块的字节范围。
-    /// </summary>
-    public Dictionary<int, (int S, int E)> RemovableBlocks(ISet<int> remove)
+    /// <summary>/DeftText blocks (BDC … EMC, as op index ranges keyed by the BDC) whose text shows are all
+    /// being removed: those go out whole, with the state operators and decorations around the text.</summary>
+    public Dictionary<int, (int Start, int End)> RemovableBlocks(ISet<int> removeOps)
     {
-        var result = new Dictionary<int, (int S, int E)>();
-        var open = new Stack<(string Tag, int Index)>();
+        var result = new Dictionary<int, (int Start, int End)>();
+        var open = new Stack<int>();
         for (int i = 0; i < _ops.Count; i++)
         {
-            var o = _ops[i];
-            if (o.Name is "BDC" or "BMC") open.Push((o.Operands.Count > 0 ? OperandText(o.Operands[0]) : "", i));
-            else if (o.Name == "EMC" && open.Count > 0)
+            var n = _ops[i].Name;
+            if (n is "BDC" or "BMC")
+                open.Push(_ops[i].Operands.Count > 0 && OperandText(_ops[i].Operands[0]) == "/DeftText" ? i : -1);
+            else if (n == "EMC" && open.Count > 0)
             {
-                var (tag, start) = open.Pop();
-                if (tag != "/DeftText") continue;
-                var drawn = Enumerable.Range(start + 1, i - start - 1).Where(k => _ops[k].Type != 0).ToList();
-                if (drawn.Count > 0 && drawn.All(remove.Contains))
-                    result[start] = (_ops[start].OperandStart, o.End);
+                int start = open.Pop();
+                if (start < 0) continue;
+                var texts = Enumerable.Range(start, i - start).Where(k => _ops[k].Type == Text).ToList();
+                if (texts.Count > 0 && texts.All(removeOps.Contains)) result[start] = (start, i);
             }
         }
         return result;
     }
 
-    /// <summary>
-    /// 要在某操作原来的位置重画一段时插在哪里（字节位置），以及那里生效的状态取自哪个操作：
-    /// 整块删掉的 /DeftText 块从块头插；文字对象里的从 BT 前插；其余就在操作前。
-    /// </summary>
-    public (int At, int StateIndex) InsertionPoint(int op, IReadOnlyList<OpState> states, IReadOnlyDictionary<int, (int S, int E)> blocks)
+    /// <summary>Where new operators can go in place of the op at <paramref name="op"/>: before the
+    /// removable block holding it, else before its BT. Returns the op index to insert in front of and
+    /// the op whose state applies there.</summary>
+    public (int at, int state) InsertionPoint(int op, List<OpState> states, IReadOnlyDictionary<int, (int Start, int End)> blocks)
     {
-        var s = states[op];
-        if (s.DeftBlock >= 0 && blocks.TryGetValue(s.DeftBlock, out var b)) return (b.S, s.DeftBlock);
-        if (s.Bt >= 0) return (_ops[s.Bt].OperandStart, s.Bt);
-        return (_ops[op].OperandStart, op);
+        var st = states[op];
+        if (st.DeftBlock >= 0 && blocks.ContainsKey(st.DeftBlock)) return (st.DeftBlock, st.DeftBlock);
+        int at = st.Bt >= 0 ? st.Bt : op;
+        return (at, at);
     }
 
     /// <summary>True when a later Tj/TJ follows the op at <paramref name="i"/> with no positioning

@@ -10,7 +10,7 @@ public static class ParagraphLayout
 {
     // ---- 从运行重建段落 ----
 
-    public static TextReplacement? FromRuns(IReadOnlyList<PageObjectInfo> objects)
+    public static TextReplacement? FromRuns(IReadOnlyList<PageObjectInfo> objects, PageTextInfo? info = null, IReadOnlyList<PageObjectInfo>? all = null)
     {
         var runs = objects.Where(o => o.Run != null).ToList();
         // Any rotated or non-upright run makes the whole group unrebuildable, since lines are
@@ -61,18 +61,18 @@ public static class ParagraphLayout
 
         return new TextReplacement
         {
-            Text = text, OriginalText = text, Breaks = breaks,
-            Family = font.Family, Bold = main.Bold && font.HasBold, Italic = main.Italic && font.HasItalic,
-            FontSize = size, Color = main.Color,
+            Text = text, OriginalText = text, FixedBreaks = breaks, Drop = runs.Select(o => o.Index).ToList(),
+            Base = new CharStyle { Family = font.Family, Bold = main.Bold && font.HasBold, Italic = main.Italic && font.HasItalic,
+            FontSize = size, Color = main.Color },
             X = x0, Baseline = lines[0].Baseline, Width = Math.Max(size, x1 - x0),
             LineHeight = gaps.Count > 0 ? gaps[gaps.Count / 2] : size * 1.25,
-            FirstIndent = firstIndent, Indent = indent, Justify = justify
+            FirstIndent = firstIndent, Indent = indent, Justify = justify, Page = info
         };
     }
 
     // 新文本框：沿用点击处最近段落的字体、字号、行高和右边缘；
     // 没有可用的文字层时用默认字体
-    public static TextReplacement NewAt(double x, double y, double pageWidth, IReadOnlyList<PageObjectInfo> objects)
+    public static TextReplacement NewAt(double x, double y, double pageWidth, IReadOnlyList<PageObjectInfo> objects, PageTextInfo? info = null)
     {
         TextReplacement? hit = null;
         var best = objects
@@ -83,13 +83,13 @@ public static class ParagraphLayout
             .FirstOrDefault();
         // The nearest upright text group is rebuilt so a new box inherits its font, size, line
         // height and right edge.
-        if (best.Objs != null) hit = FromRuns(best.Objs);
+        if (best.Objs != null) hit = FromRuns(best.Objs, info, objects);
 
         var times = TextBoxFont.Find("SimSun");
         var seed = hit ?? new TextReplacement
         {
-            Family = times != null && TextBoxFont.Available.Contains(times) ? times.Family : TextBoxFont.Default.Family,
-            FontSize = 10.5, Color = 0, LineHeight = 10.5 * 1.5
+            Base = new CharStyle { Family = times != null && TextBoxFont.Available.Contains(times) ? times.Family : TextBoxFont.Default.Family,
+            FontSize = 10.5, Color = 0 }, LineHeight = 10.5 * 1.5
         };
         // 段落右边缘在点击处右侧足够远：用段落的右边缘；否则用页面右边距
         double width = hit is { X: var px } && hit.X + hit.Width > x + 3 * seed.FontSize
@@ -97,13 +97,12 @@ public static class ParagraphLayout
         double top = Metrics(seed).Item1;
         return new TextReplacement
         {
-            Text = "", OriginalText = "", Breaks = [],
-            Family = seed.Family, Bold = seed.Bold, Italic = seed.Italic,
-            FontSize = seed.FontSize, Color = seed.Color,
+            Text = "", OriginalText = "", FixedBreaks = [],
+            Base = seed.MainStyle,
             LineHeight = seed.LineHeight > 0 ? seed.LineHeight : seed.FontSize * 1.4,
             X = x, Baseline = y + top * seed.FontSize,
             Width = Math.Max(4 * seed.FontSize, width - x),
-            Align = seed.Justify ? 3 : 0
+            Align = seed.Justify ? 3 : 0, Page = info
         };
     }
 
@@ -248,7 +247,29 @@ public static class ParagraphLayout
 
     // ---- 排版 ----
 
-    public static TextBoxFont FontOf(TextReplacement r) => TextBoxFont.Find(r.Family) ?? TextBoxFont.Default;
+    public static TextBoxFont FontOf(TextReplacement r) => FontOf(r.MainStyle.Family);
+    public static TextBoxFont FontOf(string family) => TextBoxFont.Find(family) ?? TextBoxFont.Default;
+
+    /// <summary>
+    /// 段落所在的一栏（显示坐标的左右边）：在表格单元格里就是这一格（留 1/4 字的边），否则是同高度上
+    /// 左右两边最近的对象之间（隔一个字），没有就到页边。
+    /// </summary>
+    public static (double Left, double Right) ColumnOf(PdfBox box, IReadOnlyList<PageObjectInfo> objects, double pageWidth,
+        IReadOnlyList<PdfBox>? cells, double fontSize)
+    {
+        var cell = cells?.Where(c => c.X0 <= box.X0 + 1 && c.X1 >= box.X1 - 1 && c.Y0 <= box.Y0 + 1 && c.Y1 >= box.Y1 - 1)
+            .OrderBy(c => (c.X1 - c.X0) * (c.Y1 - c.Y0)).Cast<PdfBox?>().FirstOrDefault();
+        if (cell is { } inCell) return (inCell.X0 + fontSize / 4, inCell.X1 - fontSize / 4);
+        double left = 0, right = pageWidth;
+        foreach (var o in objects)
+        {
+            var b = o.Bounds;
+            if (o.Large || b.Y1 <= box.Y0 || b.Y0 >= box.Y1) continue;
+            if (b.X1 <= box.X0) left = Math.Max(left, b.X1 + fontSize);
+            else if (b.X0 >= box.X1) right = Math.Min(right, b.X0 - fontSize);
+        }
+        return (left, right);
+    }
 
     /// <summary>西文主字体缺的字符、中文主字体里的西文字母，改用这个字体排</summary>
     public static TextBoxFont? FallbackOf(TextReplacement r)
@@ -267,28 +288,44 @@ public static class ParagraphLayout
     {
         var f = fallback ? FallbackOf(r) ?? FontOf(r) : FontOf(r);
         // Fallback text is never italic and is bold only when the fallback font has a bold face.
-        return fallback ? f.FileFor(r.Bold && f.HasBold, false) : f.FileFor(r.Bold, r.Italic);
+        return fallback ? f.FileFor(r.MainStyle.Bold && f.HasBold, false) : f.FileFor(r.MainStyle.Bold, r.MainStyle.Italic);
     }
 
     public static Typeface TypefaceOf(TextReplacement r, bool fallback = false)
     {
         var f = fallback ? FallbackOf(r) ?? FontOf(r) : FontOf(r);
         return new Typeface(new FontFamily(f.Family),
-            fallback || !r.Italic ? FontStyles.Normal : FontStyles.Italic,
-            r.Bold && (!fallback || f.HasBold) ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
+            fallback || !r.MainStyle.Italic ? FontStyles.Normal : FontStyles.Italic,
+            r.MainStyle.Bold && (!fallback || f.HasBold) ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
     }
 
     public static (double, double) Metrics(TextReplacement r) => new FontSet(r).Metrics;
+    /// <summary>一种字体样式的上伸、下伸（字号的倍数）。</summary>
+    public static (double Asc, double Desc) Metrics(CharStyle style, PageTextInfo? info) =>
+        new FontSet(new TextReplacement { Base = style, Page = info }).Metrics;
 
     private sealed class FontSet
     {
         private readonly GlyphTypeface? _main, _fallback;
         private readonly double _size;
         private readonly bool _latinMain;
+        private readonly CharStyle _style;
+        private readonly RunFace _face, _fallbackFace;
+        /// <summary>样式选了页面里原有的字体时它的字表：有字码的字用它排，其余的字用系统主字体。</summary>
+        private readonly PdfFontTable? _pdf;
 
         public FontSet(TextReplacement r)
         {
             _size = r.FontSize;
+            _style = r.MainStyle;
+            _pdf = r.Page?.Font(_style.PdfFont);
+            var other = FallbackOf(r) ?? FontOf(r);
+            var system = new RunFace(null, FontOf(r).Family, FileOf(r), _style.Bold, _style.Italic, false, false);
+            _face = _pdf != null
+                ? new RunFace(_pdf, _pdf.BaseName, "", _pdf.Bold, _pdf.Italic, _style.Bold && !_pdf.Bold, _style.Italic && !_pdf.Italic)
+                : system;
+            _fallbackFace = _pdf != null ? system
+                : new RunFace(null, other.Family, FileOf(r, true), _style.Bold && other.HasBold, false, false, false);
             _latinMain = FontOf(r).Latin;
             _main = TypefaceOf(r).TryGetGlyphTypeface(out var g) ? g : null;
             _fallback = FallbackOf(r) != null && TypefaceOf(r, true).TryGetGlyphTypeface(out var fb) ? fb : null;
@@ -303,18 +340,36 @@ public static class ParagraphLayout
         /// font, ASCII 33–126 and U+00C0–U+024F go to the fallback even when the main font has
         /// them, so Western letters use a Western face.
         /// </summary>
-        public bool UsesFallback(int cp) => _fallback != null && _main != null && _fallback.CharacterToGlyphMap.ContainsKey(cp)
+        public bool UsesFallback(int cp) => _pdf != null ? !_pdf.TryGet(cp, out _) : _fallback != null && _main != null && _fallback.CharacterToGlyphMap.ContainsKey(cp)
             && (_latinMain ? !_main.CharacterToGlyphMap.ContainsKey(cp) : cp >= 0xC0 ? cp < 0x250 : cp > 32 && cp < 127);
 
         private double Advance(int cp)
         {
-            var g = UsesFallback(cp) ? _fallback : _main;
+            if (_pdf != null && _pdf.TryGet(cp, out var glyph)) return glyph.Width;
+            var g = _pdf == null && UsesFallback(cp) ? _fallback : _main;
             // A code point neither font maps gets an advance of 0.5 em, so measuring never fails
             // on a missing glyph.
             return g != null && g.CharacterToGlyphMap.TryGetValue(cp, out ushort gi) ? g.AdvanceWidths[gi] : 0.5;
         }
 
         public double Measure(string s) => CodePoints(s).Sum(Advance) * _size;
+
+        /// <summary>一段同字体的字：每个 UTF-16 位置的笔位和字宽（代理对的字宽记在高位上）。</summary>
+        private LayoutRun Run(string text, double x, double baseline, bool fallback)
+        {
+            var xs = new double[text.Length];
+            var adv = new double[text.Length];
+            double cx = x;
+            for (int i = 0; i < text.Length; i++)
+            {
+                bool pair = char.IsHighSurrogate(text[i]) && i + 1 < text.Length;
+                xs[i] = cx;
+                adv[i] = Advance(pair ? char.ConvertToUtf32(text[i], text[i + 1]) : text[i]) * _size;
+                cx += adv[i];
+                if (pair) xs[++i] = cx;
+            }
+            return new LayoutRun(text, xs, adv, baseline, fallback ? _fallbackFace : _face, _style, false);
+        }
 
         public IEnumerable<LayoutRun> Split(string text, double x, double baseline)
         {
@@ -327,16 +382,16 @@ public static class ParagraphLayout
                 // visible glyphs of a single font.
                 if (cp < 0x10000 && char.IsWhiteSpace((char)cp))
                 {
-                    if (sb.Length > 0) { yield return new LayoutRun(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
+                    if (sb.Length > 0) { yield return Run(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
                     cx += Advance(cp) * _size;
                     continue;
                 }
                 bool f = UsesFallback(cp);
-                if (sb.Length > 0 && f != fb) { yield return new LayoutRun(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
+                if (sb.Length > 0 && f != fb) { yield return Run(sb.ToString(), cx, baseline, fb); cx += Measure(sb.ToString()); sb.Clear(); }
                 fb = f;
                 sb.Append(char.ConvertFromUtf32(cp));
             }
-            if (sb.Length > 0) yield return new LayoutRun(sb.ToString(), cx, baseline, fb);
+            if (sb.Length > 0) yield return Run(sb.ToString(), cx, baseline, fb);
         }
 
         private static IEnumerable<int> CodePoints(string s)
@@ -396,8 +451,45 @@ public static class ParagraphLayout
         return new ParagraphLayoutResult
         {
             Runs = runs,
+            Dropped = r.Sources.ToHashSet(),
+            Ascent = ascent * r.FontSize,
+            Descent = descent * r.FontSize,
+            DrawnBounds = new PdfBox((float)r.X, (float)(r.Baseline - ascent * r.FontSize), (float)Math.Max(maxX, r.X + 1), (float)(lastBaseline + descent * r.FontSize)),
             Bounds = new PdfBox((float)r.X, (float)(r.Baseline - ascent * r.FontSize), (float)Math.Max(maxX, r.X + 1), (float)(lastBaseline + descent * r.FontSize))
         };
+    }
+
+    /// <summary>假粗体的描边线宽。</summary>
+    public static double FakeBoldWidth(double fontSize) => fontSize / 30;
+
+    /// <summary>编辑框里的文字换成排版用的：换行一律为 \n。</summary>
+    public static string Normalize(string text) => text.Replace("\r\n", "\n").Replace('\r', '\n');
+
+    /// <summary>编辑框里的位置（\r\n 算两个）换成排版文字里的位置（\r\n 算一个）。</summary>
+    public static int ToLayoutIndex(string raw, int rawIndex) =>
+        Normalize(raw[..Math.Clamp(rawIndex, 0, raw.Length)]).Length;
+
+    /// <summary><see cref="ToLayoutIndex"/> 反过来。</summary>
+    public static int ToRawIndex(string raw, int index)
+    {
+        int i = 0;
+        for (int n = 0; n < index && i < raw.Length; n++)
+            i += raw[i] == '\r' && i + 1 < raw.Length && raw[i + 1] == '\n' ? 2 : 1;
+        return i;
+    }
+
+    private static readonly Dictionary<string, GlyphTypeface?> Glyphs = new();
+
+    /// <summary>run 所用字体文件的字形表；读不出来是 null。</summary>
+    public static GlyphTypeface? GlyphsOf(RunFace face)
+    {
+        lock (Glyphs)
+        {
+            if (Glyphs.TryGetValue(face.File, out var g)) return g;
+            try { g = System.IO.File.Exists(face.File) ? new GlyphTypeface(new Uri(face.File)) : null; }
+            catch (Exception) { g = null; }
+            return Glyphs[face.File] = g;
+        }
     }
 
     private static List<List<string>> PlanLines(TextReplacement r, Func<string, double> measure)
@@ -418,7 +510,7 @@ public static class ParagraphLayout
             int cur = paraStart;
             while (true)
             {
-                var b = r.Breaks.FirstOrDefault(lb => lb.Index > cur && lb.Index <= paraEnd);
+                var b = (r.FixedBreaks ?? []).FirstOrDefault(lb => lb.Index > cur && lb.Index <= paraEnd);
                 // A break past the first edited character no longer matches the text, so from
                 // there on the paragraph is rewrapped instead of split at the old break positions.
                 if (b.Index <= cur || b.Index > common) break;
@@ -428,7 +520,7 @@ public static class ParagraphLayout
             }
             string rest = text[cur..paraEnd];
             // 没动过的段落：照原样拆行
-            if (untouched || paraEnd <= common && !r.Breaks.Any(lb => lb.Index > cur && lb.Index < paraEnd))
+            if (untouched || paraEnd <= common && !(r.FixedBreaks ?? []).Any(lb => lb.Index > cur && lb.Index < paraEnd))
             {
                 if (rest.Length > 0 || lines.Count == 0) lines.Add(rest.TrimEnd());
             }
