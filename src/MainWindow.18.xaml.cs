@@ -157,6 +157,7 @@ namespace PdfAnnotator
         }
 #endif
 
+#if REPEAT // InsertObjectImageAsync(int,byte[],Point?,int): built from MainWindow.3.xaml.cs (it also takes the armed size)
         private async Task InsertObjectImageAsync(int page, byte[] data, Point? center, int stagger = 0)
         {
             var session = ObjectEditSession.Current;
@@ -186,6 +187,7 @@ namespace PdfAnnotator
             var inserted = session.Insert(page, data, pw, ph, new Rect(x, y, pw72, ph72), snap.UserToDisplay);
             session.Select(page, new[] { new PdfAnnotator.Engine.PageObjectInfo { InsertId = inserted }.Key });
         }
+#endif
 
 
         /// <summary>把页面调整的信号接到学习栏上：未处理条数从数据库取，处理完清掉记录。</summary>

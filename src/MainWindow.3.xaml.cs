@@ -40,7 +40,7 @@ namespace PdfAnnotator
                         Loc.T("放弃修改"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     return;
             }
-            DiscardPageChanges(moveOn: true, objectMode: ObjectEditSession.ToolActive);
+            DiscardPageChanges(rerender: true, restoreTool: ObjectEditSession.ToolActive);
         }
 
         /// <summary>保存当前模式：对象编辑保存对象，否则保存页面。</summary>
@@ -171,8 +171,7 @@ namespace PdfAnnotator
             double left = Math.Clamp(c.X - bw / 2, 0, Math.Max(0, objs.Width - bw));
             double top = Math.Clamp(c.Y - bh / 2, 0, Math.Max(0, objs.Height - bh));
 
-            var id = session.Insert(page, data, pw, ph, new Rect(left, top, bw, bh), objs.UserToDisplay,
-                explicitSize: sizePt.HasValue);
+            var id = session.Insert(page, data, pw, ph, new Rect(left, top, bw, bh), objs.UserToDisplay);
             // The new object is selected by its insert key, so keyboard moves act on it at once.
             session.Select(page, new[] { new PageObjectInfo { InsertId = id }.Key });
         }

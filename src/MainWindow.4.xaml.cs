@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         // Millimetres are converted to PDF points: 40 mm / 25.4 × 72 ≈ 113.4 pt. The height keeps
         // the image's aspect ratio.
         var width = item.WidthMm / 25.4 * 72.0;
-        var height = width * decoded.Value.height / decoded.Value.width;
+        var height = width * decoded.Value.PixelHeight / decoded.Value.PixelWidth;
         ObjectEditLayer.ArmImage(png, thumb, width, height);
         Toast.Show(Loc.T("点击页面放置签名，按 Esc 取消"));
     }
