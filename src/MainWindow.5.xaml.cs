@@ -301,7 +301,7 @@ namespace PdfAnnotator
             if (_settings.AskAiDocked)
                 Dispatcher.BeginInvoke(() =>
                 {
-                    AskComposer.SetDocked(docked: true, focus: false, resume: false);
+                    AskComposer.SetDocked(docked: true, remember: false, reveal: false);
                     AskComposer.OnDocumentChanged(_currentFileHash, true);
                 }, System.Windows.Threading.DispatcherPriority.Background);
             AskComposer.PageAsksRequested += () =>

@@ -108,6 +108,7 @@ namespace PdfAnnotator
 
         // 页码属性
         public int PageNumber => _pageIndex;
+        public AppPdfDocument Document => _document;
 
         // 照片区域（按当前显示旋转）
         public IReadOnlyList<Rect> PhotoRegions => _photoRegions;
