@@ -35,6 +35,10 @@ namespace PdfAnnotator
         /// <summary>文档设了打开密码（用 PdfPasswords 里存的密码打开的）。</summary>
         public bool HasOpenPassword => _engine?.HasOpenPassword ?? false;
 
+        /// <summary>页面上由线条围成的表格（引擎按线框识别）。</summary>
+        public IReadOnlyList<PdfTable> GetRuledTables(int pageIndex) =>
+            _engine is IPdfRuledTableSource src ? src.GetRuledTables(pageIndex) : Array.Empty<PdfTable>();
+
         public IReadOnlyList<WpfSize> PageSizes => _pageSizes;
 
         public string FilePath => _filePath;
