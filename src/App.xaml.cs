@@ -161,6 +161,18 @@ public partial class App : Application
                     Shutdown(code);
                     return;
                 }
+                else if (commandLineArg == "--export-doc")
+                {
+                    // 命令行导出 Markdown / Word：纯后台，退出码见 DocExportCommand
+                    Shutdown(DocExportCommand.Run(e.Args.Skip(1).ToList()));
+                    return;
+                }
+                else if (commandLineArg == "--extract-tables")
+                {
+                    // 有线表格 → JSON：纯后台，退出码见 TableExtractCommand
+                    Shutdown(TableExtractCommand.Run(e.Args.Skip(1).ToList()));
+                    return;
+                }
                 else if (commandLineArg == "--convert-word")
                 {
                     // 拖放菜单「转为 PDF」：纯后台转换，仅弹一个进度 + 完成弹窗，不碰主界面

@@ -156,4 +156,23 @@ public class ShellTests
         later.Save();
         Assert.True(LineSettings.Load().HangCopied);
     }
+
+    [Fact]
+    public void Shortcut_table_lists_every_key_and_splits_combos_into_caps()
+    {
+        var all = Shortcuts.All();
+        Assert.Contains(all, e => e.Keys == "Ctrl+K");
+        Assert.Contains(all, e => e.Keys == "?");
+        Assert.All(all, e => Assert.False(string.IsNullOrWhiteSpace(e.Group + e.Action + e.Keys) || e.Keys.Length == 0));
+        // Groups keep the order they first appear in, as the sheet draws them.
+        Assert.Equal(all.Select(e => e.Group).Distinct(), new[] { "文件", "阅读", "编辑", "AI 与帮助" });
+
+        var split = typeof(Shortcuts).GetMethod("SplitCombo", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string[] Caps(string combo) => ((IEnumerable<string>)split.Invoke(null, new object[] { combo })!).Select(k => k == "\x01" ? "|" : k).ToArray();
+        Assert.Equal(new[] { "Ctrl", "|", "+" }, Caps("Ctrl++"));
+        Assert.Equal(new[] { "Ctrl", "|", "-" }, Caps("Ctrl+-"));
+        Assert.Equal(new[] { "Ctrl", "|", "Shift", "|", "R" }, Caps("Ctrl+Shift+R"));
+        Assert.Equal(new[] { "?" }, Caps("?"));
+        Assert.Equal(new[] { "Ctrl", "|", "+" }, Caps("Ctrl+"));
+    }
 }
