@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using PdfAnnotator;
+using PdfAnnotator.Localization;
 using PdfAnnotator.ScreenshotLine;
 using PdfAnnotator.Settings;
 
@@ -174,5 +176,29 @@ public class ShellTests
         Assert.Equal(new[] { "Ctrl", "|", "Shift", "|", "R" }, Caps("Ctrl+Shift+R"));
         Assert.Equal(new[] { "?" }, Caps("?"));
         Assert.Equal(new[] { "Ctrl", "|", "+" }, Caps("Ctrl+"));
+    }
+
+    [Fact]
+    public void Interface_language_follows_the_setting_then_the_system_and_loads_the_english_strings()
+    {
+        var ui = CultureInfo.CurrentUICulture;
+        try
+        {
+            Assert.Equal(TranslationSource.English, TranslationSource.Resolve("en-US"));
+            CultureInfo.CurrentUICulture = new CultureInfo("zh-TW");
+            Assert.Equal(TranslationSource.Chinese, TranslationSource.Resolve("auto"));
+            CultureInfo.CurrentUICulture = new CultureInfo("fr-FR");
+            Assert.Equal(TranslationSource.English, TranslationSource.Resolve(""));
+
+            TranslationSource.Instance.CurrentLanguage = TranslationSource.English;
+            Assert.Equal("Open", Loc.T("打开"));
+            TranslationSource.Instance.CurrentLanguage = TranslationSource.Chinese;
+            Assert.Equal("打开", Loc.T("打开"));
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = ui;
+            TranslationSource.Instance.CurrentLanguage = TranslationSource.Chinese;
+        }
     }
 }
