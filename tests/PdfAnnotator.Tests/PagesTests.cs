@@ -22,7 +22,7 @@ static class TestFonts
     }
 }
 
-/// <summary>Page jobs on PDFs the test makes: header/footer and watermark stamping, deskew.</summary>
+/// <summary>Page jobs on PDFs the test makes: page edits, extract, header/footer and watermark stamping, deskew.</summary>
 public class PagesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-pages-").FullName;
@@ -116,5 +116,81 @@ public class PagesTests : IDisposable
         double skew = PageDeskew.EstimateSkew(crooked, w, h);
         Assert.InRange(Math.Abs(skew), 0.025, 0.035);
         Assert.Equal(0, PageDeskew.EstimateSkew(PageDeskew.Rotate(crooked, w, h, skew), w, h));
+    }
+
+    private static void AddText(PdfDocument doc, PdfPage page, string text)
+    {
+        var font = new PdfDictionary(doc);
+        font.Elements["/Type"] = new PdfName("/Font");
+        font.Elements["/Subtype"] = new PdfName("/Type1");
+        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+        doc.Internals.AddObject(font);
+        var fonts = new PdfDictionary(doc);
+        fonts.Elements["/F1"] = font.Reference;
+        page.Resources.Elements["/Font"] = fonts;
+        PdfSharpUtil.AppendContent(page, $"BT /F1 20 Tf 72 700 Td ({text}) Tj ET");
+    }
+
+    private string MakeTextPdf(string name, params string[] pages)
+    {
+        var path = Path.Combine(_dir, name);
+        using var doc = new PdfDocument();
+        foreach (var t in pages) AddText(doc, doc.AddPage(), t);
+        doc.Save(path);
+        return path;
+    }
+
+    private static PageEdit.PageSpec Spec(string path, int sourceIndex, int originalIndex, int rotation = 0) =>
+        new(path, "key", sourceIndex, originalIndex, 0, rotation, 816, 1056, null!);
+
+    [Fact]
+    public void Page_edit_reorders_deletes_rotates_inserts_and_remaps_the_outline()
+    {
+        var path = MakeTextPdf("book.pdf", "First", "Second", "Third");
+        var other = MakeTextPdf("other.pdf", "Foreign");
+        // New order: old page 3 turned a quarter, old page 1, then a page from another file; old page 2 is deleted.
+        var specs = new List<PageEdit.PageSpec> { Spec(path, 2, 2, 90), Spec(path, 0, 0), Spec(other, 0, -1) };
+        var map = PageEdit.PageEditService.BuildOldToNew(3, specs);
+        Assert.Equal(new[] { 1, -1, 0 }, map);
+        var outline = PageEdit.PageEditService.RemapOutline(new[]
+        {
+            new PdfOutlineNode { Title = "Start", PageIndex = 0, YFraction = 0.5 },
+            new PdfOutlineNode { Title = "Gone", PageIndex = 1, YFraction = 0.5 },
+        }, map);
+        // A deleted page's entry moves to the next surviving page, at its top.
+        Assert.Equal(new[] { (1, 0.5), (0, 0.0) }, outline.Select(n => (n.PageIndex, n.YFraction)));
+
+        var temp = Path.Combine(_dir, "book.tmp.pdf");
+        PageEdit.PageEditService.Execute(path, specs, temp, outline);
+        using (var doc = PdfEngine.Open(temp))
+        {
+            Assert.Equal(3, doc.PageCount);
+            Assert.Equal(new[] { "Third", "First", "Foreign" }, Enumerable.Range(0, 3).Select(i => PageText(temp, i)));
+            // The turned page is shown on its side.
+            Assert.True(doc.GetPageBounds(0).Width > doc.GetPageBounds(0).Height);
+            Assert.Equal(new[] { ("Start", 1), ("Gone", 0) }, doc.GetOutline().Select(e => (e.Title, e.PageNumber)));
+        }
+
+        var changes = PageEdit.PageEditService.ComputeChanges(3, specs, map);
+        Assert.Contains(changes, c => c.Kind == "insert" && c.PageIndex == 2);
+        Assert.Contains(changes, c => c.Kind == "rotate" && c.PageIndex == 0);
+        Assert.Contains(changes, c => c.Kind == "delete");
+    }
+
+    [Fact]
+    public void Extract_writes_the_chosen_pages_to_one_pdf_or_one_pdf_each()
+    {
+        var path = MakeTextPdf("src.pdf", "One", "Two", "Three");
+        var one = Path.Combine(_dir, "one.pdf");
+        PageEdit.PageEditService.BuildNewPdf(one, new[] { Spec(path, 2, 2), Spec(path, 0, 0) });
+        Assert.Equal(new[] { "Three", "One" }, new[] { PageText(one, 0), PageText(one, 1) });
+        for (int i = 0; i < 3; i++)
+        {
+            var each = Path.Combine(_dir, $"each{i}.pdf");
+            PageEdit.PageEditService.BuildNewPdf(each, new[] { Spec(path, i, i) });
+            using var doc = PdfEngine.Open(each);
+            Assert.Equal(1, doc.PageCount);
+        }
+        Assert.Equal("Two", PageText(Path.Combine(_dir, "each1.pdf"), 0));
     }
 }
