@@ -33,22 +33,6 @@ public sealed partial class PdfObjectDocument : IDisposable
     private nint _access;
     private bool _disposed;
 
-    private static readonly FpdfGetBlock ReadBlock = (param, position, buffer, size) =>
-    {
-        var file = (SafeFileHandle)GCHandle.FromIntPtr(param).Target!;
-        int want = (int)(uint)size;
-        var bytes = new byte[want];
-        int done = 0;
-        while (done < want)
-        {
-            int n = RandomAccess.Read(file, bytes.AsSpan(done), (long)(uint)position + done);
-            if (n <= 0) return 0;
-            done += n;
-        }
-        Marshal.Copy(bytes, 0, buffer, want);
-        return 1;
-    };
-
     private PdfObjectDocument(string path)
     {
         _fonts = new Dictionary<string, IntPtr>();
@@ -60,7 +44,7 @@ public sealed partial class PdfObjectDocument : IDisposable
         Marshal.StructureToPtr(new FpdfFileAccess
         {
             FileLen = (nuint)RandomAccess.GetLength(_file),
-            GetBlock = Marshal.GetFunctionPointerForDelegate(ReadBlock),
+            GetBlock = Marshal.GetFunctionPointerForDelegate(PdfiumDocument.ReadBlock),
             Param = GCHandle.ToIntPtr(_fileRef),
         }, _access, false);
         lock (_lib.Sync)

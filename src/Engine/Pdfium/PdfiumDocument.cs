@@ -29,7 +29,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     public int SignatureCount { get; }
     public string? RewriteBlockReason => null;
 
-    private static readonly FpdfGetBlock ReadBlock = (param, position, buffer, size) =>
+    /// <summary>PDFium reads the file through this (also for <see cref="PdfObjectDocument"/>).</summary>
+    internal static readonly FpdfGetBlock ReadBlock = (param, position, buffer, size) =>
     {
         var file = (SafeFileHandle)GCHandle.FromIntPtr(param).Target!;
         // unsigned long 在 Windows 上只有 32 位，高位不可信。
