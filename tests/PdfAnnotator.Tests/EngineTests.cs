@@ -14,20 +14,6 @@ public class EngineTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>Draws text with the standard Helvetica font (no font files needed), baseline at (x, y) bottom-up.</summary>
-    private static void AddText(PdfDocument doc, PdfPage page, string text, double x, double y, int size = 24)
-    {
-        var font = new PdfDictionary(doc);
-        font.Elements["/Type"] = new PdfName("/Font");
-        font.Elements["/Subtype"] = new PdfName("/Type1");
-        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        doc.Internals.AddObject(font);
-        var fonts = new PdfDictionary(doc);
-        fonts.Elements["/F1"] = font.Reference;
-        page.Resources.Elements["/Font"] = fonts;
-        PdfSharpUtil.AppendContent(page, $"BT /F1 {size} Tf {x} {y} Td ({text}) Tj ET");
-    }
-
     /// <summary>Page 1: A4 with a text line and a link to page 2; page 2: Letter, turned by /Rotate 90, with text.
     /// Outline: "Chapter 1" → page 1 with child "Section 1.1" → page 2.</summary>
     private string MakeDocument(string name, string? userPassword = null)
@@ -37,12 +23,12 @@ public class EngineTests : IDisposable
         var p1 = doc.AddPage();
         p1.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
         p1.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
-        AddText(doc, p1, "Hello engine", 72, 700);
+        TestPdf.AddText(doc, p1, "Hello engine", 72, 700, 24);
         var p2 = doc.AddPage();
         p2.Width = PdfSharp.Drawing.XUnit.FromPoint(612);
         p2.Height = PdfSharp.Drawing.XUnit.FromPoint(792);
         p2.Elements["/Rotate"] = new PdfInteger(90);
-        AddText(doc, p2, "Second page", 72, 700);
+        TestPdf.AddText(doc, p2, "Second page", 72, 700, 24);
         // PdfRectangle takes PDF (bottom-up) coordinates.
         p1.AddDocumentLink(new PdfRectangle(new PdfSharp.Drawing.XPoint(72, 600), new PdfSharp.Drawing.XPoint(272, 630)), 2);
         var chapter = doc.Outlines.Add("Chapter 1", p1, true);
@@ -235,7 +221,7 @@ public class EngineTests : IDisposable
                 var page = sharp.AddPage();
                 page.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
                 page.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
-                AddText(sharp, page, word + " chapter", 72, 500);
+                TestPdf.AddText(sharp, page, word + " chapter", 72, 500, 24);
                 PdfSharpUtil.AppendContent(page, "BT /F1 10 Tf 72 30 Td (Visit www.example.com for more) Tj ET");
             }
             sharp.Save(file);

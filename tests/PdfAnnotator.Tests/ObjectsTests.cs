@@ -62,23 +62,6 @@ public class ObjectsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>Helvetica text (no font files needed) at (x, y) bottom-up.</summary>
-    private static void AddText(PdfDocument doc, PdfPage page, string text, double x, double y, int size = 12)
-    {
-        if (page.Resources.Elements.GetDictionary("/Font") is not { } fonts)
-        {
-            var font = new PdfDictionary(doc);
-            font.Elements["/Type"] = new PdfName("/Font");
-            font.Elements["/Subtype"] = new PdfName("/Type1");
-            font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-            doc.Internals.AddObject(font);
-            fonts = new PdfDictionary(doc);
-            fonts.Elements["/F1"] = font.Reference;
-            page.Resources.Elements["/Font"] = fonts;
-        }
-        PdfSharpUtil.AppendContent(page, $"BT /F1 {size} Tf {x} {y} Td ({text}) Tj ET");
-    }
-
     /// <summary>Detached CMS signer over a self-made certificate, for PDFsharp's signature handler.</summary>
     sealed class CmsTestSigner : IDigitalSigner
     {
@@ -200,9 +183,9 @@ public class ObjectsTests : IDisposable
             for (int i = 0; i < 3; i++)
             {
                 var page = doc.AddPage();
-                AddText(doc, page, "CONFIDENTIAL", 250, 800);
+                TestPdf.AddText(doc, page, "CONFIDENTIAL", 250, 800);
                 // Same text elsewhere on the last page is not the same object.
-                AddText(doc, page, i == 2 ? "CONFIDENTIAL" : $"Page {i + 1}", 72, 300);
+                TestPdf.AddText(doc, page, i == 2 ? "CONFIDENTIAL" : $"Page {i + 1}", 72, 300);
             }
             doc.Save(path);
         }

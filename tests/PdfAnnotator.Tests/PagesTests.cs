@@ -118,24 +118,11 @@ public class PagesTests : IDisposable
         Assert.Equal(0, PageDeskew.EstimateSkew(PageDeskew.Rotate(crooked, w, h, skew), w, h));
     }
 
-    private static void AddText(PdfDocument doc, PdfPage page, string text)
-    {
-        var font = new PdfDictionary(doc);
-        font.Elements["/Type"] = new PdfName("/Font");
-        font.Elements["/Subtype"] = new PdfName("/Type1");
-        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        doc.Internals.AddObject(font);
-        var fonts = new PdfDictionary(doc);
-        fonts.Elements["/F1"] = font.Reference;
-        page.Resources.Elements["/Font"] = fonts;
-        PdfSharpUtil.AppendContent(page, $"BT /F1 20 Tf 72 700 Td ({text}) Tj ET");
-    }
-
     private string MakeTextPdf(string name, params string[] pages)
     {
         var path = Path.Combine(_dir, name);
         using var doc = new PdfDocument();
-        foreach (var t in pages) AddText(doc, doc.AddPage(), t);
+        foreach (var t in pages) TestPdf.AddText(doc, doc.AddPage(), t, 72, 700, 20);
         doc.Save(path);
         return path;
     }
