@@ -12,8 +12,6 @@ public class ExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-export-").FullName;
 
-    public ExportTests() => OcrTestData.EnsureDataDir();
-
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>An A4 page: a 24 pt heading, a 12 pt paragraph, and a ruled table of 2 rows × 3

@@ -14,7 +14,6 @@ public class ModelTests : IDisposable
 
     public ModelTests()
     {
-        OcrTestData.EnsureDataDir();
         File.WriteAllBytes(Path.Combine(_served, "model.onnx"), _payload);
         _host = new ModelHost(_served);
     }
@@ -84,22 +83,5 @@ public class ModelTests : IDisposable
     private sealed class SyncProgress(Action<ModelDownloadProgress> report) : IProgress<ModelDownloadProgress>
     {
         public void Report(ModelDownloadProgress value) => report(value);
-    }
-}
-
-/// <summary>Points the program's data folder at a temporary folder before anything reads it.</summary>
-internal static class OcrTestData
-{
-    private static readonly object Gate = new();
-
-    public static string EnsureDataDir()
-    {
-        lock (Gate)
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ORCHIDNOTE_DATA_DIR")))
-                Environment.SetEnvironmentVariable("ORCHIDNOTE_DATA_DIR",
-                    Directory.CreateTempSubdirectory("orchid-data-").FullName);
-            return AppPaths.DataDir;
-        }
     }
 }

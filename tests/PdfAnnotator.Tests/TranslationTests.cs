@@ -9,7 +9,6 @@ public class TranslationTests
     [Fact]
     public void Page_blocks_are_translated_in_one_request_and_cached()
     {
-        OcrTestData.EnsureDataDir();
         using var llm = new LlmStandIn();
         using var engine = new LlmTranslationService(llm.BaseUrl, llm.ApiKey, "stand-in-chat", true);
 
