@@ -362,9 +362,8 @@ public class FormFieldLayer : Canvas
         {
             if (text.Length == 0) return;
             double w = box.Width, h = box.Height;
-            // The overlay previews with the PDF default border (1 pt) and no /DA font; the written appearance uses the field's own.
-            double pad = FormTextLayout.Padding(1);
-            var family = new FontFamily(FormTextLayout.FontFamilyFor(text, null));
+            double pad = FormTextLayout.Padding();
+            var family = new FontFamily(FormTextLayout.FontFamilyFor(text));
             double Measure(string s, double size) => FormFieldLayer.Measure(s, size, family);
             // One canvas holds every text run, each positioned by its baseline.
             var canvas = new Canvas();
@@ -423,7 +422,7 @@ public class FormFieldLayer : Canvas
         {
             double size = f.FontSize > 0 ? f.FontSize : 12;
             double step = size * 1.15;
-            var family = new FontFamily(FormTextLayout.FontFamilyFor(string.Concat(f.Options), null));
+            var family = new FontFamily(FormTextLayout.FontFamilyFor(string.Concat(f.Options)));
             var rows = new Canvas();
             box.Children.Add(new Rectangle { Fill = Paper });
             box.Children.Add(rows);
@@ -440,7 +439,7 @@ public class FormFieldLayer : Canvas
                     }, 0, i * step));
                 rows.Children.Add(Positioned(new TextBlock
                     { Text = f.Options[i], FontFamily = family, FontSize = size, Foreground = Ink },
-                    FormTextLayout.Padding(1), i * step + (step + size * 0.72) / 2
+                    FormTextLayout.Padding(), i * step + (step + size * 0.72) / 2
                         - family.Baseline * size));
             }
         }
@@ -784,8 +783,8 @@ public class FormFieldLayer : Canvas
             tb.TextAlignment = f.Alignment switch { 1 => TextAlignment.Center, 2 => TextAlignment.Right, _ => TextAlignment.Left };
             // Horizontal padding 2 px inside the layout padding; multiline text starts at the
             // top padding.
-            tb.Padding = new Thickness(FormTextLayout.Padding(1) - 2,
-                f.IsMultiline ? FormTextLayout.Padding(1) : 0, FormTextLayout.Padding(1) - 2, 0);
+            tb.Padding = new Thickness(FormTextLayout.Padding() - 2,
+                f.IsMultiline ? FormTextLayout.Padding() : 0, FormTextLayout.Padding() - 2, 0);
             tb.FocusVisualStyle = null;
             // No framework context menu on a field editor.
             tb.ContextMenu = null;
@@ -849,10 +848,10 @@ public class FormFieldLayer : Canvas
             if (_editor == null || _editing == null) return;
             var f = _editing.Field;
             var text = _editor.Text;
-            var family = new FontFamily(FormTextLayout.FontFamilyFor(text, null));
+            var family = new FontFamily(FormTextLayout.FontFamilyFor(text));
             // Same minimum 1 pt size as PointBox, so the editor and its box agree.
             double w = Math.Max(1, f.Bounds.X1 - f.Bounds.X0), h = Math.Max(1, f.Bounds.Y1 - f.Bounds.Y0);
-            double pad = FormTextLayout.Padding(1);
+            double pad = FormTextLayout.Padding();
             double Measure(string s, double size) => FormFieldLayer.Measure(s, size, family);
             double size = f.IsMultiline
                 ? FormTextLayout.Multiline(text, f.FontSize, w, h, pad, Measure).Item1

@@ -11,11 +11,11 @@ public static class FormTextLayout
     public const double MinSize = 4;
     public const double LineFactor = 1.15;
 
-    public static double Padding(double borderWidth) => 2 + Math.Max(0, borderWidth);
+    public static double Padding(double borderWidth = 1) => 2 + Math.Max(0, borderWidth);
 
     // 文本所列字体：含非 ASCII 拉丁(如全角‘Ｍ/Ｊ/Ａ/Ｓ’)与汉字/假名/全角时选黑体——Arial/Times 全角拉丁会空白。
     // 破折号(–—)、引号(‘’“”)、省略号(…)与空白字符不触发。
-    public static string FontFamilyFor(string text, string? daFont)
+    public static string FontFamilyFor(string text, string? daFont = null)
     {
         foreach (char c in text)
         {
