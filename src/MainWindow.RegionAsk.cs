@@ -553,7 +553,8 @@ namespace PdfAnnotator
                 llm?.BaseUrl ?? "",
                 llm?.ApiKey ?? "",
                 llm?.Model ?? "",
-                llm?.DisableThinking ?? true);
+                llm?.DisableThinking ?? true,
+                TranslationLanguages.Resolve(_settings.TranslateTo));
             _translationManager.Start(_pdfDocument, _currentFileHash,
                 () => Math.Max(0, _cachedPageIndex),
                 idx => _ocrManager?.GetPage(idx));

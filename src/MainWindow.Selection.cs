@@ -631,8 +631,9 @@ namespace PdfAnnotator
         {
             // The cache key includes every LLM setting, so changing any of them disposes the old
             // engine and builds a new one. The key "local" stands for the offline model.
+            string target = TranslationLanguages.Resolve(_settings.TranslateTo);
             string key = llm is ResolvedLlm keyed
-                ? $"llm|{keyed.BaseUrl}|{keyed.ApiKey}|{keyed.Model}|{keyed.DisableThinking}"
+                ? $"llm|{keyed.BaseUrl}|{keyed.ApiKey}|{keyed.Model}|{keyed.DisableThinking}|{target}"
                 : "local";
             // The lock guards engine creation and disposal, which run on worker threads through
             // Task.Run and on the UI thread at shutdown.
@@ -646,7 +647,7 @@ namespace PdfAnnotator
                 _selectionTranslatorKey = key;
                 if (llm is ResolvedLlm config)
                 {
-                    _selectionTranslator = new LlmTranslationService(config.BaseUrl, config.ApiKey, config.Model, config.DisableThinking);
+                    _selectionTranslator = new LlmTranslationService(config.BaseUrl, config.ApiKey, config.Model, config.DisableThinking, target);
                 }
                 else
                 {

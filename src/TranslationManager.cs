@@ -186,7 +186,7 @@ namespace PdfAnnotator
                 if (_waitingForOcr.Remove(pageIndex)) { _pending.Add(pageIndex); _signal.Release(); }
         }
 
-        public void ConfigureLlm(bool useLlm, string baseUrl, string apiKey, string model, bool disableThinking = true)
+        public void ConfigureLlm(bool useLlm, string baseUrl, string apiKey, string model, bool disableThinking = true, string? targetLanguage = null)
         {
             lock (_engineLock)
             {
@@ -195,14 +195,8 @@ namespace PdfAnnotator
                 _llmApiKey = apiKey;
                 _llmModel = model;
                 _llmDisableThinking = disableThinking;
+                _llmTarget = targetLanguage;
             }
-        }
-
-        /// <summary>LLM translation into targetLanguage (the callers that always translate through the LLM).</summary>
-        public void ConfigureLlm(string baseUrl, string apiKey, string model, bool disableThinking, string targetLanguage)
-        {
-            lock (_engineLock) _llmTarget = targetLanguage;
-            ConfigureLlm(true, baseUrl, apiKey, model, disableThinking);
         }
 
         // 按配置签名复用引擎，配置变化时重建；同一配置加载失败后不再重试。
