@@ -334,68 +334,6 @@ public static class PageEditService
     }
 
     /// <summary>
-    /// 页面管理「应用」：按 specs 生成新 PDF 到 outPath，再把每页笔迹随页旋转；
-    /// 返回 (新页码, 旋转后的笔迹)，没有笔迹的页不在其中。
-    /// </summary>
-    public static List<(int Index, byte[] Bytes)> Execute(string originalPath, IReadOnlyList<PageSpec> specs,
-        string outPath, IReadOnlyList<PdfOutlineNode>? outline)
-    {
-        BuildEditedPdf(originalPath, outPath, specs, outline, Logger.Log);
-        var rotated = new List<(int Index, byte[] Bytes)>();
-        for (int i = 0; i < specs.Count; i++)
-        {
-            if (specs[i].StrokeData is not { Length: > 0 }) continue;
-            var r = RotateStrokeData(specs[i].StrokeData, specs[i].TotalRotation, specs[i].BaseWidth, specs[i].BaseHeight);
-            if (r != null) rotated.Add((i, r));
-        }
-        return rotated;
-    }
-
-    /// <summary>
-    /// 阅读连接（AI 客户端）记下的已读范围跟着页面走：属于这份文档（旧键或路径）的对象里，
-    /// 旧键换成新键，页码数组按 map 重映射（删掉的页去掉）。没有改动时原样返回。
-    /// </summary>
-    public static string RemapReadStatus(string json, string oldKey, int[] map, string path, string newKey)
-    {
-        var root = System.Text.Json.Nodes.JsonNode.Parse(json);
-        if (root == null || !RemapNode(root, oldKey, map, path, newKey, false)) return json;
-        return root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
-    }
-
-    static bool RemapNode(System.Text.Json.Nodes.JsonNode node, string oldKey, int[] map, string path, string newKey, bool mine)
-    {
-        bool changed = false;
-        if (node is System.Text.Json.Nodes.JsonObject obj)
-        {
-            mine |= obj.Any(kv => kv.Value is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<string>(out var s)
-                && (s == oldKey || string.Equals(s, path, StringComparison.OrdinalIgnoreCase)));
-            foreach (var name in obj.Select(kv => kv.Key).ToList())
-            {
-                var child = obj[name];
-                if (child is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<string>(out var s) && s == oldKey)
-                { obj[name] = newKey; changed = true; }
-                else if (child != null) changed |= RemapNode(child, oldKey, map, path, newKey, mine);
-            }
-        }
-        else if (node is System.Text.Json.Nodes.JsonArray arr)
-        {
-            if (mine && arr.Count > 0 && arr.All(x => x is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<int>(out _)))
-            {
-                var pages = arr.Select(x => x!.GetValue<int>())
-                    .Where(p => p >= 0 && p < map.Length && map[p] >= 0).Select(p => map[p]).Distinct().OrderBy(p => p).ToList();
-                if (!pages.SequenceEqual(arr.Select(x => x!.GetValue<int>())))
-                {
-                    arr.Clear();
-                    foreach (var p in pages) arr.Add(p);
-                    changed = true;
-                }
-            }
-            else foreach (var child in arr) if (child != null) changed |= RemapNode(child, oldKey, map, path, newKey, mine);
-        }
-        return changed;
-    }
-
-    /// <summary>
     /// 只转动页面、不碰页面树——需要 PDF 写权限。
     /// </summary>
     public static void BuildRotatedPdf(string originalPath, string outPath, IReadOnlyList<PageSpec> specs)

@@ -148,7 +148,9 @@ public class PagesTests : IDisposable
         Assert.Equal(new[] { (1, 0.5), (0, 0.0) }, outline.Select(n => (n.PageIndex, n.YFraction)));
 
         var temp = Path.Combine(_dir, "book.tmp.pdf");
-        PageEdit.PageEditService.Execute(path, specs, temp, outline);
+        // A file whose page count changed since the manager opened it is refused.
+        Assert.Throws<PageEdit.FileChangedOutsideException>(() => PageEdit.PageEditService.BuildEditedPdf(path, temp, specs, outline, null, 4));
+        PageEdit.PageEditService.BuildEditedPdf(path, temp, specs, outline, null, 3);
         using (var doc = PdfEngine.Open(temp))
         {
             Assert.Equal(3, doc.PageCount);
@@ -179,5 +181,31 @@ public class PagesTests : IDisposable
             Assert.Equal(1, doc.PageCount);
         }
         Assert.Equal("Two", PageText(Path.Combine(_dir, "each1.pdf"), 0));
+    }
+
+    [Fact]
+    public void Quick_merge_appends_the_other_pdfs_to_the_first_under_its_name_and_moves_the_originals_away()
+    {
+        var a = MakeTextPdf("a.pdf", "A1", "A2");
+        var b = MakeTextPdf("b.pdf", "B1");
+        var note = Path.Combine(_dir, "note.txt");
+        File.WriteAllText(note, "not merged");
+        var staging = Path.Combine(_dir, "staging");
+
+        // Run hands the merge to Merge and then writes the plan (its error path shows a WPF message box).
+        var ops = typeof(QuickFileOps);
+        var planType = ops.GetNestedType("Plan", System.Reflection.BindingFlags.NonPublic)!;
+        var plan = Activator.CreateInstance(planType, staging)!;
+        ops.GetMethod("Merge", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, new object[] { plan, new List<string> { a, b, note } });
+        planType.GetMethod("Write")!.Invoke(plan, null);
+
+        // The result keeps the first file's name, since that file is moved away.
+        var merged = Path.Combine(staging, "new", "0", "a.pdf");
+        Assert.Equal(new[] { "A1", "A2", "B1" }, Enumerable.Range(0, 3).Select(i => PageText(merged, i)));
+        using (var doc = PdfEngine.Open(merged)) Assert.Equal(3, doc.PageCount);
+        var lines = File.ReadAllLines(Path.Combine(staging, "plan.txt"), System.Text.Encoding.Unicode);
+        Assert.Equal(new[] { "AWAY\t" + a, "AWAY\t" + b, "IN\t" + merged + "\t" + _dir }, lines.Take(3));
+        Assert.StartsWith("MSG\t", lines[3]);
     }
 }
