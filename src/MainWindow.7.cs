@@ -809,7 +809,6 @@ namespace PdfAnnotator
 
         #region 打印
 
-#if REPEAT // Print_Click(object,RoutedEventArgs): built from MainWindow.Printing.2.cs
         private void Print_Click(object sender, RoutedEventArgs e)
         {
             // Pending text boxes and form fields are committed first, so the snapshot includes
@@ -865,7 +864,6 @@ namespace PdfAnnotator
             // failures.
             _ = RunPrintJobAsync(window.Printer, window.Options, src, rotations, Path.GetFileName(path));
         }
-#endif
 
         /// <summary>在后台线程打印，显示进度；结束后释放打印源。</summary>
         private async Task RunPrintJobAsync(PrinterSetup printer, PrintOptions options, PrintSources sources,

@@ -1096,6 +1096,8 @@ namespace PdfAnnotator
             image.SetBinding(Image.SourceProperty, new Binding(nameof(PdfPageViewModel.PageImage)));
             image.SetValue(Image.StretchProperty, Stretch.Fill);
             page.AppendChild(image);
+            // A page with unsaved object edits shows the engine's edited render over the page image.
+            page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.ObjectEdit.ObjectPreviewImage)));
             // Text highlights lie under the ink; like the note, text-box, form and object layers
             // below, the layer takes its page from the DataContext and fills the page at display size.
             page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.Annotations.HighlightLayer)));

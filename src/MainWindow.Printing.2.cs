@@ -179,6 +179,7 @@ public partial class MainWindow
     }
 #endif
 
+#if REPEAT // Print_Click(object,RoutedEventArgs): built from MainWindow.7.cs (the print window with preview and options)
     private void Print_Click(object sender, RoutedEventArgs e)
     {
         // Commits any open text box into the ink layer before anything reads the pages.
@@ -334,6 +335,7 @@ public partial class MainWindow
             ThemedMessageBox.Show(Loc.F("打印失败：{0}\n\n详细信息已记录到 debug.log 文件中。", ex.Message), Loc.T("错误"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
+#endif
 
     /// <summary>
     /// Renders a single page at twice the scale that fits the printable area, so the printout stays

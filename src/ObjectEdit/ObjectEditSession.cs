@@ -1,8 +1,12 @@
+using System.ComponentModel;
 using System.IO;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using PdfAnnotator.Engine;
 using PdfSharp.Pdf;
+using Image = System.Windows.Controls.Image;
 
 namespace PdfAnnotator.ObjectEdit;
 
@@ -462,5 +466,188 @@ public sealed class ObjectEditSession : IDisposable
         using var ms = new MemoryStream();
         encoder.Save(ms);
         return ms.ToArray();
+    }
+}
+
+// 编辑会话的页面预览层：该页有待保存的编辑时显示编辑后的页面位图，否则隐藏；不参与命中测试。
+public class ObjectPreviewImage : Image
+{
+    private PdfPageViewModel? _vm;
+    private ObjectEditSession? _session;
+    private readonly DispatcherTimer _resizeTimer;
+    private double _renderedScale;
+    private int _request;
+    private readonly RotateTransform _rotate = new();
+
+    public ObjectPreviewImage()
+    {
+        Stretch = Stretch.Fill;
+        IsHitTestVisible = false;
+        Visibility = Visibility.Collapsed;
+        LayoutTransform = _rotate;   // 跟随页面旋转
+        RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
+
+        // Debounce: each size change restarts the timer, so continuous zooming renders once
+        // after 300 ms of quiet.
+        _resizeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+        _resizeTimer.Tick += (_, _) =>
+        {
+            _resizeTimer.Stop();
+            double scale = PixelsPerPoint();
+            // Hysteresis: re-render only if the zoom rose above 125% or fell below 50% of the
+            // rendered scale; for example a preview rendered at 2 is redone above 2.5 or below
+            // 1.0.
+            if (Source is not null && (scale > _renderedScale * 1.25 || scale < _renderedScale * 0.5))
+                Refresh();
+        };
+
+        // The page view model changes when containers are recycled, so rotation and preview
+        // follow the new page.
+        DataContextChanged += (_, _) => Attach(DataContext as PdfPageViewModel);
+        Loaded += (_, _) =>
+        {
+            ObjectEditSession.CurrentChanged += OnSessionChanged;
+            ThemeManager.Instance.PropertyChanged += Theme_Changed;
+            ApplyTheme();
+            OnSessionChanged();
+        };
+        Unloaded += (_, _) =>
+        {
+            ObjectEditSession.CurrentChanged -= OnSessionChanged;
+            ThemeManager.Instance.PropertyChanged -= Theme_Changed;
+            // Unbinding on unload removes the control from the static session event handlers
+            // so it can be collected.
+            Bind(null);
+        };
+        // 尺寸变化后延迟判断是否需要按新比例重新渲染。
+        SizeChanged += (_, _) =>
+        {
+            if (Source is not null)
+            {
+                _resizeTimer.Stop();
+                _resizeTimer.Start();
+            }
+        };
+    }
+
+    private void Theme_Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ThemeManager.InvertPages))
+        {
+            ApplyTheme();
+        }
+    }
+
+    private void ApplyTheme()
+    {
+        if (!ThemeManager.Instance.InvertPages)
+        {
+            Effect = null;
+            return;
+        }
+
+        // An existing effect is reused; the photo regions are unrotated because the control
+        // itself is rotated by the layout transform.
+        var effect = Effect as InvertWithOffsetEffect ?? new InvertWithOffsetEffect { OffsetRatio = 0.2549 };
+        effect.SetPhotoRegions(
+            DarkPhotoRegions.Enabled
+                ? _vm?.PhotoRegionsUnrotated
+                : null);
+
+        Effect = effect;
+    }
+
+    private void Attach(PdfPageViewModel? vm)
+    {
+        if (_vm is not null) _vm.PropertyChanged -= Vm_PropertyChanged;
+        _vm = vm;
+        if (_vm is not null) _vm.PropertyChanged += Vm_PropertyChanged;
+        _rotate.Angle = _vm?.Rotation ?? 0;
+        Refresh();
+    }
+
+    private void Vm_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PdfPageViewModel.Rotation))
+            _rotate.Angle = _vm?.Rotation ?? 0;
+
+        if (e.PropertyName == nameof(PdfPageViewModel.PhotoRegions) && IsLoaded)
+            ApplyTheme();
+    }
+
+    private void OnSessionChanged()
+    {
+        // Controls not loaded yet do not subscribe; Loaded calls this again once they are.
+        if (!IsLoaded) return;
+        Bind(ObjectEditSession.Current);
+        Refresh();
+    }
+
+    private void Bind(ObjectEditSession? session)
+    {
+        if (ReferenceEquals(_session, session)) return;
+        if (_session is not null) _session.PageChanged -= Session_PageChanged;
+        _session = session;
+        if (_session is not null) _session.PageChanged += Session_PageChanged;
+    }
+
+    private void Session_PageChanged(int page)
+    {
+        if (_vm is not null && page == _vm.PageNumber)
+            Refresh();
+    }
+
+    // 预览位图的逻辑单位 -> 屏幕像素，取该页的实际比例
+    private double PixelsPerPoint()
+    {
+        var vm = _vm;
+        if (vm is null || vm.BaseLogicalWidth <= 0) return 0;
+        bool rot = vm.Rotation == 90 || vm.Rotation == 270;
+        // On 90 or 270 degree rotation the displayed width corresponds to the unrotated
+        // height.
+        double zoom = vm.PageWidth / (rot ? vm.BaseLogicalHeight : vm.BaseLogicalWidth);
+        double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
+        // Points are 1/72 inch and WPF units 1/96, so zoom 1 at 100% DPI gives about 1.33
+        // pixels per point; clamped to between 0.5 and 8.
+        return Math.Clamp(zoom * 96.0 / 72.0 * dpi, 0.5, 8.0);
+    }
+
+    private async void Refresh()
+    {
+        // Each refresh takes a new request number; a render that finishes after a newer
+        // request started sees the mismatch and is dropped, so a slow render at an old scale
+        // cannot overwrite a newer preview.
+        int request = ++_request;
+        var session = _session;
+        var vm = _vm;
+        if (session is null || vm is null || session.EditsFor(vm.PageNumber) is null)
+        {
+            Source = null;
+            Visibility = Visibility.Collapsed;
+            // The session is told the preview is gone so its stored last preview is removed.
+            if (session is not null && vm is not null)
+                session.NotifyPreviewRendered(vm.PageNumber, null);
+            return;
+        }
+        // 按画布当前的显示比例渲染预览，缩小视图时尺寸随之变小，控制内存消耗。
+        var scale = PixelsPerPoint();
+        // Zero means no view model or no page width yet; the old preview is kept and nothing
+        // is rendered.
+        if (scale <= 0) return;
+        try
+        {
+            var bmp = await session.RenderPreviewAsync(vm.PageNumber, scale);
+            // Also drops the result if the session was swapped while rendering, so a preview
+            // from an ended session is never shown.
+            if (request != _request || !ReferenceEquals(session, _session)) return;
+            Source = bmp;
+            _renderedScale = scale;
+            Visibility = bmp is null ? Visibility.Collapsed : Visibility.Visible;
+            session.NotifyPreviewRendered(vm.PageNumber, bmp);
+        }
+        catch (Exception ex)
+        {
+            Logger.Log($"[对象编辑] 第 {vm.PageNumber + 1} 页预览渲染失败: {ex.Message}");
+        }
     }
 }
