@@ -171,7 +171,9 @@ namespace PdfAnnotator
             double left = Math.Clamp(c.X - bw / 2, 0, Math.Max(0, objs.Width - bw));
             double top = Math.Clamp(c.Y - bh / 2, 0, Math.Max(0, objs.Height - bh));
 
-            var id = session.Insert(page, data, pw, ph, new Rect(left, top, bw, bh), objs.UserToDisplay);
+            // Only a signature is armed at a given size, so that insert is marked as a signature.
+            var id = session.Insert(page, data, pw, ph, new Rect(left, top, bw, bh), objs.UserToDisplay,
+                signature: sizePt.HasValue);
             // The new object is selected by its insert key, so keyboard moves act on it at once.
             session.Select(page, new[] { new PageObjectInfo { InsertId = id }.Key });
         }

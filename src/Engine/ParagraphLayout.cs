@@ -410,6 +410,8 @@ public static class ParagraphLayout
         var fonts = new FontSet(r);
         var (ascent, descent) = fonts.Metrics;
         var runs = new List<LayoutRun>();
+        var laidLines = new List<LayoutLine>();
+        var breaks = new List<LineBreak>();
         double baseline = r.Baseline, maxX = r.X;
         double space = fonts.Measure(" ");
         // 两端对齐时，断行按可压缩 1/4 的空格宽度来量
@@ -425,7 +427,7 @@ public static class ParagraphLayout
             double indent = pi == 0 ? r.FirstIndent : r.Indent;
             for (int li = 0; li < lines.Count; li++)
             {
-                string line = lines[li];
+                var (line, start, limit, hyphen) = lines[li];
                 double x = r.X + (li == 0 ? indent : 0);
                 double lineWidth = r.Width - (li == 0 ? indent : 0);
                 double lead = fonts.Measure(line);
@@ -433,13 +435,35 @@ public static class ParagraphLayout
                 double free = lineWidth - lead;
 
                 // 两端对齐：差得不多的行才拉开
+                double ox = 0, perSpace = 0, perChar = 0;
                 if (r.Justify && !last && free > -lineWidth * 0.1 && free < lineWidth * 0.4 && Math.Abs(free) > 0.01 && line.Length > 1)
+                {
                     Justified(line, x, baseline, free, fonts, runs);
+                    // The caret follows the spread Justified gives: per space between words, else per character.
+                    int words = line.Split(' ').Length, chars = line.Count(c => !char.IsLowSurrogate(c));
+                    if (words > 1) perSpace = free / (words - 1);
+                    else if (chars > 1 && free >= 0) perChar = free / (chars - 1);
+                }
                 else if (line.Length > 0)
                 {
-                    double ox = r.Align switch { 1 => Math.Max(0, free / 2), 2 => Math.Max(0, free), _ => 0 };
+                    ox = r.Align switch { 1 => Math.Max(0, free / 2), 2 => Math.Max(0, free), _ => 0 };
                     runs.AddRange(fonts.Split(line, x + ox, baseline));
                 }
+                // The editor's line: caret x of every index from Start to End, and where the next line starts.
+                int end = start + line.Length - (hyphen ? 1 : 0);
+                var carets = new double[end - start + 1];
+                for (int k = 0; k < carets.Length; k++)
+                {
+                    string before = line[..k];
+                    carets[k] = x + ox + fonts.Measure(before) + perSpace * before.Count(c => c == ' ')
+                        + perChar * before.Count(c => !char.IsLowSurrogate(c));
+                }
+                laidLines.Add(new LayoutLine
+                {
+                    Start = start, End = end, Limit = limit, LastOfParagraph = last, Baseline = baseline, CaretX = carets,
+                    Kept = false, Ascent = ascent * r.FontSize, Descent = descent * r.FontSize,
+                });
+                if (li > 0) breaks.Add(new LineBreak(start, lines[li - 1].Hyphen));
 
                 // Centered and right-aligned lines reserve the full line width in the bounds;
                 // left-aligned lines count only the measured text, capped at the line width.
@@ -451,6 +475,8 @@ public static class ParagraphLayout
         return new ParagraphLayoutResult
         {
             Runs = runs,
+            Lines = laidLines,
+            Breaks = breaks,
             Dropped = r.Sources.ToHashSet(),
             Ascent = ascent * r.FontSize,
             Descent = descent * r.FontSize,
@@ -492,7 +518,7 @@ public static class ParagraphLayout
         }
     }
 
-    private static List<List<string>> PlanLines(TextReplacement r, Func<string, double> measure)
+    private static List<List<(string Line, int Start, int Limit, bool Hyphen)>> PlanLines(TextReplacement r, Func<string, double> measure)
     {
         string text = r.Text.Replace("\r\n", "\n");
         string orig = r.OriginalText;
@@ -501,12 +527,12 @@ public static class ParagraphLayout
         while (common < text.Length && common < orig.Length && text[common] == orig[common]) common++;
         bool untouched = common == text.Length && common == orig.Length;
 
-        var result = new List<List<string>>();
+        var result = new List<List<(string Line, int Start, int Limit, bool Hyphen)>>();
         int paraStart = 0;
         foreach (string para in text.Split('\n'))
         {
             int paraEnd = paraStart + para.Length;
-            var lines = new List<string>();
+            var lines = new List<(string Line, int Start, int Limit, bool Hyphen)>();
             int cur = paraStart;
             while (true)
             {
@@ -515,21 +541,22 @@ public static class ParagraphLayout
                 // there on the paragraph is rewrapped instead of split at the old break positions.
                 if (b.Index <= cur || b.Index > common) break;
                 string seg = text[cur..b.Index].TrimEnd();
-                lines.Add(b.Hyphen ? seg + "-" : seg);
+                lines.Add((b.Hyphen ? seg + "-" : seg, cur, b.Index, b.Hyphen));
                 cur = b.Index;
             }
             string rest = text[cur..paraEnd];
             // 没动过的段落：照原样拆行
             if (untouched || paraEnd <= common && !(r.FixedBreaks ?? []).Any(lb => lb.Index > cur && lb.Index < paraEnd))
             {
-                if (rest.Length > 0 || lines.Count == 0) lines.Add(rest.TrimEnd());
+                if (rest.Length > 0 || lines.Count == 0) lines.Add((rest.TrimEnd(), cur, paraEnd, false));
             }
             else
             {
                 // Only a rewrapped first line is narrowed by the indent; if original breaks
                 // already produced lines, the rest uses the full width.
                 double indent = result.Count == 0 ? r.FirstIndent : r.Indent;
-                lines.AddRange(Wrap(rest, measure, lines.Count == 0 ? r.Width - indent : r.Width, r.Width));
+                lines.AddRange(Wrap(rest, measure, lines.Count == 0 ? r.Width - indent : r.Width, r.Width)
+                    .Select(w => (w.Line, cur + w.Start, cur + w.Limit, false)));
             }
             result.Add(lines);
             paraStart = paraEnd + 1;
@@ -570,10 +597,10 @@ public static class ParagraphLayout
         }
     }
 
-    private static List<string> Wrap(string para, Func<string, double> measure, double firstWidth, double width)
+    private static List<(string Line, int Start, int Limit)> Wrap(string para, Func<string, double> measure, double firstWidth, double width)
     {
-        var lines = new List<string>();
-        if (para.Length == 0) { lines.Add(""); return lines; }
+        var lines = new List<(string Line, int Start, int Limit)>();
+        if (para.Length == 0) { lines.Add(("", 0, 0)); return lines; }
         int i = 0;
         while (i < para.Length)
         {
@@ -590,9 +617,10 @@ public static class ParagraphLayout
                 if (sp > i && IsLatin(para[j - 1]) && IsLatin(para[j])) j = sp + 1;
                 while (j < para.Length && "，。、；：！？）》」』】,.;:!?)]}%".IndexOf(para[j]) >= 0) j++;
             }
-            lines.Add(para[i..j].TrimEnd());
+            int from = i;
             i = j;
             while (i < para.Length && para[i] == ' ') i++;
+            lines.Add((para[from..j].TrimEnd(), from, i));
         }
         return lines;
     }
