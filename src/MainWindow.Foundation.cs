@@ -47,6 +47,7 @@ public partial class MainWindow : Window
             new(Loc.T("打开文件…"), cFileCategory, "Ctrl+O", "open pdf", () => OpenPdf_Click(this, new RoutedEventArgs())),
             new(Loc.T("在读：最近读的书"), cFileCategory, "Ctrl+Shift+O", "home recent books library 书架 首页 最近", () => ShowHome()),
             new(Loc.T("保存标记"), cFileCategory, "Ctrl+S", "save", () => SaveMarksCommand(), () => _pdfDocument != null),
+            new(Loc.T("另存为无密码文档"), cFileCategory, "", "password decrypt unlock encrypted 密码 解密 加密 移除", SaveUnprotectedCopy, () => IsProtectedDocument),
             new(Loc.T("导出 Markdown"), cFileCategory, "Ctrl+Shift+E", "export markdown md", () => ExportMarkdown_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
             new(Loc.T("搜索"), cViewCategory, "Ctrl+F", "search find 查找", OpenSearchPanel, () => _pdfDocument != null),
             new(Loc.T("大纲"), cViewCategory, "", "outline bookmarks 书签 目录", ShowOutlineTab, () => _pdfDocument != null),

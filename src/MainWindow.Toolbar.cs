@@ -44,6 +44,7 @@ public partial class MainWindow
             new("pages", 3, MergeSplitButton, Localization.Loc.T("页面管理…"), "", () => IconLookup("LayoutGridIcon")),
             new("adClean", 3, AdCleanButton, Localization.Loc.T("清除广告 / 水印…"), "", () => IconLookup("BrushCleaningIcon")),
             new("stamp", 3, StampButton, Localization.Loc.T("页眉页脚 / 水印…"), "", () => IconLookup("StampIcon")),
+            new("sign", 3, SignButton, Localization.Loc.T("签名 / 盖章"), "", () => IconLookup("SignatureIcon"), null, () => _pdfDocument is not null),
             new("export", 4, ShareButton, Localization.Loc.T("导出标记 PDF…"), "", () => IconLookup("FileDownIcon"), null, () => _pdfDocument is not null),
             new("print", 4, PrintButton, Localization.Loc.T("打印…"), "Ctrl+P", () => IconLookup("PrinterIcon"), null, () => _pdfDocument is not null),
             new("theme", 5, ThemeToggleButton, "", "", () => IconLookup(_isDarkTheme ? "DayModeIcon" : "NightModeIcon")),
