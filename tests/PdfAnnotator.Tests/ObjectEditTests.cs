@@ -66,6 +66,18 @@ public class ObjectEditTests : IDisposable
     }
 
     [Fact]
+    public void Image_regions_come_back_as_shares_of_the_displayed_page()
+    {
+        // Dark mode keeps photos and OCR checks tables on images by these 0–1 shares.
+        using var doc = PdfEngine.Open(MakeDocument("images.pdf"));
+        var box = Assert.Single(((IPdfImageRegionSource)doc).GetImageRegions(0));
+        Assert.Equal(100 / 595.0, box.X0, 3);
+        Assert.Equal(492 / 842.0, box.Y0, 3);
+        Assert.Equal(150 / 595.0, box.X1, 3);
+        Assert.Equal(542 / 842.0, box.Y1, 3);
+    }
+
+    [Fact]
     public void Moved_and_deleted_objects_are_saved_and_the_preview_shows_them()
     {
         var src = MakeDocument("edit.pdf");
