@@ -40,8 +40,9 @@ namespace PdfAnnotator
                 }
 
                 // Another window already owns this file. Home is shown here only when this window
-                // has no document of its own.
-                if (FileInstanceRegistry.TryActivateExisting(filePath, null))
+                // has no document of its own. The file this window still serves (a reload after a
+                // save) is not another window's.
+                if (!IsSamePath(filePath, FileInstanceRegistry.RegisteredPath ?? "") && FileInstanceRegistry.TryActivateExisting(filePath, null))
                 {
                     WriteLog("LoadPdf: 文件已在其他 OrchidNote 窗口中打开，已激活该窗口: " + Path.GetFileName(filePath));
                     if (string.IsNullOrEmpty(_currentPdfPath) || _pdfDocument == null)
