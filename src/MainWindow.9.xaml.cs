@@ -31,7 +31,6 @@ namespace PdfAnnotator
 {
     public partial class MainWindow : Window
     {
-#if REPEAT // InkCanvas_PreviewMouseLeftButtonDown(object,MouseButtonEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void InkCanvas_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             if (!(sender is InkCanvas inkCanvas))
@@ -106,7 +105,6 @@ namespace PdfAnnotator
             }
             HideAllOptionPanels();
         }
-#endif
 
 #if REPEAT // GlobalInputHook_InputMoved(object,InputEventArgs): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void GlobalInputHook_InputMoved(object sender, InputEventArgs e)
@@ -270,7 +268,6 @@ namespace PdfAnnotator
         /// <summary>
         /// 拖拽形状预览：矩形纯拖长不吸附，长直线在 15° 阈值内吸附水平/垂直
         /// </summary>
-#if REPEAT // UpdateShapePreview(InkCanvas,Point): built from MainWindow.InkCanvas.StylusAndMouse.cs
         private void UpdateShapePreview(InkCanvas inkCanvas, System.Windows.Point currentPoint)
         {
             if (!_shapeStartPoint.HasValue)
@@ -326,7 +323,6 @@ namespace PdfAnnotator
             }
             inkCanvas.Strokes.Add(_currentShapeStroke);
         }
-#endif
 
 
         /// <summary>

@@ -155,6 +155,7 @@ public partial class MainWindow
         _isStylusOrTouchActive = false;
     }
 
+#if REPEAT // InkCanvas_PreviewMouseLeftButtonDown(object,MouseButtonEventArgs): built from MainWindow.9.xaml.cs
     private void InkCanvas_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // Move mode never starts drawing, and it also skips the option-panel hiding below.
@@ -209,6 +210,7 @@ public partial class MainWindow
         }
         HideAllOptionPanels();
     }
+#endif
     
     /// <summary>
     /// 全局输入钩子鼠标移动事件
@@ -363,6 +365,7 @@ public partial class MainWindow
 
     // ==================== 选框绘制（矩形 / 标准线段） ====================
 
+#if REPEAT // UpdateShapePreview(InkCanvas,Point): built from MainWindow.9.xaml.cs
     private void UpdateShapePreview(InkCanvas inkCanvas, System.Windows.Point currentPoint)
     {
         if (!_shapeStartPoint.HasValue) return;
@@ -419,6 +422,7 @@ public partial class MainWindow
         
         inkCanvas.Strokes.Add(_currentShapeStroke);
     }
+#endif
 
     private System.Windows.Point SnapToAngle(System.Windows.Point start, System.Windows.Point end)
     {
