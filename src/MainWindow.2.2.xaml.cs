@@ -801,6 +801,7 @@ public partial class MainWindow : Window
 		}
 	}
 
+#if REPEAT // ScrollViewer_Loaded(object,RoutedEventArgs): built from MainWindow.6.xaml.cs
 	private void ScrollViewer_Loaded(object sender, RoutedEventArgs e)
 	{
 		MainScrollViewer = sender as System.Windows.Controls.ScrollViewer;
@@ -825,6 +826,7 @@ public partial class MainWindow : Window
 			ZoomSlider.Value = _settings.ManualZoomLevel;
 		}
 	}
+#endif
 
 	private void ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
 	{

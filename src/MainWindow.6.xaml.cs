@@ -261,7 +261,6 @@ namespace PdfAnnotator
 #endif
 
 
-#if REPEAT // ScrollViewer_Loaded(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ScrollViewer_Loaded(object sender, RoutedEventArgs e)
         {
             MainScrollViewer = sender as ScrollViewer;
@@ -296,7 +295,6 @@ namespace PdfAnnotator
                 }
             }
         }
-#endif
 
 #if REPEAT // ScrollViewer_ScrollChanged(object,ScrollChangedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
