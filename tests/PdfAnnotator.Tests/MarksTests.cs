@@ -3,7 +3,8 @@ using PdfSharp.Pdf;
 
 namespace PdfAnnotator.Tests;
 
-/// <summary>The annotation store (annotations.db) on PDFs the test makes: strokes, page changes, recycle bin.</summary>
+/// <summary>The annotation store (annotations.db) on PDFs the test makes: strokes, page changes, recycle bin;
+/// the rotation save and the folder copy of marked PDFs.</summary>
 public class MarksTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-marks-").FullName;
@@ -131,5 +132,74 @@ public class MarksTests : IDisposable
         Assert.Empty(db.GetRecycleItems(key4));
         Assert.False(File.Exists(pagePdf));
     }
-}
 
+    [Fact]
+    public void Saving_a_rotation_turns_the_pages_in_the_file_and_a_signed_file_is_refused()
+    {
+        var path = Path.Combine(_dir, "turned.pdf");
+        using (var doc = new PdfDocument())
+        {
+            doc.AddPage();
+            doc.AddPage().Rotate = 90;
+            doc.Save(path);
+        }
+        PageEdit.PageSpec Spec(int page, int rotation) => new(path, "key", page, page, 0, rotation, 816, 1056, null!);
+
+        // The display rotation is added to the page's own /Rotate: 90 + 270 brings page 2 upright.
+        var temp = Path.Combine(_dir, "turned.rotate.tmp");
+        PageEdit.PageEditService.BuildRotatedPdf(path, temp, new[] { Spec(0, 90), Spec(1, 270) });
+        using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(temp, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            Assert.Equal(new[] { 90, 0 }, doc.Pages.Cast<PdfPage>().Select(p => p.Rotate));
+
+        // A signed file (AcroForm /SigFlags 1) is not rewritten: the save keeps the rotation on screen only.
+        var signed = Path.Combine(_dir, "signed.pdf");
+        using (var doc = new PdfDocument())
+        {
+            doc.AddPage();
+            doc.AddPage();
+            var form = new PdfDictionary(doc);
+            form.Elements["/SigFlags"] = new PdfInteger(1);
+            doc.Internals.Catalog.Elements["/AcroForm"] = form;
+            doc.Save(signed);
+        }
+        Assert.Throws<PageEdit.RotationNotWritableException>(() =>
+            PageEdit.PageEditService.BuildRotatedPdf(signed, temp + "2", new[] { Spec(0, 90), Spec(1, 0) }));
+        Assert.False(File.Exists(temp + "2"));
+    }
+
+    [Fact]
+    public void Folder_copy_copies_the_tree_beside_it_without_export_products_and_skips_what_is_unchanged()
+    {
+        var src = Path.Combine(_dir, "Books");
+        Directory.CreateDirectory(Path.Combine(src, "sub"));
+        Directory.CreateDirectory(Path.Combine(src, "sub（标记版）"));
+        Directory.CreateDirectory(Path.Combine(src, "标记PDF"));
+        File.WriteAllText(Path.Combine(src, "list.txt"), "l");
+        File.WriteAllText(Path.Combine(src, "sub", "notes.txt"), "n");
+        // Exported products (the 标记PDF folder, the "_.pdf" suffix) and an earlier copy beside its source stay behind.
+        MakePdf(1, "Books/标记PDF/a_.pdf");
+        MakePdf(1, "Books/sub/b_.pdf");
+        File.WriteAllText(Path.Combine(src, "sub（标记版）", "old.txt"), "o");
+
+        // (A PDF of the tree goes through the marks exporter, whose page list holds WPF ink: not loadable here.)
+        var db = new AnnotationDatabase();
+        var copier = new MarkedFolderCopier(db);
+        var result = copier.Copy(src, null, null);
+        Assert.Equal(Path.Combine(_dir, "Books" + MarkedFolderCopier.TargetSuffix), result.TargetDir);
+        Assert.Empty(result.Failed);
+        Assert.Equal((2, 0, 0), (result.Files, result.Marked, result.Unchanged));
+        Assert.Equal(new[] { "list.txt", Path.Combine("sub", "notes.txt") },
+            Directory.EnumerateFiles(result.TargetDir, "*", SearchOption.AllDirectories)
+                .Select(f => Path.GetRelativePath(result.TargetDir, f)).OrderBy(f => f, StringComparer.Ordinal));
+        Assert.Equal("n", File.ReadAllText(Path.Combine(result.TargetDir, "sub", "notes.txt")));
+
+        // Run again: nothing changed, nothing is copied.
+        result = copier.Copy(src, null, null);
+        Assert.Equal(2, result.Unchanged);
+
+        // The batch export looks at the same tree: its own products are no sources, and an unmarked PDF is not exported.
+        MakePdf(1, "Books/a.pdf");
+        var batch = new MarkedPdfBatchExporter(db).Export(src, null, null);
+        Assert.Equal((1, 0), (batch.Scanned, batch.Exported));
+    }
+}
