@@ -58,6 +58,7 @@ public sealed partial class PdfObjectDocument : IDisposable
                 throw new InvalidDataException(string.Format(Localization.Loc.T("打不开 PDF（错误 {0}）"), err));
             }
             PageCount = _lib.FPDF_GetPageCount(_doc);
+            _hideDeftAnnots = _lib.FPDF_GetMetaText(_doc, "DeftAnnots") > 2;
         }
     }
 

@@ -118,6 +118,36 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
+    public void Annotations_render_unless_the_program_wrote_them_as_its_marks()
+    {
+        // The marks layer draws the marks the program wrote (/DeftAnnots), so the page image leaves them out.
+        string Make(string name, bool marked)
+        {
+            var path = Path.Combine(_dir, name);
+            using var doc = new PdfDocument();
+            var page = doc.AddPage();
+            var square = new PdfDictionary(doc);
+            square.Elements["/Type"] = new PdfName("/Annot");
+            square.Elements["/Subtype"] = new PdfName("/Square");
+            square.Elements["/Rect"] = new PdfArray(doc, new PdfReal(100), new PdfReal(100), new PdfReal(300), new PdfReal(300));
+            square.Elements["/IC"] = new PdfArray(doc, new PdfReal(0), new PdfReal(0), new PdfReal(0));
+            doc.Internals.AddObject(square);
+            page.Elements["/Annots"] = new PdfArray(doc, square.Reference!);
+            if (marked) doc.Info.Elements["/DeftAnnots"] = new PdfString("1");
+            doc.Save(path);
+            return path;
+        }
+        byte Centre(string path)
+        {
+            using var doc = PdfEngine.Open(path);
+            var bmp = doc.RenderPage(0, 1.0);
+            return bmp.Bgra[((bmp.Height - 200) * bmp.Width + 200) * 4];
+        }
+        Assert.True(Centre(Make("other.pdf", false)) < 100);
+        Assert.Equal(255, Centre(Make("marked.pdf", true)));
+    }
+
+    [Fact]
     public void Links_and_outline_point_at_their_pages()
     {
         using var doc = PdfEngine.Open(MakeDocument("nav.pdf"));

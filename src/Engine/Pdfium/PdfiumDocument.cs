@@ -24,6 +24,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     private readonly Dictionary<int, nint> _pages = new();
     private bool _disposed;
 
+    /// <summary>本程序写进 PDF 的标记（/DeftAnnots）由标记层画，渲染时不再画批注。</summary>
+    private readonly bool _hideDeftAnnots;
     public int PageCount { get; }
     public bool HasOpenPassword { get; }
     public int SignatureCount { get; }
@@ -78,6 +80,7 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                 throw new InvalidDataException(string.Format(Localization.Loc.T("打不开 PDF（错误 {0}）"), err));
             }
             PageCount = _lib.FPDF_GetPageCount(_doc);
+            _hideDeftAnnots = _lib.FPDF_GetMetaText(_doc, "DeftAnnots") > 2;
             SignatureCount = Math.Max(0, _lib.FPDF_GetSignatureCount(_doc));
         }
     }
@@ -176,7 +179,7 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     }
 
     public PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight) =>
-        Render(pageIndex, pixelWidth, pixelHeight, 0, PdfiumLibrary.FPDF_ANNOT);
+        Render(pageIndex, pixelWidth, pixelHeight, 0, _hideDeftAnnots ? 0 : PdfiumLibrary.FPDF_ANNOT);
 
     /// <summary>白底渲染成 BGRA；rotate 为顺时针四分之一圈数，flags 为 FPDF_* 渲染标志。</summary>
     internal PdfRawBitmap Render(int pageIndex, int pixelWidth, int pixelHeight, int rotate, int flags)

@@ -50,17 +50,21 @@ internal sealed partial class PdfiumLibrary
     private delegate int IntOfFn(nint handle);
     private delegate nint LoadPageFn(nint doc, int index);
     private delegate int SaveAsCopyFn(nint doc, nint fileWrite, uint flags);
+    private delegate uint GetMetaTextFn(nint doc, [MarshalAs(UnmanagedType.LPUTF8Str)] string tag, byte[]? buffer, nuint length);
     private LoadCustomDocumentFn? _loadCustomDocument;
     private GetLastErrorFn? _getLastError;
     private CloseFn? _closeDocument, _closePage, _textClosePage, _bitmapDestroy;
     private IntOfFn? _getPageCount, _getSignatureCount, _getSecurityHandlerRevision, _getRotation, _textCountChars, _pageCountObjects, _pageObjGetType, _textObjGetRenderMode;
     private LoadPageFn? _loadPage;
     private SaveAsCopyFn? _saveAsCopy;
+    private GetMetaTextFn? _getMetaText;
 
     public nint FPDF_LoadCustomDocument(nint fileAccess, string? password) =>
         Bind(ref _loadCustomDocument, "FPDF_LoadCustomDocument")(fileAccess, password);
     public uint FPDF_GetLastError() => Bind(ref _getLastError, "FPDF_GetLastError")();
     public void FPDF_CloseDocument(nint doc) => Bind(ref _closeDocument, "FPDF_CloseDocument")(doc);
+    /// <summary>文档信息里 tag 一项的 UTF-16 字节数，含结尾的 2 字节零（没有这一项时为 2）。</summary>
+    public uint FPDF_GetMetaText(nint doc, string tag) => Bind(ref _getMetaText, "FPDF_GetMetaText")(doc, tag, null, 0);
     public int FPDF_GetPageCount(nint doc) => Bind(ref _getPageCount, "FPDF_GetPageCount")(doc);
     public int FPDF_GetSignatureCount(nint doc) => Bind(ref _getSignatureCount, "FPDF_GetSignatureCount")(doc);
     public int FPDF_GetSecurityHandlerRevision(nint doc) => Bind(ref _getSecurityHandlerRevision, "FPDF_GetSecurityHandlerRevision")(doc);
