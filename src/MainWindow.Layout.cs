@@ -302,9 +302,9 @@ namespace PdfAnnotator
         {
             PdfReaderView = new Grid();
             FileBrowserColumn = new ColumnDefinition();
-            // A new ColumnDefinition defaults to a width of 1*. Until other code changes them,
-            // both side columns take the same share as the document column.
-            LearningColumn = new ColumnDefinition();
+            // A new ColumnDefinition defaults to a width of 1*; the learning column starts closed
+            // (width 0, its splitter and panel collapsed) until the learning toggle opens it.
+            LearningColumn = new ColumnDefinition { Width = new GridLength(0) };
             PdfReaderView.ColumnDefinitions.Add(FileBrowserColumn);
             PdfReaderView.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             PdfReaderView.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -340,10 +340,13 @@ namespace PdfAnnotator
             documentArea.Children.Add(RectOptionsPanel);
 
             // The pages are the bottom layer, and everything added after this overlays them.
+            // The panel lays pages out one or two to a row after the window's PageSpread.
+            var pagesPanel = new FrameworkElementFactory(typeof(PageStackPanel));
+            pagesPanel.SetBinding(PageStackPanel.SpreadProperty, new Binding(nameof(PageSpread)) { Source = this });
             PagesContainer = new ItemsControl
             {
                 Template = BuildPagesScrollTemplate(),
-                ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(PageStackPanel))),
+                ItemsPanel = new ItemsPanelTemplate(pagesPanel),
                 ItemTemplate = BuildPageTemplate(),
             };
             documentArea.Children.Add(PagesContainer);
@@ -395,12 +398,12 @@ namespace PdfAnnotator
             documentArea.Children.Add(PageManager);
 
             // Resizes columns 2 and 4 on either side of it.
-            LearningSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+            LearningSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext, Visibility = Visibility.Collapsed };
             Grid.SetColumn(LearningSplitter, 3);
             PdfReaderView.Children.Add(LearningSplitter);
 
             // Column 4 is LearningColumn, the last column added above.
-            LearningPanel = new PdfAnnotator.Learning.LearningPanel();
+            LearningPanel = new PdfAnnotator.Learning.LearningPanel { Visibility = Visibility.Collapsed };
             Grid.SetColumn(LearningPanel, 4);
             PdfReaderView.Children.Add(LearningPanel);
         }
@@ -536,6 +539,9 @@ namespace PdfAnnotator
             SidebarContainer.Children.Add(FileBrowserPanel);
             SidebarContainer.Children.Add(DocumentOutlinePanel);
             SidebarContainer.Children.Add(SearchResultsPanel);
+            // The files tab is checked once the panels exist, so SidebarTab_Checked shows only
+            // the file browser.
+            SidebarFilesTab.IsChecked = true;
         }
 
         private void BuildPenOptionsPanel()
@@ -665,7 +671,12 @@ namespace PdfAnnotator
             header.Children.Add(openPdfButton);
             header.Children.Add(HomeBackButton);
 
-            HomeBooks = new ItemsControl { ItemTemplate = BuildHomeBookTemplate() };
+            // The books stand side by side like a shelf and wrap to the next row.
+            HomeBooks = new ItemsControl
+            {
+                ItemTemplate = BuildHomeBookTemplate(),
+                ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))),
+            };
 
             // A Hyperlink is flow content, not a control, so it has to sit inside a TextBlock's
             // inlines.
@@ -968,10 +979,10 @@ namespace PdfAnnotator
             ZoomFitPageMenuItem.Click += ZoomFitPage_Click;
             ZoomPresetMenu.Items.Add(ZoomFitPageMenuItem);
             // The seven preset items have no field and share one handler. ZoomPreset_Click
-            // therefore has only the sender to tell which preset was chosen.
-            for (int i = 0; i < 7; i++)
+            // therefore has only the sender to tell which preset was chosen: its Tag.
+            foreach (string zoom in new[] { "0.5", "0.75", "1", "1.25", "1.5", "2", "3" })
             {
-                var presetItem = new MenuItem();
+                var presetItem = new MenuItem { Tag = zoom, Header = $"{double.Parse(zoom, System.Globalization.CultureInfo.InvariantCulture) * 100}%" };
                 presetItem.Click += ZoomPreset_Click;
                 ZoomPresetMenu.Items.Add(presetItem);
             }
@@ -988,7 +999,8 @@ namespace PdfAnnotator
             var zoomInButton = new Button();
             zoomInButton.Click += ZoomIn_Click;
 
-            ZoomSlider = new Slider();
+            // The zoom range 25%–300% (the ends of ZoomLadder); zoom steps and fits clamp to it.
+            ZoomSlider = new Slider { Minimum = 0.25, Maximum = 3.0 };
             // ValueChanged also fires when code sets ZoomSlider.Value, not only when the user
             // drags the thumb.
             ZoomSlider.ValueChanged += ZoomSlider_ValueChanged;
@@ -1095,6 +1107,8 @@ namespace PdfAnnotator
             var image = new FrameworkElementFactory(typeof(Image));
             image.SetBinding(Image.SourceProperty, new Binding(nameof(PdfPageViewModel.PageImage)));
             image.SetValue(Image.StretchProperty, Stretch.Fill);
+            // Dark-page inversion by shader (null without one; the CPU path inverts the bitmap).
+            image.SetBinding(UIElement.EffectProperty, new Binding(nameof(PdfPageViewModel.PageEffect)));
             page.AppendChild(image);
             // Text highlights lie under the ink; like the note, text-box, form and object layers
             // below, the layer takes its page from the DataContext and fills the page at display size.
@@ -1152,16 +1166,27 @@ namespace PdfAnnotator
             return new DataTemplate(typeof(PdfPageViewModel)) { VisualTree = frame };
         }
 
-        /// <summary>A home-view book: a flat button with its title; HomeBook_Click opens it.</summary>
+        /// <summary>A home-view book: a flat button with its cover, title and progress line;
+        /// HomeBook_Click opens it.</summary>
         private DataTemplate BuildHomeBookTemplate()
         {
+            var cover = new FrameworkElementFactory(typeof(Image));
+            cover.SetBinding(Image.SourceProperty, new Binding(nameof(HomeBook.Cover)));
+            cover.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(HomeBook.CoverVisibility)));
+            cover.SetValue(FrameworkElement.HeightProperty, 160.0);
             var title = new FrameworkElementFactory(typeof(TextBlock));
             title.SetBinding(TextBlock.TextProperty, new Binding(nameof(HomeBook.Title)));
             title.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+            var progress = new FrameworkElementFactory(typeof(TextBlock));
+            progress.SetBinding(TextBlock.TextProperty, new Binding(nameof(HomeBook.ProgressText)));
+            var content = new FrameworkElementFactory(typeof(StackPanel));
+            content.AppendChild(cover);
+            content.AppendChild(title);
+            content.AppendChild(progress);
             var button = new FrameworkElementFactory(typeof(Button));
             button.SetResourceReference(FrameworkElement.StyleProperty, "SidebarNavRow");
             button.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(HomeBook_Click));
-            button.AppendChild(title);
+            button.AppendChild(content);
             return new DataTemplate { VisualTree = button };
         }
     }

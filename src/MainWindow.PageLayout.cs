@@ -250,6 +250,7 @@ public partial class MainWindow : Window
     }
 
     /// 链接上显示手型：真有链接时才盖掉原来的指针
+#if REPEAT // SetHoverLink(PdfLink): built from MainWindow.cs, which also opens the target-page preview
     private void SetHoverLink(PdfLink? link)
     {
         if (ReferenceEquals(link, _hoverLink)) return;
@@ -275,6 +276,7 @@ public partial class MainWindow : Window
             if (_linkToolTip != null) _linkToolTip.IsOpen = false;
         }
     }
+#endif
 
     /// <summary>
     /// For example, a 100-character url becomes 79 characters plus "…", 80 in all.

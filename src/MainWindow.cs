@@ -459,7 +459,6 @@ namespace PdfAnnotator
             SetHoverLink(LinkAt(e));
         }
 #endif
-#if REPEAT // SetHoverLink(PdfLink): built from MainWindow.PageLayout.cs
         private void SetHoverLink(PdfLink link)
         {
             // The same link on every mouse move returns early, so the preview timer is not
@@ -488,7 +487,6 @@ namespace PdfAnnotator
                 _linkCursorSet = false;
             }
         }
-#endif
         private ToolTip EnsureLinkToolTip()
         {
             if (_linkToolTip == null)

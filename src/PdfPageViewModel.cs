@@ -66,9 +66,9 @@ namespace PdfAnnotator
         {
             get
             {
-                // Returns null in light theme or without shader support; the CPU path in
+                // Returns null when pages are not inverted or without shader support; the CPU path in
                 // ApplyInvertEffect covers the dark case then.
-                if (!MainWindow.IsDarkTheme || !InvertWithOffsetEffect.IsShaderAvailable)
+                if (!MainWindow.InvertPages || !InvertWithOffsetEffect.IsShaderAvailable)
                     return null;
                 if (_darkEffect == null)
                 {
@@ -137,7 +137,7 @@ namespace PdfAnnotator
             OnPropertyChanged(nameof(PhotoRegions));
             // With the CPU path the old inversion is in the pixels, so a rerender is needed for
             // the new photo setting to show.
-            if (!InvertWithOffsetEffect.IsShaderAvailable && MainWindow.IsDarkTheme)
+            if (!InvertWithOffsetEffect.IsShaderAvailable && MainWindow.InvertPages)
                 RefreshImageForTheme();
         }
 
@@ -477,7 +477,7 @@ namespace PdfAnnotator
                         }
                         else
                         {
-                            finalBitmap = MainWindow.IsDarkTheme
+                            finalBitmap = MainWindow.InvertPages
                                 ? ApplyInvertEffect(bitmap, DarkPhotoRegions.Enabled ? photos : null)
                                 : bitmap;
                         }
