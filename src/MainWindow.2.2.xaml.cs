@@ -801,6 +801,7 @@ public partial class MainWindow : Window
 		}
 	}
 
+#if REPEAT // ScrollViewer_Loaded(object,RoutedEventArgs): built from MainWindow.6.xaml.cs
 	private void ScrollViewer_Loaded(object sender, RoutedEventArgs e)
 	{
 		MainScrollViewer = sender as System.Windows.Controls.ScrollViewer;
@@ -825,6 +826,7 @@ public partial class MainWindow : Window
 			ZoomSlider.Value = _settings.ManualZoomLevel;
 		}
 	}
+#endif
 
 	private void ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
 	{
@@ -853,6 +855,7 @@ public partial class MainWindow : Window
 	/// Cheap pass that only updates the visible set on each scroll event. The full check runs from
 	/// the debounce or the 500 ms timer.
 	/// </summary>
+#if REPEAT // UpdateVisibilityStateOnly(): built from MainWindow.6.xaml.cs
 	private void UpdateVisibilityStateOnly()
 	{
 		if (MainScrollViewer == null || _pages.Count == 0)
@@ -889,6 +892,7 @@ public partial class MainWindow : Window
 		PdfPageViewModel.UpdateVisiblePages(newVisiblePages);
 		Logger.Log("[可见性优化] 立即更新可见页面列表: [" + string.Join(", ", newVisiblePages.Select((int p) => p + 1)) + "]");
 	}
+#endif
 
 	/// <summary>
 	/// The timer is stopped first so it fires once per pause, then the same routine as the periodic

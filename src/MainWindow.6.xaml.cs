@@ -261,7 +261,6 @@ namespace PdfAnnotator
 #endif
 
 
-#if REPEAT // ScrollViewer_Loaded(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ScrollViewer_Loaded(object sender, RoutedEventArgs e)
         {
             MainScrollViewer = sender as ScrollViewer;
@@ -296,7 +295,6 @@ namespace PdfAnnotator
                 }
             }
         }
-#endif
 
 #if REPEAT // ScrollViewer_ScrollChanged(object,ScrollChangedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
@@ -326,7 +324,6 @@ namespace PdfAnnotator
 #endif
         
         // 只更新可见性状态，不触发图片重新加载
-#if REPEAT // UpdateVisibilityStateOnly(): built from MainWindow.2.2.xaml.cs
         private void UpdateVisibilityStateOnly()
         {
             // With no scroll viewer or no pages there is nothing to measure.
@@ -363,7 +360,6 @@ namespace PdfAnnotator
             // Page numbers in the log are 1-based.
             Logger.Log($"[可见性优化] 立即更新可见页面列表: [{string.Join(", ", nearPages.Select(p => p + 1))}]");
         }
-#endif
         
         private void ScrollDebounce_Tick(object? sender, EventArgs e)
         {
