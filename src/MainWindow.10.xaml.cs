@@ -825,13 +825,11 @@ namespace PdfAnnotator
             SaveSettings();
         }
 
-#if REPEAT // GetCurrentPageIndex(double): built from MainWindow.8.2.xaml.cs
         private int GetCurrentPageIndex(double scrollOffset)
         {
             if (_pages.Count == 0) return -1;
             return CurrentRowLayout().PageAt(scrollOffset);
         }
-#endif
 
         private int GetCurrentPageIndexByRealPosition()
         {
@@ -899,16 +897,13 @@ namespace PdfAnnotator
             return GetCurrentPageIndexMath(MainScrollViewer.VerticalOffset + viewportCenter);
         }
 
-#if REPEAT // GetCurrentPageIndexMath(double): built from MainWindow.8.2.xaml.cs
         private int GetCurrentPageIndexMath(double targetY)
         {
             if (_pages.Count == 0) return -1;
             return CurrentRowLayout().PageAt(targetY);
         }
-#endif
 
         // 计算 pageIndex 的页内偏移比例（由滚动位置反推）
-#if REPEAT // ComputeIntraPageFraction(int): built from MainWindow.8.2.xaml.cs
         private double ComputeIntraPageFraction(int pageIndex)
         {
             if (pageIndex < 0 || pageIndex >= _pages.Count) return 0.0;
@@ -934,7 +929,6 @@ namespace PdfAnnotator
             double overflow2 = Math.Max(0, MainScrollViewer.VerticalOffset - expectedTop);
             return pageHeight > 0 ? Math.Clamp(overflow2 / pageHeight, 0.0, 0.9999) : 0.0;
         }
-#endif
 
 #if REPEAT // OnClosed(EventArgs): built from MainWindow.8.2.xaml.cs
         protected override void OnClosed(EventArgs e)

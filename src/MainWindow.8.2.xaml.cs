@@ -288,6 +288,7 @@ namespace PdfAnnotator
         }
 #endif
 
+#if REPEAT // GetCurrentPageIndex(double): built from MainWindow.10.xaml.cs
         private int GetCurrentPageIndex(double scrollOffset)
         {
             if (_pages.Count == 0)
@@ -311,6 +312,7 @@ namespace PdfAnnotator
             // An offset past the end maps to the last page.
             return _pages.Count - 1;
         }
+#endif
 
 #if REPEAT // GetCurrentPageIndexByRealPosition(): built from MainWindow.10.xaml.cs
         private int GetCurrentPageIndexByRealPosition()
@@ -377,6 +379,7 @@ namespace PdfAnnotator
         }
 #endif
 
+#if REPEAT // GetCurrentPageIndexMath(double): built from MainWindow.10.xaml.cs
         private int GetCurrentPageIndexMath(double targetY)
         {
             double offset = 0;
@@ -394,11 +397,13 @@ namespace PdfAnnotator
 
             return _pages.Count - 1;
         }
+#endif
 
         /// <summary>
         /// Returns how far the viewport top is into the page, as 0 to 0.9999. It is capped below 1
         /// so a restored position stays inside the same page.
         /// </summary>
+#if REPEAT // ComputeIntraPageFraction(int): built from MainWindow.10.xaml.cs
         private double ComputeIntraPageFraction(int pageIndex)
         {
             if (pageIndex < 0 || pageIndex >= _pages.Count || MainScrollViewer == null)
@@ -439,6 +444,7 @@ namespace PdfAnnotator
 
             return Math.Clamp(intraOffset / pageHeight, 0, 0.9999);
         }
+#endif
 
         protected override void OnClosed(EventArgs e)
         {

@@ -43,6 +43,7 @@ public partial class MainWindow : Window
     private bool HomeOpen => HomeView.Visibility == Visibility.Visible;
     private bool HasOpenDocument => !string.IsNullOrEmpty(_currentPdfPath) && _pdfDocument != null;
 
+#if REPEAT // ShowHome(): built from MainWindow.cs
     private void ShowHome()
     {
         if (!HasOpenDocument)
@@ -62,7 +63,9 @@ public partial class MainWindow : Window
         PageNavPillHost.Visibility = Visibility.Collapsed;
         ZoomPill.Visibility = Visibility.Collapsed;
     }
+#endif
 
+#if REPEAT // HideHome(): built from MainWindow.cs
     private void HideHome()
     {
         // Home stays visible when no book is open, because there would be nothing underneath to
@@ -73,6 +76,7 @@ public partial class MainWindow : Window
         ZoomPill.Visibility = Visibility.Visible;
         Keyboard.Focus(this);
     }
+#endif
 
     private void ToggleHome()
     {

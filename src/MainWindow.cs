@@ -74,7 +74,6 @@ namespace PdfAnnotator
         private bool HasOpenDocument => !string.IsNullOrEmpty(_currentPdfPath) && _pdfDocument != null;
 #endif
 
-#if REPEAT // ShowHome(): built from MainWindow.PageLayout.cs
         private void ShowHome()
         {
             if (!HasOpenDocument) { MarkFirstPageShown(); Title = "OrchidNote"; ResetSignatureState(); }
@@ -83,8 +82,6 @@ namespace PdfAnnotator
             HomeView.Visibility = Visibility.Visible;
             SetReadingChromeVisible(false);
         }
-#endif
-#if REPEAT // HideHome(): built from MainWindow.PageLayout.cs
         private void HideHome()
         {
             // Without an open document the home screen stays, so the reader is never shown empty.
@@ -93,7 +90,6 @@ namespace PdfAnnotator
             SetReadingChromeVisible(true);
             FocusReadingArea();
         }
-#endif
         private void SetReadingChromeVisible(bool visible)
         {
             PageNavPillHost.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
