@@ -317,7 +317,8 @@ namespace PdfAnnotator
 
             // PreviousAndNext makes this splitter resize columns 0 and 2 on either side of it, not
             // its own Auto column.
-            FileBrowserSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+            // A splitter has no width of its own; 4 px with a transparent background can be grabbed.
+            FileBrowserSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext, Width = 4, Background = Brushes.Transparent };
             Grid.SetColumn(FileBrowserSplitter, 1);
             PdfReaderView.Children.Add(FileBrowserSplitter);
 
@@ -398,7 +399,7 @@ namespace PdfAnnotator
             documentArea.Children.Add(PageManager);
 
             // Resizes columns 2 and 4 on either side of it.
-            LearningSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext, Visibility = Visibility.Collapsed };
+            LearningSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext, Width = 4, Background = Brushes.Transparent, Visibility = Visibility.Collapsed };
             Grid.SetColumn(LearningSplitter, 3);
             PdfReaderView.Children.Add(LearningSplitter);
 
@@ -698,6 +699,8 @@ namespace PdfAnnotator
             content.Children.Add(HomeDropHint);
 
             HomeView = new Border { Child = content };
+            // Home lies over the reading area, so it needs its own background to cover the pages.
+            HomeView.SetResourceReference(Border.BackgroundProperty, "AppBackgroundColor");
         }
 
         private void BuildToolbar()
