@@ -384,7 +384,9 @@ namespace PdfAnnotator
             var progressContent = new StackPanel();
             progressContent.Children.Add(TranslationProgressText);
             progressContent.Children.Add(TranslationProgressBar);
-            TranslationProgressPanel = new Border { Child = progressContent };
+            // The floating parts sit at an edge of the document area instead of stretching over the
+            // pages; the progress panel shows only while a translation runs.
+            TranslationProgressPanel = new Border { Child = progressContent, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 64), Visibility = Visibility.Collapsed };
             documentArea.Children.Add(TranslationProgressPanel);
 
             AskComposer = new PdfAnnotator.Learning.AskAiComposer();
@@ -935,12 +937,12 @@ namespace PdfAnnotator
             content.Children.Add(ObjectEditDiscardButton);
             content.Children.Add(ObjectEditSaveButton);
 
-            ObjectEditBar = new ShadowBorder { Child = content };
+            ObjectEditBar = new ShadowBorder { Child = content, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12), Visibility = Visibility.Collapsed };
         }
 
         private void BuildSignaturePill()
         {
-            SignaturePill = new Grid();
+            SignaturePill = new Grid { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12) };
             // These fire for the whole pill, including while the pointer is over either button.
             SignaturePill.MouseEnter += SignaturePill_MouseEnter;
             SignaturePill.MouseLeave += SignaturePill_MouseLeave;
@@ -1003,7 +1005,7 @@ namespace PdfAnnotator
             zoomInButton.Click += ZoomIn_Click;
 
             // The zoom range 25%–300% (the ends of ZoomLadder); zoom steps and fits clamp to it.
-            ZoomSlider = new Slider { Minimum = 0.25, Maximum = 3.0 };
+            ZoomSlider = new Slider { Minimum = 0.25, Maximum = 3.0, Width = 120 };
             // ValueChanged also fires when code sets ZoomSlider.Value, not only when the user
             // drags the thumb.
             ZoomSlider.ValueChanged += ZoomSlider_ValueChanged;
@@ -1014,12 +1016,12 @@ namespace PdfAnnotator
             content.Children.Add(zoomInButton);
             content.Children.Add(ZoomSlider);
 
-            ZoomPill = new ShadowBorder { Child = content };
+            ZoomPill = new ShadowBorder { Child = content, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(12) };
         }
 
         private void BuildPageNavPill()
         {
-            PageNavPillHost = new Grid();
+            PageNavPillHost = new Grid { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(12) };
             // Preview events tunnel, so the host sees a right button release over PageInputBox
             // before the box itself does.
             PageNavPillHost.PreviewMouseRightButtonUp += PageNavPillHost_PreviewMouseRightButtonUp;
