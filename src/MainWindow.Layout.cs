@@ -1098,8 +1098,8 @@ namespace PdfAnnotator
         /// <summary>
         /// One page (a PdfPageViewModel): the rendered image at the page's display size, and over
         /// it, at the base logical size scaled by the zoom (the ScaleTransform is the second child
-        /// of each layer's TransformGroup), the ink canvas, the search highlights, the text
-        /// selection layer, the translation layer and the layout debug layer; the text highlights
+        /// of each layer's TransformGroup), the ink canvas, the translation layer and the layout
+        /// debug layer; the search highlights and the text selection layer at display size; the text highlights
         /// (under the ink), reading notes, text boxes, form fields and object edits attach themselves.
         /// </summary>
         private DataTemplate BuildPageTemplate()
@@ -1142,12 +1142,22 @@ namespace PdfAnnotator
             ink.SetValue(InkCanvas.BackgroundProperty, Brushes.Transparent);
             ink.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(InkCanvas_Loaded));
 
-            var search = Layer(typeof(Canvas), "SearchHighlightLayer");
+            // Search highlights and the text selection layer work in display coordinates
+            // (PageGeometry: PageWidth x PageHeight, redrawn when the page size changes), so they
+            // fill the page as it is shown, with no transform.
+            FrameworkElementFactory DisplayLayer(string name)
+            {
+                var layer = new FrameworkElementFactory(typeof(Canvas), name);
+                page.AppendChild(layer);
+                return layer;
+            }
+
+            var search = DisplayLayer("SearchHighlightLayer");
             search.SetValue(UIElement.IsHitTestVisibleProperty, false);
             search.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(SearchHighlightLayer_Loaded));
             search.AddHandler(FrameworkElement.UnloadedEvent, new RoutedEventHandler(SearchHighlightLayer_Unloaded));
 
-            var selection = Layer(typeof(Canvas), "TextSelectionLayer");
+            var selection = DisplayLayer("TextSelectionLayer");
             selection.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
             selection.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TextSelectionCanvas_Loaded));
 
