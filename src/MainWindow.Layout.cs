@@ -343,7 +343,7 @@ namespace PdfAnnotator
             // The pages are the bottom layer, and everything added after this overlays them.
             // The panel lays pages out one or two to a row after the window's PageSpread.
             var pagesPanel = new FrameworkElementFactory(typeof(PageStackPanel));
-            pagesPanel.SetBinding(PageStackPanel.SpreadProperty, new Binding(nameof(PageSpread)) { Source = this });
+            pagesPanel.SetBinding(PageStackPanel.SpreadProperty, new Binding(nameof(PageSpread)) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(MainWindow), 1) });
             PagesContainer = new ItemsControl
             {
                 Template = BuildPagesScrollTemplate(),
