@@ -1088,7 +1088,9 @@ namespace PdfAnnotator
             var scroll = new FrameworkElementFactory(typeof(ScrollViewer));
             scroll.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
             scroll.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
-            scroll.SetValue(ScrollViewer.CanContentScrollProperty, false);
+            // PageStackPanel scrolls itself (IScrollInfo) and realizes only the rows near the
+            // viewport; the ScrollViewer hands it the scrolling only with CanContentScroll on.
+            scroll.SetValue(ScrollViewer.CanContentScrollProperty, true);
             scroll.SetResourceReference(Control.BackgroundProperty, "ScrollViewerBackground");
             scroll.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(ScrollViewer_Loaded));
             scroll.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
