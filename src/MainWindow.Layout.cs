@@ -1117,6 +1117,8 @@ namespace PdfAnnotator
             // Dark-page inversion by shader (null without one; the CPU path inverts the bitmap).
             image.SetBinding(UIElement.EffectProperty, new Binding(nameof(PdfPageViewModel.PageEffect)));
             page.AppendChild(image);
+            // A page with unsaved object edits shows the engine's edited render over the page image.
+            page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.ObjectEdit.ObjectPreviewImage)));
             // Text highlights lie under the ink; like the note, text-box, form and object layers
             // below, the layer takes its page from the DataContext and fills the page at display size.
             page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.Annotations.HighlightLayer)));
