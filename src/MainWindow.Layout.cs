@@ -1160,6 +1160,14 @@ namespace PdfAnnotator
             search.SetValue(UIElement.IsHitTestVisibleProperty, false);
             search.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(SearchHighlightLayer_Loaded));
             search.AddHandler(FrameworkElement.UnloadedEvent, new RoutedEventHandler(SearchHighlightLayer_Unloaded));
+            // A recycled page container can be bound to another page without a reload; DataContextChanged
+            // is a plain CLR event, so it is joined once the layer exists (-= first, as Loaded repeats).
+            search.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) =>
+            {
+                var layer = (FrameworkElement)sender;
+                layer.DataContextChanged -= SearchHighlightLayer_DataContextChanged;
+                layer.DataContextChanged += SearchHighlightLayer_DataContextChanged;
+            }));
 
             var selection = DisplayLayer("TextSelectionLayer");
             selection.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
