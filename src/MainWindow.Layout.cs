@@ -1116,6 +1116,8 @@ namespace PdfAnnotator
             image.SetValue(Image.StretchProperty, Stretch.Fill);
             // Dark-page inversion by shader (null without one; the CPU path inverts the bitmap).
             image.SetBinding(UIElement.EffectProperty, new Binding(nameof(PdfPageViewModel.PageEffect)));
+            // PdfImage_Loaded brings the page up to the current theme (it reads the parent Grid's page).
+            image.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(PdfImage_Loaded));
             page.AppendChild(image);
             // A page with unsaved object edits shows the engine's edited render over the page image.
             page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.ObjectEdit.ObjectPreviewImage)));
