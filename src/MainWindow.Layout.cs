@@ -302,9 +302,9 @@ namespace PdfAnnotator
         {
             PdfReaderView = new Grid();
             FileBrowserColumn = new ColumnDefinition();
-            // A new ColumnDefinition defaults to a width of 1*. Until other code changes them,
-            // both side columns take the same share as the document column.
-            LearningColumn = new ColumnDefinition();
+            // A new ColumnDefinition defaults to a width of 1*; the learning column starts closed
+            // (width 0, its splitter and panel collapsed) until the learning toggle opens it.
+            LearningColumn = new ColumnDefinition { Width = new GridLength(0) };
             PdfReaderView.ColumnDefinitions.Add(FileBrowserColumn);
             PdfReaderView.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             PdfReaderView.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -317,7 +317,8 @@ namespace PdfAnnotator
 
             // PreviousAndNext makes this splitter resize columns 0 and 2 on either side of it, not
             // its own Auto column.
-            FileBrowserSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+            // A splitter has no width of its own; 4 px with a transparent background can be grabbed.
+            FileBrowserSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext, Width = 4, Background = Brushes.Transparent };
             Grid.SetColumn(FileBrowserSplitter, 1);
             PdfReaderView.Children.Add(FileBrowserSplitter);
 
@@ -340,10 +341,13 @@ namespace PdfAnnotator
             documentArea.Children.Add(RectOptionsPanel);
 
             // The pages are the bottom layer, and everything added after this overlays them.
+            // The panel lays pages out one or two to a row after the window's PageSpread.
+            var pagesPanel = new FrameworkElementFactory(typeof(PageStackPanel));
+            pagesPanel.SetBinding(PageStackPanel.SpreadProperty, new Binding(nameof(PageSpread)) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(MainWindow), 1) });
             PagesContainer = new ItemsControl
             {
                 Template = BuildPagesScrollTemplate(),
-                ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(PageStackPanel))),
+                ItemsPanel = new ItemsPanelTemplate(pagesPanel),
                 ItemTemplate = BuildPageTemplate(),
             };
             documentArea.Children.Add(PagesContainer);
@@ -380,7 +384,9 @@ namespace PdfAnnotator
             var progressContent = new StackPanel();
             progressContent.Children.Add(TranslationProgressText);
             progressContent.Children.Add(TranslationProgressBar);
-            TranslationProgressPanel = new Border { Child = progressContent };
+            // The floating parts sit at an edge of the document area instead of stretching over the
+            // pages; the progress panel shows only while a translation runs.
+            TranslationProgressPanel = new Border { Child = progressContent, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 64), Visibility = Visibility.Collapsed };
             documentArea.Children.Add(TranslationProgressPanel);
 
             AskComposer = new PdfAnnotator.Learning.AskAiComposer();
@@ -395,12 +401,12 @@ namespace PdfAnnotator
             documentArea.Children.Add(PageManager);
 
             // Resizes columns 2 and 4 on either side of it.
-            LearningSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+            LearningSplitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext, Width = 4, Background = Brushes.Transparent, Visibility = Visibility.Collapsed };
             Grid.SetColumn(LearningSplitter, 3);
             PdfReaderView.Children.Add(LearningSplitter);
 
             // Column 4 is LearningColumn, the last column added above.
-            LearningPanel = new PdfAnnotator.Learning.LearningPanel();
+            LearningPanel = new PdfAnnotator.Learning.LearningPanel { Visibility = Visibility.Collapsed };
             Grid.SetColumn(LearningPanel, 4);
             PdfReaderView.Children.Add(LearningPanel);
         }
@@ -536,6 +542,9 @@ namespace PdfAnnotator
             SidebarContainer.Children.Add(FileBrowserPanel);
             SidebarContainer.Children.Add(DocumentOutlinePanel);
             SidebarContainer.Children.Add(SearchResultsPanel);
+            // The files tab is checked once the panels exist, so SidebarTab_Checked shows only
+            // the file browser.
+            SidebarFilesTab.IsChecked = true;
         }
 
         private void BuildPenOptionsPanel()
@@ -665,7 +674,12 @@ namespace PdfAnnotator
             header.Children.Add(openPdfButton);
             header.Children.Add(HomeBackButton);
 
-            HomeBooks = new ItemsControl { ItemTemplate = BuildHomeBookTemplate() };
+            // The books stand side by side like a shelf and wrap to the next row.
+            HomeBooks = new ItemsControl
+            {
+                ItemTemplate = BuildHomeBookTemplate(),
+                ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))),
+            };
 
             // A Hyperlink is flow content, not a control, so it has to sit inside a TextBlock's
             // inlines.
@@ -687,6 +701,8 @@ namespace PdfAnnotator
             content.Children.Add(HomeDropHint);
 
             HomeView = new Border { Child = content };
+            // Home lies over the reading area, so it needs its own background to cover the pages.
+            HomeView.SetResourceReference(Border.BackgroundProperty, "AppBackgroundColor");
         }
 
         private void BuildToolbar()
@@ -921,12 +937,12 @@ namespace PdfAnnotator
             content.Children.Add(ObjectEditDiscardButton);
             content.Children.Add(ObjectEditSaveButton);
 
-            ObjectEditBar = new ShadowBorder { Child = content };
+            ObjectEditBar = new ShadowBorder { Child = content, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12), Visibility = Visibility.Collapsed };
         }
 
         private void BuildSignaturePill()
         {
-            SignaturePill = new Grid();
+            SignaturePill = new Grid { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12) };
             // These fire for the whole pill, including while the pointer is over either button.
             SignaturePill.MouseEnter += SignaturePill_MouseEnter;
             SignaturePill.MouseLeave += SignaturePill_MouseLeave;
@@ -968,10 +984,10 @@ namespace PdfAnnotator
             ZoomFitPageMenuItem.Click += ZoomFitPage_Click;
             ZoomPresetMenu.Items.Add(ZoomFitPageMenuItem);
             // The seven preset items have no field and share one handler. ZoomPreset_Click
-            // therefore has only the sender to tell which preset was chosen.
-            for (int i = 0; i < 7; i++)
+            // therefore has only the sender to tell which preset was chosen: its Tag.
+            foreach (string zoom in new[] { "0.5", "0.75", "1", "1.25", "1.5", "2", "3" })
             {
-                var presetItem = new MenuItem();
+                var presetItem = new MenuItem { Tag = zoom, Header = $"{double.Parse(zoom, System.Globalization.CultureInfo.InvariantCulture) * 100}%" };
                 presetItem.Click += ZoomPreset_Click;
                 ZoomPresetMenu.Items.Add(presetItem);
             }
@@ -988,7 +1004,8 @@ namespace PdfAnnotator
             var zoomInButton = new Button();
             zoomInButton.Click += ZoomIn_Click;
 
-            ZoomSlider = new Slider();
+            // The zoom range 25%–300% (the ends of ZoomLadder); zoom steps and fits clamp to it.
+            ZoomSlider = new Slider { Minimum = 0.25, Maximum = 3.0, Width = 120 };
             // ValueChanged also fires when code sets ZoomSlider.Value, not only when the user
             // drags the thumb.
             ZoomSlider.ValueChanged += ZoomSlider_ValueChanged;
@@ -999,12 +1016,12 @@ namespace PdfAnnotator
             content.Children.Add(zoomInButton);
             content.Children.Add(ZoomSlider);
 
-            ZoomPill = new ShadowBorder { Child = content };
+            ZoomPill = new ShadowBorder { Child = content, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(12) };
         }
 
         private void BuildPageNavPill()
         {
-            PageNavPillHost = new Grid();
+            PageNavPillHost = new Grid { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(12) };
             // Preview events tunnel, so the host sees a right button release over PageInputBox
             // before the box itself does.
             PageNavPillHost.PreviewMouseRightButtonUp += PageNavPillHost_PreviewMouseRightButtonUp;
@@ -1071,7 +1088,9 @@ namespace PdfAnnotator
             var scroll = new FrameworkElementFactory(typeof(ScrollViewer));
             scroll.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
             scroll.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
-            scroll.SetValue(ScrollViewer.CanContentScrollProperty, false);
+            // PageStackPanel scrolls itself (IScrollInfo) and realizes only the rows near the
+            // viewport; the ScrollViewer hands it the scrolling only with CanContentScroll on.
+            scroll.SetValue(ScrollViewer.CanContentScrollProperty, true);
             scroll.SetResourceReference(Control.BackgroundProperty, "ScrollViewerBackground");
             scroll.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(ScrollViewer_Loaded));
             scroll.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
@@ -1081,8 +1100,8 @@ namespace PdfAnnotator
         /// <summary>
         /// One page (a PdfPageViewModel): the rendered image at the page's display size, and over
         /// it, at the base logical size scaled by the zoom (the ScaleTransform is the second child
-        /// of each layer's TransformGroup), the ink canvas, the search highlights, the text
-        /// selection layer, the translation layer and the layout debug layer; the text highlights
+        /// of each layer's TransformGroup), the ink canvas, the translation layer and the layout
+        /// debug layer; the search highlights and the text selection layer at display size; the text highlights
         /// (under the ink), reading notes, text boxes, form fields and object edits attach themselves.
         /// </summary>
         private DataTemplate BuildPageTemplate()
@@ -1095,6 +1114,10 @@ namespace PdfAnnotator
             var image = new FrameworkElementFactory(typeof(Image));
             image.SetBinding(Image.SourceProperty, new Binding(nameof(PdfPageViewModel.PageImage)));
             image.SetValue(Image.StretchProperty, Stretch.Fill);
+            // Dark-page inversion by shader (null without one; the CPU path inverts the bitmap).
+            image.SetBinding(UIElement.EffectProperty, new Binding(nameof(PdfPageViewModel.PageEffect)));
+            // PdfImage_Loaded brings the page up to the current theme (it reads the parent Grid's page).
+            image.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(PdfImage_Loaded));
             page.AppendChild(image);
             // A page with unsaved object edits shows the engine's edited render over the page image.
             page.AppendChild(new FrameworkElementFactory(typeof(PdfAnnotator.ObjectEdit.ObjectPreviewImage)));
@@ -1125,12 +1148,30 @@ namespace PdfAnnotator
             ink.SetValue(InkCanvas.BackgroundProperty, Brushes.Transparent);
             ink.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(InkCanvas_Loaded));
 
-            var search = Layer(typeof(Canvas), "SearchHighlightLayer");
+            // Search highlights and the text selection layer work in display coordinates
+            // (PageGeometry: PageWidth x PageHeight, redrawn when the page size changes), so they
+            // fill the page as it is shown, with no transform.
+            FrameworkElementFactory DisplayLayer(string name)
+            {
+                var layer = new FrameworkElementFactory(typeof(Canvas), name);
+                page.AppendChild(layer);
+                return layer;
+            }
+
+            var search = DisplayLayer("SearchHighlightLayer");
             search.SetValue(UIElement.IsHitTestVisibleProperty, false);
             search.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(SearchHighlightLayer_Loaded));
             search.AddHandler(FrameworkElement.UnloadedEvent, new RoutedEventHandler(SearchHighlightLayer_Unloaded));
+            // A recycled page container can be bound to another page without a reload; DataContextChanged
+            // is a plain CLR event, so it is joined once the layer exists (-= first, as Loaded repeats).
+            search.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) =>
+            {
+                var layer = (FrameworkElement)sender;
+                layer.DataContextChanged -= SearchHighlightLayer_DataContextChanged;
+                layer.DataContextChanged += SearchHighlightLayer_DataContextChanged;
+            }));
 
-            var selection = Layer(typeof(Canvas), "TextSelectionLayer");
+            var selection = DisplayLayer("TextSelectionLayer");
             selection.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
             selection.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TextSelectionCanvas_Loaded));
 
@@ -1154,16 +1195,27 @@ namespace PdfAnnotator
             return new DataTemplate(typeof(PdfPageViewModel)) { VisualTree = frame };
         }
 
-        /// <summary>A home-view book: a flat button with its title; HomeBook_Click opens it.</summary>
+        /// <summary>A home-view book: a flat button with its cover, title and progress line;
+        /// HomeBook_Click opens it.</summary>
         private DataTemplate BuildHomeBookTemplate()
         {
+            var cover = new FrameworkElementFactory(typeof(Image));
+            cover.SetBinding(Image.SourceProperty, new Binding(nameof(HomeBook.Cover)));
+            cover.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(HomeBook.CoverVisibility)));
+            cover.SetValue(FrameworkElement.HeightProperty, 160.0);
             var title = new FrameworkElementFactory(typeof(TextBlock));
             title.SetBinding(TextBlock.TextProperty, new Binding(nameof(HomeBook.Title)));
             title.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+            var progress = new FrameworkElementFactory(typeof(TextBlock));
+            progress.SetBinding(TextBlock.TextProperty, new Binding(nameof(HomeBook.ProgressText)));
+            var content = new FrameworkElementFactory(typeof(StackPanel));
+            content.AppendChild(cover);
+            content.AppendChild(title);
+            content.AppendChild(progress);
             var button = new FrameworkElementFactory(typeof(Button));
             button.SetResourceReference(FrameworkElement.StyleProperty, "SidebarNavRow");
             button.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(HomeBook_Click));
-            button.AppendChild(title);
+            button.AppendChild(content);
             return new DataTemplate { VisualTree = button };
         }
     }

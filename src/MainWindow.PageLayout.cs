@@ -43,6 +43,7 @@ public partial class MainWindow : Window
     private bool HomeOpen => HomeView.Visibility == Visibility.Visible;
     private bool HasOpenDocument => !string.IsNullOrEmpty(_currentPdfPath) && _pdfDocument != null;
 
+#if REPEAT // ShowHome(): built from MainWindow.cs
     private void ShowHome()
     {
         if (!HasOpenDocument)
@@ -62,7 +63,9 @@ public partial class MainWindow : Window
         PageNavPillHost.Visibility = Visibility.Collapsed;
         ZoomPill.Visibility = Visibility.Collapsed;
     }
+#endif
 
+#if REPEAT // HideHome(): built from MainWindow.cs
     private void HideHome()
     {
         // Home stays visible when no book is open, because there would be nothing underneath to
@@ -73,6 +76,7 @@ public partial class MainWindow : Window
         ZoomPill.Visibility = Visibility.Visible;
         Keyboard.Focus(this);
     }
+#endif
 
     private void ToggleHome()
     {
@@ -250,6 +254,7 @@ public partial class MainWindow : Window
     }
 
     /// 链接上显示手型：真有链接时才盖掉原来的指针
+#if REPEAT // SetHoverLink(PdfLink): built from MainWindow.cs, which also opens the target-page preview
     private void SetHoverLink(PdfLink? link)
     {
         if (ReferenceEquals(link, _hoverLink)) return;
@@ -275,6 +280,7 @@ public partial class MainWindow : Window
             if (_linkToolTip != null) _linkToolTip.IsOpen = false;
         }
     }
+#endif
 
     /// <summary>
     /// For example, a 100-character url becomes 79 characters plus "…", 80 in all.
