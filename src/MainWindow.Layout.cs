@@ -463,26 +463,26 @@ namespace PdfAnnotator
 
             // Menu order is: header, settings, language, palette, help, upgrade, manage,
             // separator, account. Code that reads UserMenu.Items by position depends on it.
-            var settingsItem = new MenuItem();
+            var settingsItem = new MenuItem { Header = Localization.Loc.T("设置") };
             settingsItem.Click += UserMenuSettings_Click;
             UserMenu.Items.Add(settingsItem);
 
-            UserMenuLanguageItem = new MenuItem();
+            UserMenuLanguageItem = new MenuItem { Header = Localization.Loc.T("切换语言") };
             UserMenu.Items.Add(UserMenuLanguageItem);
 
-            var paletteItem = new MenuItem();
+            var paletteItem = new MenuItem { Header = Localization.Loc.T("命令面板") };
             paletteItem.Click += UserMenuPalette_Click;
             UserMenu.Items.Add(paletteItem);
 
-            var helpItem = new MenuItem();
+            var helpItem = new MenuItem { Header = Localization.Loc.T("帮助手册") };
             helpItem.Click += UserMenuHelp_Click;
             UserMenu.Items.Add(helpItem);
 
-            UserMenuUpgradeItem = new MenuItem();
+            UserMenuUpgradeItem = new MenuItem { Header = Localization.Loc.T("升级 Pro") };
             UserMenuUpgradeItem.Click += UserMenuUpgrade_Click;
             UserMenu.Items.Add(UserMenuUpgradeItem);
 
-            UserMenuManageItem = new MenuItem();
+            UserMenuManageItem = new MenuItem { Header = Localization.Loc.T("管理订阅") };
             UserMenuManageItem.Click += UserMenuManage_Click;
             UserMenu.Items.Add(UserMenuManageItem);
 
@@ -751,17 +751,17 @@ namespace PdfAnnotator
             TranslateToggleButton.Click += TranslateToggle_Click;
             var translationMenu = new ContextMenu();
             translationMenu.Opened += TranslationMenu_Opened;
-            RetranslatePageMenuItem = new MenuItem();
+            RetranslatePageMenuItem = new MenuItem { Header = Localization.Loc.T("重新翻译本页") };
             RetranslatePageMenuItem.Click += RetranslatePage_Click;
             translationMenu.Items.Add(RetranslatePageMenuItem);
-            RetranslateDocumentMenuItem = new MenuItem();
+            RetranslateDocumentMenuItem = new MenuItem { Header = Localization.Loc.T("重新翻译整个文件") };
             RetranslateDocumentMenuItem.Click += RetranslateDocument_Click;
             translationMenu.Items.Add(RetranslateDocumentMenuItem);
-            TranslationEngineLocalMenuItem = new MenuItem { IsCheckable = true };
+            TranslationEngineLocalMenuItem = new MenuItem { Header = Localization.Loc.T("本地离线翻译（免费，不联网）"), IsCheckable = true };
             TranslationEngineLocalMenuItem.Click += TranslationEngineLocal_Click;
-            TranslationEngineLlmMenuItem = new MenuItem { IsCheckable = true };
+            TranslationEngineLlmMenuItem = new MenuItem { Header = Localization.Loc.T("大模型 API 翻译（质量更高，需联网）"), IsCheckable = true };
             TranslationEngineLlmMenuItem.Click += TranslationEngineLlm_Click;
-            var engineMenu = new MenuItem();
+            var engineMenu = new MenuItem { Header = Localization.Loc.T("翻译引擎") };
             // Opening the submenu checks the engine in use.
             engineMenu.SubmenuOpened += TranslationEngineMenu_Opened;
             engineMenu.Items.Add(TranslationEngineLocalMenuItem);
@@ -844,16 +844,16 @@ namespace PdfAnnotator
             ShareButton.Click += Share_Click;
             var shareMenu = new ContextMenu();
             shareMenu.Opened += ShareMenu_Opened;
-            ExportMarkedTreeMenuItem = new MenuItem();
+            ExportMarkedTreeMenuItem = new MenuItem { Header = Localization.Loc.T("批量导出带标记的 PDF") };
             ExportMarkedTreeMenuItem.Click += ExportMarkedTree_Click;
             shareMenu.Items.Add(ExportMarkedTreeMenuItem);
-            ExportMarkedFolderCopyMenuItem = new MenuItem();
+            ExportMarkedFolderCopyMenuItem = new MenuItem { Header = Localization.Loc.T("导出带标记的文件夹副本") };
             ExportMarkedFolderCopyMenuItem.Click += ExportMarkedFolderCopy_Click;
             shareMenu.Items.Add(ExportMarkedFolderCopyMenuItem);
-            ExportWordMenuItem = new MenuItem();
+            ExportWordMenuItem = new MenuItem { Header = Localization.Loc.T("导出为 Word") };
             ExportWordMenuItem.Click += ExportWord_Click;
             shareMenu.Items.Add(ExportWordMenuItem);
-            ExportMarkdownMenuItem = new MenuItem();
+            ExportMarkdownMenuItem = new MenuItem { Header = Localization.Loc.T("导出为 Markdown") };
             ExportMarkdownMenuItem.Click += ExportMarkdown_Click;
             shareMenu.Items.Add(ExportMarkdownMenuItem);
             // The export items open from the button's context menu, and ShareMenu_Opened runs each
@@ -977,10 +977,10 @@ namespace PdfAnnotator
             // 10 double spread. Anything that reads Items by position depends on this.
             ZoomPresetMenu = new ContextMenu();
             ZoomPresetMenu.Opened += ZoomPresetMenu_Opened;
-            ZoomFitWidthMenuItem = new MenuItem();
+            ZoomFitWidthMenuItem = new MenuItem { Header = Localization.Loc.T("适合宽度") };
             ZoomFitWidthMenuItem.Click += ZoomFitWidth_Click;
             ZoomPresetMenu.Items.Add(ZoomFitWidthMenuItem);
-            ZoomFitPageMenuItem = new MenuItem();
+            ZoomFitPageMenuItem = new MenuItem { Header = Localization.Loc.T("适合页面") };
             ZoomFitPageMenuItem.Click += ZoomFitPage_Click;
             ZoomPresetMenu.Items.Add(ZoomFitPageMenuItem);
             // The seven preset items have no field and share one handler. ZoomPreset_Click
@@ -991,10 +991,10 @@ namespace PdfAnnotator
                 presetItem.Click += ZoomPreset_Click;
                 ZoomPresetMenu.Items.Add(presetItem);
             }
-            SpreadSingleMenuItem = new MenuItem();
+            SpreadSingleMenuItem = new MenuItem { Header = Localization.Loc.T("单页") };
             SpreadSingleMenuItem.Click += SpreadSingle_Click;
             ZoomPresetMenu.Items.Add(SpreadSingleMenuItem);
-            SpreadDoubleMenuItem = new MenuItem();
+            SpreadDoubleMenuItem = new MenuItem { Header = Localization.Loc.T("双页") };
             SpreadDoubleMenuItem.Click += SpreadDouble_Click;
             ZoomPresetMenu.Items.Add(SpreadDoubleMenuItem);
             // The context menu opens on right click, leaving the left click to
@@ -1034,10 +1034,10 @@ namespace PdfAnnotator
             OcrMenu.Items.Add(OcrFastStatusItem);
             OcrAccurateStatusItem = new MenuItem();
             OcrMenu.Items.Add(OcrAccurateStatusItem);
-            OcrFastMenuItem = new MenuItem();
+            OcrFastMenuItem = new MenuItem { Header = Localization.Loc.T("快速模式") };
             OcrFastMenuItem.Click += OcrFastMode_Click;
             OcrMenu.Items.Add(OcrFastMenuItem);
-            OcrAccurateMenuItem = new MenuItem();
+            OcrAccurateMenuItem = new MenuItem { Header = Localization.Loc.T("高精度模式") };
             OcrAccurateMenuItem.Click += OcrAccurateMode_Click;
             OcrMenu.Items.Add(OcrAccurateMenuItem);
             OcrPauseMenuItem = new MenuItem();
@@ -1045,10 +1045,10 @@ namespace PdfAnnotator
             OcrMenu.Items.Add(OcrPauseMenuItem);
             OcrLayoutSeparator = new Separator();
             OcrMenu.Items.Add(OcrLayoutSeparator);
-            OcrLayoutMenuItem = new MenuItem();
+            OcrLayoutMenuItem = new MenuItem { Header = Localization.Loc.T("下载版面识别组件") };
             OcrLayoutMenuItem.Click += OcrDownloadLayout_Click;
             OcrMenu.Items.Add(OcrLayoutMenuItem);
-            var ocrSettingsItem = new MenuItem();
+            var ocrSettingsItem = new MenuItem { Header = Localization.Loc.T("文字识别设置") };
             ocrSettingsItem.Click += OcrSettings_Click;
             OcrMenu.Items.Add(ocrSettingsItem);
             PageNavPillHost.ContextMenu = OcrMenu;
