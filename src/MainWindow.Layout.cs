@@ -243,6 +243,7 @@ namespace PdfAnnotator
             // Same handler as ToggleFileBrowserButton in the toolbar, so both buttons run the same
             // code.
             TitleBarSidebarButton.Click += ToggleFileBrowser_Click;
+            Glyph(TitleBarSidebarButton, "PanelLeftIcon", Localization.Loc.T("侧栏"));
 
             TitleBarText = new TextBlock
             {
@@ -255,21 +256,26 @@ namespace PdfAnnotator
 
             TitleBarAskButton = new Button();
             TitleBarAskButton.Click += TitleBarAsk_Click;
+            Glyph(TitleBarAskButton, "SparklesIcon", Localization.Loc.T("问 AI"));
             TitleBarThemeButton = new Button();
             // Shares ThemeToggleButton_Click with the toolbar's theme button.
             TitleBarThemeButton.Click += ThemeToggleButton_Click;
+            // UpdateToolbarThemeIcon gives both theme buttons their icon (Tag) and tip.
+            Glyph(TitleBarThemeButton);
             TitleBarActions = new StackPanel { Orientation = Orientation.Horizontal };
             TitleBarActions.Children.Add(TitleBarAskButton);
             TitleBarActions.Children.Add(TitleBarThemeButton);
 
-            var minimizeButton = new Button();
+            // The caption glyphs (CaptionMaxGlyph's too) are Segoe MDL2 Assets code points.
+            var minimizeButton = new Button { Content = "\uE921" };
             minimizeButton.Click += CaptionMinimize_Click;
             CaptionMaxGlyph = new TextBlock();
             CaptionMaxButton = new Button { Content = CaptionMaxGlyph };
-            var closeButton = new Button();
+            var closeButton = new Button { Content = "\uE8BB" };
             closeButton.Click += CaptionClose_Click;
             // Left to right: minimize, maximize, close.
             CaptionButtons = new StackPanel { Orientation = Orientation.Horizontal };
+            TextElement.SetFontFamily(CaptionButtons, new FontFamily("Segoe MDL2 Assets"));
             CaptionButtons.Children.Add(minimizeButton);
             CaptionButtons.Children.Add(CaptionMaxButton);
             CaptionButtons.Children.Add(closeButton);
@@ -501,17 +507,17 @@ namespace PdfAnnotator
             SidebarContainer.Children.Add(UserMenuButton);
 
             // サイドバー タブ
-            SidebarFilesTab = new RadioButton();
+            SidebarFilesTab = new RadioButton { Content = Localization.Loc.T("文件") };
             // The three tabs share one parent and have no GroupName, so checking one unchecks the
             // others. All three raise SidebarTab_Checked, which has only the sender to tell them
             // apart.
             SidebarFilesTab.Checked += SidebarTab_Checked;
 
             OutlineEditedMark = new ShapePath();
-            SidebarOutlineTab = new RadioButton { Content = OutlineEditedMark };
+            SidebarOutlineTab = new RadioButton { Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = Localization.Loc.T("大纲") }, OutlineEditedMark } } };
             SidebarOutlineTab.Checked += SidebarTab_Checked;
 
-            SidebarSearchTab = new RadioButton();
+            SidebarSearchTab = new RadioButton { Content = Localization.Loc.T("搜索") };
             SidebarSearchTab.Checked += SidebarTab_Checked;
 
             SidebarTabsPanel = new StackPanel { Orientation = Orientation.Horizontal };
@@ -552,10 +558,10 @@ namespace PdfAnnotator
             PenOptionsPanel = new Popup();
             PenOptionsPanel.Opened += PenOptionsPanel_Opened;
 
-            PenFountainStyle = new RadioButton();
+            PenFountainStyle = new RadioButton { Content = Localization.Loc.T("钢笔") };
             // Click, unlike Checked, also fires when the already selected style is clicked again.
             PenFountainStyle.Click += PenStyle_Click;
-            PenGelStyle = new RadioButton();
+            PenGelStyle = new RadioButton { Content = Localization.Loc.T("签字笔") };
             PenGelStyle.Click += PenStyle_Click;
             // The style buttons and the draw-mode buttons sit in different parent panels. They
             // form two separate radio groups, not one.
@@ -564,7 +570,7 @@ namespace PdfAnnotator
             stylePanel.Children.Add(PenGelStyle);
 
             PenRecentColorsPanel = new StackPanel { Orientation = Orientation.Horizontal };
-            var customColorButton = new Button();
+            var customColorButton = new Button { Content = Localization.Loc.T("自定义颜色") };
             customColorButton.Click += PenCustomColor_Click;
             var colorRow = new StackPanel { Orientation = Orientation.Horizontal };
             colorRow.Children.Add(PenRecentColorsPanel);
@@ -572,9 +578,9 @@ namespace PdfAnnotator
 
             PenSizePanel = new StackPanel { Orientation = Orientation.Horizontal };
 
-            PenFreehandMode = new RadioButton();
+            PenFreehandMode = new RadioButton { Content = Localization.Loc.T("自由绘制") };
             PenFreehandMode.Click += PenDrawMode_Click;
-            PenStraightMode = new RadioButton();
+            PenStraightMode = new RadioButton { Content = Localization.Loc.T("直线") };
             PenStraightMode.Click += PenDrawMode_Click;
             var drawModePanel = new StackPanel { Orientation = Orientation.Horizontal };
             drawModePanel.Children.Add(PenFreehandMode);
@@ -594,7 +600,7 @@ namespace PdfAnnotator
             HighlighterOptionsPanel.Opened += HighlighterOptionsPanel_Opened;
 
             HighlighterRecentColorsPanel = new StackPanel { Orientation = Orientation.Horizontal };
-            var customColorButton = new Button();
+            var customColorButton = new Button { Content = Localization.Loc.T("自定义颜色") };
             customColorButton.Click += HighlighterCustomColor_Click;
             var colorRow = new StackPanel { Orientation = Orientation.Horizontal };
             colorRow.Children.Add(HighlighterRecentColorsPanel);
@@ -602,9 +608,9 @@ namespace PdfAnnotator
 
             HighlighterSizePanel = new StackPanel { Orientation = Orientation.Horizontal };
 
-            HighlighterFreehandMode = new RadioButton();
+            HighlighterFreehandMode = new RadioButton { Content = Localization.Loc.T("自由绘制") };
             HighlighterFreehandMode.Click += HighlighterDrawMode_Click;
-            HighlighterStraightMode = new RadioButton();
+            HighlighterStraightMode = new RadioButton { Content = Localization.Loc.T("直线") };
             HighlighterStraightMode.Click += HighlighterDrawMode_Click;
             // A separate parent from the color and size rows, so these two buttons form their own
             // radio group.
@@ -624,15 +630,21 @@ namespace PdfAnnotator
             RectOptionsPanel = new Popup();
             RectOptionsPanel.Opened += RectOptionsPanel_Opened;
 
-            ShapeRectOption = new RadioButton();
+            // ShapeKind_Click and SyncShapeKindOptions read the kind from Uid.
+            ShapeRectOption = new RadioButton { Uid = "rect" };
+            Glyph(ShapeRectOption, "SquareIcon", Localization.Loc.T("矩形"));
             ShapeRectOption.Click += ShapeKind_Click;
-            ShapeEllipseOption = new RadioButton();
+            ShapeEllipseOption = new RadioButton { Uid = "ellipse" };
+            Glyph(ShapeEllipseOption, "EllipseShapeIcon", Localization.Loc.T("椭圆"));
             ShapeEllipseOption.Click += ShapeKind_Click;
-            ShapeArrowOption = new RadioButton();
+            ShapeArrowOption = new RadioButton { Uid = "arrow" };
+            Glyph(ShapeArrowOption, "ArrowShapeIcon", Localization.Loc.T("箭头"));
             ShapeArrowOption.Click += ShapeKind_Click;
-            ShapeCheckOption = new RadioButton();
+            ShapeCheckOption = new RadioButton { Uid = "check" };
+            Glyph(ShapeCheckOption, "CheckShapeIcon", Localization.Loc.T("对勾"));
             ShapeCheckOption.Click += ShapeKind_Click;
-            ShapeCrossOption = new RadioButton();
+            ShapeCrossOption = new RadioButton { Uid = "cross" };
+            Glyph(ShapeCrossOption, "CrossShapeIcon", Localization.Loc.T("叉号"));
             ShapeCrossOption.Click += ShapeKind_Click;
             // The five shape kinds form one radio group through their shared parent.
             // ShapeKind_Click has only the sender to tell them apart.
@@ -644,7 +656,7 @@ namespace PdfAnnotator
             ShapeKindPanel.Children.Add(ShapeCrossOption);
 
             RectRecentColorsPanel = new StackPanel { Orientation = Orientation.Horizontal };
-            var customColorButton = new Button();
+            var customColorButton = new Button { Content = Localization.Loc.T("自定义颜色") };
             customColorButton.Click += RectCustomColor_Click;
             var colorRow = new StackPanel { Orientation = Orientation.Horizontal };
             colorRow.Children.Add(RectRecentColorsPanel);
@@ -663,10 +675,10 @@ namespace PdfAnnotator
         {
             HomeWeekText = new TextBlock();
 
-            var openPdfButton = new Button();
+            var openPdfButton = new Button { Content = Localization.Loc.T("打开文件") };
             openPdfButton.Click += OpenPdf_Click;
 
-            HomeBackButton = new Button();
+            HomeBackButton = new Button { Content = Localization.Loc.T("返回") };
             HomeBackButton.Click += HomeBack_Click;
 
             var header = new StackPanel { Orientation = Orientation.Horizontal };
@@ -683,7 +695,7 @@ namespace PdfAnnotator
 
             // A Hyperlink is flow content, not a control, so it has to sit inside a TextBlock's
             // inlines.
-            var guideLink = new Hyperlink();
+            var guideLink = new Hyperlink(new Run(Localization.Loc.T("打开上手指南")));
             guideLink.Click += HomeGuide_Click;
             var guideText = new TextBlock();
             guideText.Inlines.Add(guideLink);
@@ -692,7 +704,7 @@ namespace PdfAnnotator
             HomeEmpty = new Grid();
             HomeEmpty.Children.Add(guideText);
 
-            HomeDropHint = new TextBlock();
+            HomeDropHint = new TextBlock { Text = Localization.Loc.T("把 PDF 拖到这里打开") };
 
             var content = new StackPanel();
             content.Children.Add(header);
@@ -727,6 +739,7 @@ namespace PdfAnnotator
             ToolbarItemsPanel = new StackPanel { Orientation = Orientation.Horizontal };
 
             ToggleFileBrowserButton = new Button();
+            Glyph(ToggleFileBrowserButton, "PanelLeftIcon", Localization.Loc.T("侧栏"));
             ToggleFileBrowserButton.Click += ToggleFileBrowser_Click;
             ToolbarItemsPanel.Children.Add(ToggleFileBrowserButton);
 
@@ -734,18 +747,21 @@ namespace PdfAnnotator
             // so WPF treats them as a single group. Checking any tool unchecks the previous one,
             // and that is what raises TextBoxMode_Unchecked and ObjectEditMode_Unchecked.
             TextSelectMode = new RadioButton();
+            Glyph(TextSelectMode, "TextCursorIcon", Localization.Loc.T("文本选择"));
             TextSelectMode.Checked += TextSelectMode_Checked;
             ToolbarItemsPanel.Children.Add(TextSelectMode);
 
             RegionAskMode = new RadioButton();
+            Glyph(RegionAskMode, "RegionAskIcon", Localization.Loc.T("框选问 AI"));
             RegionAskMode.Checked += RegionAskMode_Checked;
             ToolbarItemsPanel.Children.Add(RegionAskMode);
 
-            MoveMode = new RadioButton();
+            MoveMode = new RadioButton { Content = Localization.Loc.T("移动") };
             MoveMode.Checked += MoveMode_Checked;
             ToolbarItemsPanel.Children.Add(MoveMode);
 
             TranslateToggleButton = new ToggleButton();
+            Glyph(TranslateToggleButton, "LanguagesIcon", Localization.Loc.T("翻译"));
             // A ToggleButton flips IsChecked before its Click handler runs, so the handler sees
             // the new state.
             TranslateToggleButton.Click += TranslateToggle_Click;
@@ -773,10 +789,12 @@ namespace PdfAnnotator
             ToolbarItemsPanel.Children.Add(TranslateToggleButton);
 
             LearningToggleButton = new ToggleButton();
+            Glyph(LearningToggleButton, "BookOpenTextIcon", Localization.Loc.T("本书"));
             LearningToggleButton.Click += LearningToggle_Click;
             ToolbarItemsPanel.Children.Add(LearningToggleButton);
 
             PenMode = new RadioButton();
+            Glyph(PenMode, "PenToolIcon", Localization.Loc.T("笔"));
             PenMode.Checked += PenMode_Checked;
             // Checked fires only when the button changes to checked, and it runs before Click.
             // Click fires on every press, so pressing the pen tool while it is already active
@@ -785,62 +803,76 @@ namespace PdfAnnotator
             ToolbarItemsPanel.Children.Add(PenMode);
 
             HighlighterMode = new RadioButton();
+            Glyph(HighlighterMode, "HighlighterIcon", Localization.Loc.T("荧光笔"));
             HighlighterMode.Checked += HighlighterMode_Checked;
             HighlighterMode.Click += HighlighterMode_Click;
             ToolbarItemsPanel.Children.Add(HighlighterMode);
 
             RectMode = new RadioButton();
+            Glyph(RectMode, "SquareIcon", Localization.Loc.T("矩形"));
             RectMode.Checked += RectMode_Checked;
             RectMode.Click += RectMode_Click;
             ToolbarItemsPanel.Children.Add(RectMode);
 
             TextBoxMode = new RadioButton();
+            Glyph(TextBoxMode, "TextBoxToolIcon", Localization.Loc.T("文本框"));
             TextBoxMode.Checked += TextBoxMode_Checked;
             TextBoxMode.Unchecked += TextBoxMode_Unchecked;
             ToolbarItemsPanel.Children.Add(TextBoxMode);
 
             EraserMode = new RadioButton();
+            Glyph(EraserMode, "EraserIcon", Localization.Loc.T("橡皮擦"));
             EraserMode.Checked += EraserMode_Checked;
             ToolbarItemsPanel.Children.Add(EraserMode);
 
             UndoButton = new Button();
+            Glyph(UndoButton, "UndoIcon", Localization.Loc.T("撤销"));
             UndoButton.Click += Undo_Click;
             ToolbarItemsPanel.Children.Add(UndoButton);
 
             RedoButton = new Button();
+            Glyph(RedoButton, "RedoIcon", Localization.Loc.T("恢复"));
             RedoButton.Click += Redo_Click;
             ToolbarItemsPanel.Children.Add(RedoButton);
 
             ObjectEditMode = new RadioButton();
+            Glyph(ObjectEditMode, "ObjectEditToolIcon", Localization.Loc.T("编辑"));
             ObjectEditMode.Checked += ObjectEditMode_Checked;
             ObjectEditMode.Unchecked += ObjectEditMode_Unchecked;
             ToolbarItemsPanel.Children.Add(ObjectEditMode);
 
             RotateLeftButton = new Button();
+            Glyph(RotateLeftButton, "RotateCcwIcon", Localization.Loc.T("逆时针旋转 90°"));
             RotateLeftButton.Click += RotateLeft_Click;
             ToolbarItemsPanel.Children.Add(RotateLeftButton);
 
             RotateRightButton = new Button();
+            Glyph(RotateRightButton, "RotateCwIcon", Localization.Loc.T("顺时针旋转 90°"));
             RotateRightButton.Click += Rotate_Click;
             ToolbarItemsPanel.Children.Add(RotateRightButton);
 
             MergeSplitButton = new Button();
+            Glyph(MergeSplitButton, "LayoutGridIcon", Localization.Loc.T("页面管理…"));
             MergeSplitButton.Click += MergeSplit_Click;
             ToolbarItemsPanel.Children.Add(MergeSplitButton);
 
             AdCleanButton = new Button();
+            Glyph(AdCleanButton, "BrushCleaningIcon", Localization.Loc.T("清除广告 / 水印…"));
             AdCleanButton.Click += AdCleanButton_Click;
             ToolbarItemsPanel.Children.Add(AdCleanButton);
 
             StampButton = new Button();
+            Glyph(StampButton, "StampIcon", Localization.Loc.T("页眉页脚 / 水印…"));
             StampButton.Click += StampButton_Click;
             ToolbarItemsPanel.Children.Add(StampButton);
 
             SignButton = new Button();
+            Glyph(SignButton, "SignatureIcon", Localization.Loc.T("签名 / 盖章"));
             SignButton.Click += SignButton_Click;
             ToolbarItemsPanel.Children.Add(SignButton);
 
             ShareButton = new Button();
+            Glyph(ShareButton, "FileDownIcon", Localization.Loc.T("导出标记 PDF…"));
             ShareButton.Click += Share_Click;
             var shareMenu = new ContextMenu();
             shareMenu.Opened += ShareMenu_Opened;
@@ -862,18 +894,21 @@ namespace PdfAnnotator
             ToolbarItemsPanel.Children.Add(ShareButton);
 
             PrintButton = new Button();
+            Glyph(PrintButton, "PrinterIcon", Localization.Loc.T("打印…"));
             PrintButton.Click += Print_Click;
             ToolbarItemsPanel.Children.Add(PrintButton);
 
             ThemeToggleButton = new Button();
+            Glyph(ThemeToggleButton);
             ThemeToggleButton.Click += ThemeToggleButton_Click;
             ToolbarItemsPanel.Children.Add(ThemeToggleButton);
 
-            ToolbarCustomizeButton = new Button();
+            ToolbarCustomizeButton = new Button { Content = Localization.Loc.T("自定义工具栏") };
             ToolbarCustomizeButton.Click += ToolbarCustomize_Click;
             ToolbarItemsPanel.Children.Add(ToolbarCustomizeButton);
 
             ToolbarSettingsButton = new Button();
+            Glyph(ToolbarSettingsButton, "SettingsGearIcon", Localization.Loc.T("设置"));
             ToolbarSettingsButton.Click += (_, _) => OpenSettings();
             ToolbarItemsPanel.Children.Add(ToolbarSettingsButton);
 
@@ -882,6 +917,7 @@ namespace PdfAnnotator
             ToolbarItemsPanel.Children.Add(ToolbarSeparator);
 
             ToolbarMoreButton = new Button();
+            Glyph(ToolbarMoreButton, "DotsVerticalIcon", Localization.Loc.T("更多"));
             ToolbarMoreButton.Click += ToolbarMore_Click;
             ToolbarItemsPanel.Children.Add(ToolbarMoreButton);
 
@@ -904,23 +940,28 @@ namespace PdfAnnotator
         {
             ObjectEditStatusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
 
-            ObjectEditAddTextButton = new Button();
+            ObjectEditAddTextButton = new Button { Content = Localization.Loc.T("添加文字") };
             ObjectEditAddTextButton.Click += ObjectEditAddText_Click;
             ObjectEditInsertButton = new Button();
+            Glyph(ObjectEditInsertButton, "ImageIcon", Localization.Loc.T("插入图片"));
             ObjectEditInsertButton.Click += ObjectEditInsert_Click;
             ObjectEditSignButton = new Button();
+            Glyph(ObjectEditSignButton, "SignatureIcon", Localization.Loc.T("签名 / 盖章"));
             ObjectEditSignButton.Click += ObjectEditSign_Click;
             ObjectEditDeleteButton = new Button();
+            Glyph(ObjectEditDeleteButton, "TrashIcon", Localization.Loc.T("删除"));
             ObjectEditDeleteButton.Click += ObjectEditDelete_Click;
-            ObjectEditDeleteSameButton = new Button();
+            ObjectEditDeleteSameButton = new Button { Content = Localization.Loc.T("所有页删除") };
             ObjectEditDeleteSameButton.Click += ObjectEditDeleteSame_Click;
             ObjectEditUndoButton = new Button();
+            Glyph(ObjectEditUndoButton, "UndoIcon", Localization.Loc.T("撤销"));
             ObjectEditUndoButton.Click += ObjectEditUndo_Click;
             ObjectEditRedoButton = new Button();
+            Glyph(ObjectEditRedoButton, "RedoIcon", Localization.Loc.T("恢复"));
             ObjectEditRedoButton.Click += ObjectEditRedo_Click;
-            ObjectEditDiscardButton = new Button();
+            ObjectEditDiscardButton = new Button { Content = Localization.Loc.T("放弃修改") };
             ObjectEditDiscardButton.Click += ObjectEditDiscard_Click;
-            ObjectEditSaveButton = new Button();
+            ObjectEditSaveButton = new Button { Content = Localization.Loc.T("保存修改") };
             ObjectEditSaveButton.Click += ObjectEditSave_Click;
 
             // The status text comes first, then the buttons in the order they appear left to
@@ -957,6 +998,7 @@ namespace PdfAnnotator
                 VerticalAlignment = VerticalAlignment.Top
             };
             SignatureCloseButton.Click += SignatureClose_Click;
+            Glyph(SignatureCloseButton, "CloseXIcon", Localization.Loc.T("关闭"));
 
             // SignatureCloseButton is added after the main button in the same cell. Where they
             // overlap at the top right it is drawn above and takes the click.
@@ -966,7 +1008,7 @@ namespace PdfAnnotator
 
         private void BuildZoomPill()
         {
-            ZoomOutButton = new Button();
+            ZoomOutButton = new Button { Content = Localization.Loc.T("缩小") };
             ZoomOutButton.Click += ZoomOut_Click;
 
             ZoomText = new TextBlock();
@@ -1003,6 +1045,7 @@ namespace PdfAnnotator
 
             var zoomInButton = new Button();
             zoomInButton.Click += ZoomIn_Click;
+            Glyph(zoomInButton, "ZoomInIcon", Localization.Loc.T("放大"));
 
             // The zoom range 25%–300% (the ends of ZoomLadder); zoom steps and fits clamp to it.
             ZoomSlider = new Slider { Minimum = 0.25, Maximum = 3.0, Width = 120 };
@@ -1062,7 +1105,7 @@ namespace PdfAnnotator
             PageInputBox.PreviewKeyDown += PageInputBox_PreviewKeyDown;
             DataObject.AddPastingHandler(PageInputBox, PageInputBox_Pasting);
 
-            PageSlashText = new TextBlock();
+            PageSlashText = new TextBlock { Text = " / " };
             PageTotalText = new TextBlock();
 
             var pageContent = new StackPanel { Orientation = Orientation.Horizontal };
@@ -1193,6 +1236,20 @@ namespace PdfAnnotator
             frame.SetResourceReference(Border.BorderBrushProperty, "ReaderPageEdgeBrush");
             frame.AppendChild(page);
             return new DataTemplate(typeof(PdfPageViewModel)) { VisualTree = frame };
+        }
+
+        /// <summary>An icon button: the theme geometry goes into Tag, where UpdateSidebarButtons,
+        /// UpdateToolbarThemeIcon and ApplyShapeKindIcon swap it and UpdateGripTool reads it; the
+        /// content is an IconPath path drawing whatever Tag holds, and ScreenTip gives the name.
+        /// With no key the running code sets Tag and the tip itself.</summary>
+        private static void Glyph(ButtonBase button, string? iconKey = null, string? title = null)
+        {
+            if (iconKey != null) button.SetResourceReference(FrameworkElement.TagProperty, iconKey);
+            var icon = new ShapePath();
+            icon.SetResourceReference(FrameworkElement.StyleProperty, "IconPath");
+            icon.SetBinding(ShapePath.DataProperty, new Binding(nameof(FrameworkElement.Tag)) { Source = button });
+            button.Content = icon;
+            if (title != null) ScreenTip.SetTitle(button, title);
         }
 
         /// <summary>A home-view book: a flat button with its cover, title and progress line;
