@@ -435,6 +435,8 @@ namespace PdfAnnotator
                 VerticalAlignment = VerticalAlignment.Center
             };
             UserAvatarIcon = new ShapePath();
+            UserAvatarIcon.SetResourceReference(FrameworkElement.StyleProperty, "IconPath");
+            UserAvatarIcon.SetResourceReference(ShapePath.DataProperty, "UserRoundIcon");
             var avatarContent = new Grid();
             avatarContent.Children.Add(UserAvatarText);
             // UserAvatarIcon shares a cell with UserAvatarText and draws over it, so Visibility
