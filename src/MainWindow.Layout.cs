@@ -785,6 +785,9 @@ namespace PdfAnnotator
             engineMenu.Items.Add(TranslationEngineLocalMenuItem);
             engineMenu.Items.Add(TranslationEngineLlmMenuItem);
             translationMenu.Items.Add(engineMenu);
+            var translateSettingsItem = new MenuItem { Header = Localization.Loc.T("翻译设置") };
+            translateSettingsItem.Click += TranslateSettings_Click;
+            translationMenu.Items.Add(translateSettingsItem);
             // The context menu opens on right click, leaving the left click to
             // TranslateToggle_Click.
             TranslateToggleButton.ContextMenu = translationMenu;
