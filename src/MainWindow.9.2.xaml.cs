@@ -613,7 +613,7 @@ namespace PdfAnnotator
 
         private void DocumentOutlinePanel_AutoGenerateRequested(object sender, EventArgs e)
         {
-            if (string.IsNullOrEmpty(_currentPdfPath)) return;
+            if (string.IsNullOrEmpty(_currentPdfPath) || BlockIfProtected()) return;
             if (!Licensing.Entitlements.Require("outline_generate", this)) return;
 
             // 上次为本文档生成大纲时用的条件

@@ -240,6 +240,9 @@ namespace PdfAnnotator.Learning
             long? id = null;
             try
             {
+                // 记下书名，「全部对话」里按书显示
+                if (!standalone && CurrentBookProvider?.Invoke() is { } book)
+                    Db.SaveBook(book.FileHash, book.Title, book.FilePath, book.PageCount);
                 id = Db.AddSavedCard(new SavedCard
                 {
                     BookHash = standalone ? null : CurrentBookProvider?.Invoke()?.FileHash,

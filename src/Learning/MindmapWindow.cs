@@ -120,6 +120,15 @@ public sealed class MindmapWindow : Window
         if (page >= 0) _panel.NavigateTo(page, node.Kind == MindNodeKind.Chapter ? node.Chapter!.YFraction : 0);
     }
 
+    /// <summary>让 AI 给一章的导图标重点：学习栏发请求，结果在这里存下。</summary>
+    internal async void MarkKeyPoints(ChapterRow row)
+    {
+        var md = await _panel.RequestKeyPointsAsync(row);
+        if (md == null) return;
+        _panel.SaveChapterMarkdown(row, md);
+        RebuildFromHost(null);
+    }
+
     private void LoadViewState()
     {
         try
@@ -284,6 +293,18 @@ public sealed class MindmapWindow : Window
                 if (!n.FoldRect.IsEmpty && n.FoldRect.Contains(p)) { _owner.Toggle(n); e.Handled = true; return; }
                 if (n.Bounds.Contains(p)) { _owner.OpenNode(n); e.Handled = true; return; }
             }
+        }
+
+        protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseRightButtonUp(e);
+            var p = e.GetPosition(this);
+            var node = Root?.SelfAndDescendants().Where(Visible).FirstOrDefault(n => n.Bounds.Contains(p));
+            if (node?.Kind != MindNodeKind.Chapter || node.Chapter is not { HasMindmap: true } row) return;
+            var mark = new MenuItem { Header = Loc.T("标出重点"), IsEnabled = !row.IsGenerating };
+            mark.Click += (_, _) => _owner.MarkKeyPoints(row);
+            _ = new ContextMenu { Items = { mark }, PlacementTarget = this, IsOpen = true };
+            e.Handled = true;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
