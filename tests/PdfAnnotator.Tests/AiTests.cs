@@ -1,4 +1,6 @@
+using System.Text.Json;
 using PdfAnnotator.Learning;
+using PdfAnnotator.Licensing;
 using Stubs.Llm;
 
 namespace PdfAnnotator.Tests;
@@ -174,6 +176,7 @@ public class AiTests : IDisposable
         {
             var lines = new List<(string, int, double, double)>();
             if (printed % 2 == 1) lines.Add(($"{printed / 2 + 1} {chapters[printed / 2]}", 18, 72, 760));
+            if (printed % 2 == 1) lines.Add(($"{printed / 2 + 1}.1 Overview", 14, 72, 730));
             lines.Add(($"Body text on page {printed} about {chapters[(printed - 1) / 2]} and more words here.", 11, 72, 700));
             lines.Add(($"Another plain sentence of the body on page {printed}.", 11, 72, 684));
             lines.Add(($"{printed}", 10, 290, 40));
@@ -208,5 +211,168 @@ public class AiTests : IDisposable
             Assert.Equal(4, tree.Count);
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Font_route_nests_sections_under_chapters_and_excluded_headings_drop_out()
+    {
+        var dir = Directory.CreateTempSubdirectory("orchid-toc-").FullName;
+        try
+        {
+            var analysis = OutlineGenerator.Analyze(MakeBook(dir), null, null, CancellationToken.None);
+            // As the generate window filters: ticked sizes, an exclude keyword (which wins), then levels.
+            var filter = new OutlineGenerator.Filter { Sizes = { 18f, 14f }, Exclude = OutlineGenerator.Filter.ParseKeywords("Discussion，Appendix") };
+            var picked = analysis.Candidates.Where(filter.Matches).ToList();
+            OutlineGenerator.AssignLevels(picked, 2);
+            var tree = OutlineGenerator.BuildTree(picked);
+
+            Assert.Equal(new[] { "1 Introduction", "2 Methods", "3 Results" }, tree.Select(n => n.Title));
+            Assert.Equal("1.1 Overview", Assert.Single(tree[0].Children).Title);
+            Assert.Equal(2, tree[0].Children[0].PageIndex);
+            // Without its own chapter heading, 4.1 hangs under the chapter before it.
+            Assert.Equal(new[] { "3.1 Overview", "4.1 Overview" }, tree[2].Children.Select(n => n.Title));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Reading_time_adds_up_per_day_and_per_page_for_the_statistics()
+    {
+        using var db = new LearningDatabase();
+        string book = "book-" + Guid.NewGuid().ToString("N");
+        db.AddReadingTime(book, 2, 15);
+        db.AddReadingTime(book, 2, 15);
+        db.AddReadingTime(book, 5, 15);
+        db.AddReadingTime(book, -1, 15);    // no page known: counts for the day only
+        db.AddReadingTime(book, 7, 0);      // nothing to add
+
+        var stats = db.GetReadingStats(book, 1);
+        Assert.Equal(60, stats.TotalSeconds);
+        Assert.Equal(1, stats.DayCount);
+        Assert.Equal(DateTime.Today, stats.LastDay);
+        Assert.Equal((2, 30L), Assert.Single(stats.TopPages));
+        Assert.Equal(new Dictionary<int, long> { [2] = 30, [5] = 15 }, db.GetPageReadSeconds(book));
+        Assert.True(db.GetReadingSecondsSince(DateTime.Today) >= 60);
+    }
+
+    [Fact]
+    public void Conversations_are_grouped_and_favoured_and_a_deleted_one_comes_back_with_its_attachments()
+    {
+        using var db = new LearningDatabase();
+        string book = "book-" + Guid.NewGuid().ToString("N");
+        db.SaveBook(book, "热力学讲义", "/books/thermo.pdf", 10);
+        long a = db.AddSavedCard(new SavedCard { BookHash = book, Question = "什么是熵？", Body = "无序度。" });
+        long b = db.AddSavedCard(new SavedCard { BookHash = book, Question = "什么是焓？", Body = "热含量。" });
+        db.AddSavedCardAttachments(a, new[] { new SavedCardAttachment { Kind = "file", Name = "第 3 页", Content = "【P3】熵的定义" } });
+        long group = db.AddConversationGroup("物理");
+        db.SetSavedCardGroup(a, group);
+        db.SetSavedCardFavorite(b, true);
+
+        var all = db.GetAllSavedCards().Where(c => c.BookHash == book).ToList();
+        Assert.Equal(new[] { b, a }, all.Select(c => c.Id));             // favourites first
+        Assert.All(all, c => Assert.Equal("热力学讲义", c.BookTitle));     // the "all conversations" list names the book
+        Assert.Equal(group, all[1].GroupId);
+
+        // Deleting a group keeps its conversations, ungrouped.
+        db.DeleteConversationGroup(group);
+        Assert.DoesNotContain(db.GetConversationGroups(), g => g.Id == group);
+        Assert.Null(db.GetAllSavedCards().Single(c => c.Id == a).GroupId);
+
+        var backup = db.DeleteSavedCardUndoable(a);
+        Assert.Empty(db.GetSavedCardAttachments(a));
+        Assert.Equal(b, Assert.Single(db.GetSavedCards(book)).Id);
+        db.RestoreSavedCard(backup);
+        Assert.Equal(2, db.GetSavedCards(book).Count);
+        Assert.Equal("【P3】熵的定义", Assert.Single(db.GetSavedCardAttachments(a)).Content);
+    }
+
+    [Fact]
+    public async Task Request_log_keeps_each_exchange_under_its_book_and_entries_can_be_deleted()
+    {
+        using var db = new LearningDatabase();
+        string book = "book-" + Guid.NewGuid().ToString("N");
+        // As the learning panel hooks it up: every exchange lands in learning.db under the open book.
+        LlmClient.OnExchange = ex => { ex.BookHash = book; db.AddLlmExchange(ex); };
+        try
+        {
+            using (var ok = new LlmClient(_llm.BaseUrl, "sk-good", "stand-in-chat"))
+                await ok.ChatAsync("sys", "hello there", CancellationToken.None);
+            using (var bad = new LlmClient(_llm.BaseUrl, "sk-wrong", "stand-in-chat"))
+                await Assert.ThrowsAsync<LlmClient.FatalApiException>(() => bad.ChatAsync("sys", "again", CancellationToken.None));
+        }
+        finally { LlmClient.OnExchange = null; }
+
+        var log = db.GetLlmExchanges(book);
+        Assert.Equal(new[] { "again", "hello there" }, log.Select(e => e.UserContent));   // newest first
+        Assert.Equal(("error", "ok"), (log[0].Status, log[1].Status));
+        Assert.Equal("2 words: hello there", log[1].Response);
+        Assert.DoesNotContain(db.GetLlmExchanges("another-book"), e => e.BookHash == book);
+        db.DeleteLlmExchange(log[1].Id);
+        Assert.Equal("again", Assert.Single(db.GetLlmExchanges(book)).UserContent);
+    }
+
+    [Fact]
+    public async Task Key_points_are_taken_only_when_the_model_changed_nothing_but_bold()
+    {
+        const string map = "# 热力学\n## 熵 <!-- P3 -->\n- 无序度\n- 第二定律";
+        using var client = new LlmClient(_llm.BaseUrl, "sk-good", "stand-in-chat");
+        // The stand-in answers with its word count, which rewrites the nodes: the result is refused.
+        Assert.Null(await MindmapService.MarkKeyPointsAsync(client, "热力学", map, CancellationToken.None));
+        Assert.True(MindmapMarkdown.SameExceptBold(map, map.Replace("- 第二定律", "- **第二定律**")));
+        Assert.False(MindmapMarkdown.SameExceptBold(map, map.Replace("第二定律", "第三定律")));
+    }
+
+    [Fact]
+    public async Task An_edited_prompt_is_saved_and_is_what_the_model_is_sent()
+    {
+        const string key = LearningPrompts.KeyMindmap;
+        const string mine = "把章节整理成大纲，只列三条。";
+        try
+        {
+            LearningPrompts.Set(key, mine);
+            LearningPrompts.Save();
+            var saved = JsonSerializer.Deserialize<Dictionary<string, string>>(
+                File.ReadAllText(Path.Combine(AppPaths.DataDir, "learning-prompts.json")));
+            Assert.Equal(mine, saved![key]);
+
+            using var client = new LlmClient(_llm.BaseUrl, "sk-good", "stand-in-chat");
+            await MindmapService.GenerateMarkdownAsync(client, "热力学", "熵", CancellationToken.None);
+            var system = JsonDocument.Parse(_llm.Requests.Last()).RootElement.GetProperty("messages")[0];
+            Assert.Equal("system", system.GetProperty("role").GetString());
+            Assert.StartsWith(mine, system.GetProperty("content").GetString());
+
+            // The editor's "restore default" puts the default text back: no longer an override.
+            LearningPrompts.Set(key, LearningPrompts.All.Single(p => p.Key == key).Default);
+            Assert.False(LearningPrompts.IsCustomized(key));
+        }
+        finally { LearningPrompts.Reset(key); LearningPrompts.Save(); }
+    }
+
+    [Fact]
+    public async Task Feature_routes_pick_profile_and_model_and_the_official_marker_goes_to_the_account_service()
+    {
+        using var local = new LlmStandIn("");      // a local server that needs no key
+        var settings = new AppSettings
+        {
+            LlmProfiles =
+            {
+                new LlmProfile { Name = "local", BaseUrl = local.BaseUrl, Models = { "stand-in-chat", "stand-in-vision" } },
+                new LlmProfile { Name = "官方", BaseUrl = OfficialAi.BaseUrlMarker, Models = { "auto" } },
+            },
+            DefaultProfileName = "local",
+            LlmFeatureRoutes =
+            {
+                ["tutor"] = new LlmRoute { ProfileName = "local", Model = "stand-in-vision" },
+                ["mindmap"] = new LlmRoute { ProfileName = "官方" },
+            },
+        };
+        Assert.Equal("stand-in-chat", settings.ResolveLlm(LlmFeatures.Translation)!.Value.Model);   // no route: default profile
+        var official = settings.ResolveLlm(LlmFeatures.Mindmap)!.Value;
+        Assert.Equal(OfficialAi.Endpoint, official.BaseUrl);
+        Assert.Equal("auto", official.Model);
+
+        using var tutor = LlmClient.ForFeature(settings, LlmFeatures.Tutor)!;
+        Assert.Equal("1 words: question", await tutor.ChatAsync("sys", "question", CancellationToken.None));
+        Assert.Equal("stand-in-vision", JsonDocument.Parse(local.Requests.Last()).RootElement.GetProperty("model").GetString());
     }
 }
