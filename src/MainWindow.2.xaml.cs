@@ -140,7 +140,6 @@ namespace PdfAnnotator
 
         // 命令面板可直接调用的命令（对标 VS Code 的 Ctrl+Shift+P）
         // Gesture 里 + 表示组合键本身（Ctrl++），直接显示不走 ToFriendlyShortcut
-#if REPEAT // PaletteCommands(): built from MainWindow.Foundation.cs
         private List<PaletteCommand> PaletteCommands()
         {
             string tools = Loc.T("工具"), view = Loc.T("视图"), file = Loc.T("文件"),
@@ -150,7 +149,7 @@ namespace PdfAnnotator
             string[] groups = [view, Loc.T("阅读"), Loc.T("标记"), page, export, view];
             var commands = new List<PaletteCommand>
             {
-                new(Loc.T("打开文件"), file, "Ctrl+O", "open pdf", () => RecentCommandClicked(null, new RoutedEventArgs())),
+                new(Loc.T("打开文件"), file, "Ctrl+O", "open pdf", () => OpenPdf_Click(this, new RoutedEventArgs())),
                 new(Loc.T("在读：最近读的文档"), file, "Ctrl+Shift+O",
                     "home recent books documents library 书架 文档 首页 最近", ShowHome),
                 new(Loc.T("保存标记"), file, "Ctrl+S", "save", SaveMarksCommand, () => _pdfDocument != null),
@@ -158,9 +157,9 @@ namespace PdfAnnotator
                     "password decrypt unlock encrypted 密码 解密 加密 移除",
                     SaveUnprotectedCopy, () => IsProtectedDocument),
                 new(Loc.T("导出本目录及子目录所有带标记的 PDF"), export, "", "batch export folder marked 批量 导出",
-                    () => BatchExportFolder_Click(this, new RoutedEventArgs()), () => HasAnyMarks),
+                    () => ExportMarkedTree_Click(this, new RoutedEventArgs()), () => _annotationDb != null),
                 new(Loc.T("导出带标记的文件夹副本"), export, "", "copy folder marked export 副本 复制 文件夹 导出",
-                    () => CopyFolderExport_Click(this, new RoutedEventArgs()), () => HasAnyMarks),
+                    () => ExportMarkedFolderCopy_Click(this, new RoutedEventArgs()), () => _annotationDb != null),
                 new(Loc.T("导出为 Word"), export, "", "export word docx doc 导出 文档",
                     () => ExportWord_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
                 new(Loc.T("导出 Markdown"), export, "Ctrl+Shift+E", "export markdown md",
@@ -176,47 +175,47 @@ namespace PdfAnnotator
                 new(Loc.T("缩放到 100%"), view, "Ctrl+0", "zoom reset 缩放",
                     () => ZoomReset_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
                 new(Loc.T("适合宽度"), view, "", "fit width 缩放",
-                    () => Layout_Checked(FitWidthPresetButton, new RoutedEventArgs()), () => _pdfDocument != null),
+                    () => ZoomFitWidth_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
                 new(Loc.T("适合页面"), view, "", "fit page 缩放",
-                    () => Layout_Checked(FitPagePresetButton, new RoutedEventArgs()), () => _pdfDocument != null),
+                    () => ZoomFitPage_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
                 new(Loc.T("单页"), view, "", "single page one column 一列 单页 布局",
-                    () => Layout_Checked(SingleColumnLayoutButton, new RoutedEventArgs()), () => _pdfDocument != null),
+                    () => SpreadSingle_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
                 new(Loc.T("双页"), view, "", "two pages double spread facing book 对开 双页 布局",
-                    () => Layout_Checked(ContinuousDualLayoutButton, new RoutedEventArgs()), () => _pdfDocument != null),
-                new(Loc.T("白天模式"), view, "", "light theme 主题", () => SetNightMode(false)),
-                new(Loc.T("夜间模式"), view, "", "dark night theme 主题 黑", () => SetNightMode(true)),
+                    () => SpreadDouble_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+                new(Loc.T("白天模式"), view, "", "light theme 主题", () => SetThemeMode("Light")),
+                new(Loc.T("夜间模式"), view, "", "dark night theme 主题 黑", () => SetThemeMode("Dark")),
                 new(Loc.T("签名 / 盖章"), page, "", "sign signature seal stamp 签名 盖章 印章 手写",
-                    () => SignPage_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
+                    () => SignButton_Click(this, new RoutedEventArgs()), () => _pdfDocument != null),
                 new(Loc.T("骑缝章"), page, "", "seal seam cross page stamp 骑缝章 骑缝 印章 盖章",
                     ShowSealSeamDialog, () => _pdfDocument != null),
-                new(Loc.T("问 AI"), tools, "Alt+Q", "ask ai chat 提问", () => _chatManager.Send()),
+                new(Loc.T("问 AI"), tools, "Alt+Q", "ask ai chat 提问", () => TitleBarAsk_Click(this, new RoutedEventArgs())),
                 new(Loc.T("显示 / 收起晾图架"), tools, "Ctrl+Alt+T", "screenshot 截图",
                     ScreenshotLine.ScreenshotLineHost.Toggle,
                     () => ScreenshotLine.ScreenshotLineHost.Enabled),
                 new(Loc.T("立即备份"), tools, "", "backup", BackupNow),
                 new(Loc.T("设置"), app, "Ctrl+,", "settings preferences options 选项",
-                    () => SettingsMenu_Click(this, new RoutedEventArgs())),
+                    () => OpenSettings()),
                 new(Loc.T("自定义工具栏"), app, "", "toolbar customize buttons 工具栏 按钮",
-                    () => ToolbarButtonsMenu_Click(this, new RoutedEventArgs())),
+                    () => OpenToolbarWindow(null)),
                 new(Loc.T("快捷键"), app, "?", "shortcuts keys 键盘",
-                    () => ShortcutHelpMenu_Click(this, new RoutedEventArgs())),
+                    () => Shortcuts.ShowSheet(this)),
                 new(Loc.T("打开上手指南"), app, "", "guide getting started tutorial 教程 新手", OpenGuide),
                 new(Loc.T("检查更新"), app, "", "update",
-                    () => _ = CheckForUpdatesAsync(this, true)),
+                    () => _ = CheckForUpdatesAsync(true)),
                 new(Loc.T("帮助手册"), app, "F1", "help manual docs 说明 文档",
-                    () => FunctionHelp_Click(this, new RoutedEventArgs())),
+                    () => OpenHelp()),
                 new(Loc.T("关于 OrchidNote"), app, "", "about version 版本", ShowAboutDialog),
             };
 
             // 工具栏的开关 / 切换 / 数值类按钮也能搜到
-            int insert = commands.FindIndex(c => c.Gesture.StartsWith("Ctrl+S"));
+            int insert = commands.FindIndex(c => c.Keys.StartsWith("Ctrl+S"));
             // Every gesture starting with "Ctrl+Shift" also starts with "Ctrl+S", so the first
             // match is the Ctrl+Shift+O entry at index 1. Toolbar commands are therefore inserted
             // right after "打开文件". A list with no such gesture gives -1, which Insert rejects.
             var named = new HashSet<string>(commands.Select(c => c.Title));
-            foreach (var f in _toolbarFeatures.Where(f => f.Invoke != null && !named.Contains(f.Header)))
+            foreach (var f in _toolbarFeatures.Where(f => f.Header.Length > 0 && !named.Contains(f.Header)))
                 commands.Insert(insert++, new PaletteCommand(
-                    f.Header, groups[f.Group], f.Gesture, f.Id, f.Invoke, f.CanInvoke));
+                    f.Header, groups[f.Group], f.Gesture, f.Id, () => InvokeFeature(f), () => f.IsEnabled?.Invoke() ?? true));
 
             // This set is rebuilt after the toolbar insertions, so settings entries are also
             // skipped when a toolbar header already uses their title.
@@ -233,10 +232,9 @@ namespace PdfAnnotator
             // category missing from order, such as the "设置 · …" entries, gets IndexOf -1 and sorts
             // ahead of the file group.
             return commands
-                .OrderBy(c => Array.IndexOf(order, c.Category))
+                .OrderBy(c => Array.IndexOf(order, c.Group))
                 .ToList();
         }
-#endif
 
 #if REPEAT // ShowOutlineTab(): built from MainWindow.Foundation.cs
         private void ShowOutlineTab()

@@ -35,6 +35,7 @@ using WpfTransform = System.Windows.Media.Transform;
 public partial class MainWindow : Window
 {
     // ——— 命令板与设置搜索 ———
+#if REPEAT // PaletteCommands(): built from MainWindow.2.xaml.cs
     private List<PaletteCommand> PaletteCommands()
     {
         string cToolCategory = Loc.T("工具");
@@ -93,6 +94,7 @@ public partial class MainWindow : Window
         }
         return commands;
     }
+#endif
 
     // ——— 大纲 ———
     private void ShowOutlineTab()

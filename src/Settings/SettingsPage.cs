@@ -46,12 +46,6 @@ namespace PdfAnnotator.Settings
         string Title,
         string Description)
     {
-        /// <summary>The page id, under the name the palette passes to OpenSettings.</summary>
-        public string PageKey => PageId;
-
-        /// <summary>The row id, under the name the palette passes to OpenSettings.</summary>
-        public string AreaTitle => RowId;
-
         /// <summary>What the palette runs for this row: flips a toggle, or presses a row's only button; null for other rows.</summary>
         public Action? Set { get; init; }
 

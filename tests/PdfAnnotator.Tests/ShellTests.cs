@@ -53,8 +53,6 @@ public class ShellTests
         Assert.True(SettingsSearchPage.InvokeSet(row));
         Assert.True(on);
         Assert.False(SettingsSearchPage.InvokeSet(new SettingsEntry("general", "通用", "info", "版本", "")));
-        // The palette hands rows to OpenSettings(page, row) under these names.
-        Assert.Equal(("general", "log"), (row.PageKey, row.AreaTitle));
     }
 
     [Fact]
