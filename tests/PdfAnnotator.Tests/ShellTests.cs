@@ -88,6 +88,26 @@ public class ShellTests
         Assert.Equal("快捷键", PdfAnnotator.Help.HelpTopics.Title("shortcuts"));
     }
 
+    [Fact]
+    public void Image_to_pdf_page_size_chosen_in_settings_sizes_the_pages()
+    {
+        // The general page's row writes ImagePdfSize.Mode; the screenshot line, Explorer's convert and
+        // image merge read it back through PageSize (other processes, hence the file).
+        try
+        {
+            ImagePdfSize.Mode = "a4";
+            Assert.Equal("a4", ImagePdfSize.Mode);
+            var (w, h) = ImagePdfSize.PageSize(1000, 2000);
+            Assert.Equal(595.28, w, 2);
+            Assert.Equal(1190.56, h, 2);
+
+            ImagePdfSize.Mode = "nonsense";
+            Assert.Equal("image", ImagePdfSize.Mode);
+            Assert.Equal((750.0, 1500.0), ImagePdfSize.PageSize(1000, 2000));
+        }
+        finally { ImagePdfSize.Mode = "image"; }
+    }
+
     private static string Image(string name)
     {
         Directory.CreateDirectory(LineStore.Folder);
