@@ -400,6 +400,7 @@ public partial class MainWindow : Window
 			b.Buttons("upgrade", Loc.T("升级到 Pro"), null, (Loc.T("升级"), delegate
 			{
 				UpgradeWindow.ShowUpgrade(this);
+				b.Refresh();
 			}));
 		}
 		if (isPro)
@@ -409,9 +410,9 @@ public partial class MainWindow : Window
 				UserMenuManage_Click(this, new RoutedEventArgs());
 			}));
 		}
-		b.Buttons("logout", Loc.T("退出登录"), Loc.T("退出后会员功能和 AI 要重新登录才能用，标记和笔记不受影响"), (Loc.T("退出"), delegate
+		b.Buttons("logout", Loc.T("退出登录"), Loc.T("退出后会员功能和 AI 要重新登录才能用，标记和笔记不受影响"), (Loc.T("退出"), async delegate
 		{
-			UserMenuAccount_Click(this, new RoutedEventArgs());
+			if (await SignOutAsync()) b.Refresh();
 		}));
 	}
 

@@ -484,7 +484,6 @@ namespace PdfAnnotator
         }
 
         // ------------------- 用户菜单 -------------------
-#if REPEAT // UserMenuManage_Click(object,RoutedEventArgs): built from MainWindow.Updates.cs
         private async void UserMenuManage_Click(object sender, RoutedEventArgs e)
         {
             // A store-billed Pro plan without an online subscription is managed through the store,
@@ -503,7 +502,6 @@ namespace PdfAnnotator
                 ThemedMessageBox.Show(this, message, Loc.T("管理订阅"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
-#endif
 
 #if REPEAT // UserMenuPassword_Click(object,RoutedEventArgs): built from MainWindow.Updates.cs
         private async void UserMenuPassword_Click(object sender, RoutedEventArgs e)

@@ -498,6 +498,7 @@ namespace PdfAnnotator
             UserMenu.Items.Add(UserMenuAccountSeparator);
 
             UserMenuAccountIcon = new ShapePath();
+            UserMenuAccountIcon.SetResourceReference(FrameworkElement.StyleProperty, "MenuIcon");
             UserMenuAccountItem = new MenuItem { Icon = UserMenuAccountIcon };
             UserMenuAccountItem.Click += UserMenuAccount_Click;
             UserMenu.Items.Add(UserMenuAccountItem);

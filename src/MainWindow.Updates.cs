@@ -176,6 +176,7 @@ namespace PdfAnnotator
         private void UserMenuUpgrade_Click(object sender, RoutedEventArgs e)
             => UpgradeWindow.ShowUpgrade(this);
 
+#if REPEAT // UserMenuManage_Click(object,RoutedEventArgs): built from MainWindow.5.xaml.cs
         private async void UserMenuManage_Click(object sender, RoutedEventArgs e)
         {
             var r = await Billing.OpenPortalAsync();
@@ -185,6 +186,7 @@ namespace PdfAnnotator
                     : r.Message ?? Loc.T("打开失败"), Loc.T("管理订阅"),
                 MessageBoxButton.OK, MessageBoxImage.Information);
         }
+#endif
 
         /// 用户主动设置或修改密码
         private async void UserMenuPassword_Click(object sender, RoutedEventArgs e)
