@@ -150,6 +150,51 @@ public class LicensingTests
     }
 
     [Fact]
+    public async Task UpdateDownload_KeepsOnlyAnInstallerOfTheSignedHash()
+    {
+        // The installer host named by a signed manifest: here a listener on this machine.
+        byte[] installer = RandomNumberGenerator.GetBytes(70_000);
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        string url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var host = new System.Net.HttpListener { Prefixes = { url } };
+        host.Start();
+        _ = Task.Run(async () =>
+        {
+            while (host.IsListening)
+            {
+                var ctx = await host.GetContextAsync();
+                ctx.Response.ContentLength64 = installer.Length;
+                await ctx.Response.OutputStream.WriteAsync(installer);
+                ctx.Response.Close();
+            }
+        });
+        var manifest = new UpdateManifest
+        {
+            Kind = UpdateManifest.KindValue, Version = "99.0.0", Url = url + "setup.exe", Size = installer.Length,
+            Sha256 = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant(),
+        };
+        var forged = new UpdateManifest
+        {
+            Kind = manifest.Kind, Version = manifest.Version, Url = manifest.Url, Size = manifest.Size,
+            Sha256 = new string('0', 64),
+        };
+        try
+        {
+            await Assert.ThrowsAsync<InvalidDataException>(() => UpdateService.DownloadAsync(forged, null, default));
+            Assert.Empty(Directory.GetFiles(UpdateService.DownloadDir));
+
+            string path = await UpdateService.DownloadAsync(manifest, null, default);
+            Assert.Equal(installer, File.ReadAllBytes(path));
+        }
+        finally
+        {
+            foreach (var f in Directory.GetFiles(UpdateService.DownloadDir)) File.Delete(f);
+        }
+    }
+
+    [Fact]
     public async Task UsagePing_IsSentOnceADay_AndNotWhenStatsAreOff()
     {
         // The ping goes out from installed copies only (an uninstaller beside the program).
