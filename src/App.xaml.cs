@@ -163,14 +163,18 @@ public partial class App : Application
                 }
                 else if (commandLineArg == "--export-doc")
                 {
-                    // 命令行导出 Markdown / Word：纯后台，退出码见 DocExportCommand
-                    Shutdown(DocExportCommand.Run(e.Args.Skip(1).ToList()));
+                    // 命令行导出 Markdown / Word：纯后台，退出码见 DocExportCommand；与界面里一样先过功能门
+                    Licensing.Account.Initialize();
+                    Licensing.Entitlements.Initialize();
+                    Shutdown(Licensing.Entitlements.Require("doc_export") ? DocExportCommand.Run(e.Args.Skip(1).ToList()) : 1);
                     return;
                 }
                 else if (commandLineArg == "--extract-tables")
                 {
-                    // 有线表格 → JSON：纯后台，退出码见 TableExtractCommand
-                    Shutdown(TableExtractCommand.Run(e.Args.Skip(1).ToList()));
+                    // 有线表格 → JSON：纯后台，退出码见 TableExtractCommand；与界面里一样先过功能门
+                    Licensing.Account.Initialize();
+                    Licensing.Entitlements.Initialize();
+                    Shutdown(Licensing.Entitlements.Require("table_export") ? TableExtractCommand.Run(e.Args.Skip(1).ToList()) : 1);
                     return;
                 }
                 else if (commandLineArg == "--convert-word")
