@@ -222,11 +222,10 @@ namespace PdfAnnotator
             var titles = new HashSet<string>(commands.Select(c => c.Title));
 
             // 设置里的每一项都能搜到
-            // A row with nothing to run in place (a choice, an info line) opens the settings window on it.
-            foreach (var e in SettingsIndex().Where(e => !titles.Contains(e.Title)))
+            foreach (var e in SettingsIndex().Where(e => e.Set != null && !titles.Contains(e.Title)))
                 commands.Add(new PaletteCommand(e.Title,
                     Loc.F("设置 · {0}", e.PageTitle), "", e.Description ?? "",
-                    () => { if (!SettingsSearchPage.InvokeSet(e)) OpenSettings(e.PageId, e.RowId); }) { SearchOnly = true });
+                    () => _ = SettingsSearchPage.InvokeSet(e)) { SearchOnly = true });
 
             string[] order = [file, export, view, Loc.T("阅读"), Loc.T("标记"), page, tools, app];
             // OrderBy is stable, so commands keep their list order within each category. A
