@@ -14,6 +14,7 @@ namespace PdfAnnotator.Learning;
 /// <summary>
 /// 全书思维导图：书名为根，各章为一级分支，章下是该章导图 Markdown 解析出的要点（<see cref="MindmapMarkdown"/>）。
 /// 点节点翻到它的页；点节点旁的 ± 折叠 / 展开；还没有导图的章，点「生成」就让学习栏生成。
+/// 右键章节让 AI 标出重点，右键要点到本章的页里找它的原文。
 /// 折叠状态按书存在学习库（MindmapViewState）。
 /// </summary>
 public sealed class MindmapWindow : Window
@@ -127,6 +128,15 @@ public sealed class MindmapWindow : Window
         if (md == null) return;
         _panel.SaveChapterMarkdown(row, md);
         RebuildFromHost(null);
+    }
+
+    /// <summary>在本章的页里找这个要点的原文并翻过去；找不到就翻到它所在标题的页。</summary>
+    internal async void LocateSource(MindNode node)
+    {
+        if (node.Chapter is not { } row) return;
+        int page = await _panel.LocateTextAsync(row, node.PlainText);
+        if (page < 0) page = node.EffectivePage;
+        if (page >= 0) _panel.NavigateTo(page, 0);
     }
 
     private void LoadViewState()
@@ -300,10 +310,20 @@ public sealed class MindmapWindow : Window
             base.OnMouseRightButtonUp(e);
             var p = e.GetPosition(this);
             var node = Root?.SelfAndDescendants().Where(Visible).FirstOrDefault(n => n.Bounds.Contains(p));
-            if (node?.Kind != MindNodeKind.Chapter || node.Chapter is not { HasMindmap: true } row) return;
-            var mark = new MenuItem { Header = Loc.T("标出重点"), IsEnabled = !row.IsGenerating };
-            mark.Click += (_, _) => _owner.MarkKeyPoints(row);
-            _ = new ContextMenu { Items = { mark }, PlacementTarget = this, IsOpen = true };
+            if (node?.Chapter is not { } row) return;
+            MenuItem item;
+            if (node.Kind == MindNodeKind.Chapter && row.HasMindmap)
+            {
+                item = new MenuItem { Header = Loc.T("标出重点"), IsEnabled = !row.IsGenerating };
+                item.Click += (_, _) => _owner.MarkKeyPoints(row);
+            }
+            else if (node.Kind == MindNodeKind.Topic)
+            {
+                item = new MenuItem { Header = Loc.T("原文") };
+                item.Click += (_, _) => _owner.LocateSource(node);
+            }
+            else return;
+            _ = new ContextMenu { Items = { item }, PlacementTarget = this, IsOpen = true };
             e.Handled = true;
         }
 
