@@ -14,7 +14,7 @@ namespace PdfAnnotator.Learning;
 /// <summary>
 /// 全书思维导图：书名为根，各章为一级分支，章下是该章导图 Markdown 解析出的要点（<see cref="MindmapMarkdown"/>）。
 /// 点节点翻到它的页；点节点旁的 ± 折叠 / 展开；还没有导图的章，点「生成」就让学习栏生成。
-/// 右键章节让 AI 标出重点，右键要点到本章的页里找它的原文。
+/// 右键章节让 AI 标出重点；右键要点可到本章的页里找它的原文，或自己标 / 取消重点。
 /// 折叠状态按书存在学习库（MindmapViewState）。
 /// </summary>
 public sealed class MindmapWindow : Window
@@ -25,11 +25,13 @@ public sealed class MindmapWindow : Window
     private HashSet<string> _collapsed = new();
 
     public string BookHash { get; }
+    private readonly string _bookTitle;
 
     public MindmapWindow(LearningPanel panel, BookRecord book)
     {
         _panel = panel;
         BookHash = book.FileHash;
+        _bookTitle = book.Title;
         Title = Loc.F("思维导图 - {0}", book.Title);
         Width = 960;
         Height = 640;
@@ -53,7 +55,7 @@ public sealed class MindmapWindow : Window
         var root = new MindNode
         {
             Kind = MindNodeKind.Book,
-            PlainText = book?.Title ?? Title,
+            PlainText = book?.Title ?? _bookTitle,
             Key = "",
         };
         root.Runs.Add(new MindRun { Text = root.PlainText, Bold = true });
@@ -127,6 +129,14 @@ public sealed class MindmapWindow : Window
         var md = await _panel.RequestKeyPointsAsync(row);
         if (md == null) return;
         _panel.SaveChapterMarkdown(row, md);
+        RebuildFromHost(null);
+    }
+
+    /// <summary>给一个要点加上 / 去掉重点（粗体），存回本章导图。</summary>
+    internal void ToggleImportant(ChapterRow row, int line)
+    {
+        if (row.MindmapMarkdown is not { } md) return;
+        _panel.SaveChapterMarkdown(row, MindmapMarkdown.ToggleImportant(md, line));
         RebuildFromHost(null);
     }
 
@@ -311,19 +321,24 @@ public sealed class MindmapWindow : Window
             var p = e.GetPosition(this);
             var node = Root?.SelfAndDescendants().Where(Visible).FirstOrDefault(n => n.Bounds.Contains(p));
             if (node?.Chapter is not { } row) return;
-            MenuItem item;
+            var menu = new ContextMenu { PlacementTarget = this };
             if (node.Kind == MindNodeKind.Chapter && row.HasMindmap)
             {
-                item = new MenuItem { Header = Loc.T("标出重点"), IsEnabled = !row.IsGenerating };
-                item.Click += (_, _) => _owner.MarkKeyPoints(row);
+                var mark = new MenuItem { Header = Loc.T("标出重点"), IsEnabled = !row.IsGenerating };
+                mark.Click += (_, _) => _owner.MarkKeyPoints(row);
+                menu.Items.Add(mark);
             }
             else if (node.Kind == MindNodeKind.Topic)
             {
-                item = new MenuItem { Header = Loc.T("原文") };
-                item.Click += (_, _) => _owner.LocateSource(node);
+                var source = new MenuItem { Header = Loc.T("原文") };
+                source.Click += (_, _) => _owner.LocateSource(node);
+                var important = new MenuItem { Header = Loc.T("重点"), IsCheckable = true, IsChecked = node.Important, IsEnabled = !row.IsGenerating };
+                important.Click += (_, _) => _owner.ToggleImportant(row, node.Line);
+                menu.Items.Add(source);
+                menu.Items.Add(important);
             }
             else return;
-            _ = new ContextMenu { Items = { item }, PlacementTarget = this, IsOpen = true };
+            menu.IsOpen = true;
             e.Handled = true;
         }
 
