@@ -483,6 +483,8 @@ namespace PdfAnnotator
             {
                 UiScale.Attach(e);
             }
+            // UiScale.Apply ran before this window existed, so the window takes its text mode here.
+            UiScale.ApplyTextMode(this);
 
             UiScale.Changed += OnUiScaleChanged;
             Closed += (_, _) => UiScale.Changed -= OnUiScaleChanged;

@@ -292,6 +292,8 @@ namespace PdfAnnotator
             Grid.SetColumn(CaptionButtons, 1);
             Grid.SetColumnSpan(TitleBarText, 2);
             Grid.SetColumnSpan(TitleBarTopEdge, 2);
+            // The bar lies in the WindowChrome caption; only parts marked hit-test visible take clicks there.
+            foreach (var part in new UIElement[] { TitleBarSidebarButton, rightArea, CaptionButtons }) System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(part, true);
 
             TitleBar.Children.Add(TitleBarSidebarButton);
             TitleBar.Children.Add(TitleBarText);

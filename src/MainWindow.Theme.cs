@@ -93,7 +93,6 @@ namespace PdfAnnotator
         /// 按钮切换亮 / 暗。自动模式下这是临时的——日出日落模式记到下一个切换点，
         /// 跟随系统模式记下当前系统主题，到点或者系统翻过来就作废。固定模式直接写设置。
         /// </summary>
-#if REPEAT // ToggleThemeManually(): built from MainWindow.xaml.ThemeAuto.cs
         private void ToggleThemeManually()
         {
             Dispatcher.BeginInvoke(() =>
@@ -130,7 +129,6 @@ namespace PdfAnnotator
             }
             SwitchTheme(next);
         }
-#endif
 
         /// <summary>主题真的变了才保存、应用并刷新页面反色；工具栏图标每次都刷新。</summary>
         private void SwitchTheme(string theme)

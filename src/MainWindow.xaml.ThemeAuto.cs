@@ -94,6 +94,7 @@ namespace PdfAnnotator
         /// Flips what is shown now. In an automatic mode it sets a temporary override and leaves
         /// the mode alone; in a fixed mode the mode itself becomes the target.
         /// </summary>
+#if REPEAT // ToggleThemeManually(): built from MainWindow.Theme.cs
         private void ToggleThemeManually()
         {
             // The tip is queued before the switch and checks _isDarkTheme when it runs, so it
@@ -133,6 +134,7 @@ namespace PdfAnnotator
             }
             SwitchTheme(target);
         }
+#endif
 
         /// <summary>
         /// Saves and reapplies only on a real change. The toolbar icon is always refreshed, since
