@@ -4,7 +4,7 @@ using PdfAnnotator;
 
 namespace PdfAnnotator.Tests;
 
-/// The start: theme dictionaries and the one-window-per-PDF registry.
+/// The start: theme dictionaries, the one-window-per-PDF registry and the log.
 public class StartTests
 {
     static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
@@ -109,5 +109,18 @@ public class StartTests
         Thread.Sleep(200);
         Assert.False(FileInstanceRegistry.TryActivateExisting(path));
         Assert.Equal(1, activated);
+    }
+
+    [Fact]
+    public void Logger_WritesEachEntryToThisRunsFileInTheLogFolder()
+    {
+        var line = $"start-log-{Guid.NewGuid():N}";
+        Logger.Log(line);
+        Logger.Flush();
+        var file = Logger.GetLogFilePath();
+        Assert.NotNull(file);
+        Assert.Equal(Path.Combine(AppPaths.DataDir, "Logs"), Path.GetDirectoryName(file));
+        using var reader = new StreamReader(new FileStream(file!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        Assert.Contains(line, reader.ReadToEnd());
     }
 }
