@@ -221,6 +221,8 @@ namespace PdfAnnotator
 
             BuildPdfReaderView();
             MainContentGrid.Children.Add(PdfReaderView);
+            // The floating bars draw the theme's bar background and border (ApplyBars and the toolbar fade override these keys).
+            foreach (var bar in new Border[] { DraggableToolbar, ZoomPill, PageNavPill, ObjectEditBar }) bar.SetResourceReference(StyleProperty, "PillContainerStyle");
 
             ToastHostPanel = new ToastHost();
             MainContentGrid.Children.Add(ToastHostPanel);
