@@ -59,6 +59,8 @@ public partial class MainWindow
         // Auto-fade is started after the first layout pass.
         ApplyToolbarLayout();
         InitToolbarAutoFade();
+        // The grip comes last: its tile follows the checked tool while the toolbar is collapsed.
+        InitToolbarGrip();
     }
 
     private IEnumerable<string> DefaultPinnedIds()
