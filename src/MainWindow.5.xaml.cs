@@ -353,10 +353,11 @@ namespace PdfAnnotator
                     return;
                 }
                 var args = System.Environment.GetCommandLineArgs();
-                // The first argument is the executable path. Any extra argument means a
+                // The first argument is the executable path. A file argument means a
                 // command-line open is still pending, even if the flag has not been set yet, so
-                // this startup path must not also open a recent file.
-                if (args.Length > 1)
+                // this startup path must not also open a recent file; a --switch that reaches the
+                // window (--ask-image) opens nothing and takes the plain start.
+                if (args.Length > 1 && !args[1].StartsWith("--"))
                 {
                     WriteLog("通过命令行参数启动，等待 ProcessCommandLineFile 处理");
                     return;
