@@ -236,7 +236,7 @@ namespace PdfAnnotator
         /// </summary>
         private void BuildTitleBar()
         {
-            TitleBar = new Grid();
+            TitleBar = new Grid { Height = TitleBarHeight }; // the WindowChrome caption height
             TitleBarButtonsColumn = new ColumnDefinition { Width = GridLength.Auto };
             TitleBar.ColumnDefinitions.Add(new ColumnDefinition());
             TitleBar.ColumnDefinitions.Add(TitleBarButtonsColumn);
@@ -296,6 +296,7 @@ namespace PdfAnnotator
             Grid.SetColumnSpan(TitleBarTopEdge, 2);
             // The bar lies in the WindowChrome caption; only parts marked hit-test visible take clicks there.
             foreach (var part in new UIElement[] { TitleBarSidebarButton, rightArea, CaptionButtons }) System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(part, true);
+            foreach (var button in new[] { TitleBarSidebarButton, TitleBarAskButton, TitleBarThemeButton, minimizeButton, CaptionMaxButton, closeButton }) button.SetResourceReference(StyleProperty, "CaptionButtonStyle");
 
             TitleBar.Children.Add(TitleBarSidebarButton);
             TitleBar.Children.Add(TitleBarText);
