@@ -13,7 +13,6 @@ public partial class MainWindow
     /// Recomputes content margin, caption band and title width from the current window state.
     /// Callers may run it before the window has a handle or chrome object; it then does nothing.
     /// </summary>
-#if REPEAT // UpdateTitleBarLayout(): built from MainWindow.WindowFrame.cs
     void UpdateTitleBarLayout()
     {
         if (_chrome == null) return;
@@ -28,7 +27,7 @@ public partial class MainWindow
         // content looks misaligned compared to a normal maximised app. Push the grid
         // back by that bleed amount when maximised, restore it when not.
         var contentBleed = WindowState == WindowState.Maximized
-            ? WindowChromeHelper.OffscreenOverhang(this, hwnd, _isFullscreen)
+            ? OffscreenOverhang(hwnd, _isFullscreen)
             : new Thickness(0);
         WindowContentGrid.Margin = contentBleed;
 
@@ -61,7 +60,6 @@ public partial class MainWindow
         TitleBarText.MaxWidth = Math.Max(0,
             ActualWidth - contentBleed.Left - contentBleed.Right - 2 * captionReserveWidth);
     }
-#endif
 
     void ToggleMaximize()
     {

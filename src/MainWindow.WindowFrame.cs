@@ -14,6 +14,7 @@ namespace PdfAnnotator;
 
 public partial class MainWindow
 {
+#if REPEAT // UpdateTitleBarLayout(): built from MainWindow.10.cs
     private void UpdateTitleBarLayout()
     {
         if (_chrome is null) return;
@@ -60,6 +61,7 @@ public partial class MainWindow
         var sideSpace = Math.Max(toggleWidth, buttonsWidth) + 8;
         TitleBarText.Margin = new Thickness(sideSpace, 0, sideSpace, 0);
     }
+#endif
 
     /// <summary>
     /// Returns, in DIPs, how far the window rect sticks out past the monitor's work area, or past
