@@ -73,6 +73,17 @@ public class StartTests
                 Assert.NotEmpty(keys);
                 Assert.Empty(keys.Where(k => !light.Contains(k)));
             }
+
+        // CardWindow takes its parts by name from the template of the theme's CardWindowStyle.
+        var parts = Regex.Matches(File.ReadAllText(Path.Combine(src, "CardWindow.cs")), @"GetTemplateChild\(""(\w+)""\)")
+            .Select(m => (string?)m.Groups[1].Value).ToHashSet();
+        Assert.Equal(3, parts.Count);
+        foreach (var theme in new[] { "LightTheme", "DarkTheme" })
+        {
+            var style = XDocument.Load(Path.Combine(src, "Themes", theme + ".xaml")).Root!.Elements()
+                .Single(e => (string?)e.Attribute(X + "Key") == "CardWindowStyle");
+            Assert.Subset(style.Descendants().Select(e => (string?)e.Attribute(X + "Name")).ToHashSet(), parts);
+        }
     }
 
     [Fact]
