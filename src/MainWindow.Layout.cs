@@ -221,6 +221,8 @@ namespace PdfAnnotator
 
             BuildPdfReaderView();
             MainContentGrid.Children.Add(PdfReaderView);
+            // The floating bars draw the theme's bar background and border (ApplyBars and the toolbar fade override these keys).
+            foreach (var bar in new Border[] { DraggableToolbar, ZoomPill, PageNavPill, ObjectEditBar }) bar.SetResourceReference(StyleProperty, "PillContainerStyle");
 
             ToastHostPanel = new ToastHost();
             MainContentGrid.Children.Add(ToastHostPanel);
@@ -234,7 +236,7 @@ namespace PdfAnnotator
         /// </summary>
         private void BuildTitleBar()
         {
-            TitleBar = new Grid();
+            TitleBar = new Grid { Height = TitleBarHeight }; // the WindowChrome caption height
             TitleBarButtonsColumn = new ColumnDefinition { Width = GridLength.Auto };
             TitleBar.ColumnDefinitions.Add(new ColumnDefinition());
             TitleBar.ColumnDefinitions.Add(TitleBarButtonsColumn);
@@ -292,6 +294,9 @@ namespace PdfAnnotator
             Grid.SetColumn(CaptionButtons, 1);
             Grid.SetColumnSpan(TitleBarText, 2);
             Grid.SetColumnSpan(TitleBarTopEdge, 2);
+            // The bar lies in the WindowChrome caption; only parts marked hit-test visible take clicks there.
+            foreach (var part in new UIElement[] { TitleBarSidebarButton, rightArea, CaptionButtons }) System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(part, true);
+            foreach (var button in new[] { TitleBarSidebarButton, TitleBarAskButton, TitleBarThemeButton, minimizeButton, CaptionMaxButton, closeButton }) button.SetResourceReference(StyleProperty, "CaptionButtonStyle");
 
             TitleBar.Children.Add(TitleBarSidebarButton);
             TitleBar.Children.Add(TitleBarText);

@@ -4,7 +4,7 @@ using PdfAnnotator;
 
 namespace PdfAnnotator.Tests;
 
-/// The start: theme dictionaries and the one-window-per-PDF registry.
+/// The start: theme dictionaries, the one-window-per-PDF registry and the log.
 public class StartTests
 {
     static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
@@ -73,6 +73,17 @@ public class StartTests
                 Assert.NotEmpty(keys);
                 Assert.Empty(keys.Where(k => !light.Contains(k)));
             }
+
+        // CardWindow takes its parts by name from the template of the theme's CardWindowStyle.
+        var parts = Regex.Matches(File.ReadAllText(Path.Combine(src, "CardWindow.cs")), @"GetTemplateChild\(""(\w+)""\)")
+            .Select(m => (string?)m.Groups[1].Value).ToHashSet();
+        Assert.Equal(3, parts.Count);
+        foreach (var theme in new[] { "LightTheme", "DarkTheme" })
+        {
+            var style = XDocument.Load(Path.Combine(src, "Themes", theme + ".xaml")).Root!.Elements()
+                .Single(e => (string?)e.Attribute(X + "Key") == "CardWindowStyle");
+            Assert.Subset(style.Descendants().Select(e => (string?)e.Attribute(X + "Name")).ToHashSet(), parts);
+        }
     }
 
     [Fact]
@@ -109,5 +120,18 @@ public class StartTests
         Thread.Sleep(200);
         Assert.False(FileInstanceRegistry.TryActivateExisting(path));
         Assert.Equal(1, activated);
+    }
+
+    [Fact]
+    public void Logger_WritesEachEntryToThisRunsFileInTheLogFolder()
+    {
+        var line = $"start-log-{Guid.NewGuid():N}";
+        Logger.Log(line);
+        Logger.Flush();
+        var file = Logger.GetLogFilePath();
+        Assert.NotNull(file);
+        Assert.Equal(Path.Combine(AppPaths.DataDir, "Logs"), Path.GetDirectoryName(file));
+        using var reader = new StreamReader(new FileStream(file!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        Assert.Contains(line, reader.ReadToEnd());
     }
 }
