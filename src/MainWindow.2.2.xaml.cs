@@ -739,6 +739,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
+#if REPEAT // UpdateToolColorIndicator(RadioButton,Color): built from MainWindow.6.xaml.cs
 	private void UpdateToolColorIndicator(System.Windows.Controls.RadioButton toolButton, System.Windows.Media.Color color)
 	{
 		try
@@ -768,6 +769,7 @@ public partial class MainWindow : Window
 		{
 		}
 	}
+#endif
 
 	private void ToggleFileBrowser_Click(object sender, RoutedEventArgs e)
 	{

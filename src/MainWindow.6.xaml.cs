@@ -174,7 +174,6 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // UpdateToolColorIndicator(RadioButton,Color): built from MainWindow.2.2.xaml.cs
         private void UpdateToolColorIndicator(RadioButton toolButton, Color color)
         {
             try
@@ -218,7 +217,6 @@ namespace PdfAnnotator
                 // 静默处理异常，不弹出错误对话框
             }
         }
-#endif
 
 #if REPEAT // ToggleFileBrowser_Click(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
         private void ToggleFileBrowser_Click(object sender, RoutedEventArgs e)

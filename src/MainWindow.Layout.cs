@@ -932,6 +932,8 @@ namespace PdfAnnotator
             ToolbarMoreButton.Click += ToolbarMore_Click;
             ToolbarItemsPanel.Children.Add(ToolbarMoreButton);
 
+            // The tools take the toolbar tool style, whose template holds the colour bar UpdateToolColorIndicator fills.
+            foreach (var tool in ToolbarItemsPanel.Children.OfType<RadioButton>()) tool.SetResourceReference(StyleProperty, "ToolbarToolButton");
             // The grip comes before the items, so it sits at the left end of the toolbar.
             ToolbarStackPanel = new StackPanel { Orientation = Orientation.Horizontal };
             ToolbarStackPanel.Children.Add(GripIcon);
