@@ -350,6 +350,8 @@ namespace PdfAnnotator
             documentArea.Children.Add(HighlighterOptionsPanel);
             BuildRectOptionsPanel();
             documentArea.Children.Add(RectOptionsPanel);
+            // A popup has no background of its own: the option cards take the theme's tool popup card.
+            foreach (var popup in new[] { PenOptionsPanel, HighlighterOptionsPanel, RectOptionsPanel }) ((Border)popup.Child).SetResourceReference(StyleProperty, "ToolPopupBorderStyle");
 
             // The pages are the bottom layer, and everything added after this overlays them.
             // The panel lays pages out one or two to a row after the window's PageSpread.
