@@ -120,6 +120,18 @@ public class ObjectsTests : IDisposable
         Assert.Equal(SignatureLevel.Bad, SignatureStatus.Overall(new[] { bad }).Level);
     }
 
+    [Fact]
+    public void Signed_file_reports_why_it_is_not_rewritten_in_place()
+    {
+        // Writing marks, rotations and form values into a signed file would void its signatures.
+        var signed = Path.Combine(_dir, "signed.pdf");
+        File.WriteAllBytes(signed, SignedPdf());
+        using (var doc = PdfEngine.Open(signed)) Assert.NotNull(doc.RewriteBlockReason);
+        var plain = Path.Combine(_dir, "plain.pdf");
+        using (var pdf = new PdfDocument()) { pdf.AddPage(); pdf.Save(plain); }
+        using (var doc = PdfEngine.Open(plain)) Assert.Null(doc.RewriteBlockReason);
+    }
+
     /// <summary>Appends an incremental update that redefines page 1's content stream.</summary>
     static byte[] AppendContentRevision(byte[] pdf, string content)
     {

@@ -29,7 +29,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     public int PageCount { get; }
     public bool HasOpenPassword { get; }
     public int SignatureCount { get; }
-    public string? RewriteBlockReason => null;
+    /// <summary>整份改写（写入标记、旋转、表单）会让数字签名失效，带签名的文件不改写。</summary>
+    public string? RewriteBlockReason => SignatureCount > 0 ? Localization.Loc.T("文件带数字签名，改写会让签名失效") : null;
 
     /// <summary>PDFium reads the file through this (also for <see cref="PdfObjectDocument"/>).</summary>
     internal static readonly FpdfGetBlock ReadBlock = (param, position, buffer, size) =>
