@@ -1006,7 +1006,7 @@ namespace PdfAnnotator
             SignatureCloseButton = new Button
             {
                 HorizontalAlignment = HorizontalAlignment.Right,
-                VerticalAlignment = VerticalAlignment.Top
+                VerticalAlignment = VerticalAlignment.Top, Visibility = Visibility.Hidden
             };
             SignatureCloseButton.Click += SignatureClose_Click;
             Glyph(SignatureCloseButton, "CloseXIcon", Localization.Loc.T("关闭"));
