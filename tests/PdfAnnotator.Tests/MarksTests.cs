@@ -1,10 +1,12 @@
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using PdfAnnotator;
 using PdfSharp.Pdf;
 
 namespace PdfAnnotator.Tests;
 
 /// <summary>The annotation store (annotations.db) on PDFs the test makes: strokes, page changes, recycle bin;
-/// the rotation save and the folder copy of marked PDFs.</summary>
+/// the rotation save and the folder copy of marked PDFs; the parts the marking tools fill in the theme's templates.</summary>
 public class MarksTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("orchid-marks-").FullName;
@@ -201,5 +203,27 @@ public class MarksTests : IDisposable
         MakePdf(1, "Books/a.pdf");
         var batch = new MarkedPdfBatchExporter(db).Export(src, null, null);
         Assert.Equal((1, 0), (batch.Scanned, batch.Exported));
+    }
+
+    [Fact]
+    public void Tool_buttons_and_size_options_hold_the_parts_the_tools_fill()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "src", "Themes"))) dir = dir.Parent;
+        var src = Path.Combine(dir.FullName, "src");
+        // UpdateToolColorIndicator looks the pen, highlighter and shape colour bar up by name in the tool button's template.
+        var parts = Regex.Matches(File.ReadAllText(Path.Combine(src, "MainWindow.6.xaml.cs")), @"template\.FindName\(""(\w+)""")
+            .Select(m => (string?)m.Groups[1].Value).ToHashSet();
+        Assert.Equal(2, parts.Count);
+        XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+        foreach (var theme in new[] { "LightTheme", "DarkTheme" })
+        {
+            var styles = XDocument.Load(Path.Combine(src, "Themes", theme + ".xaml")).Root!.Elements();
+            XElement Style(string key) => styles.Single(e => (string?)e.Attribute(x + "Key") == key);
+            Assert.Subset(Style("ToolbarToolButton").Descendants().Select(e => (string?)e.Attribute(x + "Name")).ToHashSet(), parts);
+            // A size option draws the SizeOptionVisual that UpdateSizePanel puts in its Tag.
+            var drawn = Regex.Matches(Style("SizeOptionStyle").ToString(), @"Tag\.(\w+)").Select(m => m.Groups[1].Value).ToHashSet();
+            Assert.Equal(typeof(SizeOptionVisual).GetProperties().Select(p => p.Name).ToHashSet(), drawn);
+        }
     }
 }
