@@ -405,7 +405,8 @@ namespace PdfAnnotator
             AskComposer = new PdfAnnotator.Learning.AskAiComposer();
             documentArea.Children.Add(AskComposer);
 
-            NoteEditorOverlay = new PdfAnnotator.Notes.NoteEditor();
+            // The note card floats over the middle of the pages instead of stretching over them.
+            NoteEditorOverlay = new PdfAnnotator.Notes.NoteEditor { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Width = 420 };
             documentArea.Children.Add(NoteEditorOverlay);
 
             // PageManager is the last child of documentArea, so when shown it covers every other
