@@ -421,10 +421,10 @@ namespace PdfAnnotator.PageEdit
             double available = ToolStrip.ActualWidth;
             if (available <= 0d)
                 return;
-            // Everything is restored first so each fit starts from the full strip. Labels are
-            // dropped before any group is hidden.
+            // Everything is restored first so each fit starts from the full strip (the split export
+            // button only in cut mode). Labels are dropped before any group is hidden.
             foreach (var button in _overflowed.SelectMany(g => g))
-                button.Visibility = Visibility.Visible;
+                button.Visibility = button != SplitExportButton || _cutMode ? Visibility.Visible : Visibility.Collapsed;
             _overflowed.Clear();
             ToolMoreButton.Visibility = Visibility.Collapsed;
             SetToolLabels(true);
