@@ -531,7 +531,7 @@ public partial class MainWindow
 
     private void StartOcrForCurrentDocument()
     {
-        if (_pdfDocument == null) return;
+        if (_pdfDocument == null || IsProtectedDocument) return;
         if (_ocrManager == null)
         {
             _ocrManager = new OcrManager();

@@ -490,6 +490,7 @@ namespace PdfAnnotator
             if (_pdfDocument == null) return;
             if (!_isTranslationOn)
             {
+                if (BlockIfProtected()) return;
                 // 离线引擎需要英译中模型；大模型 API 翻译不需要模型
                 if (_settings.TranslationUseLlm)
                 {
