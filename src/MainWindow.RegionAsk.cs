@@ -517,7 +517,7 @@ namespace PdfAnnotator
 
         private void StartTranslationForCurrentDocument()
         {
-            if (_pdfDocument == null) return;
+            if (_pdfDocument == null || IsProtectedDocument) return;
             // The manager and its event handlers are created once and reused. Creating it on every
             // start would attach the handlers again and repeat each event.
             if (_translationManager == null)
