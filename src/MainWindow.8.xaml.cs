@@ -51,9 +51,7 @@ namespace PdfAnnotator
         /// Idle covers manual pause, fast mode after the fast pass has finished (accurate work held
         /// back), and waiting for idle. With no manager, both this and IsOcrFast are false.
         /// </summary>
-#if REPEAT // IsOcrIdle: built from MainWindow.RegionAsk.cs
         private bool IsOcrIdle => _ocrManager != null && (_ocrManager.IsPaused || (_ocrManager.FastMode && !_ocrManager.IsFastPhase) || _ocrManager.IsWaitingForIdle);
-#endif
 
         // ---------------- 页码胶囊外环 ----------------
 
@@ -156,7 +154,6 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>页码胶囊提示：文件路径，识别进行中 / 暂停时另起一行附上 OCR 状态。</summary>
-#if REPEAT // UpdatePageNavToolTip(): built from MainWindow.RegionAsk.cs
         private void UpdatePageNavToolTip()
         {
             string status = _ocrOutlineState switch
@@ -172,7 +169,6 @@ namespace PdfAnnotator
             };
             PageNavPill.ToolTip = string.IsNullOrEmpty(status) ? _currentPdfPath : _currentPdfPath + "\n" + status;
         }
-#endif
 
         /// <summary>页码胶囊右键：OCR 菜单（快速与高精度识别 / 暂停），在 OcrMenu_Opened 同步可选项。</summary>
 #if REPEAT // PageNavPillHost_PreviewMouseRightButtonUp(object,MouseButtonEventArgs): built from MainWindow.RegionAsk.cs
@@ -187,7 +183,6 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // OcrMenu_Opened(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void OcrMenu_Opened(object sender, RoutedEventArgs e)
         {
             var mgr = _ocrManager;
@@ -213,7 +208,6 @@ namespace PdfAnnotator
             OcrLayoutSeparator.Visibility = layoutVisibility;
             OcrLayoutMenuItem.Visibility = layoutVisibility;
         }
-#endif
 
 #if REPEAT // OcrFastMode_Click(object,RoutedEventArgs): built from MainWindow.RegionAsk.cs
         private void OcrFastMode_Click(object sender, RoutedEventArgs e) => SetOcrFastMode(true);

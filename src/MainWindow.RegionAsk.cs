@@ -380,6 +380,7 @@ namespace PdfAnnotator
             OcrOutlinePath.StrokeDashOffset = -0.5;
         }
 
+#if REPEAT // UpdatePageNavToolTip(): built from MainWindow.8.xaml.cs (it tells waiting for idle)
         private void UpdatePageNavToolTip()
         {
             string ocrLine = _ocrOutlineState switch
@@ -395,6 +396,7 @@ namespace PdfAnnotator
             };
             PageNavPill.ToolTip = string.IsNullOrEmpty(ocrLine) ? _currentPdfPath : _currentPdfPath + "\n" + ocrLine;
         }
+#endif
 
         // ===== 页码框右键菜单：快速 / 高精度 / 暂停识别 =====
 
@@ -402,7 +404,9 @@ namespace PdfAnnotator
         private bool IsOcrFast => _ocrManager != null && (_ocrManager.FastMode || _ocrManager.IsFastPhase);
 
         /// <summary>识别不在活跃状态（暂停或暂缓）。</summary>
+#if REPEAT // IsOcrIdle: built from MainWindow.8.xaml.cs (it counts waiting for idle)
         private bool IsOcrIdle => _ocrManager != null && (_ocrManager.IsPaused || (_ocrManager.FastMode && !_ocrManager.IsFastPhase));
+#endif
 
         private void PageNavPillHost_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -414,6 +418,7 @@ namespace PdfAnnotator
             OcrMenu.IsOpen = true;
         }
 
+#if REPEAT // OcrMenu_Opened(object,RoutedEventArgs): built from MainWindow.8.xaml.cs (it tells waiting for idle)
         private void OcrMenu_Opened(object sender, RoutedEventArgs e)
         {
             if (_ocrManager is { } mgr)
@@ -439,6 +444,7 @@ namespace PdfAnnotator
             OcrLayoutSeparator.Visibility = layoutVisibility;
             OcrLayoutMenuItem.Visibility = layoutVisibility;
         }
+#endif
 
         private void OcrFastMode_Click(object sender, RoutedEventArgs e) => SetOcrFastMode(true);
         private void OcrAccurateMode_Click(object sender, RoutedEventArgs e) => SetOcrFastMode(false);
