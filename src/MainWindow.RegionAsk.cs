@@ -493,6 +493,9 @@ namespace PdfAnnotator
 
         private void TranslateToggle_Click(object sender, RoutedEventArgs e)
         {
+            // The click has already flipped IsChecked; it is set back so a refused turn-on leaves
+            // the button unlit, and set again below once the state really changes.
+            SetToolbarToggleLit(TranslateToggleButton, _isTranslationOn);
             if (_pdfDocument == null) return;
             if (!_isTranslationOn)
             {
@@ -508,7 +511,7 @@ namespace PdfAnnotator
                     Localization.Loc.T("离线翻译需要英译中模型。"),
                     Localization.Loc.T("也可以右键翻译按钮切换为「大模型 API 翻译」，无需下载模型。"))) return;
                 _isTranslationOn = true;
-                TranslateToggleButton.SetResourceReference(Control.BackgroundProperty, "ToolbarIconActiveBackground");
+                SetToolbarToggleLit(TranslateToggleButton, true);
                 // Translation starts only once per document. Turning it off just hides the
                 // translated layer and does not stop the work.
                 if (!_translationStartedForThisDoc) StartTranslationForCurrentDocument();
@@ -516,7 +519,7 @@ namespace PdfAnnotator
             else
             {
                 _isTranslationOn = false;
-                TranslateToggleButton.ClearValue(Control.BackgroundProperty);
+                SetToolbarToggleLit(TranslateToggleButton, false);
             }
             UpdateAllTranslationCanvases();
         }
