@@ -440,7 +440,6 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // OnToolbarCollapsedChanged(): built from MainWindow.Foundation.cs
         private void OnToolbarCollapsedChanged()
         {
             _settings.ToolbarCollapsed = _toolbarCollapsed;
@@ -452,7 +451,6 @@ namespace PdfAnnotator
             SetToolbarFaded(false);
             RestartToolbarFadeTimer();
         }
-#endif
 
 #if REPEAT // RestartToolbarIdle(): built from MainWindow.Foundation.cs
         private void RestartToolbarIdle()

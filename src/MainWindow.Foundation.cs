@@ -198,6 +198,7 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(new Action(() => { if (!_toolbarCollapsed) ToggleToolbarCollapse(); }), DispatcherPriority.Loaded);
     }
 
+#if REPEAT // OnToolbarCollapsedChanged(): built from MainWindow.2.xaml.cs
     private void OnToolbarCollapsedChanged()
     {
         _settings.ToolbarCollapsed = _toolbarCollapsed;  // 下次打开还是这个状态
@@ -208,6 +209,7 @@ public partial class MainWindow : Window
         UpdateChromeOpacity();
         RestartToolbarIdle();
     }
+#endif
 
     private void RestartToolbarIdle()
     {
