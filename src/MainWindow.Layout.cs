@@ -1192,6 +1192,9 @@ namespace PdfAnnotator
                 {
                     if (sender is FrameworkElement element && element.LayoutTransform is not TransformGroup)
                         element.LayoutTransform = new TransformGroup { Children = { new RotateTransform(), new ScaleTransform(_currentZoom, _currentZoom) } };
+                    // The layers draw in unrotated page coordinates, so they turn with the page's display rotation (as TextBoxLayer turns its surface).
+                    if (sender is FrameworkElement turned && turned.LayoutTransform is TransformGroup { Children: [RotateTransform turn, ..] } && !BindingOperations.IsDataBound(turn, RotateTransform.AngleProperty))
+                        BindingOperations.SetBinding(turn, RotateTransform.AngleProperty, new Binding("DataContext." + nameof(PdfPageViewModel.Rotation)) { Source = turned });
                 }));
                 page.AppendChild(layer);
                 return layer;
@@ -1230,6 +1233,8 @@ namespace PdfAnnotator
             selection.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TextSelectionCanvas_Loaded));
 
             var translation = Layer(typeof(Canvas), "TranslationLayer");
+            // The translation covers only show; clicks and pen strokes pass to the selection and ink layers beneath.
+            translation.SetValue(UIElement.IsHitTestVisibleProperty, false);
             translation.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TranslationCanvas_Loaded));
 
             var debug = Layer(typeof(Canvas), "LayoutDebugLayer");
@@ -1243,6 +1248,8 @@ namespace PdfAnnotator
             // The page sits centred in the scroll area with a hairline edge.
             var frame = new FrameworkElementFactory(typeof(Border));
             frame.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            // PageStackPanel gives each page its height plus the gap below it; the page keeps to the top.
+            frame.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
             frame.SetValue(Border.BorderThicknessProperty, new Thickness(1));
             frame.SetResourceReference(Border.BorderBrushProperty, "ReaderPageEdgeBrush");
             frame.AppendChild(page);
