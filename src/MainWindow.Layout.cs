@@ -1200,6 +1200,11 @@ namespace PdfAnnotator
                 return layer;
             }
 
+            // The translation covers the page's own text, under the ink and the selection; it only shows, so input passes on.
+            var translation = Layer(typeof(Canvas), "TranslationLayer");
+            translation.SetValue(UIElement.IsHitTestVisibleProperty, false);
+            translation.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TranslationCanvas_Loaded));
+
             var ink = Layer(typeof(InkCanvas), null);
             ink.SetBinding(InkCanvas.StrokesProperty, new Binding(nameof(PdfPageViewModel.Strokes)));
             ink.SetValue(InkCanvas.BackgroundProperty, Brushes.Transparent);
@@ -1231,11 +1236,6 @@ namespace PdfAnnotator
             var selection = DisplayLayer("TextSelectionLayer");
             selection.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
             selection.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TextSelectionCanvas_Loaded));
-
-            var translation = Layer(typeof(Canvas), "TranslationLayer");
-            // The translation covers only show; clicks and pen strokes pass to the selection and ink layers beneath.
-            translation.SetValue(UIElement.IsHitTestVisibleProperty, false);
-            translation.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TranslationCanvas_Loaded));
 
             var debug = Layer(typeof(Canvas), "LayoutDebugLayer");
             debug.SetValue(UIElement.IsHitTestVisibleProperty, false);
