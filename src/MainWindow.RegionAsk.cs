@@ -380,6 +380,7 @@ namespace PdfAnnotator
             OcrOutlinePath.StrokeDashOffset = -0.5;
         }
 
+#if REPEAT // UpdatePageNavToolTip(): built from MainWindow.8.xaml.cs (it tells waiting for idle)
         private void UpdatePageNavToolTip()
         {
             string ocrLine = _ocrOutlineState switch
@@ -395,6 +396,7 @@ namespace PdfAnnotator
             };
             PageNavPill.ToolTip = string.IsNullOrEmpty(ocrLine) ? _currentPdfPath : _currentPdfPath + "\n" + ocrLine;
         }
+#endif
 
         // ===== 页码框右键菜单：快速 / 高精度 / 暂停识别 =====
 
@@ -402,7 +404,9 @@ namespace PdfAnnotator
         private bool IsOcrFast => _ocrManager != null && (_ocrManager.FastMode || _ocrManager.IsFastPhase);
 
         /// <summary>识别不在活跃状态（暂停或暂缓）。</summary>
+#if REPEAT // IsOcrIdle: built from MainWindow.8.xaml.cs (it counts waiting for idle)
         private bool IsOcrIdle => _ocrManager != null && (_ocrManager.IsPaused || (_ocrManager.FastMode && !_ocrManager.IsFastPhase));
+#endif
 
         private void PageNavPillHost_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -414,6 +418,7 @@ namespace PdfAnnotator
             OcrMenu.IsOpen = true;
         }
 
+#if REPEAT // OcrMenu_Opened(object,RoutedEventArgs): built from MainWindow.8.xaml.cs (it tells waiting for idle)
         private void OcrMenu_Opened(object sender, RoutedEventArgs e)
         {
             if (_ocrManager is { } mgr)
@@ -439,6 +444,7 @@ namespace PdfAnnotator
             OcrLayoutSeparator.Visibility = layoutVisibility;
             OcrLayoutMenuItem.Visibility = layoutVisibility;
         }
+#endif
 
         private void OcrFastMode_Click(object sender, RoutedEventArgs e) => SetOcrFastMode(true);
         private void OcrAccurateMode_Click(object sender, RoutedEventArgs e) => SetOcrFastMode(false);
@@ -487,9 +493,13 @@ namespace PdfAnnotator
 
         private void TranslateToggle_Click(object sender, RoutedEventArgs e)
         {
+            // The click has already flipped IsChecked; it is set back so a refused turn-on leaves
+            // the button unlit, and set again below once the state really changes.
+            SetToolbarToggleLit(TranslateToggleButton, _isTranslationOn);
             if (_pdfDocument == null) return;
             if (!_isTranslationOn)
             {
+                if (BlockIfProtected()) return;
                 // 离线引擎需要英译中模型；大模型 API 翻译不需要模型
                 if (_settings.TranslationUseLlm)
                 {
@@ -501,7 +511,7 @@ namespace PdfAnnotator
                     Localization.Loc.T("离线翻译需要英译中模型。"),
                     Localization.Loc.T("也可以右键翻译按钮切换为「大模型 API 翻译」，无需下载模型。"))) return;
                 _isTranslationOn = true;
-                TranslateToggleButton.SetResourceReference(Control.BackgroundProperty, "ToolbarIconActiveBackground");
+                SetToolbarToggleLit(TranslateToggleButton, true);
                 // Translation starts only once per document. Turning it off just hides the
                 // translated layer and does not stop the work.
                 if (!_translationStartedForThisDoc) StartTranslationForCurrentDocument();
@@ -509,14 +519,14 @@ namespace PdfAnnotator
             else
             {
                 _isTranslationOn = false;
-                TranslateToggleButton.ClearValue(Control.BackgroundProperty);
+                SetToolbarToggleLit(TranslateToggleButton, false);
             }
             UpdateAllTranslationCanvases();
         }
 
         private void StartTranslationForCurrentDocument()
         {
-            if (_pdfDocument == null) return;
+            if (_pdfDocument == null || IsProtectedDocument) return;
             // The manager and its event handlers are created once and reused. Creating it on every
             // start would attach the handlers again and repeat each event.
             if (_translationManager == null)
