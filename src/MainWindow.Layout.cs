@@ -1197,10 +1197,18 @@ namespace PdfAnnotator
                 {
                     if (sender is FrameworkElement element && element.LayoutTransform is not TransformGroup)
                         element.LayoutTransform = new TransformGroup { Children = { new RotateTransform(), new ScaleTransform(_currentZoom, _currentZoom) } };
+                    // The layers draw in unrotated page coordinates, so they turn with the page's display rotation (as TextBoxLayer turns its surface).
+                    if (sender is FrameworkElement turned && turned.LayoutTransform is TransformGroup { Children: [RotateTransform turn, ..] } && !BindingOperations.IsDataBound(turn, RotateTransform.AngleProperty))
+                        BindingOperations.SetBinding(turn, RotateTransform.AngleProperty, new Binding("DataContext." + nameof(PdfPageViewModel.Rotation)) { Source = turned });
                 }));
                 page.AppendChild(layer);
                 return layer;
             }
+
+            // The translation covers the page's own text, under the ink and the selection; it only shows, so input passes on.
+            var translation = Layer(typeof(Canvas), "TranslationLayer");
+            translation.SetValue(UIElement.IsHitTestVisibleProperty, false);
+            translation.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TranslationCanvas_Loaded));
 
             var ink = Layer(typeof(InkCanvas), null);
             ink.SetBinding(InkCanvas.StrokesProperty, new Binding(nameof(PdfPageViewModel.Strokes)));
@@ -1234,9 +1242,6 @@ namespace PdfAnnotator
             selection.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
             selection.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TextSelectionCanvas_Loaded));
 
-            var translation = Layer(typeof(Canvas), "TranslationLayer");
-            translation.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TranslationCanvas_Loaded));
-
             var debug = Layer(typeof(Canvas), "LayoutDebugLayer");
             debug.SetValue(UIElement.IsHitTestVisibleProperty, false);
 
@@ -1248,6 +1253,8 @@ namespace PdfAnnotator
             // The page sits centred in the scroll area with a hairline edge.
             var frame = new FrameworkElementFactory(typeof(Border));
             frame.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            // PageStackPanel gives each page its height plus the gap below it; the page keeps to the top.
+            frame.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
             frame.SetValue(Border.BorderThicknessProperty, new Thickness(1));
             frame.SetResourceReference(Border.BorderBrushProperty, "ReaderPageEdgeBrush");
             frame.AppendChild(page);
