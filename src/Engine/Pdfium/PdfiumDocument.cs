@@ -219,9 +219,18 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             if (tp == 0) return null;
             try
             {
-                var chars = Chars(tp, frame);
+                // 线框表格的每一格成一行（框即格子的框），版面把它单独排成一块；其余的字照常合行。
+                var (grids, rest) = Tables(page, frame, Chars(tp, frame));
+                var lines0 = PdfiumLayout.BuildLines(rest);
+                for (int t = 0; t < grids.Count; t++)
+                    lines0.AddRange(grids[t].Cells.Select(c => new LLine
+                    {
+                        X0 = c.X0, Y0 = c.Y0, X1 = c.X1, Y1 = c.Y1, Table = t,
+                        Text = string.Join("\n", c.Lines.Select(l => l.Text)),
+                        Chars = c.Lines.SelectMany(l => l.Chars).ToList(),
+                    }));
                 var blocks = new List<PdfTextBlock>();
-                foreach (var block in PdfiumLayout.XyCut(PdfiumLayout.BuildLines(chars)))
+                foreach (var block in PdfiumLayout.XyCut(lines0))
                 {
                     var lines = block.Select(l => new PdfTextLine
                     {
@@ -358,31 +367,12 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         {
             var page = Page(pageIndex);
             var frame = new Frame(_lib, page);
-            var h = new List<Seg>();
-            var v = new List<Seg>();
-            var graphics = new List<PdfBox>();
-            int count = _lib.FPDFPage_CountObjects(page);
-            for (int i = 0; i < count; i++)
-            {
-                nint obj = _lib.FPDFPage_GetObject(page, i);
-                if (_lib.FPDFPageObj_GetType(obj) != PdfiumLibrary.FPDF_PAGEOBJ_PATH) continue;
-                int before = h.Count + v.Count;
-                CollectRules(obj, frame, h, v);
-                if (h.Count + v.Count == before && _lib.FPDFPageObj_GetBounds(obj, out float l, out float b, out float r, out float t))
-                    graphics.Add(frame.Map(l, b, r, t));
-            }
-            if (h.Count == 0) return Array.Empty<PdfTable>();
-
             nint tp = _lib.FPDFText_LoadPage(page);
             if (tp == 0) return Array.Empty<PdfTable>();
-            List<LChar> chars;
-            try { chars = Chars(tp, frame); }
+            List<TableGrid> grids;
+            try { grids = Tables(page, frame, Chars(tp, frame)).Grids; }
             finally { _lib.FPDFText_ClosePage(tp); }
-
-            var (closedH, closedV) = PdfiumTables.CloseEdges(h, v);
-            var (grids, rest) = PdfiumTables.AssignText(PdfiumTables.Detect(closedH, closedV), chars);
-            var (ruleGrids, _) = PdfiumRuleTables.Detect(h, v, rest, grids, ImageBoxes(page, frame), graphics);
-            return grids.Concat(ruleGrids).Select(g => new PdfTable
+            return grids.Select(g => new PdfTable
             {
                 Bounds = new PdfBox(g.X0, g.Y0, g.X1, g.Y1),
                 Rows = g.Rows,
@@ -395,6 +385,30 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                 }).ToList(),
             }).ToList();
         }
+    }
+
+    /// <summary>页上的线框表格（字已分进格子）与没落进表格的字。调用方持锁。</summary>
+    private (List<TableGrid> Grids, List<LChar> Others) Tables(nint page, Frame frame, List<LChar> chars)
+    {
+        var h = new List<Seg>();
+        var v = new List<Seg>();
+        var graphics = new List<PdfBox>();
+        int count = _lib.FPDFPage_CountObjects(page);
+        for (int i = 0; i < count; i++)
+        {
+            nint obj = _lib.FPDFPage_GetObject(page, i);
+            if (_lib.FPDFPageObj_GetType(obj) != PdfiumLibrary.FPDF_PAGEOBJ_PATH) continue;
+            int before = h.Count + v.Count;
+            CollectRules(obj, frame, h, v);
+            if (h.Count + v.Count == before && _lib.FPDFPageObj_GetBounds(obj, out float l, out float b, out float r, out float t))
+                graphics.Add(frame.Map(l, b, r, t));
+        }
+        if (h.Count == 0) return (new List<TableGrid>(), chars);
+
+        var (closedH, closedV) = PdfiumTables.CloseEdges(h, v);
+        var (grids, rest) = PdfiumTables.AssignText(PdfiumTables.Detect(closedH, closedV), chars);
+        var (ruleGrids, left) = PdfiumRuleTables.Detect(h, v, rest, grids, ImageBoxes(page, frame), graphics);
+        return (grids.Concat(ruleGrids).ToList(), left);
     }
 
     /// <summary>路径的直线段（按对象矩阵换到页面、再换到显示坐标）分进横线和竖线；曲线段不要。</summary>
