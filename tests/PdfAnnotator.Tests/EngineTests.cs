@@ -89,6 +89,24 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
+    public void A_word_broken_across_lines_keeps_its_hyphen_at_the_line_end()
+    {
+        // The paragraph joiners (export, copy, translation) rejoin "inter-" + "national" by the trailing '-'.
+        var path = Path.Combine(_dir, "hyphen.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            var page = sharp.AddPage();
+            TestPdf.AddText(sharp, page, "the inter-", 72, 700, 12);
+            PdfSharpUtil.AppendContent(page, "BT /F1 12 Tf 72 686 Td (national trade) Tj ET");
+            sharp.Save(path);
+        }
+        using var doc = PdfEngine.Open(path);
+        var lines = doc.GetPageText(0, false, true)!.Blocks.SelectMany(b => b.Lines).ToList();
+        Assert.Equal(new[] { "the inter-", "national trade" }, lines.Select(l => l.Text));
+        Assert.Equal("the inter-", string.Concat(lines[0].Chars.Select(c => c.Text)));
+    }
+
+    [Fact]
     public void Render_draws_the_text_where_the_text_layer_says_it_is()
     {
         using var doc = PdfEngine.Open(MakeDocument("render.pdf"));

@@ -264,7 +264,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         for (int i = 0; i < n; i++)
         {
             uint u = _lib.FPDFText_GetUnicode(tp, i);
-            string text = u <= 0xFFFF ? ((char)u).ToString() : char.ConvertFromUtf32((int)u);
+            // PDFium 把行尾断词的连字符报成 0x02；调用方靠行尾的 '-' 把断开的词接回去。
+            string text = u == 2 ? "-" : u <= 0xFFFF ? ((char)u).ToString() : char.ConvertFromUtf32((int)u);
             bool glyph = u != 0 && !char.IsWhiteSpace(text, 0) && !char.IsControl(text, 0)
                          && _lib.FPDFText_IsGenerated(tp, i) != 1;
             PdfBox box = default;
