@@ -107,6 +107,25 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
+    public void Char_size_is_the_size_on_the_page_whatever_the_text_matrix()
+    {
+        // Outline headings and the export compare it with line heights and OCR word heights in points.
+        var path = Path.Combine(_dir, "sizes-tm.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            var page = sharp.AddPage();
+            TestPdf.AddText(sharp, page, "plain", 72, 700, 12);
+            PdfSharpUtil.AppendContent(page, "BT /F1 1 Tf 20 0 0 20 72 600 Tm (scaled) Tj ET q 2 0 0 2 0 0 cm BT /F1 10 Tf 36 200 Td (ctm) Tj ET Q");
+            sharp.Save(path);
+        }
+        using var doc = PdfEngine.Open(path);
+        var sizes = doc.GetPageText(0, false, true)!.Blocks.SelectMany(b => b.Lines).ToDictionary(l => l.Text, l => l.Chars[0].Size);
+        Assert.Equal(12f, sizes["plain"], 0.01f);
+        Assert.Equal(20f, sizes["scaled"], 0.01f);
+        Assert.Equal(20f, sizes["ctm"], 0.01f);
+    }
+
+    [Fact]
     public void Render_draws_the_text_where_the_text_layer_says_it_is()
     {
         using var doc = PdfEngine.Open(MakeDocument("render.pdf"));

@@ -292,6 +292,9 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         {
             font = _lib.FPDFText_GetFontInfo(tp, c.Index, out int flags);
             size = (float)_lib.FPDFText_GetFontSize(tp, c.Index);
+            // PDFium 给的是 Tf 的字号；乘上文字矩阵（含 CTM）的纵向缩放才是页面上的点数。
+            nint obj = _lib.FPDFText_GetTextObject(tp, c.Index);
+            if (obj != 0 && _lib.FPDFPageObj_GetMatrix(obj, out var m)) size *= (float)Math.Sqrt(m.C * m.C + m.D * m.D);
             bold = _lib.FPDFText_GetFontWeight(tp, c.Index) >= 600 || (flags & FontFlagForceBold) != 0
                    || (font?.Contains("Bold", StringComparison.OrdinalIgnoreCase) ?? false);
         }
