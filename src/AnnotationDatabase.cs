@@ -334,16 +334,12 @@ public sealed class AnnotationDatabase : IDisposable
         cmd.ExecuteNonQuery();
     }
 
-    /// <summary>删掉一条回收记录和它的单页 PDF。</summary>
+    /// <summary>删掉一条回收记录（它的单页 PDF 由调用方删）。</summary>
     public void DeleteRecycleItem(long id)
     {
         using var cn = Open();
-        string? file;
-        using (var q = Cmd(cn, null, "SELECT PagePdfPath FROM RecycleItems WHERE Id = @id", ("@id", id)))
-            file = q.ExecuteScalar() as string;
-        using (var d = Cmd(cn, null, "DELETE FROM RecycleItems WHERE Id = @id", ("@id", id)))
-            d.ExecuteNonQuery();
-        if (!string.IsNullOrEmpty(file) && File.Exists(file)) File.Delete(file);
+        using var d = Cmd(cn, null, "DELETE FROM RecycleItems WHERE Id = @id", ("@id", id));
+        d.ExecuteNonQuery();
     }
 
     // ---------------- 主键迁移 ----------------

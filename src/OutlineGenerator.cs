@@ -116,9 +116,13 @@ public static class OutlineGenerator
 
         public string ToJson() => JsonSerializer.Serialize(this);
 
-        /// <summary>空串返回 null；格式不对时抛出（调用方各自处理）。</summary>
-        public static GenSettings? FromJson(string? json) =>
-            string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<GenSettings>(json);
+        /// <summary>空串或读不懂时返回 null（页面改动时原样保留这段 JSON）。</summary>
+        public static GenSettings? FromJson(string? json)
+        {
+            if (string.IsNullOrWhiteSpace(json)) return null;
+            try { return JsonSerializer.Deserialize<GenSettings>(json); }
+            catch (JsonException) { return null; }
+        }
     }
 
     private static readonly (Regex Rx, int Rank)[] Numberings =

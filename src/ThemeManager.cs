@@ -10,18 +10,23 @@ public sealed class ThemeManager : INotifyPropertyChanged
 {
     public static ThemeManager Instance { get; } = new();
 
-    private bool _isDarkTheme;
+    private bool _isDarkTheme, _invertPages;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
+    /// <summary>每次写入都核对 <see cref="InvertPages"/>：只翻了「页面反色」开关、主题没变时，反色的图层也要跟上。</summary>
     public bool IsDarkTheme
     {
         get => _isDarkTheme;
         set
         {
-            if (_isDarkTheme == value) return;
-            _isDarkTheme = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsDarkTheme)));
+            if (_isDarkTheme != value)
+            {
+                _isDarkTheme = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsDarkTheme)));
+            }
+            if (_invertPages == InvertPages) return;
+            _invertPages = InvertPages;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(InvertPages)));
         }
     }

@@ -141,6 +141,31 @@ public class SettingsTests
     }
 
     [Fact]
+    public void Turning_page_inversion_off_in_the_dark_theme_reaches_the_inverted_layers()
+    {
+        var theme = ThemeManager.Instance;
+        var raised = new List<string?>();
+        System.ComponentModel.PropertyChangedEventHandler seen = (_, e) => raised.Add(e.PropertyName);
+        SettingsManager.Instance.DarkInvertPages = true;
+        theme.IsDarkTheme = true;
+        theme.PropertyChanged += seen;
+        try
+        {
+            // SetDarkInvertPages stores the switch, then UpdateAllPdfInvertEffects sets the unchanged theme again.
+            SettingsManager.Instance.DarkInvertPages = false;
+            theme.IsDarkTheme = true;
+            Assert.Equal(new[] { nameof(ThemeManager.InvertPages) }, raised);
+            Assert.False(theme.InvertPages);
+        }
+        finally
+        {
+            theme.PropertyChanged -= seen;
+            theme.IsDarkTheme = false;
+            SettingsManager.Instance.DarkInvertPages = true;
+        }
+    }
+
+    [Fact]
     public void Automatic_theme_follows_the_sun_and_falls_back_to_the_old_setting()
     {
         var summer = new DateTime(2026, 6, 21);

@@ -127,12 +127,13 @@ public class MarksTests : IDisposable
         Assert.Empty(db.GetRecycleItems(key4));
         Assert.Equal(new[] { 0 }, db.GetAllPageAnnotationBytes(key2).Keys);
 
-        // Emptying an entry removes its one-page PDF too.
+        // Emptying an entry removes its row; the drawer deletes the one-page PDF itself and shrugs off a
+        // file it cannot delete, so the row delete must not fail on the file.
         db.ApplyPageEdit(key4, key4, path, 2, new List<(int, byte[])>(), null, null,
             new[] { new PageRecycleItem { PagePdfPath = pagePdf, OriginalPageIndex = 0 } }, Array.Empty<long>(), Array.Empty<PageChange>());
         db.DeleteRecycleItem(Assert.Single(db.GetRecycleItems(key4)).Id);
         Assert.Empty(db.GetRecycleItems(key4));
-        Assert.False(File.Exists(pagePdf));
+        Assert.True(File.Exists(pagePdf));
     }
 
     [Fact]

@@ -80,6 +80,17 @@ public class ReadingTests : IDisposable
     }
 
     [Fact]
+    public void Outline_generation_settings_follow_a_page_edit_and_an_unreadable_record_is_kept()
+    {
+        // Old page 0 becomes page 1, page 1 is deleted, page 2 becomes page 0.
+        var map = new[] { 1, -1, 0 };
+        var used = new OutlineGenerator.GenSettings { Unchecked = { new() { Page = 0, Text = "a" }, new() { Page = 1, Text = "b" } } };
+        var moved = OutlineGenerator.GenSettings.FromJson(PageEdit.PageEditService.RemapGenSettings(used.ToJson(), map))!;
+        Assert.Equal(new[] { (1, "a") }, moved.Unchecked.Select(u => (u.Page, u.Text)));
+        Assert.Equal("{broken", PageEdit.PageEditService.RemapGenSettings("{broken", map));
+    }
+
+    [Fact]
     public void Edited_outline_is_stored_written_into_the_pdf_and_read_back()
     {
         var path = Path.Combine(_dir, "outline.pdf");
