@@ -29,7 +29,7 @@ namespace PdfAnnotator
 
     /// <summary>
     /// 每个文件的阅读状态，按完整路径记在数据目录的 file_page_states.json 里；改动先记在内存，
-    /// <see cref="Flush"/> 时落盘。
+    /// <see cref="Flush"/> 时落盘。几个窗口（进程）共用这个文件：落盘时只写本进程动过的文件，其余照盘上的。
     /// </summary>
     public sealed class FilePageStateManager
     {
@@ -37,24 +37,28 @@ namespace PdfAnnotator
 
         private readonly object _lock = new();
         private readonly Dictionary<string, FilePageState> _states;
+        private readonly HashSet<string> _touched = new(StringComparer.OrdinalIgnoreCase);
         private bool _dirty;
 
-        public FilePageStateManager()
+        public FilePageStateManager() => _states = Read();
+
+        private static Dictionary<string, FilePageState> Read()
         {
-            _states = new Dictionary<string, FilePageState>(StringComparer.OrdinalIgnoreCase);
+            var states = new Dictionary<string, FilePageState>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 if (File.Exists(StatePath))
                 {
                     var saved = JsonSerializer.Deserialize<Dictionary<string, FilePageState>>(File.ReadAllText(StatePath));
                     if (saved != null)
-                        foreach (var (path, state) in saved) _states[path] = state;
+                        foreach (var (path, state) in saved) states[path] = state;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Log("[页面状态] 读取失败，从空白开始: " + ex.Message);
             }
+            return states;
         }
 
         private static string Key(string path) => Path.GetFullPath(path);
@@ -73,6 +77,7 @@ namespace PdfAnnotator
             {
                 string key = Key(filePath);
                 if (!_states.TryGetValue(key, out var s)) _states[key] = s = new FilePageState();
+                _touched.Add(key);
                 change(s);
                 s.LastAccessTime = DateTime.Now;
                 _dirty = true;
@@ -122,6 +127,8 @@ namespace PdfAnnotator
                     var state = _states[key];
                     _states.Remove(key);
                     _states[moved] = state;
+                    _touched.Add(key);
+                    _touched.Add(moved);
                     _dirty = true;
                 }
             }
@@ -133,7 +140,10 @@ namespace PdfAnnotator
             lock (_lock)
             {
                 if (!_dirty) return;
-                json = JsonSerializer.Serialize(_states);
+                var merged = Read();
+                foreach (var key in _touched)
+                    if (_states.TryGetValue(key, out var s)) merged[key] = s; else merged.Remove(key);
+                json = JsonSerializer.Serialize(merged);
                 _dirty = false;
             }
             try

@@ -40,6 +40,21 @@ public class ReadingTests : IDisposable
     }
 
     [Fact]
+    public void Two_windows_open_at_once_each_keep_the_page_they_read()
+    {
+        string a = Path.Combine(_dir, "first.pdf"), b = Path.Combine(_dir, "second.pdf");
+        var windowA = new FilePageStateManager();
+        var windowB = new FilePageStateManager();
+        windowA.UpdateLastPage(a, 12, 0);
+        windowB.UpdateLastPage(b, 7, 0);
+        windowA.Flush();
+        windowB.Flush();
+
+        var next = new FilePageStateManager();
+        Assert.Equal((12, 7), (next.GetState(a).LastPageIndex, next.GetState(b).LastPageIndex));
+    }
+
+    [Fact]
     public void Pages_to_cache_start_at_the_target_then_spread_out_then_the_last_cached_ones()
     {
         string a = Path.Combine(_dir, "c.pdf");
