@@ -31,7 +31,7 @@ public sealed class NoticeCard : Border
     private readonly ContentControl _corner = new() { VerticalAlignment = VerticalAlignment.Top };
     private readonly Border _tint = new();
 
-    /// <summary>关闭按钮点了（换了角上的元素之后就不会再有）。</summary>
+    /// <summary>关闭按钮点了，或文字按钮的操作执行完了（换了角上的元素之后只剩后者）。</summary>
     public event Action? CloseRequested;
 
     /// <summary>正文下方留给调用方的一栏（进度带等）。</summary>
@@ -163,20 +163,20 @@ public sealed class NoticeCard : Border
     /// <summary>右上角换成给定的元素（取消按钮之类），替掉关闭按钮。</summary>
     public void SetCorner(UIElement element) => _corner.Content = element;
 
-    /// <summary>最多两个文字按钮：主操作和次操作；都不给就清空。点了按钮照常执行，卡片不自己收起。</summary>
+    /// <summary>最多两个文字按钮：主操作和次操作；都不给就清空。点了按钮先执行操作，再请求关闭（<see cref="CloseRequested"/>）。</summary>
     public void SetActions(string? actionText = null, Action? action = null, string? secondaryText = null, Action? secondary = null)
     {
         _actions.Children.Clear();
         if (actionText is not null && action is not null)
         {
             var b = ToastHost.MakeTextButton(actionText, true);
-            b.Click += (_, _) => action();
+            b.Click += (_, _) => { action(); CloseRequested?.Invoke(); };
             _actions.Children.Add(b);
         }
         if (secondaryText is not null && secondary is not null)
         {
             var b = ToastHost.MakeTextButton(secondaryText, false);
-            b.Click += (_, _) => secondary();
+            b.Click += (_, _) => { secondary(); CloseRequested?.Invoke(); };
             _actions.Children.Add(b);
         }
         _actions.Visibility = _actions.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
