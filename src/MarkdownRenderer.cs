@@ -81,13 +81,13 @@ public static class MarkdownRenderer
         var sb = new StringBuilder();
         foreach (var t in tables)
         {
-            sb.Append("<table border=\"1\" style=\"border-collapse:collapse\">");
+            sb.Append(ClipboardHelper.HtmlTableOpen);
             for (int r = 0; r < t.Rows.Count; r++)
             {
                 sb.Append("<tr>");
                 string tag = r == 0 ? "th" : "td";
                 foreach (var cell in t.Rows[r])
-                    sb.Append('<').Append(tag).Append('>').Append(System.Net.WebUtility.HtmlEncode(cell)).Append("</").Append(tag).Append('>');
+                    ClipboardHelper.AppendHtmlCell(sb, tag, cell);
                 sb.Append("</tr>");
             }
             sb.Append("</table>");

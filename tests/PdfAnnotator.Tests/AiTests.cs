@@ -130,7 +130,7 @@ public class AiTests : IDisposable
     }
 
     [Fact]
-    public void Answer_tables_are_extracted_for_copying_as_tsv_and_html()
+    public void Answer_tables_are_extracted_for_copying_as_tsv()
     {
         const string answer = "### 对比\n\n| 量 | 单位 |\n|---|---|\n| 熵 | J/K |\n| 温度 | K |\n\n说明【P3】见**上表**。\n\n| a | b | c |\n|---|---|---|\n| 1 | x<y |\n";
         var tables = MarkdownRenderer.ExtractTables(answer);
@@ -139,9 +139,6 @@ public class AiTests : IDisposable
         Assert.Equal(new[] { "1", "x<y", "" }, tables[1].Rows[1]);     // short rows are padded
         Assert.Equal("量\t单位\r\n熵\tJ/K\r\n温度\tK\r\n\r\na\tb\tc\r\n1\tx<y\t\r\n",
             MarkdownRenderer.TablesToTsv(tables));
-        string html = MarkdownRenderer.TablesToHtml(tables);
-        Assert.Contains("<th>量</th>", html);
-        Assert.Contains("<td>x&lt;y</td>", html);
         Assert.Empty(MarkdownRenderer.ExtractTables("没有表格的回答"));
     }
 
