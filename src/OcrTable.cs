@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using System.Text.Json.Serialization;
 using System.Windows;
@@ -94,7 +93,8 @@ public partial class OcrTable
         return sb.ToString();
     }
 
-    /// <summary>An HTML table with the cells' row and column spans.</summary>
+    /// <summary>An HTML table with the cells' row and column spans, each cell bordered and its line
+    /// breaks kept in the cell (ClipboardHelper.AppendHtmlCell).</summary>
     public string ToHtml()
     {
         var sb = new StringBuilder(ClipboardHelper.HtmlTableOpen);
@@ -102,14 +102,7 @@ public partial class OcrTable
         {
             sb.Append("<tr>");
             foreach (var c in row.OrderBy(c => c.Col))
-            {
-                sb.Append("<td");
-                if (c.RowSpan > 1) sb.Append(" rowspan=\"").Append(c.RowSpan).Append('"');
-                if (c.ColSpan > 1) sb.Append(" colspan=\"").Append(c.ColSpan).Append('"');
-                sb.Append('>');
-                sb.Append(WebUtility.HtmlEncode(ExportCellText(c.Text)).Replace("\n", "<br>"));
-                sb.Append("</td>");
-            }
+                ClipboardHelper.AppendHtmlCell(sb, "td", ExportCellText(c.Text), rowSpan: c.RowSpan, colSpan: c.ColSpan);
             sb.Append("</tr>");
         }
         sb.Append("</table>");

@@ -207,10 +207,9 @@ namespace PdfAnnotator
                 {
                     int sx = ox + Math.Min(cw - 1, (int)(x / ratio));
                     int i = (sy * stride + sx) * 4;
-                    // BGRA in, RGB planes out.
-                    tensor[0, 0, y, x] = (bgra[i + 2] / 255f - Mean[0]) * StdInv[0];
-                    tensor[0, 1, y, x] = (bgra[i + 1] / 255f - Mean[1]) * StdInv[1];
-                    tensor[0, 2, y, x] = (bgra[i] / 255f - Mean[2]) * StdInv[2];
+                    // BGR planes in byte order, as the OCR detector and recognizer take them.
+                    for (int c = 0; c < 3; c++)
+                        tensor[0, c, y, x] = (bgra[i + c] / 255f - Mean[c]) * StdInv[c];
                 }
             }
             return tensor;
