@@ -93,7 +93,8 @@ public partial class OcrTable
         return sb.ToString();
     }
 
-    /// <summary>An HTML table with the cells' row and column spans.</summary>
+    /// <summary>An HTML table with the cells' row and column spans, each cell bordered and its line
+    /// breaks kept in the cell (ClipboardHelper.AppendHtmlCell).</summary>
     public string ToHtml()
     {
         var sb = new StringBuilder(ClipboardHelper.HtmlTableOpen);
