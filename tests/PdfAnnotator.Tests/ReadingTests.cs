@@ -40,6 +40,21 @@ public class ReadingTests : IDisposable
     }
 
     [Fact]
+    public void Two_windows_open_at_once_each_keep_the_page_they_read()
+    {
+        string a = Path.Combine(_dir, "first.pdf"), b = Path.Combine(_dir, "second.pdf");
+        var windowA = new FilePageStateManager();
+        var windowB = new FilePageStateManager();
+        windowA.UpdateLastPage(a, 12, 0);
+        windowB.UpdateLastPage(b, 7, 0);
+        windowA.Flush();
+        windowB.Flush();
+
+        var next = new FilePageStateManager();
+        Assert.Equal((12, 7), (next.GetState(a).LastPageIndex, next.GetState(b).LastPageIndex));
+    }
+
+    [Fact]
     public void Pages_to_cache_start_at_the_target_then_spread_out_then_the_last_cached_ones()
     {
         string a = Path.Combine(_dir, "c.pdf");
@@ -77,6 +92,17 @@ public class ReadingTests : IDisposable
 
         // One page never makes a spread.
         Assert.False(PageRowLayout.Build(pages.Take(1).ToList(), PageSpread.Double, 10).TwoColumns);
+    }
+
+    [Fact]
+    public void Outline_generation_settings_follow_a_page_edit_and_an_unreadable_record_is_kept()
+    {
+        // Old page 0 becomes page 1, page 1 is deleted, page 2 becomes page 0.
+        var map = new[] { 1, -1, 0 };
+        var used = new OutlineGenerator.GenSettings { Unchecked = { new() { Page = 0, Text = "a" }, new() { Page = 1, Text = "b" } } };
+        var moved = OutlineGenerator.GenSettings.FromJson(PageEdit.PageEditService.RemapGenSettings(used.ToJson(), map))!;
+        Assert.Equal(new[] { (1, "a") }, moved.Unchecked.Select(u => (u.Page, u.Text)));
+        Assert.Equal("{broken", PageEdit.PageEditService.RemapGenSettings("{broken", map));
     }
 
     [Fact]
