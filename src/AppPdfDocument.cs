@@ -1006,7 +1006,7 @@ namespace PdfAnnotator
 
                 try
                 {
-                    var pageText = _engine.GetPageText(pageIndex, false, false);
+                    var pageText = _engine.GetPageText(pageIndex, false, true);
                     if (pageText == null)
                         return blocks;
 
