@@ -490,10 +490,13 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         float? y = null;
         if (_lib.FPDFDest_GetLocationInPage(dest, out var py) && py is float v)
         {
+            // 只为换算载入的页用完就关，读整本书签时不把每个目标页都留在缓存里。
+            bool cached = _pages.ContainsKey(page);
             var target = Page(page);
             var frame = new Frame(_lib, target);
             _lib.FPDF_GetPageBoundingBox(target, out var box);
             y = frame.Map(box.Left, v).Y;
+            if (!cached) { _pages.Remove(page); _lib.FPDF_ClosePage(target); }
         }
         return (page, y, null);
     }
