@@ -826,11 +826,11 @@ namespace PdfAnnotator
 
             public int PageCount => _engine.PageCount;
 
-            /// <summary>页面文字层（块、行；includeChars 时带字符）；没有文字层时为 null。</summary>
+            /// <summary>页面文字层（块、行，图片块与表格格子块；includeChars 时带字符）；没有文字层时为 null。</summary>
             public PdfPageText GetPageText(int pageIndex, bool includeChars)
             {
                 if (_disposed) throw new ObjectDisposedException(nameof(ThreadLocalDocument));
-                return _engine.GetPageText(pageIndex, false, includeChars);
+                return _engine.GetPageText(pageIndex, true, includeChars);
             }
 
             public WpfSize GetPageSize(int pageIndex)

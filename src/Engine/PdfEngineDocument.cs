@@ -102,7 +102,7 @@ public interface IPdfEngineDocument : IDisposable
     /// <summary>不能改写原文件的原因；可以改写时为 null。</summary>
     string? RewriteBlockReason { get; }
     PdfBox GetPageBounds(int pageIndex);
-    /// <summary>includeStructuredText 时图片也作为块返回；includeChars 时每行带字符。</summary>
+    /// <summary>includeStructuredText 时图片也作为块返回，线框表格的每一格各成一块（框即格子的框）；includeChars 时每行带字符。</summary>
     PdfPageText? GetPageText(int pageIndex, bool includeStructuredText, bool includeChars);
     PdfRawBitmap RenderPage(int pageIndex, double scale);
     PdfRawBitmap RenderPage(int pageIndex, int pixelWidth, int pixelHeight);

@@ -275,7 +275,7 @@ public class EngineTests : IDisposable
         Assert.Equal(new[] { "Name", "Value", "Width", "42" },
             table.Cells.OrderBy(c => c.Row).ThenBy(c => c.Col).Select(c => c.Text));
         // The text layer gives each cell as a block of its own on the cell's box, as the document export matches them.
-        var blocks = doc.GetPageText(0, false, true)!.Blocks;
+        var blocks = doc.GetPageText(0, includeStructuredText: true, includeChars: true)!.Blocks;
         foreach (var cell in table.Cells)
             Assert.Equal(cell.Text, Assert.Single(blocks, b => b.Bounds == cell.Bounds).Lines.Single().Text);
     }

@@ -219,8 +219,9 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             if (tp == 0) return null;
             try
             {
-                // 线框表格的每一格成一行（框即格子的框），版面把它单独排成一块；其余的字照常合行。
-                var (grids, rest) = Tables(page, frame, Chars(tp, frame));
+                // 结构化时线框表格的每一格成一行（框即格子的框），版面把它单独排成一块；其余的字照常合行。
+                var chars = Chars(tp, frame);
+                var (grids, rest) = includeStructuredText ? Tables(page, frame, chars) : (new List<TableGrid>(), chars);
                 var lines0 = PdfiumLayout.BuildLines(rest);
                 for (int t = 0; t < grids.Count; t++)
                     lines0.AddRange(grids[t].Cells.Select(c => new LLine
