@@ -166,8 +166,15 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     {
         lock (_lib.Sync)
         {
-            var page = Page(pageIndex);
-            return new PdfBox(0, 0, _lib.FPDF_GetPageWidthF(page), _lib.FPDF_GetPageHeightF(page));
+            // 打开文档时逐页取尺寸：不载入页面（载入会解析整页内容并留在缓存里）。
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (pageIndex < 0 || pageIndex >= PageCount) throw new ArgumentOutOfRangeException(nameof(pageIndex));
+            if (_pages.ContainsKey(pageIndex) || !_lib.FPDF_GetPageSizeByIndexF(_doc, pageIndex, out float w, out float h))
+            {
+                var page = Page(pageIndex);
+                (w, h) = (_lib.FPDF_GetPageWidthF(page), _lib.FPDF_GetPageHeightF(page));
+            }
+            return new PdfBox(0, 0, w, h);
         }
     }
 

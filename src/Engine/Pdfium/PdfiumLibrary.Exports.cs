@@ -83,6 +83,18 @@ internal sealed partial class PdfiumLibrary
     public bool FPDF_GetPageBoundingBox(nint page, out FsRectF rect) => Bind(ref _getPageBoundingBox, "FPDF_GetPageBoundingBox")(page, out rect) != 0;
     public int FPDFPage_GetRotation(nint page) => Bind(ref _getRotation, "FPDFPage_GetRotation")(page);
 
+    private delegate int GetPageSizeByIndexFFn(nint doc, int index, [Out] float[] size);
+    private GetPageSizeByIndexFFn? _getPageSizeByIndexF;
+
+    /// <summary>按 /Rotate 转过的页宽、页高（点），不载入、不解析页面内容。</summary>
+    public bool FPDF_GetPageSizeByIndexF(nint doc, int index, out float width, out float height)
+    {
+        var size = new float[2];
+        bool ok = Bind(ref _getPageSizeByIndexF, "FPDF_GetPageSizeByIndexF")(doc, index, size) != 0;
+        (width, height) = (size[0], size[1]);
+        return ok;
+    }
+
     // ---------- 渲染 ----------
     private delegate nint BitmapCreateExFn(int width, int height, int format, nint firstScan, int stride);
     private delegate int BitmapFillRectFn(nint bitmap, int left, int top, int width, int height, uint color);
