@@ -281,6 +281,48 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
+    public void An_image_drawn_through_a_form_xobject_is_an_image_region()
+    {
+        // A scan whose page image sits in a form XObject: the image-page test and the dark-mode photo areas must see it.
+        var path = Path.Combine(_dir, "form-image.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            var page = sharp.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(600);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(800);
+            var image = new PdfDictionary(sharp);
+            image.Elements["/Type"] = new PdfName("/XObject");
+            image.Elements["/Subtype"] = new PdfName("/Image");
+            image.Elements["/Width"] = new PdfInteger(2);
+            image.Elements["/Height"] = new PdfInteger(2);
+            image.Elements["/ColorSpace"] = new PdfName("/DeviceGray");
+            image.Elements["/BitsPerComponent"] = new PdfInteger(8);
+            image.CreateStream(new byte[] { 0, 255, 255, 0 });
+            sharp.Internals.AddObject(image);
+            var form = new PdfDictionary(sharp);
+            form.Elements["/Type"] = new PdfName("/XObject");
+            form.Elements["/Subtype"] = new PdfName("/Form");
+            form.Elements["/BBox"] = new PdfArray(sharp, new PdfInteger(0), new PdfInteger(0), new PdfInteger(1), new PdfInteger(1));
+            var formRes = new PdfDictionary(sharp);
+            var formX = new PdfDictionary(sharp);
+            formX.Elements["/Im1"] = image.Reference;
+            formRes.Elements["/XObject"] = formX;
+            form.Elements["/Resources"] = formRes;
+            form.CreateStream("q 1 0 0 1 0 0 cm /Im1 Do Q"u8.ToArray());
+            sharp.Internals.AddObject(form);
+            var xobjects = new PdfDictionary(sharp);
+            xobjects.Elements["/Fm1"] = form.Reference;
+            page.Resources.Elements["/XObject"] = xobjects;
+            // The form is drawn 300 x 400 at (150, 200) bottom-up: the middle quarter of the page.
+            PdfSharpUtil.AppendContent(page, "q 300 0 0 400 150 200 cm /Fm1 Do Q");
+            sharp.Save(path);
+        }
+        using var doc = PdfEngine.Open(path);
+        var region = Assert.Single(((IPdfImageRegionSource)doc).GetImageRegions(0));
+        Assert.Equal((0.25f, 0.25f, 0.75f, 0.75f), (region.X0, region.Y0, region.X1, region.Y1));
+    }
+
+    [Fact]
     public void Ad_cleaner_finds_a_repeated_promo_footer_and_removes_only_it()
     {
         string Make(string name, string[] words)

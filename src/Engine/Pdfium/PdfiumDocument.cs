@@ -318,13 +318,25 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         var boxes = new List<PdfBox>();
         int count = _lib.FPDFPage_CountObjects(page);
         for (int i = 0; i < count; i++)
-        {
-            nint obj = _lib.FPDFPage_GetObject(page, i);
-            if (_lib.FPDFPageObj_GetType(obj) != PdfiumLibrary.FPDF_PAGEOBJ_IMAGE) continue;
-            if (_lib.FPDFPageObj_GetBounds(obj, out float l, out float b, out float r, out float t))
-                boxes.Add(frame.Map(l, b, r, t));
-        }
+            AddImages(_lib.FPDFPage_GetObject(page, i), Affine.Identity, frame, boxes, 0);
         return boxes;
+    }
+
+    /// <summary>图片对象的框；表单 XObject 里画的图（扫描件常把整页图包在里面）按表单矩阵换到页面。</summary>
+    private void AddImages(nint obj, Affine toPage, Frame frame, List<PdfBox> boxes, int depth)
+    {
+        int type = _lib.FPDFPageObj_GetType(obj);
+        if (type == PdfiumLibrary.FPDF_PAGEOBJ_IMAGE && _lib.FPDFPageObj_GetBounds(obj, out float l, out float b, out float r, out float t))
+        {
+            var p = toPage.MapBox(new PdfBox(l, b, r, t));
+            boxes.Add(frame.Map(p.X0, p.Y0, p.X1, p.Y1));
+        }
+        else if (type == PdfiumLibrary.FPDF_PAGEOBJ_FORM && depth < 16 && _lib.FPDFPageObj_GetMatrix(obj, out var m))
+        {
+            var inner = new Affine(m.A, m.B, m.C, m.D, m.E, m.F) * toPage;
+            for (int k = 0, n = _lib.FPDFFormObj_CountObjects(obj); k < n; k++)
+                AddImages(_lib.FPDFFormObj_GetObject(obj, k), inner, frame, boxes, depth + 1);
+        }
     }
 
     public IReadOnlyList<PdfBox> GetImageRegions(int pageIndex)

@@ -385,6 +385,8 @@ internal sealed partial class PdfiumLibrary
         return System.Text.Encoding.Unicode.GetString(buf, 0, buf.Length - 2);
     }
     public int FPDFFormObj_CountObjects(nint form) => Bind(ref _formObjCountObjects, "FPDFFormObj_CountObjects")(form);
+    private PageObjGetMarkFn? _formObjGetObject;
+    public nint FPDFFormObj_GetObject(nint form, int index) => Bind(ref _formObjGetObject, "FPDFFormObj_GetObject")(form, (nuint)index);
     public int FPDFPage_GetAnnotCount(nint page) => Bind(ref _pageGetAnnotCount, "FPDFPage_GetAnnotCount")(page);
     public nint FPDFPage_GetAnnot(nint page, int index) => Bind(ref _pageGetAnnot, "FPDFPage_GetAnnot")(page, index);
     public void FPDFPage_CloseAnnot(nint annot) => Bind(ref _pageCloseAnnot, "FPDFPage_CloseAnnot")(annot);
