@@ -160,6 +160,15 @@ namespace PdfAnnotator
                     // oldKey to it so the marks stay linked to the rewritten PDF.
                     string newKey = AnnotationDatabase.ComputeFileHash(path);
                     _annotationDb!.ReassignFile(oldKey, newKey);
+                    // Page content is unchanged, so the learning records and the OCR/translation
+                    // caches follow to the new key as well, as on the other rewrite paths.
+                    try
+                    {
+                        FileKeyMigration.MigrateLearning(oldKey, newKey);
+                        PdfAnnotator.PageEdit.PageEditService.CopyPageCaches(Enumerable.Range(0, pages.Count)
+                            .Select(i => new PdfAnnotator.PageEdit.PageSpec(path, oldKey, i, i, 0L, 0, 0.0, 0.0, null)).ToList(), newKey, null);
+                    }
+                    catch (Exception ex) { WriteLog($"[写入标记] 学习记录 / 缓存迁移失败: {ex.Message}"); }
                 });
                 WriteLog($"[写入标记] 已写入 {Path.GetFileName(path)}（{pages.Count(p => p.Strokes.Count > 0)} 页带标记）");
                 if (!quiet && reload) Toast.Success(Loc.T("已将标记写入 PDF"));
