@@ -236,6 +236,7 @@ public sealed partial class PdfObjectDocument : IDisposable
                         run = new TextRunInfo
                         {
                             Text = tp != IntPtr.Zero ? _lib.FPDFTextObj_GetText(objs[i], tp) : "",
+                            FontName = font != IntPtr.Zero ? _lib.FPDFFont_GetBaseFontName(font) : "",
                             FontSize = _lib.FPDFTextObj_GetFontSize(objs[i]) * scale,
                             Color = _lib.FPDFPageObj_GetFillColor(objs[i]) & 0xFFFFFF,
                             Monospace = (flags & 0x1) != 0,
@@ -244,7 +245,7 @@ public sealed partial class PdfObjectDocument : IDisposable
                             Bold = font != IntPtr.Zero && (_lib.FPDFFont_GetWeight(font) >= 600 || (flags & 0x40000) != 0),
                             OriginX = tm.E,
                             OriginY = tm.F,
-                            Upright = Math.Abs(tm.B) < 1e-6 && Math.Abs(tm.C) < 1e-6 && tm.A > 0 && tm.D > 0,
+                            Upright = Math.Abs(tm.B) < 1e-6 && Math.Abs(tm.C) < 1e-6 && tm.A > 0 && tm.D < 0,   // display y runs down
                         };
                         (hint, saved) = HintOf(objs[i], toDisplay);
                     }

@@ -56,6 +56,10 @@ public class ObjectEditTests : IDisposable
             snap.Objects.Select(o => o.Kind));
         Assert.Equal("Keep me", snap.Objects[0].Run!.Text);
         Assert.Equal(24, snap.Objects[0].Run!.FontSize, 1);
+        // Upright on the displayed page (y down), so the paragraph editor can rebuild it; the font
+        // name picks the editor's face.
+        Assert.True(snap.Objects[0].Run!.Upright);
+        Assert.Equal("Helvetica", snap.Objects[0].Run!.FontName);
         // Display space: origin top left, y down.
         var rect = snap.Objects[2].Bounds;
         Assert.Equal((300f, 292f, 400f, 342f), (rect.X0, rect.Y0, rect.X1, rect.Y1));

@@ -236,6 +236,17 @@ internal sealed partial class PdfiumLibrary
     public nint FPDFTextObj_GetFont(nint textObj) => Bind(ref _textObjGetFont, "FPDFTextObj_GetFont")(textObj);
     public int FPDFFont_GetFlags(nint font) => Bind(ref _fontGetFlags, "FPDFFont_GetFlags")(font);
     public int FPDFFont_GetWeight(nint font) => Bind(ref _fontGetWeight, "FPDFFont_GetWeight")(font);
+    private GetTitleFn? _fontGetBaseName;
+    /// <summary>字体的 BaseFont 名（带子集前缀，含结尾 NUL）。</summary>
+    public string FPDFFont_GetBaseFontName(nint font)
+    {
+        var fn = Bind(ref _fontGetBaseName, "FPDFFont_GetBaseFontName");
+        uint n = fn(font, null, 0);
+        if (n <= 1) return "";
+        var buf = new byte[(int)n];
+        fn(font, buf, n);
+        return System.Text.Encoding.UTF8.GetString(buf, 0, (int)n - 1);
+    }
     public nint FPDFText_LoadFont(nint doc, byte[] data, int fontType, bool cid) =>
         Bind(ref _fontLoad, "FPDFText_LoadFont")(doc, data, (uint)data.Length, fontType, cid ? 1 : 0);
     public void FPDFFont_Close(nint font) => Bind(ref _fontClose, "FPDFFont_Close")(font);
