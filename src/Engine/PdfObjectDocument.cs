@@ -480,7 +480,7 @@ public sealed partial class PdfObjectDocument : IDisposable
                 ? new PageObjectInfo
                 {
                     Index = o.Index, Kind = o.Kind, Bounds = o.Bounds,
-                    Run = o.Run, Hint = o.Hint, Group = g
+                    Run = o.Run, Hint = o.Hint, SavedText = o.SavedText, Group = g
                 }
                 : o);
     }
@@ -557,7 +557,7 @@ public sealed partial class PdfObjectDocument : IDisposable
             yield return new PageObjectInfo
             {
                 Index = t.Index, Kind = t.Kind, Bounds = t.Bounds,
-                Run = t.Run, Hint = t.Hint, Group = group
+                Run = t.Run, Hint = t.Hint, SavedText = t.SavedText, Group = group
             };
         }
     }

@@ -15,7 +15,7 @@ public class ObjectEditTests : IDisposable
 
     /// <summary>A4 pages, each with "Keep me" at (72, 700), "Footer ad" at (72, 40), a grey rectangle
     /// at (300, 500, 400, 550) and a 2×2 inline image on (100, 300, 150, 350); Helvetica, no font files.</summary>
-    private string MakeDocument(string name, int pages = 1)
+    private string MakeDocument(string name, int pages = 1, string? heading = null)
     {
         var path = Path.Combine(_dir, name);
         using var doc = new PdfDocument();
@@ -33,7 +33,7 @@ public class ObjectEditTests : IDisposable
             fonts.Elements["/F1"] = font.Reference;
             page.Resources.Elements["/Font"] = fonts;
             PdfSharpUtil.AppendContent(page,
-                "BT /F1 24 Tf 72 700 Td (Keep me) Tj ET\n" +
+                (heading ?? "BT /F1 24 Tf 72 700 Td (Keep me) Tj ET") + "\n" +
                 "BT /F1 12 Tf 72 40 Td (Footer ad) Tj ET\n" +
                 "0.5 g 300 500 100 50 re f\n" +
                 "q 50 0 0 50 100 300 cm BI /W 2 /H 2 /CS /G /BPC 8 ID \x00\xff\xff\x00 EI Q");
@@ -67,6 +67,21 @@ public class ObjectEditTests : IDisposable
         Assert.Equal((100f, 492f, 150f, 542f), (image.X0, image.Y0, image.X1, image.Y1));
         // The heading and the footer are too far apart to be one paragraph.
         Assert.NotEqual(snap.Objects[0].Group, snap.Objects[1].Group);
+    }
+
+    [Fact]
+    public void A_paragraph_saved_by_an_older_build_comes_back_for_editing()
+    {
+        // The older markup holds the whole paragraph (v1) around the text it drew.
+        var json = "{\"v\":1,\"text\":\"Keep me\",\"size\":24,\"family\":\"Arial\",\"x\":72,\"baseline\":142,"
+            + "\"width\":120,\"lineHeight\":30,\"place\":[1,0,0,-1,0,842]}";
+        var mark = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json));
+        using var doc = PdfObjectDocument.Open(MakeDocument("saved.pdf",
+            heading: $"/DeftText <</DeftPara ({mark})>> BDC BT /F1 24 Tf 72 700 Td (Keep me) Tj ET EMC"));
+
+        var saved = doc.Snapshot(0, null, 0).Objects[0].SavedText;
+        Assert.Equal("Keep me", saved?.Text);
+        Assert.Equal((72.0, 142.0), (saved!.X, saved.Baseline));
     }
 
     [Fact]
