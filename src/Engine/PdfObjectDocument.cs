@@ -232,7 +232,7 @@ public sealed partial class PdfObjectDocument : IDisposable
                         var font = _lib.FPDFTextObj_GetFont(objs[i]);
                         int flags = font != IntPtr.Zero ? _lib.FPDFFont_GetFlags(font) : 0;
                         var tm = MatrixOf(objs[i]) * toDisplay;
-                        double scale = Math.Sqrt(Math.Abs(tm.Determinant));
+                        double scale = Math.Sqrt(tm.C * tm.C + tm.D * tm.D);   // vertical: Tz only narrows
                         run = new TextRunInfo
                         {
                             Text = tp != IntPtr.Zero ? _lib.FPDFTextObj_GetText(objs[i], tp) : "",

@@ -70,6 +70,14 @@ public class ObjectEditTests : IDisposable
     }
 
     [Fact]
+    public void A_narrowed_run_keeps_its_type_size()
+    {
+        // Tz 50 halves the widths only; the paragraph editor takes the run's size on the page as its type size.
+        using var doc = PdfObjectDocument.Open(MakeDocument("narrow.pdf", heading: "BT /F1 24 Tf 50 Tz 72 700 Td (Keep me) Tj ET"));
+        Assert.Equal(24, doc.Snapshot(0, null, 0).Objects[0].Run!.FontSize, 1);
+    }
+
+    [Fact]
     public void A_paragraph_saved_by_an_older_build_comes_back_for_editing()
     {
         // The older markup holds the whole paragraph (v1) around the text it drew.
