@@ -37,7 +37,7 @@ namespace PdfAnnotator.Learning
                     {
                         Title = f == t ? $"{Loc.F("第 {0} 页", f + 1)}" : $"{Loc.F("第 {0}–{1} 页", f + 1, t + 1)}",
                         Hint = f == t ? "" : Loc.F("{0} 页", t - f + 1),
-                        Icon = Icon("FileTextIcon"),
+                        Icon = Icon("FileTextIcon"), Label = PagesText(f, t),
                         From = f, To = t, ImageEnabled = vision,
                     });
                 else footer = pageHint ?? footer;
@@ -68,7 +68,7 @@ namespace PdfAnnotator.Learning
                     items.Add(new MentionOption
                     {
                         Title = Loc.T("本页"), Hint = Loc.F("第 {0} 页", current + 1),
-                        Icon = Icon("FileTextIcon"), From = current, To = current, ImageEnabled = vision,
+                        Icon = Icon("FileTextIcon"), Label = PagesText(current, current), From = current, To = current, ImageEnabled = vision,
                     });
 
                 // LastOrDefault picks the deepest (latest in walk order) chapter that contains the
@@ -78,7 +78,7 @@ namespace PdfAnnotator.Learning
                     items.Add(ChapterOption(chapter, Loc.T("本章"), 0));
 
                 if (Matches("全文", "全", "整本", "quanwen", "qw", "all", "doc"))
-                    items.Add(new MentionOption { Title = Loc.T("全文"), Hint = Loc.F("共 {0} 页", pageCount), Icon = Icon("ListTreeIcon"), From = 0, To = pageCount - 1, ImageEnabled = vision });
+                    items.Add(new MentionOption { Title = Loc.T("全文"), Hint = Loc.F("共 {0} 页", pageCount), Icon = Icon("ListTreeIcon"), Label = Loc.F("全文（{0} 页）", pageCount), From = 0, To = pageCount - 1, ImageEnabled = vision });
 
                 var list = (q.Length == 0 ? chapters.Where(c => c.Depth <= chapterLevel)
                                           : chapters.Where(c => NormalizeQuery(c.Title).Contains(nq))).Take(50).ToList();
@@ -115,7 +115,7 @@ namespace PdfAnnotator.Learning
             {
                 Title = header ?? new string('　', indent) + c.Title,
                 Hint = header == null ? PagesText(c) : $"{Shorten(c.Title, 20)} · {PagesText(c)}",
-                Icon = Icon("ListTreeIcon"),
+                Icon = Icon("ListTreeIcon"), Label = $"§ {Shorten(c.Title, 24)}（{PagesText(c)}）",
                 From = c.From, To = c.To, ImageEnabled = vision,
             };
         }
@@ -422,11 +422,12 @@ namespace PdfAnnotator.Learning
                         // Clear busy only if this turn still owns _cts. A detached cancel or a
                         // newer turn may have replaced it.
                         if (_cts == cts) { _cts = null; SetBusy(false); }
-                        // An error, no delta, or only whitespace counts as no answer.
-                        if (error != null || waiting || body.Trim().Length == 0)
+                        // An error, a stop, no delta, or only whitespace counts as no answer; a
+                        // stopped answer keeps the text it had streamed.
+                        if (error != null || waiting || body.Trim().Length == 0 || cts.IsCancellationRequested)
                         {
                             // 本轮没拿到回答（出错 / 被取消）：说明原因，不当作历史上下文，挂上「重试」。
-                            RenderAnswer(answerBox, error ?? Loc.T("已停止"), false);
+                            if (error != null || body.Trim().Length == 0) RenderAnswer(answerBox, error ?? Loc.T("已停止"), false);
                             AddResendButton(answerBox, panel, turn, fatal);
                             return;
                         }
@@ -447,6 +448,8 @@ namespace PdfAnnotator.Learning
                         _turns.Add(turn);
                         MarkPagesSent(turn);
                         if (_maximized) ReloadHistory();
+                        // Answered while minimized: the pill's dot says a reply is waiting.
+                        _unreadWhileMinimized = _minimized; UpdatePillDot();
                     },
                     AddNotice, cts.Token);
             }

@@ -253,6 +253,22 @@ public class AiTests : IDisposable
     }
 
     [Fact]
+    public void Ask_panel_continues_the_conversation_last_added_to_and_counts_the_asks_on_a_page()
+    {
+        using var db = new LearningDatabase();
+        string book = "book-" + Guid.NewGuid().ToString("N");
+        Assert.Null(db.GetLatestConversation(book));
+        long older = db.AddSavedCard(new SavedCard { BookHash = book, Page = 2, Question = "什么是熵？", Body = "无序度。" });
+        long newer = db.AddSavedCard(new SavedCard { BookHash = book, Page = 2, Question = "什么是焓？", Body = "热含量。" });
+        Assert.Equal(newer, db.GetLatestConversation(book).Id);
+        // A follow-up on the older conversation makes it the one to continue; it is not a page ask.
+        db.AddSavedCard(new SavedCard { BookHash = book, ParentId = older, Page = 2, Question = "举个例子", Body = "冰融化。" });
+        Assert.Equal(older, db.GetLatestConversation(book).Id);
+        Assert.Equal(2, db.CountSavedCardsOnPage(book, 2));
+        Assert.Equal(0, db.CountSavedCardsOnPage(book, 3));
+    }
+
+    [Fact]
     public void Conversations_are_grouped_and_favoured_and_a_deleted_one_comes_back_with_its_attachments()
     {
         using var db = new LearningDatabase();
