@@ -389,13 +389,13 @@ namespace PdfAnnotator
         }
 #endif
 
-        /// <summary>生成整个章节的节点树：按保存的生成条件过滤候选
-        /// （大小/粗细/关键词 → 取消勾选排除 → 层级判定 → 建树），
-        /// 范围被收窄到本章，所以产物只替换这一章的子树。</summary>
         /// <summary>比对章节标题用：统一全角 / 半角和大小写，去掉空白。</summary>
         internal static string NormalizeTitle(string? text) =>
             new string((text ?? "").Normalize(System.Text.NormalizationForm.FormKC).Where(c => !char.IsWhiteSpace(c)).ToArray()).ToLowerInvariant();
 
+        /// <summary>生成整个章节的节点树：按保存的生成条件过滤候选
+        /// （大小/粗细/关键词 → 取消勾选排除 → 层级判定 → 建树），
+        /// 范围被收窄到本章，所以产物只替换这一章的子树。</summary>
         private static List<PdfOutlineNode> BuildChapterChildren(OutlineGenerator.Analysis analysis,
             OutlineGenerator.GenSettings saved, string chapterTitle, int chapterPage)
         {

@@ -22,14 +22,14 @@ namespace PdfAnnotator
         /// </summary>
         private static bool HasSnapLayouts => WindowChromeHelper.CanColorCaption;
 
-        /// <summary>
-        /// 自绘标题栏：WindowChrome 的标题区高度等于栏高，最大化按钮图标、标题文字、
-        /// 激活状态下的文字颜色和栏内布局随窗口变化更新。
-        /// </summary>
         /// <summary>系统画的窗口顶边跟自绘标题栏同色（取标题栏的实心底色，没有就取窗口底色）。</summary>
         private System.Windows.Media.Color? _tinyFrostColor =>
             (TitleBar?.Background ?? Background) is System.Windows.Media.SolidColorBrush { Color.A: 255 } brush ? brush.Color : null;
 
+        /// <summary>
+        /// 自绘标题栏：WindowChrome 的标题区高度等于栏高，最大化按钮图标、标题文字、
+        /// 激活状态下的文字颜色和栏内布局随窗口变化更新。
+        /// </summary>
         private void InitTitleBar()
         {
             _chrome = new WindowChrome
