@@ -197,8 +197,9 @@ namespace PdfAnnotator.Engine
 
             // 移动的文字按新矩阵重画
             var pre = new StringBuilder();
-            foreach (var (idx, disp) in moves)
-                pre.Append(shows[idx].Emit(Cm(disp)));
+            foreach (var (idx, disp) in moves)   // PDFium's text matrix already holds Tz, which Emit sets again: take it out of the Tm
+                pre.Append(shows[idx].Emit(Cm(double.TryParse(shows[idx].Tz, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var h) && h != 0
+                    ? new Affine(100 / h, 0, 0, 1, 0, 0) * disp : disp)));
 
             return (newContent, pre.ToString());
         }

@@ -144,6 +144,24 @@ public class ObjectEditTests : IDisposable
     }
 
     [Fact]
+    public void Moved_narrowed_text_keeps_its_width()
+    {
+        // PDFium's object matrix already holds Tz; the rewritten run sets Tz again, so the plan must not.
+        var src = MakeDocument("narrowmove.pdf", heading: "BT /F1 24 Tf 50 Tz 72 700 Td (Hello) Tj ET");
+        var dst = Path.Combine(_dir, "narrowmoved.pdf");
+        var edits = new PageObjectEdits();
+        edits.Transforms[0] = new Affine(1, 0, 0, 1, 0, -100);
+        Assert.Empty(PdfObjectWriter.Apply(src, dst, new Dictionary<int, PageObjectEdits> { [0] = edits }, new HashSet<int>(), null!));
+        float Width(string path)
+        {
+            using var d = PdfEngine.Open(path);
+            var b = d.GetPageText(0, false, false)!.Blocks.SelectMany(x => x.Lines).Single(l => l.Text.Trim() == "Hello").Bounds;
+            return b.X1 - b.X0;
+        }
+        Assert.Equal(Width(src), Width(dst), 1);
+    }
+
+    [Fact]
     public void Deleting_the_same_object_on_all_pages_removes_it_everywhere()
     {
         var src = MakeDocument("same.pdf", pages: 3);
