@@ -291,11 +291,11 @@ public sealed class AnnotationDatabase : IDisposable
         }
     }
 
-    /// <summary>清掉页码 <paramref name="start"/>..<paramref name="end"/>（含两端）的变动记录。</summary>
+    /// <summary>清掉页码 <paramref name="start"/>..<paramref name="end"/>（含两端）的变动记录，连同另一头落在这段里的移动。</summary>
     public void ClearPageChanges(string fileHash, int start, int end)
     {
         using var cn = Open();
-        using var cmd = Cmd(cn, null, "DELETE FROM PageChanges WHERE FileHash = @h AND PageIndex BETWEEN @s AND @e",
+        using var cmd = Cmd(cn, null, "DELETE FROM PageChanges WHERE FileHash = @h AND (PageIndex BETWEEN @s AND @e OR (Kind = 'move' AND RefIndex BETWEEN @s AND @e))",
             ("@h", fileHash), ("@s", start), ("@e", end));
         cmd.ExecuteNonQuery();
     }

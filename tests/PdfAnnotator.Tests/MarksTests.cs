@@ -90,8 +90,9 @@ public class MarksTests : IDisposable
         db.AppendPageChanges(key, new[]
         {
             new PageChange(4, PageChange.Insert), new PageChange(1, PageChange.Rotate), new PageChange(2, PageChange.Move, 0),
+            new PageChange(9, PageChange.Move, 1),   // flags the chapter of page 1 too, so handling that range clears it
         });
-        Assert.Equal(new[] { 4, 1, 2 }, db.GetPageChanges(key).Select(c => c.PageIndex));
+        Assert.Equal(new[] { 4, 1, 2, 9 }, db.GetPageChanges(key).Select(c => c.PageIndex));
         Assert.Equal(new[] { 4, 1 }, db.GetPageChanges(key).Where(c => c.NeedsOcr).Select(c => c.PageIndex));
 
         db.ClearPageChanges(key, 1, 2);
