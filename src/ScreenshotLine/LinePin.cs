@@ -72,7 +72,12 @@ public sealed class LinePin : Window
         KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
         var menu = new ContextMenu();
         var copy = new MenuItem { Header = Localization.Loc.T("复制") };
-        copy.Click += async (_, _) => await LineClipboard.SetFileAsync(path);
+        copy.Click += async (_, _) =>
+        {
+            // The file may have left the line since the pin opened; a failed read is logged.
+            try { await LineClipboard.SetFileAsync(path); }
+            catch (Exception ex) { Logger.Log("[晾图架] 复制失败 " + Path.GetFileName(path) + ": " + ex.Message); }
+        };
         var close = new MenuItem { Header = Localization.Loc.T("关闭") };
         close.Click += (_, _) => Close();
         menu.Items.Add(copy);
