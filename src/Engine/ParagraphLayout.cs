@@ -335,6 +335,11 @@ public static class ParagraphLayout
             ? (_main.Baseline, Math.Max(0, _main.Height - _main.Baseline))
             : (0.88, 0.12);
 
+        /// <summary>下划线在基线下多远、删除线在基线上多高和两者的线粗（字号的倍数）。</summary>
+        public (double Under, double UnderThickness, double Strike, double StrikeThickness) Lines => _main != null
+            ? (-_main.UnderlinePosition, _main.UnderlineThickness, _main.StrikethroughPosition, _main.StrikethroughThickness)
+            : (0.1, 0.05, 0.3, 0.05);
+
         /// <summary>
         /// With a Latin main font, only characters it lacks go to the fallback. With a CJK main
         /// font, ASCII 33–126 and U+00C0–U+024F go to the fallback even when the main font has
@@ -409,15 +414,32 @@ public static class ParagraphLayout
     {
         var fonts = new FontSet(r);
         var (ascent, descent) = fonts.Metrics;
+        // 每个字按自己的样式排：样式不同的字各用一套字体，和正文同样式的字用正文那套
+        var styles = r.PerChar();
+        var sets = new Dictionary<CharStyle, FontSet> { [r.MainStyle] = fonts };
+        FontSet FontsOf(CharStyle st) => sets.TryGetValue(st, out var f) ? f : sets[st] = new FontSet(new TextReplacement { Base = st, Page = r.Page });
+        CharStyle StyleOf(int i) => styles.Count == 0 ? r.MainStyle : styles[Math.Clamp(i, 0, styles.Count - 1)];
+        // A piece of text cut where the style changes; at(k) is the style of its k-th character.
+        IEnumerable<(string Text, CharStyle Style)> Spans(string t, Func<int, CharStyle> at)
+        {
+            int from = 0;
+            for (int k = 1; k <= t.Length; k++)
+                if (k == t.Length || !char.IsLowSurrogate(t[k]) && !Equals(at(k), at(from)))
+                {
+                    yield return (t[from..k], at(from));
+                    from = k;
+                }
+        }
+        double Measure(string t, int at) => Spans(t, k => StyleOf(at + k)).Sum(p => FontsOf(p.Style).Measure(p.Text));
         var runs = new List<LayoutRun>();
+        var decorations = new List<LayoutDecoration>();
         var laidLines = new List<LayoutLine>();
         var breaks = new List<LineBreak>();
         double baseline = r.Baseline, maxX = r.X;
-        double space = fonts.Measure(" ");
         // 两端对齐时，断行按可压缩 1/4 的空格宽度来量
-        Func<string, double> measure = r.Justify
-            ? t => fonts.Measure(t) - t.Count(c => c == ' ') * space * 0.25
-            : fonts.Measure;
+        Func<string, int, double> measure = r.Justify
+            ? (t, at) => Measure(t, at) - Spans(t, k => StyleOf(at + k)).Sum(p => p.Text.Count(c => c == ' ') * FontsOf(p.Style).Measure(" ") * 0.25)
+            : Measure;
 
         var paras = PlanLines(r, measure);
         for (int pi = 0; pi < paras.Count; pi++)
@@ -428,17 +450,33 @@ public static class ParagraphLayout
             for (int li = 0; li < lines.Count; li++)
             {
                 var (line, start, limit, hyphen) = lines[li];
+                int end = start + line.Length - (hyphen ? 1 : 0);
+                // The k-th character of the line is text index start + k; an added hyphen takes the style of the
+                // character before it.
+                CharStyle At(int k) => StyleOf(Math.Min(start + k, Math.Max(start, end - 1)));
+                double Width(string t, int k0) => Spans(t, k => At(k0 + k)).Sum(p => FontsOf(p.Style).Measure(p.Text));
+                // Each style's runs are laid with its own fonts, raised by its rise.
+                IEnumerable<LayoutRun> Place(string t, int k0, double px)
+                {
+                    foreach (var p in Spans(t, k => At(k0 + k)).ToList())
+                    {
+                        var f = FontsOf(p.Style);
+                        foreach (var run in f.Split(p.Text, px, baseline - p.Style.Rise)) yield return run;
+                        px += f.Measure(p.Text);
+                    }
+                }
                 double x = r.X + (li == 0 ? indent : 0);
                 double lineWidth = r.Width - (li == 0 ? indent : 0);
-                double lead = fonts.Measure(line);
+                double lead = Width(line, 0);
                 bool last = li == lines.Count - 1;
                 double free = lineWidth - lead;
+                int first = runs.Count;
 
                 // 两端对齐：差得不多的行才拉开
                 double ox = 0, perSpace = 0, perChar = 0;
                 if (r.Justify && !last && free > -lineWidth * 0.1 && free < lineWidth * 0.4 && Math.Abs(free) > 0.01 && line.Length > 1)
                 {
-                    Justified(line, x, baseline, free, fonts, runs);
+                    Justified(line, x, free, Place, Width, runs);
                     // The caret follows the spread Justified gives: per space between words, else per character.
                     int words = line.Split(' ').Length, chars = line.Count(c => !char.IsLowSurrogate(c));
                     if (words > 1) perSpace = free / (words - 1);
@@ -447,15 +485,27 @@ public static class ParagraphLayout
                 else if (line.Length > 0)
                 {
                     ox = r.Align switch { 1 => Math.Max(0, free / 2), 2 => Math.Max(0, free), _ => 0 };
-                    runs.AddRange(fonts.Split(line, x + ox, baseline));
+                    runs.AddRange(Place(line, 0, x + ox));
+                }
+                // Underline and strike-through run under each stretch of neighbouring runs of one style, spaces
+                // between them included.
+                for (int k = first; k < runs.Count; k++)
+                {
+                    var st = runs[k].Style;
+                    if (!st.Underline && !st.Strike) continue;
+                    int j = k;
+                    while (j + 1 < runs.Count && Equals(runs[j + 1].Style, st)) j++;
+                    var (under, underThick, strike, strikeThick) = FontsOf(st).Lines;
+                    if (st.Underline) decorations.Add(new LayoutDecoration(runs[k].X, runs[j].Right, runs[k].Baseline + under * st.FontSize, underThick * st.FontSize, st, false));
+                    if (st.Strike) decorations.Add(new LayoutDecoration(runs[k].X, runs[j].Right, runs[k].Baseline - strike * st.FontSize, strikeThick * st.FontSize, st, false));
+                    k = j;
                 }
                 // The editor's line: caret x of every index from Start to End, and where the next line starts.
-                int end = start + line.Length - (hyphen ? 1 : 0);
                 var carets = new double[end - start + 1];
                 for (int k = 0; k < carets.Length; k++)
                 {
                     string before = line[..k];
-                    carets[k] = x + ox + fonts.Measure(before) + perSpace * before.Count(c => c == ' ')
+                    carets[k] = x + ox + Width(before, 0) + perSpace * before.Count(c => c == ' ')
                         + perChar * before.Count(c => !char.IsLowSurrogate(c));
                 }
                 laidLines.Add(new LayoutLine
@@ -475,6 +525,7 @@ public static class ParagraphLayout
         return new ParagraphLayoutResult
         {
             Runs = runs,
+            Decorations = decorations,
             Lines = laidLines,
             Breaks = breaks,
             Dropped = r.Sources.ToHashSet(),
@@ -518,7 +569,7 @@ public static class ParagraphLayout
         }
     }
 
-    private static List<List<(string Line, int Start, int Limit, bool Hyphen)>> PlanLines(TextReplacement r, Func<string, double> measure)
+    private static List<List<(string Line, int Start, int Limit, bool Hyphen)>> PlanLines(TextReplacement r, Func<string, int, double> measure)
     {
         string text = r.Text.Replace("\r\n", "\n");
         string orig = r.OriginalText;
@@ -555,7 +606,7 @@ public static class ParagraphLayout
                 // Only a rewrapped first line is narrowed by the indent; if original breaks
                 // already produced lines, the rest uses the full width.
                 double indent = result.Count == 0 ? r.FirstIndent : r.Indent;
-                lines.AddRange(Wrap(rest, measure, lines.Count == 0 ? r.Width - indent : r.Width, r.Width)
+                lines.AddRange(Wrap(rest, (t, k) => measure(t, cur + k), lines.Count == 0 ? r.Width - indent : r.Width, r.Width)
                     .Select(w => (w.Line, cur + w.Start, cur + w.Limit, false)));
             }
             result.Add(lines);
@@ -564,40 +615,43 @@ public static class ParagraphLayout
         return result;
     }
 
-    private static void Justified(string line, double x, double baseline, double extra, FontSet fonts, List<LayoutRun> runs)
+    /// <summary>place(t, k, x) lays the piece t that starts at the line's k-th character from x; measure(t, k) is its width.</summary>
+    private static void Justified(string line, double x, double extra, Func<string, int, double, IEnumerable<LayoutRun>> place,
+        Func<string, int, double> measure, List<LayoutRun> runs)
     {
         string[] words = line.Split(' ');
         if (words.Length > 1)
         {
             // Each gap is a normal space plus an equal share of the extra; with 3 words and 12
             // units extra, each of the 2 gaps grows by 6.
-            double gap = extra / (words.Length - 1) + fonts.Measure(" ");
             double cx = x;
+            int at = 0;
             foreach (string w in words)
             {
-                if (w.Length > 0) runs.AddRange(fonts.Split(w, cx, baseline));
-                cx += fonts.Measure(w) + gap;
+                if (w.Length > 0) runs.AddRange(place(w, at, cx));
+                cx += measure(w, at) + (extra / (words.Length - 1) + measure(" ", at + w.Length));
+                at += w.Length + 1;
             }
         }
         else
         {
             // 中文一行拉开：字间平分
             var chars = Enumerable.Range(0, line.Length).Where(i => !char.IsLowSurrogate(line[i]))
-                .Select(i => char.IsHighSurrogate(line[i]) && i + 1 < line.Length ? line.Substring(i, 2) : line[i].ToString()).ToList();
+                .Select(i => (At: i, Text: char.IsHighSurrogate(line[i]) && i + 1 < line.Length ? line.Substring(i, 2) : line[i].ToString())).ToList();
             // A single-character line, or one that would need squeezing, is drawn unchanged
             // because character gaps cannot go negative here.
-            if (chars.Count < 2 || extra < 0) { runs.AddRange(fonts.Split(line, x, baseline)); return; }
+            if (chars.Count < 2 || extra < 0) { runs.AddRange(place(line, 0, x)); return; }
             double gap = extra / (chars.Count - 1);
             double cx = x;
-            foreach (string ch in chars)
+            foreach (var (at, ch) in chars)
             {
-                runs.AddRange(fonts.Split(ch, cx, baseline));
-                cx += fonts.Measure(ch) + gap;
+                runs.AddRange(place(ch, at, cx));
+                cx += measure(ch, at) + gap;
             }
         }
     }
 
-    private static List<(string Line, int Start, int Limit)> Wrap(string para, Func<string, double> measure, double firstWidth, double width)
+    private static List<(string Line, int Start, int Limit)> Wrap(string para, Func<string, int, double> measure, double firstWidth, double width)
     {
         var lines = new List<(string Line, int Start, int Limit)>();
         if (para.Length == 0) { lines.Add(("", 0, 0)); return lines; }
@@ -608,7 +662,7 @@ public static class ParagraphLayout
             // The 0.01 slack lets a line whose measured width equals the limit exactly, up to
             // rounding, still fit.
             int j = i + 1;
-            while (j < para.Length && measure(para[i..(j + 1)]) <= w) j++;
+            while (j < para.Length && measure(para[i..(j + 1)], i) <= w) j++;
             if (j < para.Length)
             {
                 // Only when the cut falls inside a Latin word does the break move back to the last

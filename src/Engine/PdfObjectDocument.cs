@@ -334,6 +334,16 @@ public sealed partial class PdfObjectDocument : IDisposable
                 if (at < 0 || !_lib.FPDFPage_InsertObjectAtIndex(page, obj, at++)) _lib.FPDFPage_InsertObject(page, obj);
             }
         }
+        // Underline and strike-through as filled rectangles, as the save writes them.
+        foreach (var d in layout.Decorations.Where(d => !d.Kept))
+        {
+            var obj = _lib.FPDFPageObj_CreateNewRect((float)d.X0, (float)(d.Y - d.Thickness / 2), (float)(d.X1 - d.X0), (float)d.Thickness);
+            if (obj == IntPtr.Zero) continue;
+            _lib.FPDFPath_SetDrawMode(obj, PdfiumLibrary.FPDF_FILLMODE_WINDING, false);
+            _lib.FPDFPageObj_SetFillColor(obj, d.Style.Color);
+            _lib.FPDFPageObj_Transform(obj, toUser.A, toUser.B, toUser.C, toUser.D, toUser.E, toUser.F);
+            if (at < 0 || !_lib.FPDFPage_InsertObjectAtIndex(page, obj, at++)) _lib.FPDFPage_InsertObject(page, obj);
+        }
     }
 
     /// <summary>系统字体的 run 的字体：按文件载入，每个文件载入一次。</summary>

@@ -200,6 +200,10 @@ internal sealed partial class PdfiumLibrary
     private TextSetCharcodesFn? _textSetCharcodes;
     private TextSetTextFn? _textSetText;
     private PageObjSetColorFn? _pageObjSetFillColor;
+    private delegate nint CreateRectFn(float x, float y, float w, float h);
+    private delegate int PathSetDrawModeFn(nint path, int fillMode, int stroke);
+    private CreateRectFn? _createRect;
+    private PathSetDrawModeFn? _pathSetDrawMode;
 
     public const int FPDF_FONT_TRUETYPE = 2;
     private delegate nint FontGetGlyphPathFn(nint font, uint glyph, float size);
@@ -257,6 +261,10 @@ internal sealed partial class PdfiumLibrary
     /// <summary>填充色 0xRRGGBB，不透明。</summary>
     public bool FPDFPageObj_SetFillColor(nint obj, uint rgb) =>
         Bind(ref _pageObjSetFillColor, "FPDFPageObj_SetFillColor")(obj, rgb >> 16 & 0xFF, rgb >> 8 & 0xFF, rgb & 0xFF, 255) != 0;
+    public const int FPDF_FILLMODE_WINDING = 2;
+    /// <summary>一个矩形路径对象（页面坐标）。</summary>
+    public nint FPDFPageObj_CreateNewRect(float x, float y, float w, float h) => Bind(ref _createRect, "FPDFPageObj_CreateNewRect")(x, y, w, h);
+    public bool FPDFPath_SetDrawMode(nint path, int fillMode, bool stroke) => Bind(ref _pathSetDrawMode, "FPDFPath_SetDrawMode")(path, fillMode, stroke ? 1 : 0) != 0;
 
     // ---------- 书签、链接、动作 ----------
     private delegate nint DocChildFn(nint doc, nint item);
