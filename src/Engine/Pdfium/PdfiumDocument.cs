@@ -142,10 +142,6 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         };
 
         /// <summary>页面上按 angle（弧度，逆时针）走的字，在显示方向上是否自上而下（竖着）走。</summary>
-        /// <summary>显示方向上的页宽、页高（点）。</summary>
-        public (float W, float H) Size => _rotation % 2 == 1
-            ? (_box.Top - _box.Bottom, _box.Right - _box.Left) : (_box.Right - _box.Left, _box.Top - _box.Bottom);
-
         public bool RunsVertically(float angle) => Math.Abs(Math.Sin(angle + _rotation * Math.PI / 2)) > 0.7;
 
         public PdfBox Map(double left, double bottom, double right, double top)
@@ -345,9 +341,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
         {
             // 调用方（夜间照片区、表格是否在图上）按显示页面的 0–1 份额读
             var page = Page(pageIndex);
-            var frame = new Frame(_lib, page);
-            var (w, h) = frame.Size;
-            return ImageBoxes(page, frame).Select(b => new PdfBox(b.X0 / w, b.Y0 / h, b.X1 / w, b.Y1 / h)).ToList();
+            float w = _lib.FPDF_GetPageWidthF(page), h = _lib.FPDF_GetPageHeightF(page);
+            return ImageBoxes(page, new Frame(_lib, page)).Select(b => new PdfBox(b.X0 / w, b.Y0 / h, b.X1 / w, b.Y1 / h)).ToList();
         }
     }
 
