@@ -64,6 +64,14 @@ public partial class App : Application
     /// <summary>主题切换完成后触发</summary>
     public static event Action? ThemeApplied;
 
+    /// <summary>命令行功能的功能门：先载入账号与权益（窗口启动时才做），再照界面里那样问。</summary>
+    private static bool CommandLineEntitled(string feature)
+    {
+        Licensing.Account.Initialize();
+        Licensing.Entitlements.Initialize();
+        return Licensing.Entitlements.Require(feature);
+    }
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -164,17 +172,13 @@ public partial class App : Application
                 else if (commandLineArg == "--export-doc")
                 {
                     // 命令行导出 Markdown / Word：纯后台，退出码见 DocExportCommand；与界面里一样先过功能门
-                    Licensing.Account.Initialize();
-                    Licensing.Entitlements.Initialize();
-                    Shutdown(Licensing.Entitlements.Require("doc_export") ? DocExportCommand.Run(e.Args.Skip(1).ToList()) : 1);
+                    Shutdown(CommandLineEntitled("doc_export") ? DocExportCommand.Run(e.Args.Skip(1).ToList()) : 1);
                     return;
                 }
                 else if (commandLineArg == "--extract-tables")
                 {
                     // 有线表格 → JSON：纯后台，退出码见 TableExtractCommand；与界面里一样先过功能门
-                    Licensing.Account.Initialize();
-                    Licensing.Entitlements.Initialize();
-                    Shutdown(Licensing.Entitlements.Require("table_export") ? TableExtractCommand.Run(e.Args.Skip(1).ToList()) : 1);
+                    Shutdown(CommandLineEntitled("table_export") ? TableExtractCommand.Run(e.Args.Skip(1).ToList()) : 1);
                     return;
                 }
                 else if (commandLineArg == "--convert-word")
