@@ -26,9 +26,18 @@ public sealed class PdfPrintDocument : IDisposable
         return (b.Width, b.Height);
     }
 
-    /// <summary>画到打印机 DC 的 (x, y, w, h) 设备像素处，rotate 为 0–3 个四分之一圈。</summary>
+    /// <summary>
+    /// 画到打印机 DC 的 (x, y, w, h) 设备像素处，rotate 为 0–3 个四分之一圈。
+    /// 表单控件只有表单环境画得出、且只画进位图，所以有控件的页按预览的画法整页画成位图再送上 DC。
+    /// </summary>
     public void RenderToDC(nint dc, int page, int x, int y, int w, int h, int rotate, bool grayscale)
     {
+        if (_doc.GetFormFields(page).Count > 0)
+        {
+            var header = new BitmapInfoHeader { Size = 40, Width = w, Height = -h, Planes = 1, BitCount = 32 };
+            StretchDIBits(dc, x, y, w, h, 0, 0, w, h, RenderPreview(page, w, h, rotate, grayscale), ref header, 0, SRCCOPY);
+            return;
+        }
         _doc.WithPage(page, (lib, _, p) =>
         {
             lib.FPDF_SetPrintMode(PdfiumLibrary.FPDF_PRINTMODE_EMF);
@@ -38,31 +47,26 @@ public sealed class PdfPrintDocument : IDisposable
     }
 
     /// <summary>预览：w×h 的 BGRA 像素（白底）。</summary>
-    public byte[] RenderPreview(int page, int w, int h, int rotate, bool grayscale)
-    {
-        var pixels = new byte[checked(w * h * 4)];
-        var pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-        try
-        {
-            _doc.WithPage(page, (lib, _, p) =>
-            {
-                nint bmp = lib.FPDFBitmap_CreateEx(w, h, PdfiumLibrary.FPDFBitmap_BGRA, pin.AddrOfPinnedObject(), w * 4);
-                if (bmp == 0) throw new OutOfMemoryException();
-                try
-                {
-                    lib.FPDFBitmap_FillRect(bmp, 0, 0, w, h, 0xFFFFFFFF);
-                    lib.FPDF_RenderPageBitmap(bmp, p, 0, 0, w, h, rotate, Flags(grayscale));
-                }
-                finally { lib.FPDFBitmap_Destroy(bmp); }
-                return 0;
-            });
-        }
-        finally { pin.Free(); }
-        return pixels;
-    }
+    public byte[] RenderPreview(int page, int w, int h, int rotate, bool grayscale) =>
+        _doc.Render(page, w, h, rotate, Flags(grayscale)).Bgra;
 
     private static int Flags(bool grayscale) =>
         PdfiumLibrary.FPDF_ANNOT | PdfiumLibrary.FPDF_PRINTING | (grayscale ? PdfiumLibrary.FPDF_GRAYSCALE : 0);
 
     public void Dispose() => _doc.Dispose();
+
+    private const uint SRCCOPY = 0x00CC0020;
+
+    /// <summary>BITMAPINFOHEADER；高为负是自上而下的行序。</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct BitmapInfoHeader
+    {
+        public int Size, Width, Height;
+        public short Planes, BitCount;
+        public int Compression, SizeImage, XPelsPerMeter, YPelsPerMeter, ClrUsed, ClrImportant;
+    }
+
+    [DllImport("gdi32.dll")]
+    private static extern int StretchDIBits(nint dc, int x, int y, int w, int h, int srcX, int srcY, int srcW, int srcH,
+        byte[] bits, ref BitmapInfoHeader info, uint usage, uint rop);
 }

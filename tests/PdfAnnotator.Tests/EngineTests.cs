@@ -74,8 +74,8 @@ public class EngineTests : IDisposable
         Assert.Equal("Hello engine", string.Concat(line.Chars.Select(c => c.Text)));
         var h = line.Chars[0];
         Assert.Equal(72f, h.QuadX0, 2f);
-        // Baseline 700 up from the bottom of an 842-high page is 142 down from the top; the glyph sits above it.
-        Assert.InRange(h.QuadY1, 138f, 146f);
+        // Baseline 700 up from the bottom of an 842-high page is 142 down from the top; the box is the font's band, down to its descent.
+        Assert.InRange(h.QuadY1, 142f, 150f);
         Assert.True(h.QuadY0 < h.QuadY1);
         Assert.Equal(24f, h.Size, 0.5f);
         Assert.True(h.HasFont);
@@ -86,6 +86,24 @@ public class EngineTests : IDisposable
         Assert.Equal("Second page", turned.Text);
         Assert.InRange(turned.Bounds.X0, 690f, 710f);
         Assert.InRange(turned.Bounds.Y0, 70f, 75f);
+    }
+
+    [Fact]
+    public void A_line_ending_in_a_period_keeps_it_on_the_line_the_selection_builds()
+    {
+        var path = Path.Combine(_dir, "period.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            TestPdf.AddText(sharp, sharp.AddPage(), "P1 line 03: charlie words for selection.", 72, 700, 18);
+            sharp.Save(path);
+        }
+        using var doc = PdfEngine.Open(path);
+        // The chars the selection gets (AppPdfDocument.ExtractTextCharacters); it starts a new line where a char's
+        // box centre is more than 5 pt from the centre of the line's first char (TextSelection.GroupLines).
+        var chars = doc.GetPageText(0, false, true)!.Blocks.SelectMany(b => b.Lines).SelectMany(l => l.Chars).ToList();
+        Assert.Equal("P1 line 03: charlie words for selection.", string.Concat(chars.Select(c => c.Text)));
+        float Centre(PdfTextChar c) => (c.QuadY0 + c.QuadY1) / 2;
+        Assert.All(chars, c => Assert.InRange(Centre(c) - Centre(chars[0]), -5f, 5f));
     }
 
     [Fact]
@@ -182,6 +200,69 @@ public class EngineTests : IDisposable
         }
         Assert.True(Centre(Make("other.pdf", false)) < 100);
         Assert.Equal(255, Centre(Make("marked.pdf", true)));
+    }
+
+    [Fact]
+    public void A_saved_form_shows_its_checked_box_in_the_page_render_and_the_print_preview()
+    {
+        // A checkbox whose on appearance fills its 100 x 100 pt box, saved checked the way the program saves a filled form.
+        var path = Path.Combine(_dir, "form-empty.pdf");
+        using (var sharp = new PdfDocument())
+        {
+            var page = sharp.AddPage();
+            var box = new PdfDictionary(sharp);
+            box.Elements["/Type"] = new PdfName("/Annot");
+            box.Elements["/Subtype"] = new PdfName("/Widget");
+            box.Elements["/FT"] = new PdfName("/Btn");
+            box.Elements["/T"] = new PdfString("Agree");
+            box.Elements["/Rect"] = new PdfArray(sharp, new PdfReal(100), new PdfReal(100), new PdfReal(200), new PdfReal(200));
+            box.Elements["/F"] = new PdfInteger(4);
+            box.Elements["/AS"] = new PdfName("/Off");
+            box.Elements["/P"] = page.Reference;
+            sharp.Internals.AddObject(box);
+            var normal = new PdfDictionary(sharp);
+            foreach (var (state, content) in new[] { ("/Yes", "0 g 0 0 100 100 re f"), ("/Off", "") })
+            {
+                var look = new PdfDictionary(sharp);
+                look.Elements["/Type"] = new PdfName("/XObject");
+                look.Elements["/Subtype"] = new PdfName("/Form");
+                look.Elements["/BBox"] = new PdfArray(sharp, new PdfReal(0), new PdfReal(0), new PdfReal(100), new PdfReal(100));
+                look.CreateStream(System.Text.Encoding.ASCII.GetBytes(content));
+                sharp.Internals.AddObject(look);
+                normal.Elements[state] = look.Reference;
+            }
+            var ap = new PdfDictionary(sharp);
+            ap.Elements["/N"] = normal;
+            box.Elements["/AP"] = ap;
+            page.Elements["/Annots"] = new PdfArray(sharp, box.Reference);
+            var form = new PdfDictionary(sharp);
+            form.Elements["/Fields"] = new PdfArray(sharp, box.Reference);
+            sharp.Internals.Catalog.Elements["/AcroForm"] = form;
+            sharp.Save(path);
+        }
+        var filled = Path.Combine(_dir, "form-filled.pdf");
+        Forms.FormFillWriter.Apply(path, filled, new Dictionary<string, Forms.FormValue>
+        {
+            ["Agree"] = new(PdfFormFieldKind.CheckBox, "Yes", Checked: true),
+        }, null);
+
+        // Dark pixels inside the box (100–200 pt from the bottom-left) at one pixel a point.
+        int Dark(byte[] bgra, int width, int height)
+        {
+            int dark = 0;
+            for (int y = height - 195; y < height - 105; y++)
+                for (int x = 105; x < 195; x++)
+                    if (bgra[(y * width + x) * 4 + 1] < 100) dark++;
+            return dark;
+        }
+        using (var doc = PdfEngine.Open(filled))
+        {
+            var bmp = doc.RenderPage(0, 1.0);
+            Assert.Equal(90 * 90, Dark(bmp.Bgra, bmp.Width, bmp.Height));
+        }
+        using var print = new PdfPrintDocument(filled);
+        var (w, h) = print.GetPageSize(0);
+        Assert.Equal(90 * 90, Dark(print.RenderPreview(0, (int)w, (int)h, 0, grayscale: false), (int)w, (int)h));
     }
 
     [Fact]

@@ -16,9 +16,9 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
     private GCHandle _fileRef;
     private nint _access;
     private nint _doc;
-    /// <summary>表单环境，第一次读表单控件时才建。</summary>
+    /// <summary>表单环境，第一次渲染或读表单控件时才建。</summary>
     private nint _form, _formInfo;
-    /// <summary>已挂进表单环境的页（复选框、单选钮的状态要经它读）。</summary>
+    /// <summary>已挂进表单环境的页（控件要经它画，复选框、单选钮的状态要经它读）。</summary>
     private readonly HashSet<nint> _formPages = new();
     /// <summary>已载入的页；ClearCache 时关掉。</summary>
     private readonly Dictionary<int, nint> _pages = new();
@@ -202,6 +202,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
                 {
                     _lib.FPDFBitmap_FillRect(bitmap, 0, 0, pixelWidth, pixelHeight, 0xFFFFFFFF);
                     _lib.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, rotate, flags);
+                    // 页面渲染不画表单控件；控件和存下的值由表单环境画上去（没有表单的文件画不出东西）。
+                    if (Form(page) != 0) _lib.FPDF_FFLDraw(_form, bitmap, page, 0, 0, pixelWidth, pixelHeight, rotate, flags);
                 }
                 finally { _lib.FPDFBitmap_Destroy(bitmap); }
             }
@@ -273,8 +275,8 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
             bool glyph = u != 0 && !char.IsWhiteSpace(text, 0) && !char.IsControl(text, 0)
                          && _lib.FPDFText_IsGenerated(tp, i) != 1;
             PdfBox box = default;
-            if (_lib.FPDFText_GetCharBox(tp, i, out double l, out double r, out double bt, out double t))
-                box = frame.Map(l, bt, r, t);
+            if (_lib.FPDFText_GetLooseCharBox(tp, i, out var rc))
+                box = frame.Map(rc.Left, rc.Bottom, rc.Right, rc.Top);
             else if (glyph) continue;
             // 空白跟着前一个字形的走向，竖排里的空格才会落进同一列。
             if (glyph) vertical = frame.RunsVertically(_lib.FPDFText_GetCharAngle(tp, i));
@@ -543,16 +545,22 @@ internal sealed class PdfiumDocument : IPdfEngineDocument, IPdfImageRegionSource
 
     // ---------------- 表单 ----------------
 
+    /// <summary>表单环境（第一次用时才建），这一页挂进去；建不起来时为 0。调用方持锁。</summary>
+    private nint Form(nint page)
+    {
+        if (_form == 0) (_form, _formInfo) = _lib.InitFormFillEnvironment(_doc);
+        if (_form != 0 && _formPages.Add(page)) _lib.FORM_OnAfterLoadPage(page, _form);
+        return _form;
+    }
+
     public IReadOnlyList<PdfFormField> GetFormFields(int pageIndex)
     {
         lock (_lib.Sync)
         {
             var page = Page(pageIndex);
             var frame = new Frame(_lib, page);
-            if (_form == 0) (_form, _formInfo) = _lib.InitFormFillEnvironment(_doc);
             var fields = new List<PdfFormField>();
-            if (_form == 0) return fields;
-            if (_formPages.Add(page)) _lib.FORM_OnAfterLoadPage(page, _form);
+            if (Form(page) == 0) return fields;
             int count = _lib.FPDFPage_GetAnnotCount(page);
             for (int i = 0; i < count; i++)
             {

@@ -44,6 +44,7 @@ internal sealed partial class PdfiumLibrary
     }
 
     // ---------- 文档 ----------
+    [UnmanagedFunctionPointer(CallingConvention.Winapi, SetLastError = true)]
     private delegate nint LoadCustomDocumentFn(nint fileAccess, [MarshalAs(UnmanagedType.LPUTF8Str)] string? password);
     private delegate uint GetLastErrorFn();
     private delegate void CloseFn(nint handle);
@@ -61,7 +62,12 @@ internal sealed partial class PdfiumLibrary
 
     public nint FPDF_LoadCustomDocument(nint fileAccess, string? password) =>
         Bind(ref _loadCustomDocument, "FPDF_LoadCustomDocument")(fileAccess, password);
-    public uint FPDF_GetLastError() => Bind(ref _getLastError, "FPDF_GetLastError")();
+    /// <summary>
+    /// 上一次载入失败的原因。Windows 版 pdfium 把它放在线程的 Win32 last error 里，运行时随后会盖掉，
+    /// 只能紧接着载入从标了 SetLastError 的载入委托读；别的系统上 pdfium 自己记着。
+    /// </summary>
+    public uint FPDF_GetLastError() =>
+        OperatingSystem.IsWindows() ? (uint)Marshal.GetLastPInvokeError() : Bind(ref _getLastError, "FPDF_GetLastError")();
     public void FPDF_CloseDocument(nint doc) => Bind(ref _closeDocument, "FPDF_CloseDocument")(doc);
     /// <summary>文档信息里 tag 一项的 UTF-16 字节数，含结尾的 2 字节零（没有这一项时为 2）。</summary>
     public uint FPDF_GetMetaText(nint doc, string tag) => Bind(ref _getMetaText, "FPDF_GetMetaText")(doc, tag, null, 0);
@@ -115,7 +121,7 @@ internal sealed partial class PdfiumLibrary
     private delegate nint TextLoadPageFn(nint page);
     private delegate uint TextGetUnicodeFn(nint textPage, int index);
     private delegate double TextGetFontSizeFn(nint textPage, int index);
-    private delegate int TextGetCharBoxFn(nint textPage, int index, out double left, out double right, out double bottom, out double top);
+    private delegate int TextGetLooseCharBoxFn(nint textPage, int index, out FsRectF rect);
     private delegate int TextIntOfCharFn(nint textPage, int index);
     private delegate uint TextGetFontInfoFn(nint textPage, int index, byte[]? buffer, nuint length, out int flags);
     private delegate nint TextGetTextObjectFn(nint textPage, int index);
@@ -124,7 +130,7 @@ internal sealed partial class PdfiumLibrary
     private TextLoadPageFn? _textLoadPageFn;
     private TextGetUnicodeFn? _textGetUnicode;
     private TextGetFontSizeFn? _textGetFontSize;
-    private TextGetCharBoxFn? _textGetCharBox;
+    private TextGetLooseCharBoxFn? _textGetLooseCharBox;
     private TextIntOfCharFn? _textIsGenerated, _textGetFontWeight;
     private TextGetFontInfoFn? _textGetFontInfo;
     private TextGetTextObjectFn? _textGetTextObject;
@@ -134,8 +140,9 @@ internal sealed partial class PdfiumLibrary
     public int FPDFText_CountChars(nint textPage) => Bind(ref _textCountChars, "FPDFText_CountChars")(textPage);
     public uint FPDFText_GetUnicode(nint textPage, int index) => Bind(ref _textGetUnicode, "FPDFText_GetUnicode")(textPage, index);
     public double FPDFText_GetFontSize(nint textPage, int index) => Bind(ref _textGetFontSize, "FPDFText_GetFontSize")(textPage, index);
-    public bool FPDFText_GetCharBox(nint textPage, int index, out double left, out double right, out double bottom, out double top) =>
-        Bind(ref _textGetCharBox, "FPDFText_GetCharBox")(textPage, index, out left, out right, out bottom, out top) != 0;
+    /// <summary>字的框：横向是字宽，纵向是字体的升部到降部（同一行的字共用这条带）。</summary>
+    public bool FPDFText_GetLooseCharBox(nint textPage, int index, out FsRectF rect) =>
+        Bind(ref _textGetLooseCharBox, "FPDFText_GetLooseCharBox")(textPage, index, out rect) != 0;
     public int FPDFText_IsGenerated(nint textPage, int index) => Bind(ref _textIsGenerated, "FPDFText_IsGenerated")(textPage, index);
     public int FPDFText_GetFontWeight(nint textPage, int index) => Bind(ref _textGetFontWeight, "FPDFText_GetFontWeight")(textPage, index);
     public float FPDFText_GetCharAngle(nint textPage, int index) => Bind(ref _textGetCharAngle, "FPDFText_GetCharAngle")(textPage, index);
@@ -479,4 +486,10 @@ internal sealed partial class PdfiumLibrary
     private PageFormFn? _formAfterLoadPage, _formBeforeClosePage;
     public void FORM_OnAfterLoadPage(nint page, nint form) => Bind(ref _formAfterLoadPage, "FORM_OnAfterLoadPage")(page, form);
     public void FORM_OnBeforeClosePage(nint page, nint form) => Bind(ref _formBeforeClosePage, "FORM_OnBeforeClosePage")(page, form);
+
+    private delegate void FflDrawFn(nint form, nint bitmap, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+    private FflDrawFn? _fflDraw;
+    /// <summary>把页上的表单控件（按存下的值）画进位图，参数同 FPDF_RenderPageBitmap。</summary>
+    public void FPDF_FFLDraw(nint form, nint bitmap, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags) =>
+        Bind(ref _fflDraw, "FPDF_FFLDraw")(form, bitmap, page, startX, startY, sizeX, sizeY, rotate, flags);
 }
