@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using PdfAnnotator;
 using PdfAnnotator.Localization;
 using PdfAnnotator.ScreenshotLine;
@@ -218,5 +219,51 @@ public class ShellTests
             CultureInfo.CurrentUICulture = ui;
             TranslationSource.Instance.CurrentLanguage = TranslationSource.Chinese;
         }
+    }
+
+    [Fact]
+    public void Every_string_the_built_code_localizes_has_its_english_text_and_every_help_topic_its_english_page()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "src", "Localization"))) dir = dir.Parent;
+        var src = Path.Combine(dir.FullName, "src");
+        // The built files as the csproj picks them: a piece file (*.N.*) only when PIECES-IN lists it, none on the OUT-LIST.
+        var csproj = File.ReadAllText(Path.Combine(src, "PdfAnnotator.csproj"));
+        string[] Listed(string mark, string attr) =>
+            Regex.Matches(csproj.Split(mark)[1].Split("</ItemGroup>")[0], attr + @"=""([^""]+)""").Select(m => m.Groups[1].Value).ToArray();
+        var (piecesIn, outList) = (Listed("PIECES-IN", "Include"), Listed("OUT-LIST", "Remove"));
+        var pieceMarks = Regex.Matches(csproj, @"\*\*/\*(\.\d+\.)\*").Select(m => m.Groups[1].Value).ToArray();
+
+        // A key is a literal, literals joined by +, or either literal branch of a ?: — the first argument of Loc.T / Loc.F
+        // (bare T / F under `using static ...Loc`), the second of Loc.Has / Loc.LastIndexOf; in XAML {l:Loc key} and loc:Loc.Text="key".
+        const string lit = @"@""(?:[^""]|"""")*""|""(?:[^""\\\r\n]|\\.)*""";
+        const string lits = $@"(?:{lit})(?:\s*\+\s*(?:{lit}))*";
+        string Key(string s) => string.Concat(Regex.Matches(s, lit).Select(m =>
+            m.Value[0] == '@' ? m.Value[2..^1].Replace("\"\"", "\"") : Regex.Unescape(m.Value[1..^1])));
+        var keys = new SortedSet<string>(StringComparer.Ordinal);
+        foreach (var file in Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories).Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml")))
+        {
+            var rel = Path.GetRelativePath(src, file).Replace('\\', '/');
+            if (rel.StartsWith("bin/") || rel.StartsWith("obj/") || outList.Contains(rel)
+                || pieceMarks.Any(Path.GetFileName(rel).Contains) && !piecesIn.Contains(rel)) continue;
+            var text = File.ReadAllText(file);
+            if (rel.EndsWith(".xaml"))
+                keys.UnionWith(Regex.Matches(text, @"\{\w+:Loc\s+([^}]*)\}|\w+:Loc\.(?:Text|Content|ToolTip)=""([^""]*)""")
+                    .Select(m => m.Groups[1].Success ? m.Groups[1].Value.Trim() : m.Groups[2].Value));
+            else
+            {
+                // Members under #if REPEAT are not built; a whole-line comment is no call.
+                text = Regex.Replace(text, @"#if REPEAT\b.*?#endif|^\s*//[^\n]*", "", RegexOptions.Singleline | RegexOptions.Multiline);
+                var call = text.Contains("using static PdfAnnotator.Localization.Loc;") ? @"(?:\bLoc\.|(?<![\w.]))" : @"\bLoc\.";
+                foreach (Match m in Regex.Matches(text, call + $@"(?:[TF]\(|(?:Has|LastIndexOf)\([^,""()]*,)(?:(?:{lit}|[^""?(),])*\?)?\s*({lits})\s*(?::\s*({lits})\s*)?[,)]"))
+                    keys.UnionWith(m.Groups.Values.Skip(1).Where(g => g.Success).Select(g => Key(g.Value)));
+            }
+        }
+        Assert.True(keys.Count > 1000, $"only {keys.Count} keys found");
+
+        var en = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(src, "Localization", "Strings.en-US.json")))!;
+        string Holes(string s) => string.Join(" ", Regex.Matches(s, @"\{\d+[^}]*\}").Select(m => m.Value).Order());
+        Assert.Empty(keys.Where(k => !en.TryGetValue(k, out var e) || e.Length == 0 || Holes(e) != Holes(k)));
+        Assert.Empty(PdfAnnotator.Help.HelpTopics.All.Select(t => t.Id).Where(id => !File.Exists(Path.Combine(src, "Help", "en-US", id + ".md"))));
     }
 }
