@@ -524,7 +524,9 @@ namespace PdfAnnotator
             // apart.
             SidebarFilesTab.Checked += SidebarTab_Checked;
 
-            OutlineEditedMark = new ShapePath();
+            // A small accent dot, shown only while the outline is the user's edited one (UpdateOutlineEditedMark).
+            OutlineEditedMark = new ShapePath { Data = new EllipseGeometry(new Point(3, 3), 3, 3), Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+            OutlineEditedMark.SetResourceReference(ShapePath.FillProperty, "AccentColor");
             SidebarOutlineTab = new RadioButton { Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = Localization.Loc.T("大纲") }, OutlineEditedMark } } };
             SidebarOutlineTab.Checked += SidebarTab_Checked;
 
@@ -896,6 +898,9 @@ namespace PdfAnnotator
             ExportMarkedFolderCopyMenuItem = new MenuItem { Header = Localization.Loc.T("导出带标记的文件夹副本") };
             ExportMarkedFolderCopyMenuItem.Click += ExportMarkedFolderCopy_Click;
             shareMenu.Items.Add(ExportMarkedFolderCopyMenuItem);
+            var exportVectorItem = new MenuItem { Header = Localization.Loc.T("导出矢量打平 PDF") };
+            exportVectorItem.Click += ExportVectorFlattenedPdf_Click;
+            shareMenu.Items.Add(exportVectorItem);
             ExportWordMenuItem = new MenuItem { Header = Localization.Loc.T("导出为 Word") };
             ExportWordMenuItem.Click += ExportWord_Click;
             shareMenu.Items.Add(ExportWordMenuItem);
@@ -1152,8 +1157,12 @@ namespace PdfAnnotator
             scroll.SetValue(ScrollViewer.CanContentScrollProperty, true);
             scroll.SetResourceReference(Control.BackgroundProperty, "ScrollViewerBackground");
             scroll.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(ScrollViewer_Loaded));
+            // Touch pinch zoom: manipulation events are raised only where manipulation is enabled.
+            scroll.SetValue(UIElement.IsManipulationEnabledProperty, true);
+            scroll.AddHandler(UIElement.ManipulationDeltaEvent, new EventHandler<System.Windows.Input.ManipulationDeltaEventArgs>(ScrollViewer_ManipulationDelta));
             scroll.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
-            return new ControlTemplate(typeof(ItemsControl)) { VisualTree = scroll };
+            // The vertical bar takes the 12 px the fit-width and fit-page arithmetic leaves for it.
+            return new ControlTemplate(typeof(ItemsControl)) { VisualTree = scroll, Resources = { [SystemParameters.VerticalScrollBarWidthKey] = 12.0 } };
         }
 
         /// <summary>
@@ -1187,6 +1196,8 @@ namespace PdfAnnotator
             FrameworkElementFactory Layer(Type type, string? name)
             {
                 var layer = new FrameworkElementFactory(type, name);
+                // The factory's name is the template's part name; Name is what the code's lookups compare (as x:Name sets it).
+                if (name != null) layer.SetValue(FrameworkElement.NameProperty, name);
                 layer.SetBinding(FrameworkElement.WidthProperty, new Binding(nameof(PdfPageViewModel.BaseLogicalWidth)));
                 layer.SetBinding(FrameworkElement.HeightProperty, new Binding(nameof(PdfPageViewModel.BaseLogicalHeight)));
                 layer.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
@@ -1221,6 +1232,7 @@ namespace PdfAnnotator
             FrameworkElementFactory DisplayLayer(string name)
             {
                 var layer = new FrameworkElementFactory(typeof(Canvas), name);
+                layer.SetValue(FrameworkElement.NameProperty, name);
                 page.AppendChild(layer);
                 return layer;
             }
