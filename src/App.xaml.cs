@@ -67,6 +67,9 @@ public partial class App : Application
     /// <summary>命令行功能的功能门：先载入账号与权益（窗口启动时才做），再照界面里那样问。</summary>
     private static bool CommandLineEntitled(string feature)
     {
+        // The login window may be the only window; closing it must not end the run with 0 before
+        // the command decides its exit code.
+        Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         Licensing.Account.Initialize();
         Licensing.Entitlements.Initialize();
         return Licensing.Entitlements.Require(feature);

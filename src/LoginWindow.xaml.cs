@@ -53,6 +53,7 @@ namespace PdfAnnotator
             InitializeComponent();
             PasswordInput.PlaceholderText = Loc.T("密码");
             PasswordInput.PasswordChanged += (_, __) => UpdateButtons();
+            PasswordInput.KeyDown += PasswordInput_KeyDown;
             NewPasswordInput.PlaceholderText = Loc.F("密码（至少 {0} 位）", 8);
             NameBox.MaxLength = 32;
             DataObject.AddPastingHandler(CodeBox, CodeBox_Pasting);

@@ -77,7 +77,7 @@ namespace PdfAnnotator
                 _translationStartedForThisDoc = false;
                 CloseSearchPanel();
                 DropTextSelection();
-                _pdfDocument?.Dispose();
+                _pdfDocument?.Dispose(); _pdfDocument = null;
                 _pages.Clear();
 
                 bool isNewKey = false;
@@ -342,9 +342,9 @@ namespace PdfAnnotator
                         + "\n\n" + Loc.F("详细信息：{0}", ex.Message);
                 }
                 ThemedMessageBox.Show(message, Loc.T("错误"), MessageBoxButton.OK, MessageBoxImage.Error);
-                // Home is shown only when no document object is held.
-                if (_pdfDocument == null)
-                    ShowHome();
+                // Home is shown only when no document object is held, and then no file is named as
+                // open, so the same file can be tried again.
+                if (_pdfDocument == null) { _currentPdfPath = null; ShowHome(); }
             }
         }
 

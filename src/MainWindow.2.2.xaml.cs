@@ -578,6 +578,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
+#if REPEAT // ProcessCommandLineFile(string): built from MainWindow.5.xaml.cs (with its OpenTarget)
 	public void ProcessCommandLineFile(string filePath)
 	{
 		try
@@ -623,6 +624,7 @@ public partial class MainWindow : Window
 			ThemedMessageBox.Show(Loc.F("处理文件参数失败: {0}", ex2.Message), Loc.T("错误"), MessageBoxButton.OK, MessageBoxImage.Error);
 		}
 	}
+#endif
 
 #if REPEAT // IsSamePath(string,string): built from MainWindow.5.xaml.cs
 	private static bool IsSamePath(string first, string second)

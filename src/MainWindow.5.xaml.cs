@@ -438,6 +438,7 @@ namespace PdfAnnotator
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning
                     );
+                    ShowHome();
                 }
             }
             catch (Exception ex) { WriteLog("处理命令行文件参数失败: " + ex.Message);

@@ -146,7 +146,7 @@ public class TextBoxLayer : Canvas
 
     private void ApplyTheme()
     {
-        _surface.Effect = ThemeManager.Instance.IsDarkTheme
+        _surface.Effect = ThemeManager.Instance.IsDarkTheme && InvertWithOffsetEffect.IsShaderAvailable
             ? new InvertWithOffsetEffect { OffsetRatio = 0.2549 }
             : null;
     }

@@ -141,7 +141,7 @@ public class FormFieldLayer : Canvas
         private void ApplyTheme()
         {
             // One value-inverting effect over all drawn content, matching inverted pages.
-            _content.Effect = ThemeManager.Instance.InvertPages
+            _content.Effect = ThemeManager.Instance.InvertPages && InvertWithOffsetEffect.IsShaderAvailable
                 ? new InvertWithOffsetEffect { OffsetRatio = 0.2549 }
                 : null;
         }

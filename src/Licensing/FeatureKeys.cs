@@ -14,6 +14,10 @@ public static class FeatureKeys
     public const string ExportMarked = "export_marked";
     public const string OutlineGenerate = "outline_generate";
     public const string AiByok = "ai_byok";
+    public const string DocExport = "doc_export";
+    public const string TableExport = "table_export";
+    public const string ScanEnhance = "scan_enhance";
+    public const string SealSeam = "seal_seam";
     /// <summary>
     /// AiCredits is excluded from the offline licence, since it only comes with a server plan.
     /// </summary>
@@ -36,6 +40,10 @@ public static class FeatureKeys
         [OutlineGenerate] = "自动生成书签",
         [AiByok] = "AI 功能",
         [AiCredits] = "官方 AI 额度",
+        [DocExport] = "导出为 Word / Markdown",
+        [TableExport] = "复制表格",
+        [ScanEnhance] = "图片处理",
+        [SealSeam] = "骑缝章",
     };
 
     /// <summary>免费功能 — 未登录功能门直接拉登录窗（而不是说「需要订阅」），登录后即可用。</summary>

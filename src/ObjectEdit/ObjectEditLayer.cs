@@ -249,7 +249,7 @@ public class ObjectEditLayer : Canvas
 
     private void ApplyTheme()
     {
-        var inv = ThemeManager.Instance.InvertPages;
+        var inv = ThemeManager.Instance.InvertPages && InvertWithOffsetEffect.IsShaderAvailable;
         // 页面反色时虚影和编辑框跟着反色
         _ghostLayer.Effect = inv ? new InvertWithOffsetEffect { OffsetRatio = 0.2549 } : null;
         _editHost.Effect = inv ? new InvertWithOffsetEffect { OffsetRatio = 0.2549 } : null;

@@ -540,7 +540,7 @@ public class ObjectPreviewImage : Image
 
     private void ApplyTheme()
     {
-        if (!ThemeManager.Instance.InvertPages)
+        if (!ThemeManager.Instance.InvertPages || !InvertWithOffsetEffect.IsShaderAvailable)
         {
             Effect = null;
             return;

@@ -74,6 +74,8 @@ public static class SignatureStatus
         {
             case SignatureTrust.Trusted: return (true, Loc.T("身份已确认：") + s.TrustDetail);
             case SignatureTrust.Untrusted:
+            case SignatureTrust.SelfSigned:
+            case SignatureTrust.UntrustedRoot:
             case SignatureTrust.Error: return (false, Loc.T("身份未确认：") + s.TrustDetail);
             default: return (false, Loc.T("身份未确认：签名里没有证书"));
         }

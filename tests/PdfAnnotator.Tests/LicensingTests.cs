@@ -74,10 +74,15 @@ public class LicensingTests
     {
         await Entitlements.RefreshAsync(force: true);
         Assert.Equal("free", Entitlements.Current.Plan);
-        Assert.False(Entitlements.Has(FeatureKeys.AdClean));
-        Assert.False(Entitlements.Has(FeatureKeys.ObjectEdit));
-        // Login-free features still need a login.
-        Assert.False(Entitlements.Has(FeatureKeys.AiByok));
+        // Each paid key the program passes to the gate has its name (the refusal shows it, and the
+        // full feature set is built from the names) and is refused. Login-free features still need
+        // a login.
+        foreach (var key in new[] { "ad_clean", "object_edit", "stamp", "ai_byok", "ai_credits",
+                     "doc_export", "table_export", "scan_enhance", "seal_seam" })
+        {
+            Assert.True(FeatureKeys.Names.ContainsKey(key), key);
+            Assert.False(Entitlements.Has(key), key);
+        }
         Assert.True(Entitlements.Has(FeatureKeys.PageManager));
 
         // A session token the server never issued: the server rejects it and the program drops to Free.

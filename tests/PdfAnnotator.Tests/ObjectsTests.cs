@@ -106,6 +106,7 @@ public class ObjectsTests : IDisposable
         var s = Assert.Single(sigs);
         Assert.Equal(SignatureIntegrity.Valid, s.Integrity);
         Assert.Equal(SignatureTrust.SelfSigned, s.Trust);
+        Assert.EndsWith(s.TrustDetail, SignatureStatus.Identity(s).Text);
         Assert.Equal("Test Signer", s.SignerName);
         Assert.Equal("approve", s.Reason);
         Assert.True(s.CoversWholeFile);
