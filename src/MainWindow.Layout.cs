@@ -203,6 +203,8 @@ namespace PdfAnnotator
         private void InitializeComponent()
         {
             AllowDrop = true;
+            // Texts that set no foreground inherit the theme's, as card windows do (CardWindowStyle).
+            SetResourceReference(ForegroundProperty, "TextColor");
             Drop += MainWindow_Drop;
             DragEnter += MainWindow_DragEnter;
             DragOver += MainWindow_DragOver;
