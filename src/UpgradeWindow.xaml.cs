@@ -42,6 +42,14 @@ public partial class UpgradeWindow : CardWindow
         _poll.Tick += async (_, _) => await CheckPaidAsync();
         // Stops the timer so closing the window also ends polling refreshes.
         Closed += (_, _) => _poll.Stop();
+        // CenterOwner places the nearly empty card; the cards added after Loaded grow it, so each
+        // change in size moves the window by half of it, keeping the window centred where it was.
+        SizeChanged += (_, e) =>
+        {
+            if (!IsLoaded) return;
+            Left -= (e.NewSize.Width - e.PreviousSize.Width) / 2;
+            Top -= (e.NewSize.Height - e.PreviousSize.Height) / 2;
+        };
         Loaded += async (_, _) => await LoadPlansAsync();
     }
 
