@@ -77,7 +77,7 @@ public sealed class TextBoxFont
 
     /// <summary>按 PDF 字体家族名找一个用于编辑的字体。</summary>
     public static TextBoxFont? Find(string family) =>
-        All.FirstOrDefault(f => string.Equals(f.Family, family, StringComparison.OrdinalIgnoreCase));
+        Available.FirstOrDefault(f => string.Equals(f.Family, family, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>兜底用 —— 当前这台电脑上的第一种字体。</summary>
     public static TextBoxFont Default => Available.FirstOrDefault() ?? All[0];
