@@ -154,6 +154,9 @@ namespace PdfAnnotator
         private static string LlmConfigFilePath =>
             Path.Combine(AppPaths.DataDir, "llm-api.json");
 
+        // llm-api.json 读不出（被别的进程占着）时不回写，保留原文件内容
+        private bool _llmConfigLoadFailed;
+
         private void LoadLlmConfig()
         {
             try
@@ -193,6 +196,7 @@ namespace PdfAnnotator
             }
             catch (Exception ex)
             {
+                _llmConfigLoadFailed = ex is IOException;
                 Logger.Log("加载大模型 API 配置失败: " + ex.Message);
             }
         }
@@ -232,6 +236,7 @@ namespace PdfAnnotator
 
         private void SaveLlmConfig()
         {
+            if (_llmConfigLoadFailed) return;
             try
             {
                 var cfg = new LlmConfigFile
