@@ -56,8 +56,9 @@ public static class PageStamper
             Array.Fill(mask, true);
             return mask;
         }
-        // Both ASCII and full-width separators are accepted, and spaces also split, so "1 - 3"
-        // becomes three separate parts.
+        // Both ASCII and full-width separators are accepted, and spaces also split; spaces around
+        // a dash are dropped first, so "1 - 3" stays one range.
+        text = Regex.Replace(text, @"\s*([-－—~～])\s*", "$1");
         foreach (var raw in text.Split(new[] { ',', '，', ';', '；', ' ', '、' },
                      StringSplitOptions.RemoveEmptyEntries))
         {

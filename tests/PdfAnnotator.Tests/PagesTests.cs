@@ -208,4 +208,11 @@ public class PagesTests : IDisposable
         Assert.Equal(new[] { "AWAY\t" + a, "AWAY\t" + b, "IN\t" + merged + "\t" + _dir }, lines.Take(3));
         Assert.StartsWith("MSG\t", lines[3]);
     }
+
+    [Fact]
+    public void Stamp_page_range_with_spaces_around_the_dash_is_one_range()
+    {
+        Assert.Equal(new[] { true, true, true, false, false }, PageStamper.ParseRange("1 - 3", 5, out _));
+        Assert.Equal(new[] { true, false, false, true, true }, PageStamper.ParseRange("1 4 ～ 5", 5, out _));
+    }
 }
