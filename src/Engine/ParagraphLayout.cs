@@ -403,9 +403,9 @@ public static class ParagraphLayout
         {
             for (int i = 0; i < s.Length; i++)
             {
-                // A lone high surrogate at the end of the string is yielded on its own rather than
-                // combined.
-                yield return char.IsHighSurrogate(s[i]) && i + 1 < s.Length ? char.ConvertToUtf32(s[i], s[++i]) : s[i];
+                // An unpaired surrogate is skipped rather than combined.
+                if (char.IsHighSurrogate(s[i]) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1])) yield return char.ConvertToUtf32(s[i], s[++i]);
+                else if (!char.IsSurrogate(s[i])) yield return s[i];
             }
         }
     }
