@@ -102,6 +102,21 @@ public static class FormTextLayout
                 lines.Add(cur.ToString().TrimEnd());
                 // Leading spaces are dropped at the start of a new line.
                 cur.Clear(); cur.Append(token.TrimStart());
+                // 换行后独占一行仍放不下的长 token 同样逐字硬切
+                var moved = cur.ToString();
+                if (moved.Length > 1 && measure(moved.TrimEnd(), size) > avail)
+                {
+                    cur.Clear();
+                    foreach (var ch in moved)
+                    {
+                        if (cur.Length > 0 && measure(cur.ToString() + ch, size) > avail)
+                        {
+                            lines.Add(cur.ToString());
+                            cur.Clear();
+                        }
+                        cur.Append(ch);
+                    }
+                }
             }
             lines.Add(cur.ToString().TrimEnd());
         }

@@ -339,4 +339,12 @@ public class ObjectsTests : IDisposable
             new List<(int, string)> { (at, "NEW ") }, blocks.Values)!);
         Assert.Equal("q 2 0 0 2 0 0 cm 0 0 100 50 re W n NEW  5 5 m 20 20 l S Q", edited);
     }
+
+    [Fact]
+    public void Form_text_wrap_hard_cuts_a_long_word_that_follows_other_text()
+    {
+        // One unit per character, five to a line.
+        Assert.Equal(new[] { "ab", "cdefg", "hijkl" },
+            PdfAnnotator.Forms.FormTextLayout.Wrap("ab cdefghijkl", 10, 5, (t, _) => t.Length));
+    }
 }
