@@ -605,6 +605,11 @@ public partial class AskAiComposer : UserControl
             _minimized = false;
             MinimizedPill.Visibility = Visibility.Collapsed;
             Card.Visibility = Visibility.Visible;
+            CardAnim.BeginAnimation(TranslateTransform.XProperty, null);
+            CardAnim.BeginAnimation(TranslateTransform.YProperty, null);
+            CardScale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+            CardScale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+            Card.BeginAnimation(OpacityProperty, null);
         }
         SetMaximized(false);
         _loadedConversationId = null; // 关闭后下次打开是新会话，不显示 continue
