@@ -350,9 +350,9 @@ namespace PdfAnnotator.Learning
             var sb = new StringBuilder();
             try
             {
-                if (!EnsureConfigured()) { error = NotConfiguredMessage; return; }
+                if (!EnsureConfigured()) throw new InvalidOperationException(NotConfiguredMessage);
                 client = LlmClient.ForFeature(Settings, "tutor");
-                if (client == null) { error = NotConfiguredMessage; return; }
+                if (client == null) throw new InvalidOperationException(NotConfiguredMessage);
                 var model = row.Model;
                 // Region questions are recognised by the localized image note that
                 // BuildAskTurnText put into the stored user content.
