@@ -587,7 +587,14 @@ public partial class LlmSettingsWindow : Window
     {
         if (_editing is null) return;
         // A blank name keeps the old one, so a profile never ends up nameless.
-        _editing.Name = string.IsNullOrWhiteSpace(NameBox.Text) ? _editing.Name : NameBox.Text.Trim();
+        var newName = NameBox.Text.Trim();
+        if (newName.Length > 0 && newName != _editing.Name && _profiles.All(p => ReferenceEquals(p, _editing) || p.Name != newName))
+        {
+            var old = _editing.Name;
+            _editing.Name = newName;
+            if (_defaultProfileName == old) _defaultProfileName = newName;
+            foreach (var r in _routes.Values.Where(r => r.ProfileName == old)) r.ProfileName = newName;
+        }
         _editing.BaseUrl = UrlBox.Text.Trim();
         // The key is protected again on every commit from whatever is in the PasswordBox.
         _editing.ApiKeyProtected = AppSettings.ProtectKey(KeyBox.Password.Trim());
@@ -674,8 +681,11 @@ public partial class LlmSettingsWindow : Window
         if (string.IsNullOrWhiteSpace(NameBox.Text) || NameBox.Text.StartsWith(Loc.T("新档案")))
         {
             var n = UniqueName(p.Name);
+            var old = _editing.Name;
             NameBox.Text = n;
             _editing.Name = n;
+            if (_defaultProfileName == old) _defaultProfileName = n;
+            foreach (var r in _routes.Values.Where(r => r.ProfileName == old)) r.ProfileName = n;
         }
         if (p.Model.Length > 0 && !_editing.Models.Contains(p.Model))
         {
