@@ -198,8 +198,9 @@ namespace PdfAnnotator
                 // page size, so a 600x800 page becomes 800x600; 180 keeps it.
                 if (rotation != 0)
                 {
+                    bool wasQuarterTurn = vm.Rotation == 90 || vm.Rotation == 270;
                     vm.Rotation = rotation;
-                    if (rotation == 90 || rotation == 270)
+                    if ((rotation == 90 || rotation == 270) != wasQuarterTurn)
                     {
                         double temp = vm.PageWidth;
                         vm.PageWidth = vm.PageHeight;
@@ -245,8 +246,9 @@ namespace PdfAnnotator
                     // 0/90/180/270.
                     if (int.TryParse(text, out int rotation))
                     {
+                        bool wasQuarterTurn = vm.Rotation == 90 || vm.Rotation == 270;
                         vm.Rotation = rotation;
-                        if (rotation == 90 || rotation == 270)
+                        if ((rotation == 90 || rotation == 270) != wasQuarterTurn)
                         {
                             double temp = vm.PageWidth;
                             vm.PageWidth = vm.PageHeight;
