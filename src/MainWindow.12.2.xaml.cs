@@ -98,6 +98,7 @@ namespace PdfAnnotator
                 // _pages is cleared too so no view model keeps a reference to the disposed
                 // document.
                 _pdfDocument?.Dispose();
+                _pdfDocument = null;
                 _pages.Clear();
 
                 // 2) 计算文件哈希作为主键
