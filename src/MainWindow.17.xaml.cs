@@ -250,9 +250,9 @@ public partial class MainWindow
                 var skipped = await Task.Run(() => session.WriteCloneTo(
                     tempEdit, edits, _ocrPipeline?.AnalysisQueue, _pdfDocument));
 
-                // Only pages whose edit is not an identity count as applied, in ascending page
-                // order.
-                applied = edits.Keys.Where(page => !edits[page].IsIdentity).OrderBy(p => p).ToList();
+                // Only pages whose edit is not an identity and was not skipped count as applied,
+                // in ascending page order.
+                applied = edits.Keys.Where(page => !edits[page].IsIdentity && !skipped.Contains(page)).OrderBy(p => p).ToList();
                 Mark("写编辑");
 
                 // If every edited page was skipped, nothing is swapped in. The finally deletes the
