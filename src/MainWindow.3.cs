@@ -44,7 +44,7 @@ namespace PdfAnnotator
             PreviewMouseWheel += (_, _) => _lastUserInput = DateTime.UtcNow;
             PreviewKeyDown += (_, _) => _lastUserInput = DateTime.UtcNow;
 
-            _readingTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(AngleSnapThreshold) };
+            _readingTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(ReadingTickSeconds) };
             _readingTimer.Tick += ReadingTimer_Tick;
             _readingTimer.Start();
         }
