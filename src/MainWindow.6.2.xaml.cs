@@ -99,7 +99,7 @@ namespace PdfAnnotator
 
             // Resetting the Tag signature forces PopulateTranslationCanvas to redraw, even if the
             // cached blocks reference is unchanged.
-            canvas.Tag = null;   // 清空签名，保证重新加载后一定重绘
+            canvas.Tag = new object();   // 换上新签名，保证重新加载后一定重绘
             if (canvas.DataContext is not PdfPageViewModel vm) return;
             UpdateTranslationCanvas(canvas, vm);
         }

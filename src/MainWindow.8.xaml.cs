@@ -507,9 +507,9 @@ namespace PdfAnnotator
             // A freshly loaded canvas picks up the current zoom. The scale is expected as the
             // second child of its TransformGroup.
             if (canvas.LayoutTransform is TransformGroup tg1 && tg1.Children.Count >= 2 && tg1.Children[1] is ScaleTransform st1) { st1.ScaleX = _currentZoom; st1.ScaleY = _currentZoom; }
-            // Clearing Tag forces the next populate to rebuild, since a reused canvas may still
-            // hold an older blocks reference.
-            canvas.Tag = null;
+            // Setting Tag to a fresh marker forces the next populate to rebuild, since a reused
+            // canvas may still hold an older page's overlay.
+            canvas.Tag = new object();
             if (canvas.DataContext is PdfPageViewModel vm)
             {
                 UpdateTranslationCanvas(canvas, vm);
