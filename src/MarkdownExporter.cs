@@ -96,7 +96,7 @@ public class MarkdownExporter
                             string imgName = $"p{page + 1}_fig{Math.Round(r.X)}_{Math.Round(r.Y)}.png";
                             SaveCrop(pixels, w, h, r.X * scale, r.Y * scale, r.W * scale, r.H * scale,
                                 Path.Combine(imgDir, imgName));
-                            string rel = Path.GetFileName(imgDir) + "/" + imgName;
+                            string rel = Path.GetFileName(imgDir).Replace(" ", "%20") + "/" + imgName;
                             sb.Append($"![]({rel})").Append("\n\n");
                         }
                         catch (Exception ex) { Logger.Log($"[导出] 图导出失败(页 {page + 1}): {ex.Message}"); }
@@ -150,6 +150,13 @@ public class MarkdownExporter
         var actionable = regions.Where(r => r.Category != LayoutCategory.Abandon).ToList();
         if (actionable.Count <= 1) return actionable;
 
+        // A region spanning two side-by-side regions cuts the page: the regions above it come
+        // first, then it, then those below it.
+        var span = actionable.FirstOrDefault(s => SpansColumns(s, actionable));
+        if (span != null)
+            return [.. OrderRegions(actionable.Where(r => r != span && r.Y < span.Y).ToList()), span,
+                .. OrderRegions(actionable.Where(r => r != span && r.Y >= span.Y).ToList())];
+
         // Regions are visited left to right so each column is seeded by its leftmost region, and
         // the column's span grows as regions join.
         var sorted = actionable.OrderBy(r => r.X).ToList();
@@ -190,6 +197,15 @@ public class MarkdownExporter
         public double MinL, MaxR;
         public List<int> Items = new();
     }
+
+    /// <summary>True when s horizontally overlaps two regions that sit side by side at the same height,
+    /// and no region sits beside s itself.</summary>
+    private static bool SpansColumns(LayoutRegion s, List<LayoutRegion> all)
+        => !all.Any(o => Beside(s, o)) && all.Any(a => all.Any(b =>
+            Beside(a, b) && s.X < a.X + a.W && a.X < s.X + s.W && s.X < b.X + b.W && b.X < s.X + s.W));
+
+    private static bool Beside(LayoutRegion a, LayoutRegion b)
+        => (a.X + a.W <= b.X || b.X + b.W <= a.X) && a.Y < b.Y + b.H && b.Y < a.Y + a.H;
 
     private static double MedianHeight(List<LayoutRegion> regions)
     {

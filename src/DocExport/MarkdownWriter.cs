@@ -41,7 +41,7 @@ public static class MarkdownWriter
                     var name = $"p{img.Page}_{++image}.png";
                     Directory.CreateDirectory(Path.Combine(dir, imageFolder));
                     File.WriteAllBytes(Path.Combine(dir, imageFolder, name), img.Png);
-                    sb.Append("![](").Append(imageFolder).Append('/').Append(name).Append(")\n\n");
+                    sb.Append("![](").Append(imageFolder.Replace(" ", "%20")).Append('/').Append(name).Append(")\n\n");
                     break;
             }
         }

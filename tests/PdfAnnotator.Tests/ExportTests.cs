@@ -170,4 +170,24 @@ public class ExportTests : IDisposable
         Assert.Contains("Quarterly Report", lines);
         Assert.DoesNotContain("North", lines);
     }
+
+    [Fact]
+    public void Markdown_export_reads_a_full_width_title_then_each_column_then_a_full_width_closing()
+    {
+        // Title, left and right column of two regions each, a closing paragraph; listed top to bottom.
+        var regions = new[] { (60, 60, 475, 30), (60, 110, 230, 50), (305, 110, 230, 50), (60, 180, 230, 50), (305, 180, 230, 50), (60, 250, 475, 40) }
+            .Select(b => new LayoutRegion { Category = LayoutCategory.PlainText, X = b.Item1, Y = b.Item2, W = b.Item3, H = b.Item4 }).ToList();
+        // Export (WPF) hands each page's regions to OrderRegions for the reading order.
+        var ordered = (List<LayoutRegion>)typeof(MarkdownExporter).GetMethod("OrderRegions",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { regions })!;
+        Assert.Equal(new[] { 0, 1, 3, 2, 4, 5 }, ordered.Select(r => regions.IndexOf(r)));
+    }
+
+    [Fact]
+    public void Markdown_image_links_escape_the_space_in_the_file_name()
+    {
+        var md = Path.Combine(_dir, "my notes.md");
+        MarkdownWriter.Write(md, new DocBlock[] { new DocImage { Page = 1, Png = new byte[] { 1 } } }, false);
+        Assert.Equal("![](my%20notes_images/p1_1.png)\n", File.ReadAllText(md));
+    }
 }
