@@ -43,6 +43,7 @@ namespace PdfAnnotator.ObjectEdit
         private readonly Stack<Dictionary<int, PageObjectEdits>> _redo = new();
         private readonly Dictionary<int, int> _versions = new();
         private readonly Dictionary<int, (int Version, Task<PageObjectSnapshot> Task)> _objects = new();
+        private readonly List<Task<PageObjectSnapshot>> _renders = new();
 
         // 最近一次预览位图，挂载时先填上避免闪烁
         private readonly Dictionary<int, BitmapSource> _previews = new();
@@ -82,7 +83,7 @@ namespace PdfAnnotator.ObjectEdit
             _disposed = true;
             // Pending captures still use the document, so disposal waits for them on a background
             // thread before closing it.
-            var pending = _objects.Values.Select(v => v.Task).ToArray();
+            var pending = _objects.Values.Select(v => v.Task).Concat(_renders).ToArray();
             Task.Run(async () =>
             {
                 try { await Task.WhenAll(pending); } catch { /* 页面删除与编辑器退出可能竞争，都是尽力释放 */ }
@@ -308,7 +309,10 @@ namespace PdfAnnotator.ObjectEdit
         {
             var edits = EditsFor(page)?.Clone();
             if (edits is null) return null;
-            var bmp = (await Task.Run(() => _doc.Snapshot(page, edits, pixelsPerPoint))).Bitmap;
+            _renders.RemoveAll(t => t.IsCompleted);
+            var render = Task.Run(() => _doc.Snapshot(page, edits, pixelsPerPoint));
+            _renders.Add(render);
+            var bmp = (await render).Bitmap;
             // Bgr32 ignores the alpha byte of the BGRA buffer; stride is four bytes per pixel.
             var src = BitmapSource.Create(bmp.Width, bmp.Height, 96, 96,
                                           PixelFormats.Bgr32, null, bmp.Bgra, bmp.Width * 4);
