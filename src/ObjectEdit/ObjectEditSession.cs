@@ -56,6 +56,7 @@ public sealed class ObjectEditSession : IDisposable
     private PdfDocument? _sharp;
     private readonly object _sharpLock = new();
     private readonly Dictionary<int, Task<PageTextInfo?>> _textInfo = new();
+    private readonly List<Task> _renders = new();
 
     private Dictionary<int, PageObjectEdits> _edits = new();
     private readonly Stack<Dictionary<int, PageObjectEdits>> _undo = new();
@@ -93,9 +94,11 @@ public sealed class ObjectEditSession : IDisposable
         // released after those tasks end, whether they succeed or fail.
         var pending = _objects.Values.Select(v => v.Snapshot).ToArray();
         var infos = _textInfo.Values.ToArray();
+        var renders = _renders.ToArray();
         _ = Task.Run(async () =>
         {
             try { await Task.WhenAll(pending); } catch { }
+            try { await Task.WhenAll(renders); } catch { }
             try { await Task.WhenAll(infos); } catch { }
             _doc.Dispose();
             // Runs under the lock, so no text-info task is holding the document.
@@ -390,7 +393,10 @@ public sealed class ObjectEditSession : IDisposable
         foreach (var part in edits.Replaced.Where(x => x.Id == paragraph.Id)) edits.Removed.UnionWith(part.Sources);
         edits.Replaced.RemoveAll(x => x.Id == paragraph.Id);
         edits.Removed.UnionWith(paragraph.Sources);
-        var raw = (await Task.Run(() => _doc.Snapshot(page, edits, pixelsPerPoint))).Bitmap;
+        var snap = Task.Run(() => _doc.Snapshot(page, edits, pixelsPerPoint));
+        _renders.RemoveAll(t => t.IsCompleted);
+        _renders.Add(snap);
+        var raw = (await snap).Bitmap;
         // Bgr32 ignores each pixel's fourth byte, so the page comes out opaque. The stride is 4
         // bytes per pixel: 600 px wide gives 2400.
         var bmp = BitmapSource.Create(raw.Width, raw.Height, 96, 96,
@@ -405,7 +411,10 @@ public sealed class ObjectEditSession : IDisposable
     {
         var edits = EditsFor(page)?.Clone();
         if (edits == null) return null;
-        var raw = (await Task.Run(() => _doc.Snapshot(page, edits, pixelsPerPoint))).Bitmap;
+        var snap = Task.Run(() => _doc.Snapshot(page, edits, pixelsPerPoint));
+        _renders.RemoveAll(t => t.IsCompleted);
+        _renders.Add(snap);
+        var raw = (await snap).Bitmap;
         var bmp = BitmapSource.Create(raw.Width, raw.Height, 96, 96,
             System.Windows.Media.PixelFormats.Bgr32, null, raw.Bgra, raw.Width * 4);
         bmp.Freeze();
