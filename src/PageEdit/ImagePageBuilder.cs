@@ -202,9 +202,9 @@ namespace PdfAnnotator.PageEdit
                 2 => new ScaleTransform(-1, 1), // 水平翻转
                 3 => new RotateTransform(180),
                 4 => new ScaleTransform(1, -1), // 垂直翻转
-                5 => new TransformGroup { Children = { new ScaleTransform(-1, 1), new RotateTransform(90) } },
+                5 => new TransformGroup { Children = { new ScaleTransform(-1, 1), new RotateTransform(270) } },
                 6 => new RotateTransform(90),
-                7 => new TransformGroup { Children = { new ScaleTransform(-1, 1), new RotateTransform(270) } },
+                7 => new TransformGroup { Children = { new ScaleTransform(-1, 1), new RotateTransform(90) } },
                 8 => new RotateTransform(270),
                 _ => Transform.Identity,
             };
