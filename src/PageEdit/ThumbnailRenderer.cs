@@ -215,7 +215,8 @@ public sealed class ThumbnailRenderer
                 {
                     int generation = Volatile.Read(ref _generation);
                     var bmp = Render(docs, slot, width, 3);
-                    slot.ThumbnailPixelWidth = bmp.PixelWidth;
+                    if (generation == Volatile.Read(ref _generation))
+                        slot.ThumbnailPixelWidth = bmp.PixelWidth;
                     var target = slot;
                     _dispatcher.BeginInvoke(new Action(() =>
                     {
