@@ -409,10 +409,12 @@ namespace PdfAnnotator
             {
                 case NotifyCollectionChangedAction.Remove:
                 case NotifyCollectionChangedAction.Replace:
-                case NotifyCollectionChangedAction.Move:
                     // These containers leave the child list; the next measure realizes whatever
                     // the range needs.
                     RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                    break;
+                case NotifyCollectionChangedAction.Move:
+                    RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
                     break;
                 case NotifyCollectionChangedAction.Reset:
                     // Drop everything and start at the top, recentred on the next measure.
