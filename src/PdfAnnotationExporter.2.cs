@@ -233,10 +233,13 @@ namespace PdfAnnotator
                     }
                 }
 
-                // Prepending puts ink below the existing content, so the page's text and images
-                // stay on top.
+                // Appended after the existing content, which is wrapped in q/Q, so the ink is
+                // painted over the page's text and images from the default graphics state.
                 if (vectorPath.Length > 0)
-                    PdfSharpUtil.PrependContent(pdfPage, vectorPath.ToString());
+                {
+                    PdfSharpUtil.PrependContent(pdfPage, "q\n");
+                    PdfSharpUtil.AppendContent(pdfPage, "\nQ\n" + vectorPath);
+                }
 
                 if (textHighlights.Count > 0)
                 {
@@ -247,7 +250,7 @@ namespace PdfAnnotator
                             mediaWidth / pageVm.BaseLogicalWidth);
                         if (textContent.Length > 0)
                         {
-                            // q goes before everything, including the ink just prepended, and Q
+                            // q goes before everything, including the ink just appended, and Q
                             // closes it before the highlights are appended.
                             PdfSharpUtil.PrependContent(pdfPage, "q\n");
                             PdfSharpUtil.AppendContent(pdfPage, "\nQ\n" + textContent);

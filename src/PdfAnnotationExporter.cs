@@ -169,10 +169,13 @@ namespace PdfAnnotator
                     try { DrawStrokeAsVectorPath(ops, pdfPage, stroke, mediaWidth, mediaHeight, pageVm); }
                     catch (Exception ex) { Log("  绘制失败: " + ex.Message); }
                 }
-                // Prepended, so the strokes are painted before the page's own content and lie
-                // under it.
+                // Appended after the page's own content, which is wrapped in q/Q, so the strokes
+                // are painted over it from the default graphics state.
                 if (ops.Length > 0)
-                    PdfSharpUtil.PrependContent(pdfPage, ops.ToString());
+                {
+                    PdfSharpUtil.PrependContent(pdfPage, "q\n");
+                    PdfSharpUtil.AppendContent(pdfPage, "\nQ\n" + ops);
+                }
                 if (highlights.Count > 0)
                 {
                     try
