@@ -483,10 +483,17 @@ namespace PdfAnnotator
                         }
 
                         // 立即设置 Ready 状态（在 UI 线程异步执行，不阻塞后续操作）
-                        _isImageLoaded = true;
+                        if (!cancellationToken.IsCancellationRequested)
+                            _isImageLoaded = true;
                         _dispatcher.InvokeAsync(() =>
                         {
                             // 再次检查未释放（在 UI 线程执行时可能已被释放）
+                            if (cancellationToken.IsCancellationRequested)
+                            {
+                                if (_renderCancellation?.Token == cancellationToken)
+                                    _isImageLoaded = false;
+                                return;
+                            }
                             if (!_isImageLoaded) return;
                             SetPhotoRegions(photos);
                             PageImage = finalBitmap;
