@@ -86,7 +86,7 @@ namespace PdfAnnotator
             {
                 PdfPasswords.Set(_path, password);
                 // Setting DialogResult closes the dialog, and ShowDialog returns true.
-                DialogResult = true;
+                if (IsVisible) DialogResult = true;
                 return;
             }
             StatusText.Text = error ?? Loc.T("密码不对，再试一次");
