@@ -667,9 +667,9 @@ public static class ScreenshotLineHost
             case LineAction.AllToPdf:
                 // 页序跟晾图架上从左到右的顺序一致
                 var all = LineStore.Items.Where(p => !LineStore.IsVideo(p) && File.Exists(p));
-                // Items are stored newest first; when new items hang on the left that is already
-                // left-to-right, otherwise it is reversed.
-                NewPdf(LineSettings.Load().NewOnRight ? all.ToList() : all.Reverse().ToList());
+                // Items are stored in the line's left-to-right order, whichever end new items
+                // hang on.
+                NewPdf(all.ToList());
                 break;
             case LineAction.AskAi:
                 SendToWindow("ask", path);
