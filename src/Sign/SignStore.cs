@@ -44,6 +44,7 @@ namespace PdfAnnotator.Sign
         private static string IndexPath => System.IO.Path.Combine(Dir, "index.json");
 
         private static List<SignItem>? _items;
+        private static bool _loadFailed;
         /// <summary>
         /// Loaded once and then cached. Add and Remove change this list in place, so changes made
         /// to index.json on disk are not picked up later.
@@ -61,6 +62,7 @@ namespace PdfAnnotator.Sign
             var item = new SignItem { Kind = kind, WidthMm = widthMm };
             // The PNG is written before the index entry. If that write throws, nothing is added.
             System.IO.File.WriteAllBytes(PathOf(item), png);
+            if (_loadFailed) _items = null;
             (_items ??= Load()).Insert(0, item);
             // Save only logs its errors, so the item stays in memory and is returned even if the
             // index write fails.
@@ -71,6 +73,7 @@ namespace PdfAnnotator.Sign
 
         public static void Remove(SignItem item)
         {
+            if (_loadFailed) _items = null;
             (_items ??= Load()).RemoveAll(i => i.Id == item.Id);
             // The index drops the entry before the file is deleted. A file that fails to delete is
             // only logged and stays unlisted.
@@ -107,19 +110,22 @@ namespace PdfAnnotator.Sign
         {
             try
             {
+                _loadFailed = false;
                 if (!System.IO.File.Exists(IndexPath)) return new List<SignItem>();
-                // A JSON "null" yields an empty list. Any read or parse error also gives an empty
-                // library, which the next Save writes over the index.
+                // A JSON "null" yields an empty list. A read or parse error also gives an empty
+                // library. After a read error Save leaves the index untouched until a later load
+                // succeeds; a broken index is written over by the next Save.
                 var list = JsonSerializer.Deserialize<List<SignItem>>(System.IO.File.ReadAllText(IndexPath)) ?? new List<SignItem>();
                 // Entries whose PNG is missing are dropped. The index file keeps them until the
                 // next Save.
                 return list.Where(i => System.IO.File.Exists(PathOf(i))).ToList();
             }
-            catch (System.Exception ex) { Logger.Log("[签名] 读签名库失败: " + ex.Message); return new List<SignItem>(); }
+            catch (System.Exception ex) { _loadFailed = ex is IOException; Logger.Log("[签名] 读签名库失败: " + ex.Message); return new List<SignItem>(); }
         }
 
         private static void Save()
         {
+            if (_loadFailed) { Logger.Log("[签名] 签名库未读取成功，未保存索引"); return; }
             try
             {
                 System.IO.Directory.CreateDirectory(Dir);

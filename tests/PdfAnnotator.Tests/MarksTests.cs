@@ -228,4 +228,22 @@ public class MarksTests : IDisposable
             Assert.Equal(typeof(SizeOptionVisual).GetProperties().Select(p => p.Name).ToHashSet(), drawn);
         }
     }
+
+    [Fact]
+    public void Sign_library_keeps_its_entries_when_the_index_was_locked_at_first_load()
+    {
+        var dir = Path.Combine(AppPaths.DataDir, "sign");
+        Directory.CreateDirectory(dir);
+        var old = new Sign.SignItem { Kind = Sign.SignKind.Seal, WidthMm = 42 };
+        File.WriteAllBytes(Path.Combine(dir, old.FileName), new byte[] { 1 });
+        var index = Path.Combine(dir, "index.json");
+        File.WriteAllText(index, System.Text.Json.JsonSerializer.Serialize(new[] { old }));
+        // Another window holds the index while this one first reads the library.
+        using (new FileStream(index, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Empty(Sign.SignLibrary.Items);
+
+        var added = Sign.SignLibrary.Add(new byte[] { 2 }, Sign.SignKind.Signature, 40);
+        Assert.Equal(new[] { added.Id, old.Id }, Sign.SignLibrary.Items.Select(i => i.Id));
+        Assert.Contains(old.Id, File.ReadAllText(index));
+    }
 }
