@@ -205,9 +205,9 @@ public partial class StampWindow
         Select(FontBox, s.Font);
         Select(SizeBox, s.FontSize);
         Select(ColorBox, s.Color);
-        TopBox.Text = PtToMm(s.TopMargin).ToString("0.#");
-        BottomBox.Text = PtToMm(s.BottomMargin).ToString("0.#");
-        SideBox.Text = PtToMm(s.SideMargin).ToString("0.#");
+        TopBox.Text = PtToMm(s.TopMargin).ToString("0.#", CultureInfo.InvariantCulture);
+        BottomBox.Text = PtToMm(s.BottomMargin).ToString("0.#", CultureInfo.InvariantCulture);
+        SideBox.Text = PtToMm(s.SideMargin).ToString("0.#", CultureInfo.InvariantCulture);
         MirrorCheck.IsChecked = s.Mirror;
         StartBox.Text = s.StartNumber.ToString();
         RangeBox.Text = s.PageRange;
