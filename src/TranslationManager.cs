@@ -33,6 +33,9 @@ namespace PdfAnnotator
         private readonly List<int> _pending = new();
         private readonly HashSet<int> _waitingForOcr = new();
         private readonly HashSet<int> _requested = new();
+        // 在译的页 → 这次翻译的序号：ForgetPage 后重新入队的是新的一次，旧任务的结果不再算数
+        private readonly Dictionary<int, int> _translating = new();
+        private int _ticket;
         private CancellationTokenSource? _cts;
         private readonly SemaphoreSlim _signal = new(0);
         private Task? _workerTask;
@@ -155,18 +158,19 @@ namespace PdfAnnotator
         // 页面内容清理后用于让该页重译。
         public void ForgetPage(int pageIndex)
         {
-            DeleteCache(pageIndex);
             lock (_queueLock)
             {
                 // A non-short-circuit | is used so the page is removed from both collections even
                 // when the first Remove succeeds.
                 var removedPending = _pending.Remove(pageIndex) | _waitingForOcr.Remove(pageIndex);
-                // If the page was requested but no longer queued, it had already been counted as
-                // done, so the done count is reduced by one. Math.Max keeps it from going below
-                // zero.
-                if (_requested.Remove(pageIndex) && !removedPending) _donePages = Math.Max(0, _donePages - 1);
+                var inFlight = _translating.Remove(pageIndex);
+                // If the page was requested but is neither queued nor being translated, it had
+                // already been counted as done, so the done count is reduced by one. Math.Max
+                // keeps it from going below zero.
+                if (_requested.Remove(pageIndex) && !removedPending && !inFlight) _donePages = Math.Max(0, _donePages - 1);
                 _results.TryRemove(pageIndex, out _);
             }
+            DeleteCache(pageIndex);
             ReportProgress();
         }
 
@@ -287,7 +291,7 @@ namespace PdfAnnotator
                         while (!token.IsCancellationRequested)
                         {
                             // 每次取离当前页最近的待译页，并发数由 slots 限制
-                            var captured = dequeuePage();
+                            var (captured, ticket) = dequeuePage();
                             if (captured < 0)
                             {
                                 // 清理已完成任务，防止长跑时列表膨胀
@@ -311,9 +315,9 @@ namespace PdfAnnotator
                                 var doc = docPool.TryTake(out var d) ? d : new AppPdfDocument.ThreadLocalDocument(filePath);
                                 try
                                 {
-                                    if (ProcessPage(doc, engine, fileHash, captured, token))
+                                    if (ProcessPage(doc, engine, fileHash, captured, ticket, token))
                                     {
-                                        lock (_queueLock) _donePages++;
+                                        lock (_queueLock) { if (Release(captured, ticket)) _donePages++; }
                                         ReportProgress();
                                     }
                                 }
@@ -345,10 +349,10 @@ namespace PdfAnnotator
                                     // Unlike PageTranslationException, the page stays in
                                     // _requested and counts as done. It will not be retried until
                                     // ForgetPage is called.
-                                    lock (_queueLock) _donePages++; // 出错也计数，保证进度条能走完
+                                    lock (_queueLock) { if (Release(captured, ticket)) _donePages++; } // 出错也计数，保证进度条能走完
                                     ReportProgress();
                                 }
-                                finally { doc.ClearCache(); docPool.Add(doc); slots.Release(); }
+                                finally { lock (_queueLock) Release(captured, ticket); doc.ClearCache(); docPool.Add(doc); slots.Release(); }
                             }, token));
                             tasks.RemoveAll(t => t.IsCompleted);
                         }
@@ -370,11 +374,11 @@ namespace PdfAnnotator
         }
 
         // 从待译队列挑出离当前页最近的一页，队空返回 -1。
-        private int dequeuePage()
+        private (int Page, int Ticket) dequeuePage()
         {
             lock (_queueLock)
             {
-                if (_pending.Count == 0) return -1;
+                if (_pending.Count == 0) return (-1, 0);
                 var current = _currentPageProvider();
                 var best = 0;
                 var bestDist = int.MaxValue;
@@ -385,11 +389,16 @@ namespace PdfAnnotator
                 }
                 var page = _pending[best];
                 _pending.RemoveAt(best);
-                return page;
+                _translating[page] = ++_ticket;
+                return (page, _ticket);
             }
         }
 
-        private bool ProcessPage(AppPdfDocument.ThreadLocalDocument doc, ITranslationEngine engine, string? fileHash, int pageIndex, CancellationToken token)
+        // 该页是否仍归这次翻译；调用方持 _queueLock
+        private bool Owns(int page, int ticket) => _translating.TryGetValue(page, out var t) && t == ticket;
+        private bool Release(int page, int ticket) => Owns(page, ticket) && _translating.Remove(page);
+
+        private bool ProcessPage(AppPdfDocument.ThreadLocalDocument doc, ITranslationEngine engine, string? fileHash, int pageIndex, int ticket, CancellationToken token)
         {
             List<(Rect Bounds, string Text, double LineHeight, TextBlockStyle Style, Rect[]? Shape)> rawBlocks;
             if (!doc.IsImagePage(pageIndex)) rawBlocks = doc.GetTextBlocks(pageIndex);
@@ -399,18 +408,28 @@ namespace PdfAnnotator
                 // A provisional or missing OCR result parks the page in _waitingForOcr and returns
                 // false, so it is neither counted as done nor cached. NotifyOcrPageReady moves it
                 // back into _pending.
-                if (ocr == null || ocr.Provisional) { lock (_queueLock) _waitingForOcr.Add(pageIndex); return false; }
+                if (ocr == null || ocr.Provisional) { lock (_queueLock) { if (Owns(pageIndex, ticket)) _waitingForOcr.Add(pageIndex); } return false; }
                 rawBlocks = BuildBlocksFromOcrWords(ocr.Words);
             }
             var translated = TranslateBlocks(doc, engine, pageIndex, rawBlocks, token);
             token.ThrowIfCancellationRequested();
             // The result is stored before the cache write, so the page is shown even if SavePage
             // throws.
-            _results[pageIndex] = translated;
+            lock (_queueLock)
+            {
+                if (!Owns(pageIndex, ticket)) return false;
+                _results[pageIndex] = translated;
+            }
             if (fileHash != null)
             {
                 // 缓存是后台产物，写失败不能让已完成的翻译沦为残缺页被反复重译
-                try { _cache.SavePage(fileHash, CacheTag(engine), pageIndex, translated); }
+                try
+                {
+                    _cache.SavePage(fileHash, CacheTag(engine), pageIndex, translated);
+                    bool forgotten;
+                    lock (_queueLock) forgotten = !Owns(pageIndex, ticket);
+                    if (forgotten) _cache.DeletePages(fileHash, pageIndex);
+                }
                 catch (Exception ex) { Logger.Log($"[翻译] 缓存写入失败(页 {pageIndex + 1}): {ex.Message}"); }
             }
             PageCompleted?.Invoke(pageIndex);
