@@ -20,37 +20,33 @@ public class BusyRing : Grid
 			RepeatBehavior = RepeatBehavior.Forever
 		};
 		Width = (Height = 12);
-		Ellipse value = new Ellipse
+		Ellipse circle = new Ellipse
 		{
 			StrokeThickness = 1.6,
 			Opacity = 0.25
 		};
-		((FrameworkElement)value).SetResourceReference(Shape.StrokeProperty, "SecondaryTextColor");
-		Ellipse element = value;
+		circle.SetResourceReference(Shape.StrokeProperty, "SecondaryTextColor");
 		Path arc = new Path();
-		Path value2 = arc;
 		// The arc runs from top centre clockwise to left centre, three quarters of a turn.
 		// Stretch.Fill scales this unit geometry to the 12x12 box.
-		value2.Data = Geometry.Parse("M 0.5,0 A 0.5,0.5 0 1 1 0,0.5");
-		value2.Stretch = Stretch.Fill;
-		value2.StrokeThickness = 1.6;
-		value2.StrokeStartLineCap = PenLineCap.Round;
-		value2.StrokeEndLineCap = PenLineCap.Round;
-		((UIElement)value2).RenderTransformOrigin = new Point(0.5, 0.5);
-		((UIElement)value2).RenderTransform = (Transform)(object)_rotate;
-		arc = value2;
-		((FrameworkElement)arc).SetResourceReference(Shape.StrokeProperty, "SecondaryTextColor");
-		Path element2 = arc;
-		Children.Add((UIElement)element);
-		Children.Add((UIElement)element2);
-		((UIElement)this).IsVisibleChanged += delegate
+		arc.Data = Geometry.Parse("M 0.5,0 A 0.5,0.5 0 1 1 0,0.5");
+		arc.Stretch = Stretch.Fill;
+		arc.StrokeThickness = 1.6;
+		arc.StrokeStartLineCap = PenLineCap.Round;
+		arc.StrokeEndLineCap = PenLineCap.Round;
+		arc.RenderTransformOrigin = new Point(0.5, 0.5);
+		arc.RenderTransform = _rotate;
+		arc.SetResourceReference(Shape.StrokeProperty, "SecondaryTextColor");
+		Children.Add(circle);
+		Children.Add(arc);
+		IsVisibleChanged += delegate
 		{
 			Animate();
 		};
 	}
 	private void Animate()
 	{
-		if (((UIElement)this).IsVisible)
+		if (IsVisible)
 		{
 			// One turn every 0.9 s, so about 400 degrees per second.
 			_rotate.BeginAnimation(RotateTransform.AngleProperty, _spin);

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 namespace PdfAnnotator;
 public class CardWindow : Window
@@ -17,15 +16,15 @@ public class CardWindow : Window
 		// Without the resource, the default window style stays in place.
 		if (System.Windows.Application.Current?.TryFindResource("CardWindowStyle") is Style style)
 		{
-			((FrameworkElement)this).Style = style;
+			Style = style;
 		}
-		((UIElement)this).KeyDown += delegate(object _, KeyEventArgs e)
+		KeyDown += delegate(object _, KeyEventArgs e)
 		{
 			// Only unmodified Escape that no child has already handled closes the window.
 			if (e.Key == Key.Escape && Keyboard.Modifiers == ModifierKeys.None && !e.Handled)
 			{
 				e.Handled = true;
-				((Window)this).Close();
+				Close();
 			}
 		};
 	}
@@ -33,19 +32,19 @@ public class CardWindow : Window
 	{
 		base.OnApplyTemplate();
 		// Scaling is attached only when UiScale.Value differs from 1 by more than 0.001.
-		if (GetTemplateChild("PART_Root") is FrameworkElement frameworkElement && Math.Abs(UiScale.Value - 1.0) > 0.001)
+		if (GetTemplateChild("PART_Root") is FrameworkElement root && Math.Abs(UiScale.Value - 1.0) > 0.001)
 		{
-			UiScale.Attach(frameworkElement);
+			UiScale.Attach(root);
 		}
-		if (GetTemplateChild("PART_Card") is UIElement uIElement)
+		if (GetTemplateChild("PART_Card") is UIElement card)
 		{
-			uIElement.MouseLeftButtonDown += Card_MouseLeftButtonDown;
+			card.MouseLeftButtonDown += Card_MouseLeftButtonDown;
 		}
 		if (GetTemplateChild("PART_Close") is Button button)
 		{
-			((ButtonBase)button).Click += delegate
+			button.Click += delegate
 			{
-				((Window)this).Close();
+				Close();
 			};
 		}
 	}
@@ -59,7 +58,7 @@ public class CardWindow : Window
 		}
 		try
 		{
-			((Window)this).DragMove();
+			DragMove();
 		}
 		catch (InvalidOperationException)
 		{
