@@ -125,7 +125,7 @@ public static partial class TranslationOverlay
                 out var coverageOk);
 
             // Below the readability bound: extend downward into the free space below the block.
-            double readable = double.IsInfinity(maxFontSize) ? 4 : Math.Max(4, maxFontSize * ReadableRatio);
+            double readable = double.IsInfinity(maxFontSize) ? MinFontSize : Math.Max(MinFontSize, maxFontSize * ReadableRatio);
             double growBudget = block.FreeBelow * ptToPx;
             double needH = h;
             if (fontSize < readable && growBudget > 0)
@@ -196,8 +196,8 @@ public static partial class TranslationOverlay
             parts = FlowIntoRegions(block.Target, regions, font, pixelsPerDip, face, out var fits);
             // Shrinks by 7% each step, for example 40 to 37.2 to 34.6. It stops at 4 even if the
             // text still does not fit.
-            if (fits || font <= 4) break;
-            font = Math.Max(4, font * 0.93);
+            if (fits || font <= MinFontSize) break;
+            font = Math.Max(MinFontSize, font * 0.93);
         }
 
         for (int i = 0; i < regions.Count; i++)

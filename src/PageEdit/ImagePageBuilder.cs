@@ -64,9 +64,9 @@ namespace PdfAnnotator.PageEdit
                 int orientation = ReadOrientation(frame); // EXIF 旋转（照片常见）
                 BitmapSource source = orientation > 1 ? ApplyOrientation(frame, orientation) : frame;
 
-                double targetW = pageWidthPt > 0 ? pageWidthPt : 595.0; // 没有活动 PDF 就用 A4
+                double targetW = pageWidthPt > 0 ? pageWidthPt : A4WidthPt; // 没有活动 PDF 就用 A4
                 // Target pixels for 300 dpi at the page width; for A4, 595 / 72 × 300 ≈ 2479 px.
-                double maxPx = (targetW / 72.0) * 300; // 插入页面的目标宽度（约 300dpi）
+                double maxPx = (targetW / 72.0) * TargetDpi; // 插入页面的目标宽度（约 300dpi）
 
                 byte[] payload;
                 // Raw bytes are reused only when no rotation is needed, since the file would still
