@@ -173,7 +173,7 @@ namespace PdfAnnotator
                 LlmEmbeddingModel = cfg.LlmEmbeddingModel ?? "";
                 LlmMaxInputChars = cfg.LlmMaxInputChars;
                 LearningPassMark = cfg.LearningPassMark;
-                SpeechRate = cfg.SpeechRate; // M3：本地朗读语速
+                SpeechRate = cfg.SpeechRate; // 本地朗读语速
 
                 // The v2 layout is used only when it has at least one profile. Anything else is
                 // treated as v1 and migrated, then saved straight back, so the next load finds a
@@ -251,7 +251,7 @@ namespace PdfAnnotator
                     LlmEmbeddingModel = LlmEmbeddingModel,
                     LlmMaxInputChars = LlmMaxInputChars,
                     LearningPassMark = LearningPassMark,
-                    SpeechRate = SpeechRate, // M3：本地朗读语速
+                    SpeechRate = SpeechRate, // 本地朗读语速
                 };
                 // Unlike Save, this does not create the data directory first, so it relies on the
                 // directory already existing.
@@ -486,11 +486,11 @@ namespace PdfAnnotator
             public int LlmMaxInputChars { get; set; } = 200000;
             // 答题通过分
             public int LearningPassMark { get; set; } = 60;
-            // M3：本地 TTS 朗读语速（默认 1.0）
+            // 本地 TTS 朗读语速（默认 1.0）
             public double SpeechRate { get; set; } = 1.0;
         }
 
-        // M4：答题通过分（默认 60）写进 llm-api.json
+        // 答题通过分（默认 60）写进 llm-api.json
         private int _learningPassMark = 60;
 
         [JsonIgnore]
@@ -502,7 +502,7 @@ namespace PdfAnnotator
             set => _learningPassMark = Math.Clamp(value, 1, 100);
         }
 
-        // M3：本地 TTS 朗读语速（写进 llm-api.json 的 SpeechRate）
+        // 本地 TTS 朗读语速（写进 llm-api.json 的 SpeechRate）
         private double _speechRate = 1.0;
 
         [JsonIgnore]

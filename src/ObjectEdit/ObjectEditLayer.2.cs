@@ -359,7 +359,7 @@ public class ObjectEditLayer : Canvas
         // 拖动 / 缩放进行中用结果框，其余用当前边界
         var box = _drag is DragKind.Move or DragKind.Resize && _dragMoved ? _dragResult : Union(objs);
 
-        // 一页多块单元：每一块各画一个虚线框，外面那个实线框是整体（#9c）。
+        // 一页多块单元：每一块各画一个虚线框，外面那个实线框是整体。
         var units = objs.GroupBy(o => o.Group < 0 ? o.Key : "g" + o.Group).ToList();
         if (units.Count > 1 && _drag == DragKind.None)
             foreach (var unit in units)
@@ -420,7 +420,7 @@ public class ObjectEditLayer : Canvas
         static bool Inside(PageObjectInfo o, double x, double y, double tol)
             => x >= o.Bounds.X0 - tol && x <= o.Bounds.X1 + tol && y >= o.Bounds.Y0 - tol && y <= o.Bounds.Y1 + tol;
         // 两遍扫描：常规对象优先。否则贯穿整页的底板在
-        // 清单里永远排在文字之后、命中会被它吃掉，点空白会选中它（#12）。
+        // 清单里永远排在文字之后、命中会被它吃掉，点空白会选中它。
         for (int i = _snapshot.Objects.Count - 1; i >= 0; i--)
             if (!_snapshot.Objects[i].Large && Inside(_snapshot.Objects[i], x, y, tol)) return _snapshot.Objects[i];
         for (int i = _snapshot.Objects.Count - 1; i >= 0; i--)
@@ -429,7 +429,7 @@ public class ObjectEditLayer : Canvas
     }
 
     /// <summary>
-    /// 单击选中的「整体」：同组的对象一起算（#9c）。
+    /// 单击选中的「整体」：同组的对象一起算。
     /// 按住 Alt 就是要单个选的那条岔路，返回单元素。
     /// </summary>
     List<PageObjectInfo> UnitOf(PageObjectInfo hit)
@@ -448,9 +448,9 @@ public class ObjectEditLayer : Canvas
         var session = _session;
         if (session == null || _vm == null || _snapshot == null) return;
         // 格式栏是本画布的子元素：点它的按钮也走这里，结果是文本框要么先被提交掉、
-        // 要么被「这里开一个新文本框」顶掉 —— 选字体/字号/排版全废了（11.0.16 #5）。
+        // 要么被「这里开一个新文本框」顶掉 —— 选字体/字号/排版全废了。
         if (_formatBar is not null && IsInside(e.OriginalSource, _formatBar)) return;
-        // 文本框开着的时候，别让这次点击顺手在画布上再开第二个 —— 该先走提交（#2）。
+        // 文本框开着的时候，别让这次点击顺手在画布上再开第二个 —— 该先走提交。
         if (_editor != null) { CommitTextEdit(); e.Handled = true; return; }
         Keyboard.Focus(this);
         var p = e.GetPosition(_surface);
@@ -464,7 +464,7 @@ public class ObjectEditLayer : Canvas
         {
             var dblHit = HitTest(p);
             if (dblHit != null && dblHit.Kind == PageObjectKind.Text) BeginTextEdit(UnitOf(dblHit));
-            else if (dblHit == null) BeginNewText(p);   // 双击空白 = 落点开一个文本框直接输（#5）
+            else if (dblHit == null) BeginNewText(p);   // 双击空白 = 落点开一个文本框直接输
             if (dblHit == null || dblHit.Kind == PageObjectKind.Text) { e.Handled = true; return; }
         }
 
@@ -605,8 +605,7 @@ public class ObjectEditLayer : Canvas
             var rect = new Rect(_dragStart, p);
             if (rect.Width < 3 * Px && rect.Height < 3 * Px) return;          // 一个小点 = 点选已经处理过了
             double x0 = rect.Left / K, y0 = rect.Top / K, x1 = rect.Right / K, y1 = rect.Bottom / K;
-            // 只取完整落在矩形内的对象：橡皮带只选「清楚落在范围内」的，
-            // 碰到框就一起拉走是 v1.1 #8d 的根因。
+            // 只取完整落在矩形内的对象：橡皮带只选「清楚落在范围内」的。
             var hits = _snapshot.Objects.Where(o => !o.Large
                 && o.Bounds.X0 >= x0 && o.Bounds.Y0 >= y0 && o.Bounds.X1 <= x1 && o.Bounds.Y1 <= y1)
                 .Select(o => o.Key);
@@ -761,7 +760,7 @@ public class ObjectEditLayer : Canvas
         var t = _editTemplate; if (t is null || _editor is null) return;
         var s = StyleOf(t); change(s);
         var font = PdfAnnotator.Annotations.TextBoxFont.Find(s.FontFamily) ?? PdfAnnotator.Annotations.TextBoxFont.Default;
-        // 整段都按一个字号走：行距 / 左缩进 / 首行缩进跟着一起等比放大，否则字看着不管事（#3）。
+        // 整段都按一个字号走：行距 / 左缩进 / 首行缩进跟着一起等比放大，否则字看着不管事。
         if (s.FontSize > 0 && Math.Abs(s.FontSize - t.FontSize) > 0.01)
         {
             double ratio = s.FontSize / t.FontSize;
@@ -802,7 +801,7 @@ public class ObjectEditLayer : Canvas
         if (editor == null || t == null || session == null || _vm == null) return;
         int page = _vm.PageNumber;
         string text = editor.Text.Replace("\r\n", "\n").TrimEnd();
-        // 没改样式、文字也没变 = 空操作（#6）
+        // 没改样式、文字也没变 = 空操作
         if (text == t.Text && !styled) return;
 
         if (text.Trim().Length == 0)
@@ -824,7 +823,7 @@ public class ObjectEditLayer : Canvas
         }
         t.Text = text;
         session.Rewrite(page, originals, t);
-        // 改长了：看看改过之后这段占的地方是不是已经压到下面那块去了（#5）。
+        // 改长了：看看改过之后这段占的地方是不是已经压到下面那块去了。
         var after = ParagraphLayout.Layout(t).Bounds;
         if (!isNew && after.Y1 > _editBoxAtCommit.Y1 + 0.3 * t.LineHeight)
             Toast.Show(Loc.T("改完这段比原来长，和下面的内容叠在一起了：可以删减文字，或把这段 / 下面的内容拖开"),
