@@ -19,7 +19,7 @@ public class BusyRing : Grid
 		{
 			RepeatBehavior = RepeatBehavior.Forever
 		};
-		Width = (Height = 12);
+		Width = Height = 12;
 		Ellipse circle = new Ellipse
 		{
 			StrokeThickness = 1.6,

@@ -140,7 +140,7 @@ namespace PdfAnnotator.PageEdit
             PagesList.ApplyTemplate();
             // The scroll viewer exists only once the template is applied, so it is looked up by
             // name after ApplyTemplate.
-            GridScroll = (ScrollViewer)((Control)PagesList).Template.FindName("GridScroll", PagesList);
+            GridScroll = (ScrollViewer)PagesList.Template.FindName("GridScroll", PagesList);
             GridScroll.ScrollChanged += (_, _) => ScheduleThumbnails();
             GridScroll.SizeChanged += (_, _) => ScheduleThumbnails();
 
