@@ -113,7 +113,7 @@ internal static class PdfiumTables
                 Seg vSeg = vSegs[j];
                 // A crossing counts when each line reaches within 3 units of the other, so ruling
                 // ends that slightly miss still meet.
-                if (!(vSeg.Pos < hSeg.Start - 3f) && !(vSeg.Pos > hSeg.End + 3f) && !(hSeg.Pos < vSeg.Start - 3f) && !(hSeg.Pos > vSeg.End + 3f))
+                if (!(vSeg.Pos < hSeg.Start - SnapTol) && !(vSeg.Pos > hSeg.End + SnapTol) && !(hSeg.Pos < vSeg.Start - SnapTol) && !(hSeg.Pos > vSeg.End + SnapTol))
                 {
                     (float, float) key = (vSeg.Pos, hSeg.Pos);
                     if (!points.TryGetValue(key, out var point))
@@ -151,7 +151,7 @@ internal static class PdfiumTables
                     {
                         // A box under 2 units on either side is dropped. The search still stops,
                         // so no larger box is tried from this corner.
-                        if (right.X - corner.X >= 2f && down.Y - corner.Y >= 2f)
+                        if (right.X - corner.X >= MinCellSize && down.Y - corner.Y >= MinCellSize)
                         {
                             cells.Add((corner.X, corner.Y, right.X, down.Y));
                         }
@@ -373,7 +373,7 @@ internal static class PdfiumTables
         float medianWidth = PdfiumLayout.Median(tb.Cells.Select((TableCell c) => c.X1 - c.X0));
         float medianHeight = PdfiumLayout.Median(tb.Cells.Select((TableCell c) => c.Y1 - c.Y0));
         // Medians under 8 wide or 6 high usually mean hatching or a bar chart, not text cells.
-        if (medianWidth < 8f || medianHeight < 6f)
+        if (medianWidth < MinMedianCellWidth || medianHeight < MinMedianCellHeight)
         {
             return false;
         }
@@ -407,7 +407,7 @@ internal static class PdfiumTables
                     foreign++;
                 }
             }
-            else if (withinRows && ch.Text.Length > 0 && char.IsLetterOrDigit(ch.Text, 0) && ((centerX < tb.X0 && centerX >= tb.X0 - 18f) || (centerX > tb.X1 && centerX <= tb.X1 + 18f)))
+            else if (withinRows && ch.Text.Length > 0 && char.IsLetterOrDigit(ch.Text, 0) && ((centerX < tb.X0 && centerX >= tb.X0 - AdjacentReach) || (centerX > tb.X1 && centerX <= tb.X1 + AdjacentReach)))
             {
                 adjacent++;
             }
@@ -415,14 +415,14 @@ internal static class PdfiumTables
 
         // Example: with 40 characters inside the bounds, 5 unowned or owned by another table
         // exceed 4 and reject it.
-        if (inside > 0 && (float)foreign > 0.1 * (float)inside)
+        if (inside > 0 && (float)foreign > MaxOrphanRatio * (float)inside)
         {
             return false;
         }
 
         // Two or more letters or digits within 18 units left or right suggest running text flows
         // across the rules.
-        return adjacent < 2;
+        return adjacent < MaxAdjacentGlyphs;
     }
 
     /// <summary>
@@ -443,7 +443,7 @@ internal static class PdfiumTables
         {
             // A cluster is measured from its first sorted position. For example, 100, 101.5 and
             // 102.9 average to 101.47, while 104 starts a new cluster.
-            if (end < sorted.Count && sorted[end].Pos - sorted[start].Pos <= 3f)
+            if (end < sorted.Count && sorted[end].Pos - sorted[start].Pos <= SnapTol)
             {
                 continue;
             }
@@ -475,7 +475,7 @@ internal static class PdfiumTables
                     Seg last = current.Value;
                     // Pieces with gaps up to 5 units join. Containment is handled by taking the
                     // larger End.
-                    if (seg.Start <= last.End + 5f)
+                    if (seg.Start <= last.End + JoinTol)
                     {
                         current = last with { End = Math.Max(last.End, seg.End) };
                         continue;
