@@ -444,9 +444,7 @@ public partial class MainWindow : Window
 			}
 		});
 		_autoSaveTimer = new DispatcherTimer();
-		// The autosave interval reuses the ToolbarDefaultTop value as a number of seconds, so
-		// changing that constant also changes how often autosave runs.
-		_autoSaveTimer.Interval = TimeSpan.FromSeconds(ToolbarDefaultTop);
+		_autoSaveTimer.Interval = TimeSpan.FromSeconds(10);
 		_autoSaveTimer.Tick += AutoSave_Tick;
 		_autoSaveTimer.Start();
 		_scrollDebounceTimer = new DispatcherTimer();

@@ -573,7 +573,7 @@ namespace PdfAnnotator
                     Text = $"{LayoutCategoryName(r.Category)} {r.Score:0.00}",
                     Foreground = Brushes.White,
                     Background = new SolidColorBrush(col),
-                    FontSize = ToolbarDefaultTop,
+                    FontSize = 10,
                     Padding = new Thickness(2, 0, 2, 0),
                     IsHitTestVisible = false
                 };

@@ -237,7 +237,7 @@ namespace PdfAnnotator
 
             _autoSaveTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(ToolbarDefaultTop)
+                Interval = TimeSpan.FromSeconds(10)
             };
             _autoSaveTimer.Tick += AutoSave_Tick;
             _autoSaveTimer.Start();

@@ -372,7 +372,7 @@ public partial class MainWindow
 
             var style = FindResource("SizeOptionStyle") as Style;
 
-            double[] tipPoints =  { 4.0, 6.0, 8.0, ToolbarDefaultTop, 14.0 };      // 笔头直径
+            double[] tipPoints =  { 4.0, 6.0, 8.0, 10.0, 14.0 };      // 笔头直径
             var panelColor = groupName == "PenSize" ? _penColor : (groupName == "RectSize" ? _rectColor : _highlighterColor);
             var drawnTone = PopupTone(panelColor);  // 选项用同色系绘制
             var glyphBrush = new SolidColorBrush(drawnTone);

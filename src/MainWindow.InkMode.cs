@@ -239,7 +239,7 @@ namespace PdfAnnotator
             {
                 Content = content,
                 FontSize = DesignTokens.FontSizeCaption,
-                Padding = new Thickness(9, 2, ToolbarDefaultTop, 2),
+                Padding = new Thickness(9, 2, 10, 2),
                 Cursor = Cursors.Hand,
                 BorderThickness = new Thickness(0),
                 Visibility = Visibility.Collapsed
