@@ -225,9 +225,9 @@ namespace PdfAnnotator
                     viewerWidth = this.ActualWidth * 0.8;
                 }
 
-                // A width below EdgeThreshold means layout has not happened yet (for example a
+                // A width below 100 means layout has not happened yet (for example a
                 // collapsed viewer), so the fixed fallback is used instead.
-                if (viewerWidth < EdgeThreshold) viewerWidth = 1000;
+                if (viewerWidth < 100) viewerWidth = 1000;
 
                 // 7) 预计算每页基础尺寸（PDF 点 → 96DPI 内部像素）
                 // 未保存过比例尺（首次打开 / 重置）→ 自动适应宽度；
@@ -246,7 +246,7 @@ namespace PdfAnnotator
                     // 「适合页面」额外受视口高度约束：页面宽高比很大时（超宽幻灯片、长图纸），
                     // 只按宽度适应会让整页高度远超视口。
                     if (_fitPage && firstPageNativeHeight > 0 && MainScrollViewer != null
-                        && MainScrollViewer.ActualHeight > EdgeThreshold)
+                        && MainScrollViewer.ActualHeight > 100)
                         zoom = Math.Min(zoom, (MainScrollViewer.ActualHeight - 8) / firstPageNativeHeight);
                 }
                 else

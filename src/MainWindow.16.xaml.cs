@@ -162,13 +162,13 @@ namespace PdfAnnotator
 
                 UpdateLayout();
                 // A 12 px margin is taken off the viewer width. If the result is below
-                // EdgeThreshold (for example a viewer not yet measured), 1000 is used instead.
+                // 100 (for example a viewer not yet measured), 1000 is used instead.
                 double availableWidth = 1000;
                 if (MainScrollViewer != null)
                     availableWidth = MainScrollViewer.ActualWidth - 12;
                 else
                     availableWidth = ActualWidth * 0.8;
-                if (availableWidth < EdgeThreshold)
+                if (availableWidth < 100)
                     availableWidth = 1000;
 
                 // 初始缩放在建页面模型前确定，避免先按错误比例建完再重排
@@ -187,14 +187,14 @@ namespace PdfAnnotator
                 if (IsFitMode || _settings.ManualZoomLevel <= 0)
                 {
                     zoom = FitWidthScaleFor(availableWidth, firstWidthPx, pageCount);
-                    if (_fitPage && firstHeightPx > 0 && MainScrollViewer != null && MainScrollViewer.ActualHeight > EdgeThreshold)
+                    if (_fitPage && firstHeightPx > 0 && MainScrollViewer != null && MainScrollViewer.ActualHeight > 100)
                         zoom = Math.Min(zoom, (MainScrollViewer.ActualHeight - 12) / firstHeightPx);
                 }
                 else
                 {
                     zoom = ManualZoomForDocument(_pageStateManager.TryGetState(filePath));
                     bool spreadActive = PageSpread != default && pageCount > 1;
-                    if ((_isLearningPanelOn || spreadActive) && firstWidthPx > 0 && availableWidth > EdgeThreshold)
+                    if ((_isLearningPanelOn || spreadActive) && firstWidthPx > 0 && availableWidth > 100)
                     {
                         double fitZoom = FitWidthScaleFor(availableWidth, firstWidthPx, pageCount);
                         // The manual zoom is lowered only when it exceeds the fit zoom by more

@@ -815,7 +815,7 @@ namespace PdfAnnotator
                     Math.Pow(previousMousePosition.Value.Y - screenPos.Y, 2));
                 
                 // 如果快照位置与手写笔位置太近，可能是异常情况
-                if (distance < EdgeThreshold) // 小于边缘阈值（100像素）
+                if (distance < 100) // 小于100像素
                 {
                     Logger.Verbose($"[手写笔按下] ⚠️ 警告：快照位置 ({previousMousePosition.Value.X:F0}, {previousMousePosition.Value.Y:F0}) 与手写笔位置 ({screenPos.X:F0}, {screenPos.Y:F0}) 过近 ({distance:F0}px)");
                 }

@@ -573,8 +573,8 @@ namespace PdfAnnotator
             // 12 is kept out of the viewer width as a margin.
             double available = MainScrollViewer.ActualWidth - 12;
 
-            // Returns 0 for a zero-width page or for a viewer no wider than EdgeThreshold.
-            if (logicalW <= 0 || available <= EdgeThreshold)
+            // Returns 0 for a zero-width page or for a viewer no wider than 100.
+            if (logicalW <= 0 || available <= 100)
             {
                 return 0;
             }

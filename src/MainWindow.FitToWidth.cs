@@ -38,18 +38,18 @@ public partial class MainWindow
 
         WriteLog($"FitToWidthNow: 基础宽度={baseWidth} (旋转={repPage.Rotation}°), 可用宽度={availableW}");
 
-        // A zero page width, or a width not above EdgeThreshold (as before the first layout),
+        // A zero page width, or a width not above 100 (as before the first layout),
         // leaves the zoom unchanged.
-        if (baseWidth > 0 && availableW > EdgeThreshold) {
+        if (baseWidth > 0 && availableW > 100) {
             double scale = FitWidthScaleFor(availableW, baseWidth, _pages.Count);
             // Fit page keeps the smaller of the width and height scales. For example, a viewer 812
             // high and a page 1000 high give (812 - 12) / 1000 = 0.8.
             if (_fitPage && baseHeight > 0 && MainScrollViewer != null
-                && MainScrollViewer.ActualHeight > EdgeThreshold) {
+                && MainScrollViewer.ActualHeight > 100) {
                 scale = Math.Min(scale, (MainScrollViewer.ActualHeight - 12) / baseHeight); // 适合页面:同时约束高度
             }
             scale = Math.Max(ZoomSlider.Minimum, Math.Min(ZoomSlider.Maximum, scale));  // 钳入范围，保证滑块与实际一致
-            WriteLog($"设置缩放为: {scale:F3} ({scale * EdgeThreshold:F1}%)");
+            WriteLog($"设置缩放为: {scale:F3} ({scale * 100:F1}%)");
             ZoomSlider.Value = scale;
         }
     }
@@ -169,7 +169,7 @@ public partial class MainWindow
         // Fit width is tested before fit page. Fixed zoom shows a whole rounded percent.
         ZoomText.Text = _autoFitToWidth ? Localization.Loc.T("适合宽度")
                       : _fitPage        ? Localization.Loc.T("适合页面")
-                      : $"{(int)Math.Round(_currentZoom * EdgeThreshold)}%";
+                      : $"{(int)Math.Round(_currentZoom * 100)}%";
     }
 
     private void FitToWidth() {

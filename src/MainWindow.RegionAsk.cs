@@ -671,7 +671,7 @@ namespace PdfAnnotator
                 }
                 TranslationProgressPanel.Visibility = Visibility.Visible;
                 TranslationProgressText.Text = Localization.Loc.F("正在翻译 {0}/{1}", done, total);
-                TranslationProgressBar.Value = done * EdgeThreshold / total;
+                TranslationProgressBar.Value = done * 100.0 / total;
             });
         }
     }

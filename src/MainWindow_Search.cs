@@ -419,7 +419,7 @@ namespace PdfAnnotator
                 var distance = Math.Sqrt(Math.Pow(lastMousePos.X - screenPt.X, 2) + Math.Pow(lastMousePos.Y - screenPt.Y, 2));
 
                 // A nearby snapshot is only logged. It is still saved below.
-                if (distance < EdgeThreshold)  // 如果快照位置离手写笔当前位置太近
+                if (distance < 100)  // 如果快照位置离手写笔当前位置太近
                 {
                     Logger.Verbose($"[手写笔按下] ⚠️ 警告：快照位置 ({lastMousePos.X:F0}, {lastMousePos.Y:F0}) 与手写笔位置 ({screenPt.X:F0}, {screenPt.Y:F0}) 过近 ({distance:F0}px)");
                 }
