@@ -128,7 +128,7 @@ namespace PdfAnnotator
             {
                 _commandPalette = new CommandPalette();
                 Grid.SetRowSpan(_commandPalette, 2);
-                Panel.SetZIndex(_commandPalette, MaxSearchResults);
+                Panel.SetZIndex(_commandPalette, 2000);
                 UiScale.Attach(_commandPalette);
                 WindowContentGrid.Children.Add(_commandPalette);
             }

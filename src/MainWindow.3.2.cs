@@ -39,15 +39,15 @@ public partial class MainWindow
         if (_toolbarCollapsed)
         {
             // Collapsed, the grip becomes a square tile that shows the active tool.
-            GripIcon.Width = GripIcon.Height = TitleBarHeight; // square, same height as the other controls
+            GripIcon.Width = GripIcon.Height = 28; // square, same height as the other controls
             GripIcon.Cursor = null;
         }
         else
         {
             // Expanded, it is an 8px strip across the bar's thickness, lying along the bar's
             // direction.
-            GripIcon.Width = vertical ? TitleBarHeight : 8;
-            GripIcon.Height = vertical ? 8 : TitleBarHeight;
+            GripIcon.Width = vertical ? 28 : 8;
+            GripIcon.Height = vertical ? 8 : 28;
             var bleed = -5.0; // dots overhang the 8px grip on both ends
             GripDots.Margin = vertical ? new Thickness(0, bleed, 0, bleed) : new Thickness(bleed, 0, bleed, 0);
             // Rotated so the dots run along the vertical strip.

@@ -1008,7 +1008,7 @@ namespace PdfAnnotator
         private void HighlighterOptionsPanel_Opened(object sender, EventArgs e)
         {
             UpdateRecentColorsPanel(HighlighterRecentColorsPanel, _settings.HighlighterRecentColors, "HighlighterColor", HighlighterColor_Changed);
-            UpdateSizePanel(HighlighterSizePanel, new[] { VerticalScrollBarThickness, 16.0, 20.0, 24.0, 28.0 }, _highlighterThickness, "HighlighterSize");
+            UpdateSizePanel(HighlighterSizePanel, new[] { 12.0, 16.0, 20.0, 24.0, 28.0 }, _highlighterThickness, "HighlighterSize");
             if (_highlighterStraightLineMode) HighlighterStraightMode.IsChecked = true; else HighlighterFreehandMode.IsChecked = true;
         }
         #endregion

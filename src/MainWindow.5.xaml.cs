@@ -627,7 +627,7 @@ namespace PdfAnnotator
             var saved = _settings.WindowNormalRect;
             // Expects left, top, right, bottom. A missing, malformed or too-small saved rectangle
             // leaves the default placement.
-            if (saved == null || saved.Length != 4 || saved[2] - saved[0] < OrientationChangeDebounceMs || saved[3] - saved[1] < 150)
+            if (saved == null || saved.Length != 4 || saved[2] - saved[0] < 200 || saved[3] - saved[1] < 150)
                 return;
             // At SourceInitialized the handle exists but the window is not shown yet, so the
             // placement applies before the first paint.
@@ -660,7 +660,7 @@ namespace PdfAnnotator
                 var placement = NewPlacement();
                 if (!GetWindowPlacement(handle, ref placement)) return;
                 var rect = placement.rcNormalPosition;
-                if (rect.Right - rect.Left < OrientationChangeDebounceMs || rect.Bottom - rect.Top < 150) return;
+                if (rect.Right - rect.Left < 200 || rect.Bottom - rect.Top < 150) return;
                 // 最大化，或最小化但还原时回到最大化（WPF_RESTORETOMAXIMIZED）
                 bool maximized = _isFullscreen
                     ? _fsWindowState == WindowState.Maximized

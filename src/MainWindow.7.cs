@@ -461,7 +461,7 @@ namespace PdfAnnotator
         }
 
         // 侧栏 / 学习栏的宽随界面缩放
-        private static double SidebarWidth => LinkPreviewMaxHeight * UiScale.Value;
+        private static double SidebarWidth => 280 * UiScale.Value;
         /// <summary>
         /// At UiScale 1.25 these minimums become 250 and 375.
         /// </summary>

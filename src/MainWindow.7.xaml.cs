@@ -294,7 +294,7 @@ public partial class MainWindow
     {
         UpdateRecentColorsPanel(HighlighterRecentColorsPanel, _settings.HighlighterRecentColors, "HighlighterColor", HighlighterColor_Changed);
         // Sizes pair with the tip diameters in UpdateSizePanel by position.
-        UpdateSizePanel(HighlighterSizePanel, new[] { 12.0, 16.0, 20.0, 24.0, TitleBarHeight }, _highlighterThickness, "HighlighterSize");
+        UpdateSizePanel(HighlighterSizePanel, new[] { 12.0, 16.0, 20.0, 24.0, 28.0 }, _highlighterThickness, "HighlighterSize");
         if (_highlighterStraightLineMode) HighlighterStraightMode.IsChecked = true; 
         else HighlighterFreehandMode.IsChecked = true;
     }
@@ -383,8 +383,8 @@ public partial class MainWindow
             {
                 double logicSize = sizes[i];
                 // Drawn tip diameters pair with sizes by index. A sixth or later size falls back
-                // to GripDotsBox. Example: the first option draws 4 inside a box of 11.
-                double tip = i < tipPoints.Length ? tipPoints[i] : GripDotsBox;
+                // to 18. Example: the first option draws 4 inside a box of 11.
+                double tip = i < tipPoints.Length ? tipPoints[i] : 18;
 
                 var rb = new RadioButton
                 {

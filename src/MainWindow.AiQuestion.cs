@@ -49,7 +49,7 @@ public partial class MainWindow
         var Separator = new Rectangle
         {
             Width = 1,
-            Height = VerticalScrollBarThickness,
+            Height = 12,
             Margin = new Thickness(9, 0, 9, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
