@@ -53,7 +53,7 @@ public partial class MainWindow
 
         // Narrow windows: squeeze the centered title out before the caption buttons collide.
         var captionReserveWidth = CaptionButtons.ActualWidth + TitleBarActions.ActualWidth
-            + TitleBarActions.Margin.Right + 12;
+            + TitleBarActions.Margin.Right + TitleTextGap;
         // The reserve is taken twice because the title is centred and needs equal room on both
         // sides. For example, width 1000, no bleed and a reserve of 150 give 700. A window
         // narrower than twice the reserve clamps to 0.

@@ -165,7 +165,7 @@ namespace PdfAnnotator
                 // 100 (for example a viewer not yet measured), 1000 is used instead.
                 double availableWidth = 1000;
                 if (MainScrollViewer != null)
-                    availableWidth = MainScrollViewer.ActualWidth - 12;
+                    availableWidth = MainScrollViewer.ActualWidth - VerticalScrollBarThickness;
                 else
                     availableWidth = ActualWidth * 0.8;
                 if (availableWidth < 100)

@@ -46,8 +46,8 @@ public partial class MainWindow
         {
             // Expanded, it is an 8px strip across the bar's thickness, lying along the bar's
             // direction.
-            GripIcon.Width = vertical ? 28 : 8;
-            GripIcon.Height = vertical ? 8 : 28;
+            GripIcon.Width = vertical ? 28 : ToolbarGripThickness;
+            GripIcon.Height = vertical ? ToolbarGripThickness : 28;
             var bleed = -5.0; // dots overhang the 8px grip on both ends
             GripDots.Margin = vertical ? new Thickness(0, bleed, 0, bleed) : new Thickness(bleed, 0, bleed, 0);
             // Rotated so the dots run along the vertical strip.

@@ -151,7 +151,7 @@ public partial class MainWindow
         var dy = Math.Max(0, Math.Max(-p.Y, p.Y - el.ActualHeight));
         // Distance is measured to the element's rectangle and is zero inside it. Offsets of (30,
         // 0) are near, while (40, 40) gives 3200, which is over 3136, so it is not.
-        return dx * dx + dy * dy <= 56 * 56;
+        return dx * dx + dy * dy <= ToolbarWakeDistance * ToolbarWakeDistance;
     }
 
     FrameworkElement[] FadingPills() => [];

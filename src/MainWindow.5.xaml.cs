@@ -184,7 +184,7 @@ namespace PdfAnnotator
         private int _cachedPageIndex = -1;
         private int _restoreTargetPage = -1;
         private DateTime _restoreTargetSetAt = DateTime.MinValue;
-        private double _docRefWidthPt = 595.0;
+        private double _docRefWidthPt = A4WidthPt;
 
 #if REPEAT // IsDarkTheme: built from MainWindow.2.2.xaml.cs
         public static bool IsDarkTheme => ThemeManager.Instance.IsDarkTheme;

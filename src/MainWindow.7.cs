@@ -571,7 +571,7 @@ namespace PdfAnnotator
 
             UpdateLayout(); // 侧栏宽写进 Width 后还没排版，ActualWidth 读到的是上一个值
             // 12 is kept out of the viewer width as a margin.
-            double available = MainScrollViewer.ActualWidth - 12;
+            double available = MainScrollViewer.ActualWidth - VerticalScrollBarThickness;
 
             // Returns 0 for a zero-width page or for a viewer no wider than 100.
             if (logicalW <= 0 || available <= 100)

@@ -126,7 +126,7 @@ namespace PdfAnnotator
             var now = DateTime.Now;
             // Orientation changes are throttled to one per 200 ms, so a toolbar dragged along the
             // threshold line does not flip back and forth on every mouse-up.
-            if ((now - _lastOrientationChange).TotalMilliseconds < 200) return;
+            if ((now - _lastOrientationChange).TotalMilliseconds < OrientationChangeDebounceMs) return;
             
             bool currentVertical = ToolbarStackPanel.Orientation == System.Windows.Controls.Orientation.Vertical;
             

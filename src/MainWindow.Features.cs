@@ -192,7 +192,7 @@ namespace PdfAnnotator
             // Example: a point 30 right and 40 below the corner gives 50, which is within 56.
             double dx = Math.Max(0, Math.Max(-p.X, p.X - w));
             double dy = Math.Max(0, Math.Max(-p.Y, p.Y - h));
-            if (dx * dx + dy * dy <= 56 * 56)  // 56pt 内即认作要操作工具条
+            if (dx * dx + dy * dy <= ToolbarWakeDistance * ToolbarWakeDistance)  // 56pt 内即认作要操作工具条
             {
                 _toolbarFadeTimer?.Stop();
                 SetToolbarFaded(false);
@@ -323,7 +323,7 @@ namespace PdfAnnotator
                 vm.UndoStack.Push(snapshot);
                 // Caps each page at 50 snapshots. The global order list is capped separately and
                 // can point at pages whose stacks are already empty.
-                if (vm.UndoStack.Count > 50) KeepNewest(vm.UndoStack, 50);
+                if (vm.UndoStack.Count > UndoDepthPerPage) KeepNewest(vm.UndoStack, UndoDepthPerPage);
                 _undoOrder.Add(vm);
                 if (_undoOrder.Count > UndoOrderLimit)
                     _undoOrder.RemoveRange(0, _undoOrder.Count - UndoOrderLimit);

@@ -32,7 +32,7 @@ public partial class MainWindow
         // width, and without a viewer 80% of the window width is used.
         double availableW;
         if (MainScrollViewer != null)
-            availableW = MainScrollViewer.ActualWidth - 12;
+            availableW = MainScrollViewer.ActualWidth - VerticalScrollBarThickness;
         else
             availableW = ActualWidth * 0.8;
 

@@ -1164,7 +1164,7 @@ namespace PdfAnnotator
             scroll.AddHandler(UIElement.ManipulationDeltaEvent, new EventHandler<System.Windows.Input.ManipulationDeltaEventArgs>(ScrollViewer_ManipulationDelta));
             scroll.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
             // The vertical bar takes the 12 px the fit-width and fit-page arithmetic leaves for it.
-            return new ControlTemplate(typeof(ItemsControl)) { VisualTree = scroll, Resources = { [SystemParameters.VerticalScrollBarWidthKey] = 12.0 } };
+            return new ControlTemplate(typeof(ItemsControl)) { VisualTree = scroll, Resources = { [SystemParameters.VerticalScrollBarWidthKey] = VerticalScrollBarThickness } };
         }
 
         /// <summary>

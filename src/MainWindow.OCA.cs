@@ -417,7 +417,7 @@ namespace PdfAnnotator
                     double afterVo = MainScrollViewer.VerticalOffset;
                     // A miss of up to 2 DIP counts as arrived. Anything larger hands over to the
                     // retry loop with the same generation.
-                    if (Math.Abs(afterVo - requested) > 2.0)
+                    if (Math.Abs(afterVo - requested) > RestoreOffsetTolerance)
                     {
                         WriteLog($"精确定位未到位: 请求={requested:F1}, 实际={afterVo:F1}, " +
                                  $"extent={MainScrollViewer.ExtentHeight:F1}，转入重试逼近");

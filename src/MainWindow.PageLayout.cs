@@ -307,7 +307,7 @@ public partial class MainWindow : Window
         var end = PagesContainer.PointToScreen(e.GetPosition(PagesContainer));
         // More than 4 screen pixels of movement between press and release counts as a drag, not a
         // click.
-        if (Math.Abs(end.X - start.X) > 4 || Math.Abs(end.Y - start.Y) > 4) return;   // 是拖读
+        if (Math.Abs(end.X - start.X) > LinkClickSlop || Math.Abs(end.Y - start.Y) > LinkClickSlop) return;   // 是拖读
         if (!ReferenceEquals(LinkAt(e), link)) return;                                // 抬键时没在链接上
         var captured = link;
         // The jump is posted at Input priority, so the rest of mouse-up handling finishes first.
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
         {
             _linkBackStack.Add(here.Value);
             // The back stack holds at most 50 positions, and the oldest is dropped first.
-            if (_linkBackStack.Count > 50) _linkBackStack.RemoveAt(0);
+            if (_linkBackStack.Count > LinkBackStackLimit) _linkBackStack.RemoveAt(0);
         }
 
         double fraction = LinkTargetFraction(link);

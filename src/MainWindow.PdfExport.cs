@@ -667,7 +667,7 @@ namespace PdfAnnotator
             var now = DateTime.Now;
             // Orientation changes are ignored for 200 ms after the last one, so the toolbar cannot
             // flip back and forth near the threshold.
-            if ((now - _lastOrientationChange).TotalMilliseconds < 200) return;
+            if ((now - _lastOrientationChange).TotalMilliseconds < OrientationChangeDebounceMs) return;
 
             bool isVertical = ToolbarStackPanel.Orientation == System.Windows.Controls.Orientation.Vertical;
             // Fixed widths of 50 and 450 are used for the current orientation instead of the

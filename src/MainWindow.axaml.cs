@@ -287,11 +287,11 @@ public partial class MainWindow
         {
             vm.UndoStack.Push(snapshot);
             // Example: a 51st snapshot drops the oldest, leaving 50 on this page.
-            if (vm.UndoStack.Count > 50)
-                KeepNewest(vm.UndoStack, 50);
+            if (vm.UndoStack.Count > UndoDepthPerPage)
+                KeepNewest(vm.UndoStack, UndoDepthPerPage);
             _undoOrder.Add(vm);
-            if (_undoOrder.Count > 300)
-                _undoOrder.RemoveRange(0, _undoOrder.Count - 300);
+            if (_undoOrder.Count > UndoOrderLimit)
+                _undoOrder.RemoveRange(0, _undoOrder.Count - UndoOrderLimit);
         }
         UpdateUndoRedoButtons();
     }

@@ -206,7 +206,7 @@ namespace PdfAnnotator
             if (_linkPreviewTimer == null)
             {
                 // One timer is created lazily and reused for every hover.
-                _linkPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+                _linkPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(LinkPreviewDelayMs) };
                 _linkPreviewTimer.Tick += (_, _) =>
                 {
                     _linkPreviewTimer.Stop();
@@ -308,7 +308,7 @@ namespace PdfAnnotator
                     }
                     _linkPreviewCache.Add((doc, page, rotation, invert, pixelWidth, t.Result));
                     // At most four full-page bitmaps are kept, and the oldest is dropped first.
-                    if (_linkPreviewCache.Count > 4) _linkPreviewCache.RemoveAt(0);
+                    if (_linkPreviewCache.Count > LinkPreviewCacheSize) _linkPreviewCache.RemoveAt(0);
                     // Stale renders still fill the cache above but leave the image alone. Hover
                     // changes go through CancelLinkPreview, which bumps the generation, so a
                     // render that finishes after the pointer has moved never paints into the new
@@ -520,7 +520,7 @@ namespace PdfAnnotator
             if (!LinksActive) return;
             Point up = PagesContainer.PointToScreen(e.GetPosition(PagesContainer));
             // Moving more than 4 pixels on either axis counts as a drag, not a click.
-            if (Math.Abs(up.X - press.Item2.X) > 4 || Math.Abs(up.Y - press.Item2.Y) > 4) return;
+            if (Math.Abs(up.X - press.Item2.X) > LinkClickSlop || Math.Abs(up.Y - press.Item2.Y) > LinkClickSlop) return;
             // The release must still be over the very same link object that was pressed.
             if (!ReferenceEquals(LinkAt(e), press.Item1)) return;
             PdfLink link = press.Item1;
@@ -545,7 +545,7 @@ namespace PdfAnnotator
             {
                 _linkBackStack.Add(from);
                 // The history keeps the newest 50 positions.
-                if (_linkBackStack.Count > 50) _linkBackStack.RemoveAt(0);
+                if (_linkBackStack.Count > LinkBackStackLimit) _linkBackStack.RemoveAt(0);
             }
             double fraction = LinkTargetFraction(link);
             WriteLog($"[链接] 跳到第 {link.TargetPage + 1} 页 (页内 {fraction:F3})");
