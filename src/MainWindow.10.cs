@@ -86,19 +86,9 @@ public partial class MainWindow
     /// </summary>
     IntPtr CaptionHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        const int WmNcHitTest = 0x0084;
-        const int WmNcMouseMove = 0x00A0;
-        const int WmNcLButtonDown = 0x00A1;
-        const int WmNcLButtonUp = 0x00A2;
-        const int WmNcLButtonDblClk = 0x00A3;
-        const int WmNcMouseLeave = 0x02A2;
-        const int HtMaxButton = 9;
-        const uint TmeLeave = 0x2;
-        const uint TmeNonClient = 0x10;
-
         switch (msg)
         {
-            case WmNcHitTest:
+            case WM_NCHITTEST:
             {
                 var overButton = TitleBar.Visibility == Visibility.Visible && IsOverMaxButton(lParam);
                 if (!overButton) _maxPressed = false; // press slid away → revert to plain hot
@@ -106,20 +96,20 @@ public partial class MainWindow
                 if (overButton)
                 {
                     handled = true;
-                    return new IntPtr(HtMaxButton); // DefWindowProc opens Snap Layouts
+                    return new IntPtr(HTMAXBUTTON); // DefWindowProc opens Snap Layouts
                 }
                 break;
             }
-            case WmNcMouseMove:
+            case WM_NCMOUSEMOVE:
             {
                 // For non-client mouse messages, wParam carries the hit-test code.
-                if (wParam.ToInt32() == HtMaxButton)
+                if (wParam.ToInt32() == HTMAXBUTTON)
                 {
                     // Request WM_NCMOUSELEAVE so the hover state can be cleared again.
                     var tme = new TRACKMOUSEEVENT
                     {
                         cbSize = System.Runtime.InteropServices.Marshal.SizeOf<TRACKMOUSEEVENT>(),
-                        dwFlags = TmeNonClient | TmeLeave,
+                        dwFlags = TME_NONCLIENT | TME_LEAVE,
                         hwndTrack = hwnd
                     };
                     // A leave request ends once the leave is posted, so it is renewed on each move
@@ -129,15 +119,15 @@ public partial class MainWindow
                 }
                 break;
             }
-            case WmNcMouseLeave:
+            case WM_NCMOUSELEAVE:
                 _maxPressed = false;
                 SetMaxState(hot: false, pressed: false);
                 break;
-            case WmNcLButtonDown:
+            case WM_NCLBUTTONDOWN:
             // The second press of a double-click arrives as a double-click message. Treating it as
             // a press keeps quick clicks toggling and stops the default double-click action.
-            case WmNcLButtonDblClk:
-                if (wParam.ToInt32() == HtMaxButton)
+            case WM_NCLBUTTONDBLCLK:
+                if (wParam.ToInt32() == HTMAXBUTTON)
                 {
                     _maxPressed = true;
                     SetMaxState(hot: true, pressed: true);
@@ -147,8 +137,8 @@ public partial class MainWindow
                     return IntPtr.Zero;
                 }
                 break;
-            case WmNcLButtonUp:
-                if (wParam.ToInt32() == HtMaxButton)
+            case WM_NCLBUTTONUP:
+                if (wParam.ToInt32() == HTMAXBUTTON)
                 {
                     // Swallow the default action and toggle ourselves, only if the press
                     // started on the button.
