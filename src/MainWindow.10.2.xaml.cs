@@ -38,11 +38,15 @@ public partial class MainWindow : Window
     /// Both titles must pass through this before comparing, or differing whitespace makes equal
     /// titles unequal.
     /// </summary>
-    internal static string ata(string s) => new string(s.Where(ch => !char.IsWhiteSpace(ch)).ToArray()); // 比较标题前抹掉所有空白(半角/全角/制表符),两边同一口径
+#if REPEAT // StripWhitespace(string): built from MainWindow.13.xaml.cs
+    internal static string StripWhitespace(string s) => new string(s.Where(ch => !char.IsWhiteSpace(ch)).ToArray()); // 比较标题前抹掉所有空白(半角/全角/制表符),两边同一口径
+#endif
     // 这一会儿的精读:不按墙钟、按活动算 —— 间歇超过这个数不算进去(吃饭去了/人走开了)。
     private static readonly TimeSpan ReadingIdleLimit = TimeSpan.FromMinutes(5);
 
-    private object? avo(string key) => TryFindResource(key);
+#if REPEAT // FindResourceOrNull(string): built from MainWindow.13.xaml.cs
+    private object? FindResourceOrNull(string key) => TryFindResource(key);
+#endif
 
     // 顶栏里算进首屏的按钮。
 #if REPEAT // DefaultPinned: built from MainWindow.13.xaml.cs
@@ -57,17 +61,21 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly Guid ShapeKindProperty = new("7C1E3B2A-5D64-4F0B-9A8E-2B6C0D1E4F53");
 
-    internal static bool avp(System.Windows.Controls.Primitives.ToggleButton t) => t.IsChecked == true;
+#if REPEAT // IsOn(ToggleButton): built from MainWindow.13.xaml.cs
+    internal static bool IsOn(System.Windows.Controls.Primitives.ToggleButton t) => t.IsChecked == true;
+#endif
 
 #if REPEAT // _isDarkTheme: built from MainWindow.13.xaml.cs
     private static bool _isDarkTheme;
 #endif
 
-    private System.Windows.Media.Color? axk()
+#if REPEAT // GetSurfaceColor(): built from MainWindow.13.xaml.cs
+    private System.Windows.Media.Color? GetSurfaceColor()
     {
         var res = TryFindResource("SurfaceColor");
         return (res as System.Windows.Media.SolidColorBrush)?.Color;
     }
+#endif
     private static readonly TimeSpan RestoreHoldMaxDuration = TimeSpan.FromSeconds(5);
 
     // Word / Chrome 那套缩放档位
