@@ -36,7 +36,7 @@ public partial class MainWindow
 
         // Restored window without Snap Layouts: draw a 1px top edge in place of the
         // native frame border, so windowed feels as bounded as a maximised window.
-        TitleBarTopEdge.Visibility = !HasSnapLayouts && customBarShown
+        TitleBarTopEdge.Visibility = !CanColorCaption && customBarShown
             && WindowState == WindowState.Normal ? Visibility.Visible : Visibility.Collapsed;
         // one device pixel
         TitleBarTopEdge.Height = 1 / VisualTreeHelper.GetDpi(this).DpiScaleY;

@@ -195,7 +195,7 @@ namespace PdfAnnotator
         /// Settings must load before InitWindowPlacement, because the SourceInitialized handler it
         /// registers reads the saved placement.
         /// </summary>
-        public MainWindow() { InitializeComponent(); InitTitleBar(); WindowChromeHelper.Attach(this, () => _tinyFrostColor, selectionOnly: true); LoadSettings(); InitWindowPlacement(); InitThemeAuto(); InitEntitlements(); InitUpdates(); InitDefaultPdfCheck(); InitModels(); InitDocumentTool(); InitFirstPageWatch();
+        public MainWindow() { InitializeComponent(); InitTitleBar(); WindowChromeHelper.Attach(this, () => CaptionColor, selectionOnly: true); LoadSettings(); InitWindowPlacement(); InitThemeAuto(); InitEntitlements(); InitUpdates(); InitDefaultPdfCheck(); InitModels(); InitDocumentTool(); InitFirstPageWatch();
             // The binding holds this collection instance. Replacing _pages later would leave the
             // view bound to the old collection.
             PagesContainer.ItemsSource = _pages;

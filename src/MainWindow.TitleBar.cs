@@ -17,13 +17,13 @@ namespace PdfAnnotator
         private bool UseCustomTitleBar => _chrome != null;
 
         /// <summary>
-        /// 能否给标题栏着色（沿用 HasSnapLayouts 这个名字）。为真时由 CaptionHook 处理标题栏消息，
+        /// 能否给标题栏着色。为真时由 CaptionHook 处理标题栏消息，
         /// 否则最大化按钮自己处理点击。
         /// </summary>
-        private static bool HasSnapLayouts => WindowChromeHelper.CanColorCaption;
+        private static bool CanColorCaption => WindowChromeHelper.CanColorCaption;
 
         /// <summary>系统画的窗口顶边跟自绘标题栏同色（取标题栏的实心底色，没有就取窗口底色）。</summary>
-        private System.Windows.Media.Color? _tinyFrostColor =>
+        private System.Windows.Media.Color? CaptionColor =>
             (TitleBar?.Background ?? Background) is System.Windows.Media.SolidColorBrush { Color.A: 255 } brush ? brush.Color : null;
 
         /// <summary>
@@ -68,11 +68,11 @@ namespace PdfAnnotator
                 WindowChromeHelper.KeepSystemSideFrames(hwnd);
                 WindowChromeHelper.UseRoundCorners(hwnd);
                 // 能着色时由 CaptionHook 处理标题栏消息。
-                if (HasSnapLayouts) HwndSource.FromHwnd(hwnd)?.AddHook(CaptionHook);
+                if (CanColorCaption) HwndSource.FromHwnd(hwnd)?.AddHook(CaptionHook);
                 UpdateTitleBarLayout();
             };
 
-            if (!HasSnapLayouts)
+            if (!CanColorCaption)
             {
                 CaptionMaxButton.Click += (_, _) => ToggleMaximize();
             }
