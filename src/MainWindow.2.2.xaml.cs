@@ -78,7 +78,7 @@ public partial class MainWindow : Window
 			string code = optionCode;
 			string name = optionName;
 			MenuItem item = new MenuItem();
-			((HeaderedItemsControl)item).Header = name;
+			item.Header = name;
 			item.IsCheckable = true;
 			item.IsChecked = code == setting;
 			MenuItem select = item;
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
 		InitDefaultPdfCheck();
 		InitModels();
 		InitFirstPageWatch();
-		((ItemsControl)PagesContainer).ItemsSource = (IEnumerable)(object)_pages;
+		PagesContainer.ItemsSource = _pages;
 		InitLinkNavigation();
 		DocumentOutlinePanel.InsertContextProvider = GetOutlineInsertContext;
 		DocumentOutlinePanel.OutlineEdited += DocumentOutlinePanel_OutlineEdited;
@@ -744,22 +744,22 @@ public partial class MainWindow : Window
 	{
 		try
 		{
-			((FrameworkElement)toolButton).ApplyTemplate();
+			toolButton.ApplyTemplate();
 			ControlTemplate template = toolButton.Template;
 			if (template != null)
 			{
-				if (((FrameworkTemplate)template).FindName("colorIndicator", (FrameworkElement)toolButton) is Ellipse ellipse)
+				if (template.FindName("colorIndicator", toolButton) is Ellipse ellipse)
 				{
-					((Shape)ellipse).Fill = (Brush)new SolidColorBrush(color);
+					ellipse.Fill = new SolidColorBrush(color);
 				}
 				else
 				{
 					base.Dispatcher.InvokeAsync(delegate
 					{
-						Ellipse foundEllipse = ((FrameworkTemplate)template).FindName("colorIndicator", (FrameworkElement)toolButton) as Ellipse;
+						Ellipse foundEllipse = template.FindName("colorIndicator", toolButton) as Ellipse;
 						if (foundEllipse != null)
 						{
-							((Shape)foundEllipse).Fill = (Brush)new SolidColorBrush(color);
+							foundEllipse.Fill = new SolidColorBrush(color);
 						}
 					}, DispatcherPriority.Render);
 				}
@@ -777,8 +777,8 @@ public partial class MainWindow : Window
 		{
 			if (IsSidebarOpen)
 			{
-				((UIElement)SidebarContainer).Visibility = Visibility.Collapsed;
-				((UIElement)FileBrowserSplitter).Visibility = Visibility.Collapsed;
+				SidebarContainer.Visibility = Visibility.Collapsed;
+				FileBrowserSplitter.Visibility = Visibility.Collapsed;
 				// Collapsing alone would leave the column's width and minimum reserved, so both
 				// are set to zero. Showing the sidebar restores them from the sidebar settings.
 				FileBrowserColumn.Width = new GridLength(0.0);
@@ -788,8 +788,8 @@ public partial class MainWindow : Window
 			}
 			else
 			{
-				((UIElement)SidebarContainer).Visibility = Visibility.Visible;
-				((UIElement)FileBrowserSplitter).Visibility = Visibility.Visible;
+				SidebarContainer.Visibility = Visibility.Visible;
+				FileBrowserSplitter.Visibility = Visibility.Visible;
 				FileBrowserColumn.Width = new GridLength(SidebarWidth);
 				FileBrowserColumn.MinWidth = SidebarMinWidth;
 				UpdateSidebarButtons(true);
@@ -809,12 +809,12 @@ public partial class MainWindow : Window
 		MainScrollViewer = sender as System.Windows.Controls.ScrollViewer;
 		if (MainScrollViewer != null)
 		{
-			((UIElement)MainScrollViewer).PreviewMouseWheel += ScrollViewer_PreviewMouseWheel;
+			MainScrollViewer.PreviewMouseWheel += ScrollViewer_PreviewMouseWheel;
 			MainScrollViewer.ScrollChanged += ScrollViewer_ScrollChanged;
-			((FrameworkElement)MainScrollViewer).SizeChanged += ReadingArea_SizeChanged;
-			((UIElement)MainScrollViewer).AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler(ScrollBarThumb_DragStarted));
-			((UIElement)MainScrollViewer).AddHandler(Thumb.DragDeltaEvent, new DragDeltaEventHandler(ScrollBarThumb_DragDelta));
-			((UIElement)MainScrollViewer).AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler(ScrollBarThumb_DragCompleted));
+			MainScrollViewer.SizeChanged += ReadingArea_SizeChanged;
+			MainScrollViewer.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler(ScrollBarThumb_DragStarted));
+			MainScrollViewer.AddHandler(Thumb.DragDeltaEvent, new DragDeltaEventHandler(ScrollBarThumb_DragDelta));
+			MainScrollViewer.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler(ScrollBarThumb_DragCompleted));
 			WriteLog("MainScrollViewer 已加载");
 			// Fit mode sizes the pages to the viewport as soon as it exists. Otherwise the saved
 			// manual zoom is applied through the slider.
