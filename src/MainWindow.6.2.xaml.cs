@@ -150,7 +150,7 @@ namespace PdfAnnotator
 #endif
         #endregion
 
-        #region #19 全文搜索（打开侧边栏后在右侧显示结果面板，关键词持续高亮）
+        #region 全文搜索（打开侧边栏后在右侧显示结果面板，关键词持续高亮）
 
 #if REPEAT // OpenSearchPanel(): built from MainWindow.8.xaml.cs
         private void OpenSearchPanel()
