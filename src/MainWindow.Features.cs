@@ -211,7 +211,7 @@ namespace PdfAnnotator
         /// <summary>
         /// Any open menu or options popup, a drag, a collapsed toolbar or hover blocks fading.
         /// </summary>
-#if REPEAT // ToolbarShouldStayAwake(): built from MainWindow.axaml.cs
+#if REPEAT // ToolbarShouldStayAwake(): built from MainWindow.ToolbarFade.cs
         private bool ToolbarShouldStayAwake() =>
             _isDraggingToolbar || _toolbarCollapsed || DraggableToolbar.IsMouseOver
             || _toolbarMoreMenu?.IsOpen == true || PenOptionsPanel.IsOpen
@@ -219,7 +219,7 @@ namespace PdfAnnotator
             || _toolbarFeatures.Any(f => f.Element.ContextMenu?.IsOpen == true);
 #endif
 
-#if REPEAT // SetToolbarFaded(bool): built from MainWindow.axaml.cs
+#if REPEAT // SetToolbarFaded(bool): built from MainWindow.ToolbarFade.cs
         private void SetToolbarFaded(bool faded)
         {
             // No-op when the state is unchanged, which avoids restarting the animations on every
@@ -233,7 +233,7 @@ namespace PdfAnnotator
 #endif
 
         /// 工具条内容格（图标含图钉钮）——面板容器本身不淡
-#if REPEAT // ToolbarFadeTargets(): built from MainWindow.axaml.cs
+#if REPEAT // ToolbarFadeTargets(): built from MainWindow.ToolbarFade.cs
         private IEnumerable<UIElement> ToolbarFadeTargets()
         {
             // Walks nested panels depth-first and yields only leaf elements, so container panels
@@ -252,7 +252,7 @@ namespace PdfAnnotator
             _toolbarFaded && el is not RadioButton { IsChecked: true };
 
         /// 不透明度动画：淡出或恢复；工具改选时重算（旧选中格淡下、新选中格立即亮起）
-#if REPEAT // RefreshToolbarFade(UIElement): built from MainWindow.axaml.cs
+#if REPEAT // RefreshToolbarFade(UIElement): built from MainWindow.ToolbarFade.cs
         private void RefreshToolbarFade(UIElement el)
         {
             // Fading uses the slow idle motion and restoring uses the fast motion.

@@ -35,7 +35,7 @@ using WpfTransform = System.Windows.Media.Transform;
 public partial class MainWindow : Window
 {
     // ——— 命令板与设置搜索 ———
-#if REPEAT // PaletteCommands(): built from MainWindow.2.xaml.cs
+#if REPEAT // PaletteCommands(): built from MainWindow.PaletteAndForms.cs
     private List<PaletteCommand> PaletteCommands()
     {
         string cToolCategory = Loc.T("工具");
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(new Action(() => { if (!_toolbarCollapsed) ToggleToolbarCollapse(); }), DispatcherPriority.Loaded);
     }
 
-#if REPEAT // OnToolbarCollapsedChanged(): built from MainWindow.2.xaml.cs
+#if REPEAT // OnToolbarCollapsedChanged(): built from MainWindow.PaletteAndForms.cs
     private void OnToolbarCollapsedChanged()
     {
         _settings.ToolbarCollapsed = _toolbarCollapsed;  // 下次打开还是这个状态

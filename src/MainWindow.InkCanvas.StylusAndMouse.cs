@@ -155,7 +155,7 @@ public partial class MainWindow
         _isStylusOrTouchActive = false;
     }
 
-#if REPEAT // InkCanvas_PreviewMouseLeftButtonDown(object,MouseButtonEventArgs): built from MainWindow.9.xaml.cs
+#if REPEAT // InkCanvas_PreviewMouseLeftButtonDown(object,MouseButtonEventArgs): built from MainWindow.ShapeDrawing.cs
     private void InkCanvas_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // Move mode never starts drawing, and it also skips the option-panel hiding below.
@@ -365,7 +365,7 @@ public partial class MainWindow
 
     // ==================== 选框绘制（矩形 / 标准线段） ====================
 
-#if REPEAT // UpdateShapePreview(InkCanvas,Point): built from MainWindow.9.xaml.cs
+#if REPEAT // UpdateShapePreview(InkCanvas,Point): built from MainWindow.ShapeDrawing.cs
     private void UpdateShapePreview(InkCanvas inkCanvas, System.Windows.Point currentPoint)
     {
         if (!_shapeStartPoint.HasValue) return;

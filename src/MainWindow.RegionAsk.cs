@@ -380,7 +380,7 @@ namespace PdfAnnotator
             OcrOutlinePath.StrokeDashOffset = -0.5;
         }
 
-#if REPEAT // UpdatePageNavToolTip(): built from MainWindow.8.xaml.cs (it tells waiting for idle)
+#if REPEAT // UpdatePageNavToolTip(): built from MainWindow.OcrTranslateSearch.cs (it tells waiting for idle)
         private void UpdatePageNavToolTip()
         {
             string ocrLine = _ocrOutlineState switch
@@ -404,7 +404,7 @@ namespace PdfAnnotator
         private bool IsOcrFast => _ocrManager != null && (_ocrManager.FastMode || _ocrManager.IsFastPhase);
 
         /// <summary>识别不在活跃状态（暂停或暂缓）。</summary>
-#if REPEAT // IsOcrIdle: built from MainWindow.8.xaml.cs (it counts waiting for idle)
+#if REPEAT // IsOcrIdle: built from MainWindow.OcrTranslateSearch.cs (it counts waiting for idle)
         private bool IsOcrIdle => _ocrManager != null && (_ocrManager.IsPaused || (_ocrManager.FastMode && !_ocrManager.IsFastPhase));
 #endif
 
@@ -418,7 +418,7 @@ namespace PdfAnnotator
             OcrMenu.IsOpen = true;
         }
 
-#if REPEAT // OcrMenu_Opened(object,RoutedEventArgs): built from MainWindow.8.xaml.cs (it tells waiting for idle)
+#if REPEAT // OcrMenu_Opened(object,RoutedEventArgs): built from MainWindow.OcrTranslateSearch.cs (it tells waiting for idle)
         private void OcrMenu_Opened(object sender, RoutedEventArgs e)
         {
             if (_ocrManager is { } mgr)
@@ -575,7 +575,7 @@ namespace PdfAnnotator
             _settings.ResolveLlm(_settings.TranslationUseLlm ? "translation" : "").HasValue;
 
         /// <summary>打开大模型 API 设置。保存=true。</summary>
-#if REPEAT // ShowLlmSettingsDialog(bool): built from MainWindow.8.xaml.cs (it adds openOnRouting)
+#if REPEAT // ShowLlmSettingsDialog(bool): built from MainWindow.OcrTranslateSearch.cs (it adds openOnRouting)
         private bool ShowLlmSettingsDialog(bool returnToTask = false)
         {
             var dlg = new LlmSettingsWindow(_settings) { Owner = this, ReturnToTask = returnToTask };

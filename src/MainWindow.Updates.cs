@@ -15,7 +15,7 @@ namespace PdfAnnotator
         // ===== 自动更新（自托管 manifest）=====
 
         /// 启动满 20 秒后按固定间隔检查（期间顺手 ping 使用统计）；仅限安装版
-#if REPEAT // InitUpdates(): built from MainWindow.axaml.cs
+#if REPEAT // InitUpdates(): built from MainWindow.ToolbarFade.cs
         private void InitUpdates()
         {
             // Runs before the install check, so cleanup happens on every copy.
@@ -43,7 +43,7 @@ namespace PdfAnnotator
         private async void UserMenuCheckUpdate_Click(object sender, RoutedEventArgs e)
             => await CheckForUpdatesAsync(manual: true);
 
-#if REPEAT // CheckForUpdatesAsync(bool): built from MainWindow.axaml.cs
+#if REPEAT // CheckForUpdatesAsync(bool): built from MainWindow.ToolbarFade.cs
         private async System.Threading.Tasks.Task CheckForUpdatesAsync(bool manual)
         {
             // Re-entrancy guard. A manual click during an automatic check is silently ignored.
@@ -77,7 +77,7 @@ namespace PdfAnnotator
 #endif
 
         /// 下载完成后关窗，交给 App 拉起安装器
-#if REPEAT // ShowUpdateWindow(UpdateManifest): built from MainWindow.axaml.cs
+#if REPEAT // ShowUpdateWindow(UpdateManifest): built from MainWindow.ToolbarFade.cs
         private void ShowUpdateWindow(UpdateManifest update)
         {
             var win = new Updates.UpdateWindow(update);
@@ -103,7 +103,7 @@ namespace PdfAnnotator
 #endif
 
         /// 登录状态 → 右上角用户区：登录为深色圈首字 + 名字；未登录为灰圈人形
-#if REPEAT // UpdateUserStrip(): built from MainWindow.axaml.cs
+#if REPEAT // UpdateUserStrip(): built from MainWindow.ToolbarFade.cs
         private void UpdateUserStrip()
         {
             bool logged = Account.DisplayName != null;
@@ -135,7 +135,7 @@ namespace PdfAnnotator
 
         // ===== 订阅状态接入 =====
 
-#if REPEAT // InitEntitlements(): built from MainWindow.axaml.cs
+#if REPEAT // InitEntitlements(): built from MainWindow.ToolbarFade.cs
         private void InitEntitlements()
         {
             Account.Initialize();
@@ -155,7 +155,7 @@ namespace PdfAnnotator
 #endif
 
         /// Mock 源没有账户概念：隐藏登录项与「升级」
-#if REPEAT // UpdatePlanItem(): built from MainWindow.axaml.cs
+#if REPEAT // UpdatePlanItem(): built from MainWindow.ToolbarFade.cs
         private void UpdatePlanItem()
         {
             string plan = Entitlements.Current.Plan;
@@ -176,7 +176,7 @@ namespace PdfAnnotator
         private void UserMenuUpgrade_Click(object sender, RoutedEventArgs e)
             => UpgradeWindow.ShowUpgrade(this);
 
-#if REPEAT // UserMenuManage_Click(object,RoutedEventArgs): built from MainWindow.5.xaml.cs
+#if REPEAT // UserMenuManage_Click(object,RoutedEventArgs): built from MainWindow.Startup.cs
         private async void UserMenuManage_Click(object sender, RoutedEventArgs e)
         {
             var r = await Billing.OpenPortalAsync();

@@ -14,7 +14,7 @@ namespace PdfAnnotator;
 
 public partial class MainWindow
 {
-#if REPEAT // UpdateTitleBarLayout(): built from MainWindow.10.cs
+#if REPEAT // UpdateTitleBarLayout(): built from MainWindow.CaptionButtons.cs
     private void UpdateTitleBarLayout()
     {
         if (_chrome is null) return;

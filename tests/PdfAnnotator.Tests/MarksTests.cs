@@ -214,7 +214,7 @@ public class MarksTests : IDisposable
         while (!Directory.Exists(Path.Combine(dir!.FullName, "src", "Themes"))) dir = dir.Parent;
         var src = Path.Combine(dir.FullName, "src");
         // UpdateToolColorIndicator looks the pen, highlighter and shape colour bar up by name in the tool button's template.
-        var parts = Regex.Matches(File.ReadAllText(Path.Combine(src, "MainWindow.6.xaml.cs")), @"template\.FindName\(""(\w+)""")
+        var parts = Regex.Matches(File.ReadAllText(Path.Combine(src, "MainWindow.ScrollAndKeys.cs")), @"template\.FindName\(""(\w+)""")
             .Select(m => (string?)m.Groups[1].Value).ToHashSet();
         Assert.Equal(2, parts.Count);
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";

@@ -77,7 +77,7 @@ public partial class MainWindow
 
     #region 渲染逻辑暂存
 
-#if REPEAT // _pages: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _pages: built from MainWindow.Fields.cs
     private ObservableCollection<PdfPageViewModel> _pages = new();
 #endif
 
@@ -86,47 +86,47 @@ public partial class MainWindow
 
     #region 批注管理
 
-#if REPEAT // _currentColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _currentColor: built from MainWindow.Startup.cs
     private Color _currentColor = Colors.Red;
 #endif
-#if REPEAT // _currentThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _currentThickness: built from MainWindow.Startup.cs
     private double _currentThickness = 3.0;
 #endif
-#if REPEAT // _currentZoom: built from MainWindow.5.xaml.cs
+#if REPEAT // _currentZoom: built from MainWindow.Startup.cs
     private double _currentZoom = 1.0;
 #endif
 
 
-#if REPEAT // _highlighterColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _highlighterColor: built from MainWindow.Startup.cs
     private Color _highlighterColor = Colors.Yellow;
 #endif
-#if REPEAT // _highlighterThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _highlighterThickness: built from MainWindow.Startup.cs
     private double _highlighterThickness = 12.0;
 #endif
 
     // 保存笔的颜色和粗细，避免与荧光笔冲突
-#if REPEAT // _penColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _penColor: built from MainWindow.Startup.cs
     private Color _penColor = Colors.Red;
 #endif
-#if REPEAT // _penThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _penThickness: built from MainWindow.Startup.cs
     private double _penThickness = 3.0;
 #endif
 
     // 保存矩形工具的颜色和粗细
-#if REPEAT // _rectColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _rectColor: built from MainWindow.Startup.cs
     private Color _rectColor = Colors.DeepSkyBlue;
 #endif
-#if REPEAT // _rectThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _rectThickness: built from MainWindow.Startup.cs
     private double _rectThickness = 3.0;
 #endif
 
     /// <summary>最近使用的颜色和粗细（持久化）。</summary>
-#if REPEAT // _settings: built from MainWindow.5.xaml.cs
+#if REPEAT // _settings: built from MainWindow.Startup.cs
     private AppSettings _settings = null!;
 #endif
 
     /// <summary>更新颜色选项按钮列表</summary>
-#if REPEAT // UpdateRecentColorsPanel(StackPanel,List<string>,string,RoutedEventHandler): built from MainWindow.7.xaml.cs
+#if REPEAT // UpdateRecentColorsPanel(StackPanel,List<string>,string,RoutedEventHandler): built from MainWindow.ToolModes.cs
     private void UpdateRecentColorsPanel(StackPanel panel, List<string> recentColors, string groupName, RoutedEventHandler handler)
     {
         try
@@ -188,7 +188,7 @@ public partial class MainWindow
 #endif
 
     /// <summary>更新粗细面板</summary>
-#if REPEAT // UpdateSizePanel(StackPanel,double[],double,string): built from MainWindow.7.xaml.cs
+#if REPEAT // UpdateSizePanel(StackPanel,double[],double,string): built from MainWindow.ToolModes.cs
     private void UpdateSizePanel(StackPanel panel, double[] sizes, double currentSize, string groupName)
     {
         try
@@ -239,7 +239,7 @@ public partial class MainWindow
     }
 #endif
 
-#if REPEAT // CreateColorEllipseFactory(Color): built from MainWindow.7.xaml.cs
+#if REPEAT // CreateColorEllipseFactory(Color): built from MainWindow.ToolModes.cs
     private FrameworkElementFactory CreateColorEllipseFactory(Color color)
     {
         var ellipse = new FrameworkElementFactory(typeof(System.Windows.Shapes.Ellipse));
@@ -252,7 +252,7 @@ public partial class MainWindow
     }
 #endif
 
-#if REPEAT // PenCustomColor_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // PenCustomColor_Click(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void PenCustomColor_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new Forms.ColorDialog();
@@ -275,7 +275,7 @@ public partial class MainWindow
     }
 #endif
 
-#if REPEAT // HighlighterCustomColor_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // HighlighterCustomColor_Click(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void HighlighterCustomColor_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new Forms.ColorDialog();
@@ -299,7 +299,7 @@ public partial class MainWindow
     }
 #endif
 
-#if REPEAT // RectCustomColor_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // RectCustomColor_Click(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void RectCustomColor_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new Forms.ColorDialog();
@@ -322,7 +322,7 @@ public partial class MainWindow
         }
     }
 #endif
-#if REPEAT // RectColor_Changed(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // RectColor_Changed(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void RectColor_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string hex)
@@ -339,7 +339,7 @@ public partial class MainWindow
     }
 #endif
 
-#if REPEAT // PenColor_Changed(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // PenColor_Changed(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void PenColor_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string hex)
@@ -367,7 +367,7 @@ public partial class MainWindow
         }
     }
 
-#if REPEAT // HighlighterColor_Changed(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // HighlighterColor_Changed(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void HighlighterColor_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string hex)
@@ -395,7 +395,7 @@ public partial class MainWindow
     }
 
     /// <summary>橡皮擦模式选中</summary>
-#if REPEAT // EraserMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // EraserMode_Checked(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void EraserMode_Checked(object sender, RoutedEventArgs e)
     {
         _isMoveMode = false;
@@ -409,7 +409,7 @@ public partial class MainWindow
 #endif
 
     /// <summary>画板右键 → 切换橡皮擦/笔工具</summary>
-#if REPEAT // InkCanvas_PreviewMouseRightButtonDown(object,MouseButtonEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // InkCanvas_PreviewMouseRightButtonDown(object,MouseButtonEventArgs): built from MainWindow.ToolModes.cs
     private void InkCanvas_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
         // Right-click toggles between the eraser and the last drawing tool. A second right-click
@@ -439,7 +439,7 @@ public partial class MainWindow
 #endif
 
     /// <summary>美工笔绘制模式点击（直线/自由绘制）</summary>
-#if REPEAT // PenDrawMode_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // PenDrawMode_Click(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void PenDrawMode_Click(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb)
@@ -452,7 +452,7 @@ public partial class MainWindow
     }
 #endif
 
-#if REPEAT // PenStyle_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // PenStyle_Click(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void PenStyle_Click(object sender, RoutedEventArgs e)
     {
         _penUniform = sender == PenGelStyle;
@@ -464,7 +464,7 @@ public partial class MainWindow
 #endif
 
     /// <summary>荧光笔绘制模式点击（直线/自由绘制）</summary>
-#if REPEAT // HighlighterDrawMode_Click(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // HighlighterDrawMode_Click(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
     private void HighlighterDrawMode_Click(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb)

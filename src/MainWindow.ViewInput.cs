@@ -33,7 +33,7 @@ namespace PdfAnnotator
     {
         #region 全屏与导航逻辑
 
-#if REPEAT // ScrollBarThumb_DragStarted(object,DragStartedEventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // ScrollBarThumb_DragStarted(object,DragStartedEventArgs): built from MainWindow.ScrollAndKeys.cs
         private void ScrollBarThumb_DragStarted(object sender, DragStartedEventArgs e)
         {
             _isScrollBarDragging = true;
@@ -48,11 +48,11 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ScrollBarThumb_DragDelta(object,DragDeltaEventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // ScrollBarThumb_DragDelta(object,DragDeltaEventArgs): built from MainWindow.ScrollAndKeys.cs
         private void ScrollBarThumb_DragDelta(object sender, DragDeltaEventArgs e) { }
 #endif
 
-#if REPEAT // ScrollBarThumb_DragCompleted(object,DragCompletedEventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // ScrollBarThumb_DragCompleted(object,DragCompletedEventArgs): built from MainWindow.ScrollAndKeys.cs
         private void ScrollBarThumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
             _isScrollBarDragging = false;
@@ -75,7 +75,7 @@ namespace PdfAnnotator
         // 窗口/视图尺寸变化：适应模式下在布局稳定后重新适应缩放
         // =========================================================
 
-#if REPEAT // ReadingArea_SizeChanged(object,SizeChangedEventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // ReadingArea_SizeChanged(object,SizeChangedEventArgs): built from MainWindow.ScrollAndKeys.cs
         private void ReadingArea_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (!IsFitMode
@@ -143,7 +143,7 @@ namespace PdfAnnotator
         /// <summary>
         /// AI 提问快捷键 Alt+Q（全局预览按键）。
         /// </summary>
-#if REPEAT // MainWindow_PreviewAskAiKey(object,KeyEventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // MainWindow_PreviewAskAiKey(object,KeyEventArgs): built from MainWindow.ScrollAndKeys.cs
         private void MainWindow_PreviewAskAiKey(object sender, KeyEventArgs e)
         {
             // While Alt is held, WPF reports the key as Key.System and puts the real key in
@@ -183,7 +183,7 @@ namespace PdfAnnotator
         /// </summary>
         private static bool DebugShortcutsEnabled => Logger.VerboseEnabled;
 
-#if REPEAT // MainWindow_KeyDown(object,KeyEventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // MainWindow_KeyDown(object,KeyEventArgs): built from MainWindow.ScrollAndKeys.cs
         private void MainWindow_KeyDown(object sender, KeyEventArgs e)
         {
             // 1. 在文本框输入时不触发快捷键
@@ -444,7 +444,7 @@ namespace PdfAnnotator
         #region 版面分析调试（Ctrl+L）
 
         /// <summary>切换版面分析调试层：开启时分析当前页，关闭时清除所有框线。</summary>
-#if REPEAT // ToggleLayoutDebugAsync(): built from MainWindow.6.xaml.cs
+#if REPEAT // ToggleLayoutDebugAsync(): built from MainWindow.ScrollAndKeys.cs
         private async Task ToggleLayoutDebugAsync()
         {
             // The flag is flipped first, and every failure path below resets it to false. A failed
@@ -506,7 +506,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>清除所有页面的版面调试框线。</summary>
-#if REPEAT // ClearLayoutDebugCanvases(): built from MainWindow.6.xaml.cs
+#if REPEAT // ClearLayoutDebugCanvases(): built from MainWindow.ScrollAndKeys.cs
         private void ClearLayoutDebugCanvases()
         {
             for (int i = 0; i < _pages.Count; i++)
@@ -525,7 +525,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>把版面区域框画在指定页的调试层上。</summary>
-#if REPEAT // DrawLayoutDebug(int,List<LayoutRegion>): built from MainWindow.OCA.cs
+#if REPEAT // DrawLayoutDebug(int,List<LayoutRegion>): built from MainWindow.PagePositioning.cs
         private void DrawLayoutDebug(int pageIndex, List<LayoutRegion> regions)
         {
             // Only realized item containers can be drawn on. If the page is virtualized away,
@@ -586,7 +586,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // LayoutCategoryColor(LayoutCategory): built from MainWindow.OCA.cs
+#if REPEAT // LayoutCategoryColor(LayoutCategory): built from MainWindow.PagePositioning.cs
         private static Color LayoutCategoryColor(LayoutCategory c) => c switch
         {
             LayoutCategory.Title => Color.FromRgb(0xE5, 0x39, 0x35),
@@ -603,7 +603,7 @@ namespace PdfAnnotator
         };
 #endif
 
-#if REPEAT // LayoutCategoryName(LayoutCategory): built from MainWindow.OCA.cs
+#if REPEAT // LayoutCategoryName(LayoutCategory): built from MainWindow.PagePositioning.cs
         private static string LayoutCategoryName(LayoutCategory c) => c switch
         {
             LayoutCategory.Title => PdfAnnotator.Localization.Loc.T("标题"),
@@ -625,7 +625,7 @@ namespace PdfAnnotator
         #region 表格结构识别调试（Ctrl+T）
 
         /// <summary>切换表格结构调试层：识别当前页所有表格区域内的单元格，画框 + 行列号。</summary>
-#if REPEAT // ToggleTableDebugAsync(): built from MainWindow.OCA.cs
+#if REPEAT // ToggleTableDebugAsync(): built from MainWindow.PagePositioning.cs
         private async Task ToggleTableDebugAsync()
         {
             // The table and layout overlays share the LayoutDebugLayer canvas. Turning either one

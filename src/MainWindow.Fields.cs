@@ -50,7 +50,7 @@ public partial class MainWindow : Window
 		}
 	}
 
-#if REPEAT // UserMenu_Opened(object,RoutedEventArgs): built from MainWindow.5.xaml.cs
+#if REPEAT // UserMenu_Opened(object,RoutedEventArgs): built from MainWindow.Startup.cs
 	private void UserMenu_Opened(object sender, RoutedEventArgs e)
 	{
 		UpdatePlanItem();
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
 		}
 	}
 
-#if REPEAT // SetLanguage(string): built from MainWindow.5.xaml.cs
+#if REPEAT // SetLanguage(string): built from MainWindow.Startup.cs
 	private void SetLanguage(string setting)
 	{
 		if (_settings.Language == setting)
@@ -133,14 +133,14 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // ChooseThemeMode(string): built from MainWindow.5.xaml.cs
+#if REPEAT // ChooseThemeMode(string): built from MainWindow.Startup.cs
 	private void ChooseThemeMode(string mode)
 	{
 		SetThemeMode(mode);
 	}
 #endif
 
-#if REPEAT // _annotationDb: built from MainWindow.5.xaml.cs
+#if REPEAT // _annotationDb: built from MainWindow.Startup.cs
 	private AnnotationDatabase? _annotationDb
 	{
 		get
@@ -217,11 +217,11 @@ public partial class MainWindow : Window
 
 	private Dictionary<int, List<PdfAnnotator.Learning.ReadingNote>> _notesByPage = new Dictionary<int, List<PdfAnnotator.Learning.ReadingNote>>();
 
-#if REPEAT // _regionNotePage: built from MainWindow.5.xaml.cs
+#if REPEAT // _regionNotePage: built from MainWindow.Startup.cs
 	private int _regionNotePage = -1;
 #endif
 
-#if REPEAT // _lastUserInput: built from MainWindow.5.xaml.cs
+#if REPEAT // _lastUserInput: built from MainWindow.Startup.cs
 	private DateTime _lastUserInput = DateTime.MinValue;
 #endif
 
@@ -247,93 +247,93 @@ public partial class MainWindow : Window
 
 	private ObservableCollection<PdfPageViewModel> _pages = new ObservableCollection<PdfPageViewModel>();
 
-#if REPEAT // _annotationDbGate: built from MainWindow.5.xaml.cs
+#if REPEAT // _annotationDbGate: built from MainWindow.Startup.cs
 	private readonly object _annotationDbGate = new object();
 #endif
 
-#if REPEAT // _learningDbLock: built from MainWindow.5.xaml.cs
+#if REPEAT // _learningDbLock: built from MainWindow.Startup.cs
 	private readonly object _learningDbLock = new object();
 #endif
 
-#if REPEAT // _learningPanelWidth: built from MainWindow.5.xaml.cs
+#if REPEAT // _learningPanelWidth: built from MainWindow.Startup.cs
 	private double _learningPanelWidth = 380.0 * UiScale.Value;
 #endif
 
-#if REPEAT // _selAnswerLabel: built from MainWindow.5.xaml.cs
+#if REPEAT // _selAnswerLabel: built from MainWindow.Startup.cs
 	private string _selAnswerLabel = string.Empty;
 #endif
 
 	private List<SearchMatch> _searchMatches = new List<MainWindow.SearchMatch>();
 
-#if REPEAT // _searchCurrentIndex: built from MainWindow.5.xaml.cs
+#if REPEAT // _searchCurrentIndex: built from MainWindow.Startup.cs
 	private int _searchCurrentIndex = -1;
 #endif
 
-#if REPEAT // _searchPulsedIndex: built from MainWindow.5.xaml.cs
+#if REPEAT // _searchPulsedIndex: built from MainWindow.Startup.cs
 	private int _searchPulsedIndex = -1;
 #endif
 
-#if REPEAT // _searchQuery: built from MainWindow.5.xaml.cs
+#if REPEAT // _searchQuery: built from MainWindow.Startup.cs
 	private string _searchQuery = string.Empty;
 #endif
 
 	private readonly List<(Canvas pane, Rectangle rect)> _searchHighlightRects = new List<ValueTuple<System.Windows.Controls.Canvas, System.Windows.Shapes.Rectangle>>();
 
-#if REPEAT // _currentColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _currentColor: built from MainWindow.Startup.cs
 	private Color _currentColor = Colors.Black;
 #endif
 
-#if REPEAT // _currentThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _currentThickness: built from MainWindow.Startup.cs
 	private double _currentThickness = 2.0;
 #endif
 
-#if REPEAT // _currentZoom: built from MainWindow.5.xaml.cs
+#if REPEAT // _currentZoom: built from MainWindow.Startup.cs
 	private double _currentZoom = 1.0;
 #endif
 
-#if REPEAT // _baseRenderDpi: built from MainWindow.5.xaml.cs
+#if REPEAT // _baseRenderDpi: built from MainWindow.Startup.cs
 	private int _baseRenderDpi = 96;
 #endif
 
 	private readonly SemaphoreSlim _renderLock = new SemaphoreSlim(1, 1);
 
-#if REPEAT // _highlighterColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _highlighterColor: built from MainWindow.Startup.cs
 	private Color _highlighterColor = Colors.Yellow;
 #endif
 
-#if REPEAT // _lastOrientationChange: built from MainWindow.5.xaml.cs
+#if REPEAT // _lastOrientationChange: built from MainWindow.Startup.cs
 	private DateTime _lastOrientationChange = DateTime.MinValue;
 #endif
 
-#if REPEAT // _highlighterThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _highlighterThickness: built from MainWindow.Startup.cs
 	private double _highlighterThickness = 20.0;
 #endif
 
-#if REPEAT // _penColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _penColor: built from MainWindow.Startup.cs
 	private Color _penColor = Colors.Black;
 #endif
 
-#if REPEAT // _penThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _penThickness: built from MainWindow.Startup.cs
 	private double _penThickness = 2.0;
 #endif
 
-#if REPEAT // _rectColor: built from MainWindow.5.xaml.cs
+#if REPEAT // _rectColor: built from MainWindow.Startup.cs
 	private Color _rectColor = Colors.Red;
 #endif
 
-#if REPEAT // _rectThickness: built from MainWindow.5.xaml.cs
+#if REPEAT // _rectThickness: built from MainWindow.Startup.cs
 	private double _rectThickness = 2.0;
 #endif
 
-#if REPEAT // _settings: built from MainWindow.5.xaml.cs
+#if REPEAT // _settings: built from MainWindow.Startup.cs
 	private AppSettings _settings = new AppSettings();
 #endif
 
-#if REPEAT // _autoFitToWidth: built from MainWindow.5.xaml.cs
+#if REPEAT // _autoFitToWidth: built from MainWindow.Startup.cs
 	private bool _autoFitToWidth = true;
 #endif
 
-#if REPEAT // _pageStateManager: built from MainWindow.5.xaml.cs
+#if REPEAT // _pageStateManager: built from MainWindow.Startup.cs
 	private FilePageStateManager _pageStateManager = new FilePageStateManager();
 #endif
 
@@ -341,39 +341,39 @@ public partial class MainWindow : Window
 
 	private readonly Dictionary<int, LinkedListNode<int>> _cacheNodes = new Dictionary<int, LinkedListNode<int>>();
 
-#if REPEAT // _lastVelocityScrollOffset: built from MainWindow.5.xaml.cs
+#if REPEAT // _lastVelocityScrollOffset: built from MainWindow.Startup.cs
 	private double _lastVelocityScrollOffset = double.NaN;
 #endif
 
-#if REPEAT // _lastVelocityCheckTime: built from MainWindow.5.xaml.cs
+#if REPEAT // _lastVelocityCheckTime: built from MainWindow.Startup.cs
 	private DateTime _lastVelocityCheckTime = DateTime.MinValue;
 #endif
 
-#if REPEAT // _lastSavedPageIndex: built from MainWindow.5.xaml.cs
+#if REPEAT // _lastSavedPageIndex: built from MainWindow.Startup.cs
 	private int _lastSavedPageIndex = -1;
 #endif
 
-#if REPEAT // _lastSavedScrollOffset: built from MainWindow.5.xaml.cs
+#if REPEAT // _lastSavedScrollOffset: built from MainWindow.Startup.cs
 	private double _lastSavedScrollOffset = -1.0;
 #endif
 
-#if REPEAT // _lastPageStateSaveTime: built from MainWindow.5.xaml.cs
+#if REPEAT // _lastPageStateSaveTime: built from MainWindow.Startup.cs
 	private DateTime _lastPageStateSaveTime = DateTime.MinValue;
 #endif
 
-#if REPEAT // _cachedPageIndex: built from MainWindow.5.xaml.cs
+#if REPEAT // _cachedPageIndex: built from MainWindow.Startup.cs
 	private int _cachedPageIndex = -1;
 #endif
 
-#if REPEAT // _restoreTargetPage: built from MainWindow.5.xaml.cs
+#if REPEAT // _restoreTargetPage: built from MainWindow.Startup.cs
 	private int _restoreTargetPage = -1;
 #endif
 
-#if REPEAT // _restoreTargetSetAt: built from MainWindow.5.xaml.cs
+#if REPEAT // _restoreTargetSetAt: built from MainWindow.Startup.cs
 	private DateTime _restoreTargetSetAt = DateTime.MinValue;
 #endif
 
-#if REPEAT // .ctor(): built from MainWindow.5.xaml.cs
+#if REPEAT // .ctor(): built from MainWindow.Startup.cs
 	public MainWindow()
 	{
 		InitializeComponent();
@@ -511,7 +511,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // MainWindow_StartupLogic(object,RoutedEventArgs): built from MainWindow.5.xaml.cs
+#if REPEAT // MainWindow_StartupLogic(object,RoutedEventArgs): built from MainWindow.Startup.cs
 	private void MainWindow_StartupLogic(object sender, RoutedEventArgs e)
 	{
 		// Runs at ApplicationIdle, after loading and command-line handling have been queued, so
@@ -576,7 +576,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // ProcessCommandLineFile(string): built from MainWindow.5.xaml.cs (with its OpenTarget)
+#if REPEAT // ProcessCommandLineFile(string): built from MainWindow.Startup.cs (with its OpenTarget)
 	public void ProcessCommandLineFile(string filePath)
 	{
 		try
@@ -624,7 +624,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // IsSamePath(string,string): built from MainWindow.5.xaml.cs
+#if REPEAT // IsSamePath(string,string): built from MainWindow.Startup.cs
 	private static bool IsSamePath(string first, string second)
 	{
 		try
@@ -663,7 +663,7 @@ public partial class MainWindow : Window
 		}
 	}
 
-#if REPEAT // ProcessCommandLineArgs(): built from MainWindow.6.xaml.cs
+#if REPEAT // ProcessCommandLineArgs(): built from MainWindow.ScrollAndKeys.cs
 	private void ProcessCommandLineArgs()
 	{
 		try
@@ -702,7 +702,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // CheckAndRegisterFileAssociation(): built from MainWindow.6.xaml.cs
+#if REPEAT // CheckAndRegisterFileAssociation(): built from MainWindow.ScrollAndKeys.cs
 	private void CheckAndRegisterFileAssociation()
 	{
 		WriteLog("跳过自动文件关联注册");
@@ -724,7 +724,7 @@ public partial class MainWindow : Window
 		EnterPageManager();
 	}
 
-#if REPEAT // UpdateToolColorIndicators(): built from MainWindow.6.xaml.cs
+#if REPEAT // UpdateToolColorIndicators(): built from MainWindow.ScrollAndKeys.cs
 	private void UpdateToolColorIndicators()
 	{
 		try
@@ -739,7 +739,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // UpdateToolColorIndicator(RadioButton,Color): built from MainWindow.6.xaml.cs
+#if REPEAT // UpdateToolColorIndicator(RadioButton,Color): built from MainWindow.ScrollAndKeys.cs
 	private void UpdateToolColorIndicator(System.Windows.Controls.RadioButton toolButton, System.Windows.Media.Color color)
 	{
 		try
@@ -803,7 +803,7 @@ public partial class MainWindow : Window
 		}
 	}
 
-#if REPEAT // ScrollViewer_Loaded(object,RoutedEventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // ScrollViewer_Loaded(object,RoutedEventArgs): built from MainWindow.ScrollAndKeys.cs
 	private void ScrollViewer_Loaded(object sender, RoutedEventArgs e)
 	{
 		MainScrollViewer = sender as System.Windows.Controls.ScrollViewer;
@@ -857,7 +857,7 @@ public partial class MainWindow : Window
 	/// Cheap pass that only updates the visible set on each scroll event. The full check runs from
 	/// the debounce or the 500 ms timer.
 	/// </summary>
-#if REPEAT // UpdateVisibilityStateOnly(): built from MainWindow.6.xaml.cs
+#if REPEAT // UpdateVisibilityStateOnly(): built from MainWindow.ScrollAndKeys.cs
 	private void UpdateVisibilityStateOnly()
 	{
 		if (MainScrollViewer == null || _pages.Count == 0)
@@ -900,7 +900,7 @@ public partial class MainWindow : Window
 	/// The timer is stopped first so it fires once per pause, then the same routine as the periodic
 	/// visibility timer runs.
 	/// </summary>
-#if REPEAT // ScrollDebounce_Tick(object,EventArgs): built from MainWindow.6.xaml.cs
+#if REPEAT // ScrollDebounce_Tick(object,EventArgs): built from MainWindow.ScrollAndKeys.cs
 	private void ScrollDebounce_Tick(object sender, EventArgs e)
 	{
 		_scrollDebounceTimer?.Stop();

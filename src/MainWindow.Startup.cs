@@ -25,11 +25,11 @@ namespace PdfAnnotator
     public partial class MainWindow : Window
     {
         // 文字选择控制器
-#if REPEAT // _selection: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _selection: built from MainWindow.Fields.cs
         private readonly Reading.TextSelectionController _selection = new();
 #endif
         private string _selAnswerLabel = string.Empty;
-#if REPEAT // _selectionTranslatorLock: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _selectionTranslatorLock: built from MainWindow.Fields.cs
         private readonly object _selectionTranslatorLock = new();
 #endif
         // 标注存储
@@ -54,7 +54,7 @@ namespace PdfAnnotator
             }
             set { lock (_annotationDbGate) { _annotationDbInitTask = null; } _annotationDbInstance = value; }
         }
-#if REPEAT // GetLearningDb(): built from MainWindow.2.2.xaml.cs
+#if REPEAT // GetLearningDb(): built from MainWindow.Fields.cs
         private LearningDatabase GetLearningDb()
         {
             // Creates a single LearningDatabase lazily. The lock stops the background warm-up and
@@ -65,35 +65,35 @@ namespace PdfAnnotator
         private string _shapeKind = "rect"; // 当前图形类型 (rect, circle)
 
         // ------------------- 工具栏项 -------------------
-#if REPEAT // _toolbarFeatures: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _toolbarFeatures: built from MainWindow.Fields.cs
         private List<ToolbarFeature> _toolbarFeatures = new();
 #endif
 
         // ------------------- 工具栏溢出 -------------------
-#if REPEAT // _toolbarOverflow: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _toolbarOverflow: built from MainWindow.Fields.cs
         private readonly HashSet<string> _toolbarOverflow = new();
 #endif
 
         // ------------------- 页面管理 -------------------
-#if REPEAT // _undoOrder: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _undoOrder: built from MainWindow.Fields.cs
         private readonly List<PdfPageViewModel> _undoOrder = new();
 #endif
-#if REPEAT // _redoOrder: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _redoOrder: built from MainWindow.Fields.cs
         private readonly List<PdfPageViewModel> _redoOrder = new();
 #endif
 
-#if REPEAT // _pages: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _pages: built from MainWindow.Fields.cs
         private ObservableCollection<PdfPageViewModel> _pages = new();
 #endif
-#if REPEAT // _notes: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _notes: built from MainWindow.Fields.cs
         private List<ReadingNote> _notes = new();
 #endif
-#if REPEAT // _notesByPage: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _notesByPage: built from MainWindow.Fields.cs
         private Dictionary<int, List<ReadingNote>> _notesByPage = new();
 #endif
         private int _regionNotePage = -1;
         private DateTime _lastUserInput = DateTime.MinValue;  // 最近一次用户输入（决定是否允许锚到未渲染页）
-#if REPEAT // _pageChangePrompted: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _pageChangePrompted: built from MainWindow.Fields.cs
         private readonly HashSet<string> _pageChangePrompted = new();  // 本次会话内已提过的文件
 #endif
         private double _pageKeyTarget = double.NaN;  // 翻页键目标偏移：连按时沿它逐页累加
@@ -101,13 +101,13 @@ namespace PdfAnnotator
         /// OrdinalIgnoreCase makes "C:\A.pdf" and "c:\a.pdf" share one entry in these per-file
         /// sets.
         /// </summary>
-#if REPEAT // _rotationWriteSkipped: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _rotationWriteSkipped: built from MainWindow.Fields.cs
         private readonly HashSet<string> _rotationWriteSkipped = new(StringComparer.OrdinalIgnoreCase);
 #endif
-#if REPEAT // _rotationNoticeShown: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _rotationNoticeShown: built from MainWindow.Fields.cs
         private readonly HashSet<string> _rotationNoticeShown = new(StringComparer.OrdinalIgnoreCase);
 #endif
-#if REPEAT // _signedRewriteAllowed: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _signedRewriteAllowed: built from MainWindow.Fields.cs
         private readonly HashSet<string> _signedRewriteAllowed = new(StringComparer.OrdinalIgnoreCase);
 #endif
         private readonly HashSet<string> _marksWriteNoticeShown = new(StringComparer.OrdinalIgnoreCase);
@@ -116,10 +116,10 @@ namespace PdfAnnotator
 
         // 链接预览缓存：(doc, page, w, dark, dpi) → BitmapSource
         private readonly List<(AppPdfDocument Doc, int Page, int Rotation, bool Invert, int Width, BitmapSource Bitmap)> _linkPreviewCache = new();
-#if REPEAT // _linkCache: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _linkCache: built from MainWindow.Fields.cs
         private readonly Dictionary<int, IReadOnlyList<PdfLink>> _linkCache = new();
 #endif
-#if REPEAT // _linkBackStack: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _linkBackStack: built from MainWindow.Fields.cs
         private readonly List<(int, double)> _linkBackStack = new();
 #endif
 
@@ -128,7 +128,7 @@ namespace PdfAnnotator
         /// </summary>
         private double _learningPanelWidth = 380d * UiScale.Value;
         private string _searchQuery = string.Empty;
-#if REPEAT // _searchMatches: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _searchMatches: built from MainWindow.Fields.cs
         private List<SearchMatch> _searchMatches = new();
 #endif
         private int _searchCurrentIndex = -1;
@@ -161,19 +161,19 @@ namespace PdfAnnotator
         /// <summary>
         /// Allows one render at a time.
         /// </summary>
-#if REPEAT // _renderLock: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _renderLock: built from MainWindow.Fields.cs
         private readonly SemaphoreSlim _renderLock = new(1, 1);
 #endif
 
         // ------------------- 页面缓存与位置记录 -------------------
-#if REPEAT // _cacheOrder: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _cacheOrder: built from MainWindow.Fields.cs
         private readonly LinkedList<int> _cacheOrder = new();
 #endif
         /// <summary>
         /// Maps a page index to its node in _cacheOrder. Add and remove entries in both collections
         /// together.
         /// </summary>
-#if REPEAT // _cacheNodes: built from MainWindow.2.2.xaml.cs
+#if REPEAT // _cacheNodes: built from MainWindow.Fields.cs
         private readonly Dictionary<int, LinkedListNode<int>> _cacheNodes = new();
 #endif
         private double _lastVelocityScrollOffset = double.NaN;
@@ -186,7 +186,7 @@ namespace PdfAnnotator
         private DateTime _restoreTargetSetAt = DateTime.MinValue;
         private double _docRefWidthPt = A4WidthPt;
 
-#if REPEAT // IsDarkTheme: built from MainWindow.2.2.xaml.cs
+#if REPEAT // IsDarkTheme: built from MainWindow.Fields.cs
         public static bool IsDarkTheme => ThemeManager.Instance.IsDarkTheme;
 #endif
         public static bool InvertPages => ThemeManager.Instance.InvertPages;
@@ -512,7 +512,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // UserMenuAccount_Click(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
+#if REPEAT // UserMenuAccount_Click(object,RoutedEventArgs): built from MainWindow.Fields.cs
         private async void UserMenuAccount_Click(object sender, RoutedEventArgs e)
         {
             if (!Account.IsLoggedIn)
@@ -545,7 +545,7 @@ namespace PdfAnnotator
             UserMenu.MinWidth = UserMenuButton.ActualWidth;
         }
 
-#if REPEAT // UpdateLanguageMenuItems(): built from MainWindow.2.2.xaml.cs
+#if REPEAT // UpdateLanguageMenuItems(): built from MainWindow.Fields.cs
         private void UpdateLanguageMenuItems()
         {
             // The items are rebuilt each time the menu opens, so labels and the check mark follow
@@ -718,7 +718,7 @@ namespace PdfAnnotator
         /// Alpha is forced to 255, so "#80FFFF00" becomes opaque yellow. A string that cannot be
         /// parsed throws.
         /// </summary>
-#if REPEAT // ParseHighlighterColor(string): built from MainWindow.2.2.xaml.cs
+#if REPEAT // ParseHighlighterColor(string): built from MainWindow.Fields.cs
         private static Color ParseHighlighterColor(string colorString)
         {
             var color = (Color)ColorConverter.ConvertFromString(colorString);

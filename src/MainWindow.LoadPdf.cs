@@ -397,7 +397,7 @@ namespace PdfAnnotator
         }
 
         // ==================== LoadPdf 交给登记表和后台线程的几步 ====================
-        // Each runs the matching step of the state classes in MainWindow.14.xaml.cs.
+        // Each runs the matching step of the state classes in MainWindow.DocumentStates.cs.
 
         /// <summary>别的窗口 / 进程要求显示这个文件：排到 UI 线程把窗口唤到前台。</summary>
         private void ActivateForFile(string filePath) =>

@@ -21,7 +21,7 @@ namespace PdfAnnotator
 {
     public partial class MainWindow : Window
     {
-#if REPEAT // ActivateFromExternalRequest(): built from MainWindow.2.2.xaml.cs
+#if REPEAT // ActivateFromExternalRequest(): built from MainWindow.Fields.cs
         public void ActivateFromExternalRequest()
         {
             try
@@ -107,7 +107,7 @@ namespace PdfAnnotator
             WriteLog($"跳过自动文件关联注册");
         }
 
-#if REPEAT // MainWindow_Loaded(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
+#if REPEAT // MainWindow_Loaded(object,RoutedEventArgs): built from MainWindow.Fields.cs
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // 加载拖拽工具栏位置
@@ -126,7 +126,7 @@ namespace PdfAnnotator
 #endif
 
 
-#if REPEAT // MergeSplit_Click(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
+#if REPEAT // MergeSplit_Click(object,RoutedEventArgs): built from MainWindow.Fields.cs
         private void MergeSplit_Click(object sender, RoutedEventArgs e)
         {
             // 合并拆分：打开独立的页面管理器（全连续页面预览+真实整理操作）
@@ -218,7 +218,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // ToggleFileBrowser_Click(object,RoutedEventArgs): built from MainWindow.2.2.xaml.cs
+#if REPEAT // ToggleFileBrowser_Click(object,RoutedEventArgs): built from MainWindow.Fields.cs
         private void ToggleFileBrowser_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -294,7 +294,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // ScrollViewer_ScrollChanged(object,ScrollChangedEventArgs): built from MainWindow.2.2.xaml.cs
+#if REPEAT // ScrollViewer_ScrollChanged(object,ScrollChangedEventArgs): built from MainWindow.Fields.cs
         private void ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             SyncTocSelection();
@@ -396,7 +396,7 @@ namespace PdfAnnotator
         }
 
 
-#if REPEAT // SyncTocSelection(): built from MainWindow.3.2.xaml.cs
+#if REPEAT // SyncTocSelection(): built from MainWindow.ViewInput.cs
         private void SyncTocSelection() { }
 #endif
 
@@ -431,7 +431,7 @@ namespace PdfAnnotator
         }
 
         // 窗口大小变化：仅在自动适应宽度模式下，重新计算缩放比例
-#if REPEAT // MainWindow_SizeChanged(object,SizeChangedEventArgs): built from MainWindow.3.2.xaml.cs
+#if REPEAT // MainWindow_SizeChanged(object,SizeChangedEventArgs): built from MainWindow.ViewInput.cs
         private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (IsFitMode)
@@ -452,7 +452,7 @@ namespace PdfAnnotator
 #endif
 
         // 触控缩放（已禁用，鼠标触控板会误触发）
-#if REPEAT // ScrollViewer_ManipulationDelta(object,ManipulationDeltaEventArgs): built from MainWindow.3.2.xaml.cs
+#if REPEAT // ScrollViewer_ManipulationDelta(object,ManipulationDeltaEventArgs): built from MainWindow.ViewInput.cs
         private void ScrollViewer_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
         {
             double scale = e.DeltaManipulation.Scale.X;
@@ -467,7 +467,7 @@ namespace PdfAnnotator
 #endif
 
         // 鼠标滚轮缩放
-#if REPEAT // ScrollViewer_PreviewMouseWheel(object,MouseWheelEventArgs): built from MainWindow.3.2.xaml.cs
+#if REPEAT // ScrollViewer_PreviewMouseWheel(object,MouseWheelEventArgs): built from MainWindow.ViewInput.cs
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
             // 用户自己滚轮：恢复动作失效
@@ -511,7 +511,7 @@ namespace PdfAnnotator
             else AskComposer.ToggleByShortcut();
         }
 
-#if REPEAT // DebugShortcutsEnabled: built from MainWindow.3.2.xaml.cs
+#if REPEAT // DebugShortcutsEnabled: built from MainWindow.ViewInput.cs
         private static bool DebugShortcutsEnabled => Logger.VerboseEnabled;
 #endif
 

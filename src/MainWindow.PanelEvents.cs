@@ -241,7 +241,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 释放文件
         /// </summary>
-#if REPEAT // MainWindow_Drop(object,DragEventArgs): built from MainWindow.9.2.xaml.cs
+#if REPEAT // MainWindow_Drop(object,DragEventArgs): built from MainWindow.DropAndOutline.cs
         private void MainWindow_Drop(object sender, System.Windows.DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -444,7 +444,7 @@ namespace PdfAnnotator
         }
 
         /// <summary>大纲导出用的自定义树：未编辑（仍为 PDF 内嵌大纲）时返回 null</summary>
-#if REPEAT // GetCustomOutlineForExport(): built from MainWindow.9.2.xaml.cs
+#if REPEAT // GetCustomOutlineForExport(): built from MainWindow.DropAndOutline.cs
         private IReadOnlyList<PdfOutlineNode> GetCustomOutlineForExport()
         {
             return (DocumentOutlinePanel?.IsCustom ?? false) ? DocumentOutlinePanel.CurrentTree : null;
@@ -509,7 +509,7 @@ namespace PdfAnnotator
         /// 请求生成大纲：弹出生成窗口，成功则把结果树当作编辑内容应用（保存为自定义大纲）；
         /// 取消则原大纲不动。生成条件按文档记住。
         /// </summary>
-#if REPEAT // DocumentOutlinePanel_AutoGenerateRequested(object,EventArgs): built from MainWindow.9.2.xaml.cs
+#if REPEAT // DocumentOutlinePanel_AutoGenerateRequested(object,EventArgs): built from MainWindow.DropAndOutline.cs
         private void DocumentOutlinePanel_AutoGenerateRequested(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || BlockIfProtected()) return;

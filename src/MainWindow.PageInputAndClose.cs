@@ -36,7 +36,7 @@ namespace PdfAnnotator
         /// Enter jumps to the typed page and Escape abandons the edit. Both mark the key handled so
         /// the box does not also process it.
         /// </summary>
-#if REPEAT // PageInputBox_PreviewKeyDown(object,KeyEventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // PageInputBox_PreviewKeyDown(object,KeyEventArgs): built from MainWindow.DocumentPages.cs
         private void PageInputBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
@@ -69,7 +69,7 @@ namespace PdfAnnotator
         /// Focus moves back to the scroll viewer so arrow keys and wheel scroll the document again.
         /// The text is then reset to the page actually shown.
         /// </summary>
-#if REPEAT // LeavePageInput(): built from MainWindow.10.xaml.cs
+#if REPEAT // LeavePageInput(): built from MainWindow.DocumentPages.cs
         private void LeavePageInput()
         {
             Keyboard.ClearFocus();
@@ -91,7 +91,7 @@ namespace PdfAnnotator
 
         #endregion
 
-#if REPEAT // UpdatePageProgress(int): built from MainWindow.10.xaml.cs
+#if REPEAT // UpdatePageProgress(int): built from MainWindow.DocumentPages.cs
         private void UpdatePageProgress(int currentPageIndex)
         {
             if (PageInputBox != null && _pages.Count > 0)
@@ -134,7 +134,7 @@ namespace PdfAnnotator
         /// _cacheOrder. _cacheNodes maps each index to its node, so moving a page to the front
         /// costs O(1) and no index is listed twice.
         /// </summary>
-#if REPEAT // UpdateCache(int): built from MainWindow.10.xaml.cs
+#if REPEAT // UpdateCache(int): built from MainWindow.DocumentPages.cs
         private void UpdateCache(int pageIndex)
         {
             if (_cacheNodes.TryGetValue(pageIndex, out var existingNode))
@@ -150,7 +150,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // RemoveFromCache(int): built from MainWindow.10.xaml.cs
+#if REPEAT // RemoveFromCache(int): built from MainWindow.DocumentPages.cs
         private void RemoveFromCache(int pageIndex)
         {
             if (_cacheNodes.TryGetValue(pageIndex, out var node))
@@ -161,7 +161,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // MainWindow_Closing(object,CancelEventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // MainWindow_Closing(object,CancelEventArgs): built from MainWindow.DocumentPages.cs
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
             // Closing is refused while the page manager declines to close or a page save is still
@@ -288,7 +288,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // GetCurrentPageIndex(double): built from MainWindow.10.xaml.cs
+#if REPEAT // GetCurrentPageIndex(double): built from MainWindow.DocumentPages.cs
         private int GetCurrentPageIndex(double scrollOffset)
         {
             if (_pages.Count == 0)
@@ -314,7 +314,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // GetCurrentPageIndexByRealPosition(): built from MainWindow.10.xaml.cs
+#if REPEAT // GetCurrentPageIndexByRealPosition(): built from MainWindow.DocumentPages.cs
         private int GetCurrentPageIndexByRealPosition()
         {
             if (MainScrollViewer == null || PagesContainer == null || _pages.Count == 0)
@@ -379,7 +379,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // GetCurrentPageIndexMath(double): built from MainWindow.10.xaml.cs
+#if REPEAT // GetCurrentPageIndexMath(double): built from MainWindow.DocumentPages.cs
         private int GetCurrentPageIndexMath(double targetY)
         {
             double offset = 0;
@@ -403,7 +403,7 @@ namespace PdfAnnotator
         /// Returns how far the viewport top is into the page, as 0 to 0.9999. It is capped below 1
         /// so a restored position stays inside the same page.
         /// </summary>
-#if REPEAT // ComputeIntraPageFraction(int): built from MainWindow.10.xaml.cs
+#if REPEAT // ComputeIntraPageFraction(int): built from MainWindow.DocumentPages.cs
         private double ComputeIntraPageFraction(int pageIndex)
         {
             if (pageIndex < 0 || pageIndex >= _pages.Count || MainScrollViewer == null)
@@ -469,7 +469,7 @@ namespace PdfAnnotator
             base.OnClosed(e);
         }
 
-#if REPEAT // LoadSettings(): built from MainWindow.11.xaml.cs
+#if REPEAT // LoadSettings(): built from MainWindow.SettingsAndExport.cs
         private void LoadSettings()
         {
             _settings = SettingsManager.Instance;
@@ -520,7 +520,7 @@ namespace PdfAnnotator
             }, DispatcherPriority.Loaded);
         }
 
-#if REPEAT // RestoreFileBrowserState(): built from MainWindow.11.xaml.cs
+#if REPEAT // RestoreFileBrowserState(): built from MainWindow.SettingsAndExport.cs
         private void RestoreFileBrowserState()
         {
             // This is deferred to Loaded priority so the sidebar elements are built. On failure
@@ -560,7 +560,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SaveSettings(): built from MainWindow.11.xaml.cs
+#if REPEAT // SaveSettings(): built from MainWindow.SettingsAndExport.cs
         private void SaveSettings()
         {
             _settings.PenColor = _penColor.ToString();
@@ -587,7 +587,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SaveSettingsDelayed(): built from MainWindow.11.xaml.cs
+#if REPEAT // SaveSettingsDelayed(): built from MainWindow.SettingsAndExport.cs
         private void SaveSettingsDelayed()
         {
             // Stop then Start restarts the interval, so bursts of changes produce a single save
@@ -600,7 +600,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SettingsSaveTimer_Tick(object,EventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // SettingsSaveTimer_Tick(object,EventArgs): built from MainWindow.SettingsAndExport.cs
         private void SettingsSaveTimer_Tick(object sender, EventArgs e)
         {
             _settingsSaveTimer?.Stop();
@@ -608,7 +608,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SaveToolbarPosition(): built from MainWindow.11.xaml.cs
+#if REPEAT // SaveToolbarPosition(): built from MainWindow.SettingsAndExport.cs
         private void SaveToolbarPosition()
         {
             if (DraggableToolbar != null && ToolbarStackPanel != null)
@@ -620,7 +620,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // LoadToolbarPosition(): built from MainWindow.11.xaml.cs
+#if REPEAT // LoadToolbarPosition(): built from MainWindow.SettingsAndExport.cs
         private void LoadToolbarPosition()
         {
             if (DraggableToolbar != null && ToolbarStackPanel != null)
@@ -637,7 +637,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ZoomIn_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // ZoomIn_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void ZoomIn_Click(object sender, RoutedEventArgs e)
         {
             // The 0.005 tolerance skips a step equal to the current zoom despite rounding. With no
@@ -648,7 +648,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ZoomOut_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // ZoomOut_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void ZoomOut_Click(object sender, RoutedEventArgs e)
         {
             // Mirrors zoom-in: the nearest step clearly below the current zoom, or the slider
@@ -659,7 +659,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ZoomReset_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // ZoomReset_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void ZoomReset_Click(object sender, RoutedEventArgs e)
         {
             EnterManualZoom(Loc.T("重置 100%"));
@@ -667,7 +667,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ZoomSlider_ValueChanged(object,RoutedPropertyChangedEventArgs<double>): built from MainWindow.11.xaml.cs
+#if REPEAT // ZoomSlider_ValueChanged(object,RoutedPropertyChangedEventArgs<double>): built from MainWindow.SettingsAndExport.cs
         private void ZoomSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // Setting ZoomSlider.Value lands here, so every zoom path goes through this handler.
@@ -709,7 +709,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // WriteLog(string): built from MainWindow.11.xaml.cs
+#if REPEAT // WriteLog(string): built from MainWindow.SettingsAndExport.cs
         private void WriteLog(string message)
         {
             // Logging must never throw into UI handlers, so every failure is swallowed.
@@ -721,7 +721,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // UpdateInkCanvasScale(): built from MainWindow.11.xaml.cs
+#if REPEAT // UpdateInkCanvasScale(): built from MainWindow.SettingsAndExport.cs
         private void UpdateInkCanvasScale()
         {
             foreach (var page in _pages)
@@ -738,7 +738,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // UpdateInkCanvasTransform(): built from MainWindow.11.xaml.cs
+#if REPEAT // UpdateInkCanvasTransform(): built from MainWindow.SettingsAndExport.cs
         private void UpdateInkCanvasTransform()
         {
             for (int i = 0; i < _pages.Count; i++)
@@ -789,7 +789,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SaveRecentFile(string): built from MainWindow.11.xaml.cs
+#if REPEAT // SaveRecentFile(string): built from MainWindow.SettingsAndExport.cs
         private void SaveRecentFile(string filePath)
         {
             if (_settings.RecentFiles == null)
@@ -807,7 +807,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // Rotate_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // Rotate_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void Rotate_Click(object sender, RoutedEventArgs e)
         {
             var currentViewModel = GetCurrentPageViewModel();
@@ -844,7 +844,7 @@ namespace PdfAnnotator
             }
         }
 #endif
-#if REPEAT // RotateLeft_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // RotateLeft_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void RotateLeft_Click(object sender, RoutedEventArgs e)
         {
             var currentViewModel = GetCurrentPageViewModel();
@@ -906,7 +906,7 @@ namespace PdfAnnotator
                 return false;
             }
         }
-#if REPEAT // ExportEditablePdf_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // ExportEditablePdf_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void ExportEditablePdf_Click(object sender, RoutedEventArgs e)
         {
             // Text boxes are committed first so their current text is included in the export.
@@ -956,7 +956,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ExportVectorFlattenedPdf_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // ExportVectorFlattenedPdf_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void ExportVectorFlattenedPdf_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || _pdfDocument == null)
@@ -1004,7 +1004,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // Share_Click(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // Share_Click(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void Share_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || _pdfDocument == null)
@@ -1018,7 +1018,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ShareMenu_Opened(object,RoutedEventArgs): built from MainWindow.11.xaml.cs
+#if REPEAT // ShareMenu_Opened(object,RoutedEventArgs): built from MainWindow.SettingsAndExport.cs
         private void ShareMenu_Opened(object sender, RoutedEventArgs e)
         {
             // This is re-evaluated every time the menu opens. Tree export needs an open document

@@ -117,7 +117,7 @@ namespace PdfAnnotator
             return true;
         }
 
-#if REPEAT // ConfirmClosePageManager(): built from MainWindow.18.xaml.cs
+#if REPEAT // ConfirmClosePageManager(): built from MainWindow.PageEditHelpers.cs
         private bool ConfirmClosePageManager()
         {
             if (_pageEditRunning)
@@ -133,7 +133,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>用临时文件替换目标文件，原文件留作同目录备份；File.Replace 多次失败后退回两步移动。</summary>
-#if REPEAT // ReplaceFileKeepingBackup(string,string,string): built from MainWindow.18.xaml.cs
+#if REPEAT // ReplaceFileKeepingBackup(string,string,string): built from MainWindow.PageEditHelpers.cs
         private static (bool Ok, string Error, string BackupPath) ReplaceFileKeepingBackup(string temp, string target, string label = null)
         {
             label ??= Loc.T("页面管理前");

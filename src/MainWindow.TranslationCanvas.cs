@@ -58,7 +58,7 @@ namespace PdfAnnotator
         #region 翻译（PDFMathTranslate）
 
         /// <summary>某页翻译完成 → 若该页容器已实例化,立刻刷新其翻译层。</summary>
-#if REPEAT // TranslationManager_PageCompleted(int): built from MainWindow.8.xaml.cs
+#if REPEAT // TranslationManager_PageCompleted(int): built from MainWindow.OcrTranslateSearch.cs
         private void TranslationManager_PageCompleted(int pageIndex)
         {
             // Page-completed events can arrive off the UI thread, so the work is queued on the
@@ -137,7 +137,7 @@ namespace PdfAnnotator
             PopulateTranslationCanvas(canvas, blocks);
         }
 
-#if REPEAT // PopulateTranslationCanvas(Canvas,List<TranslatedBlock>): built from MainWindow.8.xaml.cs
+#if REPEAT // PopulateTranslationCanvas(Canvas,List<TranslatedBlock>): built from MainWindow.OcrTranslateSearch.cs
         private void PopulateTranslationCanvas(Canvas canvas, List<TranslatedBlock> blocks)
         {
             // 用译文列表的引用作为签名：blocks 变化（含原来的有译文 ↔ null）才重绘。不能只判「有无译文」，
@@ -152,7 +152,7 @@ namespace PdfAnnotator
 
         #region 全文搜索（打开侧边栏后在右侧显示结果面板，关键词持续高亮）
 
-#if REPEAT // OpenSearchPanel(): built from MainWindow.8.xaml.cs
+#if REPEAT // OpenSearchPanel(): built from MainWindow.OcrTranslateSearch.cs
         private void OpenSearchPanel()
         {
             if (SearchResultsPanel == null) return;
@@ -174,7 +174,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>关闭搜索面板、取消进行中的搜索、清除高亮与结果。</summary>
-#if REPEAT // CloseSearchPanel(): built from MainWindow.8.xaml.cs
+#if REPEAT // CloseSearchPanel(): built from MainWindow.OcrTranslateSearch.cs
         private void CloseSearchPanel()
         {
             // Cancelling first makes any queued append or finish callbacks fail their token check
@@ -337,7 +337,7 @@ namespace PdfAnnotator
 
         /// <summary>增量追加一页的匹配结果并异步刷新面板(在 UI 线程执行)。
         /// 当前查看页及其之后出现的第一条匹配自动跳转(只跳一次)。</summary>
-#if REPEAT // AppendSearchResults(CancellationTokenSource,List<SearchMatch>,int,int,int): built from MainWindow.8.xaml.cs
+#if REPEAT // AppendSearchResults(CancellationTokenSource,List<SearchMatch>,int,int,int): built from MainWindow.OcrTranslateSearch.cs
         private void AppendSearchResults(CancellationTokenSource cts, List<SearchMatch> pageMatches, int scannedPages, int pageCount, int startPage)
         {
             // Callbacks from a superseded or cancelled run are dropped by comparing against the

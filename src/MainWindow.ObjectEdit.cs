@@ -196,7 +196,7 @@ namespace PdfAnnotator
         private void ObjectEditDeleteSame_Click(object sender, RoutedEventArgs e) => _ = DeleteSameOnAllPagesAsync();
 
         /// <summary>删除所有页面上与选中对象相同的内容，作为当前会话的一步，可撤销</summary>
-#if REPEAT // DeleteSameOnAllPagesAsync(): built from MainWindow.18.xaml.cs
+#if REPEAT // DeleteSameOnAllPagesAsync(): built from MainWindow.PageEditHelpers.cs
         private async Task DeleteSameOnAllPagesAsync()
         {
             var session = ObjectEditSession.Current;

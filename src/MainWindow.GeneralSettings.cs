@@ -89,7 +89,7 @@ public partial class MainWindow : Window
 		});
 	}
 
-#if REPEAT // BuildAppearanceSettings(SettingsBuilder): built from MainWindow.8.cs
+#if REPEAT // BuildAppearanceSettings(SettingsBuilder): built from MainWindow.AppearanceSettings.cs
 	private void BuildAppearanceSettings(SettingsBuilder b)
 	{
 		b.Choice("theme", Loc.T("主题"), Loc.T("跟随日出日落按电脑的时区估算，白天用白天模式，日落后换夜间模式"), new List<(string, string)>
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // BuildReadingSettings(SettingsBuilder): built from MainWindow.8.cs
+#if REPEAT // BuildReadingSettings(SettingsBuilder): built from MainWindow.AppearanceSettings.cs
 	private void BuildReadingSettings(SettingsBuilder b)
 	{
 		b.Choice("zoomMode", Loc.T("页面缩放"), Loc.T("固定比例在右下角缩放胶囊上选，Ctrl + 滚轮也能缩放"), new List<(string, string)>
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
 		}));
 	}
 
-#if REPEAT // BuildOcrSettings(SettingsBuilder): built from MainWindow.8.cs
+#if REPEAT // BuildOcrSettings(SettingsBuilder): built from MainWindow.AppearanceSettings.cs
 	private void BuildOcrSettings(SettingsBuilder b)
 	{
 		b.Choice("ocrMode", Loc.T("扫描页识别"), Loc.T("快速：只用 Windows 自带识别，几乎不占电脑；高精度：后台再用 PaddleOCR 精确识别一遍"), new List<(bool, string)>
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
 	}
 #endif
 
-#if REPEAT // BuildAiSettings(SettingsBuilder): built from MainWindow.8.cs
+#if REPEAT // BuildAiSettings(SettingsBuilder): built from MainWindow.AppearanceSettings.cs
 	private void BuildAiSettings(SettingsBuilder b)
 	{
 		string model = _settings.ResolveLlm("tutor")?.Model;

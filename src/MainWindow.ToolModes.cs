@@ -15,7 +15,7 @@ public partial class MainWindow
     /// <summary>
     /// 文本选择模式激活
     /// </summary>
-#if REPEAT // TextSelectMode_Checked(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
+#if REPEAT // TextSelectMode_Checked(object,RoutedEventArgs): built from MainWindow.MarkdownExport.cs
     private void TextSelectMode_Checked(object sender, RoutedEventArgs e)
     {
         _isTextSelectionMode = true;
@@ -76,7 +76,7 @@ public partial class MainWindow
     /// <summary>
     /// 画笔工具点击时触发（用于打开/关闭浮层面板）
     /// </summary>
-#if REPEAT // PenMode_Click(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
+#if REPEAT // PenMode_Click(object,RoutedEventArgs): built from MainWindow.MarkdownExport.cs
     private void PenMode_Click(object sender, RoutedEventArgs e)
     {
         // Consumes the flag set in PenMode_Checked, so the click that first selects the pen only
@@ -142,7 +142,7 @@ public partial class MainWindow
     /// <summary>
     /// 荧光笔工具点击时触发（用于打开/关闭浮层面板）
     /// </summary>
-#if REPEAT // HighlighterMode_Click(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
+#if REPEAT // HighlighterMode_Click(object,RoutedEventArgs): built from MainWindow.MarkdownExport.cs
     private void HighlighterMode_Click(object sender, RoutedEventArgs e)
     {
         // Same one-shot flag as the pen: the click that selects the tool is swallowed, and later
@@ -187,7 +187,7 @@ public partial class MainWindow
     }
 
     /// <summary>切走标注工具时退出内嵌区域选择</summary>
-#if REPEAT // ExitRegionAskTool(): built from MainWindow.4.2.xaml.cs
+#if REPEAT // ExitRegionAskTool(): built from MainWindow.MarkdownExport.cs
     private void ExitRegionAskTool()
     {
         // Only an inline region selection is ended; one started any other way stays active.
@@ -228,7 +228,7 @@ public partial class MainWindow
     /// <summary>
     /// 矩形工具点击时触发（用于打开/关闭浮层面板）
     /// </summary>
-#if REPEAT // RectMode_Click(object,RoutedEventArgs): built from MainWindow.4.2.xaml.cs
+#if REPEAT // RectMode_Click(object,RoutedEventArgs): built from MainWindow.MarkdownExport.cs
     private void RectMode_Click(object sender, RoutedEventArgs e)
     {
         // Same one-shot flag as the pen and highlighter.
@@ -257,7 +257,7 @@ public partial class MainWindow
     /// <summary>
     /// 隐藏所有选项面板
     /// </summary>
-#if REPEAT // HideAllOptionPanels(): built from MainWindow.4.2.xaml.cs
+#if REPEAT // HideAllOptionPanels(): built from MainWindow.MarkdownExport.cs
     private void HideAllOptionPanels()
     {
         // Null checks let this run before the named panels are assigned.
@@ -279,7 +279,7 @@ public partial class MainWindow
         UpdateSizePanel(RectSizePanel, new[] { 1.0, 2.0, 4.0, 6.0, 8.0 }, _rectThickness, "RectSize");
     }
 
-#if REPEAT // PenOptionsPanel_Opened(object,EventArgs): built from MainWindow.4.2.xaml.cs
+#if REPEAT // PenOptionsPanel_Opened(object,EventArgs): built from MainWindow.MarkdownExport.cs
     private void PenOptionsPanel_Opened(object sender, EventArgs e)
     {
         UpdateRecentColorsPanel(PenRecentColorsPanel, _settings.PenRecentColors, "PenColor", PenColor_Changed);
@@ -289,7 +289,7 @@ public partial class MainWindow
         if (_penStraightLineMode) PenStraightMode.IsChecked = true; else PenFreehandMode.IsChecked = true;
     }
 #endif
-#if REPEAT // HighlighterOptionsPanel_Opened(object,EventArgs): built from MainWindow.4.2.xaml.cs
+#if REPEAT // HighlighterOptionsPanel_Opened(object,EventArgs): built from MainWindow.MarkdownExport.cs
     private void HighlighterOptionsPanel_Opened(object sender, EventArgs e)
     {
         UpdateRecentColorsPanel(HighlighterRecentColorsPanel, _settings.HighlighterRecentColors, "HighlighterColor", HighlighterColor_Changed);
@@ -561,7 +561,7 @@ public partial class MainWindow
     /// <summary>
     /// 粗细选择事件 - 画笔
     /// </summary>
-#if REPEAT // PenSize_Changed(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
+#if REPEAT // PenSize_Changed(object,RoutedEventArgs): built from MainWindow.ToolOptions.cs
     private void PenSize_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string sizeStr)
@@ -602,7 +602,7 @@ public partial class MainWindow
     /// <summary>
     /// 粗细选择事件 - 荧光笔
     /// </summary>
-#if REPEAT // HighlighterSize_Changed(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
+#if REPEAT // HighlighterSize_Changed(object,RoutedEventArgs): built from MainWindow.ToolOptions.cs
     private void HighlighterSize_Changed(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string sizeStr)
@@ -705,7 +705,7 @@ public partial class MainWindow
     /// <summary>
     /// 颜色选择事件（Tag 存 Hex）
     /// </summary>
-#if REPEAT // ColorButton_Checked(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
+#if REPEAT // ColorButton_Checked(object,RoutedEventArgs): built from MainWindow.ToolOptions.cs
     private void ColorButton_Checked(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string colorStr)
@@ -719,7 +719,7 @@ public partial class MainWindow
     /// <summary>
     /// 粗细选择事件（Tag 存数值字符串）
     /// </summary>
-#if REPEAT // ThicknessButton_Checked(object,RoutedEventArgs): built from MainWindow.5.2.xaml.cs
+#if REPEAT // ThicknessButton_Checked(object,RoutedEventArgs): built from MainWindow.ToolOptions.cs
     private void ThicknessButton_Checked(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.Tag is string thicknessStr)

@@ -19,7 +19,7 @@ namespace PdfAnnotator
     {
         #region 文档页面（保存/自动保存）
 
-#if REPEAT // SaveAnnotationsToLegacyFolder(bool): built from MainWindow.7.2.xaml.cs
+#if REPEAT // SaveAnnotationsToLegacyFolder(bool): built from MainWindow.AnnotationSave.cs
         private void SaveAnnotationsToLegacyFolder(bool showMessage)
         {
             string annotationFolder = _currentPdfPath + ".annotations";
@@ -122,7 +122,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // LoadAnnotationsAuto(Dictionary<int,(StrokeCollection,int)>): built from MainWindow.7.2.xaml.cs
+#if REPEAT // LoadAnnotationsAuto(Dictionary<int,(StrokeCollection,int)>): built from MainWindow.AnnotationSave.cs
         private void LoadAnnotationsAuto(Dictionary<int, (StrokeCollection strokes, int rotation)>? prefetchedAnnotations = null)
         {
             if (string.IsNullOrEmpty(_currentPdfPath)) return;
@@ -596,7 +596,7 @@ namespace PdfAnnotator
             e.Handled = !e.Text.All(char.IsDigit);
         }
 
-#if REPEAT // PageInputBox_Pasting(object,DataObjectPastingEventArgs): built from MainWindow.7.2.xaml.cs
+#if REPEAT // PageInputBox_Pasting(object,DataObjectPastingEventArgs): built from MainWindow.AnnotationSave.cs
         private void PageInputBox_Pasting(object sender, DataObjectPastingEventArgs e)
         {
             string? text = e.DataObject.GetData(DataFormats.Text) as string;
@@ -634,7 +634,7 @@ namespace PdfAnnotator
             RevertPageInput();
         }
 
-#if REPEAT // RevertPageInput(): built from MainWindow.8.2.xaml.cs
+#if REPEAT // RevertPageInput(): built from MainWindow.PageInputAndClose.cs
         private void RevertPageInput()
         {
             if (PageInputBox == null || _pages.Count == 0) return;
@@ -932,7 +932,7 @@ namespace PdfAnnotator
             return pageHeight > 0 ? Math.Clamp(overflow2 / pageHeight, 0.0, 0.9999) : 0.0;
         }
 
-#if REPEAT // OnClosed(EventArgs): built from MainWindow.8.2.xaml.cs
+#if REPEAT // OnClosed(EventArgs): built from MainWindow.PageInputAndClose.cs
         protected override void OnClosed(EventArgs e)
         {
             // The autosave timer is stopped here, not in the Closing handler.

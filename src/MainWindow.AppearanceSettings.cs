@@ -22,7 +22,7 @@ namespace PdfAnnotator
     public partial class MainWindow : Window
     {
         // ── 头部分组：设置里每一项各占一块 ────────────────────────
-#if REPEAT // BuildGeneralSettings(SettingsBuilder): built from MainWindow.12.cs
+#if REPEAT // BuildGeneralSettings(SettingsBuilder): built from MainWindow.GeneralSettings.cs
         void BuildGeneralSettings(SettingsBuilder b)
         {
             // The empty value means "follow the system". The getter maps a null Language to "" so
@@ -268,7 +268,7 @@ namespace PdfAnnotator
                       (Loc.T("查看"), () => ProvideAskPanel().OpenLlmHistory()));
         }
 
-#if REPEAT // BuildScreenshotSettings(SettingsBuilder): built from MainWindow.12.cs
+#if REPEAT // BuildScreenshotSettings(SettingsBuilder): built from MainWindow.GeneralSettings.cs
         void BuildScreenshotSettings(SettingsBuilder b)
         {
             b.Toggle("lineEnabled", Loc.T("启用晾图架"),
@@ -309,7 +309,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // BuildDataSettings(SettingsBuilder): built from MainWindow.12.cs
+#if REPEAT // BuildDataSettings(SettingsBuilder): built from MainWindow.GeneralSettings.cs
         void BuildDataSettings(SettingsBuilder b)
         {
             // On an empty list FirstOrDefault returns the default entry, whose File is null, so
@@ -328,7 +328,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // BuildAccountSettings(SettingsBuilder): built from MainWindow.12.cs
+#if REPEAT // BuildAccountSettings(SettingsBuilder): built from MainWindow.GeneralSettings.cs
         void BuildAccountSettings(SettingsBuilder b)
         {
             var e = Entitlements.Current;

@@ -86,7 +86,7 @@ namespace PdfAnnotator
         }
 
         /// <summary>插入图片的目标页：当前选中的对象所在页，没有才用视口页。</summary>
-#if REPEAT // TargetPageForInsert(): built from MainWindow.18.xaml.cs
+#if REPEAT // TargetPageForInsert(): built from MainWindow.PageEditHelpers.cs
         private int TargetPageForInsert()
         {
             var session = ObjectEditSession.Current;
@@ -189,7 +189,7 @@ namespace PdfAnnotator
 
         /// <summary>开源/存源前的释放：没开文档就直接放行；否则先落脏草稿再写库释放锁。
         /// 返回 false = 落库失败，中止操作（绝不用拿锁跳过落库）。</summary>
-#if REPEAT // ReleaseOpenFileForFileOpAsync: the release before a sidebar file operation is MainWindow.16.xaml.cs ReleaseCurrentDocumentForFileOperationAsync
+#if REPEAT // ReleaseOpenFileForFileOpAsync: the release before a sidebar file operation is MainWindow.LoadPdf.cs ReleaseCurrentDocumentForFileOperationAsync
         private async Task<bool> ReleaseOpenFileForFileOpAsync()
         {
             if (HasOpenDocument)
@@ -271,7 +271,7 @@ namespace PdfAnnotator
         }
 
         /// <summary>读页面变动记录。读失败当作没有变动，功能照常可用。</summary>
-#if REPEAT // SafeGetPageChanges(string): built from MainWindow.18.xaml.cs
+#if REPEAT // SafeGetPageChanges(string): built from MainWindow.PageEditHelpers.cs
         private IReadOnlyList<PageChange> SafeGetPageChanges(string key)
         {
             try { return _annotationDb?.GetPageChanges(key) ?? Array.Empty<PageChange>(); }
@@ -280,7 +280,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>文档带着页面变动记录打开时提示处理（本次运行里每份只提示一次）。</summary>
-#if REPEAT // ShowPageChangePromptIfAny(): built from MainWindow.18.xaml.cs
+#if REPEAT // ShowPageChangePromptIfAny(): built from MainWindow.PageEditHelpers.cs
         private void ShowPageChangePromptIfAny()
         {
             var key = _currentFileHash;
@@ -302,7 +302,7 @@ namespace PdfAnnotator
 
         /// <summary>打开词汇本并切到大纲 Tab（提示里的指路入口）。
         /// 词汇本已经开着就激活它。</summary>
-#if REPEAT // OpenLearningMindmap(): built from MainWindow.18.xaml.cs
+#if REPEAT // OpenLearningMindmap(): built from MainWindow.PageEditHelpers.cs
         private void OpenLearningMindmap()
         {
             if (_learningWindow != null) _learningWindow.Activate();
@@ -312,7 +312,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>更新整个章节的目录：只动大纲里本章标题下的子树（不碰别的章）。</summary>
-#if REPEAT // UpdateChapterOutlineAsync(ChapterRow): built from MainWindow.18.xaml.cs
+#if REPEAT // UpdateChapterOutlineAsync(ChapterRow): built from MainWindow.PageEditHelpers.cs
         private async Task UpdateChapterOutlineAsync(ChapterRow row)
         {
             if (string.IsNullOrEmpty(_currentPdfPath) || _annotationDb == null || string.IsNullOrEmpty(_currentFileHash)) return;
@@ -375,7 +375,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>按章节标题 + 起始页在大纲树中定位章节节点。</summary>
-#if REPEAT // FindChapterNode(IEnumerable<PdfOutlineNode>,string,int): built from MainWindow.18.xaml.cs
+#if REPEAT // FindChapterNode(IEnumerable<PdfOutlineNode>,string,int): built from MainWindow.PageEditHelpers.cs
         private static PdfOutlineNode? FindChapterNode(IEnumerable<PdfOutlineNode> nodes, string title, int page)
         {
             foreach (var n in nodes)

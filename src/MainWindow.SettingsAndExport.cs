@@ -62,7 +62,7 @@ namespace PdfAnnotator
             SelectStartupTool();
         }
         /// <summary>启动默认工具。新建窗口要调同一份默认(切换到标注后底色会留上一张已渲染的空白页)</summary>
-#if REPEAT // SelectStartupTool(): built from MainWindow.8.2.xaml.cs
+#if REPEAT // SelectStartupTool(): built from MainWindow.PageInputAndClose.cs
         private void SelectStartupTool()
         {
             // 异步发出：同步写会因 TextSelectMode_Checked 里 DataContext 还在（控件在创建 IVM 之前生成）而空引用；延后执行则 CurrentTool 落在 viewmodel 上
@@ -458,7 +458,7 @@ namespace PdfAnnotator
         /// </summary>
         /// <param name="outputPath">即将写入的文件路径</param>
         /// <returns>true=可以导出(文件不存在或可写)；false=文件被占用，已提示用户</returns>
-#if REPEAT // EnsureOutputWritable(string): built from MainWindow.8.2.xaml.cs
+#if REPEAT // EnsureOutputWritable(string): built from MainWindow.PageInputAndClose.cs
         private bool EnsureOutputWritable(string outputPath)
         {
             // A missing file counts as writable, and no further check is made.

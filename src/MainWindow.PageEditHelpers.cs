@@ -60,7 +60,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // ObjectEditAddText_Click(object,RoutedEventArgs): built from MainWindow.4.cs
+#if REPEAT // ObjectEditAddText_Click(object,RoutedEventArgs): built from MainWindow.ObjectEdit.cs
         private void ObjectEditAddText_Click(object sender, RoutedEventArgs e)
         {
             ObjectEditLayer.ArmAddText(true);
@@ -69,7 +69,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>放弃本次对象修改 / 页面操作：回到刚进入页面时的样子。</summary>
-#if REPEAT // ObjectEditDiscard_Click(object,RoutedEventArgs): built from MainWindow.3.xaml.cs
+#if REPEAT // ObjectEditDiscard_Click(object,RoutedEventArgs): built from MainWindow.PageKeys.cs
         private void ObjectEditDiscard_Click(object sender, RoutedEventArgs e)
         {
             ObjectEditLayer.CommitAllTextEdits();
@@ -82,14 +82,14 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>应用当前所有待应用变更。</summary>
-#if REPEAT // ObjectEditSave_Click(object,RoutedEventArgs): built from MainWindow.3.xaml.cs
+#if REPEAT // ObjectEditSave_Click(object,RoutedEventArgs): built from MainWindow.PageKeys.cs
         private async void ObjectEditSave_Click(object sender, RoutedEventArgs e)
             => await SavePageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEditSession.ToolActive);
 #endif
 
         // ---- 插入图片 ----
 
-#if REPEAT // ObjectEditInsert_Click(object,RoutedEventArgs): built from MainWindow.3.xaml.cs
+#if REPEAT // ObjectEditInsert_Click(object,RoutedEventArgs): built from MainWindow.PageKeys.cs
         private void ObjectEditInsert_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new OpenFileDialog
@@ -124,7 +124,7 @@ namespace PdfAnnotator
         }
 
         /// <summary>把剪贴板里的图片粘进页面。截图工具、网页右键「复制图片」都走这里。</summary>
-#if REPEAT // PasteObjectImage(): built from MainWindow.3.xaml.cs
+#if REPEAT // PasteObjectImage(): built from MainWindow.PageKeys.cs
         private bool PasteObjectImage()
         {
             try
@@ -157,7 +157,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // InsertObjectImageAsync(int,byte[],Point?,int): built from MainWindow.3.xaml.cs (it also takes the armed size)
+#if REPEAT // InsertObjectImageAsync(int,byte[],Point?,int): built from MainWindow.PageKeys.cs (it also takes the armed size)
         private async Task InsertObjectImageAsync(int page, byte[] data, Point? center, int stagger = 0)
         {
             var session = ObjectEditSession.Current;
@@ -191,7 +191,7 @@ namespace PdfAnnotator
 
 
         /// <summary>把页面调整的信号接到学习栏上：未处理条数从数据库取，处理完清掉记录。</summary>
-#if REPEAT // WirePageChangeHandlers(): built from MainWindow.3.xaml.cs
+#if REPEAT // WirePageChangeHandlers(): built from MainWindow.PageKeys.cs
         private void WirePageChangeHandlers()
         {
             LearningPanel.PageChangesProvider = () => _annotationDb == null || string.IsNullOrEmpty(_currentFileHash)
@@ -342,7 +342,7 @@ namespace PdfAnnotator
         /// 用这本书生成目录时保存的那套条件（字号、包含/排除关键词、粗体、编号、取消勾选的条目）
         /// 把本章的候选标题筛一遍，剔掉本章标题本身，再分级建成子目录。
         /// </summary>
-#if REPEAT // BuildChapterChildren(Analysis,GenSettings,string,int): built from MainWindow.3.xaml.cs
+#if REPEAT // BuildChapterChildren(Analysis,GenSettings,string,int): built from MainWindow.PageKeys.cs
         private static List<PdfOutlineNode> BuildChapterChildren(
             OutlineGenerator.Analysis analysis, OutlineGenerator.GenSettings saved,
             string chapterTitle, int chapterPage)
@@ -390,7 +390,7 @@ namespace PdfAnnotator
 
 
         /// <summary>接上页面管理器的「应用」「拆出页面」「退出」。</summary>
-#if REPEAT // InitPageManager(): built from MainWindow.3.xaml.cs
+#if REPEAT // InitPageManager(): built from MainWindow.PageKeys.cs
         private void InitPageManager()
         {
             PageManager.ApplyRequested += async (_, __) => await ApplyPageEditAsync();
@@ -399,7 +399,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // EnterPageManager(): built from MainWindow.3.xaml.cs
+#if REPEAT // EnterPageManager(): built from MainWindow.PageKeys.cs
         private void EnterPageManager()
         {
             if (PageManager.IsOpen) return;
@@ -451,7 +451,7 @@ namespace PdfAnnotator
 
         /// <summary>其他程序把文件拖到本窗口时询问要不要追加到末尾。
         /// 同一时间只问一份：用户没答完时再来就说「忙」，不叠两个对话框。</summary>
-#if REPEAT // HandleExternalMergeAsync(IReadOnlyList<string>): built from MainWindow.6.cs
+#if REPEAT // HandleExternalMergeAsync(IReadOnlyList<string>): built from MainWindow.PageExtract.cs
         private async Task<FileInstanceRegistry.MergeAnswer> HandleExternalMergeAsync(IReadOnlyList<string> sources)
         {
             // Any running edit, save, object edit or missing document answers Busy instead of
@@ -490,7 +490,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>关页面管理器，需要时跳到指定页。</summary>
-#if REPEAT // ExitPageManagerAsync(int): built from MainWindow.6.cs
+#if REPEAT // ExitPageManagerAsync(int): built from MainWindow.PageExtract.cs
         private async Task ExitPageManagerAsync(int? jumpTo)
         {
             // Exit is ignored while an apply is running, so the manager cannot close mid-write.
@@ -504,7 +504,7 @@ namespace PdfAnnotator
 
         /// <summary>打开其他文件前调用：管理器里有未应用的改动就问一声，同意后丢掉并关掉管理器。
         /// 返回 false = 用户没同意，让调用方停下。</summary>
-#if REPEAT // LeavePageManagerForNavigationAsync(): built from MainWindow.6.cs
+#if REPEAT // LeavePageManagerForNavigationAsync(): built from MainWindow.PageExtract.cs
         private async Task<bool> LeavePageManagerForNavigationAsync()
         {
             // While an apply is running, navigation is refused outright rather than asked about.

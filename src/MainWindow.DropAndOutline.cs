@@ -191,7 +191,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ToggleToolbarCollapse(): built from MainWindow.12.xaml.cs
+#if REPEAT // ToggleToolbarCollapse(): built from MainWindow.PanelEvents.cs
         private void ToggleToolbarCollapse()
         {
             if (DraggableToolbar == null || ToolbarItemsPanel == null) return;
@@ -263,7 +263,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // ThemeToggleButton_Click(object,RoutedEventArgs): built from MainWindow.12.xaml.cs
+#if REPEAT // ThemeToggleButton_Click(object,RoutedEventArgs): built from MainWindow.PanelEvents.cs
         private void ThemeToggleButton_Click(object sender, RoutedEventArgs e)
         {
             ToggleThemeManually();
@@ -271,7 +271,7 @@ namespace PdfAnnotator
 #endif
 
         // 根据当前主题更新工具栏按钮图标，并给按钮挂提示
-#if REPEAT // UpdateToolbarThemeIcon(): built from MainWindow.12.xaml.cs
+#if REPEAT // UpdateToolbarThemeIcon(): built from MainWindow.PanelEvents.cs
         public void UpdateToolbarThemeIcon()
         {
             if (ThemeToggleButton == null) return;
@@ -293,7 +293,7 @@ namespace PdfAnnotator
 #endif
 
         // 更新所有PDF页面的反色效果
-#if REPEAT // UpdateAllPdfInvertEffects(): built from MainWindow.12.xaml.cs
+#if REPEAT // UpdateAllPdfInvertEffects(): built from MainWindow.PanelEvents.cs
         public void UpdateAllPdfInvertEffects()
         {
             try
@@ -318,7 +318,7 @@ namespace PdfAnnotator
         }
 #endif
         
-#if REPEAT // MainWindow_DragEnter(object,DragEventArgs): built from MainWindow.12.xaml.cs
+#if REPEAT // MainWindow_DragEnter(object,DragEventArgs): built from MainWindow.PanelEvents.cs
         private void MainWindow_DragEnter(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -343,7 +343,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // MainWindow_DragOver(object,DragEventArgs): built from MainWindow.12.xaml.cs
+#if REPEAT // MainWindow_DragOver(object,DragEventArgs): built from MainWindow.PanelEvents.cs
         private void MainWindow_DragOver(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -408,7 +408,7 @@ namespace PdfAnnotator
             e.Handled = true;
         }
 
-#if REPEAT // FileBrowserPanel_FileOpened(object,string): built from MainWindow.12.xaml.cs
+#if REPEAT // FileBrowserPanel_FileOpened(object,string): built from MainWindow.PanelEvents.cs
         private void FileBrowserPanel_FileOpened(object sender, string filePath)
         {
             // The file must exist and end in .pdf, compared case-insensitively. Anything else is
@@ -421,7 +421,7 @@ namespace PdfAnnotator
 #endif
 
         // ===== 侧边栏支持 =====
-#if REPEAT // SidebarTab_Checked(object,RoutedEventArgs): built from MainWindow.12.xaml.cs
+#if REPEAT // SidebarTab_Checked(object,RoutedEventArgs): built from MainWindow.PanelEvents.cs
         private void SidebarTab_Checked(object sender, RoutedEventArgs e)
         {
             // 三个 header tab 收 Checked：文件 / 大纲 / 搜索；同一时刻只有一块内容可见
@@ -447,7 +447,7 @@ namespace PdfAnnotator
 #endif
 
         // 搜索栏：回车重跑或跳下一条 / 点行跳转 / 翻页 / × 收搜索
-#if REPEAT // SearchResultsPanel_SearchRequested(object,string): built from MainWindow.12.xaml.cs
+#if REPEAT // SearchResultsPanel_SearchRequested(object,string): built from MainWindow.PanelEvents.cs
         private void SearchResultsPanel_SearchRequested(object sender, string query)
         {
             // Ordinal comparison means a change only in letter case starts a new search instead of
@@ -459,20 +459,20 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SearchResultsPanel_ResultActivated(object,int): built from MainWindow.12.xaml.cs
+#if REPEAT // SearchResultsPanel_ResultActivated(object,int): built from MainWindow.PanelEvents.cs
         private void SearchResultsPanel_ResultActivated(object sender, int index) => GoToSearchMatch(index);
 #endif
 
-#if REPEAT // SearchResultsPanel_SearchCleared(object,EventArgs): built from MainWindow.12.xaml.cs
+#if REPEAT // SearchResultsPanel_SearchCleared(object,EventArgs): built from MainWindow.PanelEvents.cs
         private void SearchResultsPanel_SearchCleared(object sender, EventArgs e) => CloseSearchPanel();
 #endif
 
-#if REPEAT // SearchResultsPanel_NavigateStepRequested(object,int): built from MainWindow.12.xaml.cs
+#if REPEAT // SearchResultsPanel_NavigateStepRequested(object,int): built from MainWindow.PanelEvents.cs
         private void SearchResultsPanel_NavigateStepRequested(object sender, int direction) => NavigateSearch(direction);
 #endif
 
         // ===== 文档大纲 =====
-#if REPEAT // LoadDocumentOutline(): built from MainWindow.12.xaml.cs
+#if REPEAT // LoadDocumentOutline(): built from MainWindow.PanelEvents.cs
         private void LoadDocumentOutline()
         {
             if (DocumentOutlinePanel == null) return;
@@ -533,7 +533,7 @@ namespace PdfAnnotator
 #endif
 
         // 大纲 tab 上的「已编辑」标记：只有用户改过的大纲才显示
-#if REPEAT // UpdateOutlineEditedMark(): built from MainWindow.12.xaml.cs
+#if REPEAT // UpdateOutlineEditedMark(): built from MainWindow.PanelEvents.cs
         private void UpdateOutlineEditedMark()
         {
             if (OutlineEditedMark == null) return;
@@ -550,7 +550,7 @@ namespace PdfAnnotator
         }
 
         // 新增书签时的插入位置：当前页、页内位置与选中文字
-#if REPEAT // GetOutlineInsertContext(): built from MainWindow.12.xaml.cs
+#if REPEAT // GetOutlineInsertContext(): built from MainWindow.PanelEvents.cs
         private OutlineInsertContext GetOutlineInsertContext()
         {
             if (_pages.Count == 0) return null;
@@ -564,7 +564,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // DocumentOutlinePanel_OutlineEdited(object,EventArgs): built from MainWindow.12.xaml.cs
+#if REPEAT // DocumentOutlinePanel_OutlineEdited(object,EventArgs): built from MainWindow.PanelEvents.cs
         private void DocumentOutlinePanel_OutlineEdited(object sender, EventArgs e)
         {
             UpdateOutlineEditedMark();
@@ -588,7 +588,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // DocumentOutlinePanel_RestoreOriginalRequested(object,EventArgs): built from MainWindow.12.xaml.cs
+#if REPEAT // DocumentOutlinePanel_RestoreOriginalRequested(object,EventArgs): built from MainWindow.PanelEvents.cs
         private void DocumentOutlinePanel_RestoreOriginalRequested(object sender, EventArgs e)
         {
             if (!string.IsNullOrEmpty(_currentFileHash) && _annotationDb != null)
@@ -662,7 +662,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // CountOutlineNodes(List<PdfOutlineNode>): built from MainWindow.12.xaml.cs
+#if REPEAT // CountOutlineNodes(List<PdfOutlineNode>): built from MainWindow.PanelEvents.cs
         private static int CountOutlineNodes(List<PdfOutlineNode> nodes)
         {
             // Counts every node at all depths. For example, two chapters with three sections each
@@ -671,7 +671,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // DocumentOutlinePanel_NavigateRequested(object,PdfOutlineNode): built from MainWindow.12.xaml.cs
+#if REPEAT // DocumentOutlinePanel_NavigateRequested(object,PdfOutlineNode): built from MainWindow.PanelEvents.cs
         private void DocumentOutlinePanel_NavigateRequested(object sender, PdfOutlineNode node)
         {
             // Bookmarks that point outside the loaded pages, such as unresolved or negative

@@ -148,7 +148,7 @@ namespace PdfAnnotator
             SaveAnnotations(showMessage: true, inBackground: false); // 同步保存：等待完成，避免丢失
         }
 
-#if REPEAT // MarkAnnotationsDirty(): built from MainWindow.9.xaml.cs
+#if REPEAT // MarkAnnotationsDirty(): built from MainWindow.ShapeDrawing.cs
         private void MarkAnnotationsDirty() { if (!_suppressAnnotationDirty) _annotationsDirty = true; }
 #endif
 
@@ -355,7 +355,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // LoadAnnotations_Click(object,RoutedEventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // LoadAnnotations_Click(object,RoutedEventArgs): built from MainWindow.DocumentPages.cs
         private void LoadAnnotations_Click(object sender, RoutedEventArgs e)
         {
             LoadAnnotationsAuto();   // 走共享方法，避免与自动加载逻辑重复
@@ -365,7 +365,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 把 PDF 里嵌入的笔画导入结果写进标注数据库（同步）。
         /// </summary>
-#if REPEAT // ImportEmbeddedStrokes(AnnotationDatabase,string,string,int): built from MainWindow.10.xaml.cs
+#if REPEAT // ImportEmbeddedStrokes(AnnotationDatabase,string,string,int): built from MainWindow.DocumentPages.cs
         private static void ImportEmbeddedStrokes(AnnotationDatabase db, string key,
                                                   string filePath, int pageCount)
         {
@@ -428,7 +428,7 @@ namespace PdfAnnotator
             finally { _suppressAnnotationDirty = false; _annotationsDirty = false; }
         }
 
-#if REPEAT // LoadAnnotationsFromDatabase(Dictionary<int,(StrokeCollection,int)>): built from MainWindow.10.xaml.cs
+#if REPEAT // LoadAnnotationsFromDatabase(Dictionary<int,(StrokeCollection,int)>): built from MainWindow.DocumentPages.cs
         private void LoadAnnotationsFromDatabase(Dictionary<int, (StrokeCollection strokes, int rotation)>? prefetchedAnnotations = null)
         {
             if (_annotationDb == null || string.IsNullOrEmpty(_currentFileHash))
@@ -481,7 +481,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // LoadAnnotationsFromLegacyFolder(): built from MainWindow.10.xaml.cs
+#if REPEAT // LoadAnnotationsFromLegacyFolder(): built from MainWindow.DocumentPages.cs
         private void LoadAnnotationsFromLegacyFolder()
         {
             string annotationsFolder = _currentPdfPath + ".annotations";
@@ -519,7 +519,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // AutoSave_Tick(object,EventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // AutoSave_Tick(object,EventArgs): built from MainWindow.DocumentPages.cs
         private void AutoSave_Tick(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(_currentPdfPath)) return;
@@ -533,7 +533,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 粗算某页位图的字节估算：页宽 × 页高 × 4（RGBA32），作为缓存上限的保守估计。
         /// </summary>
-#if REPEAT // EstimatePageImageBytes(PdfPageViewModel): built from MainWindow.10.xaml.cs
+#if REPEAT // EstimatePageImageBytes(PdfPageViewModel): built from MainWindow.DocumentPages.cs
         private static long EstimatePageImageBytes(PdfPageViewModel vm)
         {
             double w = Math.Max(1, vm.PageWidth);
@@ -544,7 +544,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // VisibilityCheck_Tick(object,EventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // VisibilityCheck_Tick(object,EventArgs): built from MainWindow.DocumentPages.cs
         private void VisibilityCheck_Tick(object sender, EventArgs e)
         {
             if (MainScrollViewer == null || _pages.Count == 0 || _isDrawing) return;
@@ -839,7 +839,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // PageInputBox_GotKeyboardFocus(object,KeyboardFocusChangedEventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // PageInputBox_GotKeyboardFocus(object,KeyboardFocusChangedEventArgs): built from MainWindow.DocumentPages.cs
         private void PageInputBox_GotKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
         {
             // 获得焦点时选中所有文本
@@ -848,14 +848,14 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // PageInputBox_LostKeyboardFocus(object,KeyboardFocusChangedEventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // PageInputBox_LostKeyboardFocus(object,KeyboardFocusChangedEventArgs): built from MainWindow.DocumentPages.cs
         private void PageInputBox_LostKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
         {
             RevertPageInput();
         }
 #endif
 
-#if REPEAT // PageInputBox_PreviewTextInput(object,TextCompositionEventArgs): built from MainWindow.10.xaml.cs
+#if REPEAT // PageInputBox_PreviewTextInput(object,TextCompositionEventArgs): built from MainWindow.DocumentPages.cs
         private void PageInputBox_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
             // 只允许输入数字

@@ -551,7 +551,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 比较两组笔画：数量、首尾点、颜色、粗细以及文本框/高亮数据
         /// </summary>
-#if REPEAT // AreStrokesEqual(StrokeCollection,StrokeCollection): built from MainWindow.7.2.xaml.cs
+#if REPEAT // AreStrokesEqual(StrokeCollection,StrokeCollection): built from MainWindow.AnnotationSave.cs
         private bool AreStrokesEqual(StrokeCollection first, StrokeCollection second)
         {
             if (first.Count != second.Count)
@@ -586,7 +586,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // Undo_Click(object,RoutedEventArgs): built from MainWindow.7.2.xaml.cs
+#if REPEAT // Undo_Click(object,RoutedEventArgs): built from MainWindow.AnnotationSave.cs
         private void Undo_Click(object sender, RoutedEventArgs e)
         {
             // While the object edit tool is active, undo and redo act on its own history instead
@@ -600,7 +600,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // Redo_Click(object,RoutedEventArgs): built from MainWindow.7.2.xaml.cs
+#if REPEAT // Redo_Click(object,RoutedEventArgs): built from MainWindow.AnnotationSave.cs
         private void Redo_Click(object sender, RoutedEventArgs e)
         {
             if (ObjectEditSession.ToolActive)
@@ -612,7 +612,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // GetCurrentPageViewModel(): built from MainWindow.7.2.xaml.cs
+#if REPEAT // GetCurrentPageViewModel(): built from MainWindow.AnnotationSave.cs
         private PdfPageViewModel GetCurrentPageViewModel()
         {
             if (MainScrollViewer == null || _pages.Count == 0)
@@ -626,7 +626,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // GetCurrentInkCanvas(): built from MainWindow.7.2.xaml.cs
+#if REPEAT // GetCurrentInkCanvas(): built from MainWindow.AnnotationSave.cs
         private InkCanvas GetCurrentInkCanvas()
         {
             PdfPageViewModel page = GetCurrentPageViewModel();
@@ -666,7 +666,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // FindInkCanvas(PdfPageViewModel): built from MainWindow.7.2.xaml.cs
+#if REPEAT // FindInkCanvas(PdfPageViewModel): built from MainWindow.AnnotationSave.cs
         private InkCanvas FindInkCanvas(PdfPageViewModel page)
         {
             // Only a ContentPresenter container is accepted. Any other container type returns
@@ -678,7 +678,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SaveAnnotations_Click(object,RoutedEventArgs): built from MainWindow.7.2.xaml.cs
+#if REPEAT // SaveAnnotations_Click(object,RoutedEventArgs): built from MainWindow.AnnotationSave.cs
         private void SaveAnnotations_Click(object sender, RoutedEventArgs e)
         {
             SaveMarksCommand();
@@ -697,7 +697,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 异常兜底时保存标注；返回保存后是否已无未保存的改动
         /// </summary>
-#if REPEAT // SaveAnnotationsForProblem(): built from MainWindow.7.2.xaml.cs
+#if REPEAT // SaveAnnotationsForProblem(): built from MainWindow.AnnotationSave.cs
         internal bool SaveAnnotationsForProblem()
         {
             try
@@ -715,7 +715,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // SaveAnnotations(bool,bool): built from MainWindow.7.2.xaml.cs
+#if REPEAT // SaveAnnotations(bool,bool): built from MainWindow.AnnotationSave.cs
         private void SaveAnnotations(bool showMessage = false, bool inBackground = false)
         {
             // 后台自动保存时不提交文本框
@@ -761,7 +761,7 @@ namespace PdfAnnotator
 #endif
 
         // 将标注保存到统一数据库
-#if REPEAT // SaveAnnotationsToDatabase(bool,bool): built from MainWindow.7.2.xaml.cs
+#if REPEAT // SaveAnnotationsToDatabase(bool,bool): built from MainWindow.AnnotationSave.cs
         private void SaveAnnotationsToDatabase(bool showMessage, bool inBackground = false)
         {
             if (_annotationDb == null || string.IsNullOrEmpty(_currentFileHash) || string.IsNullOrEmpty(_currentPdfPath))

@@ -25,7 +25,7 @@ namespace PdfAnnotator
         /// 绘制表格调试框 + 格线网格（仅"调试"模式下调用）。
         /// tableRects: 模型框 (x,y,w,h)；cells: 格线网格；scale: 像素/PDF坐标的比。
         /// </summary>
-#if REPEAT // DrawTableDebug(int,List<(double,double,double,double)>,List<TableCell>,double): built from MainWindow.OCA.cs
+#if REPEAT // DrawTableDebug(int,List<(double,double,double,double)>,List<TableCell>,double): built from MainWindow.PagePositioning.cs
         private void DrawTableDebug(int pageIndex,
             List<(double x, double y, double w, double h)> tableRects,
             List<TableCell> cells, double scale)
@@ -188,7 +188,7 @@ namespace PdfAnnotator
 
         #region 关于 / 快捷键 / 无文档提示
 
-#if REPEAT // ShowAboutDialog(): built from MainWindow.OCA.cs
+#if REPEAT // ShowAboutDialog(): built from MainWindow.PagePositioning.cs
         private void ShowAboutDialog()
         {
             var dialog = new AboutWindow { Owner = this };
@@ -197,7 +197,7 @@ namespace PdfAnnotator
 #endif
 
         /// <summary>Alt+数字快捷工具需要文档；没有时轻提示而不是静默无反应。</summary>
-#if REPEAT // ToastNeedDocument(): built from MainWindow.OCA.cs
+#if REPEAT // ToastNeedDocument(): built from MainWindow.PagePositioning.cs
         private void ToastNeedDocument()
         {
             Toast.Show(T("请先打开一个 PDF 文件"), ToastKind.Warning,
@@ -208,7 +208,7 @@ namespace PdfAnnotator
         #endregion
 
         #region 文件操作
-#if REPEAT // OpenPdf_Click(object,RoutedEventArgs): built from MainWindow.OCA.cs
+#if REPEAT // OpenPdf_Click(object,RoutedEventArgs): built from MainWindow.PagePositioning.cs
         private void OpenPdf_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog dialog = new OpenFileDialog
@@ -224,7 +224,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // LoadPdf(string): built from MainWindow.16.xaml.cs
+#if REPEAT // LoadPdf(string): built from MainWindow.LoadPdf.cs
         private async void LoadPdf(string filePath)
         {
             try
@@ -313,7 +313,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 预加载缓存的页面图片（仅解码，不触发 PDF 渲染）
         /// </summary>
-#if REPEAT // PreloadCachedPages(List<int>): built from MainWindow.OCA.cs
+#if REPEAT // PreloadCachedPages(List<int>): built from MainWindow.PagePositioning.cs
         private void PreloadCachedPages(List<int> pageIndices)
         {
             Logger.Log($"[PDF加载] 开始预加载 {pageIndices.Count} 个缓存页面: [{string.Join(", ", pageIndices.Select(p => p + 1))}]");
@@ -342,7 +342,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 【页卡】页面栈面板：容器生成前为空，首次取到面板后缓存。
         /// </summary>
-#if REPEAT // GetPagesPanel(): built from MainWindow.OCA.cs
+#if REPEAT // GetPagesPanel(): built from MainWindow.PagePositioning.cs
         private PageStackPanel GetPagesPanel()
         {
             // The panel is cached on the first successful lookup. Until the item containers exist
@@ -358,7 +358,7 @@ namespace PdfAnnotator
         /// 【页卡】返回页面栈面板当且仅当它已有高度。
         /// 面板尚未完成布局时 ExtentHeight 为 0，此时返回 null。
         /// </summary>
-#if REPEAT // ReadyPagesPanel(): built from MainWindow.OCA.cs
+#if REPEAT // ReadyPagesPanel(): built from MainWindow.PagePositioning.cs
         private PageStackPanel ReadyPagesPanel()
         {
             var panel = GetPagesPanel();
@@ -372,7 +372,7 @@ namespace PdfAnnotator
         /// 【页卡】按布局面板的几何索引把目标页顶滚到视口顶端。面板未就绪
         /// 时返回 false，调用方按所处阶段选择回退路径。
         /// </summary>
-#if REPEAT // TryBringPageIntoView(int): built from MainWindow.OCA.cs
+#if REPEAT // TryBringPageIntoView(int): built from MainWindow.PagePositioning.cs
         private bool TryBringPageIntoView(int pageIndex)
         {
             var panel = ReadyPagesPanel();
@@ -385,7 +385,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 滚动到指定页面
         /// </summary>
-#if REPEAT // ScrollToPage(int): built from MainWindow.OCA.cs
+#if REPEAT // ScrollToPage(int): built from MainWindow.PagePositioning.cs
         private void ScrollToPage(int pageIndex)
         {
             if (MainScrollViewer == null || pageIndex < 0 || pageIndex >= _pages.Count) return;
@@ -419,7 +419,7 @@ namespace PdfAnnotator
         /// 滚动到指定页面（带页内偏移）。
         /// 用几何索引瞬时给出目标偏移，随后校核；未到位时转入重试逼近。
         /// </summary>
-#if REPEAT // ScrollToPageWithOffset(int,double): built from MainWindow.OCA.cs
+#if REPEAT // ScrollToPageWithOffset(int,double): built from MainWindow.PagePositioning.cs
         private void ScrollToPageWithOffset(int pageIndex, double scrollOffset)
         {
             if (MainScrollViewer == null || pageIndex < 0 || pageIndex >= _pages.Count) return;
@@ -487,7 +487,7 @@ namespace PdfAnnotator
         /// 滚动到页内偏移。
         /// 逐次等待目标页容器实例化，再将其页顶移动到视口顶端以下 scrollOffset 处。
         /// </summary>
-#if REPEAT // TryPrecisePositioningAsync(int,double,int): built from MainWindow.OCA.cs
+#if REPEAT // TryPrecisePositioningAsync(int,double,int): built from MainWindow.PagePositioning.cs
         private async Task TryPrecisePositioningAsync(int pageIndex, double scrollOffset, int generation)
         {
             try
@@ -583,7 +583,7 @@ namespace PdfAnnotator
         /// 解除目标页保持。目标页保持只服务程序发起的打开恢复与明确定位类入口，
         /// 用户的滚动、缩放意图一到即放手。
         /// </summary>
-#if REPEAT // ReleaseRestoreTarget(string): built from MainWindow.OCA.cs
+#if REPEAT // ReleaseRestoreTarget(string): built from MainWindow.PagePositioning.cs
         private void ReleaseRestoreTarget(string reason)
         {
             if (_restoreTargetActive)
@@ -598,7 +598,7 @@ namespace PdfAnnotator
         /// <summary>
         /// 滚动到精确的滚动位置值
         /// </summary>
-#if REPEAT // ScrollToExactPosition(double): built from MainWindow.OCA.cs
+#if REPEAT // ScrollToExactPosition(double): built from MainWindow.PagePositioning.cs
         private void ScrollToExactPosition(double scrollOffset)
         {
             if (MainScrollViewer == null) return;
@@ -809,7 +809,7 @@ namespace PdfAnnotator
             UpdateAllTextSelectionLayersHitTest();
         }
 
-#if REPEAT // PenMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // PenMode_Checked(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
         private void PenMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -862,7 +862,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // HighlighterMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // HighlighterMode_Checked(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
         private void HighlighterMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -909,7 +909,7 @@ namespace PdfAnnotator
             }
         }
 
-#if REPEAT // RegionAskMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // RegionAskMode_Checked(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
         private void RegionAskMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -933,7 +933,7 @@ namespace PdfAnnotator
                 ExitRegionSelectMode();
         }
 
-#if REPEAT // RectMode_Checked(object,RoutedEventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // RectMode_Checked(object,RoutedEventArgs): built from MainWindow.ToolModes.cs
         private void RectMode_Checked(object sender, RoutedEventArgs e)
         {
             _isMoveMode = false;
@@ -989,7 +989,7 @@ namespace PdfAnnotator
             if (RectOptionsPanel != null) RectOptionsPanel.IsOpen = false;
         }
 
-#if REPEAT // RectOptionsPanel_Opened(object,EventArgs): built from MainWindow.7.xaml.cs
+#if REPEAT // RectOptionsPanel_Opened(object,EventArgs): built from MainWindow.ToolModes.cs
         private void RectOptionsPanel_Opened(object sender, EventArgs e)
         {
             UpdateRecentColorsPanel(RectRecentColorsPanel, _settings.RectRecentColors, "RectColor", RectColor_Changed);

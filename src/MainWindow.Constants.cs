@@ -38,18 +38,18 @@ public partial class MainWindow : Window
     /// Both titles must pass through this before comparing, or differing whitespace makes equal
     /// titles unequal.
     /// </summary>
-#if REPEAT // StripWhitespace(string): built from MainWindow.13.xaml.cs
+#if REPEAT // StripWhitespace(string): built from MainWindow.StaticData.cs
     internal static string StripWhitespace(string s) => new string(s.Where(ch => !char.IsWhiteSpace(ch)).ToArray()); // 比较标题前抹掉所有空白(半角/全角/制表符),两边同一口径
 #endif
     // 这一会儿的精读:不按墙钟、按活动算 —— 间歇超过这个数不算进去(吃饭去了/人走开了)。
     private static readonly TimeSpan ReadingIdleLimit = TimeSpan.FromMinutes(5);
 
-#if REPEAT // FindResourceOrNull(string): built from MainWindow.13.xaml.cs
+#if REPEAT // FindResourceOrNull(string): built from MainWindow.StaticData.cs
     private object? FindResourceOrNull(string key) => TryFindResource(key);
 #endif
 
     // 顶栏里算进首屏的按钮。
-#if REPEAT // DefaultPinned: built from MainWindow.13.xaml.cs
+#if REPEAT // DefaultPinned: built from MainWindow.StaticData.cs
     private static readonly string[] DefaultPinned =
         { "sidebar", "select", "regionAsk", "translate", "book", "pen", "highlighter", "rect", "textbox", "eraser", "edit" };
 #endif
@@ -61,15 +61,15 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly Guid ShapeKindProperty = new("7C1E3B2A-5D64-4F0B-9A8E-2B6C0D1E4F53");
 
-#if REPEAT // IsOn(ToggleButton): built from MainWindow.13.xaml.cs
+#if REPEAT // IsOn(ToggleButton): built from MainWindow.StaticData.cs
     internal static bool IsOn(System.Windows.Controls.Primitives.ToggleButton t) => t.IsChecked == true;
 #endif
 
-#if REPEAT // _isDarkTheme: built from MainWindow.13.xaml.cs
+#if REPEAT // _isDarkTheme: built from MainWindow.StaticData.cs
     private static bool _isDarkTheme;
 #endif
 
-#if REPEAT // GetSurfaceColor(): built from MainWindow.13.xaml.cs
+#if REPEAT // GetSurfaceColor(): built from MainWindow.StaticData.cs
     private System.Windows.Media.Color? GetSurfaceColor()
     {
         var res = TryFindResource("SurfaceColor");
@@ -79,13 +79,13 @@ public partial class MainWindow : Window
     private static readonly TimeSpan RestoreHoldMaxDuration = TimeSpan.FromSeconds(5);
 
     // Word / Chrome 那套缩放档位
-#if REPEAT // ZoomLadder: built from MainWindow.13.xaml.cs
+#if REPEAT // ZoomLadder: built from MainWindow.StaticData.cs
     private static readonly double[] ZoomLadder = { 0.25, 0.33, 0.5, 0.67, 0.75, 0.9, 1, 1.1, 1.25, 1.5, 1.75, 2, 2.5, 3 };
 #endif
     // 历史记录的一条:标题取自文件名去掉扩展名(文件名本身就是当时那篇文章的标题),
     // Page 是读到第几页就停在哪儿,PageCount 用来算进度、判断是不是读完了。
 
-#if REPEAT // HomeBook: built from MainWindow.13.xaml.cs
+#if REPEAT // HomeBook: built from MainWindow.StaticData.cs
     private sealed class HomeBook : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler? PropertyChanged;

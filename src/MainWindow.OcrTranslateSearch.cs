@@ -493,14 +493,14 @@ namespace PdfAnnotator
             });
         }
 
-#if REPEAT // TranslationManager_Completed(): built from MainWindow.6.2.xaml.cs
+#if REPEAT // TranslationManager_Completed(): built from MainWindow.TranslationCanvas.cs
         private void TranslationManager_Completed()
         {
             Dispatcher.InvokeAsync(() => TranslationProgressPanel.Visibility = Visibility.Collapsed);
         }
 #endif
 
-#if REPEAT // TranslationCanvas_Loaded(object,RoutedEventArgs): built from MainWindow.6.2.xaml.cs
+#if REPEAT // TranslationCanvas_Loaded(object,RoutedEventArgs): built from MainWindow.TranslationCanvas.cs
         private void TranslationCanvas_Loaded(object sender, RoutedEventArgs e)
         {
             if (sender is not Canvas canvas) return;
@@ -519,7 +519,7 @@ namespace PdfAnnotator
 
         /// <summary>刷新所有页的覆盖层可见性（开关时调用）。</summary>
 
-#if REPEAT // UpdateAllTranslationCanvases(): built from MainWindow.6.2.xaml.cs
+#if REPEAT // UpdateAllTranslationCanvases(): built from MainWindow.TranslationCanvas.cs
         private void UpdateAllTranslationCanvases()
         {
             for (int i = 0; i < _pages.Count; i++)
@@ -533,7 +533,7 @@ namespace PdfAnnotator
         }
 #endif
 
-#if REPEAT // UpdateTranslationCanvas(Canvas,PdfPageViewModel): built from MainWindow.6.2.xaml.cs
+#if REPEAT // UpdateTranslationCanvas(Canvas,PdfPageViewModel): built from MainWindow.TranslationCanvas.cs
         private void UpdateTranslationCanvas(Canvas canvas, PdfPageViewModel vm)
         {
             // Turning off only collapses the canvas. Tag is kept, so turning on again with the

@@ -14,10 +14,10 @@ namespace PdfAnnotator
 {
     public partial class MainWindow : Window
     {
-#if REPEAT // DefaultPdfCheckInterval: built from MainWindow.10.2.xaml.cs
+#if REPEAT // DefaultPdfCheckInterval: built from MainWindow.Constants.cs
         private static readonly TimeSpan DefaultPdfCheckInterval = TimeSpan.FromDays(30);
 #endif
-#if REPEAT // ReadingIdleLimit: built from MainWindow.10.2.xaml.cs
+#if REPEAT // ReadingIdleLimit: built from MainWindow.Constants.cs
         private static readonly TimeSpan ReadingIdleLimit = TimeSpan.FromMinutes(5);
 #endif
         private static readonly string[] ShapeKinds = { "rect", "ellipse", "arrow", "check", "cross" };
@@ -46,11 +46,11 @@ namespace PdfAnnotator
             "undo", "redo", "edit", "rotateLeft", "rotateRight", "pages", "export",
         };
 
-#if REPEAT // ToolbarFadeDelay: built from MainWindow.10.2.xaml.cs
+#if REPEAT // ToolbarFadeDelay: built from MainWindow.Constants.cs
         private static readonly TimeSpan ToolbarFadeDelay = TimeSpan.FromSeconds(5);
 #endif
 
-#if REPEAT // ShapeKindProperty: built from MainWindow.10.2.xaml.cs
+#if REPEAT // ShapeKindProperty: built from MainWindow.Constants.cs
         private static readonly Guid ShapeKindProperty = new("7C1E3B2A-5D64-4F0B-9A8E-2B6C0D1E4F53");
 #endif
 
@@ -131,7 +131,7 @@ namespace PdfAnnotator
             public nint Handle { get; }
         }
 
-#if REPEAT // ToolbarFeature: built from MainWindow.10.2.xaml.cs
+#if REPEAT // ToolbarFeature: built from MainWindow.Constants.cs
         private sealed record ToolbarFeature(
             string Id,
             int Group,
@@ -143,7 +143,7 @@ namespace PdfAnnotator
             Func<bool>? IsEnabled = null);
 #endif
 
-#if REPEAT // SearchMatch: built from MainWindow.10.2.xaml.cs
+#if REPEAT // SearchMatch: built from MainWindow.Constants.cs
         private class SearchMatch
         {
             public int PageIndex;
@@ -157,7 +157,7 @@ namespace PdfAnnotator
 
         private static bool _isDarkTheme = false;
 
-#if REPEAT // RestoreHoldMaxDuration: built from MainWindow.10.2.xaml.cs
+#if REPEAT // RestoreHoldMaxDuration: built from MainWindow.Constants.cs
         private static readonly TimeSpan RestoreHoldMaxDuration = TimeSpan.FromSeconds(5);
 #endif
 

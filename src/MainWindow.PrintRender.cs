@@ -179,7 +179,7 @@ public partial class MainWindow
     }
 #endif
 
-#if REPEAT // Print_Click(object,RoutedEventArgs): built from MainWindow.7.cs (the print window with preview and options)
+#if REPEAT // Print_Click(object,RoutedEventArgs): built from MainWindow.PageRotation.cs (the print window with preview and options)
     private void Print_Click(object sender, RoutedEventArgs e)
     {
         // Commits any open text box into the ink layer before anything reads the pages.
