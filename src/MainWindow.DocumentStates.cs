@@ -411,24 +411,24 @@ namespace PdfAnnotator
             /// <summary>
             /// The first pass gets an empty set as its fourth argument. Pages whose rendered output
             /// then differs are added to the set and the edits are applied again from the original
-            /// file with that set passed in. The result is the union of both passes plus the
-            /// mismatched pages, sorted ascending.
+            /// file with that set passed in. The result, the pages left as they were, is the union of
+            /// both passes plus the mismatched pages, sorted ascending.
             /// </summary>
             internal List<int> ApplyObjectEdits()
             {
-                var changed = new HashSet<int>(PdfAnnotator.Engine.PdfObjectWriter.Apply(this.result.state.path, this.result.state.tempEdit, this.edits, new HashSet<int>(), Logger.Log));
+                var unchanged = new HashSet<int>(PdfAnnotator.Engine.PdfObjectWriter.Apply(this.result.state.path, this.result.state.tempEdit, this.edits, new HashSet<int>(), Logger.Log));
                 // CancellationToken.None: this comparison cannot be cancelled from here.
-                List<int> mismatched = PdfAnnotator.Engine.PdfObjectWriter.FindMismatchedPages(this.result.state.path, this.result.state.tempEdit, this.edits, changed, System.Threading.CancellationToken.None);
+                List<int> mismatched = PdfAnnotator.Engine.PdfObjectWriter.FindMismatchedPages(this.result.state.path, this.result.state.tempEdit, this.edits, unchanged, System.Threading.CancellationToken.None);
                 if (mismatched.Count > 0)
                 {
                     // Page numbers are logged one-based.
                     Logger.Log("[对象编辑] 渲染比对不一致，保持原样的页：" + string.Join(",", from p in mismatched
                                                                                         select (p + 1)));
-                    changed.UnionWith(mismatched);
-                    changed.UnionWith(PdfAnnotator.Engine.PdfObjectWriter.Apply(this.result.state.path, this.result.state.tempEdit, this.edits, changed, Logger.Log));
+                    unchanged.UnionWith(mismatched);
+                    unchanged.UnionWith(PdfAnnotator.Engine.PdfObjectWriter.Apply(this.result.state.path, this.result.state.tempEdit, this.edits, unchanged, Logger.Log));
                 }
 
-                return (from p in changed
+                return (from p in unchanged
                         orderby p
                         select p).ToList<int>();
             }
