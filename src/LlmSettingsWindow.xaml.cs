@@ -589,12 +589,7 @@ public partial class LlmSettingsWindow : Window
         // A blank name keeps the old one, so a profile never ends up nameless.
         var newName = NameBox.Text.Trim();
         if (newName.Length > 0 && newName != _editing.Name && _profiles.All(p => ReferenceEquals(p, _editing) || p.Name != newName))
-        {
-            var old = _editing.Name;
-            _editing.Name = newName;
-            if (_defaultProfileName == old) _defaultProfileName = newName;
-            foreach (var r in _routes.Values.Where(r => r.ProfileName == old)) r.ProfileName = newName;
-        }
+            RenameEditing(newName);
         _editing.BaseUrl = UrlBox.Text.Trim();
         // The key is protected again on every commit from whatever is in the PasswordBox.
         _editing.ApiKeyProtected = AppSettings.ProtectKey(KeyBox.Password.Trim());
@@ -662,12 +657,17 @@ public partial class LlmSettingsWindow : Window
             NameBox.Text = _editing.Name;
             return;
         }
-        var old = _editing.Name;
+        RenameEditing(newName);
+        RefreshProfileList(newName);
+    }
+
+    private void RenameEditing(string newName)
+    {
+        var old = _editing!.Name;
         _editing.Name = newName;
         if (_defaultProfileName == old) _defaultProfileName = newName;
         // Routes and the default follow the rename, so they keep pointing at this profile.
         foreach (var r in _routes.Values.Where(r => r.ProfileName == old)) r.ProfileName = newName;
-        RefreshProfileList(newName);
     }
 
     private void PresetCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -681,11 +681,8 @@ public partial class LlmSettingsWindow : Window
         if (string.IsNullOrWhiteSpace(NameBox.Text) || NameBox.Text.StartsWith(Loc.T("新档案")))
         {
             var n = UniqueName(p.Name);
-            var old = _editing.Name;
             NameBox.Text = n;
-            _editing.Name = n;
-            if (_defaultProfileName == old) _defaultProfileName = n;
-            foreach (var r in _routes.Values.Where(r => r.ProfileName == old)) r.ProfileName = n;
+            RenameEditing(n);
         }
         if (p.Model.Length > 0 && !_editing.Models.Contains(p.Model))
         {
