@@ -122,12 +122,9 @@ public class TextBoxLayer : Canvas
             _instances.Add(new WeakReference<TextBoxLayer>(this));
 
         DataContextChanged += (_, _) => Attach(DataContext as PdfPageViewModel);
-        Loaded += (_, _) => { ApplyTheme(); UpdateHitTest(); };
+        Loaded += (_, _) => { ThemeManager.Instance.PropertyChanged += Theme_Changed; ApplyTheme(); UpdateHitTest(); };
+        Unloaded += (_, _) => ThemeManager.Instance.PropertyChanged -= Theme_Changed;
         SizeChanged += (_, _) => PositionAdorners();
-        ThemeManager.Instance.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(ThemeManager.IsDarkTheme)) ApplyTheme();
-        };
 
         RequestBringIntoView += (_, ev) =>
         {
@@ -142,6 +139,11 @@ public class TextBoxLayer : Canvas
         // finished as if the button had been released.
         LostMouseCapture += (_, _) => { if (_drag != DragKind.None) FinishDrag(); };
         KeyDown += OnKeyDown;
+    }
+
+    private void Theme_Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ThemeManager.IsDarkTheme)) ApplyTheme();
     }
 
     private void ApplyTheme()
