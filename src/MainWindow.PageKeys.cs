@@ -640,6 +640,15 @@ namespace PdfAnnotator
                 return;
             }
             if (!GuardSignedRewrite(Loc.T("页面管理"), EnterPageManager)) return;
+            // The apply rebuilds the file from disk and carries only rotations, so unsaved object
+            // edits and form fills must be saved or discarded first.
+            ObjectEditLayer.CommitAllTextEdits();
+            Forms.FormFieldLayer.CommitAll();
+            if ((ObjectEditSession.Current?.IsDirty ?? false) || HasPendingFormFills)
+            {
+                Toast.Warning(Loc.F("存在{0}，请先保存或放弃后再进入页面管理", PendingPageChangesText()));
+                return;
+            }
             // The save comes first, so the database matches the strokes and pages copied into the
             // slots below.
             SaveAnnotations(false, false);                      // 进入前先保存
