@@ -151,9 +151,11 @@ namespace PdfAnnotator
 
         private void SaveMarksCommand()
         {
-            // In pdf mode Ctrl+S always forces a reload write. Protected documents fall back to
+            // Pending form fills take the page-save path, as the marks write rebuilds the file without
+            // them. In pdf mode Ctrl+S always forces a reload write. Protected documents fall back to
             // saving annotations.
-            if (WriteMarksToPdf && !IsProtectedDocument) _ = TryWriteMarksToPdfAsync(force: true, quiet: false, reload: true);
+            if (HasPendingFormFills) _ = SavePageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEdit.ObjectEditSession.ToolActive);
+            else if (WriteMarksToPdf && !IsProtectedDocument) _ = TryWriteMarksToPdfAsync(force: true, quiet: false, reload: true);
             else SaveAnnotations(true, false);
         }
 

@@ -152,12 +152,7 @@ namespace PdfAnnotator
                 new(Loc.T("打开文件"), file, "Ctrl+O", "open pdf", () => OpenPdf_Click(this, new RoutedEventArgs())),
                 new(Loc.T("在读：最近读的文档"), file, "Ctrl+Shift+O",
                     "home recent books documents library 书架 文档 首页 最近", ShowHome),
-                new(Loc.T("保存标记"), file, "Ctrl+S", "save", () =>
-                {
-                    // Pending form fills take the page-save path, as Ctrl+S does; the marks save rebuilds the file without them.
-                    if (HasPendingFormFills) SavePageChangesAsync(reload: true, quiet: false, restoreTool: PdfAnnotator.ObjectEdit.ObjectEditSession.ToolActive);
-                    else SaveMarksCommand();
-                }, () => _pdfDocument != null),
+                new(Loc.T("保存标记"), file, "Ctrl+S", "save", SaveMarksCommand, () => _pdfDocument != null),
                 new(Loc.T("另存为无密码文档"), file, "",
                     "password decrypt unlock encrypted 密码 解密 加密 移除",
                     SaveUnprotectedCopy, () => IsProtectedDocument),

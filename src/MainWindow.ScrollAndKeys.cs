@@ -655,14 +655,10 @@ namespace PdfAnnotator
             // Ctrl+S：手动保存批注
             else if (e.Key == Key.S && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                // Pending form fills take the page-save path instead of the marks save. The key is
-                // consumed even with no document open.
+                // The key is consumed even with no document open.
                 if (!string.IsNullOrEmpty(_currentPdfPath))
                 {
-                    if (HasPendingFormFills)
-                        SavePageChangesAsync(reload: true, quiet: false, restoreTool: ObjectEdit.ObjectEditSession.ToolActive);
-                    else
-                        SaveMarksCommand();
+                    SaveMarksCommand();
                     WriteLog("[快捷键] Ctrl+S 手动保存");
                 }
                 e.Handled = true;
